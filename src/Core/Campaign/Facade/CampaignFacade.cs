@@ -36,8 +36,25 @@ namespace TabsBannerlord.Core.Campaign
         public CampaignRules Rules => Content.Rules;
         public CampaignSettings Settings => State.Settings;
 
-        /// <summary>Each area's work when a campaign is built or loaded: filling fields older saves lack.</summary>
-        partial void Started();
+        /// <summary>
+        /// Each area's work when a campaign is built or loaded (filling fields older saves lack),
+        /// on every step, every hour and every day. An area implements its own four.
+        /// </summary>
+        void Started() { StartedTravel(); StartedBattles(); StartedEconomy(); StartedPolitics(); StartedArmies(); StartedHeroes(); StartedPrisoners(); StartedSieges(); StartedCrafting(); StartedStories(); }
+        void StepWorld() { StepTravel(); StepBattles(); StepEconomy(); StepPolitics(); StepArmies(); StepHeroes(); StepPrisoners(); StepSieges(); StepCrafting(); StepStories(); }
+        void Hourly() { HourlyTravel(); HourlyBattles(); HourlyEconomy(); HourlyPolitics(); HourlyArmies(); HourlyHeroes(); HourlyPrisoners(); HourlySieges(); HourlyCrafting(); HourlyStories(); }
+        void Daily() { DailyTravel(); DailyBattles(); DailyEconomy(); DailyPolitics(); DailyArmies(); DailyHeroes(); DailyPrisoners(); DailySieges(); DailyCrafting(); DailyStories(); }
+        partial void StartedTravel(); partial void StepTravel(); partial void HourlyTravel(); partial void DailyTravel();
+        partial void StartedBattles(); partial void StepBattles(); partial void HourlyBattles(); partial void DailyBattles();
+        partial void StartedEconomy(); partial void StepEconomy(); partial void HourlyEconomy(); partial void DailyEconomy();
+        partial void StartedPolitics(); partial void StepPolitics(); partial void HourlyPolitics(); partial void DailyPolitics();
+        partial void StartedArmies(); partial void StepArmies(); partial void HourlyArmies(); partial void DailyArmies();
+        partial void StartedHeroes(); partial void StepHeroes(); partial void HourlyHeroes(); partial void DailyHeroes();
+        partial void StartedPrisoners(); partial void StepPrisoners(); partial void HourlyPrisoners(); partial void DailyPrisoners();
+        partial void StartedSieges(); partial void StepSieges(); partial void HourlySieges(); partial void DailySieges();
+        partial void StartedCrafting(); partial void StepCrafting(); partial void HourlyCrafting(); partial void DailyCrafting();
+        partial void StartedStories(); partial void StepStories(); partial void HourlyStories(); partial void DailyStories();
+
 
         // ---------------- events ----------------
 
@@ -117,13 +134,6 @@ namespace TabsBannerlord.Core.Campaign
             }
             State.Touch();
         }
-
-        /// <summary>Each area's work on every step (travel, encounters).</summary>
-        partial void StepWorld();
-        /// <summary>Each area's hourly work.</summary>
-        partial void Hourly();
-        /// <summary>Each area's daily work.</summary>
-        partial void Daily();
 
         /// <summary>Day counted from 1 and the time of day: minute 2000 reads "Day 2, 09:20".</summary>
         public string FormatTime(long minute)
