@@ -112,7 +112,7 @@ namespace TabsBannerlord.Core.State
 
     public sealed class RecruitSlot { public string ProviderId = "", UnitId = ""; public int RequiredRelation; public bool Available; }
 
-    public sealed class MarketState
+    public sealed partial class MarketState
     {
         public Dictionary<string, int> Stock = new Dictionary<string, int>(StringComparer.Ordinal);
         public Dictionary<string, int> EquipmentStock = new Dictionary<string, int>(StringComparer.Ordinal);

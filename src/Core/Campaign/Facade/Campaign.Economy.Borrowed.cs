@@ -1,0 +1,241 @@
+/*
+ * Members and types of OTHER areas that the economy's files call and that did not exist when the
+ * economy area was brought in, each in its plainest real form. At merge, where the owning area
+ * has its own, that one wins and the twin here goes: Travel (navigation, entry, orders, AI
+ * options, sightings), Heroes (companions, notables, perks, skill experience, roles), Crafting
+ * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise), Sieges (sieges),
+ * Battles (destroying a party, the battle result).
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
+
+namespace TabsBannerlord.Core.World
+{
+    public sealed class NavPath { public bool Success; public List<Vec2> Points = new List<Vec2>(); }
+
+    /// <summary>The map as open ground within the world's bounds: straight paths, one component.</summary>
+    public sealed class NavGrid
+    {
+        readonly double _width, _height;
+        public NavGrid(double width, double height) { _width = width; _height = height; }
+        public bool IsPassable(Vec2 p) { return p.X >= 0 && p.Y >= 0 && p.X <= _width && p.Y <= _height; }
+        public bool SameComponent(Vec2 a, Vec2 b) { return IsPassable(a) && IsPassable(b); }
+        public NavPath FindPath(Vec2 a, Vec2 b)
+        {
+            var path = new NavPath { Success = SameComponent(a, b) };
+            if (path.Success) { path.Points.Add(a); path.Points.Add(b); }
+            return path;
+        }
+    }
+}
+
+namespace TabsBannerlord.Core.Content
+{
+    public enum PerkEffect
+    {
+        AutoResolve, BattleRenown, BuildSpeed, CaravanTrade, Cargo, CrimeDecay, DefenderSiegeBuild, EscapeChance, FoodUse, FootSpeed,
+        GarrisonWages, GarrisonXp, Healing, HeroDamage, HeroDamageTaken, HeroHealth, Influence, Learning, Loyalty, Militia, Morale,
+        PartySize, PartySpeed, Persuasion, PrisonerLimit, Prosperity, RaidLoot, RaidSpeed, Ransom, RecruitCost, RelationBonus, Security,
+        SiegeBuild, Sight, SmithRecovery, SmithStamina, SneakChance, Tax, TerrainSpeed, TradePrices, TroopBattleXp, TroopDailyXp,
+        TroopDamage, TroopHealth, UpgradeCost, Wages, WoundSurvival
+    }
+}
+
+namespace TabsBannerlord.Core.State
+{
+    public enum PartyRole { Scout, Surgeon, Quartermaster, Engineer }
+    public enum SiegeStage { None, Preparing, Assault, Ended }
+
+    public sealed class NotableState
+    {
+        public string Id = "", SettlementId = "", Name = "", CultureId = "", OwnerClanId = "";
+        public bool IsAlive = true;
+        public int PlayerRelation;
+    }
+
+    public sealed class Sighting { public Vec2 Position; public bool CurrentlyVisible; public int EstimatedStrength; }
+    public sealed class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
+    public sealed class CrimeState { public string DisguisedSettlementId = ""; }
+
+    public sealed partial class Party
+    {
+        public Dictionary<PartyRole, string> RoleAssignments = new Dictionary<PartyRole, string>();
+    }
+
+    public sealed partial class CampaignState
+    {
+        public List<NotableState> Notables = new List<NotableState>();
+        public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
+        public List<SiegeState> Sieges = new List<SiegeState>();
+        public CrimeState Crime = new CrimeState();
+    }
+}
+
+namespace TabsBannerlord.Core.Battle
+{
+    public sealed partial class BattleResult { public WinnerSide Winner = WinnerSide.Neither; }
+
+    public static class OutcomeCommitter
+    {
+        /// <summary>Takes a party off the map: its goods go, its heroes go home or free.</summary>
+        public static void DestroyParty(Campaign.Campaign campaign, Party p, string reason)
+        {
+            var state = campaign.State;
+            if (p.State == PartyState.Destroyed) return;
+            p.State = PartyState.Destroyed;
+            p.EncounterId = "";
+            p.RoleAssignments?.Clear();
+            p.Cargo?.Clear();
+            p.Equipment?.Clear();
+            p.Food = 0;
+            if (p.Kind == PartyKind.Caravan) p.Gold = 0;
+            campaign.ClearOrder(p);
+            foreach (string hid in p.Troops.Heroes.ToList())
+            {
+                var h = state.Heroes.Get(hid);
+                if (h == null || h.PartyId != p.Id) continue;
+                h.PartyId = ""; h.SettlementId = p.HomeSettlementId;
+            }
+            p.Troops.Heroes.Clear();
+            foreach (string hid in p.Prisoners.Heroes.ToList())
+            {
+                var h = state.Heroes.Get(hid);
+                if (h == null) continue;
+                h.State = HeroState.Active; h.CaptorPartyId = ""; h.CaptorSettlementId = ""; h.SettlementId = p.HomeSettlementId;
+            }
+            p.Prisoners.Heroes.Clear();
+            p.Prisoners.Stacks.Clear();
+            state.PlayerSightings.Remove(p.Id);
+            state.AddLog(LogCategory.Battle, p.Name + " was destroyed (" + reason + ").", p.Id);
+        }
+    }
+}
+
+namespace TabsBannerlord.Core.Campaign
+{
+    public sealed partial class Campaign
+    {
+        public sealed class AiOption { public string Task = "", Detail = ""; public double Score; public Action Apply; }
+
+        NavGrid _nav;
+        public WorldDef World => Content.Worlds.TryGetValue(State.WorldId ?? "", out var w) ? w : null;
+        internal NavGrid Nav => _nav ??= new NavGrid(World?.Width ?? 100, World?.Height ?? 100);
+
+        public UnitDef UnitDef(string id)
+        {
+            return Content.Units.Get(id) ?? State.CustomContent?.Units?.FirstOrDefault(u => !string.IsNullOrEmpty(id) && u.Id == id);
+        }
+
+        /// <summary>The settlement the player's party is inside, else null.</summary>
+        public Settlement CurrentSettlement()
+        {
+            var p = State.PlayerParty;
+            return p != null && p.State == PartyState.InSettlement ? State.Settlements.Get(p.CurrentSettlementId) : null;
+        }
+
+        /// <summary>A party may enter a settlement that is not a hideout and whose holder is not hostile to it.</summary>
+        public bool CanEnter(Party p, Settlement s)
+        {
+            if (p == null || s == null || s.Type == SettlementType.Hideout || !p.IsAlive) return false;
+            var owner = State.Clans.Get(s.OwnerClanId);
+            return owner == null || !State.AreHostile(State.Clans.Get(p.ClanId), owner);
+        }
+
+        public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }
+
+        /// <summary>The settlement where the player can meet people: inside and welcome; towns only when asked.</summary>
+        public Settlement CompanionMeetingSettlement(bool townsOnly)
+        {
+            var s = CurrentSettlement();
+            return s != null && CanEnter(State.PlayerParty, s) && (!townsOnly || s.Type == SettlementType.Town) ? s : null;
+        }
+
+        public void ClearOrder(Party p) { if (p != null) { p.Order.Kind = OrderKind.None; p.Order.TargetId = ""; } }
+
+        public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
+        {
+            p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
+        }
+
+        /// <summary>Hostiles are (party, strength, distance); a party much weaker than one of them flees it.</summary>
+        internal void AddFleeOrFight(Party p, double strength, List<(Party, double, double)> hostiles, List<AiOption> options, bool mayFight = true)
+        {
+            var threat = hostiles?.Where(h => h.Item1 != null && h.Item2 > strength * Rules.FleeStrengthRatio).OrderBy(h => h.Item3).Select(h => h.Item1).FirstOrDefault();
+            if (threat != null)
+                options.Add(new AiOption { Task = "Flee", Score = 1, Detail = threat.Name, Apply = () => { p.Order.Kind = OrderKind.Flee; p.Order.TargetId = threat.Id; } });
+        }
+
+        public static bool IsPresentPartyHero(Party p, Hero h) { return p != null && h != null && h.PartyId == p.Id && p.Troops.Heroes.Contains(h.Id); }
+        public bool IsOwnedCompanion(Hero h) { return h != null && h.Occupation == HeroOccupation.Companion && h.ClanId == State.PlayerClanId; }
+
+        public void ClearHeroRoleAssignments(string heroId)
+        {
+            foreach (var p in State.Parties)
+                foreach (var role in p.RoleAssignments.Where(kv => kv.Value == heroId).Select(kv => kv.Key).ToList()) p.RoleAssignments.Remove(role);
+        }
+
+        public void JoinCompanionToPlayerParty(Hero h)
+        {
+            var player = State.PlayerParty;
+            h.PartyId = player.Id; h.SettlementId = "";
+            if (!player.Troops.Heroes.Contains(h.Id)) player.Troops.Heroes.Add(h.Id);
+        }
+
+        /// <summary>No perk catalogue is loaded in this layer, so no clan has a perk's effect yet.</summary>
+        public double ClanPerk(Clan clan, PerkEffect effect) { return 0; }
+
+        public void GrantSkillExperience(Hero hero, string skill, double xp, bool grantHeroXp = true)
+        {
+            if (hero == null || string.IsNullOrEmpty(skill) || xp <= 0) return;
+            double rem; hero.SkillXpRemainders.TryGetValue(skill, out rem);
+            int cur; hero.SkillXp.TryGetValue(skill, out cur);
+            rem += xp; int whole = (int)Math.Floor(rem);
+            hero.SkillXp[skill] = cur + whole; hero.SkillXpRemainders[skill] = rem - whole;
+        }
+
+        public void GrantDailySkillExperience(Hero hero, string skill, double xp, double limit) { GrantSkillExperience(hero, skill, Math.Min(xp, limit)); }
+
+        public NotableState SettlementNotable(string settlementId)
+        {
+            return State.Notables.FirstOrDefault(n => n.IsAlive && !string.IsNullOrEmpty(settlementId) && n.SettlementId == settlementId);
+        }
+
+        public void AdjustNotableRelation(string notableId, int delta, string reason)
+        {
+            var n = State.Notables.FirstOrDefault(x => !string.IsNullOrEmpty(notableId) && x.Id == notableId);
+            if (n != null) n.PlayerRelation = Math.Max(-100, Math.Min(100, n.PlayerRelation + delta));
+        }
+
+        /// <summary>No herd is kept in this layer, so a hero's mount simply stays with the hero.</summary>
+        public void HorseFollows(Hero h, Party from, Party to) { }
+        public void ReuniteHorses(Party from, Party to) { }
+
+        public string EquipmentReunionReason(Party from, Party to)
+        {
+            foreach (var kv in from.Equipment)
+            {
+                int have; to.Equipment.TryGetValue(kv.Key, out have);
+                if ((long)have + kv.Value > int.MaxValue) return "Your bag can't hold that much.";
+            }
+            return "";
+        }
+
+        public void ReuniteEquipment(Party from, Party to)
+        {
+            foreach (var kv in from.Equipment.Where(kv => kv.Value > 0)) { int have; to.Equipment.TryGetValue(kv.Key, out have); to.Equipment[kv.Key] = have + kv.Value; }
+            from.Equipment.Clear();
+        }
+
+        /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
+        public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
+        /// <summary>10 prisoners, and one more for each four troops.</summary>
+        public int PrisonerLimit(Party p) { return 10 + (p?.Troops.TotalTroops ?? 0) / 4; }
+
+        public string DisguiseBlockReason() { return string.IsNullOrEmpty(State.Crime?.DisguisedSettlementId) ? "" : "Not while you're in disguise."; }
+    }
+}
