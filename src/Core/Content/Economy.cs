@@ -1,6 +1,6 @@
 /*
  * The goods markets trade and the workshops a clan can buy: fixed tables the whole campaign
- * shares. A good's base price is what one unit fetches where the stock is at its usual level.
+ * shares. A good's base price is what one unit fetches where a town holds its ordinary stock.
  */
 using System;
 using System.Collections.Generic;
@@ -31,12 +31,12 @@ namespace TabsBannerlord.Core.Content
             G("grain", "Grain", GoodCategory.Food, 10, 1), G("fish", "Fish", GoodCategory.Food, 12, 1),
             G("meat", "Meat", GoodCategory.Food, 18, 1), G("olives", "Olives", GoodCategory.Food, 14, 1),
             G("grapes", "Grapes", GoodCategory.Food, 14, 1), G("dates", "Dates", GoodCategory.Food, 16, 1),
-            G("wool", "Wool", GoodCategory.Raw, 15, 1), G("hides", "Hides", GoodCategory.Raw, 18, 1),
-            G("timber", "Timber", GoodCategory.Raw, 12, 2), G("ore", "Ore", GoodCategory.Raw, 25, 2),
-            G("silver", "Silver", GoodCategory.Raw, 60, 1), G("fur", "Fur", GoodCategory.Raw, 40, 1),
+            G("wool", "Wool", GoodCategory.Raw, 12, 1), G("hides", "Hides", GoodCategory.Raw, 14, 1),
+            G("timber", "Timber", GoodCategory.Raw, 12, 2), G("ore", "Ore", GoodCategory.Raw, 20, 2),
+            G("silver", "Silver", GoodCategory.Raw, 50, 1), G("fur", "Fur", GoodCategory.Raw, 40, 1),
             G("horses", "Horses", GoodCategory.Raw, 120, 1),
-            G("cloth", "Cloth", GoodCategory.Crafted, 50, 1), G("leather", "Leather", GoodCategory.Crafted, 55, 1),
-            G("tools", "Tools", GoodCategory.Crafted, 80, 2), G("jewelry", "Jewelry", GoodCategory.Crafted, 150, 0.5),
+            G("cloth", "Cloth", GoodCategory.Crafted, 55, 1), G("leather", "Leather", GoodCategory.Crafted, 60, 1),
+            G("tools", "Tools", GoodCategory.Crafted, 90, 2), G("jewelry", "Jewelry", GoodCategory.Crafted, 160, 0.5),
         };
 
         /// <summary>Null for a null, empty or unknown id.</summary>

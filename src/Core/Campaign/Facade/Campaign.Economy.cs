@@ -2,8 +2,8 @@
  * The economy's part of the facade: markets with their stock, gold and prices, cargo and food,
  * wages, buying and selling goods, the merchants' own caravans, and the forwarders to the
  * caravan, clan caravan, workshop and contract systems. A good's price rises as a market's stock
- * falls below its usual level and drops as it fills; the trade rate then takes the buyer's or
- * seller's cut, which the trader's skill narrows.
+ * falls and drops as it fills, so goods are cheap where they are made; the trade rate then takes
+ * the buyer's or seller's cut, which the trader's skill narrows.
  */
 using System;
 using System.Collections.Generic;
@@ -159,14 +159,14 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// One unit's price with the market holding stock units: the base price times the scarcity,
-        /// which is 1 at the usual stock, near 2 when empty and falls as it fills, then the trade rate.
+        /// which is 1 at a town's ordinary 40 units, 5/3 when empty and falls as it fills (so goods
+        /// are cheap where they are made), then the trade rate.
         /// </summary>
         public long CommodityPrice(Settlement s, string goodId, bool buying, int stock, int tradeSkill = 0, double haggle = 0)
         {
             var good = Goods.Get(goodId);
             if (good == null || s == null) return 0;
-            double usual = UsualStock(s, goodId);
-            double scarcity = Math.Max(0.2, (2 * usual + 20) / (usual + Math.Max(0, stock) + 20));
+            double scarcity = Math.Max(0.2, 100.0 / (60 + Math.Max(0, stock)));
             return Math.Max(1, (long)Math.Round(good.BasePrice * scarcity * TradeRate(buying, tradeSkill, haggle)));
         }
 
@@ -384,7 +384,7 @@ namespace TabsBannerlord.Core.Campaign
             return parts.Count == 0 ? "no food" : string.Join(", ", parts);
         }
 
-        /// <summary>What one unit of provisions costs here: the dearest food good's base price is never paid, the cheapest in stock is.</summary>
+        /// <summary>What one unit of provisions costs here: the cheapest food good in stock, else the rules' food price.</summary>
         public double FoodPrice(Settlement s)
         {
             var g = Goods.All.Where(x => x.Category == GoodCategory.Food && MarketStock(s, x.Id) > 0)
@@ -392,10 +392,13 @@ namespace TabsBannerlord.Core.Campaign
             return g == null ? Rules.FoodPrice : CommodityPrice(s, g.Id, true, MarketStock(s, g.Id));
         }
 
-        /// <summary>Takes up to amount food from the market, whole units, cheapest first; returns what was taken.</summary>
+        /// <summary>
+        /// Takes up to amount food from the market, cheapest goods first; the market gives whole
+        /// units, so a part unit costs it a whole one. Returns what the taker got.
+        /// </summary>
         public double TakeSettlementFood(Settlement s, double amount)
         {
-            int want = (int)Math.Floor(Math.Max(0, amount) + 1e-9), taken = 0;
+            int want = (int)Math.Ceiling(Math.Max(0, amount) - 1e-9), taken = 0;
             foreach (var g in Goods.All.Where(x => x.Category == GoodCategory.Food).OrderBy(x => CommodityPrice(s, x.Id, true, MarketStock(s, x.Id))).ThenBy(x => x.Id, StringComparer.Ordinal))
             {
                 int n = Math.Min(want - taken, MarketStock(s, g.Id));
@@ -403,7 +406,7 @@ namespace TabsBannerlord.Core.Campaign
                 s.Market.Stock[g.Id] = MarketStock(s, g.Id) - n;
                 taken += n;
             }
-            return taken;
+            return Math.Min(Math.Max(0, amount), taken);
         }
 
         public void AddSettlementFood(Settlement s, string goodId, double amount)
