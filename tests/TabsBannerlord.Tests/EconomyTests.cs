@@ -28,6 +28,12 @@ namespace TabsBannerlord.Tests
             c.EnsureMarkets();
         }
 
+        static double TradeXp(Campaign c)
+        {
+            var h = c.State.PlayerHero;
+            return (h.SkillXp.TryGetValue("trade", out var xp) ? xp : 0) + (h.SkillXpRemainders.TryGetValue("trade", out var rem) ? rem : 0);
+        }
+
         static void MoveTo(Party p, Settlement s) { p.Position = s.Position; p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; }
 
         static Campaign.AiOption Option(Campaign c, Party p)
@@ -49,9 +55,14 @@ namespace TabsBannerlord.Tests
             Assert.Equal(gold - quote.Total, clan.Gold);
             Assert.Equal(5, c.CargoCount(c.State.PlayerParty, "good.grain"));
             Assert.True(c.CommodityPrice(town, "good.grain", true, c.MarketStock(town, "good.grain")) > before);
-            var sale = c.QuoteTrade("good.grain", 5, false);
-            Assert.True(c.TradeGoods("good.grain", 5, false).Ok);
-            Assert.True(sale.Total < quote.Total);
+            // Selling back at a loss teaches nothing; selling where grain is short above cost teaches Trade.
+            var sale = c.QuoteTrade("good.grain", 2, false);
+            Assert.True(c.TradeGoods("good.grain", 2, false).Ok);
+            Assert.True(sale.Total * 5 < quote.Total * 2);
+            Assert.Equal(0, TradeXp(c));
+            town.Market.Stock["good.grain"] = 0;
+            Assert.True(c.TradeGoods("good.grain", 3, false).Ok);
+            Assert.True(TradeXp(c) > 0);
             Assert.Equal(0, c.CargoCount(c.State.PlayerParty, "good.grain"));
             Assert.Equal(LedgerAccount.Trade, c.State.Ledger.Last().Account);
 

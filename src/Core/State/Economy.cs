@@ -67,5 +67,7 @@ namespace TabsBannerlord.Core.State
         public List<ContractState> Contracts = new List<ContractState>();
         /// <summary>The minute each AI clan's next caravan is due, by clan id.</summary>
         public SortedDictionary<string, long> ClanCaravanDue = new SortedDictionary<string, long>(StringComparer.Ordinal);
+        /// <summary>What the goods in the player's cargo cost to buy, by good, so a sale knows its margin.</summary>
+        public SortedDictionary<string, long> PlayerCargoCosts = new SortedDictionary<string, long>(StringComparer.Ordinal);
     }
 }

@@ -223,8 +223,15 @@ namespace TabsBannerlord.Core.Campaign
             var name = Goods.Get(goodId).Name;
             int stock = MarketStock(s, goodId), held = CargoCount(party, goodId);
             s.Market.Stock[goodId] = buying ? stock - count : stock + count;
+            long paid = buying ? q.Total : TakeCargoCost(goodId, count, held);
             SetCargo(party, goodId, buying ? held + count : held - count);
-            if (buying) PayMarket(party, s.Market, q.Total); else s.Market.Gold -= q.Total;
+            if (buying) { PayMarket(party, s.Market, q.Total); AddCargoCost(goodId, paid); }
+            else
+            {
+                s.Market.Gold -= q.Total;
+                // A sale above what the goods cost teaches Trade: a tenth of the margin, at most 100 a day.
+                if (q.Total > paid) GrantDailySkillExperience(State.PlayerHero, "trade", (q.Total - paid) * 0.1, 100);
+            }
             State.Transact(State.PlayerClan, buying ? -q.Total : q.Total, LedgerAccount.Trade, (buying ? "Bought " : "Sold ") + count + " " + name + " at " + s.Name);
             State.Touch();
             return CommandResult.Success((buying ? "Bought " : "Sold ") + count + " " + name + " for " + q.Total + " denars.");
@@ -276,6 +283,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 s.Market.Stock[line.GoodId] = MarketStock(s, line.GoodId) - line.Count;
                 SetCargo(party, line.GoodId, CargoCount(party, line.GoodId) + line.Count);
+                AddCargoCost(line.GoodId, line.Total);
             }
             PayMarket(party, s.Market, q.Total);
             State.Transact(State.PlayerClan, -q.Total, LedgerAccount.Trade, "Bought a shopping list at " + s.Name);
@@ -291,10 +299,27 @@ namespace TabsBannerlord.Core.Campaign
             return p?.Cargo != null && goodId != null && p.Cargo.TryGetValue(goodId, out n) ? Math.Max(0, n) : 0;
         }
 
-        /// <summary>Sets a good's count; none left removes the entry.</summary>
-        static void SetCargo(Party p, string goodId, int count)
+        /// <summary>Sets a good's count; none left removes the entry, and for the player what it cost.</summary>
+        void SetCargo(Party p, string goodId, int count)
         {
-            if (count <= 0) p.Cargo.Remove(goodId); else p.Cargo[goodId] = count;
+            if (count > 0) { p.Cargo[goodId] = count; return; }
+            p.Cargo.Remove(goodId);
+            if (p.Id == State.PlayerPartyId) State.PlayerCargoCosts.Remove(goodId);
+        }
+
+        void AddCargoCost(string goodId, long cost)
+        {
+            long had; State.PlayerCargoCosts.TryGetValue(goodId, out had);
+            State.PlayerCargoCosts[goodId] = had + cost;
+        }
+
+        /// <summary>The share of what the player's goods cost that count of held units carry, taken off the record.</summary>
+        long TakeCargoCost(string goodId, int count, int held)
+        {
+            long had; State.PlayerCargoCosts.TryGetValue(goodId, out had);
+            long share = held <= 0 ? 0 : count >= held ? had : (long)((decimal)had * count / held);
+            State.PlayerCargoCosts[goodId] = had - share;
+            return share;
         }
 
         /// <summary>Goods by their weight; anything the goods table doesn't know weighs 1. Provisions weigh nothing.</summary>
@@ -323,6 +348,7 @@ namespace TabsBannerlord.Core.Campaign
             var r = CargoDropReason(goodId, count);
             if (r.Length > 0) return CommandResult.Fail(r);
             var party = State.PlayerParty;
+            TakeCargoCost(goodId, count, CargoCount(party, goodId));
             SetCargo(party, goodId, CargoCount(party, goodId) - count);
             State.Touch();
             return CommandResult.Success("Threw away " + count + " " + (Goods.Get(goodId)?.Name ?? goodId) + ".");
@@ -428,6 +454,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 int n = Math.Min(CargoCount(p, g.Id), (int)Math.Ceiling(need - 1e-9));
                 if (n <= 0) continue;
+                if (p.Id == State.PlayerPartyId) TakeCargoCost(g.Id, n, CargoCount(p, g.Id));
                 SetCargo(p, g.Id, CargoCount(p, g.Id) - n);
                 // A unit eaten in part leaves the rest as provisions.
                 p.Food += Math.Max(0, n - need);
