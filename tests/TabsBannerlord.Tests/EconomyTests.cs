@@ -208,6 +208,9 @@ namespace TabsBannerlord.Tests
             Assert.Equal(ContractStatus.Completed, supply.Status);
             Assert.Equal(5, c.State.Notables[0].PlayerRelation);
 
+            c.State.PlayerParty.CurrentSettlementId = "village.ashford";
+            Assert.Equal("Accept it where it was offered.", c.ContractAcceptReason(delivery.Id));
+            c.State.PlayerParty.CurrentSettlementId = Home;
             Assert.True(c.AcceptContract(delivery.Id).Ok);
             Assert.StartsWith("Visit ", c.ContractCompleteReason(delivery.Id));
             Assert.True(c.AbandonContract(delivery.Id).Ok);
@@ -270,9 +273,24 @@ namespace TabsBannerlord.Tests
             Assert.Equal(16, c.State.Parties.Get(clanCaravan.PartyId).Troops.TotalTroops);
             Assert.True(c.State.Clans.Get("clan.harrow").Gold < harrow - 1500);
 
-            c.State.Settlements.Get(Home).OwnerClanId = "clan.grey";
+            // Back home, a clan caravan banks its purse above the 1500 it keeps.
+            var cp = c.State.Parties.Get(clanCaravan.PartyId);
+            cp.Gold = 4200; harrow = c.State.Clans.Get("clan.harrow").Gold;
+            Option(c, cp).Apply();
+            Assert.Equal(harrow + 2700, c.State.Clans.Get("clan.harrow").Gold);
+
+            // Merchants sail under the colours of whoever holds their town, and replace a lost caravan.
+            var town = c.State.Settlements.Get(Home);
+            town.OwnerClanId = "clan.grey";
             Day(c);
             Assert.Equal("clan.grey", own.ClanId);
+            own.Troops.Stacks.Clear();
+            long marketGold = town.Market.Gold;
+            Day(c);
+            var replaced = c.State.Caravans.Single(x => x.Merchant && x.HomeSettlementId == Home);
+            Assert.NotEqual(own.Id, replaced.PartyId);
+            Assert.Null(c.State.Parties.Get(own.Id));
+            Assert.True(town.Market.Gold < marketGold);
         }
     }
 }
