@@ -259,6 +259,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void TownFoodStoresFollowTheirForecast()
+        {
+            var c = Fixture.Campaign();
+            var town = c.State.Settlements.Get(Home);
+            c.State.MerchantCaravansStarted = true; town.Market.Gold = 0; // no merchants' caravan buys food here
+            // Fields 8 and Ashford's 3 against 3000 prosperity's 6 and a 30-man garrison's 3.
+            var f = c.SettlementFoodForecast(town);
+            Assert.Equal(new[] { "Fields", "Villages", "Townsfolk", "Garrison" }, f.Lines.Select(l => l.Label));
+            Assert.Equal(2, f.Change, 6);
+            Assert.Null(c.SettlementFoodForecast(c.State.Settlements.Get("village.ashford")));
+            // A siege cuts off the fields and the villages.
+            c.State.Sieges.Add(new SiegeState { SettlementId = Home });
+            f = c.SettlementFoodForecast(town);
+            Assert.Equal(-9, f.Change, 6);
+            Assert.Equal(f.Stock / 9, f.DaysLeft, 6);
+            double food = c.SettlementFood(town);
+            Day(c);
+            Assert.Equal(food - 9, c.SettlementFood(town), 6);
+        }
+
+        [Fact]
         public void MerchantsAndClansSendOutTheirOwnCaravans()
         {
             var c = Fixture.Campaign();

@@ -4,7 +4,7 @@
  * has its own, that one wins and the twin here goes: Travel (navigation, entry, orders, AI
  * options, sightings), Heroes (companions, notables, perks, skill experience, roles), Crafting
  * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise), Sieges (sieges),
- * Battles (destroying a party, the battle result).
+ * Battles (destroying a party, the battle result), Armies/Politics (raids).
  */
 using System;
 using System.Collections.Generic;
@@ -144,6 +144,12 @@ namespace TabsBannerlord.Core.Campaign
             if (p == null || s == null || s.Type == SettlementType.Hideout || !p.IsAlive) return false;
             var owner = State.Clans.Get(s.OwnerClanId);
             return owner == null || !State.AreHostile(State.Clans.Get(p.ClanId), owner);
+        }
+
+        /// <summary>A party with a raid order on the village stands at it.</summary>
+        public bool IsVillageBeingRaided(Settlement v)
+        {
+            return v != null && State.ActiveParties.Any(p => p.Order.Kind == OrderKind.Raid && p.Order.TargetId == v.Id && Vec2.Distance(p.Position, v.Position) <= Rules.SettlementEnterRadius);
         }
 
         public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }

@@ -40,6 +40,19 @@ namespace TabsBannerlord.Core.Campaign
         public bool Ok => string.IsNullOrEmpty(Reason);
     }
 
+    /// <summary>One labelled part of a daily change.</summary>
+    public sealed class StatLine { public string Label = ""; public double Value; }
+
+    /// <summary>A town's or castle's food stores: what they hold and can hold, and tomorrow's change by cause.</summary>
+    public sealed class FoodForecast
+    {
+        public double Stock, Capacity, Change, DaysLeft = double.PositiveInfinity;
+        public List<StatLine> Lines = new List<StatLine>();
+    }
+
+    /// <summary>What a village makes: the good and how much a day at full output.</summary>
+    public sealed class VillageProductInfo { public string Name = "", GoodId = ""; public double GoodsPerDay; }
+
     public sealed partial class Campaign
     {
         /// <summary>No market holds more than this of one good.</summary>
@@ -78,6 +91,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             EnsureMarkets();
             RestockMarkets();
+            DailySettlementFood();
             CaravansSystem.DailyCaravans();
             EnterprisesSystem.DailyEnterprises();
             ContractsSystem.DailyContracts();
@@ -118,13 +132,14 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// A day of making and using: each good's stock moves a tenth of the way back to its usual
-        /// level (at least one unit), and the merchants' gold a twentieth.
+        /// level (at least one unit), and the merchants' gold a twentieth. A town's or castle's
+        /// food goes by its stores instead (DailySettlementFood).
         /// </summary>
         void RestockMarkets()
         {
             foreach (var s in State.Settlements.Where(x => x.Market != null && x.Market.Initialized))
             {
-                foreach (var g in Goods.All)
+                foreach (var g in Goods.All.Where(g => s.Type == SettlementType.Village || g.Category != GoodCategory.Food))
                 {
                     int stock = MarketStock(s, g.Id), diff = UsualStock(s, g.Id) - stock;
                     if (diff != 0) s.Market.Stock[g.Id] = stock + (diff > 0 ? Math.Max(1, diff / 10) : Math.Min(-1, diff / 10));
@@ -299,6 +314,20 @@ namespace TabsBannerlord.Core.Campaign
             return p?.Cargo != null && goodId != null && p.Cargo.TryGetValue(goodId, out n) ? Math.Max(0, n) : 0;
         }
 
+        /// <summary>Items of one kind in a party's bag.</summary>
+        public int EquipmentCount(Party p, string itemId)
+        {
+            int n;
+            return p?.Equipment != null && itemId != null && p.Equipment.TryGetValue(itemId, out n) ? Math.Max(0, n) : 0;
+        }
+
+        /// <summary>Items of one kind at a settlement's outfitter.</summary>
+        public int EquipmentStock(Settlement s, string itemId)
+        {
+            int n;
+            return s?.Market?.EquipmentStock != null && itemId != null && s.Market.EquipmentStock.TryGetValue(itemId, out n) ? Math.Max(0, n) : 0;
+        }
+
         /// <summary>Sets a good's count; none left removes the entry, and for the player what it cost.</summary>
         void SetCargo(Party p, string goodId, int count)
         {
@@ -439,6 +468,60 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (s?.Market?.Stock == null || amount < 1) return;
             s.Market.Stock[goodId] = Math.Min(MarketStockCap, MarketStock(s, goodId) + (int)Math.Floor(amount));
+        }
+
+        /// <summary>
+        /// Tomorrow's food for a town or castle: its fields and its villages bring food, the
+        /// townsfolk (by prosperity), the garrison and the militia eat it; null for other places.
+        /// </summary>
+        public FoodForecast SettlementFoodForecast(Settlement s)
+        {
+            if (s == null || (s.Type != SettlementType.Town && s.Type != SettlementType.Castle)) return null;
+            bool town = s.Type == SettlementType.Town;
+            var f = new FoodForecast { Stock = SettlementFood(s), Capacity = town ? 200 + Math.Max(0, s.Prosperity) / 10 : 150 };
+            void Line(string label, double value) { if (value != 0) f.Lines.Add(new StatLine { Label = label, Value = value }); }
+            Line("Fields", IsSettlementBesieged(s) ? 0 : town ? 8 : 3);
+            Line("Villages", BoundVillagesOf(s).Where(v => VillageSuppliesFief(v, s)).Sum(v => VillageFoodToFief(v)));
+            if (town) Line("Townsfolk", -Math.Max(0, s.Prosperity) / 500);
+            Line("Garrison", -s.Garrison.TotalTroops / 10.0);
+            Line("Militia", -Math.Max(0, s.Militia) / 20.0);
+            f.Change = f.Lines.Sum(l => l.Value);
+            if (f.Change < 0) f.DaysLeft = f.Stock / -f.Change;
+            return f;
+        }
+
+        IEnumerable<Settlement> BoundVillagesOf(Settlement s) { return State.Settlements.Where(v => v.Type == SettlementType.Village && v.BoundTo == s.Id); }
+
+        public VillageProductInfo VillageProduct(Settlement v)
+        {
+            var good = v?.Type == SettlementType.Village ? Goods.Get(v.Product) : null;
+            return good == null ? null : new VillageProductInfo { GoodId = good.Id, Name = good.Name + (good.Category == GoodCategory.Food ? " farms" : " makers"), GoodsPerDay = 2 + Math.Max(0, v.Prosperity) / 200 };
+        }
+
+        /// <summary>Share of its output a village makes today: none while it is being raided.</summary>
+        public double VillageOutputFactor(Settlement v) { return v == null || IsVillageBeingRaided(v) ? 0 : 1; }
+
+        /// <summary>A village feeds its own town or castle while neither is hostile to the other, the fief isn't besieged and it produces.</summary>
+        public bool VillageSuppliesFief(Settlement v, Settlement fief)
+        {
+            return v != null && fief != null && v.BoundTo == fief.Id && !IsSettlementBesieged(fief) && VillageOutputFactor(v) > 0
+                && !State.AreHostile(State.Clans.Get(v.OwnerClanId), State.Clans.Get(fief.OwnerClanId));
+        }
+
+        /// <summary>Food a village sends its fief each day: one, and one more per 200 hearths, at its output.</summary>
+        public double VillageFoodToFief(Settlement v) { return v == null ? 0 : (1 + Math.Max(0, v.Prosperity) / 200) * VillageOutputFactor(v); }
+
+        /// <summary>The day's food in each town and castle: what comes in is stored as grain up to capacity; what is eaten goes cheapest first.</summary>
+        void DailySettlementFood()
+        {
+            foreach (var s in State.Settlements.Where(x => x.Market != null && x.Market.Initialized))
+            {
+                var f = SettlementFoodForecast(s);
+                if (f == null) continue;
+                double change = Math.Round(f.Change);
+                if (change > 0) AddSettlementFood(s, "good.grain", Math.Min(change, Math.Max(0, Math.Floor(f.Capacity - f.Stock))));
+                else if (change < 0) TakeSettlementFood(s, -change);
+            }
         }
 
         /// <summary>
