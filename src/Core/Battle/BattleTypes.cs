@@ -74,9 +74,11 @@ namespace TabsBannerlord.Core.Battle
     {
         public string PartyId = "", PartyName = "";
         public BattleSide Side;
-        public bool Destroyed, Fought, Reserve;
-        public int Killed, Wounded, Captured, Escaped, PrisonersTaken, Xp, HeroXp;
+        public bool Destroyed;
+        public int Fought, Reserve, Killed, Wounded, Captured, Escaped, PrisonersTaken, Xp;
+        public long HeroXp;
         public long Loot;
+        public double Renown;
     }
 
     public sealed partial class BattleReport

@@ -136,7 +136,7 @@ namespace TabsBannerlord.Core.Battle
             {
                 EncounterId = enc.Id,
                 EndKind = result.EndKind,
-                Winner = result.Winner,
+                Winner = (BattleSide)result.Winner,
                 Simulated = result.Simulated
             };
             // Party, side and leader are captured before any party is changed below, for

@@ -20,6 +20,7 @@ namespace TabsBannerlord.Core.Content
         readonly List<T> _items = new List<T>();
         public DefTable(Func<T, string> id) { _id = id; }
         public int Count { get { return _items.Count; } }
+        public T this[int index] { get { return _items[index]; } }
         public T Get(string id) { return string.IsNullOrEmpty(id) ? null : _items.FirstOrDefault(x => _id(x) == id); }
         public bool Contains(string id) { return Get(id) != null; }
         /// <summary>Adds, or replaces the definition with the same id in its place.</summary>

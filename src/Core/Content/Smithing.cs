@@ -70,6 +70,8 @@ namespace TabsBannerlord.Core.Content
 
     public static class Smithing
     {
+        /// <summary>Forged weapons carry ids "crafted.N".</summary>
+        public static bool IsCraftedId(string id) { return id != null && id.StartsWith("crafted.", System.StringComparison.Ordinal); }
         public static readonly IReadOnlyList<WeaponClassDef> Classes = new[]
         {
             Class(OneHandedSword, "One-handed sword", WeaponFamily.Melee, false, "Blade|Guard|Grip|Pommel"),
