@@ -35,8 +35,9 @@ namespace TabsBannerlord.Core.Persistence
         public SaveSystem(string folder) { Folder = folder ?? throw new ArgumentNullException(nameof(folder)); }
 
         /// <summary>
-        /// A slot name safe for a file name: letters, digits, '-' and '_' kept, runs of anything else
-        /// become one '-', at most 64 characters; "campaign" when nothing is left.
+        /// A slot name safe for a file name on any system: letters (in lower case, as slots compare
+        /// without case), digits, '-' and '_' kept, runs of anything else become one '-', at most
+        /// 64 characters; "campaign" when nothing is left.
         /// </summary>
         public static string SanitizeSlot(string slot)
         {
@@ -44,7 +45,7 @@ namespace TabsBannerlord.Core.Persistence
             foreach (char ch in (slot ?? "").Trim())
             {
                 bool ok = ch < 128 && (char.IsLetterOrDigit(ch) || ch == '-' || ch == '_');
-                if (ok) sb.Append(ch);
+                if (ok) sb.Append(char.ToLowerInvariant(ch));
                 else if (sb.Length > 0 && sb[sb.Length - 1] != '-') sb.Append('-');
             }
             string s = sb.ToString().Trim('-');
