@@ -401,6 +401,8 @@ namespace TabsBannerlord.Plugin
             // Falls back to the BepInEx plugin folder when the assembly path gives no directory.
             // Content, sounds and music are all read relative to this folder.
             PluginDir = Path.GetDirectoryName(typeof(BannerlordPlugin).Assembly.Location) ?? Paths.PluginPath;
+            // Saves live under the loader's config folder, so updating the plug-in leaves them be.
+            Saves = new SaveSystem(Path.Combine(Paths.ConfigPath, "TabsBannerlord", "saves"));
             // Most options are bound to an unused file in the cache folder; only the interface scale,
             // the far country and the interface sound volume go to the plugin's own config.
             var pendingConfig = new ConfigFile(Path.Combine(Paths.CachePath, "TabsBannerlordMaps-unused.cfg"), false)

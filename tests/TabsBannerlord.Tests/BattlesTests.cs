@@ -85,6 +85,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AFightThatCannotCommitLeavesNoPartyBoundToIt()
+        {
+            var c = Fixture.Campaign();
+            Party north = Lord(c, "clan.harrow"), south = Lord(c, "clan.solari");
+            var mine = Meet(c, c.State.PlayerPartyId, Bandits(c, 3).Id);
+            Assert.False(c.ResolveAiEncounter(mine).Success);
+            Assert.Equal(EncounterPhase.Pending, mine.Phase);
+            var enc = Meet(c, north.Id, south.Id);
+            c.State.Parties.Remove(south);
+            Assert.Contains("missing", c.ResolveAiEncounter(enc).Error);
+            Assert.Equal(EncounterPhase.Cancelled, enc.Phase);
+            Assert.Equal(PartyState.Active, north.State);
+            Assert.Equal("", north.EncounterId);
+            // The player's own fight that cannot commit goes back to their decision.
+            c.State.Parties.Remove("party.bandits");
+            Assert.False(c.ChooseAutoResolve().Success);
+            Assert.Equal(EncounterPhase.Pending, mine.Phase);
+            Assert.Equal(PlayerActivity.InEncounter, c.State.Player.Activity);
+        }
+
+        [Fact]
         public void ResultsThatDoNotFitTheBattleAreRefused()
         {
             var c = Fixture.Campaign();

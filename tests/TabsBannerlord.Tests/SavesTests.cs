@@ -10,9 +10,11 @@ using Xunit;
 
 namespace TabsBannerlord.Tests
 {
-    public class SavesTests
+    public class SavesTests : IDisposable
     {
-        static SaveSystem Saves() { return new SaveSystem(Path.Combine(Path.GetTempPath(), "tabs-saves-" + Guid.NewGuid().ToString("N"))); }
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "tabs-saves-" + Guid.NewGuid().ToString("N"));
+        SaveSystem Saves() { return new SaveSystem(_folder); }
+        public void Dispose() { if (Directory.Exists(_folder)) Directory.Delete(_folder, true); }
         static string Json(CampaignState s) { return JsonSerializer.Serialize(s); }
 
         [Fact]

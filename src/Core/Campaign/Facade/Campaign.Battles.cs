@@ -141,7 +141,20 @@ namespace TabsBannerlord.Core.Campaign
             if (e == null) return new CommitResult { Error = "There is no encounter to resolve." };
             if (e.Phase == EncounterPhase.Committed || e.Phase == EncounterPhase.Cancelled) return new CommitResult { Error = "This encounter is already over." };
             BeginAttempt(e, 0);
-            return OutcomeCommitter.Commit(this, AutoResolver.Simulate(this, e, State.Random.Get("autoresolve")));
+            CommitResult cr = OutcomeCommitter.Commit(this, AutoResolver.Simulate(this, e, State.Random.Get("autoresolve")));
+            if (cr.Success) return cr;
+            // A fight that cannot be committed goes back to the player's decision, or ends without
+            // a result between AI parties, so no party is left bound to it.
+            if (e.PlayerInvolved) RecoverPlayerEncounter(cr.Error);
+            else
+            {
+                e.Phase = EncounterPhase.Cancelled;
+                foreach (Party p in e.AllParties.Select(State.Parties.Get).Where(p => p != null && p.EncounterId == e.Id))
+                { p.EncounterId = ""; if (p.State == PartyState.Engaged) p.State = PartyState.Active; }
+                State.AddLog(LogCategory.Battle, "A battle was called off: " + cr.Error, e.Id);
+                State.Touch();
+            }
+            return cr;
         }
 
         /// <summary>An encounter without the player is settled by simulation; the player's waits on their choice.</summary>
