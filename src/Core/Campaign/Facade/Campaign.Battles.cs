@@ -49,6 +49,9 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>True while the player's battle is being fought: the campaign holds still for it.</summary>
         public bool IsBattleFrozen { get { return PendingPlayerEncounter?.Phase == EncounterPhase.InBattle; } }
 
+        /// <summary>An ironman campaign keeps one save slot and writes it at every turn that matters.</summary>
+        public bool IsIronman { get { return Settings.Ironman; } }
+
         public UnitDef UnitDef(string id) { return Content.Units.Get(id ?? ""); }
 
         /// <summary>
