@@ -102,11 +102,14 @@ namespace TabsBannerlord.Tests
             Assert.Equal(new[] { "unit unit.north.gone" }, loaded.MissingContent);
             Assert.Equal(9, loaded.State.PlayerParty.Troops.Healthy("unit.north.recruit"));
             Assert.Contains(loaded.Notices, n => n.StartsWith("3 troops"));
+            // A save from an older schema loads, marked as brought forward.
+            string path = saves.PathFor("campaign");
+            File.WriteAllText(path, File.ReadAllText(path).Replace("\"SchemaVersion\": 1", "\"SchemaVersion\": 0"));
+            Assert.True(saves.Load("campaign", c.Content).Migrated);
             c.State.Content = new Core.Content.ContentManifest { PackId = "pack.other" };
             saves.Save(c.State, "campaign", SaveKind.Manual, "");
             Assert.Contains("pack pack.other", saves.Load("campaign", c.Content).Error);
             // A save from a newer schema is refused rather than misread.
-            string path = saves.PathFor("campaign");
             File.WriteAllText(path, File.ReadAllText(path).Replace("\"SchemaVersion\": 1", "\"SchemaVersion\": 2"));
             File.Delete(path + ".bak");
             Assert.Contains("newer version", saves.Load("campaign", c.Content).Error);
