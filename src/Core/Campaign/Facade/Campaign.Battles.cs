@@ -240,6 +240,8 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (hero == null || hero.State == HeroState.Dead || hero.State == HeroState.Inactive || xp <= 0) return;
             hero.Xp = hero.Xp > long.MaxValue - xp ? long.MaxValue : Math.Max(0, hero.Xp) + xp;
+            // Level l takes 125 × l × (l − 1) XP, up to 50; XP never lowers a level.
+            while (hero.Level < 50 && hero.Xp >= 125L * (hero.Level + 1) * hero.Level) hero.Level++;
         }
 
         /// <summary>Skill practice: each level costs 50 + 10 × the level, up to 300; what is spent also counts as hero XP.</summary>
