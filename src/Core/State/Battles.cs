@@ -25,13 +25,14 @@ namespace TabsBannerlord.Core.State
     }
 
     /// <summary>Where the player last saw a party, and when.</summary>
-    public sealed class Sighting { public Vec2 Position; public long Minute; }
+    public sealed class Sighting { public Vec2 Position; public long SeenAtMinute; public bool CurrentlyVisible; public int EstimatedStrength; }
 
     /// <summary>A town's or village's notable person.</summary>
     public sealed partial class NotableState
     {
-        public string Id = "", Name = "", SettlementId = "", CultureId = "";
+        public string Id = "", Name = "", SettlementId = "", CultureId = "", OwnerClanId = "";
         public bool IsAlive = true;
+        public int PlayerRelation;
     }
 
     /// <summary>The weapons forged in this campaign, by id.</summary>

@@ -52,7 +52,6 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>An ironman campaign keeps one save slot and writes it at every turn that matters.</summary>
         public bool IsIronman { get { return Settings.Ironman; } }
 
-        public UnitDef UnitDef(string id) { return Content.Units.Get(id ?? ""); }
 
         /// <summary>
         /// Opens a new attempt at the encounter's fight: a prepared manifest is kept, otherwise one is
@@ -247,8 +246,11 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>Skill practice: each level costs 50 + 10 × the level, up to 300; what is spent also counts as hero XP.</summary>
         public void GrantSkillExperience(Hero hero, string skill, double xp, bool grantHeroXp = true)
         {
-            if (hero == null || hero.State == HeroState.Dead || hero.State == HeroState.Inactive || !SkillIds.All.Contains(skill) || !(xp >= 1) || double.IsInfinity(xp)) return;
-            int amount = (int)Math.Min(int.MaxValue / 2, Math.Floor(xp));
+            if (hero == null || hero.State == HeroState.Dead || hero.State == HeroState.Inactive || !SkillIds.All.Contains(skill) || !(xp > 0) || double.IsInfinity(xp)) return;
+            // The fraction is carried to the next grant.
+            double precise = Math.Min(int.MaxValue / 2, xp) + (hero.SkillXpRemainders.TryGetValue(skill, out double carried) ? carried : 0);
+            int amount = (int)Math.Floor(precise);
+            hero.SkillXpRemainders[skill] = precise - amount;
             int level = hero.Skill(skill), pool = (hero.SkillXp.TryGetValue(skill, out int c) ? c : 0) + amount;
             while (level < 300 && pool >= 50 + level * 10) { pool -= 50 + level * 10; level++; }
             hero.Skills[skill] = level;
@@ -376,11 +378,9 @@ namespace TabsBannerlord.Core.Campaign
         internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { }
         internal void StartPendingKeepBattles() { }
-        internal void RecordContractBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
-        internal void ReconcileCaravans() { }
         public void ClearHeroGovernorAssignments(string heroId) { }
         internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }

@@ -4,7 +4,7 @@
  * has its own, that one wins and the twin here goes: Travel (navigation, entry, orders, AI
  * options, sightings), Heroes (companions, notables, perks, skill experience, roles), Crafting
  * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise), Sieges (sieges),
- * Battles (destroying a party, the battle result), Armies/Politics (raids).
+ * Armies/Politics (raids).
  */
 using System;
 using System.Collections.Generic;
@@ -34,85 +34,17 @@ namespace TabsBannerlord.Core.World
     }
 }
 
-namespace TabsBannerlord.Core.Content
-{
-    public enum PerkEffect
-    {
-        AutoResolve, BattleRenown, BuildSpeed, CaravanTrade, Cargo, CrimeDecay, DefenderSiegeBuild, EscapeChance, FoodUse, FootSpeed,
-        GarrisonWages, GarrisonXp, Healing, HeroDamage, HeroDamageTaken, HeroHealth, Influence, Learning, Loyalty, Militia, Morale,
-        PartySize, PartySpeed, Persuasion, PrisonerLimit, Prosperity, RaidLoot, RaidSpeed, Ransom, RecruitCost, RelationBonus, Security,
-        SiegeBuild, Sight, SmithRecovery, SmithStamina, SneakChance, Tax, TerrainSpeed, TradePrices, TroopBattleXp, TroopDailyXp,
-        TroopDamage, TroopHealth, UpgradeCost, Wages, WoundSurvival
-    }
-}
-
 namespace TabsBannerlord.Core.State
 {
-    public enum PartyRole { Scout, Surgeon, Quartermaster, Engineer }
     public enum SiegeStage { None, Preparing, Assault, Ended }
 
-    public sealed class NotableState
-    {
-        public string Id = "", SettlementId = "", Name = "", CultureId = "", OwnerClanId = "";
-        public bool IsAlive = true;
-        public int PlayerRelation;
-    }
-
-    public sealed class Sighting { public Vec2 Position; public bool CurrentlyVisible; public int EstimatedStrength; }
     public sealed class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
     public sealed class CrimeState { public string DisguisedSettlementId = ""; }
 
-    public sealed partial class Party
-    {
-        public Dictionary<PartyRole, string> RoleAssignments = new Dictionary<PartyRole, string>();
-    }
-
     public sealed partial class CampaignState
     {
-        public List<NotableState> Notables = new List<NotableState>();
-        public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
         public List<SiegeState> Sieges = new List<SiegeState>();
         public CrimeState Crime = new CrimeState();
-    }
-}
-
-namespace TabsBannerlord.Core.Battle
-{
-    public sealed partial class BattleResult { public WinnerSide Winner = WinnerSide.Neither; }
-
-    public static class OutcomeCommitter
-    {
-        /// <summary>Takes a party off the map: its goods go, its heroes go home or free.</summary>
-        public static void DestroyParty(Campaign.Campaign campaign, Party p, string reason)
-        {
-            var state = campaign.State;
-            if (p.State == PartyState.Destroyed) return;
-            p.State = PartyState.Destroyed;
-            p.EncounterId = "";
-            p.RoleAssignments?.Clear();
-            p.Cargo?.Clear();
-            p.Equipment?.Clear();
-            p.Food = 0;
-            if (p.Kind == PartyKind.Caravan) p.Gold = 0;
-            campaign.ClearOrder(p);
-            foreach (string hid in p.Troops.Heroes.ToList())
-            {
-                var h = state.Heroes.Get(hid);
-                if (h == null || h.PartyId != p.Id) continue;
-                h.PartyId = ""; h.SettlementId = p.HomeSettlementId;
-            }
-            p.Troops.Heroes.Clear();
-            foreach (string hid in p.Prisoners.Heroes.ToList())
-            {
-                var h = state.Heroes.Get(hid);
-                if (h == null) continue;
-                h.State = HeroState.Active; h.CaptorPartyId = ""; h.CaptorSettlementId = ""; h.SettlementId = p.HomeSettlementId;
-            }
-            p.Prisoners.Heroes.Clear();
-            p.Prisoners.Stacks.Clear();
-            state.PlayerSightings.Remove(p.Id);
-            state.AddLog(LogCategory.Battle, p.Name + " was destroyed (" + reason + ").", p.Id);
-        }
     }
 }
 
@@ -161,7 +93,6 @@ namespace TabsBannerlord.Core.Campaign
             return s != null && CanEnter(State.PlayerParty, s) && (!townsOnly || s.Type == SettlementType.Town) ? s : null;
         }
 
-        public void ClearOrder(Party p) { if (p != null) { p.Order.Kind = OrderKind.None; p.Order.TargetId = ""; } }
 
         public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
         {
@@ -179,12 +110,6 @@ namespace TabsBannerlord.Core.Campaign
         public static bool IsPresentPartyHero(Party p, Hero h) { return p != null && h != null && h.PartyId == p.Id && p.Troops.Heroes.Contains(h.Id); }
         public bool IsOwnedCompanion(Hero h) { return h != null && h.Occupation == HeroOccupation.Companion && h.ClanId == State.PlayerClanId; }
 
-        public void ClearHeroRoleAssignments(string heroId)
-        {
-            foreach (var p in State.Parties)
-                foreach (var role in p.RoleAssignments.Where(kv => kv.Value == heroId).Select(kv => kv.Key).ToList()) p.RoleAssignments.Remove(role);
-        }
-
         public void JoinCompanionToPlayerParty(Hero h)
         {
             var player = State.PlayerParty;
@@ -194,15 +119,6 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>No perk catalogue is loaded in this layer, so no clan has a perk's effect yet.</summary>
         public double ClanPerk(Clan clan, PerkEffect effect) { return 0; }
-
-        public void GrantSkillExperience(Hero hero, string skill, double xp, bool grantHeroXp = true)
-        {
-            if (hero == null || string.IsNullOrEmpty(skill) || xp <= 0) return;
-            double rem; hero.SkillXpRemainders.TryGetValue(skill, out rem);
-            int cur; hero.SkillXp.TryGetValue(skill, out cur);
-            rem += xp; int whole = (int)Math.Floor(rem);
-            hero.SkillXp[skill] = cur + whole; hero.SkillXpRemainders[skill] = rem - whole;
-        }
 
         public void GrantDailySkillExperience(Hero hero, string skill, double xp, double limit) { GrantSkillExperience(hero, skill, Math.Min(xp, limit)); }
 
@@ -239,8 +155,6 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
         public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
-        /// <summary>10 prisoners, and one more for each four troops.</summary>
-        public int PrisonerLimit(Party p) { return 10 + (p?.Troops.TotalTroops ?? 0) / 4; }
 
         public string DisguiseBlockReason() { return string.IsNullOrEmpty(State.Crime?.DisguisedSettlementId) ? "" : "Not while you're in disguise."; }
     }
