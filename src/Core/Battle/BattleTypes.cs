@@ -13,6 +13,8 @@ namespace TabsBannerlord.Core.Battle
     public enum BattleSide { Attacker = 0, Defender = 1, None = 2, Attackers = Attacker }
     public enum WinnerSide { Attacker, Defender, Neither }
     public enum EncounterKind { Engagement, BanditAmbush, HideoutRaid, TownVisit, FieldBattle, Siege, Tournament }
+    /// <summary>How a fight ended; a normal or concluded end is a victory.</summary>
+    public enum BattleEndKind { Victory, Surrender, MutualDestruction, Retreat, Interrupted, Normal = Victory, Concluded = Victory }
     public enum EncounterPhase { Pending, Preparing, InBattle, Committed, Cancelled, PendingPlayerDecision = Pending }
 
     public sealed partial class Encounter
@@ -43,7 +45,8 @@ namespace TabsBannerlord.Core.Battle
         public BattleSide Side;
         public string PartyId = "", UnitId = "", HeroId = "";
         public TroopRole Role;
-        public int Tier, Slots = 1, Group;
+        public int Tier, Slots = 1;
+        public string Group = "";
         public double Workload = 1;
         public bool IsHero { get { return !string.IsNullOrEmpty(HeroId); } }
     }

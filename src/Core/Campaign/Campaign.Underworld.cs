@@ -357,7 +357,7 @@ namespace TabsBannerlord.Core.Campaign
             // Candidates are sorted by tier then Id. LastOrDefault picks the highest-tier,
             // last-by-Id unit within tiers 2 to 4, else the highest tier of any, else the town
             // local for the player's unit.
-            var pool = Content.Units.Where(u => u.Culture == s.CultureId && Campaign.WalksTheStreets(u) && u.Role == CombatRole.Infantry && !OddGuards.Contains(u.Id))
+            var pool = Content.Units.Where(u => u.Culture == s.CultureId && Campaign.WalksTheStreets(u) && u.Role == TroopRole.Warrior && !OddGuards.Contains(u.Id))
                 .OrderBy(u => u.Tier).ThenBy(u => u.Id, StringComparer.Ordinal).ToList();
             return pool.LastOrDefault(u => u.Tier >= 2 && u.Tier <= 4)
                 ?? pool.LastOrDefault() ?? C.TownVisitLocal(s, C.UnitDef(State.PlayerHero.UnitId));

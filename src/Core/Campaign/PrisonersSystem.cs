@@ -92,7 +92,7 @@ namespace TabsBannerlord.Core.Campaign
             if (leftover != null) leftover.PrisonerRecruitment = Math.Min(leftover.Total, readyPart);
             // Recruits join healthy with no XP, and the morale cost is charged with the same
             // formula the check used.
-            party.Troops.Add(unitId, count, 0, 0); party.Morale -= Math.Max(0, Rules.PrisonerRecruitmentMoraleCost) * count;
+            party.Troops.Add(unitId, count, 0, 0); party.Morale -= (int)(Math.Max(0, Rules.PrisonerRecruitmentMoraleCost) * count);
             string message = string.Format("{0} {1} joined your warband from captivity.", count, C.UnitDef(unitId).Name);
             State.AddLog(LogCategory.Recruitment, message, party.Id);
             State.Touch(); return CommandResult.Success(message);

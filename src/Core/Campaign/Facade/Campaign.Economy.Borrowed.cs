@@ -17,6 +17,7 @@ using TabsBannerlord.Core.World;
 namespace TabsBannerlord.Core.World
 {
     public sealed class NavPath { public bool Success; public List<Vec2> Points = new List<Vec2>(); }
+    public sealed class NavTerrain { public string Biome = "plains"; }
 
     /// <summary>The map as open ground within the world's bounds: straight paths, one component.</summary>
     public sealed class NavGrid
@@ -25,6 +26,7 @@ namespace TabsBannerlord.Core.World
         public NavGrid(double width, double height) { _width = width; _height = height; }
         public bool IsPassable(Vec2 p) { return p.X >= 0 && p.Y >= 0 && p.X <= _width && p.Y <= _height; }
         public bool SameComponent(Vec2 a, Vec2 b) { return IsPassable(a) && IsPassable(b); }
+        public NavTerrain TerrainAt(Vec2 p) { return new NavTerrain(); }
         public NavPath FindPath(Vec2 a, Vec2 b)
         {
             var path = new NavPath { Success = SameComponent(a, b) };
@@ -60,7 +62,6 @@ namespace TabsBannerlord.Core.State
 
     public sealed class Sighting { public Vec2 Position; public bool CurrentlyVisible; public int EstimatedStrength; }
     public sealed class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
-    public sealed class CrimeState { public string DisguisedSettlementId = ""; }
 
     public sealed partial class Party
     {
@@ -72,7 +73,6 @@ namespace TabsBannerlord.Core.State
         public List<NotableState> Notables = new List<NotableState>();
         public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
         public List<SiegeState> Sieges = new List<SiegeState>();
-        public CrimeState Crime = new CrimeState();
     }
 }
 
@@ -103,15 +103,63 @@ namespace TabsBannerlord.Core.Battle
             }
             p.Troops.Heroes.Clear();
             foreach (string hid in p.Prisoners.Heroes.ToList())
-            {
-                var h = state.Heroes.Get(hid);
-                if (h == null) continue;
-                h.State = HeroState.Active; h.CaptorPartyId = ""; h.CaptorSettlementId = ""; h.SettlementId = p.HomeSettlementId;
-            }
+                ReleaseHero(campaign, state.Heroes.Get(hid), "freed when their captors were destroyed");
             p.Prisoners.Heroes.Clear();
             p.Prisoners.Stacks.Clear();
             state.PlayerSightings.Remove(p.Id);
             state.AddLog(LogCategory.Battle, p.Name + " was destroyed (" + reason + ").", p.Id);
+        }
+
+        /// <summary>Puts a hero into captivity, held as a prisoner by the capturing party; a captured player loses the warband.</summary>
+        public static void CaptureHero(Campaign.Campaign campaign, Hero hero, Party captor, bool deferCompanionRecovery = false)
+        {
+            if (hero == null || captor == null || hero.State == HeroState.Dead) return;
+            if (hero.State == HeroState.Captive && hero.CaptorPartyId == captor.Id) return;
+            var state = campaign.State;
+            campaign.ClearHeroRoleAssignments(hero.Id);
+            campaign.ClearHeroGovernorAssignments(hero.Id);
+            state.Parties.Get(hero.CaptorPartyId)?.Prisoners.Heroes.Remove(hero.Id);
+            state.Settlements.Get(hero.CaptorSettlementId)?.Prisoners.Heroes.Remove(hero.Id);
+            state.Parties.Get(hero.PartyId)?.Troops.Heroes.Remove(hero.Id);
+            hero.PartyId = ""; hero.SettlementId = "";
+            hero.State = HeroState.Captive; hero.CaptorPartyId = captor.Id; hero.CaptorSettlementId = ""; hero.CaptiveSinceMinute = state.Clock.Minute;
+            if (!captor.Prisoners.Heroes.Contains(hero.Id)) captor.Prisoners.Heroes.Add(hero.Id);
+            state.AddLog(LogCategory.Captivity, hero.Name + " was taken prisoner by " + captor.Name + ".", hero.Id, captor.Id);
+            if (captor.Id == state.PlayerPartyId) campaign.RememberHero(hero, "captured");
+            if (!hero.IsPlayer) return;
+            state.Player.Activity = PlayerActivity.Captive;
+            state.Player.CaptorPartyId = captor.Id; state.Player.CaptorSettlementId = ""; state.Player.CaptiveSinceMinute = state.Clock.Minute;
+            state.Player.CaptivityMaxDays = state.Clans.Get(captor.ClanId)?.IsBandit ?? false ? campaign.Rules.BanditMaxCaptivityDays : campaign.Rules.LordMaxCaptivityDays;
+            var playerParty = state.PlayerParty;
+            if (playerParty != null && playerParty.State != PartyState.Destroyed)
+            {
+                playerParty.Troops.Stacks.Clear(); playerParty.Prisoners.Stacks.Clear();
+                campaign.SeizeCargo(playerParty, captor);
+                playerParty.Food = 0; playerParty.State = PartyState.Disbanded; campaign.ClearOrder(playerParty);
+            }
+            campaign.Raise(Campaign.CampaignEventKind.Captured, captor.Name + " has taken you prisoner.", true, captor.Id);
+            if (!deferCompanionRecovery) campaign.RecoverSeparatedCompanions();
+        }
+
+        /// <summary>Releases a held hero: the player walks free, a companion waits in a town, a lord goes home.</summary>
+        public static void ReleaseHero(Campaign.Campaign campaign, Hero hero, string reason)
+        {
+            if (hero == null || hero.State != HeroState.Captive) return;
+            var state = campaign.State;
+            var captor = state.Parties.Get(hero.CaptorPartyId); captor?.Prisoners.Heroes.Remove(hero.Id);
+            var cell = state.Settlements.Get(hero.CaptorSettlementId); cell?.Prisoners.Heroes.Remove(hero.Id);
+            Vec2 pos = captor?.Position ?? cell?.Position ?? state.PlayerParty?.Position ?? Vec2.Zero;
+            campaign.ClearHeroRoleAssignments(hero.Id);
+            campaign.ClearHeroGovernorAssignments(hero.Id);
+            hero.State = HeroState.Active; hero.PartyId = ""; hero.CaptorPartyId = ""; hero.CaptorSettlementId = "";
+            if (hero.IsPlayer) campaign.OnPlayerReleased(reason);
+            else if (hero.Occupation == HeroOccupation.Companion) campaign.ShelterCompanion(hero, pos, reason);
+            else
+            {
+                var home = state.Settlements.FirstOrDefault(s => s.OwnerClanId == hero.ClanId);
+                hero.SettlementId = home != null ? home.Id : "";
+                state.AddLog(LogCategory.Captivity, hero.Name + " was released (" + reason + ").", hero.Id);
+            }
         }
     }
 }
@@ -239,9 +287,5 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
         public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
-        /// <summary>10 prisoners, and one more for each four troops.</summary>
-        public int PrisonerLimit(Party p) { return 10 + (p?.Troops.TotalTroops ?? 0) / 4; }
-
-        public string DisguiseBlockReason() { return string.IsNullOrEmpty(State.Crime?.DisguisedSettlementId) ? "" : "Not while you're in disguise."; }
     }
 }

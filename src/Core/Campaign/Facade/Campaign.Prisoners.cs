@@ -1,0 +1,653 @@
+/*
+ * The prisoners' part of the facade: prisoners and named captives, ransoms, troops rescued in
+ * battle, the player's own captivity and escape, crime with its tiers, fines, disguise and the
+ * town gate, the underworld's alleys and crime missions, bandit camps and scouts. The systems
+ * hold the rules; this part builds them, forwards to them and holds what they share.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+
+namespace TabsBannerlord.Core.Support { }
+
+namespace TabsBannerlord.Core.Campaign
+{
+    /// <summary>What came of a crime mission fought in the streets.</summary>
+    public sealed class CrimeMissionResult { public int GuardsDowned; public bool HeroDown, Success, Alarm; }
+
+    /// <summary>A choice put to the player: who speaks, what is said, and the options with why each is closed.</summary>
+    public sealed class StoryPrompt
+    {
+        public string Kind = "", SubjectId = "", Title = "", Speaker = "", SpeakerRole = "";
+        public List<string> Lines = new List<string>();
+        public List<StoryOption> Options = new List<StoryOption>();
+    }
+
+    public sealed class StoryOption
+    {
+        public string Id = "", Text = "", Reason = "", Hint = "";
+        public bool Enabled => string.IsNullOrEmpty(Reason);
+    }
+
+    /// <summary>The people of a town visit are grouped by role; a named person carries their hero id after a colon.</summary>
+    public static class TownVisitRoles
+    {
+        public static string Named(string role, string heroId) { return string.IsNullOrEmpty(heroId) ? role : role + ":" + heroId; }
+        /// <summary>The role of a group, with the hero id it names or "".</summary>
+        public static string Split(string group, out string heroId)
+        {
+            int i = (group ?? "").IndexOf(':');
+            heroId = i < 0 ? "" : group.Substring(i + 1);
+            return i < 0 ? group ?? "" : group.Substring(0, i);
+        }
+    }
+
+    public sealed partial class Campaign
+    {
+        PrisonersSystem _prisoners; internal PrisonersSystem PrisonersSystem => _prisoners ??= new PrisonersSystem(this);
+        PrisonerRansomsSystem _ransoms; internal PrisonerRansomsSystem PrisonerRansomsSystem => _ransoms ??= new PrisonerRansomsSystem(this);
+        NamedCustodySystem _custody; internal NamedCustodySystem NamedCustodySystem => _custody ??= new NamedCustodySystem(this);
+        RescuedTroopsSystem _rescued; internal RescuedTroopsSystem RescuedTroopsSystem => _rescued ??= new RescuedTroopsSystem(this);
+        UnderworldSystem _underworld; internal UnderworldSystem UnderworldSystem => _underworld ??= new UnderworldSystem(this);
+        HideoutsSystem _hideouts; internal HideoutsSystem HideoutsSystem => _hideouts ??= new HideoutsSystem(this);
+        ScoutingSystem _scouting; internal ScoutingSystem ScoutingSystem => _scouting ??= new ScoutingSystem(this);
+
+        partial void StartedPrisoners()
+        {
+            if (State.Crime == null) State.Crime = new CrimeState();
+            if (State.Crime.Ratings == null) State.Crime.Ratings = new SortedDictionary<string, double>(StringComparer.Ordinal);
+            if (State.Crime.Alleys == null) State.Crime.Alleys = new List<AlleyState>();
+            UnitAccess.Fill(Content.Units, Content.Cultures, State.Clans.Where(c => c.IsBandit).SelectMany(c => c.BanditTroops.Select(w => w.Unit)));
+            UnderworldSystem.EnsureAlleys();
+            HideoutsSystem.EnsureHideoutFields();
+            ScoutingSystem.EnsureScoutingFields();
+        }
+
+        partial void HourlyPrisoners()
+        {
+            HideoutsSystem.HourlyHideouts();
+            ScoutingSystem.HourlyScouting();
+        }
+
+        partial void DailyPrisoners()
+        {
+            PrisonersSystem.DailyPrisonerCare();
+            UnderworldSystem.DailyAlleys();
+            HideoutsSystem.DailyHideouts();
+            DailyCrime();
+            DailyCaptivity();
+        }
+
+        // ---------------- prisoners ----------------
+
+        /// <summary>10 prisoners, one more for each four troops, and the clan's perks.</summary>
+        public int PrisonerLimit(Party p) { return 10 + (p?.Troops.TotalTroops ?? 0) / 4 + (int)Math.Max(0, PartyPerk(p, PerkEffect.PrisonerLimit)); }
+        public double PrisonerRecruitmentDays(string unitId) { return PrisonersSystem.PrisonerRecruitmentDays(unitId); }
+        public int PrisonerReadyCount(TroopStack stack) { return PrisonersSystem.PrisonerReadyCount(stack); }
+        internal string PrisonerCommandReason() { return PrisonersSystem.PrisonerCommandReason(); }
+        internal string PrisonerStackReason(TroopRoster roster, string unitId, int count) { return PrisonersSystem.PrisonerStackReason(roster, unitId, count); }
+        public string PrisonerRecruitmentReason(string unitId, int count) { return PrisonersSystem.PrisonerRecruitmentReason(unitId, count); }
+        public CommandResult RecruitPrisoners(string unitId, int count) { return PrisonersSystem.RecruitPrisoners(unitId, count); }
+        public string PrisonerReleaseReason(string unitId, int count) { return PrisonersSystem.PrisonerReleaseReason(unitId, count); }
+        public CommandResult ReleasePrisoners(string unitId, int count) { return PrisonersSystem.ReleasePrisoners(unitId, count); }
+        public string PrisonerHeroReleaseReason(string heroId) { return PrisonersSystem.PrisonerHeroReleaseReason(heroId); }
+        public Settlement PrisonerDungeon() { return PrisonersSystem.PrisonerDungeon(); }
+        public string PrisonerTransferReason(string unitId, int count, bool toDungeon) { return PrisonersSystem.PrisonerTransferReason(unitId, count, toDungeon); }
+        public CommandResult TransferPrisoners(string unitId, int count, bool toDungeon) { return PrisonersSystem.TransferPrisoners(unitId, count, toDungeon); }
+        public string PrisonerRansomReason() { return PrisonersSystem.PrisonerRansomReason(); }
+        public void DailyPrisonerCare() { PrisonersSystem.DailyPrisonerCare(); }
+
+        public TradeQuote QuotePrisonerRansom(string unitId, int count) { return PrisonerRansomsSystem.QuotePrisonerRansom(unitId, count); }
+        public TradeQuote QuoteAllPrisonerRansom() { return PrisonerRansomsSystem.QuoteAllPrisonerRansom(); }
+        public CommandResult RansomPrisoners(string unitId, int count) { return PrisonerRansomsSystem.RansomPrisoners(unitId, count); }
+        public CommandResult RansomAllOrdinaryPrisoners() { return PrisonerRansomsSystem.RansomAllOrdinaryPrisoners(); }
+        /// <summary>The "Ransom all" button: every ordinary prisoner sold to the town's broker.</summary>
+        public CommandResult SellPrisoners() { return PrisonerRansomsSystem.RansomAllOrdinaryPrisoners(); }
+        public TradeQuote HeroRansomQuote(string heroId, bool buyback, bool inDungeon = false) { return PrisonerRansomsSystem.HeroRansomQuote(heroId, buyback, inDungeon); }
+        public CommandResult RansomPrisonerHero(string heroId, bool inDungeon = false) { return PrisonerRansomsSystem.RansomPrisonerHero(heroId, inDungeon); }
+        public CommandResult RansomClanHero(string heroId) { return PrisonerRansomsSystem.RansomClanHero(heroId); }
+
+        public string NamedCustodyIntegrityReason(string heroId) { return NamedCustodySystem.NamedCustodyIntegrityReason(heroId); }
+        public Clan HeroCaptorClan(Hero hero) { return NamedCustodySystem.HeroCaptorClan(hero); }
+        internal bool NamedCustodyPartyReserved(string partyId) { return NamedCustodySystem.NamedCustodyPartyReserved(partyId); }
+        public bool NamedCustodyReserved(Hero hero) { return NamedCustodySystem.NamedCustodyReserved(hero); }
+        public string NamedPrisonerActionReason(string heroId, bool inDungeon) { return NamedCustodySystem.NamedPrisonerActionReason(heroId, inDungeon); }
+        public string PrisonerHeroTransferReason(string heroId, bool toDungeon) { return NamedCustodySystem.PrisonerHeroTransferReason(heroId, toDungeon); }
+        public CommandResult TransferPrisonerHero(string heroId, bool toDungeon) { return NamedCustodySystem.TransferPrisonerHero(heroId, toDungeon); }
+        public CommandResult ReleasePrisonerHero(string heroId, bool inDungeon = false) { return NamedCustodySystem.ReleasePrisonerHero(heroId, inDungeon); }
+
+        public string RescuedTroopRecruitmentReason(string encounterId, string unitId, int count) { return RescuedTroopsSystem.RescuedTroopRecruitmentReason(encounterId, unitId, count); }
+        public CommandResult RecruitRescuedTroops(string encounterId, string unitId, int count) { return RescuedTroopsSystem.RecruitRescuedTroops(encounterId, unitId, count); }
+        public string RescuedTroopReleaseReason(string encounterId, string unitId, int count) { return RescuedTroopsSystem.RescuedTroopReleaseReason(encounterId, unitId, count); }
+        public CommandResult ReleaseRescuedTroops(string encounterId, string unitId, int count) { return RescuedTroopsSystem.ReleaseRescuedTroops(encounterId, unitId, count); }
+
+        /// <summary>
+        /// Puts a prisoner to death: they leave every roster and die, and their clan and every
+        /// lord who hears of it think the worse of you.
+        /// </summary>
+        public string ExecuteReason(string heroId, bool inDungeon)
+        {
+            var reason = NamedPrisonerActionReason(heroId, inDungeon); if (reason.Length > 0) return reason;
+            return State.Heroes.Get(heroId).ClanId == State.PlayerClanId ? "You won't put one of your own to death." : "";
+        }
+
+        public CommandResult ExecutePrisoner(string heroId, bool inDungeon)
+        {
+            var why = ExecuteReason(heroId, inDungeon); if (why.Length > 0) return CommandResult.Fail(why);
+            var h = State.Heroes.Get(heroId);
+            foreach (var p in State.Parties) p.Prisoners.Heroes.Remove(h.Id);
+            foreach (var s in State.Settlements) s.Prisoners.Heroes.Remove(h.Id);
+            ClearHeroRoleAssignments(h.Id); ClearHeroGovernorAssignments(h.Id);
+            h.State = HeroState.Dead; h.CaptorPartyId = ""; h.CaptorSettlementId = ""; h.PartyId = ""; h.SettlementId = "";
+            foreach (var clan in State.Clans.Where(c => !c.IsBandit && !c.IsEliminated && c.Id != State.PlayerClanId))
+                AdjustClanRelation(State.PlayerClanId, clan.Id, clan.Id == h.ClanId ? -40 : -5);
+            var line = "You had " + h.Name + " put to death.";
+            State.AddLog(LogCategory.Captivity, line, h.Id, h.ClanId);
+            State.Touch();
+            return CommandResult.Success(line);
+        }
+
+        // ---------------- the player's captivity ----------------
+
+        /// <summary>
+        /// Each day in captivity the player may slip away; at the end of the captors' patience
+        /// (CaptivityMaxDays) they let the player go.
+        /// </summary>
+        internal void DailyCaptivity()
+        {
+            var hero = State.PlayerHero;
+            if (State.Player.Activity != PlayerActivity.Captive || hero == null || hero.State != HeroState.Captive) return;
+            long days = (State.Clock.Minute - State.Player.CaptiveSinceMinute) / 1440;
+            if (days >= State.Player.CaptivityMaxDays) { OutcomeCommitter.ReleaseHero(this, hero, "your captors let you go after " + days + " days"); return; }
+            if (State.Random.Get("captivity").Chance(EscapeChance())) OutcomeCommitter.ReleaseHero(this, hero, "you escaped");
+        }
+
+        /// <summary>A day's chance to escape: 4%, more with roguery and perks, less from a dungeon.</summary>
+        public double EscapeChance()
+        {
+            var hero = State.PlayerHero;
+            double chance = 0.04 + (hero?.Skill("roguery") ?? 0) / 2000.0 + Math.Max(0, ClanPerk(State.PlayerClan, PerkEffect.EscapeChance)) / 100.0;
+            if (!string.IsNullOrEmpty(State.Player.CaptorSettlementId)) chance /= 2;
+            return Math.Max(0, Math.Min(0.5, chance));
+        }
+
+        /// <summary>The player walks free where they were held, with a fresh party of their own.</summary>
+        internal void OnPlayerReleased(string reason)
+        {
+            var hero = State.PlayerHero; var party = State.PlayerParty;
+            var captor = State.Parties.Get(State.Player.CaptorPartyId);
+            var cell = State.Settlements.Get(State.Player.CaptorSettlementId);
+            State.Player.Activity = PlayerActivity.Idle; State.Player.CaptorPartyId = ""; State.Player.CaptorSettlementId = ""; State.Player.CaptivityMaxDays = 0;
+            if (party != null)
+            {
+                party.Position = captor?.Position ?? cell?.Position ?? party.Position;
+                party.State = PartyState.Active; party.CurrentSettlementId = ""; party.EncounterId = ""; ClearOrder(party);
+                if (!party.Troops.Heroes.Contains(hero.Id)) party.Troops.Heroes.Insert(0, hero.Id);
+                hero.PartyId = party.Id;
+            }
+            var line = "You are free again (" + reason + ").";
+            State.AddLog(LogCategory.Captivity, line, hero.Id);
+            Raise(CampaignEventKind.Info, line, true);
+            State.Touch();
+        }
+
+        /// <summary>Companions left with no party go to the nearest town to wait for the player.</summary>
+        public void RecoverSeparatedCompanions()
+        {
+            var player = State.PlayerParty;
+            foreach (var h in State.Heroes.Where(x => IsOwnedCompanion(x) && x.State == HeroState.Active).ToList())
+            {
+                var p = State.Parties.Get(h.PartyId);
+                if (p != null && p.IsAlive && p.Troops.Heroes.Contains(h.Id)) continue;
+                if (p == null && !string.IsNullOrEmpty(h.SettlementId)) continue;
+                p?.Troops.Heroes.Remove(h.Id);
+                ShelterCompanion(h, p?.Position ?? player?.Position ?? Vec2.Zero, "separated from your party");
+            }
+        }
+
+        /// <summary>A companion with nowhere to be waits in the nearest town.</summary>
+        public void ShelterCompanion(Hero h, Vec2 from, string reason)
+        {
+            if (h == null) return;
+            State.Parties.Get(h.PartyId)?.Troops.Heroes.Remove(h.Id);
+            var town = State.Settlements.Where(s => s.Type == SettlementType.Town).OrderBy(s => Vec2.Distance(s.Position, from)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
+            h.PartyId = ""; h.SettlementId = town?.Id ?? "";
+            State.AddLog(LogCategory.Info, h.Name + " waits in " + (town?.Name ?? "the wilds") + " (" + reason + ").", h.Id, town?.Id);
+        }
+
+        /// <summary>The captors take a captured party's cargo into their own.</summary>
+        public void SeizeCargo(Party from, Party to)
+        {
+            if (from == null) return;
+            if (to != null) foreach (var kv in from.Cargo.Where(kv => kv.Value > 0)) { int have; to.Cargo.TryGetValue(kv.Key, out have); to.Cargo[kv.Key] = have + kv.Value; }
+            from.Cargo.Clear();
+        }
+
+        // ---------------- crime ----------------
+
+        /// <summary>Tiers by rating: Suspect from 10, Wanted from 30, Outlaw from 60.</summary>
+        public static CrimeTier CrimeTierOf(double rating) { return rating >= 60 ? CrimeTier.Outlaw : rating >= 30 ? CrimeTier.Wanted : rating >= 10 ? CrimeTier.Suspect : CrimeTier.None; }
+        public static string CrimeTierName(CrimeTier tier) { return tier == CrimeTier.None ? "Clean" : tier.ToString(); }
+        public static string CrimeTierEffect(CrimeTier tier)
+        {
+            switch (tier)
+            {
+                case CrimeTier.Suspect: return "The guards watch you.";
+                case CrimeTier.Wanted: return "The gates are shut to you until you pay your fine.";
+                case CrimeTier.Outlaw: return "The gates are shut to you, and no fine is taken.";
+                default: return "Nothing is held against you.";
+            }
+        }
+
+        /// <summary>The faction whose law holds in a settlement: its owner's realm.</summary>
+        public string CrimeFactionOf(Settlement s) { return s == null ? "" : State.FactionOf(State.Clans.Get(s.OwnerClanId)); }
+        public string CrimeFactionName(string faction) { return State.Kingdoms.Get(faction)?.Name ?? State.Clans.Get(faction)?.Name ?? faction ?? ""; }
+        public double CrimeRating(string faction) { double v; return !string.IsNullOrEmpty(faction) && State.Crime.Ratings.TryGetValue(faction, out v) ? v : 0; }
+        public CrimeTier CrimeTierWith(Settlement s) { return CrimeTierOf(CrimeRating(CrimeFactionOf(s))); }
+        public IReadOnlyDictionary<string, double> CrimeRecords() { return State.Crime.Ratings.Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value); }
+        /// <summary>20 denars a point of crime; half as much again when paid in disguise.</summary>
+        public long CrimeFine(string faction, bool disguised) { return (long)Math.Round(CrimeRating(faction) * 20 * (disguised ? 1.5 : 1)); }
+
+        /// <summary>Raises the player's crime with a faction, at most to 100. Crimes against your own realm count too.</summary>
+        public void AddCrime(string faction, int amount, string reason, params string[] ids)
+        {
+            if (string.IsNullOrEmpty(faction) || amount <= 0) return;
+            var before = CrimeTierOf(CrimeRating(faction));
+            State.Crime.Ratings[faction] = Math.Min(100, CrimeRating(faction) + amount);
+            var after = CrimeTierOf(CrimeRating(faction));
+            State.AddLog(LogCategory.Warning, "Crime against " + CrimeFactionName(faction) + " +" + amount + ": " + reason + ".", ids);
+            if (after > before) Raise(CampaignEventKind.Warning, CrimeFactionName(faction) + " now holds you " + CrimeTierName(after).ToLowerInvariant() + ".", false, ids);
+            State.Touch();
+        }
+
+        /// <summary>Crime fades a point a day, faster with perks.</summary>
+        internal void DailyCrime()
+        {
+            double decay = 1 + Math.Max(0, ClanPerk(State.PlayerClan, PerkEffect.CrimeDecay));
+            foreach (var f in State.Crime.Ratings.Keys.ToList())
+            {
+                var v = State.Crime.Ratings[f] - decay;
+                if (v <= 0) State.Crime.Ratings.Remove(f); else State.Crime.Ratings[f] = v;
+            }
+            if (InDisguise && State.Random.Get("crime").Chance((1 - SneakChance(CurrentSettlement())) * 0.25))
+            {
+                var s = CurrentSettlement();
+                AddCrime(CrimeFactionOf(s), 10, "walking " + s.Name + " in disguise", s.Id);
+                State.Crime.DisguisedSettlementId = ""; LeaveSettlementInternal(State.PlayerParty); UpdatePlayerTimeStates();
+                Raise(CampaignEventKind.Warning, "You were recognised in " + s.Name + " and had to flee.", true, s.Id);
+            }
+        }
+
+        /// <summary>The player walks a settlement in disguise while they are inside the one they sneaked into.</summary>
+        public bool InDisguise { get { var s = CurrentSettlement(); return s != null && s.Id == State.Crime.DisguisedSettlementId; } }
+        public string DisguiseBlockReason() { return InDisguise ? "Not while you're in disguise." : ""; }
+
+        /// <summary>
+        /// A town or castle turns the player away at its gate while at war with its holder or while
+        /// Wanted or worse there; the gate then offers the fine or a disguise. Returns true when turned away.
+        /// </summary>
+        public bool TurnAwayAtGate(Settlement s)
+        {
+            if (s == null || (s.Type != SettlementType.Town && s.Type != SettlementType.Castle) || s.OwnerClanId == State.PlayerClanId) return false;
+            var faction = CrimeFactionOf(s);
+            if (!State.AtWar(faction, State.FactionOf(State.PlayerClan)) && CrimeTierWith(s) < CrimeTier.Wanted) return false;
+            State.Crime.GateSettlementId = s.Id; State.Touch();
+            return true;
+        }
+
+        /// <summary>The gate that turned the player away, while they stand before it.</summary>
+        public Settlement CrimeGate()
+        {
+            var s = State.Settlements.Get(State.Crime.GateSettlementId); var p = State.PlayerParty;
+            return s != null && p != null && p.State == PartyState.Active && Vec2.Distance(p.Position, s.Position) <= Rules.SettlementEnterRadius + 0.01 ? s : null;
+        }
+
+        public void LeaveGate() { State.Crime.GateSettlementId = ""; State.Touch(); }
+
+        /// <summary>The fine is paid at the gate or inside, by a player who is not at war with the holder nor an outlaw there.</summary>
+        public string PayCrimeFineReason(Settlement s)
+        {
+            var free = RequireFree(); if (!free.Ok) return free.Message;
+            if (s == null || (CrimeGate() != s && CurrentSettlement() != s)) return "Pay your fine at the town itself.";
+            var faction = CrimeFactionOf(s);
+            if (State.AtWar(faction, State.FactionOf(State.PlayerClan))) return "You are at war with " + CrimeFactionName(faction) + ".";
+            if (CrimeTierWith(s) >= CrimeTier.Outlaw) return "They take no fine from an outlaw.";
+            var fine = CrimeFine(faction, InDisguise);
+            if (fine <= 0) return "You owe them nothing.";
+            if (State.PlayerClan.Gold < fine) return "You need " + fine.ToString("N0", CultureInfo.InvariantCulture) + " denars.";
+            return "";
+        }
+
+        public CommandResult PayCrimeFine(Settlement s)
+        {
+            var why = PayCrimeFineReason(s); if (why.Length > 0) return CommandResult.Fail(why);
+            var faction = CrimeFactionOf(s); var fine = CrimeFine(faction, InDisguise);
+            State.Transact(State.PlayerClan, -fine, LedgerAccount.Other, "Fine paid to " + CrimeFactionName(faction));
+            State.Crime.Ratings.Remove(faction);
+            State.Crime.DisguisedSettlementId = "";
+            var atGate = CrimeGate() == s;
+            if (atGate) { State.Crime.GateSettlementId = ""; EnterSettlementInternal(State.PlayerParty, s); }
+            State.AddLog(LogCategory.Info, "You paid " + fine + " denars to " + CrimeFactionName(faction) + "; your record is clean.", s.Id);
+            State.Touch();
+            return CommandResult.Success("Your record with " + CrimeFactionName(faction) + " is clean" + (atGate ? ". The guards let you in." : "."));
+        }
+
+        public string SneakInReason()
+        {
+            var free = RequireFree(); if (!free.Ok) return free.Message;
+            if (CrimeGate() == null) return "There is no gate to slip through.";
+            if (!(State.PlayerHero?.CanFight ?? false)) return "You're too badly hurt to pass for a farmer.";
+            return "";
+        }
+
+        /// <summary>Half, plus scouting and perks, less for each man past ten who has to hide outside and for an outlaw's face.</summary>
+        public double SneakChance(Settlement s)
+        {
+            var party = State.PlayerParty;
+            double chance = 0.5 + (State.PlayerHero?.Skill("scouting") ?? 0) / 400.0 + Math.Max(0, ClanPerk(State.PlayerClan, PerkEffect.SneakChance)) / 100.0
+                - Math.Max(0, (party?.Troops.TotalTroops ?? 0) - 10) * 0.005 - (CrimeTierWith(s) >= CrimeTier.Outlaw ? 0.15 : 0);
+            return Math.Max(0.05, Math.Min(0.95, chance));
+        }
+
+        public CommandResult SneakIn()
+        {
+            var why = SneakInReason(); if (why.Length > 0) return CommandResult.Fail(why);
+            var s = CrimeGate();
+            State.Crime.GateSettlementId = "";
+            if (!State.Random.Get("crime").Chance(SneakChance(s)))
+            {
+                State.PlayerHero.Health = Math.Min(State.PlayerHero.Health, 0.5);
+                AddCrime(CrimeFactionOf(s), 5, "trying to sneak into " + s.Name, s.Id);
+                return CommandResult.Fail("The guards see through you: you are beaten and driven off from " + s.Name + ".");
+            }
+            EnterSettlementInternal(State.PlayerParty, s);
+            State.Crime.DisguisedSettlementId = s.Id;
+            GrantSkillExperience(State.PlayerHero, "roguery", 20);
+            State.Touch();
+            return CommandResult.Success("You slip into " + s.Name + " with the farmers going to market.");
+        }
+
+        /// <summary>The player may walk the streets of the town or castle they are in.</summary>
+        public string TownVisitReason()
+        {
+            var free = RequireFree(); if (!free.Ok) return free.Message;
+            var s = CurrentSettlement();
+            if (s == null || (s.Type != SettlementType.Town && s.Type != SettlementType.Castle)) return "Go into a town or castle first.";
+            var hero = State.PlayerHero;
+            if (hero == null || hero.State != HeroState.Active || !IsPresentPartyHero(State.PlayerParty, hero)) return "You have to be with your party.";
+            return "";
+        }
+
+        /// <summary>A person of the place for the crowd: the culture's basic troop when it walks the streets, else the given unit.</summary>
+        public UnitDef TownVisitLocal(Settlement s, UnitDef fallback)
+        {
+            var basic = UnitDef(Content.Cultures.Get(s?.CultureId ?? "")?.BasicTroop ?? "");
+            return WalksTheStreets(basic) ? basic : WalksTheStreets(fallback) ? fallback : Content.Units.FirstOrDefault(WalksTheStreets) ?? fallback;
+        }
+
+        /// <summary>A unit fit for the streets: on foot and no monster.</summary>
+        public static bool WalksTheStreets(UnitDef u) { return u != null && !u.Mounted && u.Role != TroopRole.Monster; }
+
+        // ---------------- underworld ----------------
+
+        public List<AlleyState> AlleysOf(Settlement s) { return UnderworldSystem.AlleysOf(s); }
+        public AlleyState Alley(string id) { return UnderworldSystem.Alley(id); }
+        public bool OwnsAlley(AlleyState a) { return UnderworldSystem.OwnsAlley(a); }
+        public long AlleyIncome(AlleyState a) { return UnderworldSystem.AlleyIncome(a); }
+        public string AssignOverseerReason(string alleyId, string heroId) { return UnderworldSystem.AssignOverseerReason(alleyId, heroId); }
+        public CommandResult AssignOverseer(string alleyId, string heroId) { return UnderworldSystem.AssignOverseer(alleyId, heroId); }
+        public string RecallOverseerReason(string alleyId) { return UnderworldSystem.RecallOverseerReason(alleyId); }
+        public CommandResult RecallOverseer(string alleyId) { return UnderworldSystem.RecallOverseer(alleyId); }
+        public List<Hero> DungeonPrisonersHere() { return UnderworldSystem.DungeonPrisonersHere(); }
+        public string PrisonBreakReason(string heroId) { return UnderworldSystem.PrisonBreakReason(heroId); }
+        public string AlleyFightReason(string alleyId) { return UnderworldSystem.AlleyFightReason(alleyId); }
+        public BattlePlan PreparePrisonBreak(string heroId) { return UnderworldSystem.PreparePrisonBreak(heroId); }
+        public BattlePlan PrepareAlleyFight(string alleyId) { return UnderworldSystem.PrepareAlleyFight(alleyId); }
+        public BattlePlan PrepareExecutionScene(string heroId, bool inDungeon) { return UnderworldSystem.PrepareExecutionScene(heroId, inDungeon); }
+        public CommandResult CompleteCrimeMission(string mission, CrimeMissionResult result) { return UnderworldSystem.CompleteCrimeMission(mission, result); }
+        internal void CapturePlayerInDungeon(Settlement s) { UnderworldSystem.CapturePlayerInDungeon(s); }
+        public void DailyAlleys() { UnderworldSystem.DailyAlleys(); }
+
+        /// <summary>A seed for System.Random that depends on the text alone.</summary>
+        public static int StableSeed(string text) { return (int)(StableHash.Fnv1a64(text ?? "") & 0x7fffffff); }
+
+        internal static readonly string[] AlleyNames = { "the Tanners' Row", "Rat Lane", "the Crooked Steps", "Gallows Court", "the Old Well", "Cutpurse Yard", "the Dye Pits", "Lantern Alley", "the Shambles", "Beggars' Arch" };
+        internal static readonly string[] GangNames = { "the Red Hands", "the Night Wolves", "the Salt Rats", "the Grey Cloaks", "the Iron Dogs", "the Black Ravens" };
+        internal static readonly string[] GangLeaderNames = { "Scar-Eyed Benno", "Mother Grisel", "Tomas the Knife", "One-Ear Wulf", "Silent Marta", "Fat Odo" };
+        internal static readonly string[] OutlawChiefNames = { "Harald Redbeard", "Vesna the Cruel", "Old Ugo", "Brannoc Black-Tooth", "Ilse of the Marsh", "Kettil Half-Hand" };
+        /// <summary>The pack's bandits on foot fill the gangs, and their chief leads them.</summary>
+        internal static readonly string[] ThugUnits = { "unit.raider.clubber", "unit.raider.thrower" };
+        internal static readonly string[] GangLeaderUnits = { "unit.raider.chief" };
+        /// <summary>Townsfolk of the crowd, by weight: the realms' levies.</summary>
+        internal static readonly (string UnitId, int Weight)[] TownCivilians = { ("unit.north.recruit", 1), ("unit.south.recruit", 1) };
+        /// <summary>Units that walk but make poor town guards.</summary>
+        internal static readonly HashSet<string> OddGuards = new HashSet<string>(StringComparer.Ordinal) { "unit.raider.clubber", "unit.raider.thrower", "unit.raider.chief" };
+
+        /// <summary>A copy of a hero's loadout for a fight, so the fight cannot change the hero's own.</summary>
+        public static HeroEquipmentState CopyHeroLoadout(HeroEquipmentState l)
+        {
+            if (l == null) return null;
+            var c = new HeroEquipmentState { WeaponId = l.WeaponId, Abilities = l.Abilities.ToList(), Size = l.Size, SizeChosen = l.SizeChosen };
+            foreach (var kv in l.Clothing) c.Clothing[kv.Key] = new WornClothingState { PieceId = kv.Value.PieceId, Bare = kv.Value.Bare, Colors = kv.Value.Colors.ToList() };
+            return c;
+        }
+
+        // ---------------- hideouts ----------------
+
+        public HideoutRecord Hideout(string settlementId) { return HideoutsSystem.Hideout(settlementId); }
+        public bool HideoutKnown(Settlement s) { return HideoutsSystem.HideoutKnown(s); }
+        public bool HideoutKnown(string settlementId) { return HideoutsSystem.HideoutKnown(settlementId); }
+        public string HideoutChiefDescription(string settlementId) { return HideoutsSystem.HideoutChiefDescription(settlementId); }
+        public CommandResult DeveloperRevealHideouts() { return HideoutsSystem.DeveloperRevealHideouts(); }
+        public int HideoutSquadLimit() { return HideoutsSystem.HideoutSquadLimit(); }
+        public Settlement HideoutHere() { return HideoutsSystem.HideoutHere(); }
+        public string HideoutAssaultReason(string settlementId) { return HideoutsSystem.HideoutAssaultReason(settlementId); }
+        public string HideoutGangEstimate(string settlementId) { return HideoutsSystem.HideoutGangEstimate(settlementId); }
+        public void SuggestHideoutSquad(out SortedDictionary<string, int> troops, out List<string> heroes) { HideoutsSystem.SuggestHideoutSquad(out troops, out heroes); }
+        public string HideoutSquadReason(IDictionary<string, int> troops, IList<string> heroes) { return HideoutsSystem.HideoutSquadReason(troops, heroes); }
+        public CommandResult StartHideoutAssault(string settlementId, IDictionary<string, int> troops, IList<string> heroes) { return HideoutsSystem.StartHideoutAssault(settlementId, troops, heroes); }
+        public void CancelHideoutEncounter(Encounter enc) { HideoutsSystem.CancelHideoutEncounter(enc); }
+        public void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { HideoutsSystem.CompleteHideoutRaid(enc, result, report); }
+        public string HideoutChiefPending => HideoutsSystem.HideoutChiefPending;
+        public StoryPrompt HideoutPrompt(string settlementId) { return HideoutsSystem.HideoutPrompt(settlementId); }
+        public CommandResult ChooseHideoutOption(string settlementId, string option) { return HideoutsSystem.ChooseHideoutOption(settlementId, option); }
+
+        // ---------------- scouts ----------------
+
+        public List<ScoutOffer> ScoutOffers(Settlement town) { return ScoutingSystem.ScoutOffers(town); }
+        public IEnumerable<Settlement> ScoutTargets() { return ScoutingSystem.ScoutTargets(); }
+        public string ScoutHireReason(int index, string targetId) { return ScoutingSystem.ScoutHireReason(index, targetId); }
+        public long ScoutTravelMinutes(Settlement from, Settlement target) { return ScoutingSystem.ScoutTravelMinutes(from, target); }
+        public CommandResult HireScout(int index, string targetId) { return ScoutingSystem.HireScout(index, targetId); }
+        public ScoutReportState ScoutReport(string settlementId) { return ScoutingSystem.ScoutReport(settlementId); }
+        public List<ScoutMissionState> ScoutMissions => State.Scouting.Missions;
+        public string ScoutRange(int low, int high) { return ScoutingSystem.Range(low, high); }
+        public static string ScoutSummary(ScoutReportState r) { return ScoutingSystem.Summary(r); }
+
+        // ---------------- borrowed: members of other areas, in their plainest form ----------------
+
+        /// <summary>The player may act: free, not in a fight, with a party.</summary>
+        public CommandResult RequireFree()
+        {
+            if (State.Player.Activity == PlayerActivity.Captive || State.PlayerHero?.State == HeroState.Captive) return CommandResult.Fail("Not while you're a prisoner.");
+            if (State.Player.Activity == PlayerActivity.InBattle || State.Player.Activity == PlayerActivity.InEncounter || !string.IsNullOrEmpty(State.Player.PendingEncounterId)) return CommandResult.Fail("Deal with the encounter first.");
+            if (State.PlayerParty == null || !State.PlayerParty.IsAlive) return CommandResult.Fail("You have no party.");
+            return CommandResult.Success();
+        }
+
+        /// <summary>A party engaged or named in an unresolved encounter.</summary>
+        internal bool MilitaryPartyReserved(string partyId)
+        {
+            var party = State.Parties.Get(partyId);
+            return party?.State == PartyState.Engaged || State.Encounters.Any(e => e.Phase != EncounterPhase.Committed && e.Phase != EncounterPhase.Cancelled && (e.InitiatorPartyId == partyId || e.AllParties.Contains(partyId)));
+        }
+
+        public bool ClanArmyContains(string partyId)
+        {
+            var army = State.ClanArmy;
+            return !string.IsNullOrEmpty(partyId) && army != null && army.Active && (army.LeaderPartyId == partyId || (army.Members?.Any(m => m.PartyId == partyId) ?? false));
+        }
+
+        /// <summary>No quest is in this build to hold the player back.</summary>
+        public string QuestActionReason() { return ""; }
+
+        internal void TrainRoguery(long xp) { GrantSkillExperience(State.PlayerHero, "roguery", xp); }
+        internal void TrainDiplomacy(long xp) { GrantSkillExperience(State.PlayerHero, "diplomacy", xp); }
+        internal void TrainDiplomacyForRansom(long troops) { TrainDiplomacy(Math.Min(40, Math.Max(0L, troops) * 2)); }
+
+        /// <summary>The player hero's skill.</summary>
+        public int Skill(string skill) { return State.PlayerHero?.Skill(skill) ?? 0; }
+        /// <summary>The best scouting skill among the heroes with the player's party.</summary>
+        public int BestScout()
+        {
+            var p = State.PlayerParty;
+            return p == null ? 0 : p.Troops.Heroes.Select(id => State.Heroes.Get(id)).Where(h => h != null && h.State == HeroState.Active).Select(h => h.Skill("scouting")).DefaultIfEmpty(0).Max();
+        }
+        /// <summary>5 map units, and one more for each 100 scouting of the party's best scout.</summary>
+        public double SightRange(Party p) { return 5 + (p != null && p.Id == State.PlayerPartyId ? BestScout() : 0) / 100.0 + Math.Max(0, PartyPerk(p, PerkEffect.Sight)); }
+        public double PartyPerk(Party p, PerkEffect effect, Hero hero = null) { return p == null ? 0 : ClanPerk(State.Clans.Get(p.ClanId), effect); }
+        /// <summary>The men of a party fit to fight: healthy troops and heroes able to.</summary>
+        public int PartyCombatants(Party p)
+        {
+            return p == null ? 0 : p.Troops.TotalHealthy + p.Troops.Heroes.Count(id => State.Heroes.Get(id)?.CanFight ?? false);
+        }
+
+        internal static readonly int[] ClanTierRenown = { 0, 50, 150, 350, 900, 1600, 2600 };
+        public static int ClanTier(Clan clan)
+        {
+            if (clan == null) return 0;
+            int tier = 0;
+            for (int i = 0; i < ClanTierRenown.Length; i++) if (clan.Renown >= ClanTierRenown[i]) tier = i;
+            return tier;
+        }
+        internal static long Round10(double v) { return (long)Math.Round(v / 10.0) * 10; }
+
+        public void LeaveSettlementInternal(Party p)
+        {
+            if (p == null || p.State != PartyState.InSettlement) return;
+            p.State = PartyState.Active; p.CurrentSettlementId = "";
+            if (p.Id == State.PlayerPartyId) State.Player.MenuSettlementId = "";
+        }
+
+        public void EnterSettlementInternal(Party p, Settlement s)
+        {
+            if (p == null || s == null) return;
+            ClearOrder(p);
+            p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
+            if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = s.Id; UpdatePlayerTimeStates(); }
+        }
+
+        /// <summary>The player's activity follows the party: inside a settlement or on the map, unless held or fighting.</summary>
+        public void UpdatePlayerTimeStates()
+        {
+            var a = State.Player.Activity;
+            if (a == PlayerActivity.Captive || a == PlayerActivity.InEncounter || a == PlayerActivity.InBattle) return;
+            State.Player.Activity = State.PlayerParty?.State == PartyState.InSettlement ? PlayerActivity.InSettlement : PlayerActivity.Idle;
+        }
+
+        public void ClearHeroGovernorAssignments(string heroId)
+        {
+            foreach (var s in State.Settlements.Where(x => !string.IsNullOrEmpty(heroId) && x.GovernorHeroId == heroId)) s.GovernorHeroId = "";
+        }
+
+        /// <summary>Militia are the holder's culture's basic troops: unit → (healthy, wounded).</summary>
+        public IEnumerable<KeyValuePair<string, KeyValuePair<int, int>>> MilitiaTroops(Settlement s, int healthy, int wounded)
+        {
+            var unit = Content.Cultures.Get(s?.CultureId ?? "")?.BasicTroop;
+            if (!string.IsNullOrEmpty(unit) && healthy + wounded > 0) yield return new KeyValuePair<string, KeyValuePair<int, int>>(unit, new KeyValuePair<int, int>(Math.Max(0, healthy), Math.Max(0, wounded)));
+        }
+        /// <summary>The parties inside that would fight for the place: live parties of its holder's realm.</summary>
+        public IEnumerable<Party> SiegeResidentDefenders(Settlement s)
+        {
+            var owner = State.Clans.Get(s?.OwnerClanId ?? "");
+            return State.ActiveParties.Where(p => p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id && p.Kind != PartyKind.Caravan && owner != null && State.AreAllied(State.Clans.Get(p.ClanId), owner)).OrderBy(p => p.Id, StringComparer.Ordinal);
+        }
+        /// <summary>Everyone fit to hold the walls: garrison, militia and the resident parties.</summary>
+        public int SiegeDefenders(Settlement s)
+        {
+            return s == null ? 0 : s.Garrison.TotalHealthy + Math.Max(0, s.Militia) + SiegeResidentDefenders(s).Sum(p => PartyCombatants(p));
+        }
+        public int WallLevel(Settlement s) { return s == null ? 0 : s.WallLevel; }
+
+        static string RelationKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }
+        public int ClanRelation(string a, string b) { int v; return a == b ? 100 : State.ClanRelations.TryGetValue(RelationKey(a, b), out v) ? v : 0; }
+        public void AdjustClanRelation(string a, string b, int delta)
+        {
+            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) || a == b) return;
+            State.ClanRelations[RelationKey(a, b)] = Math.Max(-100, Math.Min(100, ClanRelation(a, b) + delta));
+        }
+
+        /// <summary>A hero keeps what the player did to them: the log of relations carries it.</summary>
+        public void RememberHero(Hero h, string what, string detail = "")
+        {
+            if (h == null) return;
+            State.AddLog(LogCategory.Relations, h.Name + " remembers being " + what + " by you" + (string.IsNullOrEmpty(detail) ? "." : " (" + detail + ")."), h.Id);
+        }
+
+        /// <summary>Merciful companions in the party approve of a prisoner let go.</summary>
+        public void CompanionsReactToRelease(Hero released)
+        {
+            foreach (var c in (State.PlayerParty?.Troops.Heroes ?? new List<string>()).Select(id => State.Heroes.Get(id)).Where(x => IsOwnedCompanion(x) && PersonalityOf(x).Mercy > 0))
+                State.AddLog(LogCategory.Relations, c.Name + " approves of your mercy to " + released.Name + ".", c.Id, released.Id);
+        }
+
+        public struct Personality { public int Honor, Mercy, Valor, Generosity, Calculating; }
+        public static Personality PersonalityOf(Hero h)
+        {
+            Func<string, int> t = k => { int v; return h != null && h.Traits.TryGetValue(k, out v) ? v : 0; };
+            return new Personality { Honor = t("Honor"), Mercy = t("Mercy"), Valor = t("Valor"), Generosity = t("Generosity"), Calculating = t("Calculating") };
+        }
+
+        /// <summary>What a hero fights with: the best melee skill, athletics, and bow or crossbow, out of 300.</summary>
+        public EquipmentStats HeroEquipmentStats(Hero h, HeroEquipmentState preview = null)
+        {
+            if (h == null) return new EquipmentStats();
+            return new EquipmentStats
+            {
+                Attack = Math.Max(h.Skill("one_handed"), Math.Max(h.Skill("two_handed"), h.Skill("polearm"))) / 300.0,
+                Defense = h.Skill("athletics") / 300.0,
+                Ranged = Math.Max(h.Skill("bow"), h.Skill("crossbow")) / 300.0
+            };
+        }
+    }
+}
+
+namespace TabsBannerlord.Core.Campaign
+{
+    /// <summary>Names for new people, drawn without repeats from the given set. Borrowed from the families' area.</summary>
+    public static class Families
+    {
+        static readonly string[] Men = { "Aldric", "Bram", "Corwin", "Dunstan", "Edric", "Fenn", "Garrick", "Hale", "Ivo", "Jory", "Kael", "Lorn" };
+        static readonly string[] Women = { "Ada", "Brenna", "Cora", "Della", "Elsbeth", "Fria", "Gwen", "Hilde", "Isolde", "Jessa", "Kira", "Liss" };
+        public static string Name(string cultureId, HeroSex sex, string clanName, RandomStream rng, ICollection<string> used)
+        {
+            var pool = sex == HeroSex.Female ? Women : Men;
+            var free = pool.Where(n => used == null || !used.Contains(n)).ToList();
+            var name = free.Count > 0 ? free[rng.Next(free.Count)] : pool[rng.Next(pool.Length)] + " " + (used?.Count ?? 0);
+            return string.IsNullOrEmpty(clanName) ? name : name + " of " + clanName;
+        }
+    }
+}
+
+namespace TabsBannerlord.Core.Diagnostics
+{
+    /// <summary>Checks the rescue offer a won battle left: counts and tallies must be whole and not negative.</summary>
+    public static class RescueValidation
+    {
+        public static List<string> Check(CampaignState state)
+        {
+            var errors = new List<string>();
+            var r = state?.Player?.LastReport;
+            if (r == null) return errors;
+            if (r.RescuedTroops == null) { errors.Add("The rescue offer has no roster."); return errors; }
+            if (r.RescuedTroops.Stacks.Any(s => s == null || s.Healthy < 0 || s.Wounded < 0 || s.Xp < 0)) errors.Add("The rescue offer has negative counts.");
+            if (r.RescuedRecruited < 0 || r.RescuedReleased < 0) errors.Add("The rescue offer has negative tallies.");
+            return errors;
+        }
+    }
+}
