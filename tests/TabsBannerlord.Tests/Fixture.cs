@@ -27,7 +27,7 @@ namespace TabsBannerlord.Tests
             foreach (var st in scenario.Stances) s.SetStance(st.A, st.B, st.War ? Stance.War : Stance.Peace);
             foreach (var c in scenario.Clans)
             {
-                var clan = new Clan { Id = c.Id, Name = c.Name, KingdomId = c.Kingdom, CultureId = c.Culture, Gold = c.Gold, Renown = c.Renown, IsBandit = c.IsBandit };
+                var clan = new Clan { Id = c.Id, Name = c.Name, KingdomId = c.Kingdom, CultureId = c.Culture, Gold = c.Gold, Renown = c.Renown, IsBandit = c.IsBandit, BanditTroops = c.BanditTroops.Select(w => new WeightedUnit { Unit = w.Unit, Weight = w.Weight }).ToList() };
                 s.Clans.Add(clan);
                 foreach (string sid in c.Settlements) s.Settlements.Require(sid).OwnerClanId = c.Id;
                 foreach (var lord in c.Lords)

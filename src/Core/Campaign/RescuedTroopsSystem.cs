@@ -100,7 +100,7 @@ namespace TabsBannerlord.Core.Campaign
             // healthy and 3 wounded with count 7 gives 5 healthy and 2 wounded. Xp is read before
             // Remove changes the source stack.
             var report = State.Player.LastReport; var source = report.RescuedTroops.Find(unitId); int healthy = Math.Min(count, source.Healthy), wounded = count - healthy; int xp = RescuedTroopXp(source, count);
-            report.RescuedTroops.Remove(unitId, count); State.PlayerParty.Troops.Add(unitId, healthy, wounded, xp);
+            report.RescuedTroops.Remove(unitId, count, false); State.PlayerParty.Troops.Add(unitId, healthy, wounded, xp);
             report.RescuedRecruited += count; State.Touch(); return CommandResult.Success(count + " rescued " + C.UnitDef(unitId).Name + " joined your warband.");
         }
         /// <summary>
