@@ -170,6 +170,30 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AWantedPlayerIsTurnedOutAndMaySneakBackInDisguise()
+        {
+            var outcomes = new HashSet<bool>();
+            for (ulong seed = 1; seed <= 8; seed++)
+            {
+                var c = Fixture.Campaign(seed);
+                var town = c.State.Settlements.Get(Home);
+                c.AddCrime("kingdom.north", 35, "a brawl", Home);
+                c.Step();
+                Assert.Null(c.CurrentSettlement());
+                Assert.Equal(town, c.CrimeGate());
+                double rating = c.CrimeRating("kingdom.north");
+                var result = c.SneakIn();
+                outcomes.Add(result.Ok);
+                Assert.Null(c.CrimeGate());
+                if (!result.Ok) { Assert.Equal(rating + 5, c.CrimeRating("kingdom.north")); continue; }
+                Assert.Equal("Not while you're in disguise.", c.DisguiseBlockReason());
+                c.Step();
+                Assert.Equal(town, c.CurrentSettlement());
+            }
+            Assert.Equal(2, outcomes.Count);
+        }
+
+        [Fact]
         public void AFailedPrisonBreakPutsThePlayerInTheCells()
         {
             var c = Fixture.Campaign();

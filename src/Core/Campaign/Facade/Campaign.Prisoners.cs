@@ -68,6 +68,15 @@ namespace TabsBannerlord.Core.Campaign
             ScoutingSystem.EnsureScoutingFields();
         }
 
+        /// <summary>A player inside a town or castle whose guards want them, and not in disguise there, is put out at the gate.</summary>
+        partial void StepPrisoners()
+        {
+            var s = CurrentSettlement();
+            if (s == null || InDisguise || !TurnAwayAtGate(s)) return;
+            LeaveSettlementInternal(State.PlayerParty); UpdatePlayerTimeStates();
+            Raise(CampaignEventKind.Warning, "The guards of " + s.Name + " turn you out at the gate.", true, s.Id);
+        }
+
         partial void HourlyPrisoners()
         {
             HideoutsSystem.HourlyHideouts();
@@ -572,6 +581,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             return s == null ? 0 : s.Garrison.TotalHealthy + Math.Max(0, s.Militia) + SiegeResidentDefenders(s).Sum(p => PartyCombatants(p));
         }
+        public SiegeState SiegeForSettlement(string settlementId) { return State.Sieges.FirstOrDefault(x => x.SettlementId == settlementId && x.Stage != SiegeStage.Ended); }
         public int WallLevel(Settlement s) { return s == null ? 0 : s.WallLevel; }
 
         static string RelationKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }
