@@ -120,12 +120,14 @@ namespace TabsBannerlord.Core.Battle
             campaign.ClearHeroGovernorAssignments(hero.Id);
             state.Parties.Get(hero.CaptorPartyId)?.Prisoners.Heroes.Remove(hero.Id);
             state.Settlements.Get(hero.CaptorSettlementId)?.Prisoners.Heroes.Remove(hero.Id);
-            state.Parties.Get(hero.PartyId)?.Troops.Heroes.Remove(hero.Id);
+            var oldParty = state.Parties.Get(hero.PartyId);
+            oldParty?.Troops.Heroes.Remove(hero.Id);
             hero.PartyId = ""; hero.SettlementId = "";
             hero.State = HeroState.Captive; hero.CaptorPartyId = captor.Id; hero.CaptorSettlementId = ""; hero.CaptiveSinceMinute = state.Clock.Minute;
             if (!captor.Prisoners.Heroes.Contains(hero.Id)) captor.Prisoners.Heroes.Add(hero.Id);
             state.AddLog(LogCategory.Captivity, hero.Name + " was taken prisoner by " + captor.Name + ".", hero.Id, captor.Id);
             if (captor.Id == state.PlayerPartyId) campaign.RememberHero(hero, "captured");
+            if (!deferCompanionRecovery && oldParty?.Kind == PartyKind.Caravan) campaign.ReconcileCaravans();
             if (!hero.IsPlayer) return;
             state.Player.Activity = PlayerActivity.Captive;
             state.Player.CaptorPartyId = captor.Id; state.Player.CaptorSettlementId = ""; state.Player.CaptiveSinceMinute = state.Clock.Minute;

@@ -62,7 +62,9 @@ namespace TabsBannerlord.Core.Campaign
             if (State.Crime == null) State.Crime = new CrimeState();
             if (State.Crime.Ratings == null) State.Crime.Ratings = new SortedDictionary<string, double>(StringComparer.Ordinal);
             if (State.Crime.Alleys == null) State.Crime.Alleys = new List<AlleyState>();
-            UnitAccess.Fill(Content.Units, Content.Cultures, State.Clans.Where(c => c.IsBandit).SelectMany(c => c.BanditTroops.Select(w => w.Unit)));
+            var custom = State.CustomContent;
+            UnitAccess.Fill(Content.Units.Concat(custom?.Units ?? new List<UnitDef>()), Content.Cultures.Concat(custom?.Cultures ?? new List<CultureDef>()),
+                Content.Scenarios.SelectMany(x => x.Clans).Where(c => c.IsBandit).SelectMany(c => c.BanditTroops.Select(w => w.Unit)));
             UnderworldSystem.EnsureAlleys();
             HideoutsSystem.EnsureHideoutFields();
             ScoutingSystem.EnsureScoutingFields();
@@ -141,8 +143,7 @@ namespace TabsBannerlord.Core.Campaign
         /// </summary>
         public string ExecuteReason(string heroId, bool inDungeon)
         {
-            var reason = NamedPrisonerActionReason(heroId, inDungeon); if (reason.Length > 0) return reason;
-            return State.Heroes.Get(heroId).ClanId == State.PlayerClanId ? "You won't put one of your own to death." : "";
+            return NamedPrisonerActionReason(heroId, inDungeon);
         }
 
         public CommandResult ExecutePrisoner(string heroId, bool inDungeon)
