@@ -130,6 +130,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void PrisonersGoToYourDungeonWhereTheyMayBeExecuted()
+        {
+            var c = Fixture.Campaign();
+            var castle = c.State.Settlements.Get("castle.greyhold"); var p = c.State.PlayerParty;
+            castle.OwnerClanId = "clan.player"; p.Position = castle.Position; p.CurrentSettlementId = castle.Id;
+            var lord = Lord(c, "clan.solari");
+            OutcomeCommitter.CaptureHero(c, lord, p);
+            p.Prisoners.Add(Levy, 61);
+            Assert.Equal("No room in this dungeon.", c.PrisonerTransferReason(Levy, 61, true));
+            Assert.True(c.TransferPrisoners(Levy, 3, true).Ok);
+            Assert.Equal(3, castle.Prisoners.TotalTroops);
+            Assert.True(c.TransferPrisonerHero(lord.Id, true).Ok);
+            Assert.Equal(castle.Id, lord.CaptorSettlementId);
+            Assert.Equal("You're not holding that hero.", c.ExecuteReason(lord.Id, false));
+            Assert.True(c.ExecutePrisoner(lord.Id, true).Ok);
+            Assert.Equal(HeroState.Dead, lord.State);
+            Assert.Empty(castle.Prisoners.Heroes);
+            Assert.Equal(-40, c.ClanRelation("clan.player", "clan.solari"));
+        }
+
+        [Fact]
         public void AnOverseerRunsAWonAlleyAndCollectsItsTakings()
         {
             var c = Fixture.Campaign();
@@ -256,6 +277,12 @@ namespace TabsBannerlord.Tests
             Assert.False(camp.HideoutActive);
             Assert.True(c.State.PlayerClan.Gold >= gold + 250);
             Assert.Equal(camp.Name + " is abandoned. A new gang will move in before long.", c.HideoutAssaultReason(camp.Id));
+            var rec = c.Hideout(camp.Id);
+            Assert.InRange(rec.ResettleDay, c.State.Clock.Day + 28, c.State.Clock.Day + 42);
+            rec.ResettleDay = c.State.Clock.Day + 1;
+            Day(c);
+            Assert.True(camp.HideoutActive);
+            Assert.True(c.PartyCombatants(c.State.Parties.Get(rec.GuardPartyId)) >= 12);
         }
 
         [Fact]
