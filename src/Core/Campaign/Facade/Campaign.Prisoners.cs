@@ -13,6 +13,7 @@ using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 
+// The first commit imports this namespace; nothing of the prisoners' area lives in it.
 namespace TabsBannerlord.Core.Support { }
 
 namespace TabsBannerlord.Core.Campaign
