@@ -73,7 +73,7 @@ namespace TabsBannerlord.Core.Battle
     {
         public BattleEndKind EndKind;
         /// <summary>The captives freed from a beaten enemy, offered to the player where the battle ended.</summary>
-        public TroopRoster RescuedTroops;
+        public TroopRoster RescuedTroops = new TroopRoster();
         public long RescueMinute;
         public Vec2 RescuePosition;
         public int RescuedRecruited, RescuedReleased;

@@ -43,7 +43,8 @@ namespace TabsBannerlord.Core.Battle
         public BattleSide Side;
         public string PartyId = "", UnitId = "", HeroId = "";
         public TroopRole Role;
-        public int Tier, Slots = 1, Group;
+        public int Tier, Slots = 1;
+        public string Group = "";
         public double Workload = 1;
         public bool IsHero { get { return !string.IsNullOrEmpty(HeroId); } }
     }

@@ -301,55 +301,7 @@ namespace TabsBannerlord.Core.Campaign
             return n == 0 ? "" : n + (n == 1 ? " horse was" : " horses were") + " taken from " + p.Name + ".";
         }
 
-        /// <summary>How many ordinary prisoners a party can hold: 10, one per four troops, and its perks.</summary>
-        public int PrisonerLimit(Party p) { return p == null ? 0 : 10 + p.Troops.TotalTroops / 4 + (int)Math.Max(0, PartyPerk(p, PerkEffect.PrisonerLimit)); }
-
         public void ClearOrder(Party p) { if (p != null) p.Order = new PartyOrder(); }
-
-        /// <summary>A companion cut off from their party goes to the nearest town or castle.</summary>
-        internal void ShelterCompanion(Hero h, Vec2 pos, string reason)
-        {
-            if (h == null) return;
-            State.Parties.Get(h.PartyId)?.Troops.Heroes.Remove(h.Id);
-            Settlement refuge = State.Settlements.Where(s => s.Type == SettlementType.Town || s.Type == SettlementType.Castle)
-                .OrderBy(s => Vec2.Distance(s.Position, pos)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
-            h.PartyId = "";
-            h.SettlementId = refuge?.Id ?? "";
-            State.AddLog(LogCategory.Info, h.Name + " took shelter" + (refuge != null ? " in " + refuge.Name : "") + " (" + reason + ").", h.Id, refuge?.Id);
-        }
-
-        /// <summary>The player's free companions left with no party and no place find shelter.</summary>
-        internal void RecoverSeparatedCompanions()
-        {
-            Vec2 at = State.PlayerParty?.Position ?? Vec2.Zero;
-            foreach (Hero h in State.Heroes.Where(h => h.Occupation == HeroOccupation.Companion && h.ClanId == State.PlayerClanId && h.State == HeroState.Active).ToList())
-            {
-                Party p = State.Parties.Get(h.PartyId);
-                if ((p != null && p.IsAlive && p.Troops.Heroes.Contains(h.Id)) || (p == null && State.Settlements.Contains(h.SettlementId))) continue;
-                ShelterCompanion(h, p?.Position ?? at, "separated from their party");
-            }
-        }
-
-        /// <summary>The freed player takes the field again where their captor held them.</summary>
-        internal void OnPlayerReleased(string reason)
-        {
-            PlayerState ps = State.Player;
-            Hero hero = State.PlayerHero;
-            Party party = State.PlayerParty;
-            Vec2 at = State.Parties.Get(ps.CaptorPartyId)?.Position ?? State.Settlements.Get(ps.CaptorSettlementId)?.Position ?? party?.Position ?? Vec2.Zero;
-            ps.CaptorPartyId = ps.CaptorSettlementId = "";
-            ps.Activity = PlayerActivity.Idle;
-            if (party != null)
-            {
-                party.State = PartyState.Active;
-                party.Position = at;
-                party.CurrentSettlementId = party.EncounterId = "";
-                if (!party.Troops.Heroes.Contains(hero.Id)) party.Troops.Heroes.Insert(0, hero.Id);
-                hero.PartyId = party.Id;
-            }
-            State.AddLog(LogCategory.Captivity, "You are free again (" + reason + ").", hero?.Id);
-            Raise(CampaignEventKind.Info, "You are free again (" + reason + ").", true);
-        }
 
         /// <summary>A dead clan leader is followed by the clan's first free member.</summary>
         internal void OnHeroDied(Hero hero)
@@ -378,10 +330,8 @@ namespace TabsBannerlord.Core.Campaign
         internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { }
         internal void StartPendingKeepBattles() { }
-        internal void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
-        public void ClearHeroGovernorAssignments(string heroId) { }
         internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }
         internal void RememberHero(Hero hero, string what) { }

@@ -17,6 +17,7 @@ using TabsBannerlord.Core.World;
 namespace TabsBannerlord.Core.World
 {
     public sealed class NavPath { public bool Success; public List<Vec2> Points = new List<Vec2>(); }
+    public sealed class NavTerrain { public string Biome = "plains"; }
 
     /// <summary>The map as open ground within the world's bounds: straight paths, one component.</summary>
     public sealed class NavGrid
@@ -25,6 +26,7 @@ namespace TabsBannerlord.Core.World
         public NavGrid(double width, double height) { _width = width; _height = height; }
         public bool IsPassable(Vec2 p) { return p.X >= 0 && p.Y >= 0 && p.X <= _width && p.Y <= _height; }
         public bool SameComponent(Vec2 a, Vec2 b) { return IsPassable(a) && IsPassable(b); }
+        public NavTerrain TerrainAt(Vec2 p) { return new NavTerrain(); }
         public NavPath FindPath(Vec2 a, Vec2 b)
         {
             var path = new NavPath { Success = SameComponent(a, b) };
@@ -39,12 +41,10 @@ namespace TabsBannerlord.Core.State
     public enum SiegeStage { None, Preparing, Assault, Ended }
 
     public sealed class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
-    public sealed class CrimeState { public string DisguisedSettlementId = ""; }
 
     public sealed partial class CampaignState
     {
         public List<SiegeState> Sieges = new List<SiegeState>();
-        public CrimeState Crime = new CrimeState();
     }
 }
 
@@ -155,7 +155,5 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
         public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
-
-        public string DisguiseBlockReason() { return string.IsNullOrEmpty(State.Crime?.DisguisedSettlementId) ? "" : "Not while you're in disguise."; }
     }
 }
