@@ -211,7 +211,7 @@ namespace TabsBannerlord.Core.Campaign
             var party = State.PlayerParty;
             var hero = State.PlayerHero;
             if (party.ClanId != State.PlayerClanId || !string.IsNullOrEmpty(party.EncounterId)) return "Can't recruit right now.";
-            if (hero == null || hero.State != HeroAvailability.Alive || !Campaign.IsPresentPartyHero(party, hero)) return "You have to be with the party to recruit.";
+            if (hero == null || hero.State != HeroState.Alive || !Campaign.IsPresentPartyHero(party, hero)) return "You have to be with the party to recruit.";
             var settlement = C.CurrentSettlement();
             // The party must be marked in the settlement and within 0.01 of the settlement's
             // position.

@@ -63,7 +63,7 @@ internal sealed class SuccessionSystem
             $" at {C.HeroYears(deceased)}. " +
             (anyCandidate ? "Choose who leads your clan now." : "There is nobody left to carry on your line.");
         State.AddLog(LogCategory.Warning, cause, deceased.Id);
-        C.Raise(CampaignEventKind.Family, cause, deferIfModal: true, deceased.Id);
+        C.Raise(CampaignEventKind.Family, cause, true, deceased.Id);
         C.ForcePause(anyCandidate ? "Choose your heir" : "Your line has ended");
     }
 
@@ -190,7 +190,7 @@ internal sealed class SuccessionSystem
         C.ReconcileCaravans();
         C.ReconcileMilitaryParties();
         State.AddLog(LogCategory.Warning, outcome, h.Id, clan.Id);
-        C.Raise(CampaignEventKind.Family, outcome, deferIfModal: false, h.Id);
+        C.Raise(CampaignEventKind.Family, outcome, false, h.Id);
         State.Touch();
         return CommandResult.Success(outcome);
     }

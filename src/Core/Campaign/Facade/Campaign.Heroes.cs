@@ -1,0 +1,1046 @@
+/*
+ * The facade's heroes area: hero development and progression, abilities, companions and their
+ * party roles, families (kin, marriage, births, ageing and deaths, courtship, succession and
+ * inheritance), the local notables, and conversations with heroes.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+
+namespace TabsBannerlord.Core.Conversation
+{
+    /// <summary>Topics a hero talk can turn to; the ids of the options that open them.</summary>
+    public static class Topics
+    {
+        public const string Leave = "bye", Court = "court", Propose = "propose", Hire = "hire", Rejoin = "rejoin", AboutYou = "about", Back = "back";
+    }
+}
+
+namespace TabsBannerlord.Core.Campaign
+{
+    using Topics = TabsBannerlord.Core.Conversation.Topics;
+
+    /// <summary>One talk: who speaks, what was said, and what can be said back.</summary>
+    public sealed partial class Conversation
+    {
+        public string HeroId = "", Role = "", Name = "", Title = "", Topic = "", EncounterId = "", PlayerLine = "", Note = "";
+        public List<string> Lines = new List<string>();
+        public List<ConversationOption> Options = new List<ConversationOption>();
+        public bool Ended;
+    }
+
+    /// <summary>A thing to say; a disabled one carries the reason.</summary>
+    public sealed class ConversationOption
+    {
+        public string Id = "", Text = "", Reason = "";
+        public bool Enabled = true;
+    }
+
+    public sealed class HeroRetrainingQuote
+    {
+        public string HeroId = "", Reason = "";
+        public long Cost, ExpectedRevision;
+        public bool Allowed => string.IsNullOrEmpty(Reason);
+    }
+
+    public sealed partial class Campaign
+    {
+        HeroDevelopmentSystem _heroDevelopment; internal HeroDevelopmentSystem HeroDevelopmentSystem => _heroDevelopment ??= new HeroDevelopmentSystem(this);
+        ProgressionSystem _progression; internal ProgressionSystem ProgressionSystem => _progression ??= new ProgressionSystem(this);
+        SkillTrainingSystem _skillTraining; internal SkillTrainingSystem SkillTrainingSystem => _skillTraining ??= new SkillTrainingSystem(this);
+        AbilitiesSystem _abilities; internal AbilitiesSystem AbilitiesSystem => _abilities ??= new AbilitiesSystem(this);
+        FamilyLawSystem _familyLaw; internal FamilyLawSystem FamilyLawSystem => _familyLaw ??= new FamilyLawSystem(this);
+        CourtshipSystem _courtship; internal CourtshipSystem CourtshipSystem => _courtship ??= new CourtshipSystem(this);
+        SuccessionSystem _succession; internal SuccessionSystem SuccessionSystem => _succession ??= new SuccessionSystem(this);
+        NotablesSystem _notables; internal NotablesSystem NotablesSystem => _notables ??= new NotablesSystem(this);
+
+        // ---------------- clock ----------------
+
+        partial void StartedHeroes()
+        {
+            State.Families ??= new FamiliesState();
+            State.Notables ??= new List<NotableState>();
+            ProgressionSystem.EnsureHeroProgressionFields();
+            AbilitiesSystem.EnsureAbilityFields();
+            EnsureNotableFields();
+            HeroDevelopmentSystem.EnsureHeroAttributes();
+            StartFamilies();
+        }
+
+        partial void DailyHeroes()
+        {
+            var families = State.Families;
+            if (families.LastDay == State.Clock.Day) return;
+            families.LastDay = State.Clock.Day;
+            if (!Settings.PeopleAge)
+                // Ages are kept still by moving every living hero's birth a day on.
+                foreach (var h in State.Heroes.Where(h => h.State != HeroState.Dead)) h.BornDay++;
+            if (Settings.OldAgeDeaths) OldAgeDeaths();
+            if (Settings.Births) Births();
+            if (Settings.LordsMarry) LordsMarry();
+            FamilyLawSystem.InheritExtinctClans();
+            NotablesSystem.ReplaceUnavailableNotables();
+            CompanionsDaily();
+        }
+
+        // ---------------- development and progression ----------------
+
+        public static int HeroFocusPointsForLevel(int level) => HeroDevelopmentSystem.HeroFocusPointsForLevel(level);
+        public static int ExtraFocus(Hero hero) => HeroDevelopmentSystem.ExtraFocus(hero);
+        public static long HeroXpForLevel(int level) => ProgressionSystem.HeroXpForLevel(level);
+        public static int HeroLevelForXp(long xp) => ProgressionSystem.HeroLevelForXp(xp);
+        public int HeroFocusBudget(Hero hero) => HeroDevelopmentSystem.HeroFocusBudget(hero);
+        public int HeroFocusAvailable(Hero hero) => HeroDevelopmentSystem.HeroFocusAvailable(hero);
+        public int HeroSkillFocus(Hero hero, string skill) => HeroDevelopmentSystem.HeroSkillFocus(hero, skill);
+        public double HeroLearningRate(Hero hero, string skill) => HeroDevelopmentSystem.HeroLearningRate(hero, skill);
+        public int HeroLearningLimit(Hero hero, string skill) => HeroDevelopmentSystem.HeroLearningLimit(hero, skill);
+        public int HeroAttribute(Hero hero, string attribute) => HeroDevelopmentSystem.HeroAttribute(hero, attribute);
+        public int HeroAttributeBudget(Hero hero) => HeroDevelopmentSystem.HeroAttributeBudget(hero);
+        public int HeroAttributePointsAvailable(Hero hero) => HeroDevelopmentSystem.HeroAttributePointsAvailable(hero);
+        public string HeroAttributeChoiceReason(string heroId, string attribute) => HeroDevelopmentSystem.HeroAttributeChoiceReason(heroId, attribute);
+        public CommandResult InvestHeroAttribute(string heroId, string attribute) => HeroDevelopmentSystem.InvestHeroAttribute(heroId, attribute);
+        public string HeroFocusChoiceReason(string heroId, string skill) => HeroDevelopmentSystem.HeroFocusChoiceReason(heroId, skill);
+        public CommandResult InvestHeroFocus(string heroId, string skill) => HeroDevelopmentSystem.InvestHeroFocus(heroId, skill);
+        public HeroRetrainingQuote QuoteHeroRetraining(string heroId) => HeroDevelopmentSystem.QuoteHeroRetraining(heroId);
+        public CommandResult RetrainHero(string heroId, long expectedRevision) => HeroDevelopmentSystem.RetrainHero(heroId, expectedRevision);
+        public string MainWeaponSkill(Hero hero) => HeroDevelopmentSystem.MainWeaponSkill(hero);
+        internal void InitialiseHero(Hero hero) => HeroDevelopmentSystem.InitialiseHero(hero);
+
+        public int HeroLevel(Hero hero) => ProgressionSystem.HeroLevel(hero);
+        public double HeroBattleHealthBonus(string heroId) => ProgressionSystem.HeroBattleHealthBonus(heroId);
+        public void GrantHeroExperience(Hero hero, int xp) => ProgressionSystem.GrantHeroExperience(hero, xp);
+        public void GrantSkillExperience(Hero hero, string skill, double xp, bool grantHeroXp = true) => ProgressionSystem.GrantSkillExperience(hero, skill, xp, grantHeroXp);
+        public void ApplyRoleTraining(Party party, PartyRole role, Hero worker, double work) => ProgressionSystem.ApplyRoleTraining(party, role, worker, work);
+        public void GrantDailySkillExperience(Hero hero, string skill, double xp, double limit) => ProgressionSystem.GrantDailySkillExperience(hero, skill, xp, limit);
+        public string HeroPerkChoiceReason(string heroId, string perkId) => ProgressionSystem.HeroPerkChoiceReason(heroId, perkId);
+        public bool HasPerkToChoose(string heroId) => ProgressionSystem.HasPerkToChoose(heroId);
+        public CommandResult ChooseHeroPerk(string heroId, string perkId) => ProgressionSystem.ChooseHeroPerk(heroId, perkId);
+        public bool HasRolePerk(Party party, PartyRole role, string perkId) => ProgressionSystem.HasRolePerk(party, role, perkId);
+
+        internal void TrainDiplomacy(double xp) => SkillTrainingSystem.TrainDiplomacy(xp);
+        internal void TrainDiplomacyForRansom(long troops) => SkillTrainingSystem.TrainDiplomacyForRansom(troops);
+        internal void TrainSiegeEngineers(SiegeState siege, double hours, bool attackersBuilt, int attackersFinished, bool defendersBuilt, int defendersFinished)
+            => SkillTrainingSystem.TrainSiegeEngineers(siege, hours, attackersBuilt, attackersFinished, defendersBuilt, defendersFinished);
+        internal void TrainCharm(int xp) => GrantSkillExperience(State.PlayerHero, "charm", xp, true);
+        internal void TrainRoguery(int xp) => GrantSkillExperience(State.PlayerHero, "roguery", xp, true);
+
+        /// <summary>True when the hero has chosen the perk and still meets its skill requirement.</summary>
+        public bool HasHeroPerk(Hero hero, string perkId)
+        {
+            var perk = HeroPerks.Get(perkId);
+            return hero?.Perks != null && perk != null && hero.Perks.Contains(perkId) && hero.Skill(perk.Skill) >= perk.RequiredSkill;
+        }
+
+        // The mods of a hero's perks in force, of one scope and effect, for the target (or untargeted).
+        IEnumerable<PerkMod> PerkMods(Hero hero, PerkScope scope, PerkEffect effect, string target, string skill = null) =>
+            hero?.Perks == null ? Enumerable.Empty<PerkMod>() : hero.Perks.Where(id => HasHeroPerk(hero, id)).Select(HeroPerks.Get)
+                .Where(p => skill == null || p.Skill == skill).SelectMany(p => p.Mods)
+                .Where(m => m.Scope == scope && m.Effect == effect && (m.Target.Length == 0 || m.Target == target));
+
+        /// <summary>The hero's own bonus of this effect, summed over their perks (0.1 is +10%).</summary>
+        public double PersonalPerk(Hero hero, PerkEffect effect, string target = null) => PerkMods(hero, PerkScope.Personal, effect, target).Sum(m => m.Value);
+
+        /// <summary>A role's party bonus: the holder's party perks of the role's skill.</summary>
+        public double PartyPerkFrom(Party party, PartyRole role, PerkEffect effect, string target = null) =>
+            PerkMods(RoleHolder(party, role), PerkScope.Party, effect, target, RoleSkillId(role)).Sum(m => m.Value);
+
+        /// <summary>
+        /// A party's bonus: the leader's party perks of skills no role covers, plus each role's own.
+        /// </summary>
+        public double PartyPerk(Party party, PerkEffect effect, string target = null)
+        {
+            if (party == null) return 0;
+            var roleSkills = RolesInOrder.Select(RoleSkillId).ToList();
+            Hero leader = State.Heroes.Get(party.LeaderHeroId);
+            double own = leader != null && IsPresentPartyHero(party, leader) && leader.CanFight
+                ? PerkMods(leader, PerkScope.Party, effect, target).Sum(m => m.Value) - roleSkills.Sum(s => PerkMods(leader, PerkScope.Party, effect, target, s).Sum(m => m.Value))
+                : 0;
+            return own + RolesInOrder.Sum(r => PartyPerkFrom(party, r, effect, target));
+        }
+
+        /// <summary>A clan's bonus from its leader's clan perks.</summary>
+        public double ClanPerk(Clan clan, PerkEffect effect, string target = null) =>
+            clan == null ? 0 : PerkMods(State.Heroes.Get(clan.LeaderHeroId), PerkScope.Clan, effect, target).Sum(m => m.Value);
+
+        /// <summary>Extra relation points the player's perks add to every gain.</summary>
+        public int RelationPerkBonus() => (int)Math.Round(PersonalPerk(State.PlayerHero, PerkEffect.RelationBonus));
+
+        // ---------------- abilities ----------------
+
+        public AbilityDef Ability(string id) => AbilitiesSystem.Ability(id);
+        public IEnumerable<AbilityDef> KnownAbilities => AbilitiesSystem.KnownAbilities;
+        public string AbilityName(string id) => AbilitiesSystem.AbilityName(id);
+        public int ImportAbilities(IEnumerable<AbilityDef> abilities) => AbilitiesSystem.ImportAbilities(abilities);
+        public bool HeroKnowsAbility(Hero hero, string abilityId) => AbilitiesSystem.HeroKnowsAbility(hero, abilityId);
+        public bool AbilityActive(Hero hero, string abilityId) => AbilitiesSystem.AbilityActive(hero, abilityId);
+        public int ActiveAbilityCount(Hero hero) => AbilitiesSystem.ActiveAbilityCount(hero);
+        public void LearnAbility(Hero hero, string abilityId) => AbilitiesSystem.LearnAbility(hero, abilityId);
+        public string AbilityHeroReason(string heroId) => AbilitiesSystem.AbilityHeroReason(heroId);
+        public string AbilityToggleReason(string heroId, string abilityId, bool on) => AbilitiesSystem.AbilityToggleReason(heroId, abilityId, on);
+        public CommandResult SetAbilityActive(string heroId, string abilityId, bool on) => AbilitiesSystem.SetAbilityActive(heroId, abilityId, on);
+
+        // ---------------- notables ----------------
+
+        public void EnsureNotableFields() => NotablesSystem.EnsureNotableFields();
+        public NotableState SettlementNotable(string settlementId) => NotablesSystem.SettlementNotable(settlementId);
+        public int NotableRelationFor(string clanId, NotableState notable) => NotablesSystem.NotableRelationFor(clanId, notable);
+        public void AdjustNotableRelation(string notableId, int delta, string reason) => NotablesSystem.AdjustNotableRelation(notableId, delta, reason);
+        public bool TryBeginRecruitPoolRecovery(Settlement settlement) => NotablesSystem.TryBeginRecruitPoolRecovery(settlement);
+        public string RecruitSlotRelationReason(Settlement settlement, RecruitSlot slot, string clanId) => NotablesSystem.RecruitSlotRelationReason(settlement, slot, clanId);
+        public string RecruitmentReason(int slotIndex) => NotablesSystem.RecruitmentReason(slotIndex);
+
+        /// <summary>
+        /// A new notable is of the settlement's culture; one in three successors keeps the
+        /// predecessor's culture when it differs, picked by a stable hash of the notable's id.
+        /// </summary>
+        internal string NewNotableCulture(Settlement settlement, string previousCultureId, string notableId)
+        {
+            if (!string.IsNullOrEmpty(previousCultureId) && previousCultureId != settlement.CultureId && Content.Cultures.Contains(previousCultureId)
+                && StableHash.Fnv1a64(notableId ?? "") % 3 == 0) return previousCultureId;
+            return settlement.CultureId ?? "";
+        }
+
+        // ---------------- kin ----------------
+
+        /// <summary>Years of age as a fraction: a year is Families.DaysPerYear days.</summary>
+        public double HeroAge(Hero hero) => hero == null ? 0 : (Math.Min(State.Clock.Day, hero.State == HeroState.Dead && hero.DeathDay >= 0 ? hero.DeathDay : State.Clock.Day) - hero.BornDay) / (double)Families.DaysPerYear;
+        public int HeroYears(Hero hero) => (int)Math.Floor(HeroAge(hero));
+        public bool IsGrown(Hero hero) => hero != null && HeroAge(hero) >= Families.GrownAge;
+        public bool IsChild(Hero hero) => hero != null && !IsGrown(hero);
+        /// <summary>Lords, the player and the family of landed clans count as nobles; bandits never.</summary>
+        public bool IsNoble(Hero hero)
+        {
+            if (hero == null) return false;
+            var clan = State.Clans.Get(hero.ClanId);
+            if (clan != null && clan.IsBandit) return false;
+            return hero.Occupation == HeroOccupation.Lord || hero.Occupation == HeroOccupation.Player || hero.IsFamily;
+        }
+        public Hero SpouseOf(Hero hero) { var s = State.Heroes.Get(hero?.SpouseId); return s != null && s.State != HeroState.Dead && s.SpouseId == hero.Id ? s : null; }
+        public List<Hero> ParentsOf(Hero hero) => hero == null ? new List<Hero>() : new[] { State.Heroes.Get(hero.FatherId), State.Heroes.Get(hero.MotherId) }.Where(h => h != null).ToList();
+        public List<Hero> ChildrenOf(Hero hero) => hero == null ? new List<Hero>() : State.Heroes.Where(h => h.FatherId == hero.Id || h.MotherId == hero.Id).OrderBy(h => h.BornDay).ThenBy(h => h.Id, StringComparer.Ordinal).ToList();
+        /// <summary>Heroes sharing a parent, the hero excluded.</summary>
+        public List<Hero> SiblingsOf(Hero hero)
+        {
+            if (hero == null) return new List<Hero>();
+            var parents = new[] { hero.FatherId, hero.MotherId }.Where(id => !string.IsNullOrEmpty(id)).ToList();
+            return State.Heroes.Where(h => h.Id != hero.Id && parents.Count > 0 && (parents.Contains(h.FatherId) || parents.Contains(h.MotherId))).ToList();
+        }
+        public List<Hero> LivingClanMembers(Clan clan) => clan == null ? new List<Hero>() : State.Heroes.Where(h => h.ClanId == clan.Id && h.State != HeroState.Dead).ToList();
+
+        /// <summary>The clan's family name: the given one, else its name without a leading "House"/"Clan".</summary>
+        public string ClanSurname(Clan clan)
+        {
+            if (clan == null) return "";
+            if (State.Families.ClanSurnames.TryGetValue(clan.Id, out var surname) && !string.IsNullOrEmpty(surname)) return surname;
+            string name = clan.Name ?? "";
+            foreach (string prefix in new[] { "House ", "Clan ", "The " })
+                if (name.StartsWith(prefix, StringComparison.Ordinal)) name = name.Substring(prefix.Length);
+            State.Families.ClanSurnames[clan.Id] = name;
+            return name;
+        }
+
+        /// <summary>Where a hero is, in words, with the settlement or party id.</summary>
+        public string HeroWhereabouts(Hero hero, out string placeId)
+        {
+            placeId = "";
+            if (hero == null) return "unknown";
+            if (hero.State == HeroState.Dead) return "dead";
+            if (hero.State == HeroState.Captive)
+            {
+                var captor = (Entity)State.Parties.Get(hero.CaptorPartyId) ?? State.Settlements.Get(hero.CaptorSettlementId);
+                placeId = captor?.Id ?? "";
+                return "prisoner of " + (captor is Party p ? p.Name : captor is Settlement s ? s.Name : "someone");
+            }
+            var party = State.Parties.Get(hero.PartyId);
+            if (party != null && party.IsAlive)
+            {
+                placeId = party.Id;
+                if (party.Id == State.PlayerPartyId) return "in your party";
+                var at = party.State == PartyState.InSettlement ? State.Settlements.Get(party.CurrentSettlementId) : null;
+                return at != null ? "with " + party.Name + " at " + at.Name : "with " + party.Name;
+            }
+            var town = State.Settlements.Get(hero.SettlementId);
+            if (town != null) { placeId = town.Id; return "at " + town.Name; }
+            return "travelling";
+        }
+
+        /// <summary>Moves a hero to another clan, leaving any party of the old clan and its roles.</summary>
+        public void MoveHeroToClan(Hero hero, Clan to)
+        {
+            if (hero == null || to == null || hero.ClanId == to.Id) return;
+            var oldClan = State.Clans.Get(hero.ClanId);
+            ClearHeroRoleAssignments(hero.Id);
+            ClearHeroGovernorAssignments(hero.Id);
+            var party = State.Parties.Get(hero.PartyId);
+            if (party != null && party.ClanId != to.Id && party.LeaderHeroId != hero.Id)
+            {
+                party.Troops.Heroes.Remove(hero.Id);
+                hero.PartyId = "";
+                // Out of the party, the hero stays where it was: its settlement or the nearest one.
+                hero.SettlementId = party.State == PartyState.InSettlement ? party.CurrentSettlementId : NearestSettlement(party.Position, s => s.Type != SettlementType.Hideout)?.Id ?? "";
+            }
+            hero.ClanId = to.Id;
+            if (oldClan != null && oldClan.LeaderHeroId == hero.Id)
+                oldClan.LeaderHeroId = LivingClanMembers(oldClan).Where(IsGrown).OrderByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).FirstOrDefault()?.Id ?? "";
+            State.Touch();
+        }
+
+        internal Settlement NearestSettlement(Vec2 at, Func<Settlement, bool> where) =>
+            State.Settlements.Where(where).OrderBy(s => Vec2.Distance(s.Position, at)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
+
+        // ---------------- marriage ----------------
+
+        /// <summary>Why two heroes can't marry, naming the first hero; "" when they can.</summary>
+        public string MarriageReason(Hero a, Hero b)
+        {
+            if (a == null || b == null) return "That person is not here.";
+            if (a.Id == b.Id) return a.Name + " can't marry themselves.";
+            foreach (var h in new[] { a, b })
+            {
+                if (h.State == HeroState.Dead) return h.Name + " is dead.";
+                if (!IsGrown(h)) return h.Name + " is not of age.";
+                if (SpouseOf(h) != null) return h.Name + " is already married.";
+                if (h.ChildDueDay >= 0) return h.Name + " is expecting a child.";
+            }
+            if (a.Sex == HeroSex.None || b.Sex == HeroSex.None || a.Sex == b.Sex) return a.Name + " and " + b.Name + " can't marry: a marriage joins a man and a woman.";
+            if (a.FatherId == b.Id || a.MotherId == b.Id || b.FatherId == a.Id || b.MotherId == a.Id || SiblingsOf(a).Any(x => x.Id == b.Id))
+                return a.Name + " and " + b.Name + " are too closely related.";
+            if (a.DivorcedIds?.Contains(b.Id) == true) return a.Name + "'s marriage to " + b.Name + " ended in divorce.";
+            return "";
+        }
+
+        /// <summary>
+        /// Marries two heroes; ofWhichFamily is the one who joins the other's clan (and becomes its
+        /// family). Open courtships of either end.
+        /// </summary>
+        public void Marry(Hero a, Hero b, Hero ofWhichFamily)
+        {
+            var moving = ofWhichFamily ?? b;
+            var staying = moving == a ? b : a;
+            a.SpouseId = b.Id; b.SpouseId = a.Id;
+            State.Families.Courtships.RemoveAll(c => c.HeroId == a.Id || c.HeroId == b.Id || (c.SuitorId == a.Id || c.SuitorId == b.Id) && c.HeroId != a.Id && c.HeroId != b.Id);
+            var clan = State.Clans.Get(staying.ClanId);
+            if (clan != null) MoveHeroToClan(moving, clan);
+            moving.IsFamily = true;
+            string text = a.Name + " and " + b.Name + " are married.";
+            State.AddLog(LogCategory.Family, text, a.Id, b.Id);
+            if (a.ClanId == State.PlayerClanId || b.ClanId == State.PlayerClanId) Raise(CampaignEventKind.Family, text, false, a.Id, b.Id);
+            State.Touch();
+        }
+
+        // ---------------- courtship, family law, succession ----------------
+
+        public Settlement MeetingPlace() => CourtshipSystem.MeetingPlace();
+        public List<Hero> NoblesHere() => CourtshipSystem.NoblesHere();
+        public CourtshipState CourtshipOf(string heroId) => CourtshipSystem.CourtshipOf(heroId);
+        public List<CourtshipState> PlayerCourtships() => CourtshipSystem.PlayerCourtships();
+        public long MarriageGiftFor(Hero noble) => CourtshipSystem.MarriageGiftFor(noble);
+        public string CourtReason(string heroId) => CourtshipSystem.CourtReason(heroId);
+        public CommandResult Court(string heroId) => CourtshipSystem.Court(heroId);
+        public string ProposeReason(string heroId) => CourtshipSystem.ProposeReason(heroId);
+        public CommandResult Propose(string heroId) => CourtshipSystem.Propose(heroId);
+        public List<Hero> MarriageableFamily() => CourtshipSystem.MarriageableFamily();
+        public string ArrangeReason(string memberId, string nobleId) => CourtshipSystem.ArrangeReason(memberId, nobleId);
+        public CommandResult ArrangeMarriage(string memberId, string nobleId) => CourtshipSystem.ArrangeMarriage(memberId, nobleId);
+        public bool PlayerSexChoiceNeeded => CourtshipSystem.PlayerSexChoiceNeeded;
+        public CommandResult SetPlayerSex(HeroSex sex) => CourtshipSystem.SetPlayerSex(sex);
+        public CommandResult SetFamilyRule(string rule, bool on) => CourtshipSystem.SetFamilyRule(rule, on);
+
+        public Hero ClanHeir(Clan clan) => FamilyLawSystem.ClanHeir(clan);
+        public Clan DivorceDestination(Hero spouse) => FamilyLawSystem.DivorceDestination(spouse);
+        public string DivorceReason() => FamilyLawSystem.DivorceReason();
+        public CommandResult Divorce() => FamilyLawSystem.Divorce();
+
+        public bool AwaitingHeir => SuccessionSystem.AwaitingHeir;
+        public bool LineEnded => SuccessionSystem.LineEnded;
+        public Hero DeceasedPlayer => SuccessionSystem.DeceasedPlayer;
+        public List<Hero> HeirCandidates() => SuccessionSystem.HeirCandidates();
+        public string HeirReason(string heroId) => SuccessionSystem.HeirReason(heroId);
+        public CommandResult ChooseHeir(string heroId) => SuccessionSystem.ChooseHeir(heroId);
+
+        /// <summary>The player may meet nobles in the keep when the place is theirs or their realm's, or the guards were paid today.</summary>
+        public bool HasKeepAccess(Settlement s)
+        {
+            if (s == null) return false;
+            if (s.Type == SettlementType.Village) return true;
+            var owner = State.Clans.Get(s.OwnerClanId);
+            return owner != null && (owner.Id == State.PlayerClanId || State.AreAllied(owner, State.PlayerClan)) || State.Player.KeepAccessSettlementId == s.Id;
+        }
+        /// <summary>What the keep's guards ask: 100 denars and 100 more per tier of the owner's clan.</summary>
+        public long KeepBribeCost(Settlement s) => 100 + 100L * ClanTier(State.Clans.Get(s?.OwnerClanId));
+        public string KeepBribeReason()
+        {
+            var s = MeetingPlace();
+            if (s == null) return "You are not in a town or castle.";
+            if (HasKeepAccess(s)) return "You can already enter the keep.";
+            if (State.AreHostile(State.PlayerClan, State.Clans.Get(s.OwnerClanId))) return "The guards won't take an enemy's coin.";
+            long cost = KeepBribeCost(s);
+            return State.PlayerClan.Gold < cost ? "The guards want " + cost + " denars." : "";
+        }
+        public CommandResult BribeKeepGuards()
+        {
+            string why = KeepBribeReason();
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var s = MeetingPlace();
+            long cost = KeepBribeCost(s);
+            State.Transact(State.PlayerClan, -cost, LedgerAccount.Other, "Bribed the keep guards of " + s.Name);
+            State.Player.KeepAccessSettlementId = s.Id;
+            State.Touch();
+            return CommandResult.Success("The guards look the other way: the keep of " + s.Name + " is open to you.");
+        }
+
+        /// <summary>
+        /// A hero has died: the record, widowhood, the clan's leadership, and for the player the
+        /// succession.
+        /// </summary>
+        public void OnHeroDied(Hero hero)
+        {
+            if (hero == null) return;
+            hero.State = HeroState.Dead;
+            if (hero.DeathDay < 0) hero.DeathDay = State.Clock.Day;
+            ClearHeroRoleAssignments(hero.Id);
+            ClearHeroGovernorAssignments(hero.Id);
+            State.Families.Courtships.RemoveAll(c => c.HeroId == hero.Id || c.SuitorId == hero.Id);
+            var spouse = State.Heroes.Get(hero.SpouseId);
+            if (spouse != null && spouse.SpouseId == hero.Id)
+            {
+                spouse.SpouseId = ""; hero.SpouseId = "";
+                spouse.FormerSpouseIds ??= new List<string>(); hero.FormerSpouseIds ??= new List<string>();
+                spouse.FormerSpouseIds.Add(hero.Id); hero.FormerSpouseIds.Add(spouse.Id);
+                spouse.ChildDueDay = -1;
+            }
+            hero.ChildDueDay = -1;
+            var clan = State.Clans.Get(hero.ClanId);
+            if (hero.IsPlayer) { SuccessionSystem.BeginSuccession(hero); return; }
+            if (clan != null && clan.LeaderHeroId == hero.Id && clan.Id != State.PlayerClanId)
+            {
+                // The eldest grown noble of the clan leads it; an empty lead leaves the line to inheritance.
+                var next = LivingClanMembers(clan).Where(h => IsGrown(h) && IsNoble(h) && h.State != HeroState.Dead)
+                    .OrderBy(h => h.FatherId == hero.Id || h.MotherId == hero.Id ? 0 : h.Id == hero.SpouseId ? 1 : 2).ThenByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).FirstOrDefault();
+                clan.LeaderHeroId = next?.Id ?? "";
+                if (next != null) State.AddLog(LogCategory.Family, next.Name + " now leads " + clan.Name + ".", next.Id, clan.Id);
+            }
+            State.Touch();
+        }
+
+        /// <summary>A hero's life ends outside battle (old age, illness): taken from their party, then OnHeroDied.</summary>
+        public void KillHeroOutsideBattle(Hero hero, string cause)
+        {
+            if (hero == null || hero.State == HeroState.Dead) return;
+            hero.DeathCause = cause ?? "";
+            hero.DeathDay = State.Clock.Day;
+            var party = State.Parties.Get(hero.PartyId);
+            if (party != null && !hero.IsPlayer) party.Troops.Heroes.Remove(hero.Id);
+            if (!hero.IsPlayer) { hero.PartyId = ""; hero.SettlementId = ""; }
+            State.AddLog(LogCategory.Family, hero.Name + " has died" + (string.IsNullOrEmpty(cause) || cause == "old age" ? " of old age" : " " + cause) + " at " + HeroYears(hero) + ".", hero.Id);
+            OnHeroDied(hero);
+        }
+
+        // ---------------- families over time ----------------
+
+        /// <summary>
+        /// Gives every hero not yet placed in a family a birth clan and an age: the player 30 unless
+        /// creation gave one, lords 22 to 54, companions as created. Also opens the family rules.
+        /// Heroes already placed are left alone, so it may run again as heroes are added.
+        /// </summary>
+        public void StartFamilies()
+        {
+            var families = State.Families;
+            families.Started = true;
+            var rng = State.Random.Get("families.start");
+            foreach (var h in State.Heroes.Where(h => string.IsNullOrEmpty(h.BirthClanId) && !string.IsNullOrEmpty(h.ClanId)))
+            {
+                h.BirthClanId = h.ClanId;
+                if (h.BornDay == 0) h.BornDay = State.Clock.Day - (h.IsPlayer ? 30 : rng.Range(22, 55)) * (long)Families.DaysPerYear - rng.Range(0, Families.DaysPerYear);
+                if (h.Occupation == HeroOccupation.Lord || h.IsPlayer) h.IsFamily = true;
+                if (h.Sex == HeroSex.None) h.Sex = !h.IsPlayer && Families.IsFemaleName(h.CultureId, (h.Name ?? "").Split(' ')[0]) ? HeroSex.Female : HeroSex.Male;
+            }
+            State.Touch();
+        }
+
+        // From 60, one in (85 - age) × 84 chance a day, so 70 expects about 15 years, 80 five.
+        void OldAgeDeaths()
+        {
+            var rng = State.Random.Get("families.death");
+            foreach (var h in State.Heroes.Where(h => h.State != HeroState.Dead && HeroAge(h) >= 60).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
+                if (rng.Chance(1.0 / (Math.Max(1, 85 - HeroAge(h)) * Families.DaysPerYear)))
+                    KillHeroOutsideBattle(h, "old age");
+        }
+
+        // A married couple with the wife 18 to 44 conceives with a 1-in-168 chance a day; the child
+        // comes 21 days later, of the father's clan.
+        void Births()
+        {
+            var rng = State.Random.Get("families.births");
+            foreach (var mother in State.Heroes.Where(h => h.Sex == HeroSex.Female && h.State != HeroState.Dead).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
+            {
+                var father = SpouseOf(mother);
+                if (mother.ChildDueDay >= 0 && State.Clock.Day >= mother.ChildDueDay) { mother.ChildDueDay = -1; if (father != null) Born(mother, father, rng); continue; }
+                if (mother.ChildDueDay < 0 && father != null && HeroAge(mother) >= 18 && HeroAge(mother) < 45 && mother.State == HeroState.Active
+                    && ChildrenOf(mother).Count < 5 && rng.Chance(1.0 / 168)) mother.ChildDueDay = State.Clock.Day + 21;
+            }
+        }
+
+        Hero Born(Hero mother, Hero father, RandomStream rng)
+        {
+            var clan = State.Clans.Get(father.ClanId) ?? State.Clans.Get(mother.ClanId);
+            var sex = rng.Chance(0.5) ? HeroSex.Female : HeroSex.Male;
+            var used = new HashSet<string>(State.Heroes.Select(h => h.Name), StringComparer.Ordinal);
+            var child = new Hero
+            {
+                Id = State.Ids.Allocate("hero"), Name = Families.Name(father.CultureId, sex, ClanSurname(clan), rng, used), Sex = sex,
+                ClanId = clan?.Id ?? "", BirthClanId = clan?.Id ?? "", CultureId = father.CultureId, UnitId = father.Occupation == HeroOccupation.Player ? mother.UnitId : father.UnitId,
+                FatherId = father.Id, MotherId = mother.Id, BornDay = State.Clock.Day, IsFamily = true, Occupation = HeroOccupation.Lord,
+                SettlementId = NearestSettlement(State.Parties.Get(mother.PartyId)?.Position ?? State.Settlements.Get(mother.SettlementId)?.Position ?? Vec2.Zero,
+                    s => s.Type != SettlementType.Hideout && (s.OwnerClanId == clan?.Id || string.IsNullOrEmpty(clan?.Id)))?.Id
+                    ?? State.Settlements.FirstOrDefault(s => s.Type != SettlementType.Hideout)?.Id ?? "",
+            };
+            foreach (string s in SkillIds.All) child.Skills[s] = 0;
+            State.Heroes.Add(child);
+            HeroDevelopmentSystem.InitialiseHero(child);
+            string text = mother.Name + " and " + father.Name + " have " + (sex == HeroSex.Female ? "a daughter" : "a son") + ", " + child.Name + ".";
+            State.AddLog(LogCategory.Family, text, child.Id, mother.Id, father.Id);
+            if (clan?.Id == State.PlayerClanId) Raise(CampaignEventKind.Family, text, false, child.Id);
+            State.Touch();
+            return child;
+        }
+
+        // Once a week, the eldest unmarried grown lord of an AI clan marries the eldest unmarried
+        // grown lady of another AI clan at peace with theirs; she joins his clan.
+        void LordsMarry()
+        {
+            if (State.Clock.Day % 7 != 0) return;
+            bool Free(Hero h) => h.State == HeroState.Active && h.ClanId != State.PlayerClanId && IsNoble(h) && IsGrown(h) && HeroAge(h) < 50 && SpouseOf(h) == null
+                && State.Clans.Get(h.ClanId) is Clan c && !c.IsBandit && !c.IsEliminated;
+            var men = State.Heroes.Where(h => h.Sex == HeroSex.Male && Free(h)).OrderByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).ToList();
+            var women = State.Heroes.Where(h => h.Sex == HeroSex.Female && Free(h)).OrderByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).ToList();
+            foreach (var man in men)
+            {
+                var woman = women.FirstOrDefault(w => w.ClanId != man.ClanId && MarriageReason(man, w).Length == 0 && State.Clans.Get(w.ClanId).LeaderHeroId != w.Id
+                    && !State.AreHostile(State.Clans.Get(man.ClanId), State.Clans.Get(w.ClanId)));
+                if (woman == null) continue;
+                Marry(man, woman, woman);
+                return;
+            }
+        }
+
+        // ---------------- companions ----------------
+
+        internal static readonly PartyRole[] RolesInOrder = { PartyRole.Scout, PartyRole.Surgeon, PartyRole.Quartermaster, PartyRole.Engineer };
+
+        /// <summary>The skill a party role uses.</summary>
+        public static string RoleSkillId(PartyRole role) =>
+            role == PartyRole.Scout ? "scouting" : role == PartyRole.Surgeon ? "medicine" : role == PartyRole.Quartermaster ? "stewardship" : "engineering";
+
+        /// <summary>In the party's roster, the party's own, and free.</summary>
+        public static bool IsPresentPartyHero(Party party, Hero hero) =>
+            party != null && hero != null && hero.PartyId == party.Id && party.Troops.Heroes.Contains(hero.Id) && hero.State == HeroState.Active;
+
+        public bool IsOwnedCompanion(Hero hero) =>
+            hero != null && hero.Occupation == HeroOccupation.Companion && hero.ClanId == State.PlayerClanId && hero.State != HeroState.Dead;
+
+        /// <summary>"" while the player can manage companions: a successor chosen, free, and with a warband.</summary>
+        public string CompanionCommandReason()
+        {
+            if (AwaitingHeir) return "Choose your heir first.";
+            if (LineEnded) return "Your line has ended.";
+            if (State.Player.Activity == PlayerActivity.Captive) return "You are a prisoner.";
+            if (State.Player.Activity == PlayerActivity.InBattle) return "Finish the battle first.";
+            var party = State.PlayerParty;
+            if (party == null || !party.IsAlive) return "You have no warband.";
+            return "";
+        }
+
+        /// <summary>The holder of a role: the assigned hero while fit and present, else (the engineer's) the best engineer present, else the leader.</summary>
+        public Hero RoleHolder(Party party, PartyRole role)
+        {
+            if (party == null) return null;
+            string id = null;
+            var assigned = party.RoleAssignments != null && party.RoleAssignments.TryGetValue(role, out id) ? State.Heroes.Get(id) : null;
+            if (assigned != null && assigned.CanFight && IsPresentPartyHero(party, assigned)) return assigned;
+            if (role == PartyRole.Engineer) return SkillTrainingSystem.PartyEngineer(party);
+            var leader = State.Heroes.Get(party.LeaderHeroId);
+            return leader != null && leader.CanFight && IsPresentPartyHero(party, leader) ? leader : null;
+        }
+
+        /// <summary>The role's effective skill: its holder's, 0 when nobody covers it.</summary>
+        public int RoleSkill(Party party, PartyRole role) => RoleHolder(party, role)?.Skill(RoleSkillId(role)) ?? 0;
+
+        public void ClearHeroRoleAssignments(string heroId)
+        {
+            if (string.IsNullOrEmpty(heroId)) return;
+            foreach (var p in State.Parties)
+                foreach (var role in p.RoleAssignments?.Where(kv => kv.Value == heroId).Select(kv => kv.Key).ToList() ?? new List<PartyRole>())
+                    p.RoleAssignments.Remove(role);
+        }
+
+        /// <summary>"" when the hero may take the role in your party; an empty id asks to clear it.</summary>
+        public string PartyRoleAssignmentReason(PartyRole role, string heroId)
+        {
+            string why = CompanionCommandReason();
+            if (why.Length > 0) return why;
+            var party = State.PlayerParty;
+            string current = party.RoleAssignments.TryGetValue(role, out var c) ? c : "";
+            if (string.IsNullOrEmpty(heroId)) return string.IsNullOrEmpty(current) ? "Nobody is assigned to that role." : "";
+            var hero = State.Heroes.Get(heroId);
+            if (hero == null || hero.ClanId != State.PlayerClanId || (hero.Id != State.PlayerHeroId && !IsOwnedCompanion(hero))) return "Pick yourself or a companion.";
+            if (!IsPresentPartyHero(party, hero)) return hero.Name + " has to be in your party.";
+            if (current == heroId) return hero.Name + " already holds that role.";
+            return "";
+        }
+
+        /// <summary>Gives a role to a hero (taking them from any other role), or clears it with an empty id.</summary>
+        public CommandResult AssignPartyRole(PartyRole role, string heroId)
+        {
+            string why = PartyRoleAssignmentReason(role, heroId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var party = State.PlayerParty;
+            string text;
+            if (string.IsNullOrEmpty(heroId)) { party.RoleAssignments.Remove(role); text = "The " + role.ToString().ToLowerInvariant() + " role is unassigned."; }
+            else
+            {
+                ClearHeroRoleAssignments(heroId);
+                party.RoleAssignments[role] = heroId;
+                text = State.Heroes.Get(heroId).Name + " is now your " + role.ToString().ToLowerInvariant() + ".";
+            }
+            State.AddLog(LogCategory.Info, text, heroId);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>Companions of your clan, living.</summary>
+        public int CompanionCount() => State.Heroes.Count(IsOwnedCompanion);
+        /// <summary>Three companions, and one more per clan tier.</summary>
+        public int CompanionLimit() => 3 + ClanTier(State.PlayerClan);
+
+        /// <summary>Companions looking for work in the tavern where you are.</summary>
+        public List<Hero> AvailableCompanions()
+        {
+            var here = CompanionMeetingSettlement(true);
+            if (here == null) return new List<Hero>();
+            return State.Heroes.Where(h => h.Occupation == HeroOccupation.Companion && string.IsNullOrEmpty(h.ClanId) && h.State == HeroState.Active && h.SettlementId == here.Id)
+                .OrderBy(h => h.Name, StringComparer.Ordinal).ThenBy(h => h.Id, StringComparer.Ordinal).ToList();
+        }
+
+        /// <summary>The town or castle your party is in, where people can be met; with taverns only, a town.</summary>
+        public Settlement CompanionMeetingSettlement(bool tavern)
+        {
+            var party = State.PlayerParty;
+            if (party == null || party.State != PartyState.InSettlement) return null;
+            var s = State.Settlements.Get(party.CurrentSettlementId);
+            if (s == null || s.Type == SettlementType.Hideout || tavern && s.Type != SettlementType.Town) return null;
+            return s;
+        }
+
+        public string CompanionRecruitmentReason(string heroId)
+        {
+            string why = CompanionCommandReason();
+            if (why.Length > 0) return why;
+            var free = RequireFree();
+            if (!free.Ok) return free.Message;
+            var hero = State.Heroes.Get(heroId);
+            if (hero == null || !AvailableCompanions().Any(h => h.Id == heroId)) return "Companions are hired in the tavern where they wait.";
+            if (CompanionCount() >= CompanionLimit()) return "Your clan has room for " + CompanionLimit() + " companions; raise its tier for more.";
+            if (State.PlayerClan.Gold < hero.HireCost) return hero.Name + " asks " + hero.HireCost.ToString("N0") + " denars to join.";
+            return "";
+        }
+
+        /// <summary>Hires a tavern companion into your clan and party for their fee.</summary>
+        public CommandResult RecruitCompanion(string heroId)
+        {
+            string why = CompanionRecruitmentReason(heroId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            State.Transact(State.PlayerClan, -hero.HireCost, LedgerAccount.Recruitment, "Hired " + hero.Name);
+            hero.ClanId = State.PlayerClanId;
+            hero.BirthClanId = string.IsNullOrEmpty(hero.BirthClanId) ? State.PlayerClanId : hero.BirthClanId;
+            JoinCompanionToPlayerParty(hero);
+            string text = hero.Name + " joins your company.";
+            State.AddLog(LogCategory.Recruitment, text, hero.Id);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>A hero of your clan joins your party roster, leaving wherever they were.</summary>
+        public void JoinCompanionToPlayerParty(Hero hero)
+        {
+            var party = State.PlayerParty;
+            if (hero == null || party == null) return;
+            var old = State.Parties.Get(hero.PartyId);
+            if (old != null && old.Id != party.Id) old.Troops.Heroes.Remove(hero.Id);
+            hero.PartyId = party.Id;
+            hero.SettlementId = "";
+            hero.ShelterSettlementId = "";
+            if (!party.Troops.Heroes.Contains(hero.Id)) party.Troops.Heroes.Add(hero.Id);
+            State.Touch();
+        }
+
+        /// <summary>A companion cut off from your party waits at the nearest town not hostile to you.</summary>
+        public void ShelterCompanion(Hero hero, Vec2 position, string reason)
+        {
+            if (hero == null) return;
+            State.Parties.Get(hero.PartyId)?.Troops.Heroes.Remove(hero.Id);
+            ClearHeroRoleAssignments(hero.Id);
+            hero.PartyId = "";
+            var town = NearestSettlement(position, s => s.Type == SettlementType.Town && !State.AreHostile(State.Clans.Get(s.OwnerClanId), State.PlayerClan))
+                ?? NearestSettlement(position, s => s.Type == SettlementType.Town);
+            hero.SettlementId = town?.Id ?? "";
+            hero.ShelterSettlementId = town?.Id ?? "";
+            State.AddLog(LogCategory.Info, hero.Name + " was " + (string.IsNullOrEmpty(reason) ? "separated from you" : reason) + (town != null ? " and waits at " + town.Name + "." : "."), hero.Id, town?.Id);
+            State.Touch();
+        }
+
+        /// <summary>Shelters your companions who are neither with your party nor leading one of their own.</summary>
+        public void RecoverSeparatedCompanions()
+        {
+            var party = State.PlayerParty;
+            foreach (var h in State.Heroes.Where(h => IsOwnedCompanion(h) && h.State == HeroState.Active && string.IsNullOrEmpty(h.SettlementId)).ToList())
+            {
+                var with = State.Parties.Get(h.PartyId);
+                if (with != null && with.IsAlive && (with.Id != State.PlayerPartyId || party.IsAlive)) continue;
+                ShelterCompanion(h, with?.Position ?? party?.Position ?? Vec2.Zero, "separated from your warband");
+            }
+        }
+
+        public string CompanionRejoinReason(string heroId)
+        {
+            string why = CompanionCommandReason();
+            if (why.Length > 0) return why;
+            var hero = State.Heroes.Get(heroId);
+            if (!IsOwnedCompanion(hero)) return "Pick one of your companions.";
+            if (IsPresentPartyHero(State.PlayerParty, hero)) return hero.Name + " is already with you.";
+            if (hero.State == HeroState.Captive) return hero.Name + " is a prisoner.";
+            if (State.Parties.Any(p => p.IsAlive && p.LeaderHeroId == hero.Id)) return hero.Name + " leads a party of their own.";
+            var here = CompanionMeetingSettlement(false);
+            var at = State.Settlements.Get(hero.SettlementId);
+            if (here == null || at == null || at.Id != here.Id) return at != null ? "Find " + hero.Name + " at " + at.Name + "." : hero.Name + " can't be found.";
+            return "";
+        }
+
+        public CommandResult RejoinCompanion(string heroId)
+        {
+            string why = CompanionRejoinReason(heroId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            JoinCompanionToPlayerParty(hero);
+            string text = hero.Name + " rejoins your party.";
+            State.AddLog(LogCategory.Info, text, hero.Id);
+            return CommandResult.Success(text);
+        }
+
+        public string CompanionDismissalReason(string heroId)
+        {
+            string why = CompanionCommandReason();
+            if (why.Length > 0) return why;
+            var hero = State.Heroes.Get(heroId);
+            if (!IsOwnedCompanion(hero)) return "Pick one of your companions.";
+            if (hero.IsFamily) return hero.Name + " is family.";
+            if (hero.State == HeroState.Captive) return hero.Name + " is a prisoner.";
+            if (State.Parties.Any(p => p.IsAlive && p.LeaderHeroId == hero.Id)) return hero.Name + " leads a party: bring them back first.";
+            if (GovernorAssignedSettlement(hero.Id) != null) return "Recall " + hero.Name + " from governing first.";
+            return "";
+        }
+
+        /// <summary>A companion leaves your clan for the tavern of the nearest town; no refund.</summary>
+        public CommandResult DismissCompanion(string heroId)
+        {
+            string why = CompanionDismissalReason(heroId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            var from = State.Parties.Get(hero.PartyId);
+            Vec2 at = from?.Position ?? State.Settlements.Get(hero.SettlementId)?.Position ?? State.PlayerParty.Position;
+            ShelterCompanion(hero, at, "dismissed");
+            hero.ClanId = "";
+            hero.ShelterSettlementId = "";
+            string text = hero.Name + " leaves your company.";
+            State.AddLog(LogCategory.Info, text, hero.Id);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>Busy with a duty that keeps them from family business: governing, leading a party in the field, or fighting.</summary>
+        public bool HeroBusy(Hero hero)
+        {
+            if (hero == null) return false;
+            if (GovernorAssignedSettlement(hero.Id) != null) return true;
+            var party = State.Parties.Get(hero.PartyId);
+            return party != null && party.IsAlive && (!string.IsNullOrEmpty(party.EncounterId) || party.State == PartyState.Engaged);
+        }
+
+        // Each town keeps one companion for hire; a town without one gets a new one, at most one a day.
+        void CompanionsDaily()
+        {
+            var rng = State.Random.Get("companions");
+            var town = State.Settlements.Where(s => s.Type == SettlementType.Town && !State.Heroes.Any(h => h.Occupation == HeroOccupation.Companion
+                && string.IsNullOrEmpty(h.ClanId) && h.State == HeroState.Active && h.SettlementId == s.Id)).OrderBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
+            if (town != null) NewCompanion(town, rng);
+        }
+
+        /// <summary>
+        /// A wanderer of the town's culture: a unit of tier 2 or 3 of that culture, 20 to 34 years
+        /// old, with skills from the unit's tier; fee 300 + 150 per tier, wage 10 + 5 per tier.
+        /// </summary>
+        internal Hero NewCompanion(Settlement town, RandomStream rng)
+        {
+            var units = Content.Units.Where(u => u.Culture == town.CultureId && u.Tier >= 2 && u.Tier <= 3).OrderBy(u => u.Id, StringComparer.Ordinal).ToList();
+            var unit = units.Count > 0 ? units[rng.Range(0, units.Count)] : UnitDef(Content.Cultures.Get(town.CultureId)?.BasicTroop);
+            if (unit == null) return null;
+            var sex = rng.Chance(0.35) ? HeroSex.Female : HeroSex.Male;
+            var used = new HashSet<string>(State.Heroes.Select(h => h.Name), StringComparer.Ordinal);
+            var hero = new Hero
+            {
+                Id = State.Ids.Allocate("hero"), Name = Families.Name(town.CultureId, sex, "", rng, used), Sex = sex, CultureId = town.CultureId, UnitId = unit.Id,
+                Occupation = HeroOccupation.Companion, SettlementId = town.Id, Level = 1 + unit.Tier, BornDay = State.Clock.Day - rng.Range(20, 35) * (long)Families.DaysPerYear,
+                HireCost = 300 + 150L * unit.Tier, DailyWage = 10 + 5 * unit.Tier,
+            };
+            foreach (string s in SkillIds.Original) hero.Skills[s] = 10 + rng.Range(0, 15 * unit.Tier);
+            State.Heroes.Add(hero);
+            HeroDevelopmentSystem.InitialiseHero(hero);
+            State.Touch();
+            return hero;
+        }
+
+        // ---------------- conversations ----------------
+
+        /// <summary>"" when you can talk with the hero: someone here, in your party, or met in this settlement.</summary>
+        public string TalkReason(string heroId)
+        {
+            var hero = State.Heroes.Get(heroId);
+            if (hero == null || hero.IsPlayer) return "There is nobody to talk to.";
+            if (hero.State == HeroState.Dead) return hero.Name + " is dead.";
+            if (AwaitingHeir) return "Choose your heir first.";
+            if (State.Player.Activity == PlayerActivity.Captive) return "You are a prisoner.";
+            if (hero.State == HeroState.Captive && !(State.PlayerParty?.Prisoners.Heroes.Contains(hero.Id) ?? false)) return hero.Name + " is a prisoner elsewhere.";
+            if (IsPresentPartyHero(State.PlayerParty, hero) || State.PlayerParty?.Prisoners.Heroes.Contains(hero.Id) == true) return "";
+            var here = CompanionMeetingSettlement(false);
+            if (here == null) return hero.Name + " is not here.";
+            if (hero.SettlementId == here.Id && string.IsNullOrEmpty(hero.PartyId)) return "";
+            if (State.Parties.Get(hero.PartyId) is Party p && p.State == PartyState.InSettlement && p.CurrentSettlementId == here.Id) return "";
+            return hero.Name + " is not here.";
+        }
+
+        /// <summary>Opens a talk with a hero, or null when TalkReason refuses.</summary>
+        public Conversation StartConversation(string heroId)
+        {
+            if (TalkReason(heroId).Length > 0) return null;
+            var hero = State.Heroes.Require(heroId);
+            var talk = new Conversation { HeroId = hero.Id, Name = hero.Name, Role = hero.Occupation.ToString().ToLowerInvariant(), Title = TalkTitle(hero), Topic = "greeting" };
+            talk.Lines.Add(Greeting(hero));
+            FillOptions(talk, hero);
+            return talk;
+        }
+
+        string TalkTitle(Hero hero)
+        {
+            var clan = State.Clans.Get(hero.ClanId);
+            if (hero.Occupation == HeroOccupation.Companion) return clan == null ? "Wanderer" : "Companion of " + clan.Name;
+            return clan == null ? "" : (clan.LeaderHeroId == hero.Id ? "Head of " : "Of ") + clan.Name;
+        }
+
+        string Greeting(Hero hero)
+        {
+            if (hero.ClanId == State.PlayerClanId) return "What do you need?";
+            if (hero.Occupation == HeroOccupation.Companion && string.IsNullOrEmpty(hero.ClanId))
+                return "Looking for a sword arm? I'm " + hero.Name + ". For " + hero.HireCost.ToString("N0") + " denars and " + hero.DailyWage + " a day, I'm yours.";
+            int relation = ClanRelation(State.PlayerClanId, hero.ClanId);
+            return relation < 0 ? "What do you want?" : relation > 20 ? "Well met, friend." : "Greetings.";
+        }
+
+        // The things to say to a hero now, each enabled by its command's reason.
+        void FillOptions(Conversation talk, Hero hero)
+        {
+            talk.Options.Clear();
+            void Add(string id, string text, string reason) => talk.Options.Add(new ConversationOption { Id = id, Text = text, Reason = reason ?? "", Enabled = string.IsNullOrEmpty(reason) });
+            if (hero.Occupation == HeroOccupation.Companion && string.IsNullOrEmpty(hero.ClanId))
+                Add(Topics.Hire, "Join my company.", CompanionRecruitmentReason(hero.Id));
+            else if (IsOwnedCompanion(hero) && !IsPresentPartyHero(State.PlayerParty, hero))
+                Add(Topics.Rejoin, "Come back to the party.", CompanionRejoinReason(hero.Id));
+            if (hero.ClanId != State.PlayerClanId && IsNoble(hero) && NoblesHere().Any(h => h.Id == hero.Id))
+            {
+                var cs = CourtshipOf(hero.Id);
+                if (cs != null && cs.Won) Add(Topics.Propose, "Will you marry me?", ProposeReason(hero.Id));
+                else Add(Topics.Court, "May I have a word with you, alone?", CourtReason(hero.Id));
+            }
+            Add(Topics.AboutYou, "Tell me about yourself.", "");
+            Add(Topics.Leave, "Farewell.", "");
+        }
+
+        /// <summary>Says the chosen option: its answer replaces the lines, a command's message becomes the note, and the options refresh.</summary>
+        public CommandResult ChooseConversationOption(Conversation talk, string optionId)
+        {
+            if (talk == null || talk.Ended) return CommandResult.Fail("The conversation is over.");
+            var option = talk.Options.FirstOrDefault(o => o.Id == optionId);
+            if (option == null) return CommandResult.Fail("You can't say that now.");
+            if (!option.Enabled) return CommandResult.Fail(option.Reason);
+            var hero = State.Heroes.Get(talk.HeroId);
+            talk.PlayerLine = option.Text;
+            talk.Note = "";
+            talk.Lines.Clear();
+            CommandResult result = CommandResult.Success();
+            switch (optionId)
+            {
+                case Topics.Leave:
+                    talk.Lines.Add("Farewell.");
+                    talk.Ended = true;
+                    talk.Options.Clear();
+                    return result;
+                case Topics.Hire: result = RecruitCompanion(hero.Id); talk.Lines.Add(result.Ok ? "You won't regret it." : "Come back when you can."); break;
+                case Topics.Rejoin: result = RejoinCompanion(hero.Id); talk.Lines.Add(result.Ok ? "Lead on." : "Not now."); break;
+                case Topics.Court:
+                    result = Court(hero.Id);
+                    talk.Lines.Add(result.Message.Contains("goes well") || result.Message.Contains("fond of you") ? "I enjoyed our talk." : "I think we have little to say to each other.");
+                    break;
+                case Topics.Propose: result = Propose(hero.Id); talk.Lines.Add(result.Ok ? "Yes. With all my heart." : "Not yet."); break;
+                case Topics.AboutYou:
+                    var clan = State.Clans.Get(hero.ClanId);
+                    talk.Lines.Add("I am " + hero.Name + (clan != null ? ", of " + clan.Name : "") + ". I have seen " + HeroYears(hero) + " years, and I am best at "
+                        + Skills.Name(hero.Skills.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key).FirstOrDefault() ?? "") .ToLowerInvariant() + ".");
+                    break;
+            }
+            talk.Topic = optionId;
+            talk.Note = result.Message;
+            if (TalkReason(hero.Id).Length > 0) { talk.Ended = true; talk.Options.Clear(); }
+            else FillOptions(talk, hero);
+            return result;
+        }
+    }
+
+    /*
+     * Borrowed: members of other areas this area's files call, in their plainest real form, until
+     * those areas land (listed in the area's report for the lead to dedupe).
+     */
+    public sealed partial class Campaign
+    {
+        /// <summary>Renown at which each clan tier starts.</summary>
+        public static readonly int[] ClanTierRenown = { 0, 50, 150, 350, 900, 2350, 6150 };
+        /// <summary>The highest tier whose renown the clan has; 0 for none.</summary>
+        public static int ClanTier(Clan clan)
+        {
+            if (clan == null) return 0;
+            int tier = 0;
+            for (int i = 0; i < ClanTierRenown.Length; i++) if (clan.Renown >= ClanTierRenown[i]) tier = i;
+            return tier;
+        }
+
+        /// <summary>A unit of the pack or of the campaign's own content; null when unknown.</summary>
+        public UnitDef UnitDef(string id) => string.IsNullOrEmpty(id) ? null : Content.Units.Get(id) ?? State.CustomContent?.Units.FirstOrDefault(u => u.Id == id);
+
+        /// <summary>The settlement the player's party is in, else null.</summary>
+        public Settlement CurrentSettlement()
+        {
+            var party = State.PlayerParty;
+            return party != null && party.State == PartyState.InSettlement ? State.Settlements.Get(party.CurrentSettlementId) : null;
+        }
+
+        /// <summary>Fails while the player is a prisoner, in an encounter or battle, or without a warband.</summary>
+        public CommandResult RequireFree()
+        {
+            var activity = State.Player.Activity;
+            if (activity == PlayerActivity.Captive) return CommandResult.Fail("You are a prisoner.");
+            if (activity == PlayerActivity.InBattle || activity == PlayerActivity.InEncounter || !string.IsNullOrEmpty(State.Player.PendingEncounterId)) return CommandResult.Fail("Finish the encounter first.");
+            if (State.PlayerParty == null || !State.PlayerParty.IsAlive) return CommandResult.Fail("You have no warband.");
+            return CommandResult.Success();
+        }
+
+        /// <summary>A party may enter a settlement that is no hideout and whose owner is not hostile to it.</summary>
+        public bool CanEnter(Party party, Settlement s) =>
+            party != null && s != null && s.Type != SettlementType.Hideout && !State.AreHostile(State.Clans.Get(party.ClanId), State.Clans.Get(s.OwnerClanId));
+
+        public void ClearOrder(Party party) { if (party != null) party.Order = new PartyOrder(); }
+
+        /// <summary>Relation between two clans, -100..100; 0 when unrecorded or either is missing.</summary>
+        public int ClanRelation(string a, string b)
+        {
+            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) || a == b) return 0;
+            return State.ClanRelations.TryGetValue(RelationKey(a, b), out int v) ? v : 0;
+        }
+        public void AdjustClanRelation(string a, string b, int delta)
+        {
+            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) || a == b || delta == 0) return;
+            State.ClanRelations[RelationKey(a, b)] = Math.Max(-100, Math.Min(100, ClanRelation(a, b) + delta));
+            State.Touch();
+        }
+        static string RelationKey(string a, string b) => string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
+
+        /// <summary>Drops the wars and peaces a clan held as its own faction.</summary>
+        public void ClearClanIndependentDiplomacy(string clanId) { State.Stances.RemoveAll(x => x.A == clanId || x.B == clanId); State.Touch(); }
+        public void OnDiplomacyChanged() => State.Touch();
+
+        /// <summary>Hands a settlement to a living clan; its notable follows.</summary>
+        public void ChangeSettlementOwner(Settlement s, string clanId)
+        {
+            var clan = State.Clans.Get(clanId);
+            if (s == null || !State.Settlements.Contains(s) || s.Type == SettlementType.Hideout || clan == null || clan.IsBandit || clan.IsEliminated)
+                throw new InvalidOperationException("Cannot give " + s?.Name + " to " + clanId + ".");
+            s.OwnerClanId = clanId;
+            if (SettlementNotable(s.Id) is NotableState n) n.OwnerClanId = clanId;
+            State.Touch();
+        }
+
+        public CaravanState CaravanFor(Party party) => party == null ? null : State.Caravans.FirstOrDefault(c => c.PartyId == party.Id && c.Status != "Disbanded");
+        /// <summary>Closes caravan records whose party is gone.</summary>
+        public void ReconcileCaravans()
+        {
+            foreach (var c in State.Caravans.Where(c => c.Status != "Disbanded" && !(State.Parties.Get(c.PartyId)?.IsAlive ?? false))) c.Status = "Disbanded";
+        }
+
+        /// <summary>Engaged, or part of an encounter not yet settled.</summary>
+        public bool MilitaryPartyReserved(string partyId) =>
+            State.Parties.Get(partyId)?.State == PartyState.Engaged || State.Encounters.Any(e => e.Phase != Battle.EncounterPhase.Committed && e.Phase != Battle.EncounterPhase.Cancelled
+                && (e.InitiatorPartyId == partyId || e.AllParties.Contains(partyId)));
+        /// <summary>Closes warband records whose party is gone or led by someone else.</summary>
+        public void ReconcileMilitaryParties()
+        {
+            foreach (var m in State.MilitaryParties.Where(m => m.IsActive && !MilitaryPartyReserved(m.PartyId)))
+                if (!(State.Parties.Get(m.PartyId) is Party p) || !p.IsAlive || p.LeaderHeroId != m.LeaderHeroId) m.Status = "Disbanded";
+        }
+
+        /// <summary>A lord's party breaks up: troops join the garrison of the home if the clan holds it, heroes stay there.</summary>
+        public void DisbandLordParty(Party party, string reason)
+        {
+            if (party == null || !party.IsAlive) return;
+            var home = State.Settlements.Get(party.HomeSettlementId);
+            if (home != null && home.OwnerClanId == party.ClanId) foreach (var st in party.Troops.Stacks) home.Garrison.Add(st.UnitId, st.Healthy, st.Wounded);
+            party.Troops.Stacks.Clear();
+            foreach (var id in party.Troops.Heroes.ToList())
+                if (State.Heroes.Get(id) is Hero h && h.PartyId == party.Id) { h.PartyId = ""; h.SettlementId = home?.Id ?? ""; }
+            party.Troops.Heroes.Clear();
+            party.State = PartyState.Disbanded;
+            ClearOrder(party);
+            State.AddLog(LogCategory.Info, party.Name + " disbanded (" + reason + ").", party.Id);
+        }
+
+        /// <summary>Room for troops: 20, 15 per clan tier and a quarter of the leader's leadership, raised by party-size perks.</summary>
+        public int PartySizeLimit(Party party)
+        {
+            var leader = State.Heroes.Get(party?.LeaderHeroId);
+            return (int)Math.Round((20 + 15 * ClanTier(State.Clans.Get(party?.ClanId)) + (leader?.Skill("leadership") ?? 0) / 4) * (1 + Math.Max(0, PartyPerk(party, PerkEffect.PartySize))));
+        }
+        public long RecruitPrice(Party party, UnitDef unit) => (long)Math.Round(Math.Max(0, unit?.RecruitCost ?? 0) * (1 - Math.Min(0.5, Math.Max(0, PartyPerk(party, PerkEffect.RecruitCost)))));
+        /// <summary>Villages recruit unless their town is under siege.</summary>
+        public string VillageRecruitmentReason(Settlement s) =>
+            s != null && s.Type == SettlementType.Village && IsSettlementBesieged(State.Settlements.Get(s.BoundTo)) ? "The villagers have fled the siege of " + State.Settlements.Get(s.BoundTo).Name + "." : "";
+        /// <summary>Nobody goes disguised before the underworld's disguises exist.</summary>
+        public string DisguiseBlockReason() => "";
+
+        public bool IsSettlementBesieged(Settlement s) => s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended);
+        /// <summary>Parties in the settlement allied with its owner.</summary>
+        public IEnumerable<Party> SiegeResidentDefenders(Settlement s) =>
+            s == null ? Enumerable.Empty<Party>() : State.ActiveParties.Where(p => p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id && State.AreAllied(State.Clans.Get(p.ClanId), State.Clans.Get(s.OwnerClanId)));
+
+        public Hero SettlementGovernor(Settlement s) => s == null ? null : State.Heroes.Get(s.GovernorHeroId) is Hero h && h.State != HeroState.Dead && h.ClanId == s.OwnerClanId ? h : null;
+        public Settlement GovernorAssignedSettlement(string heroId) => string.IsNullOrEmpty(heroId) ? null : State.Settlements.FirstOrDefault(s => s.GovernorHeroId == heroId);
+        public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
+        public void ClearHeroGovernorAssignments(string heroId) { foreach (var s in State.Settlements.Where(s => !string.IsNullOrEmpty(heroId) && s.GovernorHeroId == heroId)) s.GovernorHeroId = ""; }
+
+        public void EnsureTournaments() { State.Tournaments ??= new TournamentsState(); }
+        /// <summary>The campaign's own record of an item; crafted weapons are kept by the smithy.</summary>
+        public OwnedItemInfo ItemInfo(string id) => string.IsNullOrEmpty(id) ? null : State.OwnedItems.FirstOrDefault(i => i.Id == id);
+        /// <summary>Archetypes of one slot that walk on foot can wear clothing.</summary>
+        public static bool SupportsWardrobe(UnitDef unit) => unit != null && !unit.Mounted && unit.Slots == 1 && !string.IsNullOrEmpty(unit.TabsUnitId)
+            && (unit.Role == TroopRole.Warrior || unit.Role == TroopRole.Ranged || unit.Role == TroopRole.Support);
+    }
+}

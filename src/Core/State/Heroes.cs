@@ -1,0 +1,95 @@
+/*
+ * Saved state of heroes and families: experience and role training, kin and marriage, births and
+ * deaths, companions' terms, party roles, courtships, the clan succession flags and the local
+ * notables of settlements.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace TabsBannerlord.Core.State
+{
+    /// <summary>The posts a companion can hold in a party.</summary>
+    public enum PartyRole { Scout, Surgeon, Quartermaster, Engineer }
+
+    public sealed partial class Hero
+    {
+        public long Xp;
+        public long RoleTrainingDay = -1;
+        public SortedDictionary<string, double> RoleTrainingEarned = new SortedDictionary<string, double>(StringComparer.Ordinal);
+        public string FatherId = "", MotherId = "", SpouseId = "", BirthClanId = "", DeathCause = "";
+        public List<string> FormerSpouseIds = new List<string>();
+        public List<string> DivorcedIds = new List<string>();
+        public long DeathDay = -1;
+        /// <summary>The day a child is due; -1 when none is expected.</summary>
+        public long ChildDueDay = -1;
+        /// <summary>A companion's terms: what hiring costs and what they draw each day in your party.</summary>
+        public long HireCost;
+        public int DailyWage;
+        /// <summary>A companion waiting for you in this settlement's tavern after being separated or dismissed.</summary>
+        public string ShelterSettlementId = "";
+    }
+
+    public sealed partial class Party
+    {
+        /// <summary>Who holds each party role, by hero id.</summary>
+        public SortedDictionary<PartyRole, string> RoleAssignments = new SortedDictionary<PartyRole, string>();
+    }
+
+    public sealed class CourtshipState
+    {
+        public string HeroId = "", SuitorId = "";
+        public long StartedDay, LastTalkDay = -1, RefusedUntilDay;
+        public int Progress, Failures;
+        /// <summary>Three good conversations win the courted hero's favour.</summary>
+        public bool Won { get { return Progress >= 3; } }
+        /// <summary>Set once they lost interest; RefusedUntilDay says until when.</summary>
+        public bool Refused { get { return RefusedUntilDay > 0; } }
+    }
+
+    public sealed class FamiliesState
+    {
+        public bool Started, PlayerSexChosen, AwaitingHeir, LineEnded;
+        public string DeceasedPlayerId = "";
+        public long LastDay = -1;
+        public List<CourtshipState> Courtships = new List<CourtshipState>();
+        public SortedDictionary<string, string> ClanSurnames = new SortedDictionary<string, string>(StringComparer.Ordinal);
+    }
+
+    /// <summary>A settlement's local notable, who provides its recruits.</summary>
+    public sealed class NotableState
+    {
+        public string Id = "", SettlementId = "", Name = "", Occupation = "", CultureId = "", OwnerClanId = "", PredecessorId = "";
+        public int Generation, PlayerRelation;
+        public long LastRecruitRefillDay;
+        public bool IsAlive = true;
+    }
+
+    public sealed partial class CampaignState
+    {
+        public FamiliesState Families = new FamiliesState();
+        public List<NotableState> Notables = new List<NotableState>();
+    }
+
+    /*
+     * Borrowed: state of other areas this area's files read, in its plainest form, until those
+     * areas land (listed in the area's report for the lead to dedupe).
+     */
+    public enum SiegeStage { Preparing, Assault, Ended }
+    public sealed partial class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
+    public enum ContractStatus { Available, Active, Completed, Failed, Cancelled, Offered = Available }
+    public sealed partial class ContractState { public string Id = "", IssuerNotableId = ""; public ContractStatus Status; }
+    public sealed partial class CaravanState { public string Id = "", PartyId = "", OwnerClanId = "", Status = ""; public bool ClanCaravan; public Dictionary<string, long> CargoCosts = new Dictionary<string, long>(StringComparer.Ordinal); }
+    public sealed partial class MilitaryPartyState { public string Id = "", PartyId = "", LeaderHeroId = "", Status = ""; public bool IsActive { get { return Status != "Disbanded"; } } }
+    public sealed class OwnedItemInfo { public string Id = "", Name = ""; public CraftedWeaponState Crafted; }
+    public sealed partial class Settlement { public string GovernorHeroId = ""; }
+    public sealed partial class CampaignState
+    {
+        public List<SiegeState> Sieges = new List<SiegeState>();
+        public List<ContractState> Contracts = new List<ContractState>();
+        public List<CaravanState> Caravans = new List<CaravanState>();
+        public List<MilitaryPartyState> MilitaryParties = new List<MilitaryPartyState>();
+        public List<OwnedItemInfo> OwnedItems = new List<OwnedItemInfo>();
+        /// <summary>Relations between clans by ordered "a|b" pair, -100..100.</summary>
+        public SortedDictionary<string, int> ClanRelations = new SortedDictionary<string, int>(StringComparer.Ordinal);
+    }
+}
