@@ -275,7 +275,10 @@ namespace TabsBannerlord.Core.Campaign
             ClearHeroRoleAssignments(hero.Id);
             ClearHeroGovernorAssignments(hero.Id);
             var party = State.Parties.Get(hero.PartyId);
-            if (party != null && party.ClanId != to.Id && party.LeaderHeroId != hero.Id)
+            // A party the hero led for the old clan breaks up; the hero stays where it was.
+            if (party != null && party.IsAlive && party.LeaderHeroId == hero.Id && party.ClanId != to.Id && party.Id != State.PlayerPartyId)
+                DisbandLordParty(party, hero.Name + " left " + (oldClan?.Name ?? "their clan"));
+            if (party != null && party.ClanId != to.Id && hero.PartyId == party.Id)
             {
                 party.Troops.Heroes.Remove(hero.Id);
                 hero.PartyId = "";
@@ -321,7 +324,7 @@ namespace TabsBannerlord.Core.Campaign
             var moving = ofWhichFamily ?? b;
             var staying = moving == a ? b : a;
             a.SpouseId = b.Id; b.SpouseId = a.Id;
-            State.Families.Courtships.RemoveAll(c => c.HeroId == a.Id || c.HeroId == b.Id || (c.SuitorId == a.Id || c.SuitorId == b.Id) && c.HeroId != a.Id && c.HeroId != b.Id);
+            State.Families.Courtships.RemoveAll(c => c.HeroId == a.Id || c.HeroId == b.Id || c.SuitorId == a.Id || c.SuitorId == b.Id);
             var clan = State.Clans.Get(staying.ClanId);
             if (clan != null) MoveHeroToClan(moving, clan);
             moving.IsFamily = true;
@@ -433,8 +436,10 @@ namespace TabsBannerlord.Core.Campaign
             hero.DeathCause = cause ?? "";
             hero.DeathDay = State.Clock.Day;
             var party = State.Parties.Get(hero.PartyId);
-            if (party != null && !hero.IsPlayer) party.Troops.Heroes.Remove(hero.Id);
-            if (!hero.IsPlayer) { hero.PartyId = ""; hero.SettlementId = ""; }
+            // A lord's party breaks up without its leader; the player's waits for the heir.
+            if (party != null && party.LeaderHeroId == hero.Id && party.Id != State.PlayerPartyId) DisbandLordParty(party, hero.Name + " died");
+            party?.Troops.Heroes.Remove(hero.Id);
+            hero.PartyId = ""; hero.SettlementId = "";
             State.AddLog(LogCategory.Family, hero.Name + " has died" + (string.IsNullOrEmpty(cause) || cause == "old age" ? " of old age" : " " + cause) + " at " + HeroYears(hero) + ".", hero.Id);
             OnHeroDied(hero);
         }
@@ -896,8 +901,9 @@ namespace TabsBannerlord.Core.Campaign
                 case Topics.Propose: result = Propose(hero.Id); talk.Lines.Add(result.Ok ? "Yes. With all my heart." : "Not yet."); break;
                 case Topics.AboutYou:
                     var clan = State.Clans.Get(hero.ClanId);
-                    talk.Lines.Add("I am " + hero.Name + (clan != null ? ", of " + clan.Name : "") + ". I have seen " + HeroYears(hero) + " years, and I am best at "
-                        + Skills.Name(hero.Skills.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key).FirstOrDefault() ?? "") .ToLowerInvariant() + ".");
+                    string best = hero.Skills.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key).FirstOrDefault();
+                    talk.Lines.Add("I am " + hero.Name + (clan != null ? ", of " + clan.Name : "") + ". I have seen " + HeroYears(hero) + " years"
+                        + (best != null ? ", and I am best at " + Skills.Name(best).ToLowerInvariant() : "") + ".");
                     break;
             }
             talk.Topic = optionId;

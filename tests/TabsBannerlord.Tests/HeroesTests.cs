@@ -1,0 +1,272 @@
+using System.Linq;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.State;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    public class HeroesTests
+    {
+        const string Me = "hero.player";
+
+        static void Days(Campaign c, int n) { long end = c.State.Clock.Day + n; while (c.State.Clock.Day < end) c.Step(); }
+
+        static Hero Noble(Campaign c, string name) => c.State.Heroes.First(h => h.Name == name);
+
+        // The first day brings a wanderer to Harrowgate's tavern, where the player is.
+        static Hero HireCompanion(Campaign c)
+        {
+            Days(c, 1);
+            var wanderer = c.AvailableCompanions().Single();
+            Assert.True(c.RecruitCompanion(wanderer.Id).Ok);
+            return wanderer;
+        }
+
+        // Wins Rowena Harrow's favour: relations at their best, the keep's guards paid, talks repeated past the cooldown.
+        static Hero WinRowena(Campaign c)
+        {
+            c.State.PlayerClan.Gold = 20000;
+            var rowena = Noble(c, "Rowena Harrow");
+            Assert.Equal("You need to get into the keep to meet Rowena Harrow: bribe the guards, or come as a member of the realm.", c.CourtReason(rowena.Id));
+            Assert.True(c.BribeKeepGuards().Ok);
+            c.AdjustClanRelation("clan.player", rowena.ClanId, 100);
+            for (int i = 0; i < 8 && c.CourtshipOf(rowena.Id)?.Won != true; i++)
+            {
+                Assert.Equal("", c.CourtReason(rowena.Id));
+                Assert.True(c.Court(rowena.Id).Ok);
+                c.CourtshipOf(rowena.Id).LastTalkDay -= 2;
+            }
+            Assert.True(c.CourtshipOf(rowena.Id).Won);
+            return rowena;
+        }
+
+        [Fact]
+        public void InvestAttributeAndFocusThenRetrain()
+        {
+            var c = Fixture.Campaign();
+            var me = c.State.PlayerHero;
+            me.Level = 4;
+            Assert.True(c.InvestHeroAttribute(Me, "strength").Ok);
+            Assert.Equal(3, c.HeroAttribute(me, "strength"));
+            Assert.Equal("An attribute point comes every 4 levels.", c.HeroAttributeChoiceReason(Me, "agility"));
+            Assert.True(c.InvestHeroFocus(Me, "one_handed").Ok);
+            // Focus and attribute both widen the learning limit: 40 + 20 + 30.
+            Assert.Equal(90, c.HeroLearningLimit(me, "one_handed"));
+            var quote = c.QuoteHeroRetraining(Me);
+            Assert.True(quote.Allowed, quote.Reason);
+            long gold = c.State.PlayerClan.Gold;
+            Assert.True(c.RetrainHero(Me, quote.ExpectedRevision).Ok);
+            Assert.Empty(me.SkillFocus);
+            Assert.Equal(3, c.HeroAttribute(me, "strength"));
+            Assert.Equal(gold - 500, c.State.PlayerClan.Gold);
+        }
+
+        [Fact]
+        public void FocusLimitsAndStaleRetraining()
+        {
+            var c = Fixture.Campaign();
+            var me = c.State.PlayerHero;
+            me.Level = 20;
+            for (int i = 0; i < 5; i++) Assert.True(c.InvestHeroFocus(Me, "bow").Ok);
+            Assert.Equal("Five focus points is the most.", c.HeroFocusChoiceReason(Me, "bow"));
+            var mate = HireCompanion(c);
+            Assert.StartsWith("Only you learn Diplomacy", c.HeroFocusChoiceReason(mate.Id, "diplomacy"));
+            // Level 1 gives two focus points; corrupt records block all spending.
+            mate.Level = 1; mate.Xp = 0;
+            Assert.True(c.InvestHeroFocus(mate.Id, "scouting").Ok);
+            Assert.True(c.InvestHeroFocus(mate.Id, "scouting").Ok);
+            Assert.Equal("Level up to earn another focus point.", c.HeroFocusChoiceReason(mate.Id, "medicine"));
+            mate.SkillFocus["scouting"] = 9;
+            Assert.Equal("This hero's focus records are invalid.", c.HeroFocusChoiceReason(mate.Id, "medicine"));
+            var quote = c.QuoteHeroRetraining(Me);
+            c.State.Touch();
+            Assert.False(c.RetrainHero(Me, quote.ExpectedRevision).Ok);
+            Assert.Equal(5, me.SkillFocus["bow"]);
+        }
+
+        [Fact]
+        public void ChooseAPerkAndItsPairIsClosed()
+        {
+            var c = Fixture.Campaign();
+            var me = c.State.PlayerHero;
+            Assert.Equal("Requires 25 Scouting.", c.HeroPerkChoiceReason(Me, "perk.scout.pathfinder"));
+            me.Skills["scouting"] = 30;
+            Assert.True(c.ChooseHeroPerk(Me, "perk.scout.pathfinder").Ok);
+            Assert.Equal("The other perk of this pair is already chosen.", c.HeroPerkChoiceReason(Me, "perk.scout.keen_eye"));
+            // The leader covers the unfilled scout role, so the perk counts for the party while the skill holds.
+            Assert.True(c.HasRolePerk(c.State.PlayerParty, PartyRole.Scout, "perk.scout.pathfinder"));
+            me.Skills["scouting"] = 10;
+            Assert.False(c.HasRolePerk(c.State.PlayerParty, PartyRole.Scout, "perk.scout.pathfinder"));
+        }
+
+        [Fact]
+        public void HireACompanionAndGiveThemARole()
+        {
+            var c = Fixture.Campaign();
+            var party = c.State.PlayerParty;
+            long gold = c.State.PlayerClan.Gold;
+            var mate = HireCompanion(c);
+            Assert.Equal(gold - mate.HireCost, c.State.PlayerClan.Gold);
+            Assert.True(Campaign.IsPresentPartyHero(party, mate));
+            mate.Skills["medicine"] = 80;
+            Assert.True(c.AssignPartyRole(PartyRole.Surgeon, mate.Id).Ok);
+            Assert.Same(mate, c.RoleHolder(party, PartyRole.Surgeon));
+            Assert.Equal(80, c.RoleSkill(party, PartyRole.Surgeon));
+        }
+
+        [Fact]
+        public void RolesFallBackAndCompanionsComeAndGo()
+        {
+            var c = Fixture.Campaign();
+            var party = c.State.PlayerParty;
+            c.State.PlayerClan.Gold = 5000;
+            var mate = HireCompanion(c);
+            c.AssignPartyRole(PartyRole.Scout, mate.Id);
+            Assert.True(c.AssignPartyRole(PartyRole.Surgeon, mate.Id).Ok);
+            // One role at a time: the scout post went back to the leader.
+            Assert.Same(c.State.PlayerHero, c.RoleHolder(party, PartyRole.Scout));
+            mate.Health = 0.1;
+            Assert.Same(c.State.PlayerHero, c.RoleHolder(party, PartyRole.Surgeon));
+            Assert.True(c.DismissCompanion(mate.Id).Ok);
+            Assert.Equal("", mate.ClanId);
+            Assert.Empty(party.RoleAssignments);
+            Assert.Contains(mate, c.AvailableCompanions());
+            Assert.Equal("Pick yourself or a companion.", c.PartyRoleAssignmentReason(PartyRole.Scout, mate.Id));
+            // Rehired, then separated and found again in this town.
+            Assert.True(c.RecruitCompanion(mate.Id).Ok);
+            c.ShelterCompanion(mate, party.Position, "lost in the crowd");
+            Assert.False(Campaign.IsPresentPartyHero(party, mate));
+            Assert.True(c.RejoinCompanion(mate.Id).Ok);
+            Assert.True(Campaign.IsPresentPartyHero(party, mate));
+            c.State.PlayerClan.Renown = 0;
+            while (c.CompanionCount() < c.CompanionLimit()) c.State.Heroes.Add(new Hero { Id = c.State.Ids.Allocate("hero"), Name = "Extra", Occupation = HeroOccupation.Companion, ClanId = "clan.player" });
+            Days(c, 1);
+            Assert.StartsWith("Your clan has room for 3 companions", c.CompanionRecruitmentReason(c.AvailableCompanions().Single().Id));
+        }
+
+        [Fact]
+        public void CourtANobleAndMarry()
+        {
+            var c = Fixture.Campaign();
+            var rowena = WinRowena(c);
+            long gold = c.State.PlayerClan.Gold;
+            long gift = c.MarriageGiftFor(rowena);
+            var herClan = c.State.Clans.Get(rowena.ClanId);
+            var oldParty = c.State.Parties.Get(rowena.PartyId);
+            Assert.True(c.Propose(rowena.Id).Ok);
+            Assert.Same(rowena, c.SpouseOf(c.State.PlayerHero));
+            Assert.Equal("clan.player", rowena.ClanId);
+            Assert.True(Campaign.IsPresentPartyHero(c.State.PlayerParty, rowena));
+            Assert.Equal(gold - gift, c.State.PlayerClan.Gold);
+            Assert.Equal(PartyState.Disbanded, oldParty.State);
+            Assert.Equal(gift, herClan.Gold - c.Content.Scenarios.Get("scenario.vale").Clans.First(x => x.Id == herClan.Id).Gold);
+        }
+
+        [Fact]
+        public void MarriageRulesHoldAndChildrenAreBorn()
+        {
+            var c = Fixture.Campaign();
+            var me = c.State.PlayerHero;
+            var aldric = Noble(c, "Aldric Harrow");
+            Assert.Contains("can't marry", c.MarriageReason(me, aldric));
+            var rowena = WinRowena(c);
+            // A proposal still needs relations of at least 0 with her clan.
+            c.AdjustClanRelation("clan.player", rowena.ClanId, -150);
+            Assert.StartsWith("Aldric Harrow won't agree", c.ProposeReason(rowena.Id));
+            c.AdjustClanRelation("clan.player", rowena.ClanId, 100);
+            Assert.True(c.Propose(rowena.Id).Ok);
+            Assert.Equal(me.Name + " is already married.", c.MarriageReason(me, Noble(c, "Livia Solari")));
+            rowena.ChildDueDay = c.State.Clock.Day;
+            Days(c, 1);
+            var child = c.ChildrenOf(me).Single();
+            Assert.Equal("clan.player", child.ClanId);
+            Assert.Equal(new[] { me, rowena }.OrderBy(h => h.Id), c.ParentsOf(child).OrderBy(h => h.Id));
+            Assert.Equal(-1, rowena.ChildDueDay);
+            Assert.Equal(child.Name + " is not of age.", c.MarriageReason(child, aldric));
+        }
+
+        [Fact]
+        public void ADeadRulersHeirIsChosen()
+        {
+            var c = Fixture.Campaign();
+            var rowena = WinRowena(c);
+            c.Propose(rowena.Id);
+            c.KillHeroOutsideBattle(c.State.PlayerHero, "of a fever");
+            Assert.True(c.AwaitingHeir);
+            Assert.Equal("Choose your heir", c.State.Clock.PauseReason);
+            Assert.Equal("Choose your heir first.", c.CompanionCommandReason());
+            Assert.Equal(new[] { rowena }, c.HeirCandidates());
+            Assert.True(c.ChooseHeir(rowena.Id).Ok);
+            Assert.False(c.AwaitingHeir);
+            Assert.Same(rowena, c.State.PlayerHero);
+            Assert.Equal(rowena.Id, c.State.PlayerClan.LeaderHeroId);
+            Assert.Equal(rowena.Id, c.State.PlayerParty.LeaderHeroId);
+            Assert.Equal(rowena.Id, c.State.PlayerParty.Troops.Heroes[0]);
+        }
+
+        [Fact]
+        public void WithoutFamilyTheLineEndsAndAiClansPassOn()
+        {
+            var c = Fixture.Campaign();
+            c.KillHeroOutsideBattle(c.State.PlayerHero, "");
+            Assert.True(c.LineEnded);
+            Assert.Equal("Nobody needs to succeed you.", c.HeirReason("hero.player"));
+            // An AI lord's death passes the clan's lead to the next grown noble.
+            var harrow = c.State.Clans.Get("clan.harrow");
+            c.KillHeroOutsideBattle(c.State.Heroes.Get(harrow.LeaderHeroId), "");
+            Assert.Equal(Noble(c, "Rowena Harrow").Id, harrow.LeaderHeroId);
+        }
+
+        [Fact]
+        public void TalkToAHeroAndTakeAnOption()
+        {
+            var c = Fixture.Campaign();
+            var rowena = Noble(c, "Rowena Harrow");
+            var talk = c.StartConversation(rowena.Id);
+            Assert.Equal("Of " + c.State.Clans.Get(rowena.ClanId).Name, talk.Title);
+            var court = talk.Options.Single(o => o.Id == "court");
+            Assert.False(court.Enabled);
+            Assert.False(c.ChooseConversationOption(talk, "court").Ok);
+            Assert.True(c.ChooseConversationOption(talk, "about").Ok);
+            Assert.StartsWith("I am Rowena Harrow", talk.Lines.Single());
+            Assert.Equal("Tell me about yourself.", talk.PlayerLine);
+            c.ChooseConversationOption(talk, "bye");
+            Assert.True(talk.Ended);
+            Assert.Empty(talk.Options);
+            Assert.Equal("Osric Grey is not here.", c.TalkReason(Noble(c, "Osric Grey").Id));
+            Assert.Null(c.StartConversation(Noble(c, "Osric Grey").Id));
+        }
+
+        [Fact]
+        public void HireThroughTalkAndAgesStillWhenAgeingIsOff()
+        {
+            var c = Fixture.Campaign();
+            Days(c, 1);
+            var wanderer = c.AvailableCompanions().Single();
+            var talk = c.StartConversation(wanderer.Id);
+            Assert.True(c.ChooseConversationOption(talk, "hire").Ok);
+            Assert.True(c.IsOwnedCompanion(wanderer));
+            Assert.DoesNotContain(talk.Options, o => o.Id == "hire");
+            c.SetFamilyRule("aging", false);
+            double age = c.HeroAge(wanderer);
+            Days(c, 3);
+            Assert.Equal(age, c.HeroAge(wanderer), 6);
+        }
+
+        [Fact]
+        public void EverySettlementHasANotableWhoProvidesItsRecruits()
+        {
+            var c = Fixture.Campaign();
+            var town = c.State.Settlements.Get("town.harrowgate");
+            var notable = c.SettlementNotable(town.Id);
+            Assert.Equal(c.State.Settlements.Count(s => s.Type != Core.Content.SettlementType.Hideout), c.State.Notables.Count);
+            notable.IsAlive = false;
+            Days(c, 1);
+            var next = c.SettlementNotable(town.Id);
+            Assert.Equal(1, next.Generation);
+            Assert.DoesNotContain(notable, c.State.Notables);
+            c.AdjustNotableRelation(next.Id, 150, "test");
+            Assert.Equal(100, next.PlayerRelation);
+        }
+    }
+}
