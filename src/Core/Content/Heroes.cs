@@ -227,6 +227,12 @@ namespace TabsBannerlord.Core.Content
             return Full(from[rng.Range(0, from.Count)]);
         }
 
+        /// <summary>A child's upbringing follows the life stages of character creation, each due at an age.</summary>
+        public static readonly IReadOnlyList<(string StageId, int Age)> EducationAges = new[] { ("family", 2), ("childhood", 6), ("adolescence", 12), ("adulthood", 16) };
+
+        /// <summary>The life stage a child is raised through; null when unknown.</summary>
+        public static LifeStageDef EducationStage(string stageId) => CharacterCreation.LifeStages.FirstOrDefault(s => s.Id == stageId);
+
         /// <summary>True for a woman's name of the culture's list (or the common list for other cultures).</summary>
         public static bool IsFemaleName(string cultureId, string first)
         {

@@ -27,6 +27,8 @@ namespace TabsBannerlord.Core.State
         public int DailyWage;
         /// <summary>A companion waiting for you in this settlement's tavern after being separated or dismissed.</summary>
         public string ShelterSettlementId = "";
+        /// <summary>Upbringing: life stage id to the choice made for it.</summary>
+        public SortedDictionary<string, string> Education = new SortedDictionary<string, string>(StringComparer.Ordinal);
     }
 
     public sealed partial class Party

@@ -39,6 +39,9 @@ namespace TabsBannerlord.Core.Campaign
         public bool Enabled = true;
     }
 
+    /// <summary>A child's upbringing stage waiting on a choice, and the age it falls at.</summary>
+    public sealed class EducationStep { public string StageId = ""; public int Age; }
+
     public sealed class HeroRetrainingQuote
     {
         public string HeroId = "", Reason = "";
@@ -81,9 +84,11 @@ namespace TabsBannerlord.Core.Campaign
             if (Settings.OldAgeDeaths) OldAgeDeaths();
             if (Settings.Births) Births();
             if (Settings.LordsMarry) LordsMarry();
+            EducationDaily();
             FamilyLawSystem.InheritExtinctClans();
             NotablesSystem.ReplaceUnavailableNotables();
             CompanionsDaily();
+            RoleTrainingDaily();
         }
 
         // ---------------- development and progression ----------------
@@ -532,6 +537,104 @@ namespace TabsBannerlord.Core.Campaign
             }
         }
 
+        // ---------------- personality ----------------
+
+        /// <summary>A hero's nature, each trait -2..2: negative is the trait's opposite.</summary>
+        public sealed class Personality { public int Valor, Honor, Mercy, Generosity, Calculating; }
+
+        /// <summary>
+        /// Fixed by the hero's id, so it needs no saved traits and works for any hero: each trait
+        /// is 0 three times in five, each of ±1 three times in twenty and each of ±2 once in twenty.
+        /// </summary>
+        public static Personality PersonalityOf(Hero hero)
+        {
+            int T(string trait)
+            {
+                int r = (int)(StableHash.Fnv1a64((hero?.Id ?? "") + "|" + trait) % 20);
+                return r < 1 ? -2 : r < 4 ? -1 : r < 16 ? 0 : r < 19 ? 1 : 2;
+            }
+            return new Personality { Valor = T("valor"), Honor = T("honor"), Mercy = T("mercy"), Generosity = T("generosity"), Calculating = T("calculating") };
+        }
+
+        /// <summary>"daring and honest", strongest traits first; "" for a hero of no marked nature.</summary>
+        public static string DescribePersonality(Hero hero)
+        {
+            var p = PersonalityOf(hero);
+            var words = new[] { (p.Valor, "daring", "cautious"), (p.Honor, "honest", "devious"), (p.Mercy, "merciful", "cruel"), (p.Generosity, "generous", "closefisted"), (p.Calculating, "calculating", "impulsive") }
+                .Where(t => t.Item1 != 0).OrderByDescending(t => Math.Abs(t.Item1)).Select(t => (Math.Abs(t.Item1) == 2 ? "very " : "") + (t.Item1 > 0 ? t.Item2 : t.Item3)).ToList();
+            return words.Count == 0 ? "" : words.Count == 1 ? words[0] : string.Join(", ", words.Take(words.Count - 1)) + " and " + words.Last();
+        }
+
+        // ---------------- upbringing ----------------
+
+        /// <summary>A child's first life stage now due and not yet chosen, with the age it falls at; null when none.</summary>
+        public EducationStep NextEducation(Hero child)
+        {
+            if (child == null || child.State == HeroState.Dead || IsGrown(child)) return null;
+            foreach (var (stage, age) in Families.EducationAges)
+                if (child.Education == null || !child.Education.ContainsKey(stage))
+                    return HeroAge(child) >= age ? new EducationStep { StageId = stage, Age = age } : null;
+            return null;
+        }
+
+        /// <summary>The children of your clan whose upbringing waits on a choice.</summary>
+        public List<(Hero, EducationStep)> EducationDue() =>
+            State.Heroes.Where(h => h.ClanId == State.PlayerClanId && !h.IsPlayer).Select(h => (h, NextEducation(h))).Where(x => x.Item2 != null).OrderBy(x => x.h.BornDay).ToList();
+
+        public string EducationReason(string childId, string stageId, string choiceId)
+        {
+            if (AwaitingHeir) return "Choose your heir first.";
+            var child = State.Heroes.Get(childId);
+            if (child == null || child.ClanId != State.PlayerClanId) return "Pick a child of your clan.";
+            var next = NextEducation(child);
+            if (next == null || next.StageId != stageId) return child.Name + " is not ready for that.";
+            if (CharacterCreation.LifeStageChoice(stageId, choiceId) == null) return "Unknown choice.";
+            return "";
+        }
+
+        /// <summary>Raises a child through a stage: its skill bonuses, an attribute point and a focus point in its primary skill.</summary>
+        public CommandResult ChooseEducation(string childId, string stageId, string choiceId)
+        {
+            string why = EducationReason(childId, stageId, choiceId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var child = State.Heroes.Require(childId);
+            var choice = Educate(child, stageId, choiceId);
+            string text = child.Name + "'s " + Families.EducationStage(stageId).Name.ToLowerInvariant() + ": " + choice.Name + ".";
+            State.AddLog(LogCategory.Family, text, child.Id);
+            return CommandResult.Success(text);
+        }
+
+        CharacterChoiceDef Educate(Hero child, string stageId, string choiceId)
+        {
+            var choice = CharacterCreation.LifeStageChoice(stageId, choiceId);
+            child.Education ??= new SortedDictionary<string, string>(StringComparer.Ordinal);
+            child.Education[stageId] = choiceId;
+            foreach (var bonus in choice.SkillBonuses) child.Skills[bonus.Key] = child.Skill(bonus.Key) + bonus.Value;
+            child.Attributes[choice.Attribute] = HeroDevelopmentSystem.HeroAttribute(child, choice.Attribute) + 1;
+            child.OriginAttributes++;
+            string primary = CharacterCreation.PrimarySkill(choice);
+            child.SkillFocus ??= new SortedDictionary<string, int>(StringComparer.Ordinal);
+            if (child.SkillFocus.GetValueOrDefault(primary) < 5) { child.SkillFocus[primary] = child.SkillFocus.GetValueOrDefault(primary) + 1; child.OriginFocus++; }
+            State.Touch();
+            return choice;
+        }
+
+        // A stage left open is decided when the next falls due (or at once for other clans' children).
+        void EducationDaily()
+        {
+            var rng = State.Random.Get("families.education");
+            foreach (var child in State.Heroes.Where(h => h.State != HeroState.Dead && !h.IsPlayer && !IsGrown(h)).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
+            {
+                var next = NextEducation(child);
+                if (next == null) continue;
+                int i = Families.EducationAges.ToList().FindIndex(x => x.StageId == next.StageId);
+                bool overdue = child.ClanId != State.PlayerClanId || i + 1 < Families.EducationAges.Count && HeroAge(child) >= Families.EducationAges[i + 1].Age;
+                if (!overdue) continue;
+                var stage = Families.EducationStage(next.StageId);
+                Educate(child, stage.Id, stage.Choices[rng.Range(0, stage.Choices.Count)].Id);
+            }
+        }
+
         // ---------------- companions ----------------
 
         internal static readonly PartyRole[] RolesInOrder = { PartyRole.Scout, PartyRole.Surgeon, PartyRole.Quartermaster, PartyRole.Engineer };
@@ -773,6 +876,17 @@ namespace TabsBannerlord.Core.Campaign
             if (GovernorAssignedSettlement(hero.Id) != null) return true;
             var party = State.Parties.Get(hero.PartyId);
             return party != null && party.IsAlive && (!string.IsNullOrEmpty(party.EncounterId) || party.State == PartyState.Engaged);
+        }
+
+        // Role holders of your party practise daily: a scout 8 units of work on the map, a surgeon
+        // one per wounded troop, a quartermaster one per five troops.
+        void RoleTrainingDaily()
+        {
+            var party = State.PlayerParty;
+            if (party == null || !party.IsAlive) return;
+            ApplyRoleTraining(party, PartyRole.Scout, RoleHolder(party, PartyRole.Scout), party.State == PartyState.InSettlement ? 0 : 8);
+            ApplyRoleTraining(party, PartyRole.Surgeon, RoleHolder(party, PartyRole.Surgeon), party.Troops.Stacks.Sum(st => st.Wounded));
+            ApplyRoleTraining(party, PartyRole.Quartermaster, RoleHolder(party, PartyRole.Quartermaster), party.Troops.TotalTroops / 5.0);
         }
 
         // Each town keeps one companion for hire; a town without one gets a new one, at most one a day.
