@@ -268,5 +268,54 @@ namespace TabsBannerlord.Tests
             c.AdjustNotableRelation(next.Id, 150, "test");
             Assert.Equal(100, next.PlayerRelation);
         }
+    
+        [Fact]
+        public void ChildrenAreRaisedStageByStage()
+        {
+            var c = Fixture.Campaign();
+            var rowena = WinRowena(c);
+            c.Propose(rowena.Id);
+            rowena.ChildDueDay = c.State.Clock.Day;
+            Days(c, 1);
+            var child = c.ChildrenOf(c.State.PlayerHero).Single();
+            Assert.Empty(c.EducationDue());
+            child.BornDay -= 2 * 84;
+            var (due, step) = c.EducationDue().Single();
+            Assert.Same(child, due);
+            Assert.Equal("family", step.StageId);
+            Assert.Equal(child.Name + " is not ready for that.", c.EducationReason(child.Id, "childhood", "books"));
+            Assert.True(c.ChooseEducation(child.Id, "family", "smiths").Ok);
+            Assert.Equal(10, child.Skill("smithing"));
+            Assert.Equal(1, child.SkillFocus["smithing"]);
+            Assert.Equal(3, c.HeroAttribute(child, "endurance"));
+            Assert.Equal(0, c.HeroAttributePointsAvailable(child));
+            // A stage left open is decided once the next falls due.
+            child.BornDay -= 10 * 84;
+            Days(c, 1);
+            Assert.Equal("adolescence", c.EducationDue().Single().Item2.StageId);
+            Assert.True(child.Education.ContainsKey("childhood"));
+        }
+
+        [Fact]
+        public void EncyclopediaListsFiltersAndPages()
+        {
+            var c = Fixture.Campaign();
+            var clans = c.EncyclopediaEntries(EncyclopediaCategory.Clans);
+            var query = new EncyclopediaQuery { Sort = "Renown", Descending = true };
+            query.Toggle("Realm", c.State.Kingdoms.Get("kingdom.north").Name);
+            Assert.Equal(new[] { "clan.harrow", "clan.grey" }, Campaign.EncyclopediaFilter(clans, query).Select(e => e.Link.Substring("Clans:".Length)));
+            Assert.Contains("Independent", Campaign.EncyclopediaFacets(clans)["Realm"]);
+            var rowena = Noble(c, "Rowena Harrow");
+            var page = c.EncyclopediaPage(EncyclopediaLinks.For(EncyclopediaCategory.Clans, "clan.harrow"));
+            Assert.Contains(page.Sections.Single(x => x.Title == "Members").Rows, r => r.Link == EncyclopediaLinks.For(EncyclopediaCategory.Heroes, rowena.Id));
+            Assert.Null(c.EncyclopediaPage("list:Clans"));
+            Assert.Null(c.EncyclopediaPage("Heroes:nobody"));
+            Assert.Equal("Rowena Harrow", c.EncyclopediaSearch("rowena", 60).Single().Title);
+            Assert.True(c.ToggleEncyclopediaBookmark(page.Link).Ok);
+            Assert.True(c.IsEncyclopediaBookmark(page.Link));
+            Assert.False(c.ToggleEncyclopediaBookmark("Units:unit.none").Ok);
+            c.ToggleEncyclopediaBookmark(page.Link);
+            Assert.Empty(c.EncyclopediaBookmarks);
+        }
     }
 }

@@ -70,6 +70,8 @@ namespace TabsBannerlord.Core.State
     {
         public FamiliesState Families = new FamiliesState();
         public List<NotableState> Notables = new List<NotableState>();
+        /// <summary>Encyclopedia pages the player pinned, by link.</summary>
+        public List<string> EncyclopediaBookmarks = new List<string>();
     }
 
     /*

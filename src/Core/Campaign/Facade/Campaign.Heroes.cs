@@ -42,6 +42,57 @@ namespace TabsBannerlord.Core.Campaign
     /// <summary>A child's upbringing stage waiting on a choice, and the age it falls at.</summary>
     public sealed class EducationStep { public string StageId = ""; public int Age; }
 
+    public enum EncyclopediaCategory { Heroes, Clans, Kingdoms, Settlements, Units, Concepts }
+
+    /// <summary>Page links are "Category:id"; "" is the front page and "list:Category" a list.</summary>
+    public static class EncyclopediaLinks
+    {
+        public static string For(EncyclopediaCategory category, string id) => string.IsNullOrEmpty(id) ? "" : category + ":" + id;
+        public static bool TryParse(string link, out EncyclopediaCategory category, out string id)
+        {
+            category = default; id = "";
+            int at = link?.IndexOf(':') ?? -1;
+            if (at <= 0 || at == link.Length - 1 || !Enum.TryParse(link.Substring(0, at), false, out category) || !Enum.IsDefined(typeof(EncyclopediaCategory), category)) return false;
+            id = link.Substring(at + 1);
+            return true;
+        }
+    }
+
+    /// <summary>One line of a category list: what it shows, its facets to filter by and numbers to sort by.</summary>
+    public sealed class EncyclopediaEntry
+    {
+        public EncyclopediaCategory Category;
+        public string Link = "", Title = "", Subtitle = "", Color = "", Symbol = "", EmblemColor = "";
+        public bool Yours;
+        public Dictionary<string, string> Facets = new Dictionary<string, string>(StringComparer.Ordinal);
+        public Dictionary<string, double> Numbers = new Dictionary<string, double>(StringComparer.Ordinal);
+    }
+
+    public sealed class EncyclopediaRow { public string Label = "", Value = "", Link = "", Tip = ""; public int Indent; }
+    public sealed class EncyclopediaSection { public string Title = "", Text = ""; public List<EncyclopediaRow> Rows = new List<EncyclopediaRow>(); }
+
+    public sealed class EncyclopediaPage
+    {
+        public string Link = "", Title = "", Subtitle = "", Summary = "", Color = "", Symbol = "", EmblemColor = "", MapTarget = "";
+        public EncyclopediaCategory Category;
+        public List<EncyclopediaSection> Sections = new List<EncyclopediaSection>();
+    }
+
+    /// <summary>A list's text search, sort and ticked facet values.</summary>
+    public sealed class EncyclopediaQuery
+    {
+        public string Search = "", Sort = "Name";
+        public bool Descending;
+        public Dictionary<string, List<string>> Filters = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+        public bool IsTicked(string key, string value) => Filters.TryGetValue(key, out var values) && values.Contains(value);
+        public void Toggle(string key, string value)
+        {
+            if (!Filters.TryGetValue(key, out var values)) Filters[key] = values = new List<string>();
+            if (!values.Remove(value)) values.Add(value);
+            if (values.Count == 0) Filters.Remove(key);
+        }
+    }
+
     public sealed class HeroRetrainingQuote
     {
         public string HeroId = "", Reason = "";
@@ -922,6 +973,279 @@ namespace TabsBannerlord.Core.Campaign
             return hero;
         }
 
+        // ---------------- encyclopedia ----------------
+
+        public static readonly IReadOnlyList<EncyclopediaCategory> EncyclopediaCategories = (EncyclopediaCategory[])Enum.GetValues(typeof(EncyclopediaCategory));
+
+        /// <summary>"Name" first, then the numbers the category's entries carry.</summary>
+        public static List<string> EncyclopediaSorts(EncyclopediaCategory category)
+        {
+            switch (category)
+            {
+                case EncyclopediaCategory.Heroes: return new List<string> { "Name", "Age", "Level" };
+                case EncyclopediaCategory.Clans: return new List<string> { "Name", "Renown", "Members", "Fiefs" };
+                case EncyclopediaCategory.Kingdoms: return new List<string> { "Name", "Clans", "Fiefs" };
+                case EncyclopediaCategory.Settlements: return new List<string> { "Name", "Prosperity", "Garrison" };
+                case EncyclopediaCategory.Units: return new List<string> { "Name", "Tier", "Cost", "Wage" };
+                default: return new List<string> { "Name" };
+            }
+        }
+
+        /// <summary>Each facet with its values in order.</summary>
+        public static SortedDictionary<string, List<string>> EncyclopediaFacets(IEnumerable<EncyclopediaEntry> entries)
+        {
+            var facets = new SortedDictionary<string, List<string>>(StringComparer.Ordinal);
+            foreach (var f in (entries ?? Enumerable.Empty<EncyclopediaEntry>()).SelectMany(e => e.Facets).GroupBy(f => f.Key))
+                facets[f.Key] = f.Select(x => x.Value).Distinct().OrderBy(v => v, StringComparer.Ordinal).ToList();
+            return facets;
+        }
+
+        /// <summary>Entries whose title holds the search and whose facets are among the ticked values of each facet, in the query's order.</summary>
+        public static List<EncyclopediaEntry> EncyclopediaFilter(IEnumerable<EncyclopediaEntry> entries, EncyclopediaQuery query)
+        {
+            var list = (entries ?? Enumerable.Empty<EncyclopediaEntry>()).Where(e =>
+                (string.IsNullOrEmpty(query?.Search) || e.Title.IndexOf(query.Search.Trim(), StringComparison.OrdinalIgnoreCase) >= 0)
+                && (query == null || query.Filters.All(f => f.Value.Count == 0 || e.Facets.TryGetValue(f.Key, out var v) && f.Value.Contains(v))));
+            string sort = query?.Sort ?? "Name";
+            var ordered = sort == "Name" ? list.OrderBy(e => e.Title, StringComparer.OrdinalIgnoreCase).ToList()
+                : list.OrderBy(e => e.Numbers.TryGetValue(sort, out var n) ? n : double.MinValue).ThenBy(e => e.Title, StringComparer.OrdinalIgnoreCase).ToList();
+            if (query?.Descending == true) ordered.Reverse();
+            return ordered;
+        }
+
+        public List<EncyclopediaEntry> EncyclopediaEntries(EncyclopediaCategory category)
+        {
+            var list = new List<EncyclopediaEntry>();
+            EncyclopediaEntry E(string id, string title, string subtitle) { var e = new EncyclopediaEntry { Category = category, Link = EncyclopediaLinks.For(category, id), Title = title ?? "", Subtitle = subtitle ?? "" }; list.Add(e); return e; }
+            string ClanName(string id) => State.Clans.Get(id)?.Name ?? "None";
+            string CultureName(string id) => Content.Cultures.Get(id)?.Name ?? "None";
+            switch (category)
+            {
+                case EncyclopediaCategory.Heroes:
+                    foreach (var h in State.Heroes.Where(h => h.Occupation != HeroOccupation.Companion || !string.IsNullOrEmpty(h.ClanId) || h.State == HeroState.Active))
+                    {
+                        var e = E(h.Id, h.Name, (State.Clans.Get(h.ClanId)?.Name ?? "Wanderer") + " · " + (h.State == HeroState.Dead ? "died at " : "") + HeroYears(h));
+                        e.Yours = h.ClanId == State.PlayerClanId;
+                        e.Facets["Occupation"] = h.Occupation == HeroOccupation.Companion && string.IsNullOrEmpty(h.ClanId) ? "Wanderer" : h.Occupation == HeroOccupation.None ? "Family" : h.Occupation.ToString();
+                        e.Facets["Clan"] = ClanName(h.ClanId); e.Facets["Culture"] = CultureName(h.CultureId);
+                        e.Facets["Status"] = h.State == HeroState.Dead ? "Dead" : h.State == HeroState.Captive ? "Prisoner" : "Free";
+                        e.Numbers["Age"] = HeroAge(h); e.Numbers["Level"] = HeroLevel(h);
+                        e.Color = State.Clans.Get(h.ClanId)?.Color ?? "";
+                    }
+                    foreach (var n in State.Notables.Where(n => n.IsAlive))
+                    {
+                        var e = E(n.Id, n.Name, n.Occupation + " · " + (State.Settlements.Get(n.SettlementId)?.Name ?? ""));
+                        e.Facets["Occupation"] = "Notable"; e.Facets["Clan"] = "None"; e.Facets["Culture"] = CultureName(n.CultureId); e.Facets["Status"] = "Free";
+                    }
+                    break;
+                case EncyclopediaCategory.Clans:
+                    foreach (var c in State.Clans)
+                    {
+                        var e = E(c.Id, c.Name, c.IsBandit ? "Outlaws" : "Tier " + ClanTier(c) + " · " + (State.Kingdoms.Get(c.KingdomId)?.Name ?? "Independent"));
+                        e.Color = c.Color ?? ""; e.Symbol = c.Symbol ?? ""; e.EmblemColor = c.EmblemColor ?? ""; e.Yours = c.Id == State.PlayerClanId;
+                        e.Facets["Realm"] = State.Kingdoms.Get(c.KingdomId)?.Name ?? "Independent"; e.Facets["Culture"] = CultureName(c.CultureId);
+                        e.Facets["Kind"] = c.IsBandit ? "Outlaws" : c.IsEliminated ? "Gone" : "Noble";
+                        e.Numbers["Renown"] = c.Renown; e.Numbers["Members"] = LivingClanMembers(c).Count; e.Numbers["Fiefs"] = State.Settlements.Count(s => s.OwnerClanId == c.Id && s.Type != SettlementType.Hideout);
+                    }
+                    break;
+                case EncyclopediaCategory.Kingdoms:
+                    foreach (var k in State.Kingdoms)
+                    {
+                        var clans = State.Clans.Where(c => c.KingdomId == k.Id && !c.IsEliminated).ToList();
+                        var e = E(k.Id, k.Name, "Ruled by " + ClanName(k.RulerClanId));
+                        e.Color = k.Color ?? ""; e.Symbol = k.Symbol ?? ""; e.Yours = State.PlayerClan?.KingdomId == k.Id;
+                        e.Facets["Culture"] = CultureName(k.CultureId); e.Facets["Status"] = k.IsEliminated ? "Fallen" : "Standing";
+                        e.Numbers["Clans"] = clans.Count; e.Numbers["Fiefs"] = State.Settlements.Count(s => clans.Any(c => c.Id == s.OwnerClanId) && s.Type != SettlementType.Hideout);
+                    }
+                    break;
+                case EncyclopediaCategory.Settlements:
+                    foreach (var s in State.Settlements)
+                    {
+                        var e = E(s.Id, s.Name, s.Type + " · " + (s.Type == SettlementType.Hideout ? "outlaws" : ClanName(s.OwnerClanId)));
+                        e.Color = State.Clans.Get(s.OwnerClanId)?.Color ?? ""; e.Yours = s.OwnerClanId == State.PlayerClanId;
+                        e.Facets["Type"] = s.Type.ToString(); e.Facets["Culture"] = CultureName(s.CultureId); e.Facets["Owner"] = s.Type == SettlementType.Hideout ? "Outlaws" : ClanName(s.OwnerClanId);
+                        e.Numbers["Prosperity"] = s.Prosperity; e.Numbers["Garrison"] = s.Garrison.TotalTroops;
+                    }
+                    break;
+                case EncyclopediaCategory.Units:
+                    foreach (var u in Content.Units.Concat(State.CustomContent?.Units ?? new List<UnitDef>()))
+                    {
+                        var e = E(u.Id, u.Name, CultureName(u.Culture) + " · tier " + u.Tier + " " + u.Role.ToString().ToLowerInvariant());
+                        e.Color = Content.Cultures.Get(u.Culture)?.Color ?? "";
+                        e.Facets["Culture"] = CultureName(u.Culture); e.Facets["Role"] = u.Role.ToString(); e.Facets["Tier"] = "Tier " + u.Tier; e.Facets["Mount"] = u.Mounted ? "Mounted" : "On foot";
+                        e.Numbers["Tier"] = u.Tier; e.Numbers["Cost"] = u.RecruitCost; e.Numbers["Wage"] = u.DailyWage;
+                    }
+                    break;
+                case EncyclopediaCategory.Concepts:
+                    foreach (var skill in Skills.All)
+                    {
+                        var e = E(skill.Id, skill.Name, "Skill · " + Skills.Attribute(skill.Attribute)?.Name);
+                        e.Facets["Kind"] = "Skill"; e.Facets["Attribute"] = Skills.Attribute(skill.Attribute)?.Name ?? "";
+                    }
+                    break;
+            }
+            return list;
+        }
+
+        /// <summary>Entries of every category whose title holds the text, those starting with it first; at most max.</summary>
+        public List<EncyclopediaEntry> EncyclopediaSearch(string text, int max)
+        {
+            text = (text ?? "").Trim();
+            if (text.Length == 0) return new List<EncyclopediaEntry>();
+            return EncyclopediaCategories.SelectMany(EncyclopediaEntries).Where(e => e.Title.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                .OrderBy(e => e.Title.StartsWith(text, StringComparison.OrdinalIgnoreCase) ? 0 : 1).ThenBy(e => e.Title, StringComparer.OrdinalIgnoreCase).Take(Math.Max(0, max)).ToList();
+        }
+
+        /// <summary>The page a link names; null when it names nothing.</summary>
+        public EncyclopediaPage EncyclopediaPage(string link)
+        {
+            if (!EncyclopediaLinks.TryParse(link, out var category, out var id)) return null;
+            var page = new EncyclopediaPage { Link = link, Category = category };
+            EncyclopediaSection Section(string title, string text = "") { var x = new EncyclopediaSection { Title = title, Text = text }; page.Sections.Add(x); return x; }
+            void Row(EncyclopediaSection x, string label, string value, string linkTo = "", string tip = "", int indent = 0) => x.Rows.Add(new EncyclopediaRow { Label = label ?? "", Value = value ?? "", Link = linkTo ?? "", Tip = tip ?? "", Indent = indent });
+            string HeroLink(Hero h) => EncyclopediaLinks.For(EncyclopediaCategory.Heroes, h?.Id);
+            string ClanLink(string clanId) => State.Clans.Contains(clanId) ? EncyclopediaLinks.For(EncyclopediaCategory.Clans, clanId) : "";
+            string PlaceLink(string sid) => State.Settlements.Contains(sid) ? EncyclopediaLinks.For(EncyclopediaCategory.Settlements, sid) : "";
+            switch (category)
+            {
+                case EncyclopediaCategory.Heroes:
+                {
+                    var h = State.Heroes.Get(id);
+                    if (h == null)
+                    {
+                        var n = State.Notables.FirstOrDefault(x => x.Id == id);
+                        if (n == null) return null;
+                        page.Title = n.Name; page.Subtitle = n.Occupation; page.MapTarget = n.SettlementId;
+                        page.Summary = n.Name + " is the " + n.Occupation.ToLowerInvariant() + " who finds recruits at " + State.Settlements.Get(n.SettlementId)?.Name + ".";
+                        var about = Section("Notable");
+                        Row(about, "Settlement", State.Settlements.Get(n.SettlementId)?.Name, PlaceLink(n.SettlementId));
+                        Row(about, "Culture", Content.Cultures.Get(n.CultureId)?.Name ?? "");
+                        Row(about, "Relation with you", n.PlayerRelation.ToString());
+                        return page;
+                    }
+                    var clan = State.Clans.Get(h.ClanId);
+                    page.Title = h.Name; page.Color = clan?.Color ?? "";
+                    page.Subtitle = (clan != null ? (clan.LeaderHeroId == h.Id ? "Head of " : "Of ") + clan.Name : "Wanderer") + " · " + (h.State == HeroState.Dead ? "died at " + HeroYears(h) : HeroYears(h) + " years old");
+                    page.Summary = string.IsNullOrEmpty(h.Description) ? h.Name + (DescribePersonality(h) is string nature && nature.Length > 0 ? " is " + nature + "." : ".") : h.Description;
+                    page.MapTarget = h.State == HeroState.Active ? (State.Parties.Get(h.PartyId)?.Id ?? h.SettlementId) : "";
+                    var who = Section("Who");
+                    Row(who, "Clan", clan?.Name ?? "None", ClanLink(h.ClanId));
+                    Row(who, "Culture", Content.Cultures.Get(h.CultureId)?.Name ?? "");
+                    Row(who, "Level", HeroLevel(h).ToString());
+                    Row(who, "Whereabouts", HeroWhereabouts(h, out var place), State.Settlements.Contains(place) ? PlaceLink(place) : "");
+                    if (h.State == HeroState.Dead && h.DeathDay >= 0) Row(who, "Died", "Day " + (h.DeathDay + 1) + (string.IsNullOrEmpty(h.DeathCause) ? "" : ", " + h.DeathCause));
+                    var kin = Section("Family");
+                    foreach (var p in ParentsOf(h)) Row(kin, Families.Noun(p.Sex, "Father", "Mother", "Parent"), p.Name, HeroLink(p));
+                    if (SpouseOf(h) is Hero spouse) Row(kin, Families.Noun(spouse.Sex, "Husband", "Wife", "Spouse"), spouse.Name, HeroLink(spouse));
+                    foreach (var child in ChildrenOf(h)) Row(kin, Families.Noun(child.Sex, "Son", "Daughter", "Child"), child.Name, HeroLink(child));
+                    foreach (var sib in SiblingsOf(h)) Row(kin, Families.Noun(sib.Sex, "Brother", "Sister", "Sibling"), sib.Name, HeroLink(sib));
+                    if (kin.Rows.Count == 0) kin.Text = "No known kin.";
+                    var skills = Section("Skills");
+                    foreach (var kv in h.Skills.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(6))
+                        Row(skills, Skills.Name(kv.Key), kv.Value.ToString(), EncyclopediaLinks.For(EncyclopediaCategory.Concepts, kv.Key));
+                    if (skills.Rows.Count == 0) skills.Text = "Untrained.";
+                    if (h.Perks?.Count > 0) { var perks = Section("Perks"); foreach (var perk in h.Perks.Select(HeroPerks.Get).Where(x => x != null)) Row(perks, perk.Name, Skills.Name(perk.Skill), "", perk.Description); }
+                    return page;
+                }
+                case EncyclopediaCategory.Clans:
+                {
+                    var c = State.Clans.Get(id);
+                    if (c == null) return null;
+                    page.Title = c.Name; page.Color = c.Color ?? ""; page.Symbol = c.Symbol ?? ""; page.EmblemColor = c.EmblemColor ?? "";
+                    page.Subtitle = c.IsBandit ? "Outlaws" : "Tier " + ClanTier(c) + " clan" + (c.IsEliminated ? " · gone" : "");
+                    var leader = State.Heroes.Get(c.LeaderHeroId);
+                    var about = Section("Clan");
+                    Row(about, "Leader", leader?.Name ?? "None", HeroLink(leader));
+                    Row(about, "Realm", State.Kingdoms.Get(c.KingdomId)?.Name ?? "Independent", State.Kingdoms.Contains(c.KingdomId) ? EncyclopediaLinks.For(EncyclopediaCategory.Kingdoms, c.KingdomId) : "");
+                    Row(about, "Culture", Content.Cultures.Get(c.CultureId)?.Name ?? "");
+                    Row(about, "Renown", c.Renown.ToString("0"));
+                    var members = Section("Members");
+                    foreach (var m in LivingClanMembers(c).OrderBy(m => m.Name, StringComparer.Ordinal)) Row(members, m.Occupation == HeroOccupation.Companion ? "Companion" : IsChild(m) ? "Child" : "Noble", m.Name, HeroLink(m));
+                    var fiefs = Section("Fiefs");
+                    foreach (var s in State.Settlements.Where(s => s.OwnerClanId == c.Id && s.Type != SettlementType.Hideout)) Row(fiefs, s.Type.ToString(), s.Name, PlaceLink(s.Id));
+                    if (fiefs.Rows.Count == 0) fiefs.Text = "None.";
+                    return page;
+                }
+                case EncyclopediaCategory.Kingdoms:
+                {
+                    var k = State.Kingdoms.Get(id);
+                    if (k == null) return null;
+                    page.Title = k.Name; page.Color = k.Color ?? ""; page.Symbol = k.Symbol ?? "";
+                    page.Subtitle = (k.IsEliminated ? "Fallen realm" : "Realm") + " · " + (Content.Cultures.Get(k.CultureId)?.Name ?? "");
+                    var clans = Section("Clans");
+                    foreach (var c in State.Clans.Where(c => c.KingdomId == k.Id && !c.IsEliminated)) Row(clans, c.Id == k.RulerClanId ? "Ruling clan" : "Clan", c.Name, ClanLink(c.Id));
+                    var wars = Section("At war with");
+                    foreach (var st in State.Stances.Where(x => x.Stance == Stance.War && (x.A == k.Id || x.B == k.Id)))
+                    {
+                        string other = st.A == k.Id ? st.B : st.A;
+                        Row(wars, "", State.Kingdoms.Get(other)?.Name ?? State.Clans.Get(other)?.Name ?? other,
+                            State.Kingdoms.Contains(other) ? EncyclopediaLinks.For(EncyclopediaCategory.Kingdoms, other) : ClanLink(other));
+                    }
+                    if (wars.Rows.Count == 0) wars.Text = "At peace.";
+                    return page;
+                }
+                case EncyclopediaCategory.Settlements:
+                {
+                    var s = State.Settlements.Get(id);
+                    if (s == null) return null;
+                    page.Title = s.Name; page.MapTarget = s.Id; page.Color = State.Clans.Get(s.OwnerClanId)?.Color ?? "";
+                    page.Subtitle = s.Type + " · " + (Content.Cultures.Get(s.CultureId)?.Name ?? "");
+                    var about = Section("Settlement");
+                    Row(about, "Owner", State.Clans.Get(s.OwnerClanId)?.Name ?? "None", ClanLink(s.OwnerClanId));
+                    if (State.Settlements.Get(s.BoundTo) is Settlement town) Row(about, "Bound to", town.Name, PlaceLink(town.Id));
+                    foreach (var v in State.Settlements.Where(v => v.BoundTo == s.Id)) Row(about, "Village", v.Name, PlaceLink(v.Id));
+                    if (s.Type != SettlementType.Hideout) Row(about, "Prosperity", s.Prosperity.ToString("0"));
+                    if (SettlementNotable(s.Id) is NotableState notable) Row(about, "Notable", notable.Name, EncyclopediaLinks.For(EncyclopediaCategory.Heroes, notable.Id));
+                    var garrison = Section("Garrison");
+                    foreach (var st in s.Garrison.Stacks) Row(garrison, UnitDef(st.UnitId)?.Name ?? st.UnitId, st.Total.ToString(), EncyclopediaLinks.For(EncyclopediaCategory.Units, st.UnitId));
+                    if (garrison.Rows.Count == 0) garrison.Text = "None.";
+                    return page;
+                }
+                case EncyclopediaCategory.Units:
+                {
+                    var u = UnitDef(id);
+                    if (u == null) return null;
+                    page.Title = u.Name; page.Color = Content.Cultures.Get(u.Culture)?.Color ?? "";
+                    page.Subtitle = (Content.Cultures.Get(u.Culture)?.Name ?? "") + " · tier " + u.Tier + " " + u.Role.ToString().ToLowerInvariant();
+                    var about = Section("Troop");
+                    Row(about, "Role", u.Role + (u.Mounted ? ", mounted" : ""));
+                    Row(about, "Recruit cost", u.RecruitCost.ToString());
+                    Row(about, "Daily wage", u.DailyWage.ToString());
+                    var tree = Section("Troop tree");
+                    foreach (var from in Content.Units.Where(x => x.Upgrades.Contains(u.Id))) Row(tree, "Upgraded from", from.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, from.Id));
+                    foreach (var to in u.Upgrades.Select(UnitDef).Where(x => x != null)) Row(tree, "Upgrades to", to.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, to.Id));
+                    if (tree.Rows.Count == 0) tree.Text = "No upgrades.";
+                    return page;
+                }
+                default:
+                {
+                    var skill = Skills.Get(id);
+                    if (skill == null) return null;
+                    page.Title = skill.Name; page.Subtitle = "Skill · grows from " + Skills.Attribute(skill.Attribute)?.Name; page.Summary = skill.Description;
+                    foreach (var tier in HeroPerks.Tiers(skill.Id))
+                    {
+                        var x = Section("Perks at " + tier[0].RequiredSkill);
+                        foreach (var perk in tier) Row(x, perk.Name, perk.Description);
+                    }
+                    return page;
+                }
+            }
+        }
+
+        public IEnumerable<string> EncyclopediaBookmarks => State.EncyclopediaBookmarks;
+        public bool IsEncyclopediaBookmark(string link) => State.EncyclopediaBookmarks.Contains(link);
+        /// <summary>Pins a page, or unpins it; at most 40 pins, of pages that exist.</summary>
+        public CommandResult ToggleEncyclopediaBookmark(string link)
+        {
+            if (State.EncyclopediaBookmarks.Remove(link)) { State.Touch(); return CommandResult.Success("Bookmark removed."); }
+            var page = EncyclopediaPage(link);
+            if (page == null) return CommandResult.Fail("There is no such page.");
+            if (State.EncyclopediaBookmarks.Count >= 40) return CommandResult.Fail("You have 40 bookmarks: remove one first.");
+            State.EncyclopediaBookmarks.Add(link);
+            State.Touch();
+            return CommandResult.Success(page.Title + " bookmarked.");
+        }
+
         // ---------------- conversations ----------------
 
         /// <summary>"" when you can talk with the hero: someone here, in your party, or met in this settlement.</summary>
@@ -1155,6 +1479,11 @@ namespace TabsBannerlord.Core.Campaign
         public Settlement GovernorAssignedSettlement(string heroId) => string.IsNullOrEmpty(heroId) ? null : State.Settlements.FirstOrDefault(s => s.GovernorHeroId == heroId);
         public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
         public void ClearHeroGovernorAssignments(string heroId) { foreach (var s in State.Settlements.Where(s => !string.IsNullOrEmpty(heroId) && s.GovernorHeroId == heroId)) s.GovernorHeroId = ""; }
+
+        /// <summary>Your clan's parties, any with full information, else those in the settlement where you are.</summary>
+        public bool IsKnownToPlayer(Party party) =>
+            party != null && party.IsAlive && (party.ClanId == State.PlayerClanId || Settings.FullInformation
+                || party.State == PartyState.InSettlement && CurrentSettlement()?.Id == party.CurrentSettlementId);
 
         public void EnsureTournaments() { State.Tournaments ??= new TournamentsState(); }
         /// <summary>The campaign's own record of an item; crafted weapons are kept by the smithy.</summary>
