@@ -235,6 +235,10 @@ namespace TabsBannerlord.Tests
             Assert.Empty(talk.Options);
             Assert.Equal("Osric Grey is not here.", c.TalkReason(Noble(c, "Osric Grey").Id));
             Assert.Null(c.StartConversation(Noble(c, "Osric Grey").Id));
+            var guard = c.StartTownConversation("visit.guard", 3);
+            Assert.Equal("Guard", guard.Name);
+            Assert.True(c.ChooseConversationOption(guard, "news").Ok);
+            Assert.False(c.ChooseConversationOption(guard, "news").Ok);
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace TabsBannerlord.Core.Conversation
     /// <summary>Topics a hero talk can turn to; the ids of the options that open them.</summary>
     public static class Topics
     {
+        public const string News = "news";
         public const string Leave = "bye", Court = "court", Propose = "propose", Hire = "hire", Rejoin = "rejoin", AboutYou = "about", Back = "back";
     }
 }
@@ -1276,6 +1277,22 @@ namespace TabsBannerlord.Core.Campaign
             return talk;
         }
 
+        /// <summary>A talk with one of the town's people met on a visit, by their role ("visit.guard") and the visit's number for them.</summary>
+        public Conversation StartTownConversation(string role, int person)
+        {
+            string kind = (role ?? "").StartsWith("visit.", StringComparison.Ordinal) ? role.Substring(6).Split(':')[0] : role ?? "";
+            var here = CurrentSettlement();
+            var rng = new RandomStream(kind + "|" + person, State.Random.Seed);
+            var talk = new Conversation { Role = role ?? "", Topic = "greeting", Title = here?.Name ?? "",
+                Name = kind.Length == 0 ? "Townsperson" : char.ToUpperInvariant(kind[0]) + kind.Substring(1) };
+            talk.Lines.Add(kind == "guard" || kind == "watch" || kind == "keepguard" || kind == "gaolguard" ? "Move along, and keep the peace."
+                : kind == "merchant" ? "Fine wares, fair prices. Well, fair enough." : kind == "child" ? "Are you a knight?"
+                : new[] { "Good day to you.", "Busy times.", "Mind your purse around here." }[rng.Range(0, 3)]);
+            talk.Options.Add(new ConversationOption { Id = Topics.News, Text = "What's the news?" });
+            talk.Options.Add(new ConversationOption { Id = Topics.Leave, Text = "Farewell." });
+            return talk;
+        }
+
         string TalkTitle(Hero hero)
         {
             var clan = State.Clans.Get(hero.ClanId);
@@ -1329,6 +1346,12 @@ namespace TabsBannerlord.Core.Campaign
                     talk.Lines.Add("Farewell.");
                     talk.Ended = true;
                     talk.Options.Clear();
+                    return result;
+                case Topics.News:
+                    var news = State.Log.LastOrDefault(l => l.Category == LogCategory.War || l.Category == LogCategory.Politics || l.Category == LogCategory.Diplomacy || l.Category == LogCategory.Family && l.Links.All(id => !State.Heroes.Get(id)?.IsPlayer ?? true));
+                    talk.Lines.Add(news != null ? "They say " + char.ToLowerInvariant(news.Text[0]) + news.Text.Substring(1) : "Nothing much happens around here.");
+                    option.Enabled = false; option.Reason = "You have heard the news.";
+                    talk.Topic = optionId;
                     return result;
                 case Topics.Hire: result = RecruitCompanion(hero.Id); talk.Lines.Add(result.Ok ? "You won't regret it." : "Come back when you can."); break;
                 case Topics.Rejoin: result = RejoinCompanion(hero.Id); talk.Lines.Add(result.Ok ? "Lead on." : "Not now."); break;
