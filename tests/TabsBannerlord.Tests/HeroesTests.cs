@@ -321,5 +321,22 @@ namespace TabsBannerlord.Tests
             c.ToggleEncyclopediaBookmark(page.Link);
             Assert.Empty(c.EncyclopediaBookmarks);
         }
+    
+        [Fact]
+        public void CompanionApprovalRisesWithCoinAndDefeatsDriveThemAway()
+        {
+            var c = Fixture.Campaign();
+            var mate = HireCompanion(c);
+            var talk = c.StartConversation(mate.Id);
+            long gold = c.State.PlayerClan.Gold;
+            Assert.True(c.ChooseConversationOption(talk, "coin").Ok);
+            Assert.Equal(3, c.Approval(mate));
+            Assert.Equal(gold - 100, c.State.PlayerClan.Gold);
+            Assert.Equal("You gave them coin this week.", talk.Options.Single(o => o.Id == "coin").Reason);
+            while (c.IsOwnedCompanion(mate)) c.CompanionsReactToBattle(false);
+            Assert.Equal("", mate.ClanId);
+            Assert.False(Campaign.IsPresentPartyHero(c.State.PlayerParty, mate));
+            Assert.Equal(2, c.DrainEvents().Count(e => e.Text.Contains(mate.Name)));
+        }
     }
 }

@@ -27,6 +27,11 @@ namespace TabsBannerlord.Core.State
         public int DailyWage;
         /// <summary>A companion waiting for you in this settlement's tavern after being separated or dismissed.</summary>
         public string ShelterSettlementId = "";
+        /// <summary>A companion's approval of you, -100..100, and their standing request.</summary>
+        public int Approval;
+        public bool ApprovalWarned;
+        public long LastHeardDay = -7, LastGiftDay = -7;
+        public CompanionRequestState Request;
         /// <summary>Upbringing: life stage id to the choice made for it.</summary>
         public SortedDictionary<string, string> Education = new SortedDictionary<string, string>(StringComparer.Ordinal);
     }
@@ -36,6 +41,9 @@ namespace TabsBannerlord.Core.State
         /// <summary>Who holds each party role, by hero id.</summary>
         public SortedDictionary<PartyRole, string> RoleAssignments = new SortedDictionary<PartyRole, string>();
     }
+
+    /// <summary>What a companion asked of you: coin ("coin", Amount) or a visit to a town ("visit"), by a day.</summary>
+    public sealed class CompanionRequestState { public string Kind = "", SettlementId = ""; public long Amount, UntilDay; }
 
     public sealed class CourtshipState
     {

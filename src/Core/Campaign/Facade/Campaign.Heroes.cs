@@ -15,7 +15,7 @@ namespace TabsBannerlord.Core.Conversation
     /// <summary>Topics a hero talk can turn to; the ids of the options that open them.</summary>
     public static class Topics
     {
-        public const string News = "news";
+        public const string News = "news", Hear = "hear", Need = "need", Coin = "coin";
         public const string Leave = "bye", Court = "court", Propose = "propose", Hire = "hire", Rejoin = "rejoin", AboutYou = "about", Back = "back";
     }
 }
@@ -141,6 +141,7 @@ namespace TabsBannerlord.Core.Campaign
             NotablesSystem.ReplaceUnavailableNotables();
             CompanionsDaily();
             RoleTrainingDaily();
+            ApprovalDaily();
         }
 
         // ---------------- development and progression ----------------
@@ -941,6 +942,73 @@ namespace TabsBannerlord.Core.Campaign
             ApplyRoleTraining(party, PartyRole.Quartermaster, RoleHolder(party, PartyRole.Quartermaster), party.Troops.TotalTroops / 5.0);
         }
 
+        // ---- approval ----
+
+        public int Approval(Hero hero) => hero == null ? 0 : Math.Max(-100, Math.Min(100, hero.Approval));
+        public CompanionRequestState CompanionRequest(Hero hero) => hero?.Request;
+        public string DescribeRequest(CompanionRequestState request) =>
+            request == null ? "" : (request.Kind == "coin" ? request.Amount.ToString("N0") + " denars of their own" : "a visit to " + (State.Settlements.Get(request.SettlementId)?.Name ?? "a town"))
+                + " by day " + (request.UntilDay + 1) + ".";
+
+        /// <summary>Moves a companion's approval, held to -100..100; at -60 they warn you once, at -80 they leave.</summary>
+        internal void AdjustApproval(Hero hero, int delta, string reason)
+        {
+            if (!IsOwnedCompanion(hero) || hero.IsFamily || delta == 0) return;
+            hero.Approval = Math.Max(-100, Math.Min(100, Approval(hero) + delta));
+            if (hero.Approval > -60) hero.ApprovalWarned = false;
+            else if (hero.Approval > -80 && !hero.ApprovalWarned)
+            {
+                hero.ApprovalWarned = true;
+                Raise(CampaignEventKind.Warning, hero.Name + " is unhappy with you (" + reason + "). Talk to them before they leave.", false, hero.Id);
+            }
+            if (hero.Approval <= -80 && hero.State == HeroState.Active)
+            {
+                var at = State.Parties.Get(hero.PartyId)?.Position ?? State.Settlements.Get(hero.SettlementId)?.Position ?? State.PlayerParty?.Position ?? Vec2.Zero;
+                ShelterCompanion(hero, at, "fed up with you");
+                hero.ClanId = ""; hero.ShelterSettlementId = ""; hero.Approval = 0; hero.Request = null; hero.ApprovalWarned = false;
+                Raise(CampaignEventKind.Warning, hero.Name + " has left your company (" + reason + ").", false, hero.Id);
+            }
+            State.Touch();
+        }
+
+        IEnumerable<Hero> CompanionsWithYou() => State.Heroes.Where(h => IsOwnedCompanion(h) && !h.IsFamily && IsPresentPartyHero(State.PlayerParty, h)).ToList();
+
+        /// <summary>Battles won please everyone, the daring more; lost ones the reverse.</summary>
+        public void CompanionsReactToBattle(bool playerWon)
+        {
+            foreach (var h in CompanionsWithYou()) AdjustApproval(h, (playerWon ? 2 : -2) * (PersonalityOf(h).Valor > 0 ? 2 : 1), playerWon ? "a battle won" : "a battle lost");
+        }
+
+        /// <summary>Setting a captive free pleases the merciful and irks the cruel.</summary>
+        public void CompanionsReactToRelease(Hero released)
+        {
+            foreach (var h in CompanionsWithYou()) { int m = PersonalityOf(h).Mercy; if (m != 0) AdjustApproval(h, 3 * Math.Sign(m), "mercy to " + released?.Name); }
+        }
+
+        // Unpaid wages and empty stores cost approval daily; requests come, are met or lapse.
+        void ApprovalDaily()
+        {
+            var party = State.PlayerParty;
+            var rng = State.Random.Get("companions.approval");
+            foreach (var h in State.Heroes.Where(h => IsOwnedCompanion(h) && !h.IsFamily && h.State == HeroState.Active).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
+            {
+                bool with = IsPresentPartyHero(party, h);
+                if (with && State.PlayerClan.Gold < 0) AdjustApproval(h, -2 - Math.Max(0, -PersonalityOf(h).Generosity), "unpaid");
+                if (with && party.Food <= 0) AdjustApproval(h, -3, "hungry");
+                var r = h.Request;
+                if (r != null && r.Kind == "visit" && with && party.State == PartyState.InSettlement && party.CurrentSettlementId == r.SettlementId)
+                { h.Request = null; AdjustApproval(h, 10, "a visit to " + State.Settlements.Get(r.SettlementId)?.Name); }
+                else if (r != null && State.Clock.Day > r.UntilDay) { h.Request = null; AdjustApproval(h, -10, "a request ignored"); }
+                else if (r == null && with && rng.Chance(1.0 / 28))
+                {
+                    var towns = State.Settlements.Where(s => s.Type == SettlementType.Town && s.Id != party.CurrentSettlementId).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
+                    h.Request = towns.Count > 0 && rng.Chance(0.5)
+                        ? new CompanionRequestState { Kind = "visit", SettlementId = towns[rng.Range(0, towns.Count)].Id, UntilDay = State.Clock.Day + 14 }
+                        : new CompanionRequestState { Kind = "coin", Amount = 50L * (1 + HeroLevel(h)), UntilDay = State.Clock.Day + 14 };
+                }
+            }
+        }
+
         // Each town keeps one companion for hire; a town without one gets a new one, at most one a day.
         void CompanionsDaily()
         {
@@ -1318,6 +1386,14 @@ namespace TabsBannerlord.Core.Campaign
                 Add(Topics.Hire, "Join my company.", CompanionRecruitmentReason(hero.Id));
             else if (IsOwnedCompanion(hero) && !IsPresentPartyHero(State.PlayerParty, hero))
                 Add(Topics.Rejoin, "Come back to the party.", CompanionRejoinReason(hero.Id));
+            if (IsOwnedCompanion(hero) && !hero.IsFamily)
+            {
+                Add(Topics.Hear, "How are you faring?", State.Clock.Day - hero.LastHeardDay < 7 ? "You heard them out this week." : "");
+                Add(Topics.Need, "What do you need?", "");
+                long coin = hero.Request?.Kind == "coin" ? hero.Request.Amount : 100;
+                Add(Topics.Coin, "Here, " + coin + " denars for your trouble.", State.PlayerClan.Gold < coin ? "You don't have " + coin + " denars."
+                    : hero.Request?.Kind != "coin" && State.Clock.Day - hero.LastGiftDay < 7 ? "You gave them coin this week." : "");
+            }
             if (hero.ClanId != State.PlayerClanId && IsNoble(hero) && NoblesHere().Any(h => h.Id == hero.Id))
             {
                 var cs = CourtshipOf(hero.Id);
@@ -1358,6 +1434,23 @@ namespace TabsBannerlord.Core.Campaign
                 case Topics.Court:
                     result = Court(hero.Id);
                     talk.Lines.Add(result.Message.Contains("goes well") || result.Message.Contains("fond of you") ? "I enjoyed our talk." : "I think we have little to say to each other.");
+                    break;
+                case Topics.Hear:
+                    hero.LastHeardDay = State.Clock.Day;
+                    int mood = Approval(hero);
+                    talk.Lines.Add(mood <= -60 ? "Not well. I've had my fill of this company." : mood < 0 ? "I have my doubts about where we're headed." : mood < 40 ? "Well enough." : "Never better, with you leading.");
+                    AdjustApproval(hero, 2, "heard out");
+                    break;
+                case Topics.Need:
+                    talk.Lines.Add(hero.Request == null ? "Nothing, for now." : "I'd ask " + DescribeRequest(hero.Request));
+                    break;
+                case Topics.Coin:
+                    bool asked = hero.Request?.Kind == "coin";
+                    long amount = asked ? hero.Request.Amount : 100;
+                    State.Transact(State.PlayerClan, -amount, LedgerAccount.Wages, "Gift to " + hero.Name);
+                    if (asked) hero.Request = null; else hero.LastGiftDay = State.Clock.Day;
+                    AdjustApproval(hero, asked ? 10 : 3, "a gift of coin");
+                    talk.Lines.Add("That's generous of you.");
                     break;
                 case Topics.Propose: result = Propose(hero.Id); talk.Lines.Add(result.Ok ? "Yes. With all my heart." : "Not yet."); break;
                 case Topics.AboutYou:
