@@ -338,5 +338,27 @@ namespace TabsBannerlord.Tests
             Assert.False(Campaign.IsPresentPartyHero(c.State.PlayerParty, mate));
             Assert.Equal(2, c.DrainEvents().Count(e => e.Text.Contains(mate.Name)));
         }
+    
+        [Fact]
+        public void DivorceSendsTheSpouseHomeAndEndedLinesPassToKin()
+        {
+            var c = Fixture.Campaign();
+            var me = c.State.PlayerHero;
+            var rowena = WinRowena(c);
+            c.Propose(rowena.Id);
+            Assert.Equal("", c.DivorceReason());
+            Assert.True(c.Divorce().Ok);
+            Assert.Null(c.SpouseOf(me));
+            Assert.Equal("clan.harrow", rowena.ClanId);
+            Assert.EndsWith("ended in divorce.", c.MarriageReason(me, rowena));
+            // Osric Grey dies the last of his line; his daughter Rowena's clan inherits.
+            var osric = Noble(c, "Osric Grey");
+            rowena.FatherId = osric.Id;
+            c.KillHeroOutsideBattle(osric, "");
+            Days(c, 1);
+            Assert.True(c.State.Clans.Get("clan.grey").IsEliminated);
+            Assert.Equal("clan.harrow", c.State.Settlements.Get("castle.greyhold").OwnerClanId);
+            Assert.False(c.State.Clans.Get("clan.calder").IsEliminated);
+        }
     }
 }

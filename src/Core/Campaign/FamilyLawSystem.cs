@@ -41,10 +41,9 @@ namespace TabsBannerlord.Core.Campaign
         // noble who is either free or captive.
         internal bool LineEnded(Clan clan)
         {
-            // Only Inactive or Captive count, so a living adult noble in any other state does not
-            // keep the line alive.
+            // Only Active or Captive count, so an inactive adult noble does not keep the line alive.
             return AiClan(clan) && !State.Heroes.Any(h => h.ClanId == clan.Id && h.State != HeroState.Dead
-                && C.IsGrown(h) && C.IsNoble(h) && (h.State == HeroState.Inactive || h.State == HeroState.Captive));
+                && C.IsGrown(h) && C.IsNoble(h) && (h.State == HeroState.Active || h.State == HeroState.Captive));
         }
         internal bool RulesAKingdom(Clan clan)
         {
@@ -261,7 +260,7 @@ namespace TabsBannerlord.Core.Campaign
             var h = State.PlayerHero;
             // The first failing check wins, so the order of these tests sets which message the
             // player sees.
-            if (h == null || h.State != HeroState.Inactive) return "You are not free to do that.";
+            if (h == null || h.State != HeroState.Active) return "You are not free to do that.";
             if (C.AwaitingHeir || C.LineEnded) return "Choose your heir first.";
             var activity = State.Player.Activity;
             if (activity == PlayerActivity.Captive) return "You are a prisoner.";
@@ -269,7 +268,7 @@ namespace TabsBannerlord.Core.Campaign
             var spouse = C.SpouseOf(h);
             if (spouse == null) return "You are not married.";
             if (spouse.ClanId != State.PlayerClanId) return spouse.Name + " is not of your clan.";
-            if (spouse.State != HeroState.Inactive) return spouse.Name + " must be free first.";
+            if (spouse.State != HeroState.Active) return spouse.Name + " must be free first.";
             // A due day of zero or more means a child is expected, for either partner.
             if (h.ChildDueDay >= 0 || spouse.ChildDueDay >= 0) return "Wait until the child is born.";
             if (C.GovernorAssignedSettlement(spouse.Id) != null) return "Recall " + spouse.Name + " from governing first.";

@@ -512,9 +512,11 @@ namespace TabsBannerlord.Core.Campaign
         public void StartFamilies()
         {
             var families = State.Families;
+            var unplaced = State.Heroes.Where(h => string.IsNullOrEmpty(h.BirthClanId) && !string.IsNullOrEmpty(h.ClanId)).ToList();
+            if (families.Started && unplaced.Count == 0) return;
             families.Started = true;
             var rng = State.Random.Get("families.start");
-            foreach (var h in State.Heroes.Where(h => string.IsNullOrEmpty(h.BirthClanId) && !string.IsNullOrEmpty(h.ClanId)))
+            foreach (var h in unplaced)
             {
                 h.BirthClanId = h.ClanId;
                 if (h.BornDay == 0) h.BornDay = State.Clock.Day - (h.IsPlayer ? 30 : rng.Range(22, 55)) * (long)Families.DaysPerYear - rng.Range(0, Families.DaysPerYear);
