@@ -360,5 +360,23 @@ namespace TabsBannerlord.Tests
             Assert.Equal("clan.harrow", c.State.Settlements.Get("castle.greyhold").OwnerClanId);
             Assert.False(c.State.Clans.Get("clan.calder").IsEliminated);
         }
+    
+        [Fact]
+        public void AbilitiesAreLearnedAndAtMostFiveAreOn()
+        {
+            var c = Fixture.Campaign();
+            var mate = HireCompanion(c);
+            var ids = Enumerable.Range(1, 6).Select(i => "ability.a" + i).ToList();
+            Assert.Equal(6, c.ImportAbilities(ids.Select(id => new AbilityDef { Id = id }).Append(new AbilityDef { Id = "not.an.ability" })));
+            Assert.Equal("a1", c.AbilityName("ability.a1"));
+            foreach (var id in ids) c.LearnAbility(mate, id);
+            Assert.Equal(5, c.ActiveAbilityCount(mate));
+            Assert.False(c.AbilityActive(mate, "ability.a6"));
+            Assert.StartsWith("A hero can use at most 5", c.AbilityToggleReason(mate.Id, "ability.a6", true));
+            Assert.True(c.SetAbilityActive(mate.Id, "ability.a1", false).Ok);
+            Assert.True(c.SetAbilityActive(mate.Id, "ability.a6", true).Ok);
+            // The player's mounted lord archetype takes no abilities.
+            Assert.Equal("This archetype can't use special abilities.", c.AbilityHeroReason(Me));
+        }
     }
 }

@@ -794,7 +794,7 @@ namespace TabsBannerlord.Core.Campaign
             var party = State.PlayerParty;
             if (party == null || party.State != PartyState.InSettlement) return null;
             var s = State.Settlements.Get(party.CurrentSettlementId);
-            if (s == null || s.Type == SettlementType.Hideout || tavern && s.Type != SettlementType.Town) return null;
+            if (s == null || s.Type == SettlementType.Hideout || tavern && s.Type != SettlementType.Town || !CanEnter(party, s)) return null;
             return s;
         }
 
