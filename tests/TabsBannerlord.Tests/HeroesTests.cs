@@ -378,5 +378,17 @@ namespace TabsBannerlord.Tests
             // The player's mounted lord archetype takes no abilities.
             Assert.Equal("This archetype can't use special abilities.", c.AbilityHeroReason(Me));
         }
+    
+        [Fact]
+        public void AYearKeepsFamiliesConsistent()
+        {
+            var c = Fixture.Campaign(11);
+            Days(c, 84);
+            var s = c.State;
+            Assert.Contains(s.Heroes, h => h.Occupation == HeroOccupation.Lord && c.SpouseOf(h) != null);
+            Assert.All(s.Heroes.Where(h => c.SpouseOf(h) != null), h => Assert.Equal(h.ClanId, c.SpouseOf(h).ClanId));
+            Assert.All(s.Clans.Where(x => !x.IsBandit && !x.IsEliminated && x.LeaderHeroId.Length > 0), x => Assert.Equal(x.Id, s.Heroes.Get(x.LeaderHeroId).ClanId));
+            Assert.All(s.Heroes.Where(h => h.State == HeroState.Dead), h => Assert.True(h.DeathDay >= 0 && h.PartyId.Length == 0));
+        }
     }
 }

@@ -422,7 +422,7 @@ namespace TabsBannerlord.Core.Campaign
         public string HeirReason(string heroId) => SuccessionSystem.HeirReason(heroId);
         public CommandResult ChooseHeir(string heroId) => SuccessionSystem.ChooseHeir(heroId);
 
-        /// <summary>The player may meet nobles in the keep when the place is theirs or their realm's, or the guards were paid today.</summary>
+        /// <summary>The player may meet nobles in the keep when the place is theirs or their realm's, or the guards were paid on this visit.</summary>
         public bool HasKeepAccess(Settlement s)
         {
             if (s == null) return false;
@@ -478,9 +478,9 @@ namespace TabsBannerlord.Core.Campaign
             if (hero.IsPlayer) { SuccessionSystem.BeginSuccession(hero); return; }
             if (clan != null && clan.LeaderHeroId == hero.Id && clan.Id != State.PlayerClanId)
             {
-                // The eldest grown noble of the clan leads it; an empty lead leaves the line to inheritance.
+                // A grown child leads the clan, else the spouse, else the eldest grown noble; nobody left leaves the line to inheritance.
                 var next = LivingClanMembers(clan).Where(h => IsGrown(h) && IsNoble(h) && h.State != HeroState.Dead)
-                    .OrderBy(h => h.FatherId == hero.Id || h.MotherId == hero.Id ? 0 : h.Id == hero.SpouseId ? 1 : 2).ThenByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).FirstOrDefault();
+                    .OrderBy(h => h.FatherId == hero.Id || h.MotherId == hero.Id ? 0 : h.Id == spouse?.Id ? 1 : 2).ThenByDescending(HeroAge).ThenBy(h => h.Id, StringComparer.Ordinal).FirstOrDefault();
                 clan.LeaderHeroId = next?.Id ?? "";
                 if (next != null) State.AddLog(LogCategory.Family, next.Name + " now leads " + clan.Name + ".", next.Id, clan.Id);
             }
