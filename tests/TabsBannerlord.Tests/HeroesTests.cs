@@ -390,5 +390,19 @@ namespace TabsBannerlord.Tests
             Assert.All(s.Clans.Where(x => !x.IsBandit && !x.IsEliminated && x.LeaderHeroId.Length > 0), x => Assert.Equal(x.Id, s.Heroes.Get(x.LeaderHeroId).ClanId));
             Assert.All(s.Heroes.Where(h => h.State == HeroState.Dead), h => Assert.True(h.DeathDay >= 0 && h.PartyId.Length == 0));
         }
+    
+        [Fact]
+        public void DifficultyPresetsFillEverySetting()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Normal", c.DifficultyPreset);
+            Assert.True(c.SetDifficultyPreset("Relaxed").Ok);
+            Assert.Equal(0.5, c.Settings.PlayerDamageTaken);
+            Assert.Equal("Relaxed", c.DifficultyPreset);
+            Assert.True(c.SetDifficultyOption("ai_lords", 2).Ok);
+            Assert.Equal("Custom", c.DifficultyPreset);
+            Assert.False(c.SetDifficultyOption("ai_lords", 3).Ok);
+            Assert.False(c.SetDifficultyPreset("Custom").Ok);
+        }
     }
 }

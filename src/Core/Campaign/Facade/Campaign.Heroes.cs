@@ -94,6 +94,56 @@ namespace TabsBannerlord.Core.Campaign
         }
     }
 
+    /// <summary>The difficulty settings a campaign offers, and the presets that fill them all at once.</summary>
+    public static class Difficulty
+    {
+        public static readonly string[] Presets = { "Relaxed", "Normal", "Hard", "Brutal" };
+
+        static DifficultyOption O(string id, string name, string help, Func<CampaignSettings, double> get, Action<CampaignSettings, double> set, double[] values, params string[] labels) =>
+            new DifficultyOption { Id = id, Name = name, Help = help, Get = get, Set = set, Values = values, Labels = labels };
+
+        /// <summary>Each option's values run from the easiest to the hardest.</summary>
+        public static readonly IReadOnlyList<DifficultyOption> Options = new[]
+        {
+            O("difficulty", "Overall challenge", "How hard the world pushes back.", s => s.Difficulty, (s, v) => s.Difficulty = v, new[] { 0.5, 1, 1.5, 2 }, "Low", "Normal", "High", "Very high"),
+            O("player_damage", "Damage you take", "How much harm reaches your own hero in battle.", s => s.PlayerDamageTaken, (s, v) => s.PlayerDamageTaken = v, new[] { 0.5, 0.75, 1 }, "Half", "Three quarters", "Full"),
+            O("troop_damage", "Damage your troops take", "How much harm reaches your troops in battle.", s => s.TroopDamageTaken, (s, v) => s.TroopDamageTaken = v, new[] { 0.5, 0.75, 1 }, "Half", "Three quarters", "Full"),
+            O("persuasion", "Persuasion", "How readily people are talked round.", s => s.PersuasionEase, (s, v) => s.PersuasionEase = v, new[] { 1.5, 1.25, 1, 0.75 }, "Very easy", "Easy", "Normal", "Hard"),
+            O("map_speed", "Your map speed", "A bonus to your party's speed on the map.", s => s.PlayerMapSpeedBonus, (s, v) => s.PlayerMapSpeedBonus = v, new[] { 0.2, 0.1, 0 }, "+20%", "+10%", "None"),
+            O("disguise", "Disguise detection", "How easily guards see through a disguise.", s => s.DisguiseDetection, (s, v) => s.DisguiseDetection = v, new[] { 0.5, 1, 1.5 }, "Lax", "Normal", "Sharp"),
+            O("ai_lords", "Lords' strength", "How large the other lords' parties grow.", s => s.AiLordStrength, (s, v) => s.AiLordStrength = v, new[] { 0.75, 1, 1.25 }, "Weaker", "Normal", "Stronger"),
+        };
+
+        // The option index each preset picks, in Options order.
+        // Normal is a new campaign's settings.
+        static readonly int[][] PresetPicks = { new[] { 0, 0, 0, 0, 0, 0, 0 }, new[] { 1, 2, 2, 2, 2, 1, 1 }, new[] { 2, 2, 2, 2, 2, 1, 2 }, new[] { 3, 2, 2, 3, 2, 2, 2 } };
+
+        public static string Describe(string preset)
+        {
+            switch (preset)
+            {
+                case "Relaxed": return "Gentle battles and a forgiving world, to enjoy the story.";
+                case "Normal": return "The campaign as it is meant to be played.";
+                case "Hard": return "Full damage, stronger lords and a harsher world.";
+                case "Brutal": return "Everything against you; persuasion is hard and the world is very hard.";
+                default: return "Your own mix of the settings below.";
+            }
+        }
+
+        /// <summary>Sets every option to the preset's value; false for an unknown preset.</summary>
+        public static bool Apply(string preset, CampaignSettings settings)
+        {
+            int p = Array.IndexOf(Presets, preset);
+            if (p < 0 || settings == null) return false;
+            for (int i = 0; i < Options.Count; i++) Options[i].Set(settings, Options[i].Values[PresetPicks[p][i]]);
+            return true;
+        }
+
+        /// <summary>The preset the settings match exactly, else "Custom".</summary>
+        public static string PresetOf(CampaignSettings settings) =>
+            Presets.Where((name, p) => Options.Select((o, i) => o.Get(settings) == o.Values[PresetPicks[p][i]]).All(x => x)).FirstOrDefault() ?? "Custom";
+    }
+
     public sealed class HeroRetrainingQuote
     {
         public string HeroId = "", Reason = "";
@@ -1042,6 +1092,24 @@ namespace TabsBannerlord.Core.Campaign
             HeroDevelopmentSystem.InitialiseHero(hero);
             State.Touch();
             return hero;
+        }
+
+        // ---------------- difficulty ----------------
+
+        public string DifficultyPreset => Difficulty.PresetOf(Settings);
+        public CommandResult SetDifficultyPreset(string preset)
+        {
+            if (!Difficulty.Apply(preset, Settings)) return CommandResult.Fail("Unknown difficulty.");
+            State.Touch();
+            return CommandResult.Success("Difficulty: " + preset + ".");
+        }
+        public CommandResult SetDifficultyOption(string optionId, int index)
+        {
+            var option = Difficulty.Options.FirstOrDefault(o => o.Id == optionId);
+            if (option == null || index < 0 || index >= option.Values.Length) return CommandResult.Fail("Unknown setting.");
+            option.Set(Settings, option.Values[index]);
+            State.Touch();
+            return CommandResult.Success(option.Name + ": " + option.Labels[index] + ".");
         }
 
         // ---------------- encyclopedia ----------------
