@@ -222,7 +222,9 @@ namespace TabsBannerlord.Tests
         {
             var c = Fixture.Campaign();
             var rowena = Noble(c, "Rowena Harrow");
+            c.RememberHero(rowena, "released");
             var talk = c.StartConversation(rowena.Id);
+            Assert.EndsWith("You set me free once. I have not forgotten.", talk.Lines.Single());
             Assert.Equal("Of " + c.State.Clans.Get(rowena.ClanId).Name, talk.Title);
             var court = talk.Options.Single(o => o.Id == "court");
             Assert.False(court.Enabled);

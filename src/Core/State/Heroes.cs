@@ -32,6 +32,8 @@ namespace TabsBannerlord.Core.State
         public bool ApprovalWarned;
         public long LastHeardDay = -7, LastGiftDay = -7;
         public CompanionRequestState Request;
+        /// <summary>What the hero remembers of the player, oldest first (the last ten).</summary>
+        public List<HeroMemory> Memories = new List<HeroMemory>();
         /// <summary>Upbringing: life stage id to the choice made for it.</summary>
         public SortedDictionary<string, string> Education = new SortedDictionary<string, string>(StringComparer.Ordinal);
     }
@@ -44,6 +46,9 @@ namespace TabsBannerlord.Core.State
 
     /// <summary>What a companion asked of you: coin ("coin", Amount) or a visit to a town ("visit"), by a day.</summary>
     public sealed class CompanionRequestState { public string Kind = "", SettlementId = ""; public long Amount, UntilDay; }
+
+    /// <summary>Something the player did to a hero: "captured", "released", "ransomed", with a detail.</summary>
+    public sealed class HeroMemory { public long Minute; public string What = "", Detail = ""; }
 
     public sealed class CourtshipState
     {

@@ -402,6 +402,20 @@ namespace TabsBannerlord.Core.Campaign
         internal Settlement NearestSettlement(Vec2 at, Func<Settlement, bool> where) =>
             State.Settlements.Where(where).OrderBy(s => Vec2.Distance(s.Position, at)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
 
+        /// <summary>The hero remembers what the player did to them; talks and the encyclopedia recall it.</summary>
+        public void RememberHero(Hero hero, string what, string detail = "")
+        {
+            if (hero == null || string.IsNullOrEmpty(what)) return;
+            hero.Memories ??= new List<HeroMemory>();
+            hero.Memories.Add(new HeroMemory { Minute = State.Clock.Minute, What = what, Detail = detail ?? "" });
+            if (hero.Memories.Count > 10) hero.Memories.RemoveRange(0, hero.Memories.Count - 10);
+            State.Touch();
+        }
+
+        static string MemoryLine(HeroMemory m) =>
+            m.What == "captured" ? "You took me prisoner." : m.What == "released" ? "You set me free once. I have not forgotten."
+            : m.What == "ransomed" ? "My freedom cost my family dearly, thanks to you." : "We have met before.";
+
         // ---------------- marriage ----------------
 
         /// <summary>Why two heroes can't marry, naming the first hero; "" when they can.</summary>
@@ -1283,6 +1297,7 @@ namespace TabsBannerlord.Core.Campaign
                     foreach (var kv in h.Skills.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.Ordinal).Take(6))
                         Row(skills, Skills.Name(kv.Key), kv.Value.ToString(), EncyclopediaLinks.For(EncyclopediaCategory.Concepts, kv.Key));
                     if (skills.Rows.Count == 0) skills.Text = "Untrained.";
+                    if (h.Memories?.Count > 0) { var past = Section("With you"); foreach (var m in Enumerable.Reverse(h.Memories)) Row(past, FormatTime(m.Minute), MemoryLine(m), "", m.Detail); }
                     if (h.Perks?.Count > 0) { var perks = Section("Perks"); foreach (var perk in h.Perks.Select(HeroPerks.Get).Where(x => x != null)) Row(perks, perk.Name, Skills.Name(perk.Skill), "", perk.Description); }
                     return page;
                 }
@@ -1444,7 +1459,8 @@ namespace TabsBannerlord.Core.Campaign
             if (hero.Occupation == HeroOccupation.Companion && string.IsNullOrEmpty(hero.ClanId))
                 return "Looking for a sword arm? I'm " + hero.Name + ". For " + hero.HireCost.ToString("N0") + " denars and " + hero.DailyWage + " a day, I'm yours.";
             int relation = ClanRelation(State.PlayerClanId, hero.ClanId);
-            return relation < 0 ? "What do you want?" : relation > 20 ? "Well met, friend." : "Greetings.";
+            string memory = hero.Memories?.Count > 0 ? " " + MemoryLine(hero.Memories[hero.Memories.Count - 1]) : "";
+            return (relation < 0 ? "What do you want?" : relation > 20 ? "Well met, friend." : "Greetings.") + memory;
         }
 
         // The things to say to a hero now, each enabled by its command's reason.
