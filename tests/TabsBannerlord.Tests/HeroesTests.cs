@@ -191,7 +191,7 @@ namespace TabsBannerlord.Tests
             var c = Fixture.Campaign();
             var rowena = WinRowena(c);
             c.Propose(rowena.Id);
-            c.KillHeroOutsideBattle(c.State.PlayerHero, "of a fever");
+            c.HeroDies(c.State.PlayerHero, "of a fever");
             Assert.True(c.AwaitingHeir);
             Assert.Equal("Choose your heir", c.State.Clock.PauseReason);
             Assert.Equal("Choose your heir first.", c.CompanionCommandReason());
@@ -208,12 +208,12 @@ namespace TabsBannerlord.Tests
         public void WithoutFamilyTheLineEndsAndAiClansPassOn()
         {
             var c = Fixture.Campaign();
-            c.KillHeroOutsideBattle(c.State.PlayerHero, "");
+            c.HeroDies(c.State.PlayerHero, "");
             Assert.True(c.LineEnded);
             Assert.Equal("Nobody needs to succeed you.", c.HeirReason("hero.player"));
             // An AI lord's death passes the clan's lead to the next grown noble.
             var harrow = c.State.Clans.Get("clan.harrow");
-            c.KillHeroOutsideBattle(c.State.Heroes.Get(harrow.LeaderHeroId), "");
+            c.HeroDies(c.State.Heroes.Get(harrow.LeaderHeroId), "");
             Assert.Equal(Noble(c, "Rowena Harrow").Id, harrow.LeaderHeroId);
         }
 
@@ -356,7 +356,7 @@ namespace TabsBannerlord.Tests
             // Osric Grey dies the last of his line; his daughter Rowena's clan inherits.
             var osric = Noble(c, "Osric Grey");
             rowena.FatherId = osric.Id;
-            c.KillHeroOutsideBattle(osric, "");
+            c.HeroDies(osric, "");
             Days(c, 1);
             Assert.True(c.State.Clans.Get("clan.grey").IsEliminated);
             Assert.Equal("clan.harrow", c.State.Settlements.Get("castle.greyhold").OwnerClanId);
@@ -405,6 +405,24 @@ namespace TabsBannerlord.Tests
             Assert.Equal("Custom", c.DifficultyPreset);
             Assert.False(c.SetDifficultyOption("ai_lords", 3).Ok);
             Assert.False(c.SetDifficultyPreset("Custom").Ok);
+        }
+    
+        [Fact]
+        public void NewKinJoinTheClanAndThePartySkillIsTheBestAtHand()
+        {
+            var c = Fixture.Campaign();
+            var harrow = c.State.Clans.Get("clan.harrow");
+            var kin = c.NewKin(harrow, HeroSex.Female, 20, c.State.Settlements.Get("town.harrowgate"), new Core.Common.RandomStream("t", 1), new System.Collections.Generic.HashSet<string>(), true, "");
+            Assert.EndsWith(" Harrow", kin.Name);
+            Assert.Equal(20, c.HeroYears(kin));
+            Assert.Contains(kin, c.NoblesHere());
+            var mate = HireCompanion(c);
+            mate.Skills["tactics"] = 70; mate.Skills["scouting"] = 90;
+            Assert.Equal(70, c.Skill("tactics"));
+            // Scouting is a role skill: the leader covers the unfilled role.
+            Assert.Equal(c.State.PlayerHero.Skill("scouting"), c.Skill("scouting"));
+            c.AssignPartyRole(PartyRole.Scout, mate.Id);
+            Assert.Equal(90, c.Skill("scouting"));
         }
     }
 }

@@ -251,6 +251,25 @@ namespace TabsBannerlord.Core.Content
         public static double CourtshipChance(int charm, int relation) => Math.Max(0.1, Math.Min(0.9, 0.4 + charm / 500.0 + relation / 200.0));
     }
 
+    /// <summary>Family names of wanderers and new houses, by culture.</summary>
+    public static class Wanderers
+    {
+        static readonly Dictionary<string, string[]> Surnames = new Dictionary<string, string[]>(StringComparer.Ordinal)
+        {
+            ["culture.north"] = new[] { "Ashdown", "Blackmere", "Cole", "Dunmore", "Eastwick", "Fenwick", "Holt", "Marsh", "Redfern", "Thorne" },
+            ["culture.south"] = new[] { "Aurantis", "Castellan", "Delmaro", "Ferrante", "Lucanis", "Marcanti", "Orsini", "Pelago", "Soriano", "Valeri" },
+        };
+        static readonly string[] Common = { "Brook", "Carver", "Drake", "Fletcher", "Hale", "Mason", "Rook", "Stone", "Tanner", "Weaver" };
+
+        /// <summary>A surname of the culture (or a common one), picked by the hash.</summary>
+        public static string Surname(string cultureId, ulong hash)
+        {
+            string[] list;
+            if (cultureId == null || !Surnames.TryGetValue(cultureId, out list)) list = Common;
+            return list[(int)(hash % (ulong)list.Length)];
+        }
+    }
+
     /// <summary>What a settlement's notable is called; a settlement without its own entry goes by its type.</summary>
     public sealed class NotableTemplate { public string Occupation; }
 

@@ -196,6 +196,7 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- development and progression ----------------
 
+        public const int MinHeroLevel = 1, MaxHeroLevel = 50;
         public static int HeroFocusPointsForLevel(int level) => HeroDevelopmentSystem.HeroFocusPointsForLevel(level);
         public static int ExtraFocus(Hero hero) => HeroDevelopmentSystem.ExtraFocus(hero);
         public static long HeroXpForLevel(int level) => ProgressionSystem.HeroXpForLevel(level);
@@ -215,6 +216,10 @@ namespace TabsBannerlord.Core.Campaign
         public HeroRetrainingQuote QuoteHeroRetraining(string heroId) => HeroDevelopmentSystem.QuoteHeroRetraining(heroId);
         public CommandResult RetrainHero(string heroId, long expectedRevision) => HeroDevelopmentSystem.RetrainHero(heroId, expectedRevision);
         public string MainWeaponSkill(Hero hero) => HeroDevelopmentSystem.MainWeaponSkill(hero);
+        public string UnitWeaponSkill(string unitId) => HeroDevelopmentSystem.UnitWeaponSkill(UnitDef(unitId));
+        /// <summary>The skill a combatant fights with: a hero's main weapon skill, else the unit's.</summary>
+        public string CombatantWeaponSkill(Battle.Combatant combatant) =>
+            combatant == null ? "one_handed" : State.Heroes.Get(combatant.HeroId) is Hero h ? MainWeaponSkill(h) : UnitWeaponSkill(combatant.UnitId);
         internal void InitialiseHero(Hero hero) => HeroDevelopmentSystem.InitialiseHero(hero);
 
         public int HeroLevel(Hero hero) => ProgressionSystem.HeroLevel(hero);
@@ -416,6 +421,61 @@ namespace TabsBannerlord.Core.Campaign
             m.What == "captured" ? "You took me prisoner." : m.What == "released" ? "You set me free once. I have not forgotten."
             : m.What == "ransomed" ? "My freedom cost my family dearly, thanks to you." : "We have met before.";
 
+        /// <summary>A new member of a clan's family, of the given age, staying at the settlement; nobles are lords of the clan.</summary>
+        public Hero NewKin(Clan clan, HeroSex sex, int age, Settlement at, RandomStream rng, HashSet<string> usedNames, bool noble, string cultureId)
+        {
+            string culture = string.IsNullOrEmpty(cultureId) ? clan?.CultureId ?? "" : cultureId;
+            var unit = UnitDef(Content.Cultures.Get(culture)?.HeroUnit) ?? UnitDef(Content.Cultures.Get(culture)?.BasicTroop);
+            var hero = new Hero
+            {
+                Id = State.Ids.Allocate("hero"), Name = Families.Name(culture, sex, ClanSurname(clan), rng, usedNames), Sex = sex, CultureId = culture,
+                ClanId = clan?.Id ?? "", BirthClanId = clan?.Id ?? "", UnitId = unit?.Id ?? "", SettlementId = at?.Id ?? "", IsFamily = noble,
+                Occupation = noble ? HeroOccupation.Lord : HeroOccupation.None, Level = 1 + Math.Max(0, age - 18) / 4,
+                BornDay = State.Clock.Day - Math.Max(0, age) * (long)Families.DaysPerYear - rng.Range(0, Families.DaysPerYear),
+            };
+            usedNames?.Add(hero.Name);
+            foreach (string s in SkillIds.Original) hero.Skills[s] = 5 + rng.Range(0, 10 + 2 * Math.Max(0, age - 16));
+            State.Heroes.Add(hero);
+            HeroDevelopmentSystem.InitialiseHero(hero);
+            State.Touch();
+            return hero;
+        }
+
+        /// <summary>The live party that holds the hero in its roster or that the hero leads.</summary>
+        public Party PartyOfHero(string heroId) =>
+            string.IsNullOrEmpty(heroId) ? null : State.ActiveParties.FirstOrDefault(p => p.Troops.Heroes.Contains(heroId)) ?? State.ActiveParties.FirstOrDefault(p => p.LeaderHeroId == heroId);
+
+        /// <summary>Of a clan hostile to yours.</summary>
+        public bool HeroIsEnemy(Hero hero) => hero != null && State.AreHostile(State.Clans.Get(hero.ClanId), State.PlayerClan);
+
+        /// <summary>The best of a skill your party can bring: the role's holder for a role skill, else the best fit hero present.</summary>
+        public int Skill(string skillId)
+        {
+            var party = State.PlayerParty;
+            foreach (var role in RolesInOrder) if (RoleSkillId(role) == skillId) return RoleSkill(party, role);
+            return party == null ? 0 : party.Troops.Heroes.Select(id => State.Heroes.Get(id)).Where(h => h != null && h.CanFight && IsPresentPartyHero(party, h))
+                .Select(h => h.Skill(skillId)).DefaultIfEmpty(0).Max();
+        }
+
+        /// <summary>On arriving in a settlement: your companions waiting there are pointed out.</summary>
+        public void CheckCompanionVisits()
+        {
+            var here = CurrentSettlement();
+            if (here == null) return;
+            var waiting = State.Heroes.Where(h => IsOwnedCompanion(h) && h.State == HeroState.Active && string.IsNullOrEmpty(h.PartyId) && h.SettlementId == here.Id).ToList();
+            if (waiting.Count > 0)
+                Raise(CampaignEventKind.Info, string.Join(", ", waiting.Select(h => h.Name)) + (waiting.Count == 1 ? " waits" : " wait") + " for you at " + here.Name + ": choose Rejoin in the character screen.", false, waiting.Select(h => h.Id).ToArray());
+        }
+
+        /// <summary>The leaders met in your pending encounter remember meeting you, if they had no memory of you yet.</summary>
+        public void NoteHeroesMet()
+        {
+            var enc = State.Encounters.FirstOrDefault(e => e.Id == State.Player.PendingEncounterId);
+            if (enc == null) return;
+            foreach (var p in enc.AllParties.Where(id => id != State.PlayerPartyId).Select(id => State.Parties.Get(id)).Where(p => p != null))
+                if (State.Heroes.Get(p.LeaderHeroId) is Hero h && (h.Memories == null || h.Memories.Count == 0)) RememberHero(h, "met", p.Name);
+        }
+
         // ---------------- marriage ----------------
 
         /// <summary>Why two heroes can't marry, naming the first hero; "" when they can.</summary>
@@ -552,7 +612,7 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>A hero's life ends outside battle (old age, illness): taken from their party, then OnHeroDied.</summary>
-        public void KillHeroOutsideBattle(Hero hero, string cause)
+        public void HeroDies(Hero hero, string cause)
         {
             if (hero == null || hero.State == HeroState.Dead) return;
             hero.DeathCause = cause ?? "";
@@ -596,7 +656,7 @@ namespace TabsBannerlord.Core.Campaign
             var rng = State.Random.Get("families.death");
             foreach (var h in State.Heroes.Where(h => h.State != HeroState.Dead && HeroAge(h) >= 60).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
                 if (rng.Chance(1.0 / (Math.Max(1, 85 - HeroAge(h)) * Families.DaysPerYear)))
-                    KillHeroOutsideBattle(h, "old age");
+                    HeroDies(h, "old age");
         }
 
         // A married couple with the wife 18 to 44 conceives with a 1-in-168 chance a day; the child
