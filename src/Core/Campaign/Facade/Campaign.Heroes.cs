@@ -320,6 +320,8 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>Years of age as a fraction: a year is Families.DaysPerYear days.</summary>
         public double HeroAge(Hero hero) => hero == null ? 0 : (Math.Min(State.Clock.Day, hero.State == HeroState.Dead && hero.DeathDay >= 0 ? hero.DeathDay : State.Clock.Day) - hero.BornDay) / (double)Families.DaysPerYear;
+        /// <summary>A hero's first name: the name up to its first space.</summary>
+        public static string First(Hero hero) => (hero?.Name ?? "").Split(' ')[0];
         public int HeroYears(Hero hero) => (int)Math.Floor(HeroAge(hero));
         public bool IsGrown(Hero hero) => hero != null && HeroAge(hero) >= Families.GrownAge;
         public bool IsChild(Hero hero) => hero != null && !IsGrown(hero);
