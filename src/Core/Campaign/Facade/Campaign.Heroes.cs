@@ -597,7 +597,6 @@ namespace TabsBannerlord.Core.Campaign
                 spouse.SpouseId = ""; hero.SpouseId = "";
                 spouse.FormerSpouseIds ??= new List<string>(); hero.FormerSpouseIds ??= new List<string>();
                 spouse.FormerSpouseIds.Add(hero.Id); hero.FormerSpouseIds.Add(spouse.Id);
-                spouse.ChildDueDay = -1;
             }
             hero.ChildDueDay = -1;
             var clan = State.Clans.Get(hero.ClanId);
@@ -669,7 +668,14 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var mother in State.Heroes.Where(h => h.Sex == HeroSex.Female && h.State != HeroState.Dead).OrderBy(h => h.Id, StringComparer.Ordinal).ToList())
             {
                 var father = SpouseOf(mother);
-                if (mother.ChildDueDay >= 0 && State.Clock.Day >= mother.ChildDueDay) { mother.ChildDueDay = -1; if (father != null) Born(mother, father, rng); continue; }
+                // A widow's child is still born, to the late husband.
+                if (mother.ChildDueDay >= 0 && State.Clock.Day >= mother.ChildDueDay)
+                {
+                    mother.ChildDueDay = -1;
+                    var parent = father ?? State.Heroes.Get(mother.FormerSpouseIds?.LastOrDefault());
+                    if (parent != null) Born(mother, parent, rng);
+                    continue;
+                }
                 if (mother.ChildDueDay < 0 && father != null && HeroAge(mother) >= 18 && HeroAge(mother) < 45 && mother.State == HeroState.Active
                     && ChildrenOf(mother).Count < 5 && rng.Chance(1.0 / 168)) mother.ChildDueDay = State.Clock.Day + 21;
             }
