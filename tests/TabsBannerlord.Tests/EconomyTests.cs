@@ -190,7 +190,6 @@ namespace TabsBannerlord.Tests
         public void ContractsAreAcceptedDeliveredAndAbandoned()
         {
             var c = Fixture.Campaign();
-            c.State.Notables.Add(new NotableState { Id = "notable.h", SettlementId = Home });
             c.RefreshContractOffers();
             var offers = c.CurrentContractOffers().ToList();
             Assert.All(offers, o => Assert.Equal(ContractStatus.Offered, o.Status));
@@ -198,6 +197,7 @@ namespace TabsBannerlord.Tests
             var delivery = offers.Single(o => o.Kind == ContractKind.DeliverCargo);
             var harrow = c.State.Clans.Get("clan.harrow");
             long issuer = harrow.Gold, gold = c.State.PlayerClan.Gold;
+            var notable = c.State.Notables.Single(n => n.Id == supply.IssuerNotableId);
 
             Assert.True(c.AcceptContract(supply.Id).Ok);
             Assert.Equal(issuer - supply.Reward, harrow.Gold);
@@ -206,7 +206,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.CompleteContract(supply.Id).Ok);
             Assert.Equal(gold + supply.Reward, c.State.PlayerClan.Gold);
             Assert.Equal(ContractStatus.Completed, supply.Status);
-            Assert.Equal(5, c.State.Notables[0].PlayerRelation);
+            Assert.Equal(5, notable.PlayerRelation);
 
             c.State.PlayerParty.CurrentSettlementId = "village.ashford";
             Assert.Equal("Accept it where it was offered.", c.ContractAcceptReason(delivery.Id));
@@ -216,7 +216,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.AbandonContract(delivery.Id).Ok);
             Assert.Equal(ContractStatus.Cancelled, delivery.Status);
             Assert.Equal(issuer - supply.Reward, harrow.Gold);
-            Assert.Equal(3, c.State.Notables[0].PlayerRelation);
+            Assert.Equal(3, notable.PlayerRelation);
             Assert.Equal("That offer's gone.", c.ContractAcceptReason(delivery.Id));
         }
 
@@ -224,7 +224,6 @@ namespace TabsBannerlord.Tests
         public void AnExpiredContractFailsAndItsEscrowGoesBack()
         {
             var c = Fixture.Campaign();
-            c.State.Notables.Add(new NotableState { Id = "notable.h", SettlementId = Home });
             c.RefreshContractOffers();
             var job = c.CurrentContractOffers().First();
             var harrow = c.State.Clans.Get("clan.harrow");

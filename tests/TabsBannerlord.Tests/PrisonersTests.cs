@@ -123,9 +123,10 @@ namespace TabsBannerlord.Tests
             Assert.Equal("The prisoner has conflicting roster records.", c.NamedPrisonerActionReason(lord.Id, false));
             Assert.False(c.HeroRansomQuote(lord.Id, false).Ok);
             c.State.Settlements.Get(Home).Prisoners.Heroes.Remove(lord.Id);
-            lord.Traits["Mercy"] = 1;
+            var p = Campaign.PersonalityOf(lord);
             Assert.True(c.ReleasePrisonerHero(lord.Id, false).Ok);
-            Assert.Equal(6, c.ClanRelation("clan.player", "clan.solari"));
+            // Release earns 4, and 2 each for an honourable and a merciful nature.
+            Assert.Equal(4 + (p.Honor > 0 ? 2 : 0) + (p.Mercy > 0 ? 2 : 0), c.ClanRelation("clan.player", "clan.solari"));
             Assert.Equal("That hero isn't a prisoner.", c.NamedPrisonerActionReason(lord.Id, false));
         }
 

@@ -27,14 +27,6 @@ namespace TabsBannerlord.Core.State
     /// <summary>Where the player last saw a party, and when.</summary>
     public sealed class Sighting { public Vec2 Position; public long SeenAtMinute; public bool CurrentlyVisible; public int EstimatedStrength; }
 
-    /// <summary>A town's or village's notable person.</summary>
-    public sealed partial class NotableState
-    {
-        public string Id = "", Name = "", SettlementId = "", CultureId = "", OwnerClanId = "";
-        public bool IsAlive = true;
-        public int PlayerRelation;
-    }
-
     /// <summary>The weapons forged in this campaign, by id.</summary>
     public sealed partial class SmithingState
     {
@@ -48,7 +40,6 @@ namespace TabsBannerlord.Core.State
     public sealed partial class CampaignState
     {
         public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
-        public List<NotableState> Notables = new List<NotableState>();
         public SmithingState Smithing = new SmithingState();
         public List<MilitaryPartyState> MilitaryParties = new List<MilitaryPartyState>();
     }

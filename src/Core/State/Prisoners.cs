@@ -88,12 +88,6 @@ namespace TabsBannerlord.Core.State
 // Borrowed from other areas, in their plainest form: traits, governors, clan relations and the clan army.
 namespace TabsBannerlord.Core.State
 {
-    public sealed partial class Hero
-    {
-        /// <summary>Personality traits by name (Honor, Mercy, Valor, Generosity, Calculating), -2..2.</summary>
-        public SortedDictionary<string, int> Traits = new SortedDictionary<string, int>(StringComparer.Ordinal);
-    }
-
     public sealed partial class Settlement { public string GovernorHeroId = ""; }
 
     public sealed class ClanArmyMember { public string PartyId = ""; }

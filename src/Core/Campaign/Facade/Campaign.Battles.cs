@@ -199,65 +199,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- what the commit asks of parties, heroes and horses ----------------
 
-        static string RoleSkillId(PartyRole role)
-        {
-            return role == PartyRole.Scout ? "scouting" : role == PartyRole.Surgeon ? "medicine" : role == PartyRole.Quartermaster ? "stewardship" : role == PartyRole.Engineer ? "engineering" : "";
-        }
-
-        /// <summary>The hero holding a role in a party: assigned, with the party and free.</summary>
-        public Hero RoleHolder(Party party, PartyRole role)
-        {
-            string id;
-            if (party?.RoleAssignments == null || !party.RoleAssignments.TryGetValue(role, out id)) return null;
-            Hero h = State.Heroes.Get(id);
-            return h != null && h.State == HeroState.Active && party.Troops.Heroes.Contains(h.Id) ? h : null;
-        }
-
-        public int RoleSkill(Party party, PartyRole role) { return RoleHolder(party, role)?.Skill(RoleSkillId(role)) ?? 0; }
-
-        public bool HasRolePerk(Party party, PartyRole role, string perkId) { return RoleHolder(party, role)?.Perks?.Contains(perkId) == true; }
-
-        /// <summary>The sum of an effect over the perks of the party's free heroes (for one skill when given).</summary>
-        public double PartyPerk(Party party, PerkEffect effect, string skill = null)
-        {
-            if (party == null) return 0;
-            double sum = 0;
-            foreach (Hero h in party.Troops.Heroes.Select(State.Heroes.Get).Where(h => h != null && h.State == HeroState.Active && h.Perks != null))
-                foreach (HeroPerkDef perk in HeroPerks.All.Where(p => h.Perks.Contains(p.Id)))
-                    sum += perk.Mods.Where(x => x.Effect == effect && (string.IsNullOrEmpty(x.Skill) || skill == null || x.Skill == skill)).Sum(x => x.Value);
-            return sum;
-        }
-
-        public void ClearHeroRoleAssignments(string heroId)
-        {
-            foreach (Party p in State.Parties)
-                foreach (PartyRole r in p.RoleAssignments?.Where(x => x.Value == heroId).Select(x => x.Key).ToList() ?? new List<PartyRole>())
-                    p.RoleAssignments.Remove(r);
-        }
-
-        public void GrantHeroExperience(Hero hero, int xp)
-        {
-            if (hero == null || hero.State == HeroState.Dead || hero.State == HeroState.Inactive || xp <= 0) return;
-            hero.Xp = hero.Xp > long.MaxValue - xp ? long.MaxValue : Math.Max(0, hero.Xp) + xp;
-            // Level l takes 125 × l × (l − 1) XP, up to 50; XP never lowers a level.
-            while (hero.Level < 50 && hero.Xp >= 125L * (hero.Level + 1) * hero.Level) hero.Level++;
-        }
-
-        /// <summary>Skill practice: each level costs 50 + 10 × the level, up to 300; what is spent also counts as hero XP.</summary>
-        public void GrantSkillExperience(Hero hero, string skill, double xp, bool grantHeroXp = true)
-        {
-            if (hero == null || hero.State == HeroState.Dead || hero.State == HeroState.Inactive || !SkillIds.All.Contains(skill) || !(xp > 0) || double.IsInfinity(xp)) return;
-            // The fraction is carried to the next grant.
-            double precise = Math.Min(int.MaxValue / 2, xp) + (hero.SkillXpRemainders.TryGetValue(skill, out double carried) ? carried : 0);
-            int amount = (int)Math.Floor(precise);
-            hero.SkillXpRemainders[skill] = precise - amount;
-            int level = hero.Skill(skill), pool = (hero.SkillXp.TryGetValue(skill, out int c) ? c : 0) + amount;
-            while (level < 300 && pool >= 50 + level * 10) { pool -= 50 + level * 10; level++; }
-            hero.Skills[skill] = level;
-            hero.SkillXp[skill] = level >= 300 ? 0 : pool;
-            if (grantHeroXp) GrantHeroExperience(hero, amount);
-        }
-
         /// <summary>A fighter trains athletics (riding when mounted) from the enemy toll, and their weapon from their own kills and blows.</summary>
         public void TrainBattleSkills(Combatant c, Hero hero, double enemyTierDowned, HeroBattleCredit credit, bool fought)
         {
@@ -303,18 +244,6 @@ namespace TabsBannerlord.Core.Campaign
 
         public void ClearOrder(Party p) { if (p != null) p.Order = new PartyOrder(); }
 
-        /// <summary>A dead clan leader is followed by the clan's first free member.</summary>
-        internal void OnHeroDied(Hero hero)
-        {
-            Clan clan = State.Clans.Get(hero.ClanId);
-            if (clan != null && clan.LeaderHeroId == hero.Id)
-            {
-                Hero next = State.Heroes.FirstOrDefault(h => h.ClanId == clan.Id && h.Id != hero.Id && h.State == HeroState.Active);
-                if (next != null) { clan.LeaderHeroId = next.Id; State.AddLog(LogCategory.Family, next.Name + " now leads " + clan.Name + ".", next.Id, clan.Id); }
-            }
-            if (hero.ClanId == State.PlayerClanId) Raise(CampaignEventKind.Family, hero.Name + " has died.", false, hero.Id);
-        }
-
         public MilitaryPartyState MilitaryPartyFor(Party party) { return party == null ? null : State.MilitaryParties.FirstOrDefault(r => r.PartyId == party.Id); }
 
         /// <summary>Records whose party is gone are dropped.</summary>
@@ -334,7 +263,5 @@ namespace TabsBannerlord.Core.Campaign
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
         internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }
-        internal void RememberHero(Hero hero, string what) { }
-        internal void CompanionsReactToBattle(bool playerWon) { }
     }
 }

@@ -86,13 +86,6 @@ namespace TabsBannerlord.Core.Campaign
 
         public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }
 
-        /// <summary>The settlement where the player can meet people: inside and welcome; towns only when asked.</summary>
-        public Settlement CompanionMeetingSettlement(bool townsOnly)
-        {
-            var s = CurrentSettlement();
-            return s != null && CanEnter(State.PlayerParty, s) && (!townsOnly || s.Type == SettlementType.Town) ? s : null;
-        }
-
 
         public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
         {
@@ -105,32 +98,6 @@ namespace TabsBannerlord.Core.Campaign
             var threat = hostiles?.Where(h => h.Item1 != null && h.Item2 > strength * Rules.FleeStrengthRatio).OrderBy(h => h.Item3).Select(h => h.Item1).FirstOrDefault();
             if (threat != null)
                 options.Add(new AiOption { Task = "Flee", Score = 1, Detail = threat.Name, Apply = () => { p.Order.Kind = OrderKind.Flee; p.Order.TargetId = threat.Id; } });
-        }
-
-        public static bool IsPresentPartyHero(Party p, Hero h) { return p != null && h != null && h.PartyId == p.Id && p.Troops.Heroes.Contains(h.Id); }
-        public bool IsOwnedCompanion(Hero h) { return h != null && h.Occupation == HeroOccupation.Companion && h.ClanId == State.PlayerClanId; }
-
-        public void JoinCompanionToPlayerParty(Hero h)
-        {
-            var player = State.PlayerParty;
-            h.PartyId = player.Id; h.SettlementId = "";
-            if (!player.Troops.Heroes.Contains(h.Id)) player.Troops.Heroes.Add(h.Id);
-        }
-
-        /// <summary>No perk catalogue is loaded in this layer, so no clan has a perk's effect yet.</summary>
-        public double ClanPerk(Clan clan, PerkEffect effect) { return 0; }
-
-        public void GrantDailySkillExperience(Hero hero, string skill, double xp, double limit) { GrantSkillExperience(hero, skill, Math.Min(xp, limit)); }
-
-        public NotableState SettlementNotable(string settlementId)
-        {
-            return State.Notables.FirstOrDefault(n => n.IsAlive && !string.IsNullOrEmpty(settlementId) && n.SettlementId == settlementId);
-        }
-
-        public void AdjustNotableRelation(string notableId, int delta, string reason)
-        {
-            var n = State.Notables.FirstOrDefault(x => !string.IsNullOrEmpty(notableId) && x.Id == notableId);
-            if (n != null) n.PlayerRelation = Math.Max(-100, Math.Min(100, n.PlayerRelation + delta));
         }
 
         /// <summary>No herd is kept in this layer, so a hero's mount simply stays with the hero.</summary>

@@ -207,30 +207,6 @@ namespace TabsBannerlord.Core.Campaign
             State.Touch();
         }
 
-        /// <summary>Companions left with no party go to the nearest town to wait for the player.</summary>
-        public void RecoverSeparatedCompanions()
-        {
-            var player = State.PlayerParty;
-            foreach (var h in State.Heroes.Where(x => IsOwnedCompanion(x) && x.State == HeroState.Active).ToList())
-            {
-                var p = State.Parties.Get(h.PartyId);
-                if (p != null && p.IsAlive && p.Troops.Heroes.Contains(h.Id)) continue;
-                if (p == null && !string.IsNullOrEmpty(h.SettlementId)) continue;
-                p?.Troops.Heroes.Remove(h.Id);
-                ShelterCompanion(h, p?.Position ?? player?.Position ?? Vec2.Zero, "separated from your party");
-            }
-        }
-
-        /// <summary>A companion with nowhere to be waits in the nearest town.</summary>
-        public void ShelterCompanion(Hero h, Vec2 from, string reason)
-        {
-            if (h == null) return;
-            State.Parties.Get(h.PartyId)?.Troops.Heroes.Remove(h.Id);
-            var town = State.Settlements.Where(s => s.Type == SettlementType.Town).OrderBy(s => Vec2.Distance(s.Position, from)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
-            h.PartyId = ""; h.SettlementId = town?.Id ?? "";
-            State.AddLog(LogCategory.Info, h.Name + " waits in " + (town?.Name ?? "the wilds") + " (" + reason + ").", h.Id, town?.Id);
-        }
-
         // ---------------- crime ----------------
 
         /// <summary>Tiers by rating: Suspect from 10, Wanted from 30, Outlaw from 60.</summary>
@@ -499,12 +475,7 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>No quest is in this build to hold the player back.</summary>
         public string QuestActionReason() { return ""; }
 
-        internal void TrainRoguery(long xp) { GrantSkillExperience(State.PlayerHero, "roguery", xp); }
-        internal void TrainDiplomacy(long xp) { GrantSkillExperience(State.PlayerHero, "diplomacy", xp); }
-        internal void TrainDiplomacyForRansom(long troops) { TrainDiplomacy(Math.Min(40, Math.Max(0L, troops) * 2)); }
 
-        /// <summary>The player hero's skill.</summary>
-        public int Skill(string skill) { return State.PlayerHero?.Skill(skill) ?? 0; }
         /// <summary>The best scouting skill among the heroes with the player's party.</summary>
         public int BestScout()
         {
@@ -585,27 +556,6 @@ namespace TabsBannerlord.Core.Campaign
             State.ClanRelations[RelationKey(a, b)] = Math.Max(-100, Math.Min(100, ClanRelation(a, b) + delta));
         }
 
-        /// <summary>A hero keeps what the player did to them: the log of relations carries it.</summary>
-        public void RememberHero(Hero h, string what, string detail = "")
-        {
-            if (h == null) return;
-            State.AddLog(LogCategory.Relations, h.Name + " remembers being " + what + " by you" + (string.IsNullOrEmpty(detail) ? "." : " (" + detail + ")."), h.Id);
-        }
-
-        /// <summary>Merciful companions in the party approve of a prisoner let go.</summary>
-        public void CompanionsReactToRelease(Hero released)
-        {
-            foreach (var c in (State.PlayerParty?.Troops.Heroes ?? new List<string>()).Select(id => State.Heroes.Get(id)).Where(x => IsOwnedCompanion(x) && PersonalityOf(x).Mercy > 0))
-                State.AddLog(LogCategory.Relations, c.Name + " approves of your mercy to " + released.Name + ".", c.Id, released.Id);
-        }
-
-        public struct Personality { public int Honor, Mercy, Valor, Generosity, Calculating; }
-        public static Personality PersonalityOf(Hero h)
-        {
-            Func<string, int> t = k => { int v; return h != null && h.Traits.TryGetValue(k, out v) ? v : 0; };
-            return new Personality { Honor = t("Honor"), Mercy = t("Mercy"), Valor = t("Valor"), Generosity = t("Generosity"), Calculating = t("Calculating") };
-        }
-
         /// <summary>What a hero fights with: the best melee skill, athletics, and bow or crossbow, out of 300.</summary>
         public EquipmentStats HeroEquipmentStats(Hero h, HeroEquipmentState preview = null)
         {
@@ -616,23 +566,6 @@ namespace TabsBannerlord.Core.Campaign
                 Defense = h.Skill("athletics") / 300.0,
                 Ranged = Math.Max(h.Skill("bow"), h.Skill("crossbow")) / 300.0
             };
-        }
-    }
-}
-
-namespace TabsBannerlord.Core.Campaign
-{
-    /// <summary>Names for new people, drawn without repeats from the given set. Borrowed from the families' area.</summary>
-    public static class Families
-    {
-        static readonly string[] Men = { "Aldric", "Bram", "Corwin", "Dunstan", "Edric", "Fenn", "Garrick", "Hale", "Ivo", "Jory", "Kael", "Lorn" };
-        static readonly string[] Women = { "Ada", "Brenna", "Cora", "Della", "Elsbeth", "Fria", "Gwen", "Hilde", "Isolde", "Jessa", "Kira", "Liss" };
-        public static string Name(string cultureId, HeroSex sex, string clanName, RandomStream rng, ICollection<string> used)
-        {
-            var pool = sex == HeroSex.Female ? Women : Men;
-            var free = pool.Where(n => used == null || !used.Contains(n)).ToList();
-            var name = free.Count > 0 ? free[rng.Next(free.Count)] : pool[rng.Next(pool.Length)] + " " + (used?.Count ?? 0);
-            return string.IsNullOrEmpty(clanName) ? name : name + " of " + clanName;
         }
     }
 }
