@@ -1,0 +1,619 @@
+/*
+ * Travel and the map: the world and its grid, party orders and their routes, speeds, settlements
+ * entered and left, the AI parties of lords, bandits and villagers choosing what to do, what the
+ * player sees, and the encounters that start when parties meet.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
+
+namespace TabsBannerlord.Core.Campaign
+{
+    public sealed partial class Campaign
+    {
+        /// <summary>How far an AI party notices others, and how far the player sees, in map units.</summary>
+        public const double AiSightRadius = 10, PlayerSightRadius = 12;
+        /// <summary>Base travel speed in map units an hour, before its factors.</summary>
+        public const double BaseSpeed = 5;
+
+        /// <summary>One thing an AI party could do now; the best score is applied.</summary>
+        public sealed class AiOption
+        {
+            public string Task = "", Detail = "";
+            public double Score;
+            public Action Apply;
+        }
+
+        WorldDef _world;
+        NavGrid _nav;
+
+        /// <summary>The campaign's world: generated again from its seed and realms, or the content's.</summary>
+        public WorldDef World => _world ??= State.WorldGeneration != null
+            ? (State.WorldGeneration.Realms == null ? ProceduralWorld.Generate(State.WorldGeneration.Seed) : ProceduralWorld.Generate(State.WorldGeneration.Seed, State.WorldGeneration.Realms))
+            : Content.World(State.WorldId);
+        public NavGrid Nav => _nav ??= new NavGrid(World);
+
+        // ---------------- strength ----------------
+
+        /// <summary>Healthy troops and the heroes with them fit to fight.</summary>
+        public int PartyCombatants(Party p)
+        {
+            if (p == null) return 0;
+            return p.Troops.TotalHealthy + p.Troops.Heroes.Count(id => State.Heroes.Get(id)?.CanFight == true);
+        }
+
+        /// <summary>Healthy troops weighted by tier, heroes by level.</summary>
+        public double PartyStrength(Party p)
+        {
+            if (p == null) return 0;
+            double s = p.Troops.Stacks.Sum(t => t.Healthy * (1 + (Content.Units.Get(t.UnitId)?.Tier ?? 1)) / 2.0);
+            foreach (var id in p.Troops.Heroes) { var h = State.Heroes.Get(id); if (h?.CanFight == true) s += 1 + h.Level / 5.0; }
+            return s;
+        }
+
+        /// <summary>A rough count as a scout reports it: small numbers exact, larger ones to the nearest 5 or 10.</summary>
+        public static int EstimateCount(int n) { return n < 10 ? n : n < 50 ? (int)Math.Round(n / 5.0) * 5 : (int)Math.Round(n / 10.0) * 10; }
+
+        /// <summary>A lord's unit: the culture's hero unit, else its strongest unit, chosen the same way for the same hero.</summary>
+        public static string LordUnitFor(ContentDatabase content, string cultureId, string heroId)
+        {
+            var culture = content.Cultures.Get(cultureId);
+            if (culture != null && content.Units.Contains(culture.HeroUnit)) return culture.HeroUnit;
+            var best = content.Units.Where(u => u.Culture == cultureId).OrderByDescending(u => u.Tier).ThenBy(u => u.Id, StringComparer.Ordinal).ToList();
+            return best.Count == 0 ? "" : best[(int)(StableHash.Fnv1a64(heroId) % (ulong)Math.Min(2, best.Count))].Id;
+        }
+
+        // ---------------- speed ----------------
+
+        /// <summary>A party's map speed in units an hour with the factors that make it.</summary>
+        public SpeedBreakdown ComputeSpeed(Party p)
+        {
+            var b = new SpeedBreakdown { Speed = BaseSpeed };
+            if (p == null) return b;
+            void Factor(string label, double m) { if (Math.Abs(m - 1) > 1e-9) { b.Factors.Add(new SpeedFactor { Label = label, Multiplier = m }); b.Speed *= m; } }
+            var terrain = Nav.TerrainAt(p.Position);
+            if (terrain.Passable) Factor("Terrain: " + terrain.Biome, terrain.Speed);
+            int troops = p.Troops.TotalTroops + p.Troops.Heroes.Count;
+            if (troops > 10) Factor("Party size", Math.Max(0.6, 1 - (troops - 10) * 0.004));
+            int healthy = p.Troops.TotalHealthy;
+            int mounted = p.Troops.Stacks.Where(s => Content.Units.Get(s.UnitId)?.Mounted == true).Sum(s => s.Healthy);
+            if (healthy > 0 && mounted > 0) Factor("Mounted troops", 1 + 0.3 * mounted / healthy);
+            if (p.Troops.TotalTroops > 0 && p.Troops.TotalWounded > 0) Factor("Wounded", 1 - 0.3 * p.Troops.TotalWounded / p.Troops.TotalTroops);
+            int prisoners = p.Prisoners.TotalTroops + p.Prisoners.Heroes.Count;
+            if (prisoners > 0) Factor("Prisoners", 1 - Math.Min(0.3, 0.3 * prisoners / Math.Max(1, troops)));
+            if ((p.Kind == PartyKind.Player || p.Kind == PartyKind.Lord) && p.Food <= 0) Factor("Starving", 0.8);
+            if (p.Kind == PartyKind.Villager) Factor("Villagers' carts", 0.8);
+            if (p.Kind == PartyKind.Player) Factor("Map speed setting", 1 + Settings.PlayerMapSpeedBonus);
+            b.Speed = Math.Max(0.5, b.Speed);
+            return b;
+        }
+
+        // ---------------- orders ----------------
+
+        /// <summary>
+        /// Gives a party an order and a route to its goal; a party in a settlement leaves it. A goal
+        /// it cannot reach leaves it without an order.
+        /// </summary>
+        public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
+        {
+            if (p == null) return;
+            var path = Nav.FindPath(p.Position, target);
+            if (!path.Success) { ClearOrder(p); return; }
+            if (p.State == PartyState.InSettlement) LeaveSettlementInternal(p);
+            p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
+            p.Path = path.Points; p.PathIndex = 0; p.PathGoal = target; p.OrderReason = reason ?? "";
+            p.ThreatId = kind == OrderKind.Flee ? targetId ?? "" : "";
+            if (p.Id == State.PlayerPartyId) { State.Player.WaitUntilMinute = 0; UpdatePlayerTimeStates(); }
+        }
+
+        public void ClearOrder(Party p)
+        {
+            if (p == null) return;
+            p.Order.Kind = OrderKind.None; p.Order.TargetId = "";
+            p.Path = new List<Vec2>(); p.PathIndex = 0; p.ThreatId = ""; p.OrderReason = "";
+        }
+
+        /// <summary>
+        /// Bandits enter only their own clan's hideouts, others never a hideout; nobody enters a
+        /// settlement whose owner is hostile to them.
+        /// </summary>
+        public bool CanEnter(Party p, Settlement s)
+        {
+            if (p == null || s == null || !p.IsAlive) return false;
+            var clan = State.Clans.Get(p.ClanId);
+            if (s.Type == SettlementType.Hideout) return clan != null && clan.IsBandit && clan.Id == s.BanditClanId;
+            if (clan != null && clan.IsBandit) return false;
+            return !State.AreHostile(clan, State.Clans.Get(s.OwnerClanId));
+        }
+
+        /// <summary>Puts the party inside, ending its order; the player's arrival is told and logged.</summary>
+        public void TryEnterSettlement(Party p, Settlement s)
+        {
+            if (!CanEnter(p, s)) return;
+            ClearOrder(p);
+            p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
+            if (p.Id != State.PlayerPartyId) return;
+            State.Player.MenuSettlementId = s.Id;
+            UpdatePlayerTimeStates();
+            State.AddLog(LogCategory.Travel, "Arrived at " + s.Name + ".", s.Id);
+            Raise(CampaignEventKind.ArrivedAtSettlement, "You arrive at " + s.Name + ".", true, s.Id);
+        }
+
+        /// <summary>Back on the map at the settlement's gate.</summary>
+        public void LeaveSettlementInternal(Party p)
+        {
+            if (p == null || p.State != PartyState.InSettlement) return;
+            var s = State.Settlements.Get(p.CurrentSettlementId);
+            p.State = PartyState.Active; p.CurrentSettlementId = "";
+            if (s != null) p.Position = s.Position;
+            if (p.Id != State.PlayerPartyId) return;
+            State.Player.MenuSettlementId = "";
+            UpdatePlayerTimeStates();
+        }
+
+        // ---------------- the player's gates and commands ----------------
+
+        /// <summary>The encounter waiting on the player, if any.</summary>
+        public Encounter PendingPlayerEncounter
+        {
+            get
+            {
+                string id = State.Player.PendingEncounterId;
+                return string.IsNullOrEmpty(id) ? null : State.Encounters.FirstOrDefault(e => e.Id == id && e.Phase != EncounterPhase.Committed && e.Phase != EncounterPhase.Cancelled);
+            }
+        }
+
+        /// <summary>The settlement the player's party is in, or null.</summary>
+        public Settlement CurrentSettlement()
+        {
+            var p = State.PlayerParty;
+            return p != null && p.State == PartyState.InSettlement ? State.Settlements.Get(p.CurrentSettlementId) : null;
+        }
+
+        /// <summary>Whether the player may give commands: not captive, in battle or facing an encounter.</summary>
+        public CommandResult RequireFree()
+        {
+            var p = State.PlayerParty;
+            if (p == null || !p.IsAlive) return CommandResult.Fail("You have no party.");
+            if (State.Player.Activity == PlayerActivity.Captive) return CommandResult.Fail("You are a prisoner.");
+            if (State.Player.Activity == PlayerActivity.InBattle) return CommandResult.Fail("You are in a battle.");
+            if (PendingPlayerEncounter != null) return CommandResult.Fail("Deal with the encounter first.");
+            return CommandResult.Success();
+        }
+
+        /// <summary>The gate party commands share, as a message ("" when free).</summary>
+        public string CargoCommandReason() { return RequireFree().Message; }
+
+        /// <summary>Travel to a point of the map.</summary>
+        public CommandResult MoveTo(Vec2 target)
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            var p = State.PlayerParty;
+            if (!Nav.IsPassable(target)) return CommandResult.Fail("You can't travel there.");
+            if (!Nav.SameComponent(p.Position, target)) return CommandResult.Fail("There is no way there from here.");
+            SetMoveOrder(p, OrderKind.Patrol, target, "", "player");
+            return CommandResult.Success("Travelling.");
+        }
+
+        public CommandResult GoToSettlement(string settlementId)
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            var p = State.PlayerParty;
+            var s = State.Settlements.Get(settlementId);
+            if (s == null) return CommandResult.Fail("There is no such place.");
+            if (p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id) return CommandResult.Fail("You are already in " + s.Name + ".");
+            if (!CanEnter(p, s)) return CommandResult.Fail("The gates of " + s.Name + " are closed to you.");
+            if (!Nav.SameComponent(p.Position, s.Position)) return CommandResult.Fail("There is no way to " + s.Name + " from here.");
+            SetMoveOrder(p, OrderKind.GoToSettlement, s.Position, s.Id, "player");
+            return CommandResult.Success("Travelling to " + s.Name + ".");
+        }
+
+        public CommandResult EngageParty(string partyId) { return ChaseParty(partyId, OrderKind.Engage); }
+        public CommandResult FollowParty(string partyId) { return ChaseParty(partyId, OrderKind.Follow); }
+
+        CommandResult ChaseParty(string partyId, OrderKind kind)
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            var p = State.PlayerParty;
+            var t = State.Parties.Get(partyId);
+            if (t == null || !t.IsAlive || t.Id == p.Id) return CommandResult.Fail("There is no such party.");
+            if (t.State != PartyState.Active || !IsKnownToPlayer(t)) return CommandResult.Fail(t.Name + " is not out on the map.");
+            if (kind == OrderKind.Engage && !State.AreHostile(p, t)) return CommandResult.Fail("You are not at war with " + t.Name + ".");
+            if (!Nav.SameComponent(p.Position, t.Position)) return CommandResult.Fail("There is no way to " + t.Name + " from here.");
+            SetMoveOrder(p, kind, t.Position, t.Id, "player");
+            return CommandResult.Success((kind == OrderKind.Engage ? "Moving to attack " : "Following ") + t.Name + ".");
+        }
+
+        /// <summary>Cancels travel and waiting.</summary>
+        public CommandResult Stop()
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            ClearOrder(State.PlayerParty);
+            State.Player.WaitUntilMinute = 0;
+            UpdatePlayerTimeStates();
+            return CommandResult.Success("You stop.");
+        }
+
+        /// <summary>Waits where the party is for some hours, and lets time run.</summary>
+        public CommandResult Wait(int hours)
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            if (hours <= 0) return CommandResult.Fail("Wait at least an hour.");
+            ClearOrder(State.PlayerParty);
+            State.Player.WaitUntilMinute = State.Clock.Minute + hours * 60L;
+            UpdatePlayerTimeStates();
+            if (State.Clock.Speed == TimeSpeed.Paused) SetSpeed(State.Clock.LastRunningSpeed);
+            return CommandResult.Success("You wait " + hours + (hours == 1 ? " hour." : " hours."));
+        }
+
+        /// <summary>Waits inside the current settlement until told otherwise.</summary>
+        public CommandResult WaitInSettlement()
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            var s = CurrentSettlement();
+            if (s == null) return CommandResult.Fail("You are not in a settlement.");
+            State.Player.WaitUntilMinute = long.MaxValue;
+            UpdatePlayerTimeStates();
+            return CommandResult.Success("You wait in " + s.Name + ".");
+        }
+
+        /// <summary>Halts on the map and waits there until told otherwise.</summary>
+        public CommandResult WaitHere()
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            if (CurrentSettlement() != null) return WaitInSettlement();
+            ClearOrder(State.PlayerParty);
+            State.Player.WaitUntilMinute = long.MaxValue;
+            UpdatePlayerTimeStates();
+            return CommandResult.Success("You make camp.");
+        }
+
+        public bool WaitingInSettlement => CurrentSettlement() != null && State.Player.WaitUntilMinute > State.Clock.Minute;
+        public bool IsTimeFlowing => State.Clock.Speed != TimeSpeed.Paused;
+        /// <summary>Campaign minutes owed to the clock and not yet stepped.</summary>
+        public int BacklogMinutes => (int)Math.Floor(State.Clock.PendingMinutes);
+
+        public CommandResult LeaveSettlement()
+        {
+            var free = RequireFree(); if (!free.Ok) return free;
+            var s = CurrentSettlement();
+            if (s == null) return CommandResult.Fail("You are not in a settlement.");
+            State.Player.WaitUntilMinute = 0;
+            LeaveSettlementInternal(State.PlayerParty);
+            return CommandResult.Success("You leave " + s.Name + ".");
+        }
+
+        /// <summary>The player's activity as their party's situation makes it; captivity is left alone.</summary>
+        public void UpdatePlayerTimeStates()
+        {
+            var pl = State.Player;
+            var p = State.PlayerParty;
+            if (pl.Activity == PlayerActivity.Captive || p == null) return;
+            if (PendingPlayerEncounter != null) pl.Activity = PlayerActivity.InEncounter;
+            else if (pl.Activity == PlayerActivity.InBattle) return;
+            else if (p.State == PartyState.InSettlement) pl.Activity = pl.WaitUntilMinute > State.Clock.Minute ? PlayerActivity.Waiting : PlayerActivity.InSettlement;
+            else if (pl.WaitUntilMinute > State.Clock.Minute) pl.Activity = PlayerActivity.Waiting;
+            else if (p.HasPath) pl.Activity = PlayerActivity.Travelling;
+            else pl.Activity = PlayerActivity.Idle;
+        }
+
+        // ---------------- what the player sees ----------------
+
+        bool InPlayerSight(Party p)
+        {
+            var pp = State.PlayerParty;
+            return pp != null && p != null && (p.Id == pp.Id || p.State == PartyState.Active && Vec2.Distance(pp.Position, p.Position) <= PlayerSightRadius);
+        }
+
+        /// <summary>Records parties in sight; sightings older than the rules' expiry are forgotten.</summary>
+        public void UpdateVisibility()
+        {
+            long now = State.Clock.Minute;
+            foreach (var p in State.ActiveParties)
+                if (p.Id != State.PlayerPartyId && InPlayerSight(p))
+                    State.PlayerSightings[p.Id] = new Sighting { PartyId = p.Id, Position = p.Position, EstimatedStrength = EstimateCount(PartyCombatants(p)), Minute = now };
+            foreach (var id in State.PlayerSightings.Where(kv => now - kv.Value.Minute > Rules.SightingExpiryHours * 60 || State.Parties.Get(kv.Key)?.IsAlive != true).Select(kv => kv.Key).ToList())
+                State.PlayerSightings.Remove(id);
+        }
+
+        /// <summary>The player's own parties, those in sight or lately sighted, or all with full information.</summary>
+        public bool IsKnownToPlayer(Party p)
+        {
+            if (p == null) return false;
+            return Settings.FullInformation || p.ClanId == State.PlayerClanId || InPlayerSight(p) || State.PlayerSightings.ContainsKey(p.Id);
+        }
+
+        /// <summary>Parties not drawn on the map: inside a settlement, guarding a hideout or defending a siege.</summary>
+        public bool HiddenOnMap(Party p)
+        {
+            return p == null || p.State == PartyState.InSettlement || !string.IsNullOrEmpty(p.HideoutGuardOf) || p.Kind == PartyKind.SiegeDefender;
+        }
+
+        // ---------------- AI parties ----------------
+
+        /// <summary>A lord's party at a settlement, with the lord and no troops yet.</summary>
+        public Party CreateLordParty(Hero h, Settlement s)
+        {
+            var p = new Party { Id = State.Ids.Allocate("party"), Name = h.Name + "'s Party", Kind = PartyKind.Lord, ClanId = h.ClanId, LeaderHeroId = h.Id,
+                HomeSettlementId = s.Id, Position = s.Position, State = PartyState.InSettlement, CurrentSettlementId = s.Id, Food = 20, Gold = 500, Morale = 60,
+                CreatedAtMinute = State.Clock.Minute, WaitUntilMinute = State.Clock.Minute + 60 * State.Random.Get("ai").Range(1, 12) };
+            p.Troops.Heroes.Add(h.Id);
+            h.PartyId = p.Id; h.SettlementId = "";
+            State.Parties.Add(p);
+            return p;
+        }
+
+        /// <summary>A band of 5 to 12 of the clan's bandit troops on the map at its hideout.</summary>
+        public Party SpawnBanditParty(Settlement hideout, Clan clan, RandomStream rng)
+        {
+            var p = new Party { Id = State.Ids.Allocate("party"), Name = clan.Name, Kind = PartyKind.Bandit, ClanId = clan.Id, HomeSettlementId = hideout.Id,
+                Position = hideout.Position, State = PartyState.Active, Food = 10, Morale = 50, CreatedAtMinute = State.Clock.Minute };
+            var weights = clan.BanditTroops.Select(w => w.Weight).ToList();
+            for (int i = 0, n = 5 + rng.Range(0, 8); i < n; i++)
+            {
+                int k = rng.PickWeighted(weights);
+                if (k >= 0) p.Troops.Add(clan.BanditTroops[k].Unit, 1);
+            }
+            State.Parties.Add(p);
+            return p;
+        }
+
+        /// <summary>
+        /// Flight from each hostile in sight that outmatches the party by the rules' ratio; with
+        /// mayFight, an attack on a hostile it outmatches the same way. Hostiles are (party,
+        /// strength, distance).
+        /// </summary>
+        public void AddFleeOrFight(Party p, double strength, List<(Party Party, double Strength, double Distance)> hostiles, List<AiOption> options, bool mayFight = true)
+        {
+            foreach (var (h, hs, d) in hostiles)
+            {
+                if (hs > Math.Max(0.01, strength) * Rules.FleeStrengthRatio)
+                {
+                    var away = (p.Position - h.Position).Normalized;
+                    if (away == Vec2.Zero) away = new Vec2(1, 0);
+                    Vec2 goal = FleePoint(p, away);
+                    options.Add(new AiOption { Task = "Flee from " + h.Name, Score = 10 - d / AiSightRadius, Detail = "outmatched", Apply = () => SetMoveOrder(p, OrderKind.Flee, goal, h.Id, "flee") });
+                }
+                else if (mayFight && strength > hs * Rules.FleeStrengthRatio && h.DisengagedUntilMinute <= State.Clock.Minute && p.DisengagedUntilMinute <= State.Clock.Minute)
+                    options.Add(new AiOption { Task = "Attack " + h.Name, Score = 5 - d / AiSightRadius, Detail = "weaker enemy", Apply = () => { if (p.Order.Kind != OrderKind.Engage || p.Order.TargetId != h.Id) SetMoveOrder(p, OrderKind.Engage, h.Position, h.Id, "attack"); } });
+            }
+        }
+
+        /// <summary>A passable point some way off in the direction given, turning aside when blocked.</summary>
+        Vec2 FleePoint(Party p, Vec2 away)
+        {
+            for (int turn = 0; turn < 8; turn++)
+            {
+                double a = (turn % 2 == 0 ? 1 : -1) * ((turn + 1) / 2) * Math.PI / 6;
+                var dir = new Vec2(away.X * Math.Cos(a) - away.Y * Math.Sin(a), away.X * Math.Sin(a) + away.Y * Math.Cos(a));
+                for (double dist = 8; dist >= 2; dist -= 3)
+                {
+                    var q = p.Position + dir * dist;
+                    if (Nav.SameComponent(p.Position, q)) return q;
+                }
+            }
+            return p.Position;
+        }
+
+        List<(Party Party, double Strength, double Distance)> HostilesNear(Party p)
+        {
+            return State.ActiveParties.Where(o => o != p && o.State == PartyState.Active && State.AreHostile(p, o) && Vec2.Distance(p.Position, o.Position) <= AiSightRadius)
+                .Select(o => (o, PartyStrength(o), Vec2.Distance(p.Position, o.Position))).OrderBy(t => t.Item3).ThenBy(t => t.o.Id, StringComparer.Ordinal).ToList();
+        }
+
+        /// <summary>One AI party picks its best option and applies it.</summary>
+        void Think(Party p)
+        {
+            var rng = State.Random.Get("ai");
+            var options = new List<AiOption>();
+            var hostiles = HostilesNear(p);
+            // AI parties only engage the player for now; between AI parties, the weaker flees.
+            AddFleeOrFight(p, PartyStrength(p), hostiles, options, p.Kind != PartyKind.Villager);
+            options.RemoveAll(o => o.Task.StartsWith("Attack ", StringComparison.Ordinal) && !o.Task.EndsWith(State.PlayerParty?.Name ?? "\0", StringComparison.Ordinal));
+            var home = State.Settlements.Get(p.HomeSettlementId);
+            if (p.Kind == PartyKind.Bandit && home != null)
+            {
+                if (Vec2.Distance(p.Position, home.Position) > 20) options.Add(new AiOption { Task = "Return to " + home.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.Patrol, home.Position, home.Id, "return") });
+                else
+                {
+                    Vec2 spot = home.Position + new Vec2(rng.Range(-12.0, 12.0), rng.Range(-12.0, 12.0));
+                    if (Nav.SameComponent(p.Position, spot)) options.Add(new AiOption { Task = "Roam near " + home.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.Patrol, spot, home.Id, "roam") });
+                }
+            }
+            else if (p.Kind == PartyKind.Villager && home != null)
+            {
+                var market = State.Settlements.Get(home.BoundTo);
+                var target = p.CurrentSettlementId == home.Id || p.State != PartyState.InSettlement && market != null && Vec2.Distance(p.Position, market.Position) > Vec2.Distance(p.Position, home.Position) ? market : home;
+                if (target != null && target.Id != p.CurrentSettlementId && CanEnter(p, target) && Nav.SameComponent(p.Position, target.Position))
+                    options.Add(new AiOption { Task = target == home ? "Return home" : "Take goods to " + target.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, target.Position, target.Id, "villagers") });
+            }
+            else if (p.Kind == PartyKind.Lord)
+            {
+                var clan = State.Clans.Get(p.ClanId);
+                string faction = State.FactionOf(clan);
+                var places = State.Settlements.Where(s => s.Type != SettlementType.Hideout && s.Id != p.CurrentSettlementId && State.FactionOf(State.Clans.Get(s.OwnerClanId)) == faction
+                    && CanEnter(p, s) && Nav.SameComponent(p.Position, s.Position)).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
+                if (p.Food < 5)
+                {
+                    var town = places.Where(s => s.Type == SettlementType.Town).OrderBy(s => Vec2.Distance(p.Position, s.Position)).FirstOrDefault();
+                    if (town != null) options.Add(new AiOption { Task = "Buy food at " + town.Name, Score = 3, Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, "food") });
+                }
+                if (places.Count > 0)
+                {
+                    var visit = places[rng.Range(0, places.Count)];
+                    options.Add(new AiOption { Task = "Patrol to " + visit.Name, Score = 1, Detail = "guarding the realm", Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, visit.Position, visit.Id, "patrol") });
+                }
+            }
+            var best = options.OrderByDescending(o => o.Score).FirstOrDefault();
+            best?.Apply?.Invoke();
+        }
+
+        // ---------------- movement ----------------
+
+        /// <summary>Walks a party along its route for one step; true when it reached the route's end.</summary>
+        bool Walk(Party p)
+        {
+            double left = ComputeSpeed(p).Speed * Rules.StepMinutes / 60.0;
+            while (left > 0 && p.HasPath)
+            {
+                var next = p.Path[p.PathIndex];
+                double d = Vec2.Distance(p.Position, next);
+                if (d <= left) { p.Position = next; p.PathIndex++; left -= d; }
+                else { p.Position = p.Position + (next - p.Position) * (left / d); left = 0; }
+            }
+            return !p.HasPath;
+        }
+
+        /// <summary>Re-routes a chase when its quarry has moved off the route's goal.</summary>
+        void Chase(Party p)
+        {
+            var t = State.Parties.Get(p.Order.TargetId);
+            if (t == null || t.State != PartyState.Active) { ClearOrder(p); return; }
+            if (Vec2.Distance(t.Position, p.PathGoal) > 0.5 || !p.HasPath)
+            {
+                var kind = p.Order.Kind; string reason = p.OrderReason;
+                SetMoveOrder(p, kind, t.Position, t.Id, reason);
+            }
+        }
+
+        partial void StartedTravel()
+        {
+            foreach (var p in State.Parties) { p.Path ??= new List<Vec2>(); p.ThreatId ??= ""; p.OrderReason ??= ""; }
+            State.PlayerSightings ??= new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
+        }
+
+        partial void StepTravel()
+        {
+            long now = State.Clock.Minute;
+            foreach (var p in State.ActiveParties.ToList())
+            {
+                if (!p.IsAlive || p.State == PartyState.Engaged) continue;
+                bool player = p.Id == State.PlayerPartyId;
+                if (player && (PendingPlayerEncounter != null || State.Player.Activity == PlayerActivity.Captive || State.Player.Activity == PlayerActivity.InBattle)) continue;
+                if (!player)
+                {
+                    if (p.AiFrozen || p.WaitUntilMinute > now) continue;
+                    if (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None) { p.NextThinkMinute = now + 60; Think(p); }
+                }
+                else if (State.Player.WaitUntilMinute > now) continue;
+                if (p.State != PartyState.Active) continue;
+                if (p.Order.Kind == OrderKind.Follow || p.Order.Kind == OrderKind.Engage) Chase(p);
+                if (p.Order.Kind == OrderKind.None) continue;
+                bool arrived = Walk(p);
+                var target = State.Settlements.Get(p.Order.TargetId);
+                if (p.Order.Kind == OrderKind.GoToSettlement && target != null && Vec2.Distance(p.Position, target.Position) <= Rules.SettlementEnterRadius)
+                {
+                    if (CanEnter(p, target))
+                    {
+                        TryEnterSettlement(p, target);
+                        if (!player) p.WaitUntilMinute = now + 60 * State.Random.Get("ai").Range(2, 9);
+                    }
+                    else ClearOrder(p);
+                }
+                else if (p.Order.Kind == OrderKind.Engage)
+                {
+                    var quarry = State.Parties.Get(p.Order.TargetId);
+                    if (quarry != null && Vec2.Distance(p.Position, quarry.Position) <= Rules.ContactRadius && (player || quarry.Id == State.PlayerPartyId)) StartEncounter(p, quarry);
+                }
+                else if (arrived && p.Order.Kind != OrderKind.Follow)
+                {
+                    ClearOrder(p);
+                    if (!player) p.WaitUntilMinute = now + 60 * State.Random.Get("ai").Range(1, 4);
+                }
+            }
+            UpdateVisibility();
+            UpdatePlayerTimeStates();
+        }
+
+        // ---------------- encounters ----------------
+
+        /// <summary>
+        /// Two parties meet: the attacker's and the defender's allies within the join radius come
+        /// in, every party in it stops, and the player is asked what to do.
+        /// </summary>
+        public Encounter StartEncounter(Party attacker, Party defender)
+        {
+            var e = new Encounter { Id = State.Ids.Allocate("encounter"), InitiatorPartyId = attacker.Id, Phase = EncounterPhase.Pending,
+                Kind = State.Clans.Get(attacker.ClanId)?.IsBandit == true || State.Clans.Get(defender.ClanId)?.IsBandit == true ? EncounterKind.BanditAmbush : EncounterKind.Engagement,
+                Position = defender.Position, Biome = Nav.TerrainAt(defender.Position).Biome, CreatedAtMinute = State.Clock.Minute };
+            e.AttackerParties.Add(attacker.Id); e.DefenderParties.Add(defender.Id);
+            foreach (var o in State.ActiveParties.Where(o => o.State == PartyState.Active && o != attacker && o != defender && string.IsNullOrEmpty(o.EncounterId)
+                && Vec2.Distance(o.Position, e.Position) <= Rules.JoinBattleRadius).OrderBy(o => o.Id, StringComparer.Ordinal).ToList())
+            {
+                bool withA = State.AreAllied(o, attacker) && State.AreHostile(o, defender), withD = State.AreAllied(o, defender) && State.AreHostile(o, attacker);
+                if (withA) e.AttackerParties.Add(o.Id); else if (withD) e.DefenderParties.Add(o.Id);
+            }
+            foreach (var id in e.AllParties) { var p = State.Parties.Get(id); p.State = PartyState.Engaged; p.EncounterId = e.Id; ClearOrder(p); }
+            e.PlayerSide = e.SideOf(State.PlayerPartyId);
+            e.PlayerInvolved = e.PlayerSide != BattleSide.None;
+            State.Encounters.Add(e);
+            if (e.PlayerInvolved)
+            {
+                State.Player.PendingEncounterId = e.Id; State.Player.WaitUntilMinute = 0;
+                UpdatePlayerTimeStates();
+                var enemy = e.PlayerSide == BattleSide.Attacker ? defender : attacker;
+                string text = e.PlayerSide == BattleSide.Attacker ? "You catch up with " + enemy.Name + "." : enemy.Name + " attacks you.";
+                State.AddLog(LogCategory.Battle, text, enemy.Id);
+                Raise(CampaignEventKind.EncounterStarted, text, true, enemy.Id);
+            }
+            return e;
+        }
+
+        /// <summary>What the player may do in the pending encounter, and why not.</summary>
+        public EncounterOptions GetEncounterOptions()
+        {
+            var o = new EncounterOptions();
+            var e = PendingPlayerEncounter;
+            if (e == null) { o.FightReason = o.LeaveReason = "There is no encounter."; return o; }
+            var enemySide = e.PlayerSide == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
+            var ours = e.PartiesOn(e.PlayerSide).Select(State.Parties.Get).Where(p => p != null).ToList();
+            var theirs = e.PartiesOn(enemySide).Select(State.Parties.Get).Where(p => p != null).ToList();
+            o.FriendlyTroops = ours.Sum(PartyCombatants);
+            o.EnemyEstimate = EstimateCount(theirs.Sum(PartyCombatants));
+            double a = ours.Sum(PartyStrength), b = theirs.Sum(PartyStrength);
+            o.WinEstimate = a + b <= 0 ? 0 : a / (a + b);
+            var me = State.PlayerHero;
+            o.CanSimulate = o.FriendlyTroops > 0;
+            o.CanFight = o.CanSimulate && me?.CanFight == true;
+            o.FightReason = o.FriendlyTroops == 0 ? "Nobody in your party is fit to fight." : !o.CanFight ? "You are too badly hurt to lead a battle." : "";
+            var pp = State.PlayerParty;
+            double mine = ComputeSpeed(pp).Speed;
+            var faster = theirs.Where(t => ComputeSpeed(t).Speed >= mine).OrderBy(t => t.Id, StringComparer.Ordinal).FirstOrDefault();
+            if (e.PlayerSide == BattleSide.Attacker) o.CanLeave = !e.MustFight;
+            else o.CanLeave = !e.MustFight && faster == null;
+            o.LeaveReason = o.CanLeave ? "" : e.MustFight ? "This fight cannot be avoided." : faster.Name + " is as fast as you: you cannot get away.";
+            int troops = pp.Troops.TotalHealthy;
+            o.SacrificeCount = Math.Max(1, (int)Math.Ceiling(troops / 3.0));
+            o.CanSacrifice = !o.CanLeave && !e.MustFight && e.PlayerSide == BattleSide.Defender && troops > o.SacrificeCount;
+            o.CanSurrender = e.PlayerSide == BattleSide.Defender;
+            return o;
+        }
+
+        /// <summary>Withdraws from the encounter when allowed; its parties keep apart for the rules' disengage hours.</summary>
+        public CommandResult ChooseLeave()
+        {
+            var e = PendingPlayerEncounter;
+            if (e == null) return CommandResult.Fail("There is no encounter.");
+            var o = GetEncounterOptions();
+            if (!o.CanLeave) return CommandResult.Fail(o.LeaveReason);
+            long until = State.Clock.Minute + (long)(Rules.DisengageHours * 60);
+            foreach (var id in e.AllParties)
+            {
+                var p = State.Parties.Get(id);
+                if (p == null || !p.IsAlive) continue;
+                p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0;
+            }
+            e.Phase = EncounterPhase.Cancelled;
+            State.Encounters.Remove(e);
+            State.Player.PendingEncounterId = "";
+            UpdatePlayerTimeStates();
+            State.AddLog(LogCategory.Battle, "You withdraw without a fight.");
+            return CommandResult.Success("You withdraw.");
+        }
+    }
+}

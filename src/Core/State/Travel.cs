@@ -1,0 +1,37 @@
+/*
+ * Travel state: the route a party follows towards its order's goal, and what the player last
+ * saw of parties now out of sight.
+ */
+using System;
+using System.Collections.Generic;
+using TabsBannerlord.Core.Common;
+
+namespace TabsBannerlord.Core.State
+{
+    public sealed partial class Party
+    {
+        // The route of the party's order. The Plugin and one Core file read these as Order.Path,
+        // Order.PathIndex, Order.PathGoal, Order.HasPath and Order.ThreatId: they move to the
+        // order once PartyOrder can take them.
+        public List<Vec2> Path = new List<Vec2>();
+        public int PathIndex;
+        public Vec2 PathGoal;
+        /// <summary>The party fled from or the reason the order was given.</summary>
+        public string ThreatId = "", OrderReason = "";
+        public bool HasPath { get { return Path != null && PathIndex < Path.Count; } }
+    }
+
+    /// <summary>Where the player last saw a party and how strong it looked.</summary>
+    public sealed class Sighting
+    {
+        public string PartyId = "";
+        public Vec2 Position;
+        public int EstimatedStrength;
+        public long Minute;
+    }
+
+    public sealed partial class CampaignState
+    {
+        public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
+    }
+}
