@@ -170,6 +170,7 @@ public static partial class CampaignFactory
         Rebellions = settings.Rebellions,
         RandomEvents = settings.RandomEvents,
         AiGarrisonsImprove = settings.AiGarrisonsImprove,
+        CutScenes = settings.CutScenes,
     };
 
     public static Campaign Create(ContentDatabase content, NewCampaignOptions o)
