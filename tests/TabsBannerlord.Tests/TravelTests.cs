@@ -70,6 +70,37 @@ namespace TabsBannerlord.Tests
             // Commands wait on the encounter.
             Assert.Equal("Deal with the encounter first.", c.MoveTo(p.Position + new Vec2(3, 3)).Message);
             Assert.Equal("Deal with the encounter first.", c.CargoCommandReason());
+            // Escaping costs a third of the healthy troops, taken by the band as prisoners.
+            int healthy = p.Troops.TotalHealthy;
+            Assert.True(c.ChooseSacrifice().Ok);
+            Assert.Equal(healthy - o.SacrificeCount, p.Troops.TotalHealthy);
+            Assert.Equal(o.SacrificeCount, band.Prisoners.TotalTroops);
+            Assert.Null(c.PendingPlayerEncounter);
+            Assert.True(c.MoveTo(p.Position + new Vec2(3, 3)).Ok);
+        }
+
+        [Fact]
+        public void BattlePlanSplitsTheBudgetAndStartsTheHeroesAndBestTroops()
+        {
+            var c = Fixture.Campaign();
+            var p = c.State.PlayerParty;
+            c.LeaveSettlement();
+            var band = Bandits(c, p.Position + new Vec2(1, 0), 40);
+            band.AiFrozen = true;
+            Assert.True(c.EngageParty(band.Id).Ok);
+            c.Step();
+            var plan = c.PrepareBattle(20);
+            // Nine of the player's (the hero and eight troops) leave eleven places of twenty to the band.
+            Assert.Equal(9 + band.Troops.TotalHealthy, plan.Manifest.Combatants.Count);
+            Assert.Equal((9, 11), (plan.PlayerSideAllowance, plan.EnemySideAllowance));
+            Assert.Equal(9, plan.SuggestedInitial.Count);
+            Assert.Equal(11, plan.EnemyInitial.Count);
+            Assert.Contains(plan.Manifest.Combatants, x => x.HeroId == "hero.player" && plan.SuggestedInitial.Contains(x.Id));
+            Assert.Equal(3, plan.Reserves(BattleSide.Attacker, plan.SuggestedInitial.Take(6)));
+            Assert.Equal(EncounterPhase.Preparing, plan.Encounter.Phase);
+            Assert.Equal(plan.Encounter.Id + "#1", plan.Manifest.AttemptId);
+            c.RecoverPlayerEncounter("test");
+            Assert.Equal(EncounterPhase.Pending, c.PendingPlayerEncounter.Phase);
         }
 
         [Fact]

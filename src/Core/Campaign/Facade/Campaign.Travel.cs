@@ -615,5 +615,117 @@ namespace TabsBannerlord.Core.Campaign
             State.AddLog(LogCategory.Battle, "You withdraw without a fight.");
             return CommandResult.Success("You withdraw.");
         }
+
+        /// <summary>Gives up troops, a third of the healthy ones, to the first enemy party as prisoners, and gets away.</summary>
+        public CommandResult ChooseSacrifice()
+        {
+            var e = PendingPlayerEncounter;
+            if (e == null) return CommandResult.Fail("There is no encounter.");
+            var o = GetEncounterOptions();
+            if (!o.CanSacrifice) return CommandResult.Fail(o.CanLeave ? "You can leave without a sacrifice." : o.LeaveReason);
+            var pp = State.PlayerParty;
+            var captor = State.Parties.Get(e.PartiesOn(e.PlayerSide == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker).First());
+            int left = o.SacrificeCount;
+            // The cheapest troops stay behind first.
+            foreach (var st in pp.Troops.Stacks.OrderBy(t => Content.Units.Get(t.UnitId)?.Tier ?? 1).ThenBy(t => t.UnitId, StringComparer.Ordinal).ToList())
+            {
+                int n = pp.Troops.RemoveHealthy(st.UnitId, Math.Min(left, st.Healthy));
+                captor?.Prisoners.Add(st.UnitId, n);
+                left -= n;
+                if (left <= 0) break;
+            }
+            e.MustFight = false;
+            State.AddLog(LogCategory.Battle, o.SacrificeCount + " of your troops stay behind so the rest can escape.");
+            long until = State.Clock.Minute + (long)(Rules.DisengageHours * 60);
+            foreach (var id in e.AllParties) { var p = State.Parties.Get(id); if (p != null && p.IsAlive) { p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0; } }
+            e.Phase = EncounterPhase.Cancelled;
+            State.Encounters.Remove(e);
+            State.Player.PendingEncounterId = "";
+            UpdatePlayerTimeStates();
+            return CommandResult.Success("You escape, leaving " + o.SacrificeCount + " troops behind.");
+        }
+
+        /// <summary>Puts an encounter whose battle never started back to the player's decision.</summary>
+        public void RecoverPlayerEncounter(string reason)
+        {
+            var e = State.Encounters.FirstOrDefault(x => x.Id == State.Player.PendingEncounterId);
+            if (e == null || e.Phase == EncounterPhase.Committed || e.Phase == EncounterPhase.Cancelled) return;
+            e.Phase = EncounterPhase.Pending;
+            if (State.Player.Activity == PlayerActivity.InBattle) State.Player.Activity = PlayerActivity.InEncounter;
+            UpdatePlayerTimeStates();
+            State.AddLog(LogCategory.Battle, "The encounter waits on your decision again (" + (reason ?? "") + ").");
+        }
+
+        /// <summary>
+        /// The battle for the pending encounter: every fit hero and healthy troop of both sides,
+        /// room for budget of them at once split between the sides, each party's share of its
+        /// side's room, and who starts: heroes first, then the best troops.
+        /// </summary>
+        public BattlePlan PrepareBattle(int? budget)
+        {
+            var e = PendingPlayerEncounter;
+            if (e == null) return null;
+            int total = Math.Max(2, budget ?? Settings.ActiveUnitBudget);
+            e.AttemptCounter++; e.CurrentAttemptId = e.Id + "#" + e.AttemptCounter; e.ExpectedRevision = State.Revision; e.Phase = EncounterPhase.Preparing;
+            var m = new BattleManifest { EncounterId = e.Id, AttemptId = e.CurrentAttemptId, Budget = total };
+            foreach (var side in new[] { BattleSide.Attacker, BattleSide.Defender })
+                foreach (var p in e.PartiesOn(side).Select(State.Parties.Get).Where(p => p != null))
+                {
+                    foreach (var h in p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h?.CanFight == true))
+                    {
+                        var u = Content.Units.Get(h.UnitId);
+                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = p.Id, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
+                    }
+                    foreach (var st in p.Troops.Stacks)
+                    {
+                        var u = Content.Units.Get(st.UnitId);
+                        for (int i = 0; i < st.Healthy; i++)
+                            m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = p.Id, UnitId = st.UnitId, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
+                    }
+                }
+            var mine = e.PlayerSide == BattleSide.None ? BattleSide.Attacker : e.PlayerSide;
+            var theirs = mine == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
+            int myAll = m.OnSide(mine).Count(), theirAll = m.OnSide(theirs).Count();
+            int myRoom = Math.Min(myAll, Math.Max(total / 2, total - theirAll)), theirRoom = Math.Min(theirAll, total - myRoom);
+            if (mine == BattleSide.Attacker) { m.AttackerAllowance = myRoom; m.DefenderAllowance = theirRoom; } else { m.AttackerAllowance = theirRoom; m.DefenderAllowance = myRoom; }
+            e.Manifest = m;
+            var map = Content.BattleMaps.FirstOrDefault(b => !b.GenericStandIn && b.Id.Contains(e.Biome)) ?? Content.BattleMaps.FirstOrDefault(b => b.GenericStandIn) ?? Content.BattleMaps.FirstOrDefault();
+            e.BattleMapId = map?.Id ?? "";
+            var plan = new BattlePlan { Encounter = e, Manifest = m, Budget = total, PlayerSide = mine, PlayerSideAllowance = myRoom, EnemySideAllowance = theirRoom,
+                Map = map, MapIsStandIn = map == null || map.GenericStandIn, Config = ReinforcementConfig.FromRules(Rules, total) };
+            plan.PlayerSideShares = Shares(m, mine, myRoom); plan.EnemySideShares = Shares(m, theirs, theirRoom);
+            plan.SuggestedInitial = Starters(m, mine, plan.PlayerSideShares); plan.EnemyInitial = Starters(m, theirs, plan.EnemySideShares);
+            return plan;
+        }
+
+        /// <summary>A side's room split between its parties by their numbers, the remainders to the largest parts.</summary>
+        static Dictionary<string, int> Shares(BattleManifest m, BattleSide side, int room)
+        {
+            var counts = m.OnSide(side).GroupBy(c => c.PartyId).ToDictionary(g => g.Key, g => g.Count());
+            int all = counts.Values.Sum();
+            var shares = counts.ToDictionary(kv => kv.Key, kv => all == 0 ? 0 : kv.Value * room / all);
+            foreach (var kv in counts.OrderByDescending(kv => kv.Value * room % Math.Max(1, all)).ThenBy(kv => kv.Key, StringComparer.Ordinal).ToList())
+                if (shares.Values.Sum() < room && shares[kv.Key] < kv.Value) shares[kv.Key]++;
+            return shares;
+        }
+
+        static List<int> Starters(BattleManifest m, BattleSide side, Dictionary<string, int> shares)
+        {
+            return m.OnSide(side).GroupBy(c => c.PartyId).SelectMany(g => g.OrderByDescending(c => c.IsHero).ThenByDescending(c => c.Tier).ThenBy(c => c.Id).Take(shares.TryGetValue(g.Key, out int n) ? n : 0))
+                .Select(c => c.Id).OrderBy(id => id).ToList();
+        }
+
+        /// <summary>Why the player cannot yet meet the party being followed ("" once beside it).</summary>
+        public string MeetPartyReason(string partyId)
+        {
+            var free = RequireFree(); if (!free.Ok) return free.Message;
+            var t = State.Parties.Get(partyId);
+            if (t == null || !t.IsAlive || t.State != PartyState.Active) return "That party is not out on the map.";
+            if (State.AreHostile(State.PlayerParty, t)) return "You are at war with " + t.Name + ".";
+            return Vec2.Distance(State.PlayerParty.Position, t.Position) > Rules.ContactRadius ? "You have not caught up with " + t.Name + " yet." : "";
+        }
+
+        /// <summary>The number shown on a party's map marker: its combatants.</summary>
+        public int MapPartyCount(Party p) { return PartyCombatants(p); }
     }
 }
