@@ -412,9 +412,11 @@ namespace TabsBannerlord.Core.Campaign
             var rng = State.Random.Get("ai");
             var options = new List<AiOption>();
             var hostiles = HostilesNear(p);
-            // AI parties only engage the player for now; between AI parties, the weaker flees.
-            AddFleeOrFight(p, PartyStrength(p), hostiles, options, p.Kind != PartyKind.Villager);
-            options.RemoveAll(o => o.Task.StartsWith("Attack ", StringComparison.Ordinal) && !o.Task.EndsWith(State.PlayerParty?.Name ?? "\0", StringComparison.Ordinal));
+            // AI parties attack only the player: a fight between two AI parties needs the battle
+            // resolution the campaign does not have yet, so between them the weaker only flees.
+            double strength = PartyStrength(p);
+            AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id != State.PlayerPartyId).ToList(), options, false);
+            AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id == State.PlayerPartyId).ToList(), options, p.Kind != PartyKind.Villager);
             var home = State.Settlements.Get(p.HomeSettlementId);
             if (p.Kind == PartyKind.Bandit && home != null)
             {
@@ -483,6 +485,8 @@ namespace TabsBannerlord.Core.Campaign
 
         partial void StartedTravel()
         {
+            // A loaded campaign of custom realms brings its cultures and units back into the content.
+            if (State.CustomContent != null) CustomFactions.Register(Content, State.CustomContent, false);
             foreach (var p in State.Parties) { p.Path ??= new List<Vec2>(); p.ThreatId ??= ""; p.OrderReason ??= ""; }
             State.PlayerSightings ??= new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
         }
