@@ -430,7 +430,8 @@ namespace TabsBannerlord.Core.Campaign
             else if (p.Kind == PartyKind.Villager && home != null)
             {
                 var market = State.Settlements.Get(home.BoundTo);
-                var target = p.CurrentSettlementId == home.Id || p.State != PartyState.InSettlement && market != null && Vec2.Distance(p.Position, market.Position) > Vec2.Distance(p.Position, home.Position) ? market : home;
+                // From the village to its market, and from anywhere else home.
+                var target = p.CurrentSettlementId == home.Id ? market : home;
                 if (target != null && target.Id != p.CurrentSettlementId && CanEnter(p, target) && Nav.SameComponent(p.Position, target.Position))
                     options.Add(new AiOption { Task = target == home ? "Return home" : "Take goods to " + target.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, target.Position, target.Id, "villagers") });
             }
