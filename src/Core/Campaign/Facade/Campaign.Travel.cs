@@ -417,6 +417,9 @@ namespace TabsBannerlord.Core.Campaign
             double strength = PartyStrength(p);
             AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id != State.PlayerPartyId).ToList(), options, false);
             AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id == State.PlayerPartyId).ToList(), options, p.Kind != PartyKind.Villager);
+            // A journey under way goes on unless something more pressing comes up.
+            if (p.HasPath && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Flee)
+                options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.OrderReason });
             var home = State.Settlements.Get(p.HomeSettlementId);
             if (p.Kind == PartyKind.Bandit && home != null)
             {
