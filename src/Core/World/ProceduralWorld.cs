@@ -90,7 +90,7 @@ namespace TabsBannerlord.Core.World
                     TerrainType biome;
                     if (!Enum.TryParse(realms[realm].Biome ?? "", true, out biome) || !NavGrid.Passable(biome)) biome = TerrainType.Plains;
                     grid[x, y] = edge < 0.04 + 0.03 * n ? TerrainType.Water : edge < 0.06 + 0.03 * n ? TerrainType.Beach
-                        : n > 0.42 ? TerrainType.Mountains : n > 0.3 ? TerrainType.Hills : n < -0.4 ? TerrainType.Swamp : Math.Abs(n) < 0.12 ? biome : TerrainType.Plains;
+                        : n > 0.34 ? TerrainType.Mountains : n > 0.22 ? TerrainType.Hills : n < -0.42 ? TerrainType.Water : n < -0.32 ? TerrainType.Swamp : Math.Abs(n) < 0.12 ? biome : TerrainType.Plains;
                 }
             var world = new WorldDef { Id = WorldId, Name = "The Continent", GenerationVersion = GenerationVersion, Width = w, Height = h, CellSize = CellSize };
             foreach (TerrainType t in Enum.GetValues(typeof(TerrainType))) world.Terrain.Add(new TerrainDef { Symbol = "" + ".fhmwrFRBsSdb"[(int)t], Type = t });
