@@ -145,6 +145,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void WaitingRunsTheClockUntilItEndsOrAnOrderComes()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.Wait(1).Ok);
+            Assert.True(c.IsTimeFlowing);
+            Assert.True(c.WaitingInSettlement);
+            Assert.Equal(PlayerActivity.Waiting, c.State.Player.Activity);
+            for (int i = 0; i < 6; i++) c.Step();
+            Assert.Equal(PlayerActivity.InSettlement, c.State.Player.Activity);
+            Assert.True(c.WaitInSettlement().Ok);
+            Assert.True(c.MoveTo(c.State.PlayerParty.Position + new Vec2(4, 4)).Ok);
+            Assert.False(c.WaitingInSettlement);
+            Assert.Equal(PlayerActivity.Travelling, c.State.Player.Activity);
+            Assert.Equal("You are not in a settlement.", c.WaitInSettlement().Message);
+            Assert.True(c.WaitHere().Ok);
+            c.Step();
+            Assert.Equal(PlayerActivity.Waiting, c.State.Player.Activity);
+            Assert.False(c.State.PlayerParty.HasPath);
+        }
+
+        [Fact]
         public void SpeedFallsWithSizeAndWoundsAndRisesWithHorsesAndTheSetting()
         {
             var c = Fixture.Campaign();
