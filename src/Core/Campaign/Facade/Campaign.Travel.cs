@@ -480,8 +480,8 @@ namespace TabsBannerlord.Core.Campaign
         {
             var t = State.Parties.Get(p.Order.TargetId);
             if (t == null || t.State != PartyState.Active) { ClearOrder(p); return; }
-            // An AI party gives up a chase once its quarry is well out of sight.
-            if (p.Id != State.PlayerPartyId && Vec2.Distance(p.Position, t.Position) > 2 * AiSightRadius) { ClearOrder(p); return; }
+            // An AI party gives up an attack once its quarry is well out of sight.
+            if (p.Order.Kind == OrderKind.Engage && p.Id != State.PlayerPartyId && Vec2.Distance(p.Position, t.Position) > 2 * AiSightRadius) { ClearOrder(p); return; }
             if (Vec2.Distance(t.Position, p.PathGoal) > 0.5 || !p.HasPath)
             {
                 var kind = p.Order.Kind; string reason = p.OrderReason;
