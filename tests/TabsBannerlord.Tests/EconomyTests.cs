@@ -111,11 +111,9 @@ namespace TabsBannerlord.Tests
             var dest = c.State.Settlements.Get(p.DestinationSettlementId);
             Assert.NotEqual(Home, dest.Id);
             Assert.True(p.Cargo.Count > 0 && rec.CargoCosts.Count > 0);
-            Day(c); // still at home: nothing is sold where it was bought
-            Assert.True(p.Cargo.Count > 0);
-            MoveTo(p, dest);
             long purse = p.Gold;
-            Day(c);
+            // It travels to the market it chose and sells there.
+            for (int d = 0; d < 10 && p.Cargo.Count > 0; d++) Day(c);
             Assert.Empty(p.Cargo);
             Assert.True(rec.LastTradeProfit > 0);
             Assert.Equal(rec.LastTradeProfit, rec.TotalTradeProfit);

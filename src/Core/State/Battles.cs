@@ -25,7 +25,7 @@ namespace TabsBannerlord.Core.State
     }
 
     /// <summary>Where the player last saw a party, and when.</summary>
-    public sealed class Sighting { public Vec2 Position; public long SeenAtMinute; public bool CurrentlyVisible; public int EstimatedStrength; }
+    public sealed class Sighting { public string PartyId = ""; public Vec2 Position; public long SeenAtMinute; public bool CurrentlyVisible; public int EstimatedStrength; }
 
     /// <summary>The weapons forged in this campaign, by id.</summary>
     public sealed partial class SmithingState

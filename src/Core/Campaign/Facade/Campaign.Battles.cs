@@ -36,16 +36,6 @@ namespace TabsBannerlord.Core.Campaign
 
         partial void DailyBattles() { PruneEncounters(); }
 
-        /// <summary>The encounter waiting on the player, or null once it is settled.</summary>
-        public Encounter PendingPlayerEncounter
-        {
-            get
-            {
-                Encounter e = State.Encounters.Get(State.Player.PendingEncounterId);
-                return e != null && e.Phase != EncounterPhase.Committed && e.Phase != EncounterPhase.Cancelled ? e : null;
-            }
-        }
-
         /// <summary>True while the player's battle is being fought: the campaign holds still for it.</summary>
         public bool IsBattleFrozen { get { return PendingPlayerEncounter?.Phase == EncounterPhase.InBattle; } }
 
@@ -241,8 +231,6 @@ namespace TabsBannerlord.Core.Campaign
             { h.MountId = ""; n++; }
             return n == 0 ? "" : n + (n == 1 ? " horse was" : " horses were") + " taken from " + p.Name + ".";
         }
-
-        public void ClearOrder(Party p) { if (p != null) p.Order = new PartyOrder(); }
 
         public MilitaryPartyState MilitaryPartyFor(Party party) { return party == null ? null : State.MilitaryParties.FirstOrDefault(r => r.PartyId == party.Id); }
 

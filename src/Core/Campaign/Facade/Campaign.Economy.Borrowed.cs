@@ -14,28 +14,6 @@ using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.World;
 
-namespace TabsBannerlord.Core.World
-{
-    public sealed class NavPath { public bool Success; public List<Vec2> Points = new List<Vec2>(); }
-    public sealed class NavTerrain { public string Biome = "plains"; }
-
-    /// <summary>The map as open ground within the world's bounds: straight paths, one component.</summary>
-    public sealed class NavGrid
-    {
-        readonly double _width, _height;
-        public NavGrid(double width, double height) { _width = width; _height = height; }
-        public bool IsPassable(Vec2 p) { return p.X >= 0 && p.Y >= 0 && p.X <= _width && p.Y <= _height; }
-        public bool SameComponent(Vec2 a, Vec2 b) { return IsPassable(a) && IsPassable(b); }
-        public NavTerrain TerrainAt(Vec2 p) { return new NavTerrain(); }
-        public NavPath FindPath(Vec2 a, Vec2 b)
-        {
-            var path = new NavPath { Success = SameComponent(a, b) };
-            if (path.Success) { path.Points.Add(a); path.Points.Add(b); }
-            return path;
-        }
-    }
-}
-
 namespace TabsBannerlord.Core.State
 {
     public enum SiegeStage { None, Preparing, Assault, Ended }
@@ -52,30 +30,10 @@ namespace TabsBannerlord.Core.Campaign
 {
     public sealed partial class Campaign
     {
-        public sealed class AiOption { public string Task = "", Detail = ""; public double Score; public Action Apply; }
-
-        NavGrid _nav;
-        public WorldDef World => Content.Worlds.TryGetValue(State.WorldId ?? "", out var w) ? w : null;
-        internal NavGrid Nav => _nav ??= new NavGrid(World?.Width ?? 100, World?.Height ?? 100);
 
         public UnitDef UnitDef(string id)
         {
             return Content.Units.Get(id) ?? State.CustomContent?.Units?.FirstOrDefault(u => !string.IsNullOrEmpty(id) && u.Id == id);
-        }
-
-        /// <summary>The settlement the player's party is inside, else null.</summary>
-        public Settlement CurrentSettlement()
-        {
-            var p = State.PlayerParty;
-            return p != null && p.State == PartyState.InSettlement ? State.Settlements.Get(p.CurrentSettlementId) : null;
-        }
-
-        /// <summary>A party may enter a settlement that is not a hideout and whose holder is not hostile to it.</summary>
-        public bool CanEnter(Party p, Settlement s)
-        {
-            if (p == null || s == null || s.Type == SettlementType.Hideout || !p.IsAlive) return false;
-            var owner = State.Clans.Get(s.OwnerClanId);
-            return owner == null || !State.AreHostile(State.Clans.Get(p.ClanId), owner);
         }
 
         /// <summary>A party with a raid order on the village stands at it.</summary>
@@ -86,19 +44,6 @@ namespace TabsBannerlord.Core.Campaign
 
         public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }
 
-
-        public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
-        {
-            p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
-        }
-
-        /// <summary>Hostiles are (party, strength, distance); a party much weaker than one of them flees it.</summary>
-        internal void AddFleeOrFight(Party p, double strength, List<(Party, double, double)> hostiles, List<AiOption> options, bool mayFight = true)
-        {
-            var threat = hostiles?.Where(h => h.Item1 != null && h.Item2 > strength * Rules.FleeStrengthRatio).OrderBy(h => h.Item3).Select(h => h.Item1).FirstOrDefault();
-            if (threat != null)
-                options.Add(new AiOption { Task = "Flee", Score = 1, Detail = threat.Name, Apply = () => { p.Order.Kind = OrderKind.Flee; p.Order.TargetId = threat.Id; } });
-        }
 
         /// <summary>No herd is kept in this layer, so a hero's mount simply stays with the hero.</summary>
         public void HorseFollows(Hero h, Party from, Party to) { }

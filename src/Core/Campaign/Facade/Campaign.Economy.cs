@@ -383,18 +383,6 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success("Threw away " + count + " " + (Goods.Get(goodId)?.Name ?? goodId) + ".");
         }
 
-        /// <summary>The player's party exists and is free to handle goods: not captive, no encounter.</summary>
-        public string CargoCommandReason()
-        {
-            var party = State.PlayerParty;
-            if (party == null || !party.IsAlive) return "You have no party.";
-            if (State.Player.Activity == PlayerActivity.Captive || State.PlayerHero?.State == HeroState.Captive) return "Not while you're a captive.";
-            if (!string.IsNullOrEmpty(State.Player.PendingEncounterId) || !string.IsNullOrEmpty(party.EncounterId)
-                || State.Player.Activity == PlayerActivity.InEncounter || State.Player.Activity == PlayerActivity.InBattle)
-                return "Deal with the encounter first.";
-            return "";
-        }
-
         // ---------------- food and wages ----------------
 
         /// <summary>Provisions: the food a party carries apart from food goods.</summary>

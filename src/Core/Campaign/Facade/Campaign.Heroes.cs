@@ -1668,11 +1668,6 @@ namespace TabsBannerlord.Core.Campaign
         public Settlement GovernorAssignedSettlement(string heroId) => string.IsNullOrEmpty(heroId) ? null : State.Settlements.FirstOrDefault(s => s.GovernorHeroId == heroId);
         public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
 
-        /// <summary>Your clan's parties, any with full information, else those in the settlement where you are.</summary>
-        public bool IsKnownToPlayer(Party party) =>
-            party != null && party.IsAlive && (party.ClanId == State.PlayerClanId || Settings.FullInformation
-                || party.State == PartyState.InSettlement && CurrentSettlement()?.Id == party.CurrentSettlementId);
-
         public void EnsureTournaments() { State.Tournaments ??= new TournamentsState(); }
         /// <summary>The campaign's own record of an item; crafted weapons are kept by the smithy.</summary>
         public OwnedItemInfo ItemInfo(string id) => string.IsNullOrEmpty(id) ? null : State.OwnedItems.FirstOrDefault(i => i.Id == id);

@@ -450,15 +450,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- borrowed: members of other areas, in their plainest form ----------------
 
-        /// <summary>The player may act: free, not in a fight, with a party.</summary>
-        public CommandResult RequireFree()
-        {
-            if (State.Player.Activity == PlayerActivity.Captive || State.PlayerHero?.State == HeroState.Captive) return CommandResult.Fail("Not while you're a prisoner.");
-            if (State.Player.Activity == PlayerActivity.InBattle || State.Player.Activity == PlayerActivity.InEncounter || !string.IsNullOrEmpty(State.Player.PendingEncounterId)) return CommandResult.Fail("Deal with the encounter first.");
-            if (State.PlayerParty == null || !State.PlayerParty.IsAlive) return CommandResult.Fail("You have no party.");
-            return CommandResult.Success();
-        }
-
         /// <summary>A party engaged or named in an unresolved encounter.</summary>
         internal bool MilitaryPartyReserved(string partyId)
         {
@@ -484,11 +475,6 @@ namespace TabsBannerlord.Core.Campaign
         }
         /// <summary>5 map units, and one more for each 100 scouting of the party's best scout.</summary>
         public double SightRange(Party p) { return 5 + (p != null && p.Id == State.PlayerPartyId ? BestScout() : 0) / 100.0 + Math.Max(0, PartyPerk(p, PerkEffect.Sight)); }
-        /// <summary>The men of a party fit to fight: healthy troops and heroes able to.</summary>
-        public int PartyCombatants(Party p)
-        {
-            return p == null ? 0 : p.Troops.TotalHealthy + p.Troops.Heroes.Count(id => State.Heroes.Get(id)?.CanFight ?? false);
-        }
 
         internal static readonly int[] ClanTierRenown = { 0, 50, 150, 350, 900, 1600, 2600 };
         public static int ClanTier(Clan clan)
@@ -500,27 +486,12 @@ namespace TabsBannerlord.Core.Campaign
         }
         internal static long Round10(double v) { return (long)Math.Round(v / 10.0) * 10; }
 
-        public void LeaveSettlementInternal(Party p)
-        {
-            if (p == null || p.State != PartyState.InSettlement) return;
-            p.State = PartyState.Active; p.CurrentSettlementId = "";
-            if (p.Id == State.PlayerPartyId) State.Player.MenuSettlementId = "";
-        }
-
         public void EnterSettlementInternal(Party p, Settlement s)
         {
             if (p == null || s == null) return;
             ClearOrder(p);
             p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
             if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = s.Id; UpdatePlayerTimeStates(); }
-        }
-
-        /// <summary>The player's activity follows the party: inside a settlement or on the map, unless held or fighting.</summary>
-        public void UpdatePlayerTimeStates()
-        {
-            var a = State.Player.Activity;
-            if (a == PlayerActivity.Captive || a == PlayerActivity.InEncounter || a == PlayerActivity.InBattle) return;
-            State.Player.Activity = State.PlayerParty?.State == PartyState.InSettlement ? PlayerActivity.InSettlement : PlayerActivity.Idle;
         }
 
         public void ClearHeroGovernorAssignments(string heroId)
