@@ -212,7 +212,7 @@ namespace TabsBannerlord.Core.Campaign {
             var id = Smithing.MaterialItemId(m);
             // Cargo materials live in party.Cargo and the rest in party.Equipment, keyed by the
             // same item id that MaterialCount reads.
-            var bag = Smithing.IsCargoMaterial(m) ? party.Cargo : party.Equipment;
+            IDictionary<string, int> bag = Smithing.IsCargoMaterial(m) ? party.Cargo : party.Equipment;
             var value = (Smithing.IsCargoMaterial(m) ? C.CargoCount(party, id) : C.EquipmentCount(party, id)) + delta;
             // A count that reaches zero or below removes the key, so bags never hold empty or
             // negative entries. A negative delta larger than the count simply empties the slot.
@@ -319,9 +319,9 @@ namespace TabsBannerlord.Core.Campaign {
                 value = info.Crafted.Value;
                 return true;
             }
-            // Outfit and shield items smelt only when KitSmelting knows them. KitSmelting supplies
+            // Weapon kits and shields smelt only when KitSmelting knows them. KitSmelting supplies
             // the taught class and the yield, and the item's price becomes the value.
-            if (info != null && (info.Kind == OwnedItemKind.Outfit || info.Kind == OwnedItemKind.Shield) && Smithing.KitSmelting(itemId, out taught, out yield)) {
+            if (info != null && (info.Kind == OwnedItemKind.Kit || info.Kind == OwnedItemKind.Shield) && Smithing.KitSmelting(itemId, out taught, out yield)) {
                 value = info.Price;
                 return true;
             }

@@ -5,6 +5,7 @@
  * would otherwise find two things called Horses (LedgerAccount.Horses); the enclosing namespace
  * is searched before imported ones, so every Core file reaches this class without a using.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Content;
@@ -64,6 +65,43 @@ namespace TabsBannerlord.Core
                 Speed = 32, Manoeuvre = 34, Charge = 7, HitPoints = 210, Stamina = 95, Spread = 0.07, Temperament = 45, BasePrice = 400, Coats = new[] { 4, 0, 2 },
                 Description = "Stubborn and tireless: it carries more than its size suggests and shrugs off poor feed." },
         };
+
+        public sealed class Coat { public string Name = "", Color = ""; }
+        /// <summary>The coat palette in the order HorseBreedDef.Coats indexes it: bay, chestnut, black, grey, dun, palomino, white, piebald.</summary>
+        public static readonly Coat[] Coats =
+        {
+            new Coat { Name = "Bay", Color = "#6b3a1f" }, new Coat { Name = "Chestnut", Color = "#8e4a22" }, new Coat { Name = "Black", Color = "#1d1a18" },
+            new Coat { Name = "Grey", Color = "#9c9a96" }, new Coat { Name = "Dun", Color = "#b48f5a" }, new Coat { Name = "Palomino", Color = "#d9b45f" },
+            new Coat { Name = "White", Color = "#e8e4dc" }, new Coat { Name = "Piebald", Color = "#4a4440" },
+        };
+        public static string CoatName(int coat) => coat >= 0 && coat < Coats.Length ? Coats[coat].Name : "Odd-coloured";
+
+        /// <summary>A horse year is 84 days.</summary>
+        public const double DaysPerYear = 84;
+        public static double AgeYears(State.HorseState horse, long day) => horse == null ? 0 : Math.Max(0, (day - horse.BornDay) / DaysPerYear);
+        public static string AgeStage(double years) => years < 1 ? "foal" : years < 4 ? "young" : years <= 12 ? "prime" : years <= 18 ? "ageing" : "old";
+        /// <summary>Young horses grow into their stats by four, keep them until twelve and lose 4% a year after, to half.</summary>
+        public static double AgeFactor(double years) => years < 4 ? 0.6 + 0.1 * Math.Max(0, years) : years <= 12 ? 1 : Math.Max(0.5, 1 - 0.04 * (years - 12));
+        public static double ConditionFactor(double condition, State.HorseInjury injury)
+            => (0.7 + 0.3 * Math.Max(0, Math.Min(1, condition))) * (injury == State.HorseInjury.Sound ? 1 : injury == State.HorseInjury.Bruised ? 0.9 : injury == State.HorseInjury.Lame ? 0.6 : 0.3);
+        public static readonly string[] TrainingNames = { "Green", "Broken", "Schooled", "Trained", "Seasoned", "Veteran" };
+        /// <summary>Experience each training level starts at.</summary>
+        public static readonly double[] TrainingThresholds = { 0, 100, 250, 500, 900, 1500 };
+        public static int TrainingLevel(double experience) { int l = 0; while (l + 1 < TrainingThresholds.Length && experience >= TrainingThresholds[l + 1]) l++; return l; }
+        /// <summary>+3% a training level.</summary>
+        public static double TrainingBonus(int level) => 1 + 0.03 * level;
+        /// <summary>The riding skill a horse asks: its temper over 30, 30 more for a war horse, 6 less a training level, less a fifth of the bond and 15 with a steady seat.</summary>
+        public static int Difficulty(HorseBreedDef breed, int temperament, int level, double bond, bool steadySeat)
+            => Math.Max(0, (int)Math.Round(temperament - 30 + (breed?.Kind == HorseKind.War ? 30 : 0) - 6 * level - bond / 5 - (steadySeat ? 15 : 0)));
+        public static double WorkingAge(HorseKind kind) => kind == HorseKind.War ? 4 : 3;
+        public static bool Rideable(State.HorseInjury injury) => injury == State.HorseInjury.Sound || injury == State.HorseInjury.Bruised;
+        public static string InjuryName(State.HorseInjury injury)
+            => injury == State.HorseInjury.Sound ? "Sound" : injury == State.HorseInjury.Bruised ? "Bruised" : injury == State.HorseInjury.Lame ? "Lame" : "Gravely hurt";
+        /// <summary>A horse's quality against its breed: 1 is average.</summary>
+        public static string QualityName(double ratio) => ratio < 0.9 ? "Poor" : ratio < 0.97 ? "Plain" : ratio < 1.04 ? "Good" : ratio < 1.1 ? "Fine" : "Exceptional";
+        static readonly string[] Names = { "Ash", "Bramble", "Cinder", "Dusk", "Ember", "Fable", "Gale", "Hazel", "Ivy", "Juniper", "Kestrel", "Lark", "Marigold",
+            "Nettle", "Oakheart", "Pepper", "Quill", "Rowan", "Sable", "Thistle", "Umber", "Vesper", "Willow", "Yarrow", "Zephyr", "Storm", "Clover", "Flint" };
+        public static string RandomName(Common.RandomStream rng) => Names[rng.Range(0, Names.Length)];
 
         /// <summary>Null for an unknown, null or empty id.</summary>
         public static HorseBreedDef Breed(string id) => string.IsNullOrEmpty(id) ? null : Breeds.FirstOrDefault(b => b.Id == id);

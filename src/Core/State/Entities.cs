@@ -58,7 +58,7 @@ namespace TabsBannerlord.Core.State
     }
 
     /// <summary>What a hero carries into battle and wears.</summary>
-    public sealed class HeroEquipmentState
+    public sealed partial class HeroEquipmentState
     {
         public string WeaponId = "";
         public List<string> Abilities = new List<string>();

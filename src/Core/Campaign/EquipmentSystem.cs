@@ -1,0 +1,229 @@
+/*
+ * Heroes' equipment: the party's shared bag, the four slots a hero may fill over the archetype's
+ * own kit (weapon, shield or a second one-handed weapon, outfit, ammunition), and the town
+ * outfitter who sells kit items, forged weapons, clothing and smithy stock and buys them back.
+ * Each command pairs a Reason ("" when allowed) with an action that checks it again.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Diagnostics;
+using TabsBannerlord.Core.State;
+
+namespace TabsBannerlord.Core.Campaign
+{
+    internal sealed class EquipmentSystem
+    {
+        /// <summary>The bag holds at most this many of one item.</summary>
+        public const int BagCap = 999;
+        private readonly Campaign C;
+        internal EquipmentSystem(Campaign host) { C = host; }
+        private CampaignState State => C.State;
+
+        public int EquipmentCount(Party party, string id) => party?.Equipment != null && id != null && party.Equipment.TryGetValue(id, out int n) ? Math.Max(0, n) : 0;
+        public int EquipmentStock(Settlement town, string id) => town?.Market?.EquipmentStock != null && id != null && town.Market.EquipmentStock.TryGetValue(id, out int n) ? Math.Max(0, n) : 0;
+        public static void SetEquipmentCount(SortedDictionary<string, int> bag, string id, int count) { if (count <= 0) bag.Remove(id); else bag[id] = count; }
+        public OwnedItemInfo ItemInfo(string id) => OwnedItems.Resolve(State, id);
+        /// <summary>What the bag weighs; items that no longer resolve weigh nothing.</summary>
+        public double EquipmentWeight(Party party) => party?.Equipment == null ? 0 : party.Equipment.Sum(kv => Math.Max(0, kv.Value) * (ItemInfo(kv.Key)?.Weight ?? 0));
+        public EquipmentSlot? EquipmentSlotOf(string id) => ItemInfo(id)?.Slot;
+        /// <summary>A one-handed weapon, kit or forged, that may go in the shield hand.</summary>
+        public bool IsOffHandWeapon(string id)
+        {
+            var info = ItemInfo(id);
+            return info?.Kit != null ? EquipmentCatalog.OffHandKit(info.Kit) : info?.Crafted != null && Smithing.ClassDef(info.Crafted.Class)?.OffHand == true;
+        }
+        public bool DualWields(Hero hero) => hero?.Loadout != null && IsOffHandWeapon(hero.Loadout.ShieldId);
+        /// <summary>The weapon in the main hand needs both hands.</summary>
+        bool BothHands(string weaponId)
+        {
+            var info = ItemInfo(weaponId);
+            return info?.Kit != null ? info.Kit.Hand == EquipmentHand.Both : info?.Crafted != null && Smithing.ClassDef(info.Crafted.Class)?.BothHands == true;
+        }
+
+        /// <summary>The party may rearrange its gear: it is free, not captive and not caught in an encounter.</summary>
+        public string EquipmentCommandReason()
+        {
+            var party = State.PlayerParty;
+            if (party == null || !party.IsAlive || State.Player.Activity == PlayerActivity.Captive) return "You are not free to do that now.";
+            if (!string.IsNullOrEmpty(State.Player.PendingEncounterId) || !string.IsNullOrEmpty(party.EncounterId) || C.MilitaryPartyReserved(party.Id))
+                return "Deal with the encounter first.";
+            return "";
+        }
+
+        /// <summary>Yourself or a companion with you, of an archetype that can take other gear, with a valid loadout.</summary>
+        public string EquipmentHeroReason(string heroId)
+        {
+            string gate = EquipmentCommandReason();
+            if (gate.Length > 0) return gate;
+            var hero = State.Heroes.Get(heroId ?? "");
+            if (hero == null || hero.ClanId != State.PlayerClanId || hero.Id != State.PlayerHeroId && !C.IsOwnedCompanion(hero)) return "Pick yourself or a companion.";
+            if (hero.State != HeroState.Active || !Campaign.IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party to change gear.";
+            if (!EquipmentCatalog.SupportsArchetype(C.UnitDef(hero.UnitId))) return "This archetype can't change gear.";
+            var errors = new List<string>();
+            EquipmentValidation.CheckLoadout(State, hero.Loadout, "This hero", errors);
+            return errors.FirstOrDefault() ?? "";
+        }
+
+        /// <summary>What putting the item on sends back to the bag: the slot's item, and a shield or second weapon a two-handed weapon leaves no hand for.</summary>
+        List<string> Displaced(Hero hero, OwnedItemInfo item, EquipmentSlot slot)
+        {
+            var gear = hero.Loadout ?? new HeroEquipmentState();
+            var back = new List<string> { gear.ItemId(slot) };
+            if (slot == EquipmentSlot.Weapon && BothHands(item.Id)) back.Add(gear.ShieldId);
+            return back.Where(id => !string.IsNullOrEmpty(id)).ToList();
+        }
+
+        /// <summary>The items going back fit the bag's cap and the party's load, with the new item taken out.</summary>
+        string ReturnReason(IList<string> back, double leaving)
+        {
+            var party = State.PlayerParty;
+            foreach (var id in back) if (EquipmentCount(party, id) >= BagCap) return "Your bag cannot hold another " + (ItemInfo(id)?.Name ?? id) + ".";
+            double carried = back.Sum(id => ItemInfo(id)?.Weight ?? 0) - leaving;
+            return carried > 0 && C.CargoWeight(party) + carried > C.CargoCapacity(party) + 1e-9 ? "No room for what you're taking off." : "";
+        }
+
+        public string EquipmentEquipReason(string heroId, string itemId, bool swapIntoOffHand = false)
+        {
+            string why = EquipmentHeroReason(heroId);
+            if (why.Length > 0) return why;
+            var item = ItemInfo(itemId);
+            if (item?.Slot == null) return "That can't be equipped.";
+            if (EquipmentCount(State.PlayerParty, item.Id) < 1) return "You don't have one in the bag.";
+            var hero = State.Heroes.Require(heroId);
+            var slot = swapIntoOffHand ? EquipmentSlot.Shield : item.Slot.Value;
+            if (swapIntoOffHand && !IsOffHandWeapon(item.Id)) return item.Name + " can't be carried in the off hand.";
+            if (slot == EquipmentSlot.Shield && BothHands(hero.Loadout?.WeaponId)) return (ItemInfo(hero.Loadout.WeaponId)?.Name ?? "The weapon") + " needs both hands.";
+            if (hero.Loadout?.ItemId(slot) == item.Id) return hero.Name + " already has it.";
+            return ReturnReason(Displaced(hero, item, slot), item.Weight);
+        }
+
+        public CommandResult EquipHeroItem(string heroId, string itemId, bool swapIntoOffHand = false)
+        {
+            string why = EquipmentEquipReason(heroId, itemId, swapIntoOffHand);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            var item = ItemInfo(itemId);
+            var slot = swapIntoOffHand ? EquipmentSlot.Shield : item.Slot.Value;
+            var bag = State.PlayerParty.Equipment;
+            var back = Displaced(hero, item, slot);
+            if (hero.Loadout == null) hero.Loadout = new HeroEquipmentState();
+            SetEquipmentCount(bag, item.Id, EquipmentCount(State.PlayerParty, item.Id) - 1);
+            foreach (var id in back) SetEquipmentCount(bag, id, EquipmentCount(State.PlayerParty, id) + 1);
+            if (back.Contains(hero.Loadout.ShieldId) && slot == EquipmentSlot.Weapon) hero.Loadout.ShieldId = "";
+            hero.Loadout.SetItem(slot, item.Id);
+            string text = hero.Name + " took up " + item.Name + (swapIntoOffHand ? " in the off hand." : ".");
+            State.AddLog(LogCategory.Info, text, hero.Id);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        public string EquipmentUnequipReason(string heroId, EquipmentSlot slot)
+        {
+            string why = EquipmentHeroReason(heroId);
+            if (why.Length > 0) return why;
+            string id = State.Heroes.Require(heroId).Loadout?.ItemId(slot) ?? "";
+            return id.Length == 0 ? "Nothing is equipped there." : ReturnReason(new[] { id }, 0);
+        }
+
+        public CommandResult UnequipHeroItem(string heroId, EquipmentSlot slot)
+        {
+            string why = EquipmentUnequipReason(heroId, slot);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            string id = hero.Loadout.ItemId(slot);
+            SetEquipmentCount(State.PlayerParty.Equipment, id, EquipmentCount(State.PlayerParty, id) + 1);
+            hero.Loadout.SetItem(slot, "");
+            string text = hero.Name + " put " + (ItemInfo(id)?.Name ?? "it") + " back in the bag.";
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        // ---------------- the outfitter ----------------
+
+        /// <summary>
+        /// Every town's outfitter starts with two to four of each kit item its culture's troops
+        /// carry and one of each other; stock stays where trade leaves it.
+        /// </summary>
+        internal void StockOutfitters()
+        {
+            foreach (var town in State.Settlements.Where(s => s.Type == SettlementType.Town && !s.Market.EquipmentInitialized).OrderBy(s => s.Id, StringComparer.Ordinal))
+            {
+                var rng = State.Random.Get("outfitter");
+                foreach (var def in EquipmentCatalog.All)
+                    town.Market.EquipmentStock[def.Id] = C.UnitDef(def.SourceUnitId)?.Culture == town.CultureId ? rng.Range(2, 5) : 1;
+                town.Market.EquipmentInitialized = true;
+                State.Touch();
+            }
+        }
+
+        /// <summary>
+        /// Buying costs the item's price, up to 16% more as the stock runs down to one; the
+        /// outfitter buys at half the price (65% for a forged weapon with an artisan in the
+        /// party), 5% less for each one already in stock, to half that.
+        /// </summary>
+        public EquipmentTradeQuote QuoteEquipmentTrade(string itemId, bool buying)
+        {
+            var quote = new EquipmentTradeQuote();
+            var item = ItemInfo(itemId);
+            var town = C.CurrentSettlement();
+            int stock = EquipmentStock(town, itemId);
+            if (item != null)
+                quote.Total = buying ? (long)Math.Round(item.Price * (1.2 - 0.04 * Math.Min(5, Math.Max(1, stock))))
+                    : (long)Math.Round(item.Price * (item.Kind == OwnedItemKind.CraftedWeapon && PartyArtisan() ? 0.65 : 0.5) * (1 - 0.05 * Math.Min(10, stock)));
+            string why = EquipmentCommandReason();
+            if (why.Length == 0) why = C.CargoCommandReason();
+            if (why.Length > 0) quote.Reason = why;
+            else if (town == null || town.Type != SettlementType.Town || !C.CanEnter(State.PlayerParty, town)) quote.Reason = "Trade with a friendly town's outfitter.";
+            else if (item == null) quote.Reason = "Unknown item.";
+            else if (buying)
+            {
+                if (stock < 1) quote.Reason = "The outfitter has none.";
+                else if (State.PlayerClan.Gold < quote.Total) quote.Reason = "You need " + quote.Total.ToString("N0") + " denars.";
+                else if (EquipmentCount(State.PlayerParty, itemId) >= BagCap) quote.Reason = "Your bag cannot hold another " + item.Name + ".";
+                else if (C.CargoWeight(State.PlayerParty) + item.Weight > C.CargoCapacity(State.PlayerParty) + 1e-9) quote.Reason = "No room for it.";
+            }
+            else if (EquipmentCount(State.PlayerParty, itemId) < 1) quote.Reason = "You have none in the bag.";
+            else if (State.PlayerClan.Gold > long.MaxValue - quote.Total) quote.Reason = "Your treasury's full.";
+            return quote;
+        }
+
+        bool PartyArtisan() => C.PartySmiths().Any(h => C.HasHeroPerk(h, "perk.smith.artisan"));
+
+        public CommandResult TradeEquipment(string itemId, bool buying)
+        {
+            var quote = QuoteEquipmentTrade(itemId, buying);
+            if (!quote.Ok) return CommandResult.Fail(quote.Reason);
+            var item = ItemInfo(itemId);
+            var town = C.CurrentSettlement();
+            var party = State.PlayerParty;
+            int sign = buying ? 1 : -1;
+            SetEquipmentCount(party.Equipment, itemId, EquipmentCount(party, itemId) + sign);
+            town.Market.EquipmentStock[itemId] = Math.Min(100, EquipmentStock(town, itemId) - sign);
+            if (town.Market.EquipmentStock[itemId] <= 0) town.Market.EquipmentStock.Remove(itemId);
+            State.Transact(State.PlayerClan, -sign * quote.Total, LedgerAccount.Trade, (buying ? "Bought " : "Sold ") + item.Name);
+            string text = (buying ? "Bought " : "Sold ") + item.Name + " for " + quote.Total.ToString("N0") + " denars.";
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        // ---------------- parties meeting again ----------------
+
+        public string EquipmentReunionReason(Party from, Party to)
+        {
+            foreach (var kv in from?.Equipment ?? new SortedDictionary<string, int>())
+                if (EquipmentCount(to, kv.Key) + kv.Value > BagCap) return "Your bag cannot hold all the " + (ItemInfo(kv.Key)?.Name ?? kv.Key) + ".";
+            return "";
+        }
+
+        /// <summary>Everything in one party's bag goes into the other's.</summary>
+        public void ReuniteEquipment(Party from, Party to)
+        {
+            if (from?.Equipment == null || to == null || from == to) return;
+            foreach (var kv in from.Equipment.ToList()) SetEquipmentCount(to.Equipment, kv.Key, EquipmentCount(to, kv.Key) + kv.Value);
+            from.Equipment.Clear();
+        }
+    }
+}
