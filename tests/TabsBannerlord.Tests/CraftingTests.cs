@@ -204,5 +204,33 @@ namespace TabsBannerlord.Tests
             c.Step();
             Assert.Equal("", c.AssignMountReason(Me, lame.Id));
         }
+
+        [Fact]
+        public void StudFarmBreedsAFoal()
+        {
+            var c = Camp();
+            c.State.PlayerClan.Gold = 100000;
+            var ranch = c.State.Settlements.Get("village.ashford");
+            ranch.Product = "good.horses";
+            var party = c.State.PlayerParty;
+            party.CurrentSettlementId = ranch.Id; party.Position = ranch.Position;
+            c.State.Clock.Minute = c.State.Clock.NextDayMinute - 10;
+            c.Step();
+            var pair = c.MarketHorses(ranch.Id).Where(h => Campaign.BreedOf(h).Kind != HorseKind.Pack).Take(2).ToList();
+            pair[0].Sex = HorseSex.Mare; pair[1].Sex = HorseSex.Stallion;
+            foreach (var h in pair) { h.BornDay = c.State.Clock.Day - 6 * 84; Assert.True(c.BuyHorse(h.Id).Ok); }
+            Assert.Equal("You have no stud farm there.", c.StudVisitReason(ranch.Id));
+            Assert.True(c.BuyStudFarm().Ok);
+            foreach (var h in pair) Assert.True(c.StableAtStud(h.Id).Ok);
+            Assert.Equal("Breed a mare to a stallion.", c.BreedReason(pair[1].Id, pair[0].Id));
+            Assert.True(c.BreedHorses(pair[0].Id, pair[1].Id).Ok);
+            Assert.Contains("already in foal", c.BreedReason(pair[0].Id, pair[1].Id));
+            c.State.Clock.Minute += c.GestationDays() * 1440L;
+            c.Step();
+            var foal = c.StudHorses(ranch.Id).Single(h => !pair.Contains(h));
+            Assert.True(c.HorseAge(foal) < 0.1);
+            Assert.Equal(-1, pair[0].PregnantSinceDay);
+            Assert.Equal("Take your horses from the farm first.", c.SellStudFarmReason(ranch.Id));
+        }
     }
 }

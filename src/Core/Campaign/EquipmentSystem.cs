@@ -14,6 +14,9 @@ using TabsBannerlord.Core.State;
 
 namespace TabsBannerlord.Core.Campaign
 {
+    /// <summary>What a hero's gear gives them in a fight.</summary>
+    public sealed class EquipmentStats { public double Attack, Defense, Ranged; }
+
     internal sealed class EquipmentSystem
     {
         /// <summary>The bag holds at most this many of one item.</summary>
@@ -139,6 +142,41 @@ namespace TabsBannerlord.Core.Campaign
             string text = hero.Name + " put " + (ItemInfo(id)?.Name ?? "it") + " back in the bag.";
             State.Touch();
             return CommandResult.Success(text);
+        }
+
+        // ---------------- what the gear is worth in a fight ----------------
+
+        /// <summary>The role an item fights in: a kit's source troop's, a forged weapon's class's; null for what is no weapon.</summary>
+        public TroopRole? WeaponRole(string id)
+        {
+            var info = ItemInfo(id);
+            return info?.Kit != null ? C.UnitDef(info.Kit.SourceUnitId)?.Role : info?.Crafted != null ? Smithing.ClassDef(info.Crafted.Class)?.Role : (TroopRole?)null;
+        }
+
+        /// <summary>
+        /// A hero's attack, defence and ranged strength with a loadout (their own when none is
+        /// given). An empty slot keeps the archetype's own at its tier; a kit item counts by its
+        /// tier, a forged one by its stats; a second weapon adds 30% of the weaker one's attack.
+        /// </summary>
+        public EquipmentStats HeroEquipmentStats(Hero hero, HeroEquipmentState loadout = null)
+        {
+            loadout = loadout ?? hero?.Loadout ?? new HeroEquipmentState();
+            var unit = C.UnitDef(hero?.UnitId ?? "");
+            int tier = unit?.Tier ?? 1;
+            bool ranged = unit?.Role == TroopRole.Ranged;
+            double Attack(OwnedItemInfo w) => w == null ? 10 + 6 * tier : w.Crafted != null
+                ? Math.Max(w.Crafted.Stats.SwingDamage * w.Crafted.Stats.SwingSpeed, w.Crafted.Stats.ThrustDamage * w.Crafted.Stats.ThrustSpeed) / 100 : 10 + 6 * w.Kit.Tier;
+            double Missile(OwnedItemInfo w) => w == null ? (ranged ? 10 + 6 * tier : 0) : w.Crafted != null
+                ? w.Crafted.Stats.MissileDamage * Math.Max(1, w.Crafted.Stats.MissileSpeed) / 40 : (WeaponRole(w.Id) == TroopRole.Ranged ? 10 + 6 * w.Kit.Tier : 0);
+            var main = ItemInfo(loadout.WeaponId);
+            var off = ItemInfo(loadout.ShieldId);
+            var ammo = ItemInfo(loadout.AmmoId);
+            var stats = new EquipmentStats { Attack = Attack(main), Defense = 5 + 3 * tier, Ranged = Missile(main) };
+            if (off != null && off.Slot == EquipmentSlot.Weapon) stats.Attack += 0.3 * Math.Min(stats.Attack, Attack(off));
+            else if (off != null) stats.Defense += off.Crafted != null ? off.Crafted.Stats.HitPoints / 10 : 8 * off.Kit.Tier;
+            if (ammo != null && stats.Ranged > 0) stats.Ranged += ammo.Crafted != null ? ammo.Crafted.Stats.MissileDamage : 2 * ammo.Kit.Tier;
+            stats.Attack = Math.Round(stats.Attack, 2); stats.Defense = Math.Round(stats.Defense, 2); stats.Ranged = Math.Round(stats.Ranged, 2);
+            return stats;
         }
 
         // ---------------- the outfitter ----------------

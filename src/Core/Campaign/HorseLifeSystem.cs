@@ -298,10 +298,13 @@ namespace TabsBannerlord.Core.Campaign
             double breeder = C.ClanHasRidingPerk("perk.riding.breeder") ? 0.04 : 0;
             var foal = C.CreateHorse(breed, rng, 0, breeder, "Foaled at your stud farm");
             var sire = mare.FoalSireTraits ?? new List<double>();
-            double Mean(double dam, int i, double bred) => sire.Count > i ? Math.Round((dam + sire[i]) / 2 * (1 + breeder) + (bred - Mean0(i)) * 0.5, 2) : bred;
-            double Mean0(int i) => i == 0 ? breed.Speed : i == 1 ? breed.Manoeuvre : i == 2 ? breed.Charge : i == 3 ? breed.HitPoints : breed.Stamina;
-            foal.Speed = Mean(mare.Speed, 0, foal.Speed); foal.Manoeuvre = Mean(mare.Manoeuvre, 1, foal.Manoeuvre); foal.Charge = Mean(mare.Charge, 2, foal.Charge);
-            foal.HitPoints = Mean(mare.HitPoints, 3, foal.HitPoints); foal.Stamina = Math.Min(100, Mean(mare.Stamina, 4, foal.Stamina));
+            // Each stat is the parents' mean, raised by the breeder's share, plus half the foal's own draw from its breed's mean.
+            double Inherit(int i, double dam, double drawn, double mean) => sire.Count > i ? Math.Round((dam + sire[i]) / 2 * (1 + breeder) + (drawn - mean) / 2, 2) : drawn;
+            foal.Speed = Inherit(0, mare.Speed, foal.Speed, breed.Speed);
+            foal.Manoeuvre = Inherit(1, mare.Manoeuvre, foal.Manoeuvre, breed.Manoeuvre);
+            foal.Charge = Inherit(2, mare.Charge, foal.Charge, breed.Charge);
+            foal.HitPoints = Inherit(3, mare.HitPoints, foal.HitPoints, breed.HitPoints);
+            foal.Stamina = Math.Min(100, Inherit(4, mare.Stamina, foal.Stamina, breed.Stamina));
             if (mare.FoalSireBreedId.Length > 0 && mare.FoalSireBreedId != mare.BreedId) foal.CrossBreedId = mare.FoalSireBreedId;
             foal.Place = HorsePlace.Stud; foal.PlaceId = mare.PlaceId;
             Herd_[foal.Id] = foal;

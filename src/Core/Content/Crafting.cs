@@ -139,6 +139,7 @@ namespace TabsBannerlord.Core.Content
         public double Weight;
         /// <summary>The equipment slot it goes in, null for what is not equipped (clothing, stock).</summary>
         public EquipmentSlot? Slot;
+        public bool IsWeapon => Slot == EquipmentSlot.Weapon;
     }
 
     public static class OwnedItems

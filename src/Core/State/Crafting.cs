@@ -172,5 +172,5 @@ namespace TabsBannerlord.Core.Battle
 {
     // Borrowed from Battles: how a combatant came out of a fight, and what it rode in.
     public enum CombatOutcome { None, Unhurt, Downed, Fled, Normal = Unhurt, Survived = Unhurt }
-    public sealed partial class Combatant { public MountSpec Mount; public HeroEquipmentState Loadout; public bool EverDeployed; }
+    public sealed partial class Combatant { public MountSpec Mount; public HeroEquipmentState Loadout; public Campaign.EquipmentStats EquipmentStats; public bool EverDeployed; }
 }

@@ -70,6 +70,7 @@ namespace TabsBannerlord.Core.Campaign
         public CraftingOrderState Order(string orderId) => SmithingSystem.Order(orderId);
         internal CraftingOrderState CreateOrder(Settlement town, int slot, RandomStream rng) => SmithingSystem.CreateOrder(town, slot, rng);
         public string OrderReason(string heroId, string orderId, IList<string> partIds) => SmithingSystem.OrderReason(heroId, orderId, partIds);
+        public static OrderEvaluation EvaluateOrder(CraftingOrderState order, WeaponStats delivered, long deliveredValue) => SmithingSystem.EvaluateOrder(order, delivered, deliveredValue);
         public CommandResult CompleteOrder(string heroId, string orderId, IList<string> partIds, string name, ForgingWork work = null) => SmithingSystem.CompleteOrder(heroId, orderId, partIds, name, work);
 
         public string DeveloperSmithingReason(string heroId = null) => SmithingDeveloperSystem.DeveloperSmithingReason(heroId);
@@ -200,6 +201,8 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult TradeEquipment(string itemId, bool buying) => EquipmentSystem.TradeEquipment(itemId, buying);
         public string EquipmentReunionReason(Party from, Party to) => EquipmentSystem.EquipmentReunionReason(from, to);
         public void ReuniteEquipment(Party from, Party to) => EquipmentSystem.ReuniteEquipment(from, to);
+        public TroopRole? WeaponRole(string id) => EquipmentSystem.WeaponRole(id);
+        public EquipmentStats HeroEquipmentStats(Hero hero, HeroEquipmentState loadout = null) => EquipmentSystem.HeroEquipmentStats(hero, loadout);
         public static HeroEquipmentState CopyHeroLoadout(HeroEquipmentState loadout) => loadout?.Copy();
 
         /// <summary>The horses with one party join the other's herd.</summary>
