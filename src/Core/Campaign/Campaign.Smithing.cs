@@ -50,7 +50,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             // Fails only when no material received anything.
             if (added == 0) return CommandResult.Fail("Your party already carries as many smithing materials as it can.");
-            return DeveloperDone("Developer: added " + 10 + " of each smithing material.");
+            return DeveloperDone("Developer: added " + added + " smithing materials.");
         }
 
         public CommandResult DeveloperClearSmithingMaterials()

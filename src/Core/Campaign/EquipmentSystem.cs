@@ -17,6 +17,20 @@ namespace TabsBannerlord.Core.Campaign
     /// <summary>What a hero's gear gives them in a fight.</summary>
     public sealed class EquipmentStats { public double Attack, Defense, Ranged; }
 
+    /// <summary>One row of a weapon sheet; Bar is 0..1, or negative for none.</summary>
+    public sealed class WeaponSheetLine { public string Label = "", Value = "", Tip = ""; public double Bar = -1; }
+
+    /// <summary>What a weapon is, read for the player: its class, hands, numbers, and a second weapon carried with it.</summary>
+    public sealed class WeaponSheet
+    {
+        public WeaponClass? Class;
+        public WeaponFamily Family;
+        public string Name = "", ClassName = "", Hands = "", Origin = "", Quality = "", Use = "", Summary = "", SecondName = "";
+        public int Tier;
+        public List<WeaponSheetLine> Lines = new List<WeaponSheetLine>(), SecondLines = new List<WeaponSheetLine>();
+        public List<string> Notes = new List<string>();
+    }
+
     internal sealed class EquipmentSystem
     {
         /// <summary>The bag holds at most this many of one item.</summary>
@@ -177,6 +191,84 @@ namespace TabsBannerlord.Core.Campaign
             if (ammo != null && stats.Ranged > 0) stats.Ranged += ammo.Crafted != null ? ammo.Crafted.Stats.MissileDamage : 2 * ammo.Kit.Tier;
             stats.Attack = Math.Round(stats.Attack, 2); stats.Defense = Math.Round(stats.Defense, 2); stats.Ranged = Math.Round(stats.Ranged, 2);
             return stats;
+        }
+
+        /// <summary>
+        /// The sheet of a forged weapon or a kit weapon or shield, null for anything else. With a
+        /// hero, a weapon in their main hand also shows what they carry in the other, and a note
+        /// when it does not suit their combat role.
+        /// </summary>
+        public WeaponSheet WeaponSheet(string itemId, Hero hero = null)
+        {
+            var info = ItemInfo(itemId);
+            if (info == null || info.Slot != EquipmentSlot.Weapon && info.Slot != EquipmentSlot.Shield && info.Slot != EquipmentSlot.Ammo) return null;
+            var c = info.Crafted?.Class ?? info.Kit?.Class;
+            var def = c.HasValue ? Smithing.ClassDef(c.Value) : null;
+            var sheet = new WeaponSheet
+            {
+                Class = c, Family = def?.Family ?? WeaponFamily.Melee, Name = info.Name, ClassName = def?.Name ?? (info.Slot == EquipmentSlot.Ammo ? "Ammunition" : "Weapon"),
+                Tier = info.Crafted?.Tier ?? info.Kit.Tier, Quality = info.Crafted?.Quality.ToString() ?? "",
+                Origin = info.Crafted != null ? "Forged by " + (State.Heroes.Get(info.Crafted.CrafterHeroId)?.Name ?? "a smith") : "Outfitter's kit of the " + (C.UnitDef(info.Kit.SourceUnitId)?.Name ?? "troops"),
+                Hands = def == null ? (info.Kit?.Hand == EquipmentHand.Both ? "Two hands" : "One hand") : def.Family == WeaponFamily.Shield ? "Off hand" : def.BothHands ? "Two hands" : def.OffHand ? "One hand, or the off hand" : "One hand",
+            };
+            sheet.Use = def == null ? "" : def.Family == WeaponFamily.Shield ? "Held in the off hand; blocks blows until it breaks."
+                : def.Launcher ? "Needs both hands and ammunition." : def.Thrown ? "Thrown from a few paces." : def.BothHands ? "Swung with both hands; no shield." : "Held in one hand; a shield or second weapon may go in the other.";
+            sheet.Lines = SheetLines(info);
+            sheet.Summary = sheet.ClassName + " · " + string.Join(" · ", sheet.Lines.Take(2).Select(l => l.Label.ToLowerInvariant() + " " + l.Value));
+            if (hero?.Loadout != null && hero.Loadout.WeaponId == itemId && ItemInfo(hero.Loadout.ShieldId) is OwnedItemInfo second)
+            {
+                sheet.SecondName = second.Name;
+                sheet.SecondLines = SheetLines(second);
+            }
+            var role = WeaponRole(itemId);
+            var heroRole = C.UnitDef(hero?.UnitId ?? "")?.Role;
+            if (hero != null && info.Slot == EquipmentSlot.Weapon && role != heroRole) sheet.Notes.Add(hero.Name + " fights in another role and won't use it well.");
+            sheet.Notes.Add("Weight " + info.Weight.ToString("0.##") + " kg · worth " + info.Price.ToString("N0") + " denars.");
+            return sheet;
+        }
+
+        static WeaponSheetLine Line(string label, double value, double max, string tip = "", string unit = "")
+            => new WeaponSheetLine { Label = label, Value = value.ToString("0.#") + unit, Tip = tip, Bar = max > 0 ? Math.Max(0, Math.Min(1, value / max)) : -1 };
+
+        /// <summary>A forged item's numbers by its family; a kit item's strength by its tier.</summary>
+        List<WeaponSheetLine> SheetLines(OwnedItemInfo info)
+        {
+            var lines = new List<WeaponSheetLine>();
+            if (info.Crafted == null)
+            {
+                lines.Add(Line("Strength", 10 + 6 * info.Kit.Tier, 40, "The troops' own kit, by its tier."));
+                lines.Add(Line("Weight", info.Weight, 0, "", " kg"));
+                return lines;
+            }
+            var s = info.Crafted.Stats;
+            switch (Smithing.ClassDef(info.Crafted.Class)?.Family)
+            {
+                case WeaponFamily.Melee:
+                    if (s.SwingDamage > 0) lines.Add(Line("Swing", s.SwingDamage, 70, s.SwingKind.ToString().ToLowerInvariant() + " damage"));
+                    if (s.ThrustDamage > 0) lines.Add(Line("Thrust", s.ThrustDamage, 50, "pierce damage"));
+                    if (s.SwingSpeed > 0) lines.Add(Line("Swing speed", s.SwingSpeed, 120));
+                    if (s.ThrustSpeed > 0) lines.Add(Line("Thrust speed", s.ThrustSpeed, 120));
+                    lines.Add(Line("Handling", s.Handling, 120));
+                    lines.Add(Line("Reach", s.Length, 400, "", " cm"));
+                    break;
+                case WeaponFamily.Shield:
+                    lines.Add(Line("Hit points", s.HitPoints, 300, "Blows it takes before it breaks."));
+                    lines.Add(Line("Bash", s.SwingDamage, 20));
+                    break;
+                case WeaponFamily.Ammo:
+                    lines.Add(Line("Damage bonus", s.MissileDamage, 15));
+                    lines.Add(Line("Accuracy", s.Accuracy, 20));
+                    break;
+                default:
+                    lines.Add(Line("Damage", s.MissileDamage, 60, s.MissileKind.ToString().ToLowerInvariant() + " damage"));
+                    lines.Add(Line("Missile speed", s.MissileSpeed, 110));
+                    if (s.DrawSpeed > 0) lines.Add(Line("Draw speed", s.DrawSpeed, 100));
+                    lines.Add(Line("Accuracy", s.Accuracy, 100));
+                    lines.Add(Line("Range", s.Range, 250, "", " m"));
+                    break;
+            }
+            lines.Add(Line("Weight", s.Weight, 0, "", " kg"));
+            return lines;
         }
 
         // ---------------- the outfitter ----------------

@@ -203,6 +203,7 @@ namespace TabsBannerlord.Core.Campaign
         public void ReuniteEquipment(Party from, Party to) => EquipmentSystem.ReuniteEquipment(from, to);
         public TroopRole? WeaponRole(string id) => EquipmentSystem.WeaponRole(id);
         public EquipmentStats HeroEquipmentStats(Hero hero, HeroEquipmentState loadout = null) => EquipmentSystem.HeroEquipmentStats(hero, loadout);
+        public WeaponSheet WeaponSheet(string itemId, Hero hero = null) => EquipmentSystem.WeaponSheet(itemId, hero);
         public static HeroEquipmentState CopyHeroLoadout(HeroEquipmentState loadout) => loadout?.Copy();
 
         /// <summary>The horses with one party join the other's herd.</summary>
