@@ -232,5 +232,32 @@ namespace TabsBannerlord.Tests
             Assert.Equal(-1, pair[0].PregnantSinceDay);
             Assert.Equal("Take your horses from the farm first.", c.SellStudFarmReason(ranch.Id));
         }
+
+        [Fact]
+        public void HerdEatsAndBattlesMarkHorses()
+        {
+            var c = Camp();
+            c.State.PlayerClan.Gold = 100000;
+            c.State.PlayerHero.Skills["riding"] = 300;
+            var horse = c.MarketHorses(Town).First(h => Campaign.BreedOf(h).Kind != HorseKind.Pack);
+            Assert.True(c.BuyHorse(horse.Id).Ok);
+            Assert.True(c.AssignMount(Me, horse.Id).Ok);
+            // Hungry horses lose condition; fed ones get it back.
+            var party = c.State.PlayerParty;
+            party.State = PartyState.Active; party.Food = 0;
+            c.State.Clock.Minute = c.State.Clock.NextDayMinute - 10; c.Step();
+            Assert.Equal(0.9, horse.Condition, 3);
+            party.Food = 10;
+            c.State.Clock.Minute = c.State.Clock.NextDayMinute - 10; c.Step();
+            Assert.Equal(1, horse.Condition, 3);
+            Assert.True(party.Food < 10);
+            // A horse downed under its rider is killed or hurt past riding.
+            var lines = new List<string>();
+            var rider = new TabsBannerlord.Core.Battle.Combatant { HeroId = Me, EverDeployed = true, Mount = new MountSpec { HorseId = horse.Id } };
+            c.ApplyHorseBattleOutcome(rider, TabsBannerlord.Core.Battle.CombatOutcome.Unhurt, TabsBannerlord.Core.Battle.CombatOutcome.Downed, false, false, true, false, c.State.Random.Get("horses"), lines, null);
+            Assert.Single(lines);
+            Assert.True(c.Horse(horse.Id) == null || !TabsBannerlord.Core.Horses.Rideable(horse.Injury));
+            Assert.False(c.HeroRides(c.State.PlayerHero));
+        }
     }
 }

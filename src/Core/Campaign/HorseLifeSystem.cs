@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
@@ -14,7 +15,15 @@ using TabsBannerlord.Core.State;
 namespace TabsBannerlord.Core.Campaign
 {
     /// <summary>The horses travelling with a party: how many, how many carry riders, spare remounts, and what the pack animals carry.</summary>
-    public sealed class HerdSummary { public int Horses, Riders, Remounted, Pack; public double PackCapacity; }
+    public sealed class HerdSummary
+    {
+        public int Horses, Riders, Remounted, Pack;
+        public double PackCapacity;
+        /// <summary>Map speed from riders and remounts, and the slowing of a herd with more loose animals than people.</summary>
+        public double SpeedFactor = 1, HerdingFactor = 1;
+        /// <summary>Feed a day, the share grazing covers where the party is, and what comes out of its food.</summary>
+        public double FeedNeed, Grazing, FeedFromFood;
+    }
 
     internal sealed class HorseLifeSystem
     {
@@ -140,17 +149,87 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success(text);
         }
 
+        /// <summary>
+        /// Riders are heroes on their own horses; spare riding horses carry footmen (fastest
+        /// first), up to the troops on foot. Mounted people speed the party by up to a quarter;
+        /// loose animals beyond the people slow it by up to a fifth. Sound pack animals carry 50
+        /// each (a fifth more with a packmaster) and a spare riding horse 10. Each horse eats 0.1
+        /// a day, half of it grazed outside settlements, 30% less with a forager.
+        /// </summary>
         public HerdSummary Herd(Party party)
         {
             var horses = C.PartyHorses(party).ToList();
-            int pack = horses.Count(h => HorsesSystem.BreedOf(h)?.Kind == HorseKind.Pack);
+            if (party == null || horses.Count == 0) return new HerdSummary();
+            var packs = horses.Where(h => HorsesSystem.BreedOf(h)?.Kind == HorseKind.Pack).ToList();
             int riders = horses.Count(C.HorsesSystem.HeroRidesHorse);
-            return new HerdSummary
+            int spare = horses.Count(C.HorsesSystem.SpareRidingHorse);
+            int people = party.Troops.TotalHealthy + party.Troops.Heroes.Count;
+            int remounted = Math.Min(spare, party.Troops.TotalHealthy);
+            int loose = horses.Count - riders - remounted;
+            var herd = new HerdSummary
             {
-                Horses = horses.Count, Riders = riders, Pack = pack,
-                Remounted = horses.Count(C.HorsesSystem.SpareRidingHorse),
-                PackCapacity = pack * 50 * (C.HorsesSystem.PartyHasRidingPerk(party, "perk.riding.packmaster") ? 1.2 : 1),
+                Horses = horses.Count, Riders = riders, Pack = packs.Count, Remounted = remounted,
+                PackCapacity = packs.Count(h => Horses.Rideable(h.Injury)) * 50 * (C.HorsesSystem.PartyHasRidingPerk(party, "perk.riding.packmaster") ? 1.2 : 1) + (spare - remounted) * 10,
+                SpeedFactor = Math.Round(1 + 0.25 * (riders + remounted) / Math.Max(1, people), 3),
+                HerdingFactor = loose > people ? Math.Round(Math.Max(0.8, 1 - 0.2 * (loose - people) / Math.Max(1.0, people)), 3) : 1,
+                FeedNeed = Math.Round(0.1 * horses.Count, 3),
+                Grazing = party.State == PartyState.InSettlement ? 0 : 0.5,
             };
+            herd.FeedFromFood = Math.Round(herd.FeedNeed * (1 - herd.Grazing) * (C.HorsesSystem.PartyHasRidingPerk(party, "perk.riding.forager") ? 0.7 : 1), 3);
+            return herd;
+        }
+
+        /// <summary>
+        /// A beaten party's horses go to the victors, except those of the heroes who got away; a
+        /// line for the report when any of the clan's were taken.
+        /// </summary>
+        internal string SeizeHerd(Party party, IList<string> escapedHeroIds = null)
+        {
+            var kept = new HashSet<string>((escapedHeroIds ?? new List<string>()).Select(id => State.Heroes.Get(id)?.MountId).Where(id => !string.IsNullOrEmpty(id)), StringComparer.Ordinal);
+            var taken = C.PartyHorses(party).Where(h => !kept.Contains(h.Id)).ToList();
+            foreach (var horse in taken)
+            {
+                Herd_.Remove(horse.Id);
+                foreach (var hero in State.Heroes.Where(h => h.MountId == horse.Id)) hero.MountId = "";
+            }
+            return taken.Count == 0 ? "" : taken.Count + " horse" + (taken.Count == 1 ? " was" : "s were") + " taken from " + party.Name + ".";
+        }
+
+        /// <summary>
+        /// A battle's mark on a ridden horse: a lord's stored mount goes to its own rules; a horse
+        /// of the herd that took the field learns, tires and bonds with its rider. A downed horse,
+        /// or in a simulated battle one whose rider went down (35%) or not (5%), is hit: killed
+        /// 35% of the time, else gravely hurt (40%) or lamed. A captured rider's horse goes with
+        /// the captor unless the captor is you.
+        /// </summary>
+        internal void ApplyHorseBattleOutcome(Combatant c, CombatOutcome heroOutcome, CombatOutcome mountOutcome, bool heroCaptured, bool heroDied,
+            bool won, bool simulated, RandomStream rng, List<string> lines, Party captor)
+        {
+            if (C.LordHorsesSystem.ApplyLordHorseOutcome(c, heroOutcome, mountOutcome, heroCaptured, heroDied, simulated, captor, rng, lines)) return;
+            var horse = C.Horse(c?.Mount?.HorseId);
+            var rider = State.Heroes.Get(c?.HeroId ?? "");
+            if (horse == null || rider == null || !c.EverDeployed && heroOutcome != CombatOutcome.Downed) return;
+            horse.Battles++;
+            horse.Experience += 25 * (C.ClanHasRidingPerk("perk.riding.trainer") ? 1.5 : 1) * (won ? 1.2 : 1);
+            horse.Fatigue = Math.Min(1, Math.Round(horse.Fatigue + 0.3, 3));
+            horse.Bond[rider.Id] = Math.Min(100, Math.Round(C.HorseBond(horse, rider.Id) + 2 * (C.HasHeroPerk(rider, "perk.riding.horse_whisperer") ? 1.5 : 1), 3));
+            if (mountOutcome == CombatOutcome.Downed || simulated && mountOutcome == CombatOutcome.Normal && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05))
+            {
+                if (rng.Chance(0.35))
+                {
+                    Herd_.Remove(horse.Id); rider.MountId = "";
+                    lines.Add(horse.Name + ", " + rider.Name + "'s horse, was killed.");
+                    return;
+                }
+                bool grave = rng.Chance(0.4);
+                Injure(horse, grave ? HorseInjury.Grave : HorseInjury.Lame, grave ? rng.Range(20, 41) : rng.Range(8, 21), rng);
+                lines.Add(horse.Name + ", " + rider.Name + "'s horse, was " + (grave ? "gravely hurt" : "lamed") + ".");
+            }
+            if (heroCaptured && captor?.Id != State.PlayerPartyId)
+            {
+                Herd_.Remove(horse.Id); rider.MountId = "";
+                lines.Add(horse.Name + " was taken with " + rider.Name + ".");
+            }
         }
 
         // ---------------- stud farms ----------------
@@ -316,12 +395,22 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// Every day injuries mend a day (two at a stud farm or with a veterinarian), horses at
-        /// stud rest fully and train, horses with the party recover a third of their fatigue and
-        /// a tenth of their condition, mares due foal, and markets draw their weekly string.
+        /// stud rest fully and train, horses with a party recover a third of their fatigue and
+        /// gain a tenth of condition when fed or lose a tenth when hungry, mares due foal, and
+        /// markets draw their weekly string.
         /// </summary>
         public void DailyHorses()
         {
             bool vet = C.ClanHasRidingPerk("perk.riding.veterinarian");
+            // Each party's herd eats first; a party short of food leaves its horses hungry.
+            var fed = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var party in Herd_.Values.Where(h => h != null && h.Place == HorsePlace.Party).Select(h => h.PlaceId).Distinct().Select(State.Parties.Get).Where(p => p != null))
+            {
+                double feed = Herd(party).FeedFromFood;
+                if (party.Food + 1e-9 < feed) continue;
+                party.Food = Math.Round(party.Food - feed, 3);
+                fed.Add(party.Id);
+            }
             foreach (var horse in Herd_.Values.Where(h => h != null && h.Place != HorsePlace.Market).ToList())
             {
                 bool stud = horse.Place == HorsePlace.Stud;
@@ -331,7 +420,11 @@ namespace TabsBannerlord.Core.Campaign
                     if (horse.InjuryDays == 0) horse.Injury = HorseInjury.Sound;
                 }
                 if (stud) { horse.Fatigue = 0; horse.Condition = 1; horse.Experience += 10 * (C.ClanHasRidingPerk("perk.riding.trainer") ? 1.5 : 1); }
-                else { horse.Fatigue = Math.Round(horse.Fatigue * 2 / 3, 3); horse.Condition = Math.Min(1, Math.Round(horse.Condition + 0.1, 3)); }
+                else
+                {
+                    horse.Fatigue = Math.Round(horse.Fatigue * 2 / 3, 3);
+                    horse.Condition = Math.Max(0, Math.Min(1, Math.Round(horse.Condition + (fed.Contains(horse.PlaceId) ? 0.1 : -0.1), 3)));
+                }
                 if (horse.PregnantSinceDay >= 0 && State.Clock.Day - horse.PregnantSinceDay >= GestationDays() && stud) Foal(horse);
             }
             RestockMarkets();

@@ -136,6 +136,9 @@ namespace TabsBannerlord.Core.Campaign
         public EquipmentTradeQuote QuoteHorseSale(string horseId) => HorseLifeSystem.QuoteHorseSale(horseId);
         public CommandResult SellHorse(string horseId) => HorseLifeSystem.SellHorse(horseId);
         public HerdSummary Herd(Party party) => HorseLifeSystem.Herd(party);
+        internal string SeizeHerd(Party party, IList<string> escapedHeroIds = null) => HorseLifeSystem.SeizeHerd(party, escapedHeroIds);
+        internal void ApplyHorseBattleOutcome(Combatant c, CombatOutcome heroOutcome, CombatOutcome mountOutcome, bool heroCaptured, bool heroDied, bool won, bool simulated, RandomStream rng, List<string> lines, Party captor)
+            => HorseLifeSystem.ApplyHorseBattleOutcome(c, heroOutcome, mountOutcome, heroCaptured, heroDied, won, simulated, rng, lines, captor);
         public StudFarmState StudFarm(string settlementId) => HorseLifeSystem.StudFarm(settlementId);
         public IEnumerable<HorseState> StudHorses(string settlementId) => HorseLifeSystem.StudHorses(settlementId);
         public int StudCapacity() => HorseLifeSystem.StudCapacity();
