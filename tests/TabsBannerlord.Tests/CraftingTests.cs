@@ -230,6 +230,7 @@ namespace TabsBannerlord.Tests
             var foal = c.StudHorses(ranch.Id).Single(h => !pair.Contains(h));
             Assert.True(c.HorseAge(foal) < 0.1);
             Assert.Equal(-1, pair[0].PregnantSinceDay);
+            Assert.Equal(pair[1].Name, foal.SireName);
             Assert.Equal("Take your horses from the farm first.", c.SellStudFarmReason(ranch.Id));
         }
 

@@ -386,6 +386,7 @@ namespace TabsBannerlord.Core.Campaign
             foal.Stamina = Math.Min(100, Inherit(4, mare.Stamina, foal.Stamina, breed.Stamina));
             if (mare.FoalSireBreedId.Length > 0 && mare.FoalSireBreedId != mare.BreedId) foal.CrossBreedId = mare.FoalSireBreedId;
             foal.Place = HorsePlace.Stud; foal.PlaceId = mare.PlaceId;
+            foal.DamName = mare.Name; foal.SireName = mare.FoalSireName;
             Herd_[foal.Id] = foal;
             mare.PregnantSinceDay = -1; mare.FoalSireName = ""; mare.FoalSireBreedId = ""; mare.FoalSireTraits = new List<double>();
             State.AddLog(LogCategory.Info, mare.Name + " foaled: " + foal.Name + ", a " + (foal.Sex == HorseSex.Mare ? "filly" : "colt") + ".", mare.PlaceId);

@@ -72,6 +72,8 @@ namespace TabsBannerlord.Core.State
         public double Condition = 1, Fatigue;
         public HorseInjury Injury;
         public string Origin = "", PlaceId = "", CrossBreedId = "";
+        /// <summary>A foal's parents, "" for a horse of unknown breeding.</summary>
+        public string DamName = "", SireName = "";
         public HorsePlace Place;
         /// <summary>Bond with each rider, 0..100.</summary>
         public SortedDictionary<string, double> Bond = new SortedDictionary<string, double>(StringComparer.Ordinal);
