@@ -339,6 +339,22 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success(text);
         }
 
+        /// <summary>Leaves up to count of an item behind; a forged weapon left behind is gone for good.</summary>
+        public CommandResult DropEquipment(string itemId, int count)
+        {
+            string why = EquipmentCommandReason();
+            var party = State.PlayerParty;
+            int have = EquipmentCount(party, itemId);
+            if (why.Length == 0 && (have < 1 || count < 1)) why = "You have none to leave behind.";
+            if (why.Length > 0) return CommandResult.Fail(why);
+            int n = Math.Min(count, have);
+            string name = ItemInfo(itemId)?.Name ?? itemId;
+            SetEquipmentCount(party.Equipment, itemId, have - n);
+            if (Smithing.IsCraftedId(itemId) && have == n) State.Smithing.Weapons.Remove(itemId);
+            State.Touch();
+            return CommandResult.Success("Left behind " + n + " " + name + ".");
+        }
+
         // ---------------- parties meeting again ----------------
 
         public string EquipmentReunionReason(Party from, Party to)

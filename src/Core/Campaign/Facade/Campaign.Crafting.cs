@@ -202,6 +202,7 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult UnequipHeroItem(string heroId, EquipmentSlot slot) => EquipmentSystem.UnequipHeroItem(heroId, slot);
         public EquipmentTradeQuote QuoteEquipmentTrade(string itemId, bool buying) => EquipmentSystem.QuoteEquipmentTrade(itemId, buying);
         public CommandResult TradeEquipment(string itemId, bool buying) => EquipmentSystem.TradeEquipment(itemId, buying);
+        public CommandResult DropEquipment(string itemId, int count) => EquipmentSystem.DropEquipment(itemId, count);
         public string EquipmentReunionReason(Party from, Party to) => EquipmentSystem.EquipmentReunionReason(from, to);
         public void ReuniteEquipment(Party from, Party to) => EquipmentSystem.ReuniteEquipment(from, to);
         public TroopRole? WeaponRole(string id) => EquipmentSystem.WeaponRole(id);
