@@ -292,10 +292,4 @@ namespace TabsBannerlord.Core.Content
      * Borrowed: the equipment catalogue of the crafting area, in its plainest form, until that
      * area lands (listed in the area's report for the lead to dedupe).
      */
-    public sealed class EquipmentDef { public string Id = "", Name = ""; public WeaponClass? Class; }
-    public static class EquipmentCatalog
-    {
-        public static readonly List<EquipmentDef> All = new List<EquipmentDef>();
-        public static EquipmentDef Find(string id) => string.IsNullOrEmpty(id) ? null : All.FirstOrDefault(e => e.Id == id);
-    }
 }

@@ -27,20 +27,12 @@ namespace TabsBannerlord.Core.State
     /// <summary>Where the player last saw a party, and when.</summary>
     public sealed class Sighting { public string PartyId = ""; public Vec2 Position; public long SeenAtMinute; public bool CurrentlyVisible; public int EstimatedStrength; }
 
-    /// <summary>The weapons forged in this campaign, by id.</summary>
-    public sealed partial class SmithingState
-    {
-        public SortedDictionary<string, CraftedWeaponState> Weapons = new SortedDictionary<string, CraftedWeaponState>(StringComparer.Ordinal);
-        public long NextWeaponNumber = 1;
-    }
-
     /// <summary>A party raised on a clan's behalf and tracked by its own record.</summary>
     public sealed partial class MilitaryPartyState { public string Id = "", PartyId = ""; }
 
     public sealed partial class CampaignState
     {
         public SortedDictionary<string, Sighting> PlayerSightings = new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
-        public SmithingState Smithing = new SmithingState();
         public List<MilitaryPartyState> MilitaryParties = new List<MilitaryPartyState>();
     }
 

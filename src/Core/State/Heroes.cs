@@ -82,9 +82,5 @@ namespace TabsBannerlord.Core.State
      * areas land (listed in the area's report for the lead to dedupe).
      */
     public sealed partial class MilitaryPartyState { public string LeaderHeroId = "", Status = ""; public bool IsActive { get { return Status != "Disbanded"; } } }
-    public sealed class OwnedItemInfo { public string Id = "", Name = ""; public CraftedWeaponState Crafted; }
-    public sealed partial class CampaignState
-    {
-        public List<OwnedItemInfo> OwnedItems = new List<OwnedItemInfo>();
-    }
+
 }

@@ -108,12 +108,10 @@ namespace TabsBannerlord.Core.State
 
 namespace TabsBannerlord.Core.Battle
 {
-    public sealed class EquipmentStats { public double Attack, Defense, Ranged; }
-
     public sealed partial class Combatant
     {
         public HeroEquipmentState Loadout;
-        public EquipmentStats EquipmentStats;
+        public Campaign.EquipmentStats EquipmentStats;
     }
 
     public sealed partial class Encounter

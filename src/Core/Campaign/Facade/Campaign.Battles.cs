@@ -198,17 +198,6 @@ namespace TabsBannerlord.Core.Campaign
                 GrantSkillExperience(hero, credit.WeaponSkill, credit.KilledTiers * 5 + credit.Damage / 20, false);
         }
 
-        /// <summary>A ridden horse that went down dies on a 35% roll; one whose rider died or was taken is lost with them.</summary>
-        internal void ApplyHorseBattleOutcome(Combatant mounted, CombatOutcome heroOutcome, CombatOutcome mountOutcome, bool heroCaptured, bool heroDied, bool won, bool simulated, RandomStream rng, List<string> lines, Party captor)
-        {
-            Hero h = State.Heroes.Get(mounted?.HeroId);
-            if (h == null || string.IsNullOrEmpty(h.MountId) || mounted.Mount.HorseId != h.MountId) return;
-            string name = string.IsNullOrEmpty(mounted.Mount.Name) ? h.Name + "'s horse" : mounted.Mount.Name + ", " + h.Name + "'s horse,";
-            if ((mountOutcome == CombatOutcome.Downed || simulated && mountOutcome == CombatOutcome.Survived && rng.Chance(heroOutcome == CombatOutcome.Downed ? 0.35 : 0.05)) && rng.Chance(0.35))
-            { lines.Add(name + " was killed."); h.MountId = ""; return; }
-            if (heroDied || heroCaptured) { lines.Add(name + " was lost with " + h.Name + (captor != null ? " to " + captor.Name : "") + "."); h.MountId = ""; }
-        }
-
         /// <summary>Hands a beaten party's cargo to its captor (or loses it when there is none); returns the report line.</summary>
         internal string SeizeCargo(Party from, Party to)
         {
@@ -221,15 +210,6 @@ namespace TabsBannerlord.Core.Campaign
             }
             from.Cargo.Clear();
             return to != null ? to.Name + " seized " + n + " goods from " + from.Name + "." : n + " goods of " + from.Name + " were lost.";
-        }
-
-        /// <summary>A beaten party's horses go, except those still ridden by the heroes named; returns the report line.</summary>
-        internal string SeizeHerd(Party p, List<string> keptRiders = null)
-        {
-            int n = 0;
-            foreach (Hero h in p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h != null && !string.IsNullOrEmpty(h.MountId) && (keptRiders == null || !keptRiders.Contains(h.Id))))
-            { h.MountId = ""; n++; }
-            return n == 0 ? "" : n + (n == 1 ? " horse was" : " horses were") + " taken from " + p.Name + ".";
         }
 
         public MilitaryPartyState MilitaryPartyFor(Party party) { return party == null ? null : State.MilitaryParties.FirstOrDefault(r => r.PartyId == party.Id); }
@@ -249,7 +229,6 @@ namespace TabsBannerlord.Core.Campaign
         internal void StartPendingKeepBattles() { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
-        internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }
     }
 }

@@ -45,26 +45,6 @@ namespace TabsBannerlord.Core.Campaign
         public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }
 
 
-        /// <summary>No herd is kept in this layer, so a hero's mount simply stays with the hero.</summary>
-        public void HorseFollows(Hero h, Party from, Party to) { }
-        public void ReuniteHorses(Party from, Party to) { }
-
-        public string EquipmentReunionReason(Party from, Party to)
-        {
-            foreach (var kv in from.Equipment)
-            {
-                int have; to.Equipment.TryGetValue(kv.Key, out have);
-                if ((long)have + kv.Value > int.MaxValue) return "Your bag can't hold that much.";
-            }
-            return "";
-        }
-
-        public void ReuniteEquipment(Party from, Party to)
-        {
-            foreach (var kv in from.Equipment.Where(kv => kv.Value > 0)) { int have; to.Equipment.TryGetValue(kv.Key, out have); to.Equipment[kv.Key] = have + kv.Value; }
-            from.Equipment.Clear();
-        }
-
         /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
         public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
     }

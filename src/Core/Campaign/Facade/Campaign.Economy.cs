@@ -314,20 +314,6 @@ namespace TabsBannerlord.Core.Campaign
             return p?.Cargo != null && goodId != null && p.Cargo.TryGetValue(goodId, out n) ? Math.Max(0, n) : 0;
         }
 
-        /// <summary>Items of one kind in a party's bag.</summary>
-        public int EquipmentCount(Party p, string itemId)
-        {
-            int n;
-            return p?.Equipment != null && itemId != null && p.Equipment.TryGetValue(itemId, out n) ? Math.Max(0, n) : 0;
-        }
-
-        /// <summary>Items of one kind at a settlement's outfitter.</summary>
-        public int EquipmentStock(Settlement s, string itemId)
-        {
-            int n;
-            return s?.Market?.EquipmentStock != null && itemId != null && s.Market.EquipmentStock.TryGetValue(itemId, out n) ? Math.Max(0, n) : 0;
-        }
-
         /// <summary>Sets a good's count; none left removes the entry, and for the player what it cost.</summary>
         void SetCargo(Party p, string goodId, int count)
         {

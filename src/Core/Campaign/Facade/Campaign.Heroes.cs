@@ -1669,10 +1669,5 @@ namespace TabsBannerlord.Core.Campaign
         public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
 
         public void EnsureTournaments() { State.Tournaments ??= new TournamentsState(); }
-        /// <summary>The campaign's own record of an item; crafted weapons are kept by the smithy.</summary>
-        public OwnedItemInfo ItemInfo(string id) => string.IsNullOrEmpty(id) ? null : State.OwnedItems.FirstOrDefault(i => i.Id == id);
-        /// <summary>Archetypes of one slot that walk on foot can wear clothing.</summary>
-        public static bool SupportsWardrobe(UnitDef unit) => unit != null && !unit.Mounted && unit.Slots == 1 && !string.IsNullOrEmpty(unit.TabsUnitId)
-            && (unit.Role == TroopRole.Warrior || unit.Role == TroopRole.Ranged || unit.Role == TroopRole.Support);
     }
 }

@@ -407,15 +407,6 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>Units that walk but make poor town guards.</summary>
         internal static readonly HashSet<string> OddGuards = new HashSet<string>(StringComparer.Ordinal) { "unit.raider.clubber", "unit.raider.thrower", "unit.raider.chief" };
 
-        /// <summary>A copy of a hero's loadout for a fight, so the fight cannot change the hero's own.</summary>
-        public static HeroEquipmentState CopyHeroLoadout(HeroEquipmentState l)
-        {
-            if (l == null) return null;
-            var c = new HeroEquipmentState { WeaponId = l.WeaponId, Abilities = l.Abilities.ToList(), Size = l.Size, SizeChosen = l.SizeChosen };
-            foreach (var kv in l.Clothing) c.Clothing[kv.Key] = new WornClothingState { PieceId = kv.Value.PieceId, Bare = kv.Value.Bare, Colors = kv.Value.Colors.ToList() };
-            return c;
-        }
-
         // ---------------- hideouts ----------------
 
         public HideoutRecord Hideout(string settlementId) { return HideoutsSystem.Hideout(settlementId); }
@@ -527,17 +518,6 @@ namespace TabsBannerlord.Core.Campaign
             State.ClanRelations[RelationKey(a, b)] = Math.Max(-100, Math.Min(100, ClanRelation(a, b) + delta));
         }
 
-        /// <summary>What a hero fights with: the best melee skill, athletics, and bow or crossbow, out of 300.</summary>
-        public EquipmentStats HeroEquipmentStats(Hero h, HeroEquipmentState preview = null)
-        {
-            if (h == null) return new EquipmentStats();
-            return new EquipmentStats
-            {
-                Attack = Math.Max(h.Skill("one_handed"), Math.Max(h.Skill("two_handed"), h.Skill("polearm"))) / 300.0,
-                Defense = h.Skill("athletics") / 300.0,
-                Ranged = Math.Max(h.Skill("bow"), h.Skill("crossbow")) / 300.0
-            };
-        }
     }
 }
 
