@@ -116,6 +116,7 @@ namespace TabsBannerlord.Core.Campaign
         internal HorseState CreateHorse(HorseBreedDef breed, RandomStream rng, double ageYears, double qualityBias, string origin, bool assignId = true)
             => HorsesSystem.CreateHorse(breed, rng, ageYears, qualityBias, origin, assignId);
 
+        public void EnsureLordHorses() => LordHorsesSystem.EnsureLordHorses();
         public HorseState LordHorse(Hero hero) => LordHorsesSystem.LordHorse(hero);
         public MountSpec LordMountForBattle(Hero hero) => LordHorsesSystem.LordMountForBattle(hero);
         internal bool ApplyLordHorseOutcome(Combatant c, CombatOutcome heroOutcome, CombatOutcome mountOutcome, bool heroCaptured, bool heroDied, bool simulated, Party captor, RandomStream rng, List<string> lines)
