@@ -32,7 +32,7 @@ namespace TabsBannerlord.Core.Battle
         public long ExpectedRevision;
         public string BattleMapId = "";
         public IEnumerable<string> AllParties { get { return AttackerParties.Concat(DefenderParties); } }
-        public IEnumerable<string> PartiesOn(BattleSide side) { return side == BattleSide.Attacker ? AttackerParties : side == BattleSide.Defender ? DefenderParties : Enumerable.Empty<string>(); }
+        public List<string> PartiesOn(BattleSide side) { return side == BattleSide.Attacker ? AttackerParties : side == BattleSide.Defender ? DefenderParties : new List<string>(); }
         /// <summary>The side a party fights on, or None when it is not in the encounter.</summary>
         public BattleSide SideOf(string partyId) { return AttackerParties.Contains(partyId) ? BattleSide.Attacker : DefenderParties.Contains(partyId) ? BattleSide.Defender : BattleSide.None; }
     }

@@ -371,13 +371,9 @@ namespace TabsBannerlord.Core.Campaign
             State.MilitaryParties.RemoveAll(r => !(State.Parties.Get(r.PartyId)?.IsAlive ?? false));
         }
 
-        // Hooks the commit calls into other areas' systems. None of those systems' state (sieges,
-        // sorties, keeps, contracts, hideout raids, quests, caravans, governors, wardrobe, memories,
-        // political influence) is in this build, so each has nothing to act on yet.
-        internal string SiegeBattleValidation(Encounter enc) { return ""; }
-        internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report) { }
-        internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { }
-        internal void StartPendingKeepBattles() { }
+        // Hooks the commit calls into other areas' systems. None of those systems' state (contracts,
+        // hideout raids, quests, caravans, governors, wardrobe, memories, political influence) is in
+        // this build, so each has nothing to act on yet.
         internal void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }

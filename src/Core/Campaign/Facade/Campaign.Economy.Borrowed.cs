@@ -3,8 +3,7 @@
  * economy area was brought in, each in its plainest real form. At merge, where the owning area
  * has its own, that one wins and the twin here goes: Travel (navigation, entry, orders, AI
  * options, sightings), Heroes (companions, notables, perks, skill experience, roles), Crafting
- * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise), Sieges (sieges),
- * Armies/Politics (raids).
+ * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise).
  */
 using System;
 using System.Collections.Generic;
@@ -36,14 +35,10 @@ namespace TabsBannerlord.Core.World
 
 namespace TabsBannerlord.Core.State
 {
-    public enum SiegeStage { None, Preparing, Assault, Ended }
-
-    public sealed class SiegeState { public string Id = "", SettlementId = "", BesiegerPartyId = ""; public SiegeStage Stage; }
     public sealed class CrimeState { public string DisguisedSettlementId = ""; }
 
     public sealed partial class CampaignState
     {
-        public List<SiegeState> Sieges = new List<SiegeState>();
         public CrimeState Crime = new CrimeState();
     }
 }
@@ -77,14 +72,6 @@ namespace TabsBannerlord.Core.Campaign
             var owner = State.Clans.Get(s.OwnerClanId);
             return owner == null || !State.AreHostile(State.Clans.Get(p.ClanId), owner);
         }
-
-        /// <summary>A party with a raid order on the village stands at it.</summary>
-        public bool IsVillageBeingRaided(Settlement v)
-        {
-            return v != null && State.ActiveParties.Any(p => p.Order.Kind == OrderKind.Raid && p.Order.TargetId == v.Id && Vec2.Distance(p.Position, v.Position) <= Rules.SettlementEnterRadius);
-        }
-
-        public bool IsSettlementBesieged(Settlement s) { return s != null && State.Sieges.Any(x => x.SettlementId == s.Id && x.Stage != SiegeStage.Ended); }
 
         /// <summary>The settlement where the player can meet people: inside and welcome; towns only when asked.</summary>
         public Settlement CompanionMeetingSettlement(bool townsOnly)

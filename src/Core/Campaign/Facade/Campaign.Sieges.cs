@@ -1,0 +1,293 @@
+/*
+ * Sieges: laying a siege, the camp and its works, the assault and keep battles, sorties, capture;
+ * raids on villages. Below the area's own members are the ones its files ask of other areas
+ * (armies, travel, heroes, equipment), in their plainest form over the state this build has.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
+
+namespace TabsBannerlord.Core.Campaign
+{
+    public sealed partial class Campaign
+    {
+        SiegesSystem _sieges;
+        SiegeBattlesSystem _siegeBattles;
+        SiegeSortiesSystem _siegeSorties;
+        GarrisonsSystem _garrisons;
+        internal SiegesSystem SiegesSystem => _sieges ??= new SiegesSystem(this);
+        internal SiegeBattlesSystem SiegeBattlesSystem => _siegeBattles ??= new SiegeBattlesSystem(this);
+        internal SiegeSortiesSystem SiegeSortiesSystem => _siegeSorties ??= new SiegeSortiesSystem(this);
+        internal GarrisonsSystem GarrisonsSystem => _garrisons ??= new GarrisonsSystem(this);
+
+        partial void StartedSieges()
+        {
+            if (State.Sieges == null) State.Sieges = new List<SiegeState>();
+            foreach (SiegeState s in State.Sieges)
+            {
+                if (s.KeepTroops == null) s.KeepTroops = new TroopRoster();
+                if (s.KeepAttackerIds == null) s.KeepAttackerIds = new List<string>();
+            }
+        }
+        partial void StepSieges() { SiegesSystem.Step(); }
+        partial void HourlySieges() { SiegesSystem.Hourly(); }
+        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); }
+
+        // ---------------- sieges ----------------
+
+        /// <summary>The siege running at a settlement, or null.</summary>
+        public SiegeState SiegeForSettlement(string settlementId) { return SiegesSystem.SiegeFor(settlementId); }
+        /// <summary>The siege the player's warband is laying, or null.</summary>
+        public SiegeState PlayerSiege => SiegesSystem.SiegeBy(State.PlayerPartyId);
+        public bool IsSettlementBesieged(Settlement s) { return s != null && SiegeForSettlement(s.Id) != null; }
+        /// <summary>Whether a party is shut out of (or in) a settlement by besiegers hostile to it.</summary>
+        public bool BesiegedAgainst(Party p, Settlement s) { return SiegeSortiesSystem.ShutOut(p, s); }
+
+        public string SiegeOrderReason(Party p, Settlement s) { return SiegesSystem.SiegeOrderReason(p, s); }
+        public CommandResult OrderSiege(Party p, Settlement s) { return SiegesSystem.OrderSiege(p, s); }
+        public string SiegeReason(string settlementId) { return SiegesSystem.SiegeReason(settlementId); }
+
+        public CommandResult BesiegeSettlement(string settlementId)
+        {
+            string why = SiegeReason(settlementId);
+            return why.Length > 0 ? CommandResult.Fail(why) : OrderSiege(State.PlayerParty, State.Settlements.Get(settlementId));
+        }
+
+        public string SiegeAssaultReason()
+        {
+            SiegeState siege = PlayerSiege;
+            if (siege == null) return "You aren't besieging anywhere.";
+            if (siege.Stage != SiegeStage.Ready) return siege.Stage == SiegeStage.Assault ? "The assault is under way." : "The camp isn't ready yet.";
+            return SiegesSystem.SiegeCampReason(siege, true);
+        }
+
+        public string SiegeSurrenderReason()
+        {
+            SiegeState siege = PlayerSiege;
+            if (siege == null) return "You aren't besieging anywhere.";
+            if (siege.Stage != SiegeStage.Ready) return siege.Stage == SiegeStage.Assault ? "The assault is under way." : "The camp isn't ready yet.";
+            return SiegesSystem.SurrenderCampReason(siege);
+        }
+
+        /// <summary>Storms the walls; what becomes of the place if it falls is settled now.</summary>
+        public CommandResult AssaultSettlement(SiegeCapturePolicy policy)
+        {
+            string why = SiegeAssaultReason();
+            if (why.Length > 0) return CommandResult.Fail(why);
+            PlayerSiege.CapturePolicy = policy;
+            return SiegeBattlesSystem.BeginSiegeAssault(PlayerSiege);
+        }
+
+        public CommandResult DemandSiegeSurrender(SiegeCapturePolicy policy)
+        {
+            string why = SiegeSurrenderReason();
+            if (why.Length > 0) return CommandResult.Fail(why);
+            PlayerSiege.CapturePolicy = policy;
+            return SiegeBattlesSystem.SurrenderSiegeDefenders(PlayerSiege);
+        }
+
+        public CommandResult AbandonSiege()
+        {
+            SiegeState siege = PlayerSiege;
+            if (siege == null) return CommandResult.Fail("You aren't besieging anywhere.");
+            if (siege.Stage == SiegeStage.Assault) return CommandResult.Fail("The assault is under way.");
+            string name = State.Settlements.Get(siege.SettlementId)?.Name;
+            ClearOrder(State.PlayerParty);
+            SiegesSystem.EndSiege(siege, "You lifted the siege of " + name + ".");
+            return CommandResult.Success("You lifted the siege of " + name + ".");
+        }
+
+        internal string SiegeCampReason(SiegeState siege, bool assault) { return SiegesSystem.SiegeCampReason(siege, assault); }
+        internal string SurrenderCampReason(SiegeState siege) { return SiegesSystem.SurrenderCampReason(siege); }
+        internal void EndSiege(SiegeState siege, string reason) { SiegesSystem.EndSiege(siege, reason); }
+        internal void CaptureSiegeSettlement(SiegeState siege, BattleReport report) { SiegesSystem.CaptureSiegeSettlement(siege, report); }
+        public double SiegeDefenderStrength(Settlement s) { return s == null ? 0 : SiegesSystem.SiegeDefenderStrength(s); }
+
+        /// <summary>The player's side at a siege, or null when they took none.</summary>
+        public AidSide? AidingSiege(string settlementId) { return SiegeForSettlement(settlementId)?.PlayerAid; }
+
+        /// <summary>Wall level 1 to 3 for towns and castles; none elsewhere.</summary>
+        public int WallLevel(Settlement s)
+        {
+            return s != null && (s.Type == SettlementType.Town || s.Type == SettlementType.Castle) ? Math.Max(1, Math.Min(3, s.WallLevel)) : 0;
+        }
+
+        /// <summary>Parties of the holder's realm inside the walls.</summary>
+        public IEnumerable<Party> SiegeResidentDefenders(Settlement s)
+        {
+            if (s == null) return Enumerable.Empty<Party>();
+            string faction = State.FactionOf(State.Clans.Get(s.OwnerClanId));
+            return State.Parties.Where(p => p.IsAlive && p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id && p.Kind != PartyKind.SiegeDefender
+                && State.FactionOf(State.Clans.Get(p.ClanId)) == faction).ToList();
+        }
+
+        /// <summary>Fit garrison, militia and defending parties inside.</summary>
+        public int SiegeDefenders(Settlement s)
+        {
+            return s == null ? 0 : s.Garrison.TotalHealthy + Math.Max(0, s.Militia) + SiegeResidentDefenders(s).Sum(PartyCombatants);
+        }
+
+        /// <summary>Militia fight as the culture's basic troop: unit → (healthy, wounded).</summary>
+        public IEnumerable<KeyValuePair<string, KeyValuePair<int, int>>> MilitiaTroops(Settlement s, int healthy, int wounded)
+        {
+            string unit = Content.Cultures.Get(s?.CultureId ?? "")?.BasicTroop ?? "";
+            if (string.IsNullOrEmpty(unit) || healthy + wounded <= 0) yield break;
+            yield return new KeyValuePair<string, KeyValuePair<int, int>>(unit, new KeyValuePair<int, int>(Math.Max(0, healthy), Math.Max(0, wounded)));
+        }
+
+        // ---------------- siege works ----------------
+
+        public double SiegeWallMaxHealth(SiegeState siege) { return SiegeWorksRules.WallMaxHealthFor(WallLevel(State.Settlements.Get(siege?.SettlementId ?? ""))); }
+
+        /// <summary>The best engineering among the camp's fit heroes.</summary>
+        public int SiegeEngineering(SiegeState siege)
+        {
+            Party p = State.Parties.Get(siege?.BesiegerPartyId ?? "");
+            return p == null ? 0 : p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h != null && h.CanFight).Select(h => h.Skill("engineering")).DefaultIfEmpty(0).Max();
+        }
+
+        public double SiegeBuildRate(SiegeState siege)
+        {
+            Party p = State.Parties.Get(siege?.BesiegerPartyId ?? "");
+            return SiegeWorksRules.AttackerConstructionRate(SiegeEngineering(siege)) * (1 + Math.Max(0, PartyPerk(p, PerkEffect.SiegeBuild)));
+        }
+
+        public string SiegeBuildReason(int slot, SiegeEngineKind kind)
+        {
+            SiegeState siege = PlayerSiege;
+            if (siege == null) return "You aren't besieging anywhere.";
+            if (siege.Stage != SiegeStage.Preparing && siege.Stage != SiegeStage.Ready) return "Nothing can be built now.";
+            if (slot < 0 || slot >= SiegeWorksRules.AttackerSlots) return "There's no such emplacement.";
+            if (kind == SiegeEngineKind.None) return "Choose an engine.";
+            if (slot < 4 && !SiegeWorksRules.IsArtillery(kind)) return "Batteries take a ballista, catapult or trebuchet.";
+            if ((slot == 4 || slot == 5) && kind != SiegeEngineKind.SiegeTower) return "That emplacement takes a siege tower.";
+            if (slot == 6 && kind != SiegeEngineKind.BatteringRam) return "That emplacement takes a battering ram.";
+            SiegeEngineState there = siege.Works?.Attackers.FirstOrDefault(e => e.Slot == slot);
+            if (there != null && there.Kind == kind && (there.IsOperational || !there.IsBuilt)) return "There's already a " + SiegeWorksRules.Name(kind).ToLowerInvariant() + " there.";
+            return "";
+        }
+
+        /// <summary>Queues an engine at an emplacement, replacing whatever stood there.</summary>
+        public CommandResult BuildSiegeEngine(int slot, SiegeEngineKind kind)
+        {
+            string why = SiegeBuildReason(slot, kind);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            SiegeState siege = PlayerSiege;
+            siege.Works.Attackers.RemoveAll(e => e.Slot == slot);
+            siege.Works.Attackers.Add(new SiegeEngineState { Slot = slot, Kind = kind, MaxHealth = SiegeWorksRules.MaxHealth(kind) });
+            State.Touch();
+            return CommandResult.Success(SiegeWorksRules.Name(kind) + " queued.");
+        }
+
+        public CommandResult ClearSiegeEngine(int slot)
+        {
+            SiegeState siege = PlayerSiege;
+            if (siege == null) return CommandResult.Fail("You aren't besieging anywhere.");
+            if (siege.Stage == SiegeStage.Assault) return CommandResult.Fail("The assault is under way.");
+            if (siege.Works == null || siege.Works.Attackers.RemoveAll(e => e.Slot == slot) == 0) return CommandResult.Fail("This emplacement is empty.");
+            State.Touch();
+            return CommandResult.Success("The emplacement is cleared.");
+        }
+
+        // ---------------- assault, keep and sorties ----------------
+
+        internal string SiegeBattleValidation(Encounter enc) { return SiegeBattlesSystem.SiegeBattleValidation(enc); }
+        internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report) { SiegeBattlesSystem.CompleteSiegeBattle(enc, result, report); }
+        internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { SiegeSortiesSystem.Complete(enc, result, report); }
+        internal void StartPendingKeepBattles() { SiegeSortiesSystem.StartPendingKeepBattles(); }
+
+        public string SallyReason() { return SiegeSortiesSystem.SallyReason(); }
+        public CommandResult SallyOut() { return SiegeSortiesSystem.SallyOut(); }
+        public string BreakOutReason() { return SiegeSortiesSystem.BreakOutReason(); }
+        public CommandResult BreakOutOfSettlement() { return SiegeSortiesSystem.BreakOutOfSettlement(); }
+        public string BreakInReason(string settlementId) { return SiegeSortiesSystem.BreakInReason(settlementId); }
+        public CommandResult BreakIntoSettlement(string settlementId) { return SiegeSortiesSystem.BreakIntoSettlement(settlementId); }
+
+        // ---------------- raids ----------------
+
+        /// <summary>A village with a raid under way at it.</summary>
+        public bool IsVillageBeingRaided(Settlement v) { return v != null && State.ActiveParties.Any(p => p.ActiveRaid?.SettlementId == v.Id); }
+        public string RaidReason(string settlementId) { return SiegesSystem.RaidReason(settlementId); }
+        public CommandResult RaidVillage(string settlementId) { return SiegesSystem.RaidVillage(settlementId); }
+        public void CancelRaid(Party p, string reason, bool giveUp) { SiegesSystem.CancelRaid(p, reason, giveUp); }
+        public long RaidDurationMinutes(Party p, Settlement v) { return SiegesSystem.RaidDurationMinutes(p, v); }
+        public int RaidDefenders(Settlement v) { return SiegesSystem.RaidDefenders(v); }
+        /// <summary>Days until a looted village produces again.</summary>
+        public int VillageRecoveryDays(Settlement v) { return (int)Math.Ceiling(Math.Max(0, v?.VillageRecovery?.Damage ?? 0) / 0.1 - 1e-9); }
+
+        // ---------------- borrowed: what these files ask of other areas ----------------
+
+        /// <summary>Engaged, or named in an encounter still open.</summary>
+        internal bool MilitaryPartyReserved(string partyId)
+        {
+            return State.Parties.Get(partyId)?.State == PartyState.Engaged || State.Encounters.Any(e => e.Phase != EncounterPhase.Committed && e.Phase != EncounterPhase.Cancelled
+                && (e.InitiatorPartyId == partyId || e.AllParties.Contains(partyId)));
+        }
+
+        /// <summary>Healthy troops and fit heroes.</summary>
+        public int PartyCombatants(Party p) { return p == null ? 0 : p.Troops.TotalHealthy + p.Troops.Heroes.Select(State.Heroes.Get).Count(h => h != null && h.CanFight); }
+
+        /// <summary>A troop's weight in a fight: one more than its tier (as the auto-resolve counts it).</summary>
+        public double UnitPower(string unitId) { return 1 + (UnitDef(unitId)?.Tier ?? 1); }
+
+        public double PartyStrength(Party p)
+        {
+            if (p == null) return 0;
+            return p.Troops.Stacks.Sum(s => s.Healthy * UnitPower(s.UnitId))
+                + p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h != null && h.CanFight).Sum(h => (2 + UnitPower(h.UnitId) + h.Level / 5.0) * Math.Min(1, h.Health));
+        }
+
+        /// <summary>A party out on the map, free of fights, that others can meet.</summary>
+        public bool IsInterceptable(Party p) { return p != null && p.State == PartyState.Active && string.IsNullOrEmpty(p.EncounterId) && p.Kind != PartyKind.SiegeDefender; }
+
+        /// <summary>No army is kept in this layer, so no party follows another's lead.</summary>
+        public Party ArmyHead(Party p) { return null; }
+        internal string MarchingWithArmyReason() { return ""; }
+
+        /// <summary>The party steps out of its settlement onto the map beside it.</summary>
+        internal void LeaveSettlementInternal(Party p)
+        {
+            if (p == null || p.State != PartyState.InSettlement) return;
+            Settlement s = State.Settlements.Get(p.CurrentSettlementId);
+            p.State = PartyState.Active;
+            p.CurrentSettlementId = "";
+            if (s != null) p.Position = s.Position;
+            if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = ""; if (State.Player.Activity == PlayerActivity.InSettlement) State.Player.Activity = PlayerActivity.Idle; }
+        }
+
+        /// <summary>The player's activity follows where their party is, unless a fight or captivity holds it.</summary>
+        internal void UpdatePlayerTimeStates()
+        {
+            Party p = State.PlayerParty;
+            PlayerState ps = State.Player;
+            if (p == null || ps.Activity == PlayerActivity.Captive || ps.Activity == PlayerActivity.InBattle || ps.Activity == PlayerActivity.InEncounter) return;
+            if (p.State == PartyState.InSettlement) ps.Activity = PlayerActivity.InSettlement;
+            else if (ps.Activity == PlayerActivity.InSettlement || ps.Activity == PlayerActivity.Waiting) { ps.Activity = PlayerActivity.Idle; ps.WaitUntilMinute = 0; }
+        }
+
+        /// <summary>No record of heroes met or of companions' visits is kept in this layer, so there is nothing to note.</summary>
+        internal void NoteHeroesMet() { }
+        internal void CheckCompanionVisits() { }
+
+        /// <summary>No equipment catalogue is loaded in this layer, so no item id is known.</summary>
+        public OwnedItemInfo ItemInfo(string itemId) { return null; }
+    }
+
+    public sealed class OwnedItemInfo { public string Id = "", Name = ""; public bool Shoppable; public int Limit; }
+}
+
+namespace TabsBannerlord.Core.World
+{
+    public sealed class TerrainInfo { public string Biome = ""; }
+
+    public static class NavGridTerrain
+    {
+        /// <summary>The map is open ground throughout (see NavGrid): plains.</summary>
+        public static TerrainInfo TerrainAt(this NavGrid nav, Vec2 p) { return new TerrainInfo { Biome = "plains" }; }
+    }
+}
