@@ -246,6 +246,9 @@ namespace TabsBannerlord.Core.Campaign
                 foreach (var raider in State.Parties.Where(p => p.ActiveRaid?.SettlementId == place.Id || p.Order.Kind == OrderKind.Raid && p.Order.TargetId == place.Id).ToList())
                     if (!State.AreHostile(State.Clans.Get(raider.ClanId), clan)) CancelRaid(raider, place.Name + " changed hands", true);
             }
+            // The old holders' troops still in the place (none, unless some came home during the fight) scatter.
+            if (s.Garrison.TotalTroops > 0) report?.Lines.Add(s.Garrison.TotalTroops + " of the old garrison scattered.");
+            s.Garrison.Stacks.Clear();
             s.Militia = s.WoundedMilitia = 0;
             if (siege.CapturePolicy == SiegeCapturePolicy.Pillage)
             {

@@ -197,7 +197,22 @@ namespace TabsBannerlord.Core.Campaign
         // ---------------- assault, keep and sorties ----------------
 
         internal string SiegeBattleValidation(Encounter enc) { return SiegeBattlesSystem.SiegeBattleValidation(enc); }
-        internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report) { SiegeBattlesSystem.CompleteSiegeBattle(enc, result, report); }
+
+        /// <summary>
+        /// Settles an assault. Troops that came home to the stormed place during the fight (a lord's
+        /// party that lost its leader) fall back to the keep with the rest when the walls are lost.
+        /// </summary>
+        internal void CompleteSiegeBattle(Encounter enc, BattleResult result, BattleReport report)
+        {
+            SiegeBattlesSystem.CompleteSiegeBattle(enc, result, report);
+            SiegeState siege = State.Sieges.FirstOrDefault(x => x.Id == enc.SiegeId && x.KeepPending);
+            Settlement s = State.Settlements.Get(siege?.SettlementId ?? "");
+            if (s == null || s.Garrison.TotalTroops == 0) return;
+            foreach (TroopStack st in s.Garrison.Stacks.Where(x => x.Healthy > 0).ToList()) SiegeSortiesSystem.MoveHealthy(s.Garrison, siege.KeepTroops, st.UnitId, st.Healthy);
+            if (s.Garrison.TotalTroops > 0) report?.Lines.Add(s.Garrison.TotalTroops + " wounded defenders were left behind on the walls.");
+            s.Garrison.Stacks.Clear();
+        }
+
         internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { SiegeSortiesSystem.Complete(enc, result, report); }
         internal void StartPendingKeepBattles() { SiegeSortiesSystem.StartPendingKeepBattles(); }
 
