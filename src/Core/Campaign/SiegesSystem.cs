@@ -243,6 +243,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var place in new[] { s }.Concat(State.Settlements.Where(v => v.Type == SettlementType.Village && v.BoundTo == s.Id)))
             {
                 place.OwnerClanId = clan.Id;
+                C.SyncSettlementManagementOwner(place);
                 foreach (var raider in State.Parties.Where(p => p.ActiveRaid?.SettlementId == place.Id || p.Order.Kind == OrderKind.Raid && p.Order.TargetId == place.Id).ToList())
                     if (!State.AreHostile(State.Clans.Get(raider.ClanId), clan)) CancelRaid(raider, place.Name + " changed hands", true);
             }

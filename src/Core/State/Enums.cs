@@ -5,7 +5,7 @@
 namespace TabsBannerlord.Core.State
 {
     public enum LogCategory { Info, Politics, Diplomacy, Relations, Battle, Economy, Travel, Recruitment, Warning, Captivity, Family, War }
-    public enum LedgerAccount { Other, Trade, Quest, Loot, HeroTraining, Ransom, Food, Wages, Recruitment, Marriage, Events, Developer, Horses, Scouting, Smithing }
+    public enum LedgerAccount { Other, Trade, Quest, Loot, HeroTraining, Ransom, Food, Wages, Recruitment, Marriage, Events, Developer, Horses, Scouting, Smithing, Tax, Construction }
     public enum PlayerActivity { Idle, InSettlement, Travelling, Waiting, Captive, InBattle, InEncounter, Raiding, Besieging, OnMap = Idle, Roaming = Idle }
     public enum HeroState { Active, Captive, Dead, Inactive, Alive = Active, PartyLeader = Active }
     public enum HeroSex { None, Male, Female, Man = Male, Woman = Female }

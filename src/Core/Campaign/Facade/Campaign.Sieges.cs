@@ -20,6 +20,8 @@ namespace TabsBannerlord.Core.Campaign
         SiegeBattlesSystem _siegeBattles;
         SiegeSortiesSystem _siegeSorties;
         GarrisonsSystem _garrisons;
+        SettlementsSystem _settlements;
+        internal SettlementsSystem SettlementsSystem => _settlements ??= new SettlementsSystem(this);
         internal SiegesSystem SiegesSystem => _sieges ??= new SiegesSystem(this);
         internal SiegeBattlesSystem SiegeBattlesSystem => _siegeBattles ??= new SiegeBattlesSystem(this);
         internal SiegeSortiesSystem SiegeSortiesSystem => _siegeSorties ??= new SiegeSortiesSystem(this);
@@ -36,7 +38,7 @@ namespace TabsBannerlord.Core.Campaign
         }
         partial void StepSieges() { SiegesSystem.Step(); }
         partial void HourlySieges() { SiegesSystem.Hourly(); }
-        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); }
+        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); }
 
         // ---------------- sieges ----------------
 
@@ -234,6 +236,51 @@ namespace TabsBannerlord.Core.Campaign
         public int RaidDefenders(Settlement v) { return SiegesSystem.RaidDefenders(v); }
         /// <summary>Days until a looted village produces again.</summary>
         public int VillageRecoveryDays(Settlement v) { return (int)Math.Ceiling(Math.Max(0, v?.VillageRecovery?.Damage ?? 0) / 0.1 - 1e-9); }
+
+        // ---------------- running a settlement ----------------
+
+        public static readonly int[] GarrisonTargetSteps = { 0, 10, 20, 30, 50, 75, 100, 150, 200 };
+        public static readonly long[] GarrisonWageLimitSteps = { 0, 25, 50, 100, 150, 200, 300, 500 };
+        public static int StartingMilitia(SettlementType type, string id, double prosperity) { return SettlementsSystem.StartingMilitia(type, id, prosperity); }
+        public double MilitiaTarget(Settlement s) { return SettlementsSystem.MilitiaTarget(s); }
+        public StatForecast SettlementMilitiaForecast(Settlement s) { return SettlementsSystem.MilitiaForecast(s); }
+        public StatForecast SettlementProsperityForecast(Settlement s) { return SettlementsSystem.ProsperityForecast(s); }
+        public double SettlementSecurityChange(Settlement s) { return SettlementsSystem.SecurityChange(s); }
+        public double SettlementLoyaltyChange(Settlement s) { return SettlementsSystem.LoyaltyChange(s); }
+        public double SettlementDailyTax(Settlement s) { return SettlementsSystem.DailyTax(s); }
+        public void SyncSettlementManagementOwner(Settlement s) { SettlementsSystem.SyncOwner(s); }
+
+        public GarrisonOrderState GarrisonOrders(Settlement s) { return s?.GarrisonOrders; }
+        public string GarrisonOrdersReason() { return SettlementsSystem.ManageReason(); }
+        public string SettlementBudgetReason() { return SettlementsSystem.ManageReason(); }
+        public CommandResult SetGarrisonTarget(int target) { return SettlementsSystem.SetTarget(target); }
+        public CommandResult SetGarrisonWageLimit(long limit) { return SettlementsSystem.SetWageLimit(limit); }
+        public string GarrisonAutoRecruitReason(bool on) { return SettlementsSystem.AutoRecruitReason(on); }
+        public CommandResult SetGarrisonAutoRecruit(bool on) { return SettlementsSystem.SetAutoRecruit(on); }
+        public double GarrisonDailyWages(Settlement s) { return SettlementsSystem.GarrisonDailyWages(s); }
+        public CommandResult TransferToGarrison(string unitId, int count) { return SettlementsSystem.Transfer(unitId, count, true); }
+        public CommandResult TakeFromGarrison(string unitId, int count) { return SettlementsSystem.Transfer(unitId, count, false); }
+
+        public string SettlementPolicyReason(TaxPolicy p) { return SettlementsSystem.PolicyReason(p); }
+        public CommandResult SetSettlementPolicy(TaxPolicy p) { return SettlementsSystem.SetPolicy(p); }
+
+        public static string ProjectName(string id) { return SettlementsSystem.ProjectName(id); }
+        public static int ProjectDays(string id) { return SettlementsSystem.ProjectDays(id); }
+        public static int ProjectMaxLevel(string id) { return SettlementsSystem.ProjectMaxLevel(id); }
+        public long ProjectCost(string id) { return SettlementsSystem.ProjectCost(id); }
+        public int ProjectTimber(string id) { return SettlementsSystem.ProjectTimber(id); }
+        public int ProjectTools(string id) { return SettlementsSystem.ProjectTools(id); }
+        public int ProjectLevel(Settlement s, string id) { return SettlementsSystem.ProjectLevel(s, id); }
+        public int PlannedProjectLevel(Settlement s, string id) { return SettlementsSystem.PlannedLevel(s, id); }
+        public long QueuedProjectCost(Settlement s, string id) { return SettlementsSystem.QueuedCost(id); }
+        public string ProjectStartReason(string id) { return SettlementsSystem.StartReason(id); }
+        public CommandResult StartSettlementProject(string id) { return SettlementsSystem.Start(id); }
+        public string QueueProjectReason(string id) { return SettlementsSystem.QueueReason(id); }
+        public CommandResult QueueSettlementProject(string id) { return SettlementsSystem.Queue(id); }
+        public string RemoveQueuedProjectReason(int index) { return SettlementsSystem.RemoveQueuedReason(index); }
+        public CommandResult RemoveQueuedProject(int index) { return SettlementsSystem.RemoveQueued(index); }
+        public string CancelSettlementProjectReason() { return SettlementsSystem.CancelReason(); }
+        public CommandResult CancelSettlementProject() { return SettlementsSystem.Cancel(); }
 
         // ---------------- borrowed: what these files ask of other areas ----------------
 

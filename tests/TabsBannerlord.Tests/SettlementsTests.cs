@@ -1,0 +1,84 @@
+using System.Linq;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.State;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    public class SettlementsTests
+    {
+        /// <summary>The player holds Harrowgate, where their party stands, with a full treasury.</summary>
+        static Campaign Holder(out Settlement town)
+        {
+            var c = Fixture.Campaign();
+            town = c.State.Settlements.Require("town.harrowgate");
+            town.OwnerClanId = "clan.player";
+            c.State.PlayerClan.Gold = 20000;
+            return c;
+        }
+
+        static void Days(Campaign c, int days) { for (int i = 0; i < days * 144; i++) c.Step(); }
+
+        [Fact]
+        public void AGarrisonRecruitsToItsTargetAndAQueuedProjectIsBuilt()
+        {
+            var c = Holder(out var town);
+            Assert.True(c.SetGarrisonTarget(50).Ok);
+            Assert.True(c.SetGarrisonAutoRecruit(true).Ok);
+            Assert.True(c.QueueSettlementProject("project.watchtower").Ok);
+            Assert.Equal(1, c.PlannedProjectLevel(town, "project.watchtower"));
+            long gold = c.State.PlayerClan.Gold;
+            Days(c, 1);
+            Assert.Equal(34, town.Garrison.TotalTroops);
+            Assert.Equal("project.watchtower", town.Management.ProjectId);
+            Assert.Empty(town.Management.ProjectQueue);
+            Days(c, 4);
+            Assert.Equal(1, c.ProjectLevel(town, "project.watchtower"));
+            Assert.Equal("", town.Management.ProjectId);
+            Assert.Equal(50, town.Garrison.TotalTroops);
+            Days(c, 1);
+            Assert.Equal(50, town.Garrison.TotalTroops);
+            Assert.True(c.State.Ledger.Any(l => l.Account == LedgerAccount.Construction && l.Amount == -c.QueuedProjectCost(town, "project.watchtower")));
+            Assert.True(c.State.Ledger.Any(l => l.Account == LedgerAccount.Tax && l.Amount > 0));
+        }
+
+        [Fact]
+        public void TheWageLimitStopsRecruitingAndAPoorTreasuryKeepsTheQueueWaiting()
+        {
+            var c = Holder(out var town);
+            long wages = (long)c.GarrisonDailyWages(town);
+            Assert.False(c.SetGarrisonWageLimit(wages).Ok);
+            Assert.True(c.SetGarrisonWageLimit(100).Ok);
+            c.SetGarrisonAutoRecruit(true);
+            c.QueueSettlementProject("project.walls");
+            c.State.PlayerClan.Gold = 500;
+            Days(c, 1);
+            // 90 a day in wages: a recruit costs 1 more, so ten fit under the limit, four come a day.
+            Assert.Equal(34, town.Garrison.TotalTroops);
+            Assert.Equal("", town.Management.ProjectId);
+            Assert.True(town.Management.QueueWaitingDay >= 0);
+            Assert.Single(town.Management.ProjectQueue);
+            Days(c, 3);
+            Assert.True(c.GarrisonDailyWages(town) <= 100);
+        }
+
+        [Fact]
+        public void ProjectsAndOrdersAreRefusedWhereThePlayerCannotManage()
+        {
+            var c = Fixture.Campaign();
+            Assert.EndsWith("isn't yours to manage.", c.GarrisonOrdersReason());
+            Assert.False(c.SetGarrisonTarget(20).Ok);
+            var d = Holder(out var town);
+            Assert.StartsWith("You need 8 timber", d.ProjectStartReason("project.watchtower"));
+            d.State.PlayerParty.Cargo["good.timber"] = 8; d.State.PlayerParty.Cargo["good.tools"] = 3;
+            Assert.True(d.StartSettlementProject("project.watchtower").Ok);
+            Assert.Empty(d.State.PlayerParty.Cargo);
+            Assert.Equal("Something is already being built.", d.ProjectStartReason("project.granary"));
+            d.QueueSettlementProject("project.watchtower");
+            d.QueueSettlementProject("project.watchtower");
+            Assert.Equal("Watchtower can't be built any higher.", d.QueueProjectReason("project.watchtower"));
+            Assert.True(d.CancelSettlementProject().Ok);
+            Assert.Equal(2, d.PlannedProjectLevel(town, "project.watchtower"));
+        }
+    }
+}
