@@ -175,7 +175,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(tools + 1, c.MarketStock(town, "good.tools"));
             Assert.Equal(200 + w.LastProfit, w.Capital);
             Assert.True(w.LastProfit > 0);
-            Assert.Equal(harrow + 10, c.State.Clans.Get("clan.harrow").Gold);
+            Assert.Equal(harrow + 10, c.State.Clans.Get("clan.harrow").Gold - SettlementsTests.Upkeep(c, "clan.harrow"));
 
             w.Capital = 0;
             Day(c);
@@ -235,7 +235,7 @@ namespace TabsBannerlord.Tests
             for (int i = 0; i < 8; i++) Day(c);
             Assert.Equal(ContractStatus.Failed, job.Status);
             Assert.Equal(0, job.Escrow);
-            Assert.Equal(issuer, harrow.Gold);
+            Assert.Equal(issuer, harrow.Gold - SettlementsTests.Upkeep(c, "clan.harrow"));
         }
 
         [Fact]
@@ -252,7 +252,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0.6, p.Food, 6);
             Assert.Equal(0, p.StarvingDays);
             Assert.Equal(gold - 12, c.State.PlayerClan.Gold);
-            Assert.Equal(LedgerAccount.Wages, c.State.Ledger.Last().Account);
+            Assert.Equal(LedgerAccount.Wages, c.State.Ledger.Last(l => l.ClanId == "clan.player").Account);
             Day(c); Day(c);
             Assert.Equal(1, p.StarvingDays);
             Assert.Equal(50, p.Morale);

@@ -17,6 +17,12 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
+        /// <summary>What a clan's holdings brought in taxes less garrison wages, as the ledger has it.</summary>
+        internal static long Upkeep(Campaign c, string clanId)
+        {
+            return c.State.Ledger.Where(l => l.ClanId == clanId && (l.Account == LedgerAccount.Tax || l.Account == LedgerAccount.Wages && l.Reason.StartsWith("Garrison of"))).Sum(l => l.Amount);
+        }
+
         static void Days(Campaign c, int days) { for (int i = 0; i < days * 144; i++) c.Step(); }
 
         [Fact]
