@@ -15,7 +15,7 @@ namespace TabsBannerlord.Core.State
     /// <summary>Winner is 0 for team A, 1 for team B and -1 while undecided.</summary>
     public sealed class TournamentMatchState { public int Round; public List<int> TeamA = new List<int>(), TeamB = new List<int>(); public int Winner = -1; }
 
-    public sealed class TournamentRunState
+    public sealed partial class TournamentRunState
     {
         public int Round;
         public List<TournamentFighterState> Fighters = new List<TournamentFighterState>();
@@ -51,7 +51,7 @@ namespace TabsBannerlord.Core.State
         public List<string> Lines = new List<string>();
     }
 
-    public sealed class TournamentsState { public List<TournamentState> Active = new List<TournamentState>(); public TournamentResultState LastResult; }
+    public sealed partial class TournamentsState { public List<TournamentState> Active = new List<TournamentState>(); public TournamentResultState LastResult; }
 
     /// <summary>A special ability a hero can learn and carry into battle.</summary>
     public sealed class AbilityDef { public string Id = "", Name = ""; }

@@ -21,6 +21,8 @@ namespace TabsBannerlord.Core.Campaign
         SiegeSortiesSystem _siegeSorties;
         GarrisonsSystem _garrisons;
         SettlementsSystem _settlements;
+        TournamentsSystem _tournaments;
+        internal TournamentsSystem TournamentsSystem => _tournaments ??= new TournamentsSystem(this);
         internal SettlementsSystem SettlementsSystem => _settlements ??= new SettlementsSystem(this);
         internal SiegesSystem SiegesSystem => _sieges ??= new SiegesSystem(this);
         internal SiegeBattlesSystem SiegeBattlesSystem => _siegeBattles ??= new SiegeBattlesSystem(this);
@@ -35,10 +37,14 @@ namespace TabsBannerlord.Core.Campaign
                 if (s.KeepTroops == null) s.KeepTroops = new TroopRoster();
                 if (s.KeepAttackerIds == null) s.KeepAttackerIds = new List<string>();
             }
+            if (State.Tournaments == null) State.Tournaments = new TournamentsState();
+            if (State.Tournaments.Active == null) State.Tournaments.Active = new List<TournamentState>();
+            if (State.Tournaments.Wins == null) State.Tournaments.Wins = new SortedDictionary<string, int>(StringComparer.Ordinal);
+            if (State.Abilities?.Known == null) State.Abilities = new AbilitiesState();
         }
         partial void StepSieges() { SiegesSystem.Step(); }
         partial void HourlySieges() { SiegesSystem.Hourly(); }
-        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); }
+        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); EnsureTournaments(); }
 
         // ---------------- sieges ----------------
 
@@ -281,6 +287,34 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult RemoveQueuedProject(int index) { return SettlementsSystem.RemoveQueued(index); }
         public string CancelSettlementProjectReason() { return SettlementsSystem.CancelReason(); }
         public CommandResult CancelSettlementProject() { return SettlementsSystem.Cancel(); }
+
+        // ---------------- tournaments ----------------
+
+        /// <summary>Holds tournaments whose day has come and announces new ones.</summary>
+        public void EnsureTournaments() { TournamentsSystem.Ensure(); }
+        public TournamentState TournamentAt(string townId) { return TournamentsSystem.At(townId); }
+        public TournamentState PlayerTournament => TournamentsSystem.PlayerTournament;
+        public IEnumerable<TournamentState> HeardTournaments => State.Tournaments.Active.OrderBy(t => t.EndMinute).ThenBy(t => t.Id, StringComparer.Ordinal);
+        public TournamentFighterState TournamentFighter(TournamentRunState run, int id) { return TournamentsSystem.Fighter(run, id); }
+        public TournamentMatchState PlayerMatch(TournamentRunState run) { return TournamentsSystem.PlayerMatch(run); }
+        public TournamentMatchState NextSpectatorMatch(TournamentRunState run) { return TournamentsSystem.NextSpectatorMatch(run); }
+        public (int, int) TournamentEntrantPreview(string townId) { return TournamentsSystem.EntrantPreview(townId); }
+        public List<KeyValuePair<Hero, int>> TournamentLeaderboard() { return TournamentsSystem.Leaderboard(); }
+        public string TournamentBusyReason() { return TournamentsSystem.BusyReason(); }
+        public string TournamentJoinReason(string townId) { return TournamentsSystem.JoinReason(townId); }
+        public CommandResult JoinTournament(string townId) { return TournamentsSystem.Join(townId); }
+        public string TournamentBetReason(long stake) { return TournamentsSystem.BetReason(stake); }
+        public CommandResult PlaceTournamentBet(long stake) { return TournamentsSystem.Bet(stake); }
+        public string TournamentFightReason() { return TournamentsSystem.FightReason(); }
+        public string TournamentWatchReason() { return TournamentsSystem.WatchReason(); }
+        public BattlePlan PrepareTournamentMatch() { return TournamentsSystem.Prepare(); }
+        public string BeginTournamentMatch(BattlePlan plan) { return TournamentsSystem.Begin(plan); }
+        public void AbortTournamentMatch(string reason) { TournamentsSystem.Abort(reason); }
+        public CommandResult CompleteTournamentMatch(string attemptId, bool won, bool playerFell) { return TournamentsSystem.CompleteMatch(attemptId, won, playerFell); }
+        public CommandResult CompleteSpectatorMatch(string attemptId, bool attackersWon) { return TournamentsSystem.CompleteSpectated(attemptId, attackersWon); }
+        public CommandResult SkipSpectatorMatch() { return TournamentsSystem.SkipSpectatorMatch(); }
+        public string TournamentWithdrawReason() { return TournamentsSystem.WithdrawReason(); }
+        public CommandResult WithdrawFromTournament() { return TournamentsSystem.Withdraw(); }
 
         // ---------------- borrowed: what these files ask of other areas ----------------
 
