@@ -178,5 +178,46 @@ namespace TabsBannerlord.Tests
             Assert.True(c.VillageRecoveryDays(v) > 0);
             Assert.Contains("nothing left", c.RaidReason("village.orvieto"));
         }
+
+        [Fact]
+        public void AThirdPartyTakesTheBesiegersSideAndStormsWithTheirCamp()
+        {
+            var c = North(100, "castle.caldera");
+            c.State.PlayerClan.KingdomId = "";
+            c.State.SetStance("clan.player", "kingdom.south", Stance.War);
+            var castle = c.State.Settlements.Require("castle.caldera");
+            var lord = c.State.Parties.First(p => p.ClanId == "clan.harrow");
+            lord.State = PartyState.Active; lord.CurrentSettlementId = ""; lord.Position = castle.Position + new Vec2(1, 0);
+            lord.Troops.Add("unit.north.footman", 60);
+            Assert.True(c.OrderSiege(lord, castle).Ok);
+            Assert.True(c.AidOffered(castle.Id));
+            Assert.StartsWith("You're at war with", c.AidReason(castle.Id, AidSide.Defenders));
+            Assert.True(c.TakeAidSide(castle.Id, AidSide.Attackers).Ok);
+            Assert.Equal(AidSide.Attackers, c.AidingSiege(castle.Id));
+            Hours(c, 7);
+            var walls = c.PendingPlayerEncounter;
+            Assert.Equal(EncounterKind.Siege, walls.Kind);
+            Assert.Equal(BattleSide.Attacker, walls.PlayerSide);
+            Assert.True(c.ChooseAutoResolve().Success);
+            if (c.PendingPlayerEncounter != null) Assert.True(c.ChooseAutoResolve().Success);
+            Assert.Equal("clan.harrow", castle.OwnerClanId);
+        }
+
+        [Fact]
+        public void AWreckedVillageMendsEachDawnAndAidRepairsItOnceADay()
+        {
+            var c = North(0, "village.orvieto");
+            var v = c.State.Settlements.Require("village.orvieto");
+            v.VillageRecovery = new VillageRecoveryState { Damage = 100 };
+            c.State.PlayerParty.State = PartyState.InSettlement; c.State.PlayerParty.CurrentSettlementId = v.Id;
+            Assert.StartsWith("You need 3 timber", c.VillageRecoveryAidReason());
+            c.State.PlayerParty.Cargo["good.timber"] = 6; c.State.PlayerParty.Cargo["good.tools"] = 2;
+            Assert.True(c.AidVillageRecovery().Ok);
+            Assert.Equal(75, v.VillageRecovery.Damage);
+            Assert.Equal("You already helped here today.", c.VillageRecoveryAidReason());
+            Assert.Equal(4, c.VillageRecoveryDays(v));
+            Hours(c, 24);
+            Assert.Equal(55, v.VillageRecovery.Damage);
+        }
     }
 }

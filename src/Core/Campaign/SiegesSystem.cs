@@ -123,8 +123,22 @@ namespace TabsBannerlord.Core.Campaign
                     continue;
                 }
                 AdvanceWorks(siege, 60);
+                if (p.Id != State.PlayerPartyId) AiAssault(siege, s);
             }
             HourlyRaids();
+        }
+
+        /// <summary>
+        /// An AI camp demands surrender when the defenders would yield, and storms the walls once it
+        /// is a fifth stronger than they are (half stronger while the walls stand unbreached).
+        /// </summary>
+        void AiAssault(SiegeState siege, Settlement s)
+        {
+            if (SurrenderCampReason(siege).Length == 0 && C.SiegeBattlesSystem.SurrenderSiegeDefenders(siege).Ok) return;
+            var works = siege.Works;
+            bool breached = works == null || works.LeftWallHealth <= 0 || works.RightWallHealth <= 0;
+            if (SiegeCampReason(siege, true).Length == 0 && SiegeBesiegerStrength(siege) >= SiegeDefenderStrength(s) * (breached ? 1.2 : 1.5))
+                C.SiegeBattlesSystem.BeginSiegeAssault(siege);
         }
 
         /// <summary>Engines are built one after another in slot order; both batteries fire every half hour.</summary>
@@ -324,8 +338,7 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// Raiders at their village loot it by the hour; a done raid hands over the village's gold
-        /// and produce, costs a tenth of its prosperity and leaves it wrecked until it recovers.
-        /// Wrecked villages mend a tenth a day.
+        /// and produce, costs a tenth of its prosperity and leaves it wrecked (damage 100).
         /// </summary>
         void HourlyRaids()
         {
@@ -350,7 +363,9 @@ namespace TabsBannerlord.Core.Campaign
                 if (clan != null && !clan.IsBandit) State.Transact(clan, gold, LedgerAccount.Loot, "Raid on " + v.Name); else p.Gold += gold;
                 if (!string.IsNullOrEmpty(v.Product)) p.Cargo[v.Product] = (p.Cargo.TryGetValue(v.Product, out int had) ? had : 0) + 5;
                 v.Prosperity *= 0.9;
-                v.VillageRecovery = new VillageRecoveryState { Damage = 1 };
+                if (v.VillageRecovery == null) v.VillageRecovery = new VillageRecoveryState();
+                v.VillageRecovery.Damage = 100;
+                if (p.Id == State.PlayerPartyId) v.VillageRecovery.PlayerRaidDay = State.Clock.Day;
                 p.ActiveRaid = null;
                 C.ClearOrder(p);
                 if (p.Id == State.PlayerPartyId) { State.Player.Activity = PlayerActivity.Idle; C.Raise(CampaignEventKind.Info, "You looted " + v.Name + " for " + gold + " denars.", false, v.Id); }
@@ -359,10 +374,45 @@ namespace TabsBannerlord.Core.Campaign
             }
         }
 
+        /// <summary>Damaged villages nobody is raiding repair this much each dawn.</summary>
+        internal const int DailyRepair = 20, AidRepair = 25, AidTimber = 3, AidTools = 1, AidRelation = 3, AidRaidMemoryDays = 7;
+
         internal void DailyVillageRecovery()
         {
-            foreach (var v in State.Settlements.Where(v => v.VillageRecovery != null && !C.IsVillageBeingRaided(v)))
-                if ((v.VillageRecovery.Damage -= 0.1) <= 1e-9) v.VillageRecovery = null;
+            foreach (var v in State.Settlements.Where(v => v.VillageRecovery != null && v.VillageRecovery.Damage > 0 && !C.IsVillageBeingRaided(v)))
+                v.VillageRecovery.Damage = Math.Max(0, v.VillageRecovery.Damage - DailyRepair);
+        }
+
+        internal string VillageRecoveryAidReason()
+        {
+            var v = C.CurrentSettlement();
+            if (v == null || v.Type != SettlementType.Village) return "Go to a village to bring rebuilding materials.";
+            var r = v.VillageRecovery;
+            if (r == null || r.Damage <= 0) return v.Name + " needs no repairs.";
+            if (C.IsVillageBeingRaided(v)) return v.Name + " is being raided.";
+            if (r.LastAidDay == State.Clock.Day) return "You already helped here today.";
+            if (C.CargoCount(State.PlayerParty, "good.timber") < AidTimber || C.CargoCount(State.PlayerParty, "good.tools") < AidTools)
+                return "You need " + AidTimber + " timber and " + AidTools + " tools in your cargo.";
+            return "";
+        }
+
+        /// <summary>Materials from the player's cargo repair the village; folk thank them unless the player raided it lately.</summary>
+        internal CommandResult AidVillageRecovery()
+        {
+            string why = VillageRecoveryAidReason();
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var v = C.CurrentSettlement();
+            var p = State.PlayerParty;
+            foreach (var (good, n) in new[] { ("good.timber", AidTimber), ("good.tools", AidTools) })
+                if ((p.Cargo[good] -= n) <= 0) p.Cargo.Remove(good);
+            var r = v.VillageRecovery;
+            int repaired = Math.Min(AidRepair, r.Damage);
+            r.Damage -= repaired;
+            r.LastAidDay = State.Clock.Day;
+            bool raided = r.PlayerRaidDay >= 0 && State.Clock.Day - r.PlayerRaidDay < AidRaidMemoryDays;
+            if (!raided) C.AdjustNotableRelation(C.SettlementNotable(v.Id)?.Id, AidRelation, "helped rebuild the village");
+            State.Touch();
+            return CommandResult.Success("You helped repair " + repaired + " damage at " + v.Name + ".");
         }
     }
 }

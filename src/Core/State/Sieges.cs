@@ -55,8 +55,8 @@ namespace TabsBannerlord.Core.State
     /// <summary>A raid under way at a village: it is looted when the progress reaches the time needed.</summary>
     public sealed class RaidState { public string SettlementId = ""; public long StartedMinute, RequiredMinutes, ProgressMinutes; }
 
-    /// <summary>How long a looted village takes to produce again.</summary>
-    public sealed class VillageRecoveryState { public double Damage; }
+    /// <summary>A looted village's damage (0 to 100), the day it was last given aid, and the day the player last raided it.</summary>
+    public sealed class VillageRecoveryState { public int Damage; public long LastAidDay = -1, PlayerRaidDay = -1; }
 
     public sealed partial class Party { public RaidState ActiveRaid; }
 

@@ -119,6 +119,67 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>The player's side at a siege, or null when they took none.</summary>
         public AidSide? AidingSiege(string settlementId) { return SiegeForSettlement(settlementId)?.PlayerAid; }
 
+        /// <summary>A siege at the place, or else a raid on it: who attacks and the two factions.</summary>
+        public AidSituation AidSituationAt(string settlementId)
+        {
+            Settlement s = State.Settlements.Get(settlementId ?? "");
+            if (s == null) return null;
+            SiegeState siege = SiegeForSettlement(s.Id);
+            Party attacker = siege != null ? State.Parties.Get(siege.BesiegerPartyId) : State.ActiveParties.Where(p => p.ActiveRaid?.SettlementId == s.Id).OrderBy(p => p.Id, StringComparer.Ordinal).FirstOrDefault();
+            if (attacker == null) return null;
+            Clan attack = State.Clans.Get(attacker.ClanId), owner = State.Clans.Get(s.OwnerClanId);
+            return new AidSituation { Settlement = s, IsSiege = siege != null, Attacker = attacker, AttackerFaction = State.FactionOf(attack), DefenderFaction = State.FactionOf(owner),
+                AttackerName = attacker.Name, DefenderName = FactionName(State.FactionOf(owner)) };
+        }
+
+        string FactionName(string faction) { return State.Kingdoms.Get(faction)?.Name ?? State.Clans.Get(faction)?.Name ?? ""; }
+
+        /// <summary>Sides are offered to a player of neither faction.</summary>
+        public bool AidOffered(string settlementId)
+        {
+            AidSituation a = AidSituationAt(settlementId);
+            string mine = State.FactionOf(State.PlayerClan);
+            return a != null && mine != a.AttackerFaction && mine != a.DefenderFaction && State.Player.Activity != PlayerActivity.Captive;
+        }
+
+        /// <summary>A side can be taken only against a faction the player is already at war with, and never against a friend.</summary>
+        public string AidReason(string settlementId, AidSide side)
+        {
+            AidSituation a = AidSituationAt(settlementId);
+            if (a == null || !AidOffered(settlementId)) return "There's no fight to join there.";
+            Clan me = State.PlayerClan;
+            Clan helped = State.Clans.Get(side == AidSide.Attackers ? a.Attacker.ClanId : a.Settlement.OwnerClanId);
+            Clan fought = State.Clans.Get(side == AidSide.Attackers ? a.Settlement.OwnerClanId : a.Attacker.ClanId);
+            if (State.AreHostile(me, helped)) return "You're at war with " + (side == AidSide.Attackers ? a.AttackerName : a.DefenderName) + ".";
+            if (!State.AreHostile(me, fought)) return "You aren't at war with " + (side == AidSide.Attackers ? a.DefenderName : a.AttackerName) + ".";
+            if (a.IsSiege && AidingSiege(settlementId) == side) return "You already stand with them.";
+            if (!a.IsSiege && side == AidSide.Attackers) { string raid = RaidReason(settlementId); if (raid.Length > 0 && !raid.EndsWith("is already being raided.")) return raid; }
+            return "";
+        }
+
+        public string AidDescription(string settlementId, AidSide side)
+        {
+            AidSituation a = AidSituationAt(settlementId);
+            if (a == null) return "";
+            string place = a.Settlement.Name;
+            return a.IsSiege
+                ? side == AidSide.Attackers ? "Fight beside " + a.AttackerName + " when they storm " + place + "." : "Fight for " + place + " when its walls are stormed."
+                : side == AidSide.Attackers ? "Join " + a.AttackerName + " in looting " + place + "." : "Ride against " + a.AttackerName + " to drive them off " + place + ".";
+        }
+
+        public CommandResult TakeAidSide(string settlementId, AidSide side)
+        {
+            string why = AidReason(settlementId, side);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            AidSituation a = AidSituationAt(settlementId);
+            Party me = State.PlayerParty;
+            if (a.IsSiege) SiegeForSettlement(settlementId).PlayerAid = side;
+            else if (side == AidSide.Attackers) { if (me.State == PartyState.InSettlement) LeaveSettlementInternal(me); SetMoveOrder(me, OrderKind.Raid, a.Settlement.Position, a.Settlement.Id, "raid"); }
+            else { if (me.State == PartyState.InSettlement) LeaveSettlementInternal(me); SetMoveOrder(me, OrderKind.Engage, a.Attacker.Position, a.Attacker.Id, "aid"); }
+            State.Touch();
+            return CommandResult.Success(AidDescription(settlementId, side));
+        }
+
         /// <summary>Wall level 1 to 3 for towns and castles; none elsewhere.</summary>
         public int WallLevel(Settlement s)
         {
@@ -241,7 +302,9 @@ namespace TabsBannerlord.Core.Campaign
         public long RaidDurationMinutes(Party p, Settlement v) { return SiegesSystem.RaidDurationMinutes(p, v); }
         public int RaidDefenders(Settlement v) { return SiegesSystem.RaidDefenders(v); }
         /// <summary>Days until a looted village produces again.</summary>
-        public int VillageRecoveryDays(Settlement v) { return (int)Math.Ceiling(Math.Max(0, v?.VillageRecovery?.Damage ?? 0) / 0.1 - 1e-9); }
+        public int VillageRecoveryDays(Settlement v) { return (Math.Max(0, v?.VillageRecovery?.Damage ?? 0) + SiegesSystem.DailyRepair - 1) / SiegesSystem.DailyRepair; }
+        public string VillageRecoveryAidReason() { return SiegesSystem.VillageRecoveryAidReason(); }
+        public CommandResult AidVillageRecovery() { return SiegesSystem.AidVillageRecovery(); }
 
         // ---------------- running a settlement ----------------
 
