@@ -86,5 +86,29 @@ namespace TabsBannerlord.Tests
             Assert.True(d.CancelSettlementProject().Ok);
             Assert.Equal(2, d.PlannedProjectLevel(town, "project.watchtower"));
         }
+
+        [Fact]
+        public void ALevyBuildsHardshipAndAPaidGovernorSpendsTheReliefBudget()
+        {
+            var c = Holder(out var town);
+            var comp = new Hero { Id = "hero.comp", Name = "Bryn", ClanId = "clan.player", Occupation = HeroOccupation.Companion, UnitId = c.State.PlayerHero.UnitId, PartyId = "party.player" };
+            c.State.Heroes.Add(comp); c.State.PlayerParty.Troops.Heroes.Add(comp.Id);
+            Assert.True(c.SetSettlementPolicy(TaxPolicy.Levy).Ok);
+            Assert.Equal("That is already the policy.", c.SettlementPolicyReason(TaxPolicy.Levy));
+            Days(c, 3);
+            Assert.True(town.Management.Hardship > 5);
+            Assert.True(c.HardshipTaxFactor(town) < 1);
+            Assert.True(c.AssignGovernor(comp.Id).Ok);
+            Assert.DoesNotContain(comp.Id, c.State.PlayerParty.Troops.Heroes);
+            Assert.False(c.GovernorActive(town));
+            Assert.True(c.SetGovernorBudget(400).Ok);
+            Days(c, 1);
+            Assert.True(c.GovernorActive(town));
+            Assert.True(town.Management.GovernorSpentToday > 0);
+            Assert.Equal(town, c.GovernorAssignedSettlement(comp.Id));
+            Assert.True(c.RecallGovernor().Ok);
+            Assert.Null(c.SettlementGovernor(town));
+            Assert.Contains(comp.Id, c.State.PlayerParty.Troops.Heroes);
+        }
     }
 }

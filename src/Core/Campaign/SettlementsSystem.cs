@@ -86,6 +86,8 @@ namespace TabsBannerlord.Core.Campaign
             if (s.Management.Policy == TaxPolicy.Levy) change -= 1;
             if (s.Management.Policy == TaxPolicy.Relief) change += 1;
             if (s.Security < 25) change -= 0.5;
+            change -= s.Management.Hardship / 50;
+            if (GovernorActive(s)) change += GovernorLoyalty;
             return Clamp(s.Loyalty + change) - s.Loyalty;
         }
 
@@ -97,7 +99,7 @@ namespace TabsBannerlord.Core.Campaign
             if (s == null || s.Type == SettlementType.Hideout || string.IsNullOrEmpty(s.OwnerClanId)) return 0;
             double tax = Math.Max(0, s.Prosperity) / (s.Type == SettlementType.Town ? 20 : 40);
             double policy = s.Management.Policy == TaxPolicy.Relief ? 0.5 : s.Management.Policy == TaxPolicy.Levy ? 1.5 : 1;
-            return tax * policy * (0.5 + Math.Max(0, s.Loyalty) / 200);
+            return tax * policy * (0.5 + Math.Max(0, s.Loyalty) / 200) * HardshipTaxFactor(s) * (GovernorActive(s) ? 1 + GovernorTaxBonus : 1);
         }
 
         // ----- the garrison ----------------------------------------------------------------
@@ -119,6 +121,8 @@ namespace TabsBannerlord.Core.Campaign
         internal void SyncOwner(Settlement s)
         {
             if (s == null || s.Management.OwnerClanId == s.OwnerClanId) return;
+            var governor = State.Heroes.Get(s.Management.GovernorHeroId);
+            if (governor != null && governor.SettlementId == s.Id) C.ShelterCompanion(governor, s.Position, "their holding changed hands");
             s.Management = new SettlementManagementState { OwnerClanId = s.OwnerClanId };
             s.GarrisonOrders = new GarrisonOrderState();
         }
@@ -183,6 +187,42 @@ namespace TabsBannerlord.Core.Campaign
             State.Touch();
             string name = C.UnitDef(unitId)?.Name ?? unitId;
             return CommandResult.Success(toGarrison ? moved + " " + name + " joined the garrison." : moved + " " + name + " left the garrison with you.");
+        }
+
+        /// <summary>Experience a drilling soldier gains a day: five, and one more with a watchtower.</summary>
+        internal int DrillXp(Settlement s) { return 5 + (ProjectLevel(s, "project.watchtower") > 0 ? 1 : 0); }
+
+        internal CommandResult SetOrder(Action<GarrisonOrderState> set, string done)
+        {
+            var m = Managed(out var s, out string why);
+            if (m == null) return CommandResult.Fail(why);
+            set(s.GarrisonOrders);
+            State.Touch();
+            return CommandResult.Success(done);
+        }
+
+        /// <summary>
+        /// Drilling soldiers gain experience; dungeon prisoners come round to serving at half the
+        /// party's pace and join the garrison within its target and wage limit.
+        /// </summary>
+        void DailyGarrisonOrders(Settlement s)
+        {
+            var o = s.GarrisonOrders;
+            if (o.Training) foreach (var st in s.Garrison.Stacks) st.Xp += st.Healthy * DrillXp(s);
+            if (!o.RecruitPrisoners) return;
+            double pace = 1 / (2 * Math.Max(1, C.Rules.PrisonerRecruitmentBaseDays));
+            foreach (var st in s.Prisoners.Stacks.Where(x => x.Healthy > 0).ToList())
+            {
+                st.PrisonerRecruitment += pace;
+                var unit = C.UnitDef(st.UnitId);
+                while (st.PrisonerRecruitment >= 1 && st.Healthy > 0 && (o.Target == 0 || s.Garrison.TotalTroops < o.Target)
+                    && (s.Management.GarrisonWageLimit == 0 || GarrisonDailyWages(s) + (unit?.DailyWage ?? 0) <= s.Management.GarrisonWageLimit))
+                {
+                    st.PrisonerRecruitment -= 1;
+                    s.Prisoners.RemoveHealthy(st.UnitId, 1);
+                    s.Garrison.Add(st.UnitId, 1);
+                }
+            }
         }
 
         /// <summary>
@@ -379,6 +419,160 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success(s.Name + " is now taxed under " + p + ".");
         }
 
+        // ----- hardship -------------------------------------------------------------------------
+
+        /// <summary>A governor's tax bonus and daily loyalty; relief eases a point of hardship for this much.</summary>
+        public const double GovernorTaxBonus = 0.1, GovernorLoyalty = 0.5;
+        public const long ReliefPerPoint = 4;
+
+        /// <summary>What presses on a town: the level its hardship moves towards, by cause.</summary>
+        internal StatForecast HardshipPressure(Settlement s)
+        {
+            var f = new StatForecast();
+            if (s == null || s.Type != SettlementType.Town) return f;
+            if (s.Management.Policy == TaxPolicy.Levy) f.Add("Levy", 15);
+            if (C.IsSettlementBesieged(s)) f.Add("Siege", 30);
+            var food = C.SettlementFoodForecast(s);
+            if (food != null && food.Stock <= 0) f.Add("Hunger", 40);
+            else if (food != null && food.DaysLeft < 10) f.Add("Short of food", 10);
+            int raided = C.State.Settlements.Count(v => v.Type == SettlementType.Village && v.BoundTo == s.Id && (C.IsVillageBeingRaided(v) || (v.VillageRecovery?.Damage ?? 0) > 0));
+            if (raided > 0) f.Add("Villages in ruins", 10 * raided);
+            if (s.Security < 25) f.Add("Lawlessness", 10);
+            f.Change = Math.Min(100, f.Change);
+            return f;
+        }
+
+        /// <summary>Tomorrow's step: a fifth of the way towards the pressure.</summary>
+        internal double HardshipChange(Settlement s)
+        {
+            if (s == null || s.Type != SettlementType.Town) return 0;
+            return Math.Round((HardshipPressure(s).Change - s.Management.Hardship) * 0.2, 1);
+        }
+
+        internal static string HardshipTier(double h) { return h < 25 ? "Calm" : h < 50 ? "Strained" : h < 75 ? "Hard" : "Desperate"; }
+        internal static string HardshipEffects(double h)
+        {
+            return h <= 0 ? "No effect on tax or loyalty." : "Tax " + (-h / 200).ToString("P0") + ", loyalty " + (-h / 50).ToString("0.#") + " a day.";
+        }
+        internal double HardshipTaxFactor(Settlement s) { return s == null ? 1 : 1 - Math.Max(0, Math.Min(100, s.Management.Hardship)) / 200; }
+
+        // ----- the governor -------------------------------------------------------------------
+
+        internal Hero Governor(Settlement s)
+        {
+            var h = State.Heroes.Get(s?.Management.GovernorHeroId ?? "");
+            return h != null && s.Management.OwnerClanId == s.OwnerClanId && h.SettlementId == s.Id && h.State != HeroState.Dead ? h : null;
+        }
+
+        internal Settlement GovernorOf(string heroId)
+        {
+            return State.Settlements.FirstOrDefault(s => !string.IsNullOrEmpty(heroId) && s.Management.GovernorHeroId == heroId && s.Management.OwnerClanId == s.OwnerClanId);
+        }
+
+        /// <summary>A governor acts while healthy, free and paid.</summary>
+        internal bool GovernorActive(Settlement s) { var h = Governor(s); return h != null && h.CanFight && s.Management.GovernorPaid; }
+        internal static long GovernorWage(Hero h) { return h == null ? 0 : 10 + 2 * h.Level; }
+
+        internal IEnumerable<Hero> GovernorCandidates()
+        {
+            var p = State.PlayerParty;
+            return p == null ? Enumerable.Empty<Hero>() : p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h != null && C.IsOwnedCompanion(h) && h.CanFight).ToList();
+        }
+
+        internal string AssignReason(string heroId)
+        {
+            var m = Managed(out var s, out string why);
+            if (m == null) return why;
+            if (s.Type == SettlementType.Village) return "Villages have no governor.";
+            if (Governor(s) != null) return s.Name + " already has a governor.";
+            var h = State.Heroes.Get(heroId ?? "");
+            return h == null || !GovernorCandidates().Contains(h) ? "Only a healthy companion with you can govern." : "";
+        }
+
+        internal CommandResult Assign(string heroId)
+        {
+            string why = AssignReason(heroId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var s = C.CurrentSettlement();
+            var h = State.Heroes.Require(heroId);
+            C.ClearHeroRoleAssignments(h.Id);
+            State.PlayerParty.Troops.Heroes.Remove(h.Id);
+            h.PartyId = ""; h.SettlementId = s.Id;
+            s.Management.GovernorHeroId = h.Id; s.Management.GovernorPaid = false;
+            State.Touch();
+            return CommandResult.Success(h.Name + " now governs " + s.Name + ".");
+        }
+
+        internal string RecallReason()
+        {
+            var m = Managed(out var s, out string why);
+            if (m == null) return why;
+            return Governor(s) == null ? s.Name + " has no governor." : "";
+        }
+
+        internal CommandResult Recall()
+        {
+            string why = RecallReason();
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var s = C.CurrentSettlement();
+            var h = Governor(s);
+            Release(s);
+            C.JoinCompanionToPlayerParty(h);
+            State.Touch();
+            return CommandResult.Success(h.Name + " rejoins your party.");
+        }
+
+        internal void Release(Settlement s)
+        {
+            s.Management.GovernorHeroId = ""; s.Management.GovernorPaid = false;
+        }
+
+        internal CommandResult SetBudget(long budget)
+        {
+            var m = Managed(out var s, out string why);
+            if (m == null) return CommandResult.Fail(why);
+            if (!Campaign.GovernorBudgetSteps.Contains(budget)) return CommandResult.Fail("Pick one of the offered budgets.");
+            m.GovernorBudget = budget;
+            State.Touch();
+            return CommandResult.Success(budget == 0 ? "No relief budget at " + s.Name + "." : "The governor of " + s.Name + " may spend " + budget + " a day.");
+        }
+
+        /// <summary>Grain carted in costs twice the food price.</summary>
+        internal long ImportedFoodPrice() { return 2 * (long)Math.Ceiling(C.Rules.FoodPrice); }
+
+        /// <summary>
+        /// The governor is paid at dawn (unpaid, they do nothing); an active one spends the relief
+        /// budget on grain while the stores hold under ten days, then on easing hardship. Hardship
+        /// then takes its step.
+        /// </summary>
+        void DailyGovernor(Settlement s, Clan owner)
+        {
+            var m = s.Management;
+            var h = Governor(s);
+            if (h != null)
+            {
+                long wage = GovernorWage(h);
+                m.GovernorPaid = owner.Gold >= wage;
+                if (m.GovernorPaid) State.Transact(owner, -wage, LedgerAccount.Wages, "Governor of " + s.Name);
+            }
+            else m.GovernorPaid = false;
+            if (m.GovernorSpendDay != State.Clock.Day) { m.GovernorSpendDay = State.Clock.Day; m.GovernorSpentToday = 0; }
+            if (GovernorActive(s) && m.GovernorBudget > 0)
+            {
+                long left = Math.Min(m.GovernorBudget, owner.Gold);
+                var food = C.SettlementFoodForecast(s);
+                if (food != null && food.DaysLeft < 10)
+                {
+                    long units = Math.Min(left / ImportedFoodPrice(), (long)Math.Max(0, Math.Floor(food.Capacity - food.Stock)));
+                    if (units > 0) { C.AddSettlementFood(s, "good.grain", units); left -= units * ImportedFoodPrice(); m.GovernorSpentToday += units * ImportedFoodPrice(); }
+                }
+                long points = Math.Min(left / ReliefPerPoint, (long)Math.Ceiling(m.Hardship));
+                if (points > 0) { m.Hardship = Math.Max(0, m.Hardship - points); m.GovernorSpentToday += points * ReliefPerPoint; }
+                if (m.GovernorSpentToday > 0) State.Transact(owner, -m.GovernorSpentToday, LedgerAccount.Other, "Relief at " + s.Name);
+            }
+            if (s.Type == SettlementType.Town) m.Hardship = Math.Max(0, Math.Min(100, m.Hardship + HardshipChange(s)));
+        }
+
         // ----- the day ------------------------------------------------------------------------
 
         internal void Daily()
@@ -396,8 +590,10 @@ namespace TabsBannerlord.Core.Campaign
                 long tax = (long)Math.Floor(DailyTax(s));
                 if (tax > 0) State.Transact(owner, tax, LedgerAccount.Tax, "Taxes of " + s.Name);
                 if (s.Type == SettlementType.Village) continue;
+                DailyGarrisonOrders(s);
                 DailyGarrison(s, owner);
                 DailyConstruction(s, owner);
+                DailyGovernor(s, owner);
             }
         }
     }

@@ -18,6 +18,9 @@ namespace TabsBannerlord.Core.State
         public TaxPolicy Policy;
         public long GarrisonWageLimit, GovernorBudget, GovernorSpentToday, GovernorSpendDay = -1;
         public bool GarrisonAutoRecruit;
+        /// <summary>The governor, and whether their pay was met at the last dawn.</summary>
+        public string GovernorHeroId = "";
+        public bool GovernorPaid;
         public string ProjectId = "", ProjectOwnerClanId = "";
         public int ProjectRemainingDays;
         public List<string> ProjectQueue = new List<string>();

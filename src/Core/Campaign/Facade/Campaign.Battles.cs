@@ -372,12 +372,11 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         // Hooks the commit calls into other areas' systems. None of those systems' state (contracts,
-        // hideout raids, quests, caravans, governors, wardrobe, memories, political influence) is in
+        // hideout raids, quests, caravans, wardrobe, memories, political influence) is in
         // this build, so each has nothing to act on yet.
         internal void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
-        public void ClearHeroGovernorAssignments(string heroId) { }
         internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }
         internal void RememberHero(Hero hero, string what) { }

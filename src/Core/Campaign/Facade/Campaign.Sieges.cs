@@ -351,6 +351,39 @@ namespace TabsBannerlord.Core.Campaign
         public string CancelSettlementProjectReason() { return SettlementsSystem.CancelReason(); }
         public CommandResult CancelSettlementProject() { return SettlementsSystem.Cancel(); }
 
+        public int GarrisonDrillXp(Settlement s) { return SettlementsSystem.DrillXp(s); }
+        public CommandResult SetGarrisonTraining(bool on) { return SettlementsSystem.SetOrder(o => o.Training = on, on ? "The garrison drills each day." : "The garrison stops drilling."); }
+        public CommandResult SetGarrisonRecruitPrisoners(bool on) { return SettlementsSystem.SetOrder(o => o.RecruitPrisoners = on, on ? "Prisoners may join the garrison." : "Prisoners stay in the dungeon."); }
+        /// <summary>The town or castle a village is bound to; a town or castle is its own.</summary>
+        public Settlement BoundFief(Settlement s) { return s == null ? null : s.Type == SettlementType.Village ? State.Settlements.Get(s.BoundTo) : s.Type == SettlementType.Hideout ? null : s; }
+        public IEnumerable<Settlement> BoundVillages(Settlement s) { return s == null ? Enumerable.Empty<Settlement>() : State.Settlements.Where(v => v.Type == SettlementType.Village && v.BoundTo == s.Id).ToList(); }
+        public static readonly long[] GovernorBudgetSteps = { 0, 25, 50, 100, 200, 400 };
+        public StatForecast HardshipPressure(Settlement s) { return SettlementsSystem.HardshipPressure(s); }
+        public double HardshipChange(Settlement s) { return SettlementsSystem.HardshipChange(s); }
+        public static string HardshipTier(double hardship) { return SettlementsSystem.HardshipTier(hardship); }
+        public static string HardshipEffects(double hardship) { return SettlementsSystem.HardshipEffects(hardship); }
+        public double HardshipTaxFactor(Settlement s) { return SettlementsSystem.HardshipTaxFactor(s); }
+        public Hero SettlementGovernor(Settlement s) { return SettlementsSystem.Governor(s); }
+        public Settlement GovernorAssignedSettlement(string heroId) { return SettlementsSystem.GovernorOf(heroId); }
+        public bool GovernorActive(Settlement s) { return SettlementsSystem.GovernorActive(s); }
+        public double GovernorDailyWages(Settlement s) { return SettlementsSystem.GovernorWage(SettlementsSystem.Governor(s)); }
+        public IEnumerable<Hero> GovernorCandidates() { return SettlementsSystem.GovernorCandidates(); }
+        public string GovernorAssignmentReason(string heroId) { return SettlementsSystem.AssignReason(heroId); }
+        public CommandResult AssignGovernor(string heroId) { return SettlementsSystem.Assign(heroId); }
+        public string GovernorRecallReason() { return SettlementsSystem.RecallReason(); }
+        public CommandResult RecallGovernor() { return SettlementsSystem.Recall(); }
+        public CommandResult SetGovernorBudget(long budget) { return SettlementsSystem.SetBudget(budget); }
+        public long ImportedFoodPrice() { return SettlementsSystem.ImportedFoodPrice(); }
+        /// <summary>A governor who leaves their post (taken, dead, gone) leaves the settlement without one.</summary>
+        public void ClearHeroGovernorAssignments(string heroId) { Settlement s = GovernorAssignedSettlement(heroId); if (s != null) SettlementsSystem.Release(s); }
+        public void ReleaseSettlementGovernor(Settlement s, string reason)
+        {
+            Hero h = SettlementGovernor(s);
+            if (h == null) return;
+            SettlementsSystem.Release(s);
+            if (h.State == HeroState.Active) ShelterCompanion(h, s.Position, reason);
+        }
+
         // ---------------- tournaments ----------------
 
         /// <summary>Holds tournaments whose day has come and announces new ones.</summary>
