@@ -135,6 +135,12 @@ namespace TabsBannerlord.Tests
             var refused = c.ChooseAutoResolve();
             Assert.False(refused.Success);
             Assert.Contains("defenders changed", refused.Error);
+            // Called off without a result, the assault hands the defenders back and the siege ends.
+            c.PendingPlayerEncounter.Phase = EncounterPhase.Cancelled;
+            c.Step();
+            Assert.Equal(25, c.State.Settlements.Require("castle.caldera").Garrison.TotalTroops);
+            Assert.DoesNotContain(c.State.Parties, p => p.Kind == PartyKind.SiegeDefender);
+            Assert.Null(c.PlayerSiege);
 
             var d = North(200, "castle.caldera");
             d.BesiegeSettlement("castle.caldera");

@@ -89,9 +89,25 @@ namespace TabsBannerlord.Core.Campaign
 
         // ----- the clock --------------------------------------------------------------
 
+        /// <summary>
+        /// A siege fight whose encounter was called off without a result (an AI fight that could
+        /// not commit) hands its reserved troops back.
+        /// </summary>
+        void SweepCancelledFights()
+        {
+            foreach (var siege in State.Sieges.ToList())
+            {
+                var assault = State.Encounters.FirstOrDefault(e => e.Id == siege.EncounterId);
+                if (siege.Stage == SiegeStage.Assault && assault?.Phase == EncounterPhase.Cancelled) C.SiegeBattlesSystem.CancelSiegeBattle(assault);
+                var sortie = State.Encounters.FirstOrDefault(e => e.Id == siege.SortieEncounterId);
+                if (sortie?.Phase == EncounterPhase.Cancelled) C.SiegeSortiesSystem.Cancel(sortie);
+            }
+        }
+
         /// <summary>Marching besiegers make camp once they reach the place; a march given up ends the siege.</summary>
         internal void Step()
         {
+            SweepCancelledFights();
             foreach (var siege in State.Sieges.Where(x => x.Stage == SiegeStage.Marching).ToList())
             {
                 var p = Besieger(siege);
