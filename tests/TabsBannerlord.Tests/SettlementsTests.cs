@@ -110,5 +110,31 @@ namespace TabsBannerlord.Tests
             Assert.Null(c.SettlementGovernor(town));
             Assert.Contains(comp.Id, c.State.PlayerParty.Troops.Heroes);
         }
+
+        [Fact]
+        public void GuardsRideOutTakeOrdersAndTransfersJoinTheirNewGarrison()
+        {
+            var c = Holder(out var town);
+            c.State.Settlements.Require("village.ashford").OwnerClanId = "clan.player";
+            var castle = c.State.Settlements.Require("castle.greyhold");
+            castle.OwnerClanId = "clan.player";
+            Assert.True(c.FormGarrisonGuards(10).Ok);
+            var (record, guards) = c.GarrisonPartiesFrom(town).Single();
+            Assert.Equal(10, guards.Troops.TotalTroops);
+            Assert.Equal(2, guards.Troops.Stacks.Count);
+            Assert.Equal(20, town.Garrison.TotalTroops);
+            Assert.StartsWith("They guard places", c.GarrisonPartyOrderReason(record.Id, GarrisonPartyOrder.Guard, "town.solmara"));
+            Assert.True(c.SetGarrisonPartyOrder(record.Id, GarrisonPartyOrder.Guard, "village.ashford").Ok);
+            Assert.Equal("guarding " + c.State.Settlements.Require("village.ashford").Name, c.DescribeGarrisonParty(record));
+            Assert.True(c.SetGarrisonPartyOrder(record.Id, GarrisonPartyOrder.Return, "").Ok);
+            Assert.True(c.SendGarrisonTroops(castle.Id, "unit.north.archer", 5).Ok);
+            Assert.Equal(5, c.GarrisonIncoming(castle));
+            c.GarrisonPartiesOf("clan.player").Single(x => x.Item1.Role == GarrisonPartyRole.Transfer).Item2.Position = castle.Position;
+            int before = castle.Garrison.TotalTroops;
+            Days(c, 1);
+            Assert.Equal(25, town.Garrison.TotalTroops);
+            Assert.Equal(before + 5, castle.Garrison.TotalTroops);
+            Assert.Empty(c.GarrisonPartiesOf("clan.player"));
+        }
     }
 }

@@ -39,4 +39,17 @@ namespace TabsBannerlord.Core.State
         public SettlementManagementState Management = new SettlementManagementState();
         public GarrisonOrderState GarrisonOrders = new GarrisonOrderState();
     }
+
+    public enum GarrisonPartyRole { Guard, Recruits, Transfer }
+    public enum GarrisonPartyOrder { Patrol, Follow, Return, Guard, Escort }
+
+    /// <summary>Soldiers out of a garrison: guards under orders, or a transfer marching to another garrison.</summary>
+    public sealed class GarrisonPartyState
+    {
+        public string Id = "", PartyId = "", SettlementId = "", OwnerClanId = "", TargetId = "";
+        public GarrisonPartyRole Role;
+        public GarrisonPartyOrder Order;
+    }
+
+    public sealed partial class CampaignState { public List<GarrisonPartyState> GarrisonParties = new List<GarrisonPartyState>(); }
 }

@@ -37,14 +37,15 @@ namespace TabsBannerlord.Core.Campaign
                 if (s.KeepTroops == null) s.KeepTroops = new TroopRoster();
                 if (s.KeepAttackerIds == null) s.KeepAttackerIds = new List<string>();
             }
+            if (State.GarrisonParties == null) State.GarrisonParties = new List<GarrisonPartyState>();
             if (State.Tournaments == null) State.Tournaments = new TournamentsState();
             if (State.Tournaments.Active == null) State.Tournaments.Active = new List<TournamentState>();
             if (State.Tournaments.Wins == null) State.Tournaments.Wins = new SortedDictionary<string, int>(StringComparer.Ordinal);
             if (State.Abilities?.Known == null) State.Abilities = new AbilitiesState();
         }
         partial void StepSieges() { SiegesSystem.Step(); }
-        partial void HourlySieges() { SiegesSystem.Hourly(); }
-        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); EnsureTournaments(); }
+        partial void HourlySieges() { SiegesSystem.Hourly(); GarrisonsSystem.Hourly(); }
+        partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); GarrisonsSystem.DailyWages(); EnsureTournaments(); }
 
         // ---------------- sieges ----------------
 
@@ -357,6 +358,20 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>The town or castle a village is bound to; a town or castle is its own.</summary>
         public Settlement BoundFief(Settlement s) { return s == null ? null : s.Type == SettlementType.Village ? State.Settlements.Get(s.BoundTo) : s.Type == SettlementType.Hideout ? null : s; }
         public IEnumerable<Settlement> BoundVillages(Settlement s) { return s == null ? Enumerable.Empty<Settlement>() : State.Settlements.Where(v => v.Type == SettlementType.Village && v.BoundTo == s.Id).ToList(); }
+        public static readonly int[] GarrisonGuardSizes = { 5, 10, 20 };
+        public int GarrisonIncoming(Settlement s) { return GarrisonsSystem.Incoming(s); }
+        public IEnumerable<Settlement> GarrisonTransferDestinations(Settlement s) { return GarrisonsSystem.Destinations(s); }
+        public string SendGarrisonTroopsReason(string destinationId, string unitId, int count) { return GarrisonsSystem.SendReason(destinationId, unitId, count); }
+        public CommandResult SendGarrisonTroops(string destinationId, string unitId, int count) { return GarrisonsSystem.Send(destinationId, unitId, count); }
+        public string FormGarrisonGuardsReason(int size) { return GarrisonsSystem.FormGuardsReason(size); }
+        public CommandResult FormGarrisonGuards(int size) { return GarrisonsSystem.FormGuards(size); }
+        public IEnumerable<(GarrisonPartyState, Party)> GarrisonPartiesFrom(Settlement s) { return GarrisonsSystem.Of(r => r.SettlementId == s?.Id); }
+        public IEnumerable<(GarrisonPartyState, Party)> GarrisonPartiesOf(string clanId) { return GarrisonsSystem.Of(r => r.OwnerClanId == clanId); }
+        public GarrisonPartyState GarrisonPartyFor(Party p) { return GarrisonsSystem.RecordFor(p); }
+        public bool IsPlayerGarrisonParty(Party p) { return GarrisonsSystem.RecordFor(p)?.OwnerClanId == State.PlayerClanId; }
+        public string DescribeGarrisonParty(GarrisonPartyState record) { return GarrisonsSystem.Describe(record); }
+        public string GarrisonPartyOrderReason(string recordId, GarrisonPartyOrder order, string targetId) { return GarrisonsSystem.OrderReason(recordId, order, targetId); }
+        public CommandResult SetGarrisonPartyOrder(string recordId, GarrisonPartyOrder order, string targetId) { return GarrisonsSystem.SetOrder(recordId, order, targetId); }
         public static readonly long[] GovernorBudgetSteps = { 0, 25, 50, 100, 200, 400 };
         public StatForecast HardshipPressure(Settlement s) { return SettlementsSystem.HardshipPressure(s); }
         public double HardshipChange(Settlement s) { return SettlementsSystem.HardshipChange(s); }
