@@ -200,6 +200,9 @@ namespace TabsBannerlord.Tests
             Assert.StartsWith("You're at war with", c.AidReason(castle.Id, AidSide.Defenders));
             Assert.True(c.TakeAidSide(castle.Id, AidSide.Attackers).Ok);
             Assert.Equal(AidSide.Attackers, c.AidingSiege(castle.Id));
+            var saved = TabsBannerlord.Core.Serialization.JsonSerializer.Clone(c.State).Sieges.Single();
+            Assert.Equal(AidSide.Attackers, saved.PlayerAid);
+            Assert.Single(saved.Works.Defenders);
             Hours(c, 7);
             var walls = c.PendingPlayerEncounter;
             Assert.Equal(EncounterKind.Siege, walls.Kind);
