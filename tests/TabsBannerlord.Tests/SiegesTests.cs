@@ -182,6 +182,7 @@ namespace TabsBannerlord.Tests
             Assert.False(c.IsVillageBeingRaided(v));
             Assert.True(c.State.PlayerClan.Gold > gold);
             Assert.True(c.VillageRecoveryDays(v) > 0);
+            Assert.Equal(0, c.VillageOutputFactor(v));
             Assert.Contains("nothing left", c.RaidReason("village.orvieto"));
         }
 

@@ -93,11 +93,12 @@ namespace TabsBannerlord.Core.Campaign
 
         static double Clamp(double v) { return Math.Max(0, Math.Min(100, v)); }
 
-        /// <summary>Towns pay a twentieth of their prosperity a day, castles and villages a fortieth; relief halves it, a levy adds half.</summary>
+        /// <summary>Towns pay a twentieth of their prosperity a day, castles and villages a fortieth (villages by their output); relief halves it, a levy adds half.</summary>
         internal double DailyTax(Settlement s)
         {
             if (s == null || s.Type == SettlementType.Hideout || string.IsNullOrEmpty(s.OwnerClanId)) return 0;
             double tax = Math.Max(0, s.Prosperity) / (s.Type == SettlementType.Town ? 20 : 40);
+            if (s.Type == SettlementType.Village) tax *= C.VillageOutputFactor(s);
             double policy = s.Management.Policy == TaxPolicy.Relief ? 0.5 : s.Management.Policy == TaxPolicy.Levy ? 1.5 : 1;
             return tax * policy * (0.5 + Math.Max(0, s.Loyalty) / 200) * HardshipTaxFactor(s) * (GovernorActive(s) ? 1 + GovernorTaxBonus : 1);
         }

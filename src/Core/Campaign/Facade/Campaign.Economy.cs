@@ -498,8 +498,8 @@ namespace TabsBannerlord.Core.Campaign
             return good == null ? null : new VillageProductInfo { GoodId = good.Id, Name = good.Name + (good.Category == GoodCategory.Food ? " farms" : " makers"), GoodsPerDay = 2 + Math.Max(0, v.Prosperity) / 200 };
         }
 
-        /// <summary>Share of its output a village makes today: none while it is being raided.</summary>
-        public double VillageOutputFactor(Settlement v) { return v == null || IsVillageBeingRaided(v) ? 0 : 1; }
+        /// <summary>Share of its output a village makes today: none while it is being raided, less the damage a raid left.</summary>
+        public double VillageOutputFactor(Settlement v) { return v == null || IsVillageBeingRaided(v) ? 0 : 1 - Math.Max(0, Math.Min(100, v.VillageRecovery?.Damage ?? 0)) / 100.0; }
 
         /// <summary>A village feeds its own town or castle while neither is hostile to the other, the fief isn't besieged and it produces.</summary>
         public bool VillageSuppliesFief(Settlement v, Settlement fief)
