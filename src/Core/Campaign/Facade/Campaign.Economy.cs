@@ -478,13 +478,16 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (s == null || (s.Type != SettlementType.Town && s.Type != SettlementType.Castle)) return null;
             bool town = s.Type == SettlementType.Town;
-            var f = new FoodForecast { Stock = SettlementFood(s), Capacity = town ? 200 + Math.Max(0, s.Prosperity) / 10 : 150 };
+            // Each granary level stores 120 more and cuts what is eaten by a tenth.
+            int granary = ProjectLevel(s, "project.granary");
+            double use = 1 - 0.1 * granary;
+            var f = new FoodForecast { Stock = SettlementFood(s), Capacity = (town ? 200 + Math.Max(0, s.Prosperity) / 10 : 150) + 120 * granary };
             void Line(string label, double value) { if (value != 0) f.Lines.Add(new StatLine { Label = label, Value = value }); }
             Line("Fields", IsSettlementBesieged(s) ? 0 : town ? 8 : 3);
             Line("Villages", BoundVillagesOf(s).Where(v => VillageSuppliesFief(v, s)).Sum(v => VillageFoodToFief(v)));
-            if (town) Line("Townsfolk", -Math.Max(0, s.Prosperity) / 500);
-            Line("Garrison", -s.Garrison.TotalTroops / 10.0);
-            Line("Militia", -Math.Max(0, s.Militia) / 20.0);
+            if (town) Line("Townsfolk", -Math.Max(0, s.Prosperity) / 500 * use);
+            Line("Garrison", -s.Garrison.TotalTroops / 10.0 * use);
+            Line("Militia", -Math.Max(0, s.Militia) / 20.0 * use);
             f.Change = f.Lines.Sum(l => l.Value);
             if (f.Change < 0) f.DaysLeft = f.Stock / -f.Change;
             return f;
