@@ -84,5 +84,21 @@ namespace TabsBannerlord.Tests
             Assert.NotNull(c.State.Tournaments.LastResult);
             Assert.Null(c.TournamentAt("town.harrowgate"));
         }
+
+        [Fact]
+        public void AnnouncedTournamentsAreValidAndAreHeldWithoutThePlayerOnTheirDay()
+        {
+            var c = Fixture.Campaign();
+            c.State.Abilities.Known["ability.charge"] = new AbilityDef { Id = "ability.charge", Name = "Charge" };
+            for (int i = 0; i < 60 && c.State.Tournaments.Active.Count < 2; i++) c.EnsureTournaments();
+            Assert.Equal(2, c.State.Tournaments.Active.Count);
+            Assert.All(c.State.Tournaments.Active, t => Assert.Equal(TournamentPrizeKind.Ability, t.Prize.Kind));
+            Assert.Empty(TournamentValidation.Check(c.State));
+            var first = c.State.Tournaments.Active.OrderBy(t => t.EndMinute).First();
+            c.State.Clock.Minute = first.EndMinute;
+            c.EnsureTournaments();
+            Assert.DoesNotContain(first, c.State.Tournaments.Active);
+            Assert.Contains(c.State.Log, l => l.Text.Contains("tournament was won by"));
+        }
     }
 }
