@@ -30,12 +30,16 @@ namespace TabsBannerlord.Tests
         {
             var c = Holder(out var town);
             Assert.True(c.SetGarrisonTarget(50).Ok);
+            Assert.True(c.SetGarrisonTraining(true).Ok);
+            c.State.Settings.AiGarrisonsImprove = false;
             Assert.True(c.SetGarrisonAutoRecruit(true).Ok);
             Assert.True(c.QueueSettlementProject("project.watchtower").Ok);
             Assert.Equal(1, c.PlannedProjectLevel(town, "project.watchtower"));
             long gold = c.State.PlayerClan.Gold;
             Days(c, 1);
             Assert.Equal(34, town.Garrison.TotalTroops);
+            Assert.Equal(100, town.Garrison.Find("unit.north.footman").Xp);
+            Assert.Equal(0, c.State.Settlements.Require("castle.greyhold").Garrison.Stacks.Sum(st => st.Xp));
             Assert.Equal("project.watchtower", town.Management.ProjectId);
             Assert.Empty(town.Management.ProjectQueue);
             Days(c, 4);

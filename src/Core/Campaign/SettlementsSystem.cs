@@ -204,13 +204,15 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// Drilling soldiers gain experience; dungeon prisoners come round to serving at half the
-        /// party's pace and join the garrison within its target and wage limit.
+        /// party's pace and join the garrison within its target and wage limit. Other lords'
+        /// garrisons do both when the campaign's rule says so.
         /// </summary>
         void DailyGarrisonOrders(Settlement s)
         {
             var o = s.GarrisonOrders;
-            if (o.Training) foreach (var st in s.Garrison.Stacks) st.Xp += st.Healthy * DrillXp(s);
-            if (!o.RecruitPrisoners) return;
+            bool ai = s.OwnerClanId != State.PlayerClanId;
+            if (ai ? C.Settings.AiGarrisonsImprove : o.Training) foreach (var st in s.Garrison.Stacks) st.Xp += st.Healthy * DrillXp(s);
+            if (!(ai ? C.Settings.AiGarrisonsImprove : o.RecruitPrisoners)) return;
             double pace = 1 / (2 * Math.Max(1, C.Rules.PrisonerRecruitmentBaseDays));
             foreach (var st in s.Prisoners.Stacks.Where(x => x.Healthy > 0).ToList())
             {
