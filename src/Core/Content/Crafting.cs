@@ -140,6 +140,9 @@ namespace TabsBannerlord.Core.Content
         /// <summary>The equipment slot it goes in, null for what is not equipped (clothing, stock).</summary>
         public EquipmentSlot? Slot;
         public bool IsWeapon => Slot == EquipmentSlot.Weapon;
+        /// <summary>Catalogue kits are what outfitters stock, up to Limit of each.</summary>
+        public bool Shoppable => Kit != null;
+        public int Limit => 100;
     }
 
     public static class OwnedItems

@@ -1664,10 +1664,7 @@ namespace TabsBannerlord.Core.Campaign
         public string VillageRecruitmentReason(Settlement s) =>
             s != null && s.Type == SettlementType.Village && IsSettlementBesieged(State.Settlements.Get(s.BoundTo)) ? "The villagers have fled the siege of " + State.Settlements.Get(s.BoundTo).Name + "." : "";
 
-        public Hero SettlementGovernor(Settlement s) => s == null ? null : State.Heroes.Get(s.GovernorHeroId) is Hero h && h.State != HeroState.Dead && h.ClanId == s.OwnerClanId ? h : null;
-        public Settlement GovernorAssignedSettlement(string heroId) => string.IsNullOrEmpty(heroId) ? null : State.Settlements.FirstOrDefault(s => s.GovernorHeroId == heroId);
         public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
 
-        public void EnsureTournaments() { State.Tournaments ??= new TournamentsState(); }
     }
 }

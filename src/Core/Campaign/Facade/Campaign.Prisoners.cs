@@ -485,31 +485,6 @@ namespace TabsBannerlord.Core.Campaign
             if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = s.Id; UpdatePlayerTimeStates(); }
         }
 
-        public void ClearHeroGovernorAssignments(string heroId)
-        {
-            foreach (var s in State.Settlements.Where(x => !string.IsNullOrEmpty(heroId) && x.GovernorHeroId == heroId)) s.GovernorHeroId = "";
-        }
-
-        /// <summary>Militia are the holder's culture's basic troops: unit → (healthy, wounded).</summary>
-        public IEnumerable<KeyValuePair<string, KeyValuePair<int, int>>> MilitiaTroops(Settlement s, int healthy, int wounded)
-        {
-            var unit = Content.Cultures.Get(s?.CultureId ?? "")?.BasicTroop;
-            if (!string.IsNullOrEmpty(unit) && healthy + wounded > 0) yield return new KeyValuePair<string, KeyValuePair<int, int>>(unit, new KeyValuePair<int, int>(Math.Max(0, healthy), Math.Max(0, wounded)));
-        }
-        /// <summary>The parties inside that would fight for the place: live parties of its holder's realm.</summary>
-        public IEnumerable<Party> SiegeResidentDefenders(Settlement s)
-        {
-            var owner = State.Clans.Get(s?.OwnerClanId ?? "");
-            return State.ActiveParties.Where(p => p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id && p.Kind != PartyKind.Caravan && owner != null && State.AreAllied(State.Clans.Get(p.ClanId), owner)).OrderBy(p => p.Id, StringComparer.Ordinal);
-        }
-        /// <summary>Everyone fit to hold the walls: garrison, militia and the resident parties.</summary>
-        public int SiegeDefenders(Settlement s)
-        {
-            return s == null ? 0 : s.Garrison.TotalHealthy + Math.Max(0, s.Militia) + SiegeResidentDefenders(s).Sum(p => PartyCombatants(p));
-        }
-        public SiegeState SiegeForSettlement(string settlementId) { return State.Sieges.FirstOrDefault(x => x.SettlementId == settlementId && x.Stage != SiegeStage.Ended); }
-        public int WallLevel(Settlement s) { return s == null ? 0 : s.WallLevel; }
-
         static string RelationKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }
         public int ClanRelation(string a, string b) { int v; return a == b ? 100 : State.ClanRelations.TryGetValue(RelationKey(a, b), out v) ? v : 0; }
         public void AdjustClanRelation(string a, string b, int delta)

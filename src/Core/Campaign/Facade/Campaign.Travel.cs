@@ -509,7 +509,9 @@ namespace TabsBannerlord.Core.Campaign
                 if (!player)
                 {
                     if (p.AiFrozen || p.WaitUntilMinute > now) continue;
-                    if (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None) { p.NextThinkMinute = now + 60; Think(p); }
+                    // A party besieging or raiding keeps the course its siege or raid set.
+                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended);
+                    if (!besieging && (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None)) { p.NextThinkMinute = now + 60; Think(p); }
                 }
                 else if (State.Player.WaitUntilMinute > now) continue;
                 if (p.State != PartyState.Active) continue;
@@ -531,7 +533,8 @@ namespace TabsBannerlord.Core.Campaign
                     var quarry = State.Parties.Get(p.Order.TargetId);
                     if (quarry != null && Vec2.Distance(p.Position, quarry.Position) <= Rules.ContactRadius && (player || quarry.Id == State.PlayerPartyId)) StartEncounter(p, quarry);
                 }
-                else if (arrived && p.Order.Kind != OrderKind.Follow)
+                // A raider stays on its village: the raid's own hourly work ends the order.
+                else if (arrived && p.Order.Kind != OrderKind.Follow && p.Order.Kind != OrderKind.Raid)
                 {
                     ClearOrder(p);
                     if (!player) p.WaitUntilMinute = now + 60 * State.Random.Get("ai").Range(1, 4);
