@@ -22,7 +22,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal("Ada's Warband", s.PlayerParty.Name);
             Assert.All(s.Clans.Where(k => !k.IsBandit && !k.IsPlayerClan), k => Assert.Contains(s.Parties, p => p.Kind == PartyKind.Lord && p.ClanId == k.Id));
             Assert.Equal(s.Settlements.Count(x => x.Type == SettlementType.Village), s.Parties.Count(p => p.Kind == PartyKind.Villager));
-            Assert.Equal(2, s.Parties.Count(p => p.Kind == PartyKind.Bandit && p.Troops.TotalTroops > 0));
+            Assert.Equal(2, s.Parties.Count(p => p.Kind == PartyKind.Bandit && p.Troops.TotalTroops > 0 && p.HideoutGuardOf == ""));
             Assert.Equal(1, s.Revision);
             Assert.Equal(s.CampaignId, CampaignFactory.Create(Pack.Load(), Options()).State.CampaignId);
             Assert.True(c.GoToSettlement("castle.greyhold").Ok);
