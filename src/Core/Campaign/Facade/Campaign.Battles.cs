@@ -301,9 +301,6 @@ namespace TabsBannerlord.Core.Campaign
             return n == 0 ? "" : n + (n == 1 ? " horse was" : " horses were") + " taken from " + p.Name + ".";
         }
 
-        /// <summary>How many ordinary prisoners a party can hold: 10, one per four troops, and its perks.</summary>
-        public int PrisonerLimit(Party p) { return p == null ? 0 : 10 + p.Troops.TotalTroops / 4 + (int)Math.Max(0, PartyPerk(p, PerkEffect.PrisonerLimit)); }
-
         public void ClearOrder(Party p) { if (p != null) p.Order = new PartyOrder(); }
 
         /// <summary>A companion cut off from their party goes to the nearest town or castle.</summary>
@@ -361,14 +358,6 @@ namespace TabsBannerlord.Core.Campaign
                 if (next != null) { clan.LeaderHeroId = next.Id; State.AddLog(LogCategory.Family, next.Name + " now leads " + clan.Name + ".", next.Id, clan.Id); }
             }
             if (hero.ClanId == State.PlayerClanId) Raise(CampaignEventKind.Family, hero.Name + " has died.", false, hero.Id);
-        }
-
-        public MilitaryPartyState MilitaryPartyFor(Party party) { return party == null ? null : State.MilitaryParties.FirstOrDefault(r => r.PartyId == party.Id); }
-
-        /// <summary>Records whose party is gone are dropped.</summary>
-        internal void ReconcileMilitaryParties()
-        {
-            State.MilitaryParties.RemoveAll(r => !(State.Parties.Get(r.PartyId)?.IsAlive ?? false));
         }
 
         // Hooks the commit calls into other areas' systems. None of those systems' state (sieges,

@@ -3,7 +3,7 @@
  * economy area was brought in, each in its plainest real form. At merge, where the owning area
  * has its own, that one wins and the twin here goes: Travel (navigation, entry, orders, AI
  * options, sightings), Heroes (companions, notables, perks, skill experience, roles), Crafting
- * (equipment and horses), Armies/Prisoners (party and prisoner limits, disguise), Sieges (sieges),
+ * (equipment and horses), Prisoners (disguise), Sieges (sieges),
  * Armies/Politics (raids).
  */
 using System;
@@ -52,8 +52,6 @@ namespace TabsBannerlord.Core.Campaign
 {
     public sealed partial class Campaign
     {
-        public sealed class AiOption { public string Task = "", Detail = ""; public double Score; public Action Apply; }
-
         NavGrid _nav;
         public WorldDef World => Content.Worlds.TryGetValue(State.WorldId ?? "", out var w) ? w : null;
         internal NavGrid Nav => _nav ??= new NavGrid(World?.Width ?? 100, World?.Height ?? 100);
@@ -97,14 +95,6 @@ namespace TabsBannerlord.Core.Campaign
         public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
         {
             p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
-        }
-
-        /// <summary>Hostiles are (party, strength, distance); a party much weaker than one of them flees it.</summary>
-        internal void AddFleeOrFight(Party p, double strength, List<(Party, double, double)> hostiles, List<AiOption> options, bool mayFight = true)
-        {
-            var threat = hostiles?.Where(h => h.Item1 != null && h.Item2 > strength * Rules.FleeStrengthRatio).OrderBy(h => h.Item3).Select(h => h.Item1).FirstOrDefault();
-            if (threat != null)
-                options.Add(new AiOption { Task = "Flee", Score = 1, Detail = threat.Name, Apply = () => { p.Order.Kind = OrderKind.Flee; p.Order.TargetId = threat.Id; } });
         }
 
         public static bool IsPresentPartyHero(Party p, Hero h) { return p != null && h != null && h.PartyId == p.Id && p.Troops.Heroes.Contains(h.Id); }
@@ -152,9 +142,6 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var kv in from.Equipment.Where(kv => kv.Value > 0)) { int have; to.Equipment.TryGetValue(kv.Key, out have); to.Equipment[kv.Key] = have + kv.Value; }
             from.Equipment.Clear();
         }
-
-        /// <summary>30 troops, and one more for each 10 renown of the clan up to 100.</summary>
-        public int PartySizeLimit(Party p) { return 30 + (int)Math.Min(70, (State.Clans.Get(p?.ClanId)?.Renown ?? 0) / 10); }
 
         public string DisguiseBlockReason() { return string.IsNullOrEmpty(State.Crime?.DisguisedSettlementId) ? "" : "Not while you're in disguise."; }
     }
