@@ -1,0 +1,237 @@
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.State;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    public class ArmiesTests
+    {
+        const string Recruit = "unit.north.recruit";
+
+        static void Hours(Campaign c, int n) { long end = c.State.Clock.Minute + 60 * n; while (c.State.Clock.Minute < end) c.Step(); }
+
+        /// <summary>A companion riding with the player, and ten more recruits to give them.</summary>
+        static Hero Companion(Campaign c, string id)
+        {
+            var h = new Hero { Id = id, Name = "Edda " + id, ClanId = "clan.player", Occupation = HeroOccupation.Companion, PartyId = "party.player" };
+            c.State.Heroes.Add(h);
+            c.State.PlayerParty.Troops.Heroes.Add(h.Id);
+            c.State.PlayerParty.Troops.Add(Recruit, 10);
+            return h;
+        }
+
+        /// <summary>A companion's warband launched from the player's town; returns its record.</summary>
+        static MilitaryPartyState Warband(Campaign c, string heroId)
+        {
+            Companion(c, heroId);
+            Assert.True(c.LaunchMilitaryParty(heroId, Recruit).Ok);
+            return c.State.MilitaryParties.Last();
+        }
+
+        static Party Lord(Campaign c, string name) { return c.State.Parties.First(p => p.Name == name + "'s Party"); }
+
+        /// <summary>The player's clan sworn to the north as a vassal, with influence to spend.</summary>
+        static Campaign Vassal(double influence = 50)
+        {
+            var c = Fixture.Campaign();
+            c.State.PlayerClan.KingdomId = "kingdom.north";
+            c.State.ClanService.Kind = ClanServiceKind.Vassal;
+            c.State.PlayerClan.Influence = influence;
+            return c;
+        }
+
+        [Fact]
+        public void ClanArmyFormsTakesAndReleasesWarbandsAndDisbands()
+        {
+            var c = Fixture.Campaign();
+            var a = Warband(c, "hero.a");
+            var b = Warband(c, "hero.b");
+            c.SetMilitaryPartyDirective(b.Id, MilitaryPartyDirective.Recall);
+            Assert.True(c.FormClanArmy(a.Id).Ok);
+            Assert.True(c.AddClanArmyParty(b.Id).Ok);
+            Assert.Equal(3, c.ClanArmyParties().Count());
+            Assert.Equal(MilitaryPartyDirective.Follow, b.Directive);
+            Assert.True(c.ReleaseClanArmyParty(b.Id).Ok);
+            Assert.Equal(MilitaryPartyDirective.Recall, b.Directive);
+            Assert.False(c.ClanArmyContains(b.PartyId));
+            Assert.True(c.DisbandClanArmy().Ok);
+            Assert.False(c.State.ClanArmy.Active);
+            Assert.Equal(MilitaryPartyDirective.Patrol, a.Directive);
+        }
+
+        [Fact]
+        public void CompanionWarbandTakesADirectiveAndRejoins()
+        {
+            var c = Fixture.Campaign();
+            var rec = Warband(c, "hero.a");
+            var party = c.State.Parties.Get(rec.PartyId);
+            Assert.Equal(10, party.Troops.Healthy(Recruit));
+            Assert.Equal(8, c.State.PlayerParty.Troops.TotalTroops);
+            Assert.Equal("It's already doing that.", c.MilitaryPartyActionReason(rec.Id, "patrol"));
+            Assert.True(c.SetMilitaryPartyDirective(rec.Id, MilitaryPartyDirective.Follow).Ok);
+            Assert.Equal(MilitaryPartyDirective.Follow, rec.Directive);
+            Assert.True(c.DisbandMilitaryParty(rec.Id).Ok);
+            Assert.Equal(18, c.State.PlayerParty.Troops.TotalTroops);
+            Assert.Contains("hero.a", c.State.PlayerParty.Troops.Heroes);
+            Assert.Equal(PartyState.Disbanded, party.State);
+            Assert.False(rec.IsActive);
+        }
+
+        [Fact]
+        public void RealmGathersAnArmyWhoseLordsMarchWithTheMarshal()
+        {
+            var c = Fixture.Campaign();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Hours(c, 24 * 3 - 7);
+            var army = Assert.Single(c.AiArmies);
+            Party marshal = Lord(c, "Aldric Harrow"), rowena = Lord(c, "Rowena Harrow");
+            Assert.Equal(marshal.Id, army.LeaderPartyId);
+            Assert.Equal(new[] { rowena.Id }, army.MemberPartyIds);
+            Assert.Equal(10, c.State.Clans.Get("clan.harrow").Influence);
+            marshal.State = PartyState.Active; marshal.CurrentSettlementId = ""; marshal.Position = new Vec2(30, 60);
+            Hours(c, 2);
+            Assert.Equal(OrderKind.Follow, rowena.Order.Kind);
+            Assert.Equal(marshal.Id, rowena.Order.TargetId);
+        }
+
+        [Fact]
+        public void KingdomWarbandIsQuotedCalledAndReleased()
+        {
+            var c = Vassal();
+            Party rowena = Lord(c, "Rowena Harrow");
+            var quote = c.QuoteKingdomArmyCall(rowena.Id);
+            Assert.True(quote.Ok, quote.Reason);
+            Assert.Equal((20, 2), (quote.InfluenceCost, quote.DailyInfluence));
+            Assert.True(c.CallKingdomArmyParty(rowena.Id, quote).Ok);
+            Assert.True(c.State.ClanArmy.Active);
+            Assert.True(c.IsKingdomArmyParty(rowena));
+            Assert.Equal(30, c.State.PlayerClan.Influence);
+            Assert.True(c.ReleaseKingdomArmyParty(rowena.Id).Ok);
+            Assert.False(c.State.ClanArmy.Active);
+            Assert.False(c.IsKingdomArmyParty(rowena));
+        }
+
+        [Fact]
+        public void ClanArmyRefusesLowCohesionAThirdCompanionAndChangesDuringBattle()
+        {
+            var c = Fixture.Campaign();
+            var a = Warband(c, "hero.a");
+            c.State.ClanArmy.Cohesion = 19.9;
+            Assert.StartsWith("Clan cohesion", c.ClanArmyActionReason(a.Id, "form"));
+            c.State.ClanArmy.Cohesion = 20;
+            var b = Warband(c, "hero.b");
+            Assert.True(c.FormClanArmy(a.Id).Ok);
+            Assert.True(c.AddClanArmyParty(b.Id).Ok);
+            Assert.Equal("Two companion warbands is the limit.", c.LaunchMilitaryPartyReason("hero.x", Recruit));
+            c.State.Parties.Get(b.PartyId).State = PartyState.Engaged;
+            Assert.StartsWith("Wait until every party", c.ClanArmyActionReason("", "disband"));
+            c.EndClanArmy("test");
+            Assert.True(c.State.ClanArmy.Active);
+            Assert.Equal("Release it from your army before giving it its own orders.", c.MilitaryPartyActionReason(a.Id, "recall"));
+        }
+
+        [Fact]
+        public void CohesionRestsUpWearsDownByStragglersAndBreaksTheArmy()
+        {
+            var c = Fixture.Campaign();
+            var a = Warband(c, "hero.a");
+            c.State.ClanArmy.Cohesion = 50;
+            Assert.True(c.FormClanArmy(a.Id).Ok);
+            Hours(c, 16);
+            Assert.Equal(65, c.State.ClanArmy.Cohesion);
+            var p = c.State.Parties.Get(a.PartyId);
+            p.State = PartyState.Active; p.CurrentSettlementId = ""; p.Position = new Vec2(60, 60);
+            Hours(c, 24);
+            Assert.Equal(50, c.State.ClanArmy.Cohesion);
+            c.State.ClanArmy.Cohesion = 10;
+            Hours(c, 24);
+            Assert.False(c.State.ClanArmy.Active);
+            Assert.Equal(MilitaryPartyDirective.Patrol, a.Directive);
+        }
+
+        [Fact]
+        public void KingdomCallRefusesChangedTermsAndUnpaidLordsLeaveAtDawn()
+        {
+            var c = Vassal(21);
+            Party rowena = Lord(c, "Rowena Harrow");
+            var quote = c.QuoteKingdomArmyCall(rowena.Id);
+            rowena.Troops.Add(Recruit, 70);
+            Assert.Equal("The party or terms changed. Go back and check again.", c.CallKingdomArmyParty(rowena.Id, quote).Message);
+            quote = c.QuoteKingdomArmyCall(rowena.Id);
+            Assert.Equal(3, quote.DailyInfluence);
+            Assert.True(c.CallKingdomArmyParty(rowena.Id, quote).Ok);
+            Assert.Equal("This warband is already in your army.", c.QuoteKingdomArmyCall(rowena.Id).Reason);
+            Hours(c, 16);
+            Assert.False(c.State.ClanArmy.Active);
+            Assert.Equal(1, c.State.PlayerClan.Influence);
+        }
+
+        [Fact]
+        public void KingdomCallEndsWithTheWarAndRealmArmiesDisband()
+        {
+            var c = Vassal();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Party rowena = Lord(c, "Rowena Harrow"), osric = Lord(c, "Osric Grey");
+            Assert.True(c.CallKingdomArmyParty(osric.Id, c.QuoteKingdomArmyCall(osric.Id)).Ok);
+            Assert.Equal(1, c.FormAiArmies(false));
+            Assert.Equal("It marches with a realm army.", c.QuoteKingdomArmyCall(rowena.Id).Reason);
+            c.State.SetStance("kingdom.north", "kingdom.south", Stance.Peace);
+            Assert.Equal("Your kingdom has to be at war to call its warbands.", c.QuoteKingdomArmyCall(rowena.Id).Reason);
+            Hours(c, 16);
+            Assert.Empty(c.AiArmies);
+            Assert.False(c.State.ClanArmy.Active);
+            Assert.Contains(c.State.Log, l => l.Text.Contains("the wars are over"));
+        }
+
+        [Fact]
+        public void WarbandThatLosesItsCaptainSendsItsTroopsHome()
+        {
+            var c = Fixture.Campaign();
+            var rec = Warband(c, "hero.a");
+            c.State.Settlements.Get("town.harrowgate").OwnerClanId = "clan.player";
+            int before = c.State.Settlements.Get("town.harrowgate").Garrison.Healthy(Recruit);
+            c.State.Heroes.Get("hero.a").State = HeroState.Dead;
+            c.ReconcileMilitaryParties();
+            Assert.Equal("Lost", rec.Status);
+            Assert.Equal(before + 10, c.State.Settlements.Get("town.harrowgate").Garrison.Healthy(Recruit));
+            Assert.Equal(PartyState.Destroyed, c.State.Parties.Get(rec.PartyId).State);
+        }
+
+        [Fact]
+        public void SizeLimitsFollowClanTierAndAiLordsScaleWithTheSetting()
+        {
+            var c = Fixture.Campaign();
+            Party player = c.State.PlayerParty, aldric = Lord(c, "Aldric Harrow");
+            Assert.Equal(30, c.PartySizeLimit(player));
+            Assert.Equal(12, c.PrisonerLimit(player));
+            int ai = c.PartySizeLimit(aldric);
+            c.State.Settings.AiLordStrength *= 2;
+            Assert.Equal(2 * ai, c.PartySizeLimit(aldric));
+            c.State.PlayerClan.Renown = 400;
+            Assert.Equal(60, c.PartySizeLimit(player));
+        }
+
+        [Fact]
+        public void OutmatchedArmyLordFleesAndAStrongerOneFights()
+        {
+            var c = Fixture.Campaign();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Assert.Equal(1, c.FormAiArmies(false));
+            Party rowena = Lord(c, "Rowena Harrow"), marcellus = Lord(c, "Marcellus Solari");
+            rowena.State = PartyState.Active; rowena.Position = new Vec2(40, 40);
+            marcellus.State = PartyState.Active; marcellus.Position = new Vec2(42, 40);
+            var options = new List<Campaign.AiOption>();
+            Assert.True(c.ArmyOptions(rowena, options));
+            Assert.StartsWith("Flee", options.OrderByDescending(o => o.Score).First().Task);
+            rowena.Troops.Add(Recruit, 40);
+            options.Clear();
+            c.ArmyOptions(rowena, options);
+            var best = options.OrderByDescending(o => o.Score).First();
+            best.Apply();
+            Assert.Equal((OrderKind.Engage, marcellus.Id), (rowena.Order.Kind, rowena.Order.TargetId));
+        }
+    }
+}
