@@ -53,6 +53,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.FormClanArmy(a.Id).Ok);
             Assert.True(c.AddClanArmyParty(b.Id).Ok);
             Assert.Equal(3, c.ClanArmyParties().Count());
+            Assert.Equal(2, c.MergedMembers(c.State.PlayerParty).Count());
             Assert.Equal(MilitaryPartyDirective.Follow, b.Directive);
             Assert.True(c.ReleaseClanArmyParty(b.Id).Ok);
             Assert.Equal(MilitaryPartyDirective.Recall, b.Directive);
@@ -232,6 +233,23 @@ namespace TabsBannerlord.Tests
             var best = options.OrderByDescending(o => o.Score).First();
             best.Apply();
             Assert.Equal((OrderKind.Engage, marcellus.Id), (rowena.Order.Kind, rowena.Order.TargetId));
+        }
+
+        [Fact]
+        public void WarbandSuppliesMoveWithinLimitsAndKeepASoldier()
+        {
+            var c = Fixture.Campaign();
+            var rec = Warband(c, "hero.a");
+            var party = c.State.Parties.Get(rec.PartyId);
+            Assert.Equal("Leave the warband at least one soldier.", c.MilitaryTroopTransferReason(rec.Id, Recruit, 10, false));
+            Assert.Equal("Not enough healthy soldiers of that type.", c.MilitaryTroopTransferReason(rec.Id, Recruit, 7, true));
+            Assert.True(c.TransferMilitaryTroops(rec.Id, Recruit, 5, false).Ok);
+            Assert.Equal((5, 11), (party.Troops.Healthy(Recruit), c.State.PlayerParty.Troops.Healthy(Recruit)));
+            Assert.Equal("The warband doesn't have that much food.", c.MilitaryFoodTransferReason(rec.Id, 3, false));
+            Assert.True(c.TransferMilitaryFood(rec.Id, 5, true).Ok);
+            Assert.Equal(7, party.Food);
+            c.State.PlayerParty.State = PartyState.Active;
+            Assert.StartsWith("Meet it in the same", c.MilitaryFoodTransferReason(rec.Id, 1, true));
         }
     }
 }

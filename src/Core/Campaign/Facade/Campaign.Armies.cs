@@ -271,6 +271,16 @@ namespace TabsBannerlord.Core.Campaign
             return true;
         }
 
+        /// <summary>The parties marching as one with this army head, in id order.</summary>
+        public IEnumerable<Party> MergedMembers(Party head)
+        {
+            if (head == null) return Enumerable.Empty<Party>();
+            return State.ActiveParties.Where(p => p.Id != head.Id && ArmyHead(p)?.Id == head.Id && IsMergedIntoArmy(p)).OrderBy(p => p.Id, StringComparer.Ordinal).ToList();
+        }
+
+        /// <summary>A map marker stands for an army: a head with parties merged into it, or the player merged into a realm army.</summary>
+        public bool ShownAsArmy(Party p) { return p != null && (MergedMembers(p).Any() || p.Id == State.PlayerPartyId && IsMergedIntoArmy(p)); }
+
         /// <summary>Towns, castles and villages a party may enter and that no one besieges: its places to resupply and recover.</summary>
         internal IEnumerable<Settlement> MilitaryFriendlySettlements(Party p)
         {
