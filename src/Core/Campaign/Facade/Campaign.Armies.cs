@@ -70,12 +70,6 @@ namespace TabsBannerlord.Core.Campaign
         internal void Raise(CampaignEventKind kind, string text, string[] refs) { Raise(kind, text, false, refs); }
 
         public static int ClanTier(Clan clan) { return PartySizesSystem.ClanTier(clan); }
-        public static double LordMuster(string heroId) { return PartySizesSystem.LordMuster(heroId); }
-        public static string LordMusterName(double muster) { return PartySizesSystem.LordMusterName(muster); }
-        public bool IsAiLordParty(Party p) { return PartySizesSystem.IsAiLordParty(p); }
-        public int AiLordRecruitTarget(Party p) { return PartySizesSystem.AiLordRecruitTarget(p); }
-        public bool LordCanGrowParty(Party p, double extraDaily) { return PartySizesSystem.LordCanGrowParty(p, extraDaily); }
-        public bool ClanCanGrowParty(Clan clan, double extraDaily) { return PartySizesSystem.ClanCanGrowParty(clan, extraDaily); }
 
         internal static bool MilitaryFinite(double value) { return MilitaryPartiesSystem.MilitaryFinite(value); }
         public MilitaryPartyState MilitaryPartyFor(Party party) { return MilitaryPartiesSystem.MilitaryPartyFor(party); }
@@ -98,24 +92,19 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult AddClanArmyParty(string militaryId) { return ClanArmySystem.AddClanArmyParty(militaryId); }
         public CommandResult ReleaseClanArmyParty(string militaryId) { return ClanArmySystem.ReleaseClanArmyParty(militaryId); }
         public CommandResult DisbandClanArmy() { return ClanArmySystem.DisbandClanArmy(); }
-        public void EndClanArmy(string reason, bool notify = true) { ClanArmySystem.EndClanArmy(reason, notify); }
+        internal void EndClanArmy(string reason, bool notify = true) { ClanArmySystem.EndClanArmy(reason, notify); }
         public void ReconcileClanArmy() { ClanArmySystem.ReconcileClanArmy(); }
 
         public List<AiArmy> AiArmies => AiArmiesSystem.AiArmies;
-        public AiArmy AiArmyOf(Party p) { return AiArmiesSystem.AiArmyOf(p); }
-        public AiArmy PlayerAiArmy => AiArmiesSystem.PlayerAiArmy;
+        internal AiArmy AiArmyOf(Party p) { return AiArmiesSystem.AiArmyOf(p); }
+        internal AiArmy PlayerAiArmy => AiArmiesSystem.PlayerAiArmy;
         public double AiArmyStrength(AiArmy army) { return AiArmiesSystem.AiArmyStrength(army); }
-        internal bool MarchesWithAiArmy(Party p, Party leader) { return AiArmiesSystem.MarchesWithAiArmy(p, leader); }
-        internal bool PlayerMarchesWith(Party p) { return AiArmiesSystem.PlayerMarchesWith(p); }
         internal int FormAiArmies(bool force) { return AiArmiesSystem.FormAiArmies(force); }
         public string JoinAiArmyReason(string armyId) { return AiArmiesSystem.JoinAiArmyReason(armyId); }
         public CommandResult JoinAiArmy(string armyId) { return AiArmiesSystem.JoinAiArmy(armyId); }
         public CommandResult LeaveAiArmy() { return AiArmiesSystem.LeaveAiArmy(); }
         internal string MarchingWithArmyReason() { return AiArmiesSystem.MarchingWithArmyReason(); }
         internal bool KingdomAtWar(string kingdomId) { return AiArmiesSystem.KingdomAtWar(kingdomId); }
-
-        internal void KingdomArmySettlementArrival(Party party, Settlement settlement) { KingdomArmyAiSystem.KingdomArmySettlementArrival(party, settlement); }
-        internal bool KingdomArmyAwaitingRelease(Party party) { return KingdomArmyAiSystem.KingdomArmyAwaitingRelease(party); }
 
         // ---------------- strength, range and limits ----------------
 
@@ -585,7 +574,7 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>No governor is appointed in this build, so no hero governs a settlement.</summary>
-        public Settlement GovernorAssignedSettlement(string heroId) { return State.Settlements.FirstOrDefault(s => false); }
+        public Settlement GovernorAssignedSettlement(string heroId) { return null; }
         public double GovernorDailyWages(Settlement s) { return 0; }
         public double GarrisonDailyWages(Settlement s) { return s == null ? 0 : s.Garrison.Stacks.Sum(t => (double)(UnitDef(t.UnitId)?.DailyWage ?? 0) * t.Total); }
 
