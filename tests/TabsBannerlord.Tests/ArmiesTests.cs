@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Serialization;
 using TabsBannerlord.Core.State;
 using Xunit;
 
@@ -110,6 +111,8 @@ namespace TabsBannerlord.Tests
             Assert.True(c.State.ClanArmy.Active);
             Assert.True(c.IsKingdomArmyParty(rowena));
             Assert.Equal(30, c.State.PlayerClan.Influence);
+            var loaded = new Campaign(c.Content, JsonSerializer.Deserialize<CampaignState>(JsonSerializer.Serialize(c.State)));
+            Assert.True(loaded.IsKingdomArmyParty(loaded.State.Parties.Get(rowena.Id)));
             Assert.True(c.ReleaseKingdomArmyParty(rowena.Id).Ok);
             Assert.False(c.State.ClanArmy.Active);
             Assert.False(c.IsKingdomArmyParty(rowena));
@@ -158,6 +161,9 @@ namespace TabsBannerlord.Tests
         {
             var c = Vassal(21);
             Party rowena = Lord(c, "Rowena Harrow");
+            c.State.ClanService.Kind = ClanServiceKind.Mercenary;
+            Assert.Equal("Become a vassal or ruler to call allied warbands.", c.QuoteKingdomArmyCall(rowena.Id).Reason);
+            c.State.ClanService.Kind = ClanServiceKind.Vassal;
             var quote = c.QuoteKingdomArmyCall(rowena.Id);
             rowena.Troops.Add(Recruit, 70);
             Assert.Equal("The party or terms changed. Go back and check again.", c.CallKingdomArmyParty(rowena.Id, quote).Message);

@@ -427,7 +427,7 @@ namespace TabsBannerlord.Core.Campaign
             Hero lord = State.Heroes.Get(party?.LeaderHeroId);
             string cargo = CargoCommandReason();
             q.Reason = cargo.Length > 0 ? cargo
-                : string.IsNullOrEmpty(q.KingdomId) || State.ClanService == null || State.ClanService.Kind == ClanServiceKind.None ? "Become a vassal or ruler to call allied warbands."
+                : string.IsNullOrEmpty(q.KingdomId) || State.ClanService == null || (State.ClanService.Kind != ClanServiceKind.Vassal && State.ClanService.Kind != ClanServiceKind.Ruler) ? "Become a vassal or ruler to call allied warbands."
                 : !KingdomAtWar(q.KingdomId) ? "Your kingdom has to be at war to call its warbands."
                 : !ClanArmyPlayerAvailable() ? "Your commander has to be here to lead an army."
                 : !string.IsNullOrEmpty(State.Player.PendingEncounterId) || ClanArmyPartyReserved(State.PlayerPartyId) ? "Resolve your current encounter first."
