@@ -74,7 +74,13 @@ namespace TabsBannerlord.Tests
             Assert.Equal(8, c.State.PlayerParty.Troops.TotalTroops);
             Assert.Equal("It's already doing that.", c.MilitaryPartyActionReason(rec.Id, "patrol"));
             Assert.True(c.SetMilitaryPartyDirective(rec.Id, MilitaryPartyDirective.Follow).Ok);
-            Assert.Equal(MilitaryPartyDirective.Follow, rec.Directive);
+            party.State = PartyState.Active; party.Position = new Vec2(30, 60);
+            Hours(c, 1);
+            Assert.Equal((OrderKind.Follow, "party.player"), (party.Order.Kind, party.Order.TargetId));
+            Assert.True(c.SetMilitaryPartyDirective(rec.Id, MilitaryPartyDirective.Recall).Ok);
+            Hours(c, 1);
+            Assert.Equal((OrderKind.GoToSettlement, "town.harrowgate"), (party.Order.Kind, party.Order.TargetId));
+            party.State = PartyState.InSettlement; party.Position = c.State.PlayerParty.Position;
             Assert.True(c.DisbandMilitaryParty(rec.Id).Ok);
             Assert.Equal(18, c.State.PlayerParty.Troops.TotalTroops);
             Assert.Contains("hero.a", c.State.PlayerParty.Troops.Heroes);

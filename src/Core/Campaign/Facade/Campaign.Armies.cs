@@ -61,7 +61,7 @@ namespace TabsBannerlord.Core.Campaign
         bool LiveArmyThinker(Party p)
         {
             return p.IsAlive && p.Id != State.PlayerPartyId && !p.AiFrozen && string.IsNullOrEmpty(p.EncounterId) && p.NextThinkMinute <= State.Clock.Minute
-                && (AiArmyOf(p) != null || IsKingdomArmyParty(p) || KingdomArmyAiSystem.KingdomArmyAwaitingRelease(p));
+                && (AiArmyOf(p) != null || IsKingdomArmyParty(p) || KingdomArmyAiSystem.KingdomArmyAwaitingRelease(p) || IsPlayerMilitaryParty(p));
         }
 
         // ---------------- forwarders ----------------
@@ -210,7 +210,7 @@ namespace TabsBannerlord.Core.Campaign
             return new Vec2(Math.Max(0, Math.Min(World?.Width ?? 100, to.X)), Math.Max(0, Math.Min(World?.Height ?? 100, to.Y)));
         }
 
-        /// <summary>The army tasks of a party in a realm army or on a kingdom call; false when it has none.</summary>
+        /// <summary>The tasks of a party in a realm army, on a kingdom call or in a companion warband; false when it has none.</summary>
         internal bool ArmyOptions(Party p, List<AiOption> options)
         {
             double strength = PartyStrength(p);
@@ -219,10 +219,42 @@ namespace TabsBannerlord.Core.Campaign
                 KingdomArmyAiSystem.KingdomArmyOptions(p, State.Clans.Get(p.ClanId), strength, Hostiles(p), options);
                 return true;
             }
+            var record = MilitaryPartyFor(p);
+            if (record != null && IsPlayerMilitaryParty(p))
+            {
+                AddFleeOrFight(p, strength, Hostiles(p), options);
+                MilitaryPartyOptions(p, record, options);
+                return true;
+            }
             if (AiArmyOf(p) == null) return false;
             AddFleeOrFight(p, strength, Hostiles(p), options);
             AiArmiesSystem.AiArmyOptions(p, strength, options);
             return options.Count > 0;
+        }
+
+        /// <summary>
+        /// A companion warband's standing order: follow the player's warband, patrol around its home,
+        /// or go to its recall town and wait there to be met.
+        /// </summary>
+        void MilitaryPartyOptions(Party p, MilitaryPartyState record, List<AiOption> options)
+        {
+            Party player = State.PlayerParty;
+            if (record.Directive == MilitaryPartyDirective.Follow && player != null)
+                options.Add(new AiOption { Task = "Follow your warband", Score = 1, Detail = player.Name, Apply = () => { if (p.Order.Kind != OrderKind.Follow || p.Order.TargetId != player.Id) SetMoveOrder(p, OrderKind.Follow, player.Position, player.Id, "warband"); } });
+            else if (record.Directive == MilitaryPartyDirective.Recall)
+            {
+                Settlement town = MilitaryRecallSettlement(p, record);
+                options.Add(new AiOption { Task = "Wait to be met", Score = 1, Detail = town?.Name ?? "No friendly town", Apply = () =>
+                {
+                    if (town == null || p.State == PartyState.InSettlement && p.CurrentSettlementId == town.Id) ClearOrder(p);
+                    else if (p.Order.Kind != OrderKind.GoToSettlement || p.Order.TargetId != town.Id) SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, "recall");
+                } });
+            }
+            else
+            {
+                Settlement home = State.Settlements.Get(record.HomeSettlementId);
+                if (home != null) options.Add(new AiOption { Task = "Patrol", Score = 1, Detail = "around " + home.Name, Apply = () => { if (p.Order.Kind != OrderKind.Patrol) SetMoveOrder(p, OrderKind.Patrol, home.Position, home.Id, "patrol"); } });
+            }
         }
 
         // ---------------- the clan army on the march ----------------
