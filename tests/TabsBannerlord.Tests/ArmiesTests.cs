@@ -263,5 +263,27 @@ namespace TabsBannerlord.Tests
             c.State.PlayerParty.State = PartyState.Active;
             Assert.StartsWith("Meet it in the same", c.MilitaryFoodTransferReason(rec.Id, 1, true));
         }
+
+        [Fact]
+        public void PlayerMarchesWithARealmArmyOnlyAsItsVassalAndNearTheMarshal()
+        {
+            var c = Vassal();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Assert.Equal(1, c.FormAiArmies(false));
+            var army = c.AiArmies.Single();
+            c.State.ClanService.Kind = ClanServiceKind.None;
+            Assert.StartsWith("Only vassals and mercenaries", c.JoinAiArmyReason(army.Id));
+            c.State.ClanService.Kind = ClanServiceKind.Vassal;
+            c.State.PlayerParty.Position = new Vec2(40, 70);
+            Assert.StartsWith("Ride to", c.JoinAiArmyReason(army.Id));
+            c.State.PlayerParty.Position = c.State.Parties.Get(army.LeaderPartyId).Position;
+            army.Cohesion = 95;
+            Assert.True(c.JoinAiArmy(army.Id).Ok);
+            Assert.Equal(100, army.Cohesion);
+            Assert.Equal("You're marching with a realm army.", c.QuoteKingdomArmyCall(Lord(c, "Osric Grey").Id).Reason);
+            Assert.Equal("You're already marching with an army.", c.JoinAiArmyReason(army.Id));
+            Assert.True(c.LeaveAiArmy().Ok);
+            Assert.False(army.PlayerJoined);
+        }
     }
 }
