@@ -76,11 +76,4 @@ namespace TabsBannerlord.Core.State
         /// <summary>Encyclopedia pages the player pinned, by link.</summary>
         public List<string> EncyclopediaBookmarks = new List<string>();
     }
-
-    /*
-     * Borrowed: state of other areas this area's files read, in its plainest form, until those
-     * areas land (listed in the area's report for the lead to dedupe).
-     */
-    public sealed partial class MilitaryPartyState { public string LeaderHeroId = "", Status = ""; public bool IsActive { get { return Status != "Disbanded"; } } }
-
 }

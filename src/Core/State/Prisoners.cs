@@ -85,24 +85,15 @@ namespace TabsBannerlord.Core.State
     }
 }
 
-// Borrowed from other areas, in their plainest form: traits, governors, clan relations and the clan army.
+// Borrowed from other areas, in their plainest form: governors and clan relations.
 namespace TabsBannerlord.Core.State
 {
     public sealed partial class Settlement { public string GovernorHeroId = ""; }
-
-    public sealed class ClanArmyMember { public string PartyId = ""; }
-    public sealed class ClanArmyState
-    {
-        public string Id = "", OwnerClanId = "", LeaderPartyId = "";
-        public bool Active;
-        public List<ClanArmyMember> Members = new List<ClanArmyMember>();
-    }
 
     public sealed partial class CampaignState
     {
         /// <summary>Relations between clans, keyed by the ordered pair "a|b".</summary>
         public SortedDictionary<string, int> ClanRelations = new SortedDictionary<string, int>(StringComparer.Ordinal);
-        public ClanArmyState ClanArmy;
     }
 }
 

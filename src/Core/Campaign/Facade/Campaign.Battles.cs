@@ -212,14 +212,6 @@ namespace TabsBannerlord.Core.Campaign
             return to != null ? to.Name + " seized " + n + " goods from " + from.Name + "." : n + " goods of " + from.Name + " were lost.";
         }
 
-        public MilitaryPartyState MilitaryPartyFor(Party party) { return party == null ? null : State.MilitaryParties.FirstOrDefault(r => r.PartyId == party.Id); }
-
-        /// <summary>Records whose party is gone are dropped.</summary>
-        internal void ReconcileMilitaryParties()
-        {
-            State.MilitaryParties.RemoveAll(r => !(State.Parties.Get(r.PartyId)?.IsAlive ?? false));
-        }
-
         // Hooks the commit calls into other areas' systems whose state (quests, political influence,
         // memories of battles) is not in this build yet, so each has nothing to act on.
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }

@@ -97,8 +97,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- prisoners ----------------
 
-        /// <summary>10 prisoners, one more for each four troops, and the clan's perks.</summary>
-        public int PrisonerLimit(Party p) { return 10 + (p?.Troops.TotalTroops ?? 0) / 4 + (int)Math.Max(0, PartyPerk(p, PerkEffect.PrisonerLimit)); }
         public double PrisonerRecruitmentDays(string unitId) { return PrisonersSystem.PrisonerRecruitmentDays(unitId); }
         public int PrisonerReadyCount(TroopStack stack) { return PrisonersSystem.PrisonerReadyCount(stack); }
         internal string PrisonerCommandReason() { return PrisonersSystem.PrisonerCommandReason(); }
@@ -441,19 +439,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- borrowed: members of other areas, in their plainest form ----------------
 
-        /// <summary>A party engaged or named in an unresolved encounter.</summary>
-        internal bool MilitaryPartyReserved(string partyId)
-        {
-            var party = State.Parties.Get(partyId);
-            return party?.State == PartyState.Engaged || State.Encounters.Any(e => e.Phase != EncounterPhase.Committed && e.Phase != EncounterPhase.Cancelled && (e.InitiatorPartyId == partyId || e.AllParties.Contains(partyId)));
-        }
-
-        public bool ClanArmyContains(string partyId)
-        {
-            var army = State.ClanArmy;
-            return !string.IsNullOrEmpty(partyId) && army != null && army.Active && (army.LeaderPartyId == partyId || (army.Members?.Any(m => m.PartyId == partyId) ?? false));
-        }
-
         /// <summary>No quest is in this build to hold the player back.</summary>
         public string QuestActionReason() { return ""; }
 
@@ -467,14 +452,6 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>5 map units, and one more for each 100 scouting of the party's best scout.</summary>
         public double SightRange(Party p) { return 5 + (p != null && p.Id == State.PlayerPartyId ? BestScout() : 0) / 100.0 + Math.Max(0, PartyPerk(p, PerkEffect.Sight)); }
 
-        internal static readonly int[] ClanTierRenown = { 0, 50, 150, 350, 900, 1600, 2600 };
-        public static int ClanTier(Clan clan)
-        {
-            if (clan == null) return 0;
-            int tier = 0;
-            for (int i = 0; i < ClanTierRenown.Length; i++) if (clan.Renown >= ClanTierRenown[i]) tier = i;
-            return tier;
-        }
         internal static long Round10(double v) { return (long)Math.Round(v / 10.0) * 10; }
 
         public void EnterSettlementInternal(Party p, Settlement s)

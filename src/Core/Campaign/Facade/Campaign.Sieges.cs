@@ -429,15 +429,9 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- borrowed: what these files ask of other areas ----------------
 
-        /// <summary>A troop's weight in a fight: one more than its tier (as the auto-resolve counts it).</summary>
-        public double UnitPower(string unitId) { return 1 + (UnitDef(unitId)?.Tier ?? 1); }
-
         /// <summary>A party out on the map, free of fights, that others can meet.</summary>
         public bool IsInterceptable(Party p) { return p != null && p.State == PartyState.Active && string.IsNullOrEmpty(p.EncounterId) && p.Kind != PartyKind.SiegeDefender; }
 
-        /// <summary>No army is kept in this layer, so no party follows another's lead.</summary>
-        public Party ArmyHead(Party p) { return null; }
-        internal string MarchingWithArmyReason() { return ""; }
     }
 
 }

@@ -21,14 +21,6 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>Base travel speed in map units an hour, before its factors.</summary>
         public const double BaseSpeed = 5;
 
-        /// <summary>One thing an AI party could do now; the best score is applied.</summary>
-        public sealed class AiOption
-        {
-            public string Task = "", Detail = "";
-            public double Score;
-            public Action Apply;
-        }
-
         WorldDef _world;
         NavGrid _nav;
 
@@ -39,22 +31,6 @@ namespace TabsBannerlord.Core.Campaign
         public NavGrid Nav => _nav ??= new NavGrid(World);
 
         // ---------------- strength ----------------
-
-        /// <summary>Healthy troops and the heroes with them fit to fight.</summary>
-        public int PartyCombatants(Party p)
-        {
-            if (p == null) return 0;
-            return p.Troops.TotalHealthy + p.Troops.Heroes.Count(id => State.Heroes.Get(id)?.CanFight == true);
-        }
-
-        /// <summary>Healthy troops weighted by tier, heroes by level.</summary>
-        public double PartyStrength(Party p)
-        {
-            if (p == null) return 0;
-            double s = p.Troops.Stacks.Sum(t => t.Healthy * (1 + (Content.Units.Get(t.UnitId)?.Tier ?? 1)) / 2.0);
-            foreach (var id in p.Troops.Heroes) { var h = State.Heroes.Get(id); if (h?.CanFight == true) s += 1 + h.Level / 5.0; }
-            return s;
-        }
 
         /// <summary>A rough count as a scout reports it: small numbers exact, larger ones to the nearest 5 or 10.</summary>
         public static int EstimateCount(int n) { return n < 10 ? n : n < 50 ? (int)Math.Round(n / 5.0) * 5 : (int)Math.Round(n / 10.0) * 10; }
@@ -364,27 +340,6 @@ namespace TabsBannerlord.Core.Campaign
             return p;
         }
 
-        /// <summary>
-        /// Flight from each hostile in sight that outmatches the party by the rules' ratio; with
-        /// mayFight, an attack on a hostile it outmatches the same way. Hostiles are (party,
-        /// strength, distance).
-        /// </summary>
-        public void AddFleeOrFight(Party p, double strength, List<(Party Party, double Strength, double Distance)> hostiles, List<AiOption> options, bool mayFight = true)
-        {
-            foreach (var (h, hs, d) in hostiles)
-            {
-                if (hs > Math.Max(0.01, strength) * Rules.FleeStrengthRatio)
-                {
-                    var away = (p.Position - h.Position).Normalized;
-                    if (away == Vec2.Zero) away = new Vec2(1, 0);
-                    Vec2 goal = FleePoint(p, away);
-                    options.Add(new AiOption { Task = "Flee from " + h.Name, Score = 10 - d / AiSightRadius, Detail = "outmatched", Apply = () => SetMoveOrder(p, OrderKind.Flee, goal, h.Id, "flee") });
-                }
-                else if (mayFight && strength > hs * Rules.FleeStrengthRatio && h.DisengagedUntilMinute <= State.Clock.Minute && p.DisengagedUntilMinute <= State.Clock.Minute)
-                    options.Add(new AiOption { Task = "Attack " + h.Name, Score = 5 - d / AiSightRadius, Detail = "weaker enemy", Apply = () => { if (p.Order.Kind != OrderKind.Engage || p.Order.TargetId != h.Id) SetMoveOrder(p, OrderKind.Engage, h.Position, h.Id, "attack"); } });
-            }
-        }
-
         /// <summary>A passable point some way off in the direction given, turning aside when blocked.</summary>
         Vec2 FleePoint(Party p, Vec2 away)
         {
@@ -509,8 +464,9 @@ namespace TabsBannerlord.Core.Campaign
                 if (!player)
                 {
                     if (p.AiFrozen || p.WaitUntilMinute > now) continue;
-                    // A party besieging or raiding keeps the course its siege or raid set.
-                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended);
+                    // A party besieging or raiding keeps the course its siege or raid set, and the
+                    // armies plan for their own parties.
+                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended) || ArmyDriven(p);
                     if (!besieging && (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None)) { p.NextThinkMinute = now + 60; Think(p); }
                 }
                 else if (State.Player.WaitUntilMinute > now) continue;
