@@ -903,7 +903,7 @@ namespace TabsBannerlord.Core.Campaign
             if (enc == null || enc.Id != encounterId) return;
             // The opposing side's parties are listed before the encounter is cancelled; each is
             // kept out of fights for 480 minutes and tagged in the log.
-            List<string> them = enc.PartiesOn(enc.PlayerSide == BattleSide.Player ? BattleSide.Enemy : BattleSide.Player).ToList();
+            List<string> them = enc.PartiesOn(enc.PlayerSide == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker).ToList();
             C.CancelEncounter(enc, "The player " + how + ".", State.PlayerPartyId);
             foreach (string id in them)
             {

@@ -3,6 +3,8 @@
  * maps and the campaign rules. Read from the pack's JSON files by the serializer, so member
  * names are the JSON keys.
  */
+// A weighted unit is one type, named UnitWeight in content and WeightedUnit in the state.
+global using UnitWeight = TabsBannerlord.Core.State.WeightedUnit;
 using System.Collections.Generic;
 using TabsBannerlord.Core.Battle;
 
@@ -31,7 +33,6 @@ namespace TabsBannerlord.Core.Content
         public List<string> Upgrades = new List<string>();
     }
 
-    public sealed class UnitWeight { public string Unit = ""; public double Weight = 1; }
     public sealed class TroopCount { public string Unit = ""; public int Count; }
 
     public sealed partial class CultureDef
