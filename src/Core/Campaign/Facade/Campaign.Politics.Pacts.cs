@@ -99,7 +99,11 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>The clan that pays and receives for a faction: a kingdom's ruling clan, or the free clan itself.</summary>
         Clan Purse(string faction) { return C.ServiceRuler(faction) ?? (State.Kingdoms.Get(faction) == null ? State.Clans.Get(faction) : null); }
 
-        /// <summary>The player's three peace terms with a faction at war with theirs, in the order white peace, pay, demand.</summary>
+        /// <summary>
+        /// The player's three peace terms with a faction at war with theirs, in the order white
+        /// peace, pay, demand: a month of tribute moves the willingness they need by a whole swing
+        /// of the war to pay it, and by 0.4 to be paid.
+        /// </summary>
         public List<PeaceOffer> PeaceOffers(string faction)
         {
             string own = State.FactionOf(State.PlayerClan);
@@ -110,7 +114,7 @@ namespace TabsBannerlord.Core.Campaign
             var offers = new List<PeaceOffer>
             {
                 new PeaceOffer { Kind = PeaceTermKind.WhitePeace, Accepted = w >= 0.10, Why = w >= 0.10 ? "They are ready to end the war." : "They think the war still favours them." },
-                new PeaceOffer { Kind = PeaceTermKind.PayTribute, DailyTribute = pay, Days = TributeDays, Accepted = w >= -0.25, Why = w >= -0.25 ? "The tribute makes it worth their while." : "They expect to win this war." },
+                new PeaceOffer { Kind = PeaceTermKind.PayTribute, DailyTribute = pay, Days = TributeDays, Accepted = w >= -0.90, Why = w >= -0.90 ? "The tribute makes it worth their while." : "They expect to crush you." },
                 new PeaceOffer { Kind = PeaceTermKind.DemandTribute, DailyTribute = demand, Days = TributeDays, Accepted = w >= 0.50, Why = w >= 0.50 ? "They are beaten and know it." : "They are not beaten enough to pay." }
             };
             foreach (var o in offers) o.Reason = reason;

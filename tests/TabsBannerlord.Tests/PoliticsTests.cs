@@ -1,0 +1,249 @@
+using System.Linq;
+using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.State;
+using Xunit;
+
+namespace TabsBannerlord.Tests
+{
+    public class PoliticsTests
+    {
+        const string North = "kingdom.north", South = "kingdom.south";
+
+        static void Days(Campaign c, int n) { long end = c.State.Clock.Minute + 1440L * n; while (c.State.Clock.Minute < end) c.Step(); }
+
+        static void MoveInto(Campaign c, string settlementId)
+        {
+            var p = c.State.PlayerParty; var s = c.State.Settlements.Require(settlementId);
+            p.Position = s.Position; p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id;
+            c.State.Player.Activity = PlayerActivity.InSettlement;
+        }
+
+        static Campaign Vassal()
+        {
+            var c = Fixture.Campaign();
+            c.State.PlayerClan.Renown = 150;
+            Assert.True(c.JoinKingdomService(North, true).Ok);
+            return c;
+        }
+
+        [Fact]
+        public void WarIsDeclaredAndPeaceBoughtWithATruce()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.DeclareKingdomWar(South).Ok);
+            Assert.True(c.State.AtWar("clan.player", South));
+            Assert.Equal("You are already at war with this kingdom.", c.DeclareKingdomWarReason(South));
+            long gold = c.State.PlayerClan.Gold, theirs = c.State.Clans.Require("clan.solari").Gold;
+            Assert.True(c.MakeKingdomPeace(South).Ok);
+            Assert.False(c.State.AtWar("clan.player", South));
+            Assert.Equal(gold - 1000, c.State.PlayerClan.Gold);
+            Assert.Equal(theirs + 1000, c.State.Clans.Require("clan.solari").Gold);
+            Assert.Equal("The truce lasts another 7 days.", c.DeclareKingdomWarReason(South));
+            Assert.Equal("Your clan needs 1000 denars to secure peace.", DeclaredAgain(c));
+            // A vassal leaves war and peace to the ruler.
+            Assert.Equal("Your ruler decides war and peace.", Vassal().DeclareKingdomWarReason(South));
+        }
+
+        static string DeclaredAgain(Campaign c)
+        {
+            Days(c, 7);
+            Assert.True(c.DeclareKingdomWar(South).Ok);
+            return c.QuoteKingdomPeace(South).Reason;
+        }
+
+        [Fact]
+        public void AMercenaryIsPaidUntilTheContractEnds()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Earn 100 renown before swearing vassalage.", c.ServiceJoinReason(North, true));
+            Assert.Equal("Go to a town or castle of this kingdom to swear service.", c.ServiceJoinReason(South, false));
+            Assert.True(c.JoinKingdomService(North, false).Ok);
+            Assert.True(c.State.AreHostile(c.State.PlayerClan, c.State.Clans.Require("clan.solari")));
+            Assert.Equal("Mercenaries have no seat on the council.", c.PlayerCouncilReason());
+            Assert.Equal("Leave your current service first.", c.ServiceJoinReason(North, true));
+            Days(c, 7);
+            Assert.Equal(6 * Campaign.MercenaryPay, c.State.Ledger.Where(l => l.ClanId == "clan.player" && l.Reason.StartsWith("Retainer")).Sum(l => l.Amount));
+            Assert.Equal(ClanServiceKind.None, c.State.ClanService.Kind);
+            Assert.Equal("", c.State.PlayerClan.KingdomId);
+        }
+
+        [Fact]
+        public void AVassalSitsOnTheCouncilAndHandsBackItsHoldingsOnLeaving()
+        {
+            var c = Vassal();
+            Assert.Contains(c.CouncilMembers(North), x => x.Id == "clan.player");
+            Assert.Equal("", c.PlayerCouncilReason());
+            var ashford = c.State.Settlements.Require("village.ashford");
+            c.ChangeSettlementOwner(ashford, "clan.player");
+            c.State.PlayerClan.Influence = 40;
+            Assert.Equal("Hand back your holdings, or break away with them.", c.LeaveServiceReason(false));
+            Assert.True(c.LeaveService(true).Ok);
+            Assert.Equal("clan.harrow", ashford.OwnerClanId);
+            Assert.Equal(0, c.State.PlayerClan.Influence);
+            Assert.Equal(-10, c.ClanRelation("clan.player", "clan.harrow"));
+            Assert.Equal("You serve no realm.", c.LeaveServiceReason(true));
+        }
+
+        [Fact]
+        public void APolicyProposedAndVotedIsDecidedAfterTwoDays()
+        {
+            var c = Vassal();
+            c.State.PlayerClan.Influence = 100;
+            Assert.True(c.ProposeRealmPolicy(RealmPolicy.WarLevy).Ok);
+            Assert.Equal(50, c.State.PlayerClan.Influence);
+            Assert.Equal("The council already has a vote open.", c.ProposePolicyReason(RealmPolicy.LocalCharters));
+            var d = c.State.Politics.Decisions.Single();
+            Assert.True(c.VoteCouncil(d.Id, true, 10).Ok);
+            Assert.Equal("Your clan has already voted.", c.CouncilVoteReason(d.Id, false, 0));
+            Days(c, 3);
+            Assert.Equal(KingdomDecisionStatus.Resolved, d.Status);
+            Assert.StartsWith("Passed (4–0)", d.Result);
+            Assert.Equal(RealmPolicy.WarLevy, c.RealmPolicyFor(North));
+            Assert.Equal(2, c.ClanRelation("clan.player", "clan.grey"));
+        }
+
+        [Fact]
+        public void ATiedLawVoteFailsAndBailiffsPassOnlyWithRestlessClansBehindThem()
+        {
+            var c = Vassal();
+            var greyhold = c.State.Settlements.Require("castle.greyhold");
+            foreach (var id in new[] { "clan.harrow", "clan.grey" }) c.State.Clans.Require(id).Influence = 20;
+            c.State.PlayerClan.Influence = 200;
+            Assert.True(c.ProposeLaw(KingdomLaw.Bailiffs, false).Ok);
+            Assert.True(c.VoteCouncil(c.State.Politics.Decisions.Last().Id, true, 30).Ok);
+            Days(c, 3);
+            Assert.StartsWith("Tied; rejected (4–4)", c.State.Politics.Decisions.Last().Result);
+            Assert.Equal(1.0, c.UnrestRate(greyhold));
+            greyhold.Loyalty = 30;
+            Assert.True(c.ProposeLaw(KingdomLaw.Bailiffs, false).Ok);
+            Assert.True(c.VoteCouncil(c.State.Politics.Decisions.Last().Id, true, 0).Ok);
+            Days(c, 3);
+            Assert.True(c.State.Politics.Decisions.Last().Passed);
+            Assert.Equal(0.5, c.UnrestRate(greyhold));
+            Assert.Equal("That law is already in force.", c.ProposeLawReason(KingdomLaw.Bailiffs, false));
+        }
+
+        [Fact]
+        public void AKingdomIsFoundedFromAnOwnCastleAndKeepsItsWars()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.DeclareKingdomWar(South).Ok);
+            c.ChangeSettlementOwner(c.State.Settlements.Require("castle.greyhold"), "clan.player");
+            Assert.Equal("Hold court from a town or castle of your own.", c.FoundKingdomReason("Free March"));
+            MoveInto(c, "castle.greyhold");
+            Assert.Equal("Earn 200 renown before founding a kingdom.", c.FoundKingdomReason("Free March"));
+            c.State.PlayerClan.Renown = 250;
+            Assert.Equal("Pick a name 3 to 40 characters long, plain text only.", c.FoundKingdomReason(" ab "));
+            Assert.Equal("A kingdom already goes by that name.", c.FoundKingdomReason(" kingdom of northmarch"));
+            Assert.True(c.FoundKingdom("Free March").Ok);
+            var k = c.State.Kingdoms.Single(x => x.Name == "Free March");
+            Assert.Equal("clan.player", k.RulerClanId);
+            Assert.Equal(ClanServiceKind.Ruler, c.State.ClanService.Kind);
+            Assert.True(c.State.AtWar(k.Id, South));
+            Assert.Equal(0, c.State.PlayerClan.Gold);
+            Assert.Equal("A ruler can't leave their own kingdom. Abdicate first.", c.LeaveServiceReason(false));
+        }
+
+        [Fact]
+        public void APeaceIsBargainedForGoldWithTheirRuler()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.DeclareKingdomWar(South).Ok);
+            string ruler = c.State.Clans.Require("clan.solari").LeaderHeroId;
+            Assert.StartsWith("Only ", c.BarterReason(BarterKind.Peace, c.State.Clans.Require("clan.calder").LeaderHeroId, ""));
+            Assert.Equal("", c.BarterReason(BarterKind.Peace, ruler, ""));
+            c.State.PlayerClan.Gold = 20000;
+            var s = c.BarterSystem.Start(BarterKind.Peace, ruler, "");
+            var e = c.BarterSystem.Evaluate(s);
+            Assert.False(e.Acceptable);
+            Assert.True(e.DealValue < 0);
+            Assert.True(c.BarterSystem.Balance(s).Ok);
+            Assert.True(c.BarterSystem.Evaluate(s).Acceptable);
+            Assert.True(c.BarterSystem.Offer(s).Ok);
+            Assert.False(c.State.AtWar("clan.player", South));
+            Assert.True(c.TruceDaysRemaining("clan.player", South) > 0);
+            Assert.True(c.State.PlayerClan.Gold < 20000);
+        }
+
+        [Fact]
+        public void PeaceTermsFollowHowTheWarStands()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("You are not at war with them.", c.PeaceOffers(South)[0].Reason);
+            Assert.True(c.DeclareKingdomWar(South).Ok);
+            var offers = c.PeaceOffers(South);
+            Assert.Equal(new[] { PeaceTermKind.WhitePeace, PeaceTermKind.PayTribute, PeaceTermKind.DemandTribute }, offers.Select(o => o.Kind));
+            // A lone clan against a realm: only paying is accepted, and only if the treasury can cover it.
+            Assert.Equal(new[] { false, true, false }, offers.Select(o => o.Accepted));
+            Assert.StartsWith("Your treasury can't cover", offers[1].Reason);
+            Assert.StartsWith("They refuse: ", c.NegotiatePeace(South, PeaceTermKind.WhitePeace).Message);
+            c.State.PlayerClan.Gold = 100000;
+            Assert.True(c.NegotiatePeace(South, PeaceTermKind.PayTribute).Ok);
+            var tribute = c.AgreementsOf("clan.player").Single();
+            Assert.Equal("clan.player", tribute.PayerFactionId);
+            Days(c, 1);
+            Assert.Equal(-tribute.DailyAmount, c.State.Ledger.Where(l => l.ClanId == "clan.player" && l.Reason.StartsWith("Tribute")).Sum(l => l.Amount));
+        }
+
+        [Fact]
+        public void AWeekLaterALopsidedWarEndsInTribute()
+        {
+            var c = Fixture.Campaign();
+            foreach (var id in new[] { "town.solmara", "castle.caldera" }) c.State.Settlements.Require(id).Garrison.Stacks.Clear();
+            foreach (var p in c.State.Parties.Where(p => p.ClanId == "clan.solari" || p.ClanId == "clan.calder")) p.Troops.Stacks.Clear();
+            c.State.FindStance(North, South).SinceMinute = -40000;
+            Days(c, 7);
+            Assert.False(c.State.AtWar(North, South));
+            var tribute = c.AgreementsOf(North).Single(a => a.Kind == AgreementKind.Tribute);
+            Assert.Equal(South, tribute.PayerFactionId);
+            Assert.True(c.TruceDaysRemaining(North, South) > 0);
+        }
+
+        [Fact]
+        public void AnAllyInTheSameWarIsWonAndCannotBeAttacked()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Make peace first.", WithWar(c).QuoteAlliance(South).Reason);
+            var q = c.QuoteAlliance(North);
+            Assert.True(q.Accepted, q.Why);
+            Assert.True(c.ProposeAlliance(North).Ok);
+            Assert.True(c.Allied("clan.player", North));
+            Assert.Equal("You're allies. End the alliance before going to war.", c.DeclareKingdomWarReason(North));
+            Assert.Equal("They are already at war with them.", c.QuoteCallToWar(North, South, 0).Reason);
+        }
+
+        static Campaign WithWar(Campaign c) { Assert.True(c.DeclareKingdomWar(South).Ok); return c; }
+
+        [Fact]
+        public void UnrestInADisloyalCastleRisesIntoARebellion()
+        {
+            var c = Fixture.Campaign();
+            var castle = c.State.Settlements.Require("castle.greyhold");
+            castle.Loyalty = 10; castle.Militia = 30; castle.Garrison.Stacks.Clear();
+            foreach (var p in c.State.Parties.Where(p => p.ClanId == "clan.grey")) { p.State = PartyState.Active; p.CurrentSettlementId = ""; }
+            Days(c, 6);
+            Assert.StartsWith("Unrest is building (6", c.RebellionRiskReason(castle));
+            for (int i = 0; i < 40 && castle.OwnerClanId == "clan.grey"; i++) Days(c, 1);
+            var rebels = c.State.Clans.Require(castle.OwnerClanId);
+            Assert.True(c.IsRebelClan(rebels.Id));
+            Assert.True(c.State.AtWar(rebels.Id, North));
+            Assert.Contains(c.State.Parties, p => p.ClanId == rebels.Id && p.IsAlive && p.Troops.TotalHealthy > 0);
+        }
+
+        [Fact]
+        public void ARulersDeathCallsAnElectionOnce()
+        {
+            var c = Fixture.Campaign();
+            var harrow = c.State.Clans.Require("clan.harrow");
+            c.HeroDies(c.State.Heroes.Require(harrow.LeaderHeroId), "in battle");
+            Assert.Single(c.State.Diplomacy.PendingElections);
+            Days(c, 1);
+            var election = c.State.Politics.Decisions.Single(d => d.Kind == KingdomDecisionKind.RulerElection);
+            Assert.Equal("clan.grey", election.CandidateClanId);
+            Assert.Empty(c.State.Diplomacy.PendingElections);
+            Days(c, 3);
+            Assert.Equal(KingdomDecisionStatus.Resolved, election.Status);
+            Assert.Equal("clan.harrow", c.State.Kingdoms.Require(North).RulerClanId);
+        }
+    }
+}
