@@ -245,5 +245,50 @@ namespace TabsBannerlord.Tests
             Assert.Equal(KingdomDecisionStatus.Resolved, election.Status);
             Assert.Equal("clan.harrow", c.State.Kingdoms.Require(North).RulerClanId);
         }
+
+        [Fact]
+        public void AnAllyCallsThePlayerToItsWarEachWeekUntilAnswered()
+        {
+            var c = WithWar(Fixture.Campaign());
+            Assert.True(c.ProposeAlliance(North).Ok);
+            Assert.True(c.MakeKingdomPeace(South).Ok);
+            Days(c, 7);
+            var call = c.PendingCallsTo("clan.player").Single();
+            Assert.Equal(South, call.EnemyFactionId);
+            Assert.True(c.AnswerCallToWar(call.Id, false).Ok);
+            Assert.Equal(-10, c.ClanRelation("clan.harrow", "clan.player"));
+            Assert.Equal("That call is no longer waiting on you.", c.AnswerCallToWarReason(call.Id, true));
+            Days(c, 7);
+            call = c.PendingCallsTo("clan.player").Single();
+            long gold = c.State.PlayerClan.Gold;
+            Assert.True(c.AnswerCallToWar(call.Id, true).Ok);
+            Assert.True(c.State.AtWar("clan.player", South));
+            Assert.Equal(gold + call.Payment, c.State.PlayerClan.Gold);
+        }
+
+        [Fact]
+        public void AVassalSecedesWithItsCastleAndARulerRecruitsALandlessClan()
+        {
+            var c = Vassal();
+            c.ChangeSettlementOwner(c.State.Settlements.Require("castle.greyhold"), "clan.player");
+            Assert.Equal("Hold court from a town or castle of your own.", c.SecedeKingdomReason());
+            MoveInto(c, "castle.greyhold");
+            Assert.True(c.SecedeKingdom().Ok);
+            Assert.True(c.State.AtWar("clan.player", North));
+            Assert.Equal("clan.player", c.State.Settlements.Require("castle.greyhold").OwnerClanId);
+            Assert.True(c.MakeKingdomPeace(North).Ok);
+            Days(c, 7);
+            c.State.PlayerClan.Gold = 5000; c.State.PlayerClan.Renown = 250;
+            Assert.True(c.FoundKingdom("Greymark").Ok);
+            string realm = c.State.PlayerClan.KingdomId;
+            c.State.PlayerClan.Influence = 50;
+            Assert.Equal("This clan requires 20 relation with you (currently 0).", c.QuoteClanRecruitment("clan.grey").Reason);
+            c.AdjustClanRelation("clan.player", "clan.grey", 25);
+            var quote = c.QuoteClanRecruitment("clan.grey");
+            Assert.Equal(1000, quote.GoldCost);
+            Assert.True(c.RecruitClan("clan.grey", quote).Ok);
+            Assert.Contains(c.CouncilMembers(realm), x => x.Id == "clan.grey");
+            Assert.Equal(7, c.ClanAllegianceCooldown("clan.grey"));
+        }
     }
 }
