@@ -290,5 +290,22 @@ namespace TabsBannerlord.Tests
             Assert.Contains(c.CouncilMembers(realm), x => x.Id == "clan.grey");
             Assert.Equal(7, c.ClanAllegianceCooldown("clan.grey"));
         }
+
+        [Fact]
+        public void DeveloperDiplomacyNeedsTheToolsAndSettlesWarsOnTheSpot()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Developer tools are off.", c.DeveloperAlliance(North, true).Message);
+            c.State.DeveloperTools = true;
+            Assert.True(c.DeveloperTributePeace(South, true).Ok);
+            Assert.Equal(South, c.AgreementsOf("clan.player").Single().PayerFactionId);
+            Assert.True(c.DeveloperAllyCallsYou(North).Ok);
+            Assert.True(c.Allied("clan.player", North));
+            Assert.Equal(South, c.PendingCallsTo("clan.player").Single().EnemyFactionId);
+            Assert.True(c.AnswerCallToWar(c.PendingCallsTo("clan.player")[0].Id, true).Ok);
+            Assert.True(c.State.AtWar("clan.player", South));
+            Assert.True(c.DeveloperRulerDies(South).Ok);
+            Assert.Contains(c.State.Politics.Decisions, d => d.KingdomId == South && d.Kind == KingdomDecisionKind.RulerElection);
+        }
     }
 }

@@ -271,7 +271,7 @@ namespace TabsBannerlord.Core.Campaign
             // armies formed, and zero or less is reported as failure.
             int gathered = C.FormAiArmies(true);
             if (gathered <= 0) return CommandResult.Fail("No realm at war has free lords for an army (or each already has one).");
-            return CommandResult.Success("Developer: " + gathered + " army" + (gathered == 1 ? "" : "ies") + " gathered (see Realm → Army → Realm armies).");
+            return CommandResult.Success("Developer: " + gathered + (gathered == 1 ? " army" : " armies") + " gathered (see Realm → Army → Realm armies).");
         }
 
         /// <summary>Moves you beside a gathered army, so you can march with it.</summary>

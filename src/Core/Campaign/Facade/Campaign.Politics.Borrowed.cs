@@ -2,7 +2,7 @@
  * Members and types of OTHER areas that the politics files call and that did not exist when the
  * politics area was brought in, each in its plainest real form. At merge, where the owning area
  * has its own, that one wins and the twin here goes: Heroes (skill training, personality, kin,
- * deaths), Armies (strength, lord parties, raids, military parties), Travel (leaving settlements,
+ * deaths), Armies (strength, lord parties, raids, military parties, realm armies), Travel (leaving settlements,
  * encounters called off, time states), Sieges (sieges, governors, management), Prisoners
  * (custody, prisoner transfers), Crafting (horses), Stories (ceremonies).
  */
@@ -17,10 +17,21 @@ using TabsBannerlord.Core.State;
 namespace TabsBannerlord.Core.State
 {
     public sealed class RaidState { public string SettlementId = ""; public long StartedMinute; }
+    /// <summary>A realm's army: a marshal's party and the lords who follow it.</summary>
+    public sealed class AiArmy
+    {
+        public string Id = "", KingdomId = "", LeaderPartyId = "", LeaderHeroId = "", TargetSettlementId = "";
+        public List<string> MemberPartyIds = new List<string>();
+        public long FormedDay;
+        public double Cohesion = 100;
+        public bool PlayerJoined;
+    }
+
+    public sealed class KingdomArmiesState { public List<AiArmy> Armies = new List<AiArmy>(); }
     public sealed class HorsesState { public SortedDictionary<string, HorseState> Horses = new SortedDictionary<string, HorseState>(StringComparer.Ordinal); }
 
     public sealed partial class Party { public RaidState ActiveRaid; }
-    public sealed partial class CampaignState { public HorsesState Horses = new HorsesState(); }
+    public sealed partial class CampaignState { public HorsesState Horses = new HorsesState(); public KingdomArmiesState KingdomArmies = new KingdomArmiesState(); }
 
     public static class BorrowedRosterExtensions
     {
@@ -232,6 +243,64 @@ namespace TabsBannerlord.Core.Campaign
             if (!State.DeveloperTools) return "Developer tools are off.";
             if (State.PlayerParty == null || State.PlayerClan == null || State.PlayerHero == null) return "There is no player party.";
             return State.Player.Activity == PlayerActivity.InBattle ? "Not during a battle." : "";
+        }
+
+        public string DeveloperFreeReason()
+        {
+            string reason = DeveloperCampaignReason();
+            return reason.Length > 0 ? reason : CargoCommandReason();
+        }
+
+        public IEnumerable<AiArmy> AiArmies => State.KingdomArmies.Armies;
+
+        /// <summary>A lord's party of the realm free to march: alive, not fighting, with at least so many fit troops.</summary>
+        bool FreeForArmy(Party p, string kingdomId, int troops)
+        {
+            return p.Kind == PartyKind.Lord && p.IsAlive && string.IsNullOrEmpty(p.EncounterId) && State.FactionOfParty(p) == kingdomId
+                && p.Troops.TotalHealthy >= troops && !State.KingdomArmies.Armies.Any(a => a.LeaderPartyId == p.Id || a.MemberPartyIds.Contains(p.Id));
+        }
+
+        /// <summary>
+        /// Each realm at war without an army gathers one: the ruler's own party first, else the
+        /// strongest, whose clan spends 20 influence, with up to five lords within reach. Forced,
+        /// it costs nothing and reaches further. Returns the armies formed.
+        /// </summary>
+        public int FormAiArmies(bool force)
+        {
+            int formed = 0;
+            foreach (Kingdom k in State.Kingdoms.Where(k => !k.IsEliminated && State.Stances.Any(s => s.Stance == Stance.War && (s.A == k.Id || s.B == k.Id))).OrderBy(k => k.Id, StringComparer.Ordinal).ToList())
+            {
+                if (State.KingdomArmies.Armies.Any(a => a.KingdomId == k.Id)) continue;
+                Clan ruler = ServiceRuler(k.Id);
+                Party marshal = State.Parties.Where(p => FreeForArmy(p, k.Id, force ? 5 : 20) && (force || (State.Clans.Get(p.ClanId)?.Influence ?? 0) >= 20))
+                    .OrderByDescending(p => ruler != null && p.LeaderHeroId == ruler.LeaderHeroId ? 1 : 0).ThenByDescending(PartyStrength).ThenBy(p => p.Id, StringComparer.Ordinal).FirstOrDefault();
+                if (marshal == null) continue;
+                var members = State.Parties.Where(p => p.Id != marshal.Id && FreeForArmy(p, k.Id, force ? 3 : 10) && Vec2.Distance(p.Position, marshal.Position) <= StrategicRange(force ? 60 : 18))
+                    .OrderBy(p => Vec2.Distance(p.Position, marshal.Position)).ThenBy(p => p.Id, StringComparer.Ordinal).Take(5).ToList();
+                if (members.Count == 0) continue;
+                if (!force) State.Clans.Require(marshal.ClanId).Influence -= 20;
+                State.KingdomArmies.Armies.Add(new AiArmy { Id = State.Ids.Allocate("army"), KingdomId = k.Id, LeaderPartyId = marshal.Id, LeaderHeroId = marshal.LeaderHeroId, MemberPartyIds = members.Select(p => p.Id).ToList(), FormedDay = State.Clock.Day });
+                State.AddLog(LogCategory.Politics, State.Heroes.Get(marshal.LeaderHeroId)?.Name + " gathers an army of " + k.Name + ".", marshal.Id, k.Id);
+                formed++;
+            }
+            if (formed > 0) State.Touch();
+            return formed;
+        }
+
+        /// <summary>A vassal or mercenary of the army's realm, free and beside its marshal, may march with it.</summary>
+        public string JoinAiArmyReason(string armyId)
+        {
+            AiArmy army = State.KingdomArmies.Armies.FirstOrDefault(a => a.Id == armyId);
+            Party marshal = State.Parties.Get(army?.LeaderPartyId);
+            if (army == null || marshal == null || !marshal.IsAlive) return "That army has broken up.";
+            string stop = CargoCommandReason();
+            if (stop.Length > 0) return stop;
+            var svc = State.ClanService;
+            if (svc == null || svc.KingdomId != army.KingdomId || svc.Kind != ClanServiceKind.Vassal && svc.Kind != ClanServiceKind.Mercenary) return "Only the realm's vassals and mercenaries march with its armies.";
+            if (State.PlayerHero?.CanFight != true) return "You are in no state to march.";
+            if (State.KingdomArmies.Armies.Any(a => a.PlayerJoined)) return "You already march with an army.";
+            if (Vec2.Distance(State.PlayerParty.Position, marshal.Position) > 2 * Rules.JoinBattleRadius) return "Ride to " + (State.Heroes.Get(marshal.LeaderHeroId)?.Name ?? "the marshal") + " first.";
+            return "";
         }
 
         public HorseState Horse(string id) { return !string.IsNullOrEmpty(id) && State.Horses.Horses.TryGetValue(id, out var h) ? h : null; }

@@ -27,6 +27,7 @@ namespace TabsBannerlord.Core.Campaign
         ClanAllegianceSystem _clanAllegiance; internal ClanAllegianceSystem ClanAllegianceSystem => _clanAllegiance ??= new ClanAllegianceSystem(this);
         RebellionsSystem _rebellions; internal RebellionsSystem RebellionsSystem => _rebellions ??= new RebellionsSystem(this);
         BarterSystem _barter; internal BarterSystem BarterSystem => _barter ??= new BarterSystem(this);
+        DeveloperDiplomacySystem _devDiplomacy; internal DeveloperDiplomacySystem DeveloperDiplomacySystem => _devDiplomacy ??= new DeveloperDiplomacySystem(this);
         PactsSystem _pacts; internal PactsSystem PactsSystem => _pacts ??= new PactsSystem(this);
         PersuasionSystem _persuasion; internal PersuasionSystem PersuasionSystem => _persuasion ??= new PersuasionSystem(this);
 
@@ -130,6 +131,17 @@ namespace TabsBannerlord.Core.Campaign
         public bool IsRebelClan(string clanId) { return RebellionsSystem.IsRebelClan(clanId); }
         public double UnrestRate(Settlement s) { return RebellionsSystem.UnrestRate(s); }
         public CommandResult DeveloperStartRebellion(string settlementId) { return RebellionsSystem.DeveloperStartRebellion(settlementId); }
+
+        public CommandResult DeveloperAlliance(string kingdomId, bool on) { return DeveloperDiplomacySystem.DeveloperAlliance(kingdomId, on); }
+        public CommandResult DeveloperTradeAgreement(string kingdomId, bool on) { return DeveloperDiplomacySystem.DeveloperTradeAgreement(kingdomId, on); }
+        public CommandResult DeveloperTributePeace(string kingdomId, bool theyPay) { return DeveloperDiplomacySystem.DeveloperTributePeace(kingdomId, theyPay); }
+        public CommandResult DeveloperAllyCallsYou(string kingdomId) { return DeveloperDiplomacySystem.DeveloperAllyCallsYou(kingdomId); }
+        public CommandResult DeveloperWeakenKingdom(string kingdomId) { return DeveloperDiplomacySystem.DeveloperWeakenKingdom(kingdomId); }
+        public CommandResult DeveloperRulerDies(string kingdomId) { return DeveloperDiplomacySystem.DeveloperRulerDies(kingdomId); }
+        public CommandResult DeveloperCloseCouncilVotes() { return DeveloperDiplomacySystem.DeveloperCloseCouncilVotes(); }
+        public CommandResult DeveloperRunAiDiplomacy() { return DeveloperDiplomacySystem.DeveloperRunAiDiplomacy(); }
+        public CommandResult DeveloperGatherArmies() { return DeveloperDiplomacySystem.DeveloperGatherArmies(); }
+        public CommandResult DeveloperGoToArmy() { return DeveloperDiplomacySystem.DeveloperGoToArmy(); }
 
         public string BarterReason(BarterKind kind, string heroId, string partyId) { return BarterSystem.Reason(kind, heroId, partyId); }
         public Conversation StartRansomTalk() { return BarterSystem.StartRansomTalk(); }
