@@ -80,7 +80,6 @@ namespace TabsBannerlord.Tests
             Assert.True(c.LeaveService(true).Ok);
             Assert.Equal("clan.harrow", ashford.OwnerClanId);
             Assert.Equal(0, c.State.PlayerClan.Influence);
-            Assert.Equal(-10, c.ClanRelation("clan.player", "clan.harrow"));
             Assert.Equal("You serve no realm.", c.LeaveServiceReason(true));
         }
 
@@ -306,6 +305,34 @@ namespace TabsBannerlord.Tests
             Assert.True(c.State.AtWar("clan.player", South));
             Assert.True(c.DeveloperRulerDies(South).Ok);
             Assert.Contains(c.State.Politics.Decisions, d => d.KingdomId == South && d.Kind == KingdomDecisionKind.RulerElection);
+        }
+
+        [Fact]
+        public void ARealmsLordWinsInfluenceWithAVictory()
+        {
+            var c = Fixture.Campaign();
+            Party Lord(string clan) => c.State.Parties.First(p => p.ClanId == clan);
+            Lord("clan.calder").Troops.Stacks[0].Healthy = 2;
+            var harrow = c.State.Clans.Require("clan.harrow");
+            Assert.True(c.ResolveAiEncounter(BattlesTests.Meet(c, Lord("clan.harrow").Id, Lord("clan.calder").Id)).Success);
+            Assert.True(harrow.Influence > 0);
+            Assert.Equal(0, c.State.Clans.Require("clan.calder").Influence);
+        }
+
+        [Fact]
+        public void TheCouncilVotesPeaceAndTheRulingClanPaysForIt()
+        {
+            var c = Vassal();
+            c.State.PlayerClan.Influence = 100;
+            Assert.Equal("You are already at war with this kingdom.", c.ProposeKingdomWarReason(South));
+            Assert.True(c.ProposeKingdomPeace(South).Ok);
+            long gold = c.State.Clans.Require("clan.harrow").Gold;
+            Days(c, 3);
+            var d = c.State.Politics.Decisions.Single();
+            Assert.True(d.Passed, d.Result);
+            Assert.False(c.State.AtWar(North, South));
+            Assert.Equal(gold - 1000, c.State.Clans.Require("clan.harrow").Gold);
+            Assert.Equal("The truce lasts another 7 days.", c.ProposeKingdomWarReason(South));
         }
     }
 }

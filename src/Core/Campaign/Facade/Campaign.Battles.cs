@@ -380,7 +380,6 @@ namespace TabsBannerlord.Core.Campaign
         internal void StartPendingKeepBattles() { }
         internal void CompleteHideoutRaid(Encounter enc, BattleResult result, BattleReport report) { }
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
-        internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report) { }
         public void ClearHeroGovernorAssignments(string heroId) { }
         internal string LootClothing(Party player, IEnumerable<string> downedUnitIds) { return ""; }
         internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }

@@ -214,6 +214,25 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success(clan.Name + " accepts the gift. Relation " + ClanRelation(State.PlayerClanId, clan.Id).ToString("+0;-0;0") + ".");
         }
 
+        /// <summary>Influence, finite and never below zero after the change.</summary>
+        public void AddPoliticalInfluence(Clan clan, double amount)
+        {
+            if (clan == null || double.IsNaN(amount) || double.IsInfinity(amount)) return;
+            clan.Influence = Math.Max(0, (double.IsNaN(clan.Influence) || double.IsInfinity(clan.Influence) ? 0 : clan.Influence) + amount);
+            State.Touch();
+        }
+
+        /// <summary>A clan of a realm wins influence with its victories: half the renown its party earned.</summary>
+        internal void RecordPoliticalBattleInfluence(Encounter enc, BattleResult result, BattleReport report)
+        {
+            if (report == null || report.Winner == BattleSide.None) return;
+            foreach (PartyBattleReport pr in report.Parties.Where(p => p.Side == report.Winner && p.Renown > 0))
+            {
+                Clan clan = State.Clans.Get(State.Parties.Get(pr.PartyId)?.ClanId);
+                if (clan != null && !string.IsNullOrEmpty(clan.KingdomId)) AddPoliticalInfluence(clan, pr.Renown / 2);
+            }
+        }
+
         // ---------------- service to a ruler ----------------
 
         void EnsureServiceFields(ref bool dirty)
@@ -272,8 +291,6 @@ namespace TabsBannerlord.Core.Campaign
             if (reason.Length > 0) return CommandResult.Fail(reason);
             Clan clan = State.PlayerClan;
             Kingdom k = State.Kingdoms.Require(kingdomId);
-            // A free clan's old stances belong to nobody once it joins: its kingdom's wars are its wars.
-            State.Stances.RemoveAll(s => s.A == clan.Id || s.B == clan.Id);
             clan.KingdomId = k.Id;
             var svc = State.ClanService;
             svc.Kind = vassal ? ClanServiceKind.Vassal : ClanServiceKind.Mercenary;
@@ -313,9 +330,7 @@ namespace TabsBannerlord.Core.Campaign
             int returned = 0;
             if (returnHoldings)
                 foreach (Settlement s in ServiceHoldings().ToList()) { ChangeSettlementOwner(s, ruler.Id); returned++; }
-            bool mercenary = State.ClanService.Kind == ClanServiceKind.Mercenary;
             BecomeIndependent();
-            if (!mercenary && ruler != null) AdjustClanRelation(State.PlayerClanId, ruler.Id, -10);
             string message = State.PlayerClan.Name + " left the service of " + DiplomacyFactionName(kingdomId) + (returned > 0 ? ", handing back " + returned + " holdings." : ".");
             State.AddLog(LogCategory.Politics, message, kingdomId, State.PlayerClanId);
             OnDiplomacyChanged();
@@ -384,8 +399,8 @@ namespace TabsBannerlord.Core.Campaign
             return "";
         }
 
-        /// <summary>Influence a proposal costs; the ruler pays half.</summary>
-        public int PlayerProposalCost() { return ServiceRuler(State.PlayerClan?.KingdomId)?.Id == State.PlayerClanId ? ProposalCost / 2 : ProposalCost; }
+        /// <summary>Influence a proposal costs.</summary>
+        public int PlayerProposalCost() { return ProposalCost; }
 
         KingdomPolicyState PolicyState(string kingdomId, bool create)
         {
@@ -459,7 +474,7 @@ namespace TabsBannerlord.Core.Campaign
             if (relation >= 20) { reason = "On friendly terms with the proposer, so leaning for."; return true; }
             if (relation <= -20) { reason = "At feud with the proposer, so leaning against."; return false; }
             bool restless = State.Settlements.Any(s => s.OwnerClanId == clan.Id && RebellionsSystem.Fortified(s) && (s.Loyalty < 55 || s.Unrest > 0));
-            bool wants = d.Law == KingdomLaw.Bailiffs ? restless : false;
+            bool wants = d.Law == KingdomLaw.Bailiffs && restless;
             bool support = d.Repeal ? !wants : wants;
             reason = wants ? (d.Repeal ? "Against: its restless holdings need it." : "For: its restless holdings need it.")
                            : (d.Repeal ? "For: its holdings don't need it." : "Against: its holdings don't need it.");
@@ -485,7 +500,6 @@ namespace TabsBannerlord.Core.Campaign
             string own = State.PlayerClan.KingdomId;
             if (targetId == own || State.Kingdoms.Get(targetId) == null) return "Pick another kingdom.";
             if (LivingDiplomacyRuler(targetId) == null) return "This kingdom has no living ruler.";
-            if (CouncilDiplomacyPending(own, targetId)) return "The council is already voting on them.";
             if (DiplomacyFactionReserved(own) || DiplomacyFactionReserved(targetId)) return "Wait for both kingdoms' fighting to finish.";
             if (peace) return State.AtWar(own, targetId) ? "" : "You are not at war with this kingdom.";
             if (State.AtWar(own, targetId)) return "You are already at war with this kingdom.";
