@@ -309,9 +309,9 @@ namespace TabsBannerlord.Core.Campaign
         public void AiPacts()
         {
             if (D == null || !D.Initialized) return;
-            string own = State.FactionOf(State.PlayerClan);
             var realms = State.Kingdoms.Where(k => C.LivingDiplomacyRuler(k.Id) != null).OrderBy(k => k.Id, StringComparer.Ordinal).Select(k => k.Id).ToList();
-            bool Ai(string f) => f != own;
+            // The player speaks for a free clan or a realm they rule; a realm they serve decides for itself.
+            bool Ai(string f) => f != State.PlayerClanId && C.ServiceRuler(f)?.Id != State.PlayerClanId;
             for (int i = 0; i < realms.Count; i++)
                 for (int j = i + 1; j < realms.Count; j++)
                 {
