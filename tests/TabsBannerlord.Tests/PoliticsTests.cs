@@ -334,5 +334,18 @@ namespace TabsBannerlord.Tests
             Assert.Equal(gold - 1000, c.State.Clans.Require("clan.harrow").Gold);
             Assert.Equal("The truce lasts another 7 days.", c.ProposeKingdomWarReason(South));
         }
+
+        [Fact]
+        public void AGiftWinsRelationOnceADay()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Your clan can't afford that.", c.ClanGiftReason("clan.grey", 5000));
+            Assert.True(c.GiveClanGift("clan.grey", 500).Ok);
+            Assert.Equal(10, c.ClanRelation("clan.grey", "clan.player"));
+            Assert.Equal("You've already sent them a gift today.", c.ClanGiftReason("clan.grey", 100));
+            Days(c, 1);
+            Assert.True(c.GiveClanGift("clan.grey", 100).Ok);
+            Assert.Equal(12, c.ClanRelation("clan.player", "clan.grey"));
+        }
     }
 }

@@ -210,7 +210,6 @@ namespace TabsBannerlord.Core.Campaign
             State.Politics.GiftDays[clan.Id] = State.Clock.Day;
             AdjustClanRelation(State.PlayerClanId, clan.Id, gain);
             State.AddLog(LogCategory.Relations, State.PlayerClan.Name + " sent " + amount + " denars to " + clan.Name + ".", clan.Id);
-            TrainDiplomacy(5 + gain);
             return CommandResult.Success(clan.Name + " accepts the gift. Relation " + ClanRelation(State.PlayerClanId, clan.Id).ToString("+0;-0;0") + ".");
         }
 
@@ -270,11 +269,9 @@ namespace TabsBannerlord.Core.Campaign
             if (clan.LeaderHeroId != State.PlayerHeroId || State.PlayerHero?.CanFight != true) return "Your clan leader has to be fit and free to swear service.";
             if (svc == null || !svc.Initialized || State.Diplomacy == null || !State.Diplomacy.Initialized) return "Diplomacy is unavailable.";
             if (svc.Kind != ClanServiceKind.None || !string.IsNullOrEmpty(clan.KingdomId)) return svc.Kind == ClanServiceKind.Ruler ? "A ruler can't serve another." : "Leave your current service first.";
-            Clan ruler = LivingDiplomacyRuler(kingdomId);
-            if (ruler == null) return "This kingdom has no living ruler.";
+            if (LivingDiplomacyRuler(kingdomId) == null) return "This kingdom has no living ruler.";
             if (State.AtWar(clan.Id, kingdomId)) return "You are at war with this kingdom.";
             if (HasIndependentDiplomacyObligations()) return "Make peace and let your truces run out first.";
-            if (ClanRelation(clan.Id, ruler.Id) <= -20) return State.Heroes.Get(ruler.LeaderHeroId)?.Name + " won't take your oath.";
             if (vassal && clan.Renown < VassalRenown) return "Earn " + VassalRenown + " renown before swearing vassalage.";
             if (!string.IsNullOrEmpty(State.Player.PendingEncounterId) || DiplomacyFactionReserved(kingdomId)) return "Wait for the fighting involving this kingdom to finish.";
             Settlement here = CurrentSettlement();
@@ -296,7 +293,6 @@ namespace TabsBannerlord.Core.Campaign
             svc.Kind = vassal ? ClanServiceKind.Vassal : ClanServiceKind.Mercenary;
             svc.KingdomId = k.Id; svc.StartedDay = svc.LastPaidDay = State.Clock.Day; svc.LastPayment = 0;
             svc.EndsDay = vassal ? -1 : State.Clock.Day + MercenaryDays;
-            ClanAllegianceSystem.RecordClanAllegiance(clan, "", k.RulerClanId, ClanAllegianceChange.Swore, 0);
             string message = clan.Name + (vassal ? " swore vassalage to " : " signed on as mercenaries of ") + k.Name + ".";
             State.AddLog(LogCategory.Politics, message, k.Id, clan.Id);
             if (vassal) CutScenesSystem.OnOath(k);
