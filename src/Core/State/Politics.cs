@@ -103,9 +103,7 @@ namespace TabsBannerlord.Core.State
 
     public sealed class RebellionState { public bool Initialized; public long LastDay; public List<RebellionRecord> Records = new List<RebellionRecord>(); }
 
-    public sealed class FamiliesState { public SortedDictionary<string, string> ClanSurnames = new SortedDictionary<string, string>(StringComparer.Ordinal); }
-
-    public sealed partial class Settlement { public double Loyalty = 60, Security = 50, Unrest; }
+    public sealed partial class Settlement { public double Unrest; }
 
     public sealed partial class CampaignState
     {
@@ -114,6 +112,5 @@ namespace TabsBannerlord.Core.State
         public ClanServiceState ClanService;
         public ClanAllegianceState ClanAllegiance;
         public RebellionState Rebellions;
-        public FamiliesState Families;
     }
 }

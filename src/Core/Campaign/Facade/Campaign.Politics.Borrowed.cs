@@ -2,9 +2,10 @@
  * Members and types of OTHER areas that the politics files call and that did not exist when the
  * politics area was brought in, each in its plainest real form. At merge, where the owning area
  * has its own, that one wins and the twin here goes: Heroes (skill training, personality, kin,
- * deaths), Armies (strength, lord parties, raids, military parties, realm armies), Travel (leaving settlements,
- * encounters called off, time states), Sieges (sieges, governors, management), Prisoners
- * (custody, prisoner transfers), Crafting (horses), Stories (ceremonies).
+ * deaths, family surnames), Armies (strength, lord parties, raids, military parties, realm
+ * armies), Travel (leaving settlements, encounters called off, time states), Sieges (sieges,
+ * governors, management, settlement loyalty and security), Prisoners (custody, prisoner
+ * transfers), Crafting (horses), Stories (ceremonies).
  */
 using System;
 using System.Collections.Generic;
@@ -30,8 +31,11 @@ namespace TabsBannerlord.Core.State
     public sealed class KingdomArmiesState { public List<AiArmy> Armies = new List<AiArmy>(); }
     public sealed class HorsesState { public SortedDictionary<string, HorseState> Horses = new SortedDictionary<string, HorseState>(StringComparer.Ordinal); }
 
+    public sealed class FamiliesState { public SortedDictionary<string, string> ClanSurnames = new SortedDictionary<string, string>(StringComparer.Ordinal); }
+
     public sealed partial class Party { public RaidState ActiveRaid; }
-    public sealed partial class CampaignState { public HorsesState Horses = new HorsesState(); public KingdomArmiesState KingdomArmies = new KingdomArmiesState(); }
+    public sealed partial class Settlement { public double Loyalty = 60, Security = 50; }
+    public sealed partial class CampaignState { public HorsesState Horses = new HorsesState(); public KingdomArmiesState KingdomArmies = new KingdomArmiesState(); public FamiliesState Families; }
 
     public static class BorrowedRosterExtensions
     {
