@@ -1,4 +1,5 @@
 using System.Linq;
+using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.State;
 using Xunit;
@@ -346,6 +347,26 @@ namespace TabsBannerlord.Tests
             Days(c, 1);
             Assert.True(c.GiveClanGift("clan.grey", 100).Ok);
             Assert.Equal(12, c.ClanRelation("clan.player", "clan.grey"));
+        }
+
+        [Fact]
+        public void ABribeCallsOffTheAmbushAndKeepsTheAttackersAway()
+        {
+            var c = Fixture.Campaign();
+            var bandits = new Party { Id = "party.bandits", Name = "Looters", Kind = PartyKind.Bandit, ClanId = "clan.raiders", Position = c.State.PlayerParty.Position };
+            bandits.Troops.Add("unit.raider.clubber", 20);
+            c.State.Parties.Add(bandits);
+            var enc = BattlesTests.Meet(c, bandits.Id, c.State.PlayerPartyId);
+            enc.Kind = EncounterKind.BanditAmbush; enc.InitiatorPartyId = bandits.Id;
+            Assert.Equal("They caught you: you're in no place to make demands.", c.BarterReason(BarterKind.Tribute, "", bandits.Id));
+            Assert.Equal("", c.BarterReason(BarterKind.Bribe, "", bandits.Id));
+            var s = c.BarterSystem.Start(BarterKind.Bribe, "", bandits.Id);
+            Assert.Equal(bandits.Id, s.PartyId);
+            Assert.True(c.BarterSystem.Balance(s).Ok);
+            Assert.True(c.BarterSystem.Offer(s).Ok);
+            Assert.Equal(EncounterPhase.Cancelled, enc.Phase);
+            Assert.Null(c.PendingPlayerEncounter);
+            Assert.Equal(c.State.Clock.Minute + 480, bandits.DisengagedUntilMinute);
         }
     }
 }
