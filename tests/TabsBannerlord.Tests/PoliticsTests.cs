@@ -100,6 +100,11 @@ namespace TabsBannerlord.Tests
             Assert.StartsWith("Passed (4–0)", d.Result);
             Assert.Equal(RealmPolicy.WarLevy, c.RealmPolicyFor(North));
             Assert.Equal(2, c.ClanRelation("clan.player", "clan.grey"));
+            var greyhold = c.State.Settlements.Require("castle.greyhold");
+            double loyalty = greyhold.Loyalty;
+            Days(c, 2);
+            Assert.Equal(loyalty - 1, greyhold.Loyalty);
+            Assert.Equal(60, c.State.Settlements.Require("town.solmara").Loyalty);
         }
 
         [Fact]

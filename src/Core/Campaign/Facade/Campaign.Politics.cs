@@ -54,6 +54,7 @@ namespace TabsBannerlord.Core.Campaign
             DailyService();
             DailyDiplomacy();
             CouncilSystem.DailyCouncil();
+            DailyRealmPolicies();
             ClanAllegianceSystem.DailyClanAllegiance();
             RebellionsSystem.DailyRebellions();
         }
@@ -406,6 +407,17 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         public RealmPolicy RealmPolicyFor(string kingdomId) { return PolicyState(kingdomId, false)?.Policy ?? RealmPolicy.Balanced; }
+
+        /// <summary>A war levy costs the realm's towns and castles 0.5 loyalty a day; local charters win them as much.</summary>
+        void DailyRealmPolicies()
+        {
+            foreach (Settlement s in State.Settlements.Where(RebellionsSystem.Fortified))
+            {
+                string kingdomId = State.Clans.Get(s.OwnerClanId)?.KingdomId;
+                RealmPolicy policy = string.IsNullOrEmpty(kingdomId) ? RealmPolicy.Balanced : RealmPolicyFor(kingdomId);
+                if (policy != RealmPolicy.Balanced) s.Loyalty = Math.Max(0, Math.Min(100, s.Loyalty + (policy == RealmPolicy.WarLevy ? -0.5 : 0.5)));
+            }
+        }
 
         public ICollection<KingdomLaw> LawsInForce(string kingdomId) { return PolicyState(kingdomId, false)?.Laws.ToList() ?? new List<KingdomLaw>(); }
 
