@@ -373,5 +373,26 @@ namespace TabsBannerlord.Tests
             Assert.Null(c.PendingPlayerEncounter);
             Assert.Equal(c.State.Clock.Minute + 480, bandits.DisengagedUntilMinute);
         }
+
+        [Fact]
+        public void ACaptivePaysARansomAtTheTalkAndGoesFree()
+        {
+            var c = Fixture.Campaign();
+            Assert.Null(c.StartRansomTalk());
+            var captor = c.State.Parties.First(p => p.ClanId == "clan.solari");
+            OutcomeCommitter.CaptureHero(c, c.State.PlayerHero, captor);
+            Assert.Equal(PlayerActivity.Captive, c.State.Player.Activity);
+            var talk = c.StartRansomTalk();
+            Assert.Equal(captor.LeaderHeroId, talk.Barter.HeroId);
+            Assert.StartsWith("Even all your gold isn't enough", c.BarterSystem.Balance(talk.Barter).Message);
+            c.State.PlayerClan.Gold = 5000;
+            Assert.True(c.BarterSystem.Balance(talk.Barter).Ok);
+            Assert.True(c.BarterSystem.Offer(talk.Barter).Ok);
+            c.CloseBarter(talk);
+            Assert.Null(talk.Barter);
+            Assert.StartsWith("You paid ", talk.Lines.Last());
+            Assert.Equal(HeroState.Active, c.State.PlayerHero.State);
+            Assert.NotEqual(PlayerActivity.Captive, c.State.Player.Activity);
+        }
     }
 }
