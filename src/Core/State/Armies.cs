@@ -61,15 +61,3 @@ namespace TabsBannerlord.Core.State
         public KingdomArmiesState KingdomArmies = new KingdomArmiesState();
     }
 }
-
-namespace TabsBannerlord.Core.State
-{
-    // Borrowed from Politics: the clan's service to a realm and the relations between clans.
-    public enum ClanServiceKind { None, Mercenary, Vassal, Ruler, Independent = None }
-    public sealed class ClanServiceState { public ClanServiceKind Kind; public string KingdomId = ""; public long EndsDay, LastPayment; }
-
-    public sealed partial class CampaignState
-    {
-        public ClanServiceState ClanService = new ClanServiceState();
-    }
-}

@@ -161,15 +161,19 @@ namespace TabsBannerlord.Core.State
             s.Healthy += Math.Max(0, healthy); s.Wounded += Math.Max(0, wounded); s.Xp += Math.Max(0, xp);
         }
 
-        /// <summary>Takes up to n, wounded first unless asked otherwise; returns how many went.</summary>
-        public int Remove(string unitId, int n, bool woundedFirst = true)
+        /// <summary>
+        /// Takes up to n, the wounded first when askRules (as the battle rules take the fallen), else
+        /// the healthy first; the stack's experience goes in proportion. Returns how many went.
+        /// </summary>
+        public int Remove(string unitId, int n, bool askRules = true)
         {
             var s = Find(unitId);
             if (s == null || n <= 0) return 0;
-            int taken = 0;
-            if (woundedFirst) { int w = Math.Min(n, s.Wounded); s.Wounded -= w; taken += w; }
+            int total = s.Total, taken = 0;
+            if (askRules) { int w = Math.Min(n, s.Wounded); s.Wounded -= w; taken += w; }
             int h = Math.Min(n - taken, s.Healthy); s.Healthy -= h; taken += h;
-            if (!woundedFirst) { int w = Math.Min(n - taken, s.Wounded); s.Wounded -= w; taken += w; }
+            if (!askRules) { int w = Math.Min(n - taken, s.Wounded); s.Wounded -= w; taken += w; }
+            if (total > 0) s.Xp -= (int)((long)s.Xp * taken / total);
             Prune();
             return taken;
         }

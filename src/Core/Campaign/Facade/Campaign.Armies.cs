@@ -623,29 +623,6 @@ namespace TabsBannerlord.Core.Campaign
                 + State.Settlements.Where(s => s.OwnerClanId == clanId).Sum(s => GarrisonDailyWages(s) + GovernorDailyWages(s));
         }
 
-        /// <summary>A faction diplomacy deals with: a living kingdom, or a living clan of no kingdom that is not bandits.</summary>
-        internal bool KnownDiplomacyFaction(string factionId)
-        {
-            Kingdom king = State.Kingdoms.Get(factionId);
-            if (king != null) return !king.IsEliminated;
-            Clan clan = State.Clans.Get(factionId);
-            return clan != null && !clan.IsEliminated && !clan.IsBandit && string.IsNullOrEmpty(clan.KingdomId);
-        }
-
-        /// <summary>The kingdom's ruling clan while it lives.</summary>
-        public Clan ServiceRuler(string kingdomId)
-        {
-            Kingdom k = State.Kingdoms.Get(kingdomId);
-            Clan c = k == null || k.IsEliminated ? null : State.Clans.Get(k.RulerClanId);
-            return c != null && !c.IsEliminated && c.KingdomId == k.Id ? c : null;
-        }
-
-        public void AddPoliticalInfluence(Clan clan, double amount)
-        {
-            if (clan == null || !(amount > 0)) return;
-            clan.Influence += amount * (1 + Math.Max(0, ClanPerk(clan, PerkEffect.Influence)));
-        }
-
         internal static string ClanPairKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }
 
         AiPlanner _ai; internal AiPlanner AiSystem => _ai ??= new AiPlanner(this);

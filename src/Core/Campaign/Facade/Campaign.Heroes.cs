@@ -616,6 +616,8 @@ namespace TabsBannerlord.Core.Campaign
         public void HeroDies(Hero hero, string cause)
         {
             if (hero == null || hero.State == HeroState.Dead) return;
+            // A ruler's death opens the realm's election.
+            NoteRulerDeath(hero);
             hero.DeathCause = cause ?? "";
             hero.DeathDay = State.Clock.Day;
             var party = State.Parties.Get(hero.PartyId);
@@ -1628,21 +1630,6 @@ namespace TabsBannerlord.Core.Campaign
      */
     public sealed partial class Campaign
     {
-
-        /// <summary>Drops the wars and peaces a clan held as its own faction.</summary>
-        public void ClearClanIndependentDiplomacy(string clanId) { State.Stances.RemoveAll(x => x.A == clanId || x.B == clanId); State.Touch(); }
-        public void OnDiplomacyChanged() => State.Touch();
-
-        /// <summary>Hands a settlement to a living clan; its notable follows.</summary>
-        public void ChangeSettlementOwner(Settlement s, string clanId)
-        {
-            var clan = State.Clans.Get(clanId);
-            if (s == null || !State.Settlements.Contains(s) || s.Type == SettlementType.Hideout || clan == null || clan.IsBandit || clan.IsEliminated)
-                throw new InvalidOperationException("Cannot give " + s?.Name + " to " + clanId + ".");
-            s.OwnerClanId = clanId;
-            if (SettlementNotable(s.Id) is NotableState n) n.OwnerClanId = clanId;
-            State.Touch();
-        }
 
         /// <summary>A lord's party breaks up: troops join the garrison of the home if the clan holds it, heroes stay there.</summary>
         public void DisbandLordParty(Party party, string reason)

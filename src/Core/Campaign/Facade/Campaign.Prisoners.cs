@@ -463,12 +463,6 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         static string RelationKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }
-        public int ClanRelation(string a, string b) { int v; return a == b ? 100 : State.ClanRelations.TryGetValue(RelationKey(a, b), out v) ? v : 0; }
-        public void AdjustClanRelation(string a, string b, int delta)
-        {
-            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) || a == b) return;
-            State.ClanRelations[RelationKey(a, b)] = Math.Max(-100, Math.Min(100, ClanRelation(a, b) + delta));
-        }
 
     }
 }
