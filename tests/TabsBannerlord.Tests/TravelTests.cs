@@ -162,7 +162,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.WaitHere().Ok);
             c.Step();
             Assert.Equal(PlayerActivity.Waiting, c.State.Player.Activity);
-            Assert.False(c.State.PlayerParty.HasPath);
+            Assert.False(c.State.PlayerParty.Order.HasPath);
         }
 
         [Fact]
@@ -215,7 +215,7 @@ namespace TabsBannerlord.Tests
             double before = Vec2.Distance(lord.Position, band.Position);
             for (int i = 0; i < 6; i++) c.Step();
             Assert.Equal(OrderKind.Flee, band.Order.Kind);
-            Assert.Equal(PartyKind.Lord, c.State.Parties.Get(band.ThreatId).Kind);
+            Assert.Equal(PartyKind.Lord, c.State.Parties.Get(band.Order.ThreatId).Kind);
             Assert.True(Vec2.Distance(lord.Position, band.Position) > before || lord.State == PartyState.InSettlement);
             for (int i = 0; i < 6 * 24; i++) c.Step();
             Assert.Contains(lords, x => x.State == PartyState.Active || x.CurrentSettlementId != x.HomeSettlementId);

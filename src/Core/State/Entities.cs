@@ -87,7 +87,7 @@ namespace TabsBannerlord.Core.State
         public bool IsEliminated;
     }
 
-    public sealed class PartyOrder { public OrderKind Kind; public string TargetId = ""; }
+    public sealed partial class MovementOrder { public OrderKind Kind; public string TargetId = ""; }
 
     public sealed partial class Party : Entity
     {
@@ -101,7 +101,7 @@ namespace TabsBannerlord.Core.State
         public bool AiFrozen;
         public string HideoutGuardOf = "", EncounterId = "";
         public long CreatedAtMinute, NextThinkMinute, WaitUntilMinute, DisengagedUntilMinute;
-        public PartyOrder Order = new PartyOrder();
+        public MovementOrder Order = new MovementOrder();
         public TroopRoster Troops = new TroopRoster();
         public TroopRoster Prisoners = new TroopRoster();
         public Dictionary<string, int> Cargo = new Dictionary<string, int>(StringComparer.Ordinal);

@@ -8,11 +8,9 @@ using TabsBannerlord.Core.Common;
 
 namespace TabsBannerlord.Core.State
 {
-    public sealed partial class Party
+    /// <summary>The route a party's order follows.</summary>
+    public sealed partial class MovementOrder
     {
-        // The route of the party's order. The Plugin and one Core file read these as Order.Path,
-        // Order.PathIndex, Order.PathGoal, Order.HasPath and Order.ThreatId: they move to the
-        // order once PartyOrder can take them.
         public List<Vec2> Path = new List<Vec2>();
         public int PathIndex;
         public Vec2 PathGoal;

@@ -15,22 +15,9 @@ using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 
-namespace TabsBannerlord.Core.State
-{
-    public static class BorrowedOrderExtensions
-    {
-        extension(PartyOrder order)
-        {
-            /// <summary>A flee order's target is the party fled from.</summary>
-            public string ThreatId => order.Kind == OrderKind.Flee ? order.TargetId : "";
-        }
-    }
-}
-
 namespace TabsBannerlord.Core.Content
 {
     public sealed partial class CultureDef { public string Symbol = ""; }
-
 }
 
 namespace TabsBannerlord.Core.Campaign

@@ -82,8 +82,8 @@ namespace TabsBannerlord.Core.Campaign
             if (!path.Success) { ClearOrder(p); return; }
             if (p.State == PartyState.InSettlement) LeaveSettlementInternal(p);
             p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
-            p.Path = path.Points; p.PathIndex = 0; p.PathGoal = target; p.OrderReason = reason ?? "";
-            p.ThreatId = kind == OrderKind.Flee ? targetId ?? "" : "";
+            p.Order.Path = path.Points; p.Order.PathIndex = 0; p.Order.PathGoal = target; p.Order.OrderReason = reason ?? "";
+            p.Order.ThreatId = kind == OrderKind.Flee ? targetId ?? "" : "";
             if (p.Id == State.PlayerPartyId) { State.Player.WaitUntilMinute = 0; UpdatePlayerTimeStates(); }
         }
 
@@ -91,7 +91,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (p == null) return;
             p.Order.Kind = OrderKind.None; p.Order.TargetId = "";
-            p.Path = new List<Vec2>(); p.PathIndex = 0; p.ThreatId = ""; p.OrderReason = "";
+            p.Order.Path = new List<Vec2>(); p.Order.PathIndex = 0; p.Order.ThreatId = ""; p.Order.OrderReason = "";
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace TabsBannerlord.Core.Campaign
             else if (pl.Activity == PlayerActivity.InBattle) return;
             else if (p.State == PartyState.InSettlement) pl.Activity = pl.WaitUntilMinute > State.Clock.Minute ? PlayerActivity.Waiting : PlayerActivity.InSettlement;
             else if (pl.WaitUntilMinute > State.Clock.Minute) pl.Activity = PlayerActivity.Waiting;
-            else if (p.HasPath) pl.Activity = PlayerActivity.Travelling;
+            else if (p.Order.HasPath) pl.Activity = PlayerActivity.Travelling;
             else pl.Activity = PlayerActivity.Idle;
         }
 
@@ -374,8 +374,8 @@ namespace TabsBannerlord.Core.Campaign
             AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id != State.PlayerPartyId).ToList(), options, false);
             AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id == State.PlayerPartyId).ToList(), options, p.Kind != PartyKind.Villager);
             // A journey under way goes on unless something more pressing comes up.
-            if (p.HasPath && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Flee)
-                options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.OrderReason });
+            if (p.Order.HasPath && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Flee)
+                options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.Order.OrderReason });
             var home = State.Settlements.Get(p.HomeSettlementId);
             if (p.Kind == PartyKind.Bandit && home != null)
             {
@@ -421,14 +421,14 @@ namespace TabsBannerlord.Core.Campaign
         bool Walk(Party p)
         {
             double left = ComputeSpeed(p).Speed * Rules.StepMinutes / 60.0;
-            while (left > 0 && p.HasPath)
+            while (left > 0 && p.Order.HasPath)
             {
-                var next = p.Path[p.PathIndex];
+                var next = p.Order.Path[p.Order.PathIndex];
                 double d = Vec2.Distance(p.Position, next);
-                if (d <= left) { p.Position = next; p.PathIndex++; left -= d; }
+                if (d <= left) { p.Position = next; p.Order.PathIndex++; left -= d; }
                 else { p.Position = p.Position + (next - p.Position) * (left / d); left = 0; }
             }
-            return !p.HasPath;
+            return !p.Order.HasPath;
         }
 
         /// <summary>Re-routes a chase when its quarry has moved off the route's goal.</summary>
@@ -438,9 +438,9 @@ namespace TabsBannerlord.Core.Campaign
             if (t == null || t.State != PartyState.Active) { ClearOrder(p); return; }
             // An AI party gives up an attack once its quarry is well out of sight.
             if (p.Order.Kind == OrderKind.Engage && p.Id != State.PlayerPartyId && Vec2.Distance(p.Position, t.Position) > 2 * AiSightRadius) { ClearOrder(p); return; }
-            if (Vec2.Distance(t.Position, p.PathGoal) > 0.5 || !p.HasPath)
+            if (Vec2.Distance(t.Position, p.Order.PathGoal) > 0.5 || !p.Order.HasPath)
             {
-                var kind = p.Order.Kind; string reason = p.OrderReason;
+                var kind = p.Order.Kind; string reason = p.Order.OrderReason;
                 SetMoveOrder(p, kind, t.Position, t.Id, reason);
             }
         }
@@ -449,7 +449,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             // A loaded campaign of custom realms brings its cultures and units back into the content.
             if (State.CustomContent != null) CustomFactions.Register(Content, State.CustomContent, false);
-            foreach (var p in State.Parties) { p.Path ??= new List<Vec2>(); p.ThreatId ??= ""; p.OrderReason ??= ""; }
+            foreach (var p in State.Parties) { p.Order ??= new MovementOrder(); p.Order.Path ??= new List<Vec2>(); p.Order.ThreatId ??= ""; p.Order.OrderReason ??= ""; }
             State.PlayerSightings ??= new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
         }
 
