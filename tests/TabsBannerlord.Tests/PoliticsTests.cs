@@ -27,6 +27,9 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
+        /// <summary>Every holding content (loyalty 60, above the restless 55), so no clan votes from need.</summary>
+        static void Content(Campaign c) { foreach (var s in c.State.Settlements) s.Loyalty = 60; }
+
         [Fact]
         public void WarIsDeclaredAndPeaceBoughtWithATruce()
         {
@@ -88,6 +91,7 @@ namespace TabsBannerlord.Tests
         public void APolicyProposedAndVotedIsDecidedAfterTwoDays()
         {
             var c = Vassal();
+            Content(c);
             c.State.PlayerClan.Influence = 100;
             Assert.True(c.ProposeRealmPolicy(RealmPolicy.WarLevy).Ok);
             Assert.Equal(50, c.State.PlayerClan.Influence);
@@ -100,17 +104,18 @@ namespace TabsBannerlord.Tests
             Assert.StartsWith("Passed (4–0)", d.Result);
             Assert.Equal(RealmPolicy.WarLevy, c.RealmPolicyFor(North));
             Assert.Equal(2, c.ClanRelation("clan.player", "clan.grey"));
-            var greyhold = c.State.Settlements.Require("castle.greyhold");
-            double loyalty = greyhold.Loyalty;
+            Settlement greyhold = c.State.Settlements.Require("castle.greyhold"), solmara = c.State.Settlements.Require("town.solmara");
+            double loyalty = greyhold.Loyalty + 2 * c.SettlementLoyaltyChange(greyhold), theirs = solmara.Loyalty + 2 * c.SettlementLoyaltyChange(solmara);
             Days(c, 2);
             Assert.Equal(loyalty - 1, greyhold.Loyalty);
-            Assert.Equal(60, c.State.Settlements.Require("town.solmara").Loyalty);
+            Assert.Equal(theirs, solmara.Loyalty);
         }
 
         [Fact]
         public void ATiedLawVoteFailsAndBailiffsPassOnlyWithRestlessClansBehindThem()
         {
             var c = Vassal();
+            Content(c);
             var greyhold = c.State.Settlements.Require("castle.greyhold");
             foreach (var id in new[] { "clan.harrow", "clan.grey" }) c.State.Clans.Require(id).Influence = 20;
             c.State.PlayerClan.Influence = 200;
@@ -332,8 +337,9 @@ namespace TabsBannerlord.Tests
             c.State.PlayerClan.Influence = 100;
             Assert.Equal("You are already at war with this kingdom.", c.ProposeKingdomWarReason(South));
             Assert.True(c.ProposeKingdomPeace(South).Ok);
-            long gold = c.State.Clans.Require("clan.harrow").Gold;
+            long gold = c.State.Clans.Require("clan.harrow").Gold, start = c.State.Clock.Minute;
             Days(c, 3);
+            gold += c.State.Ledger.Where(l => l.ClanId == "clan.harrow" && l.Minute >= start).Sum(l => l.Amount);
             var d = c.State.Politics.Decisions.Single();
             Assert.True(d.Passed, d.Result);
             Assert.False(c.State.AtWar(North, South));
