@@ -103,6 +103,10 @@ namespace TabsBannerlord.Tests
             Assert.Equal(KingdomDecisionStatus.Resolved, d.Status);
             Assert.StartsWith("Passed (4–0)", d.Result);
             Assert.Equal(RealmPolicy.WarLevy, c.RealmPolicyFor(North));
+            // The levy raises the realm's taxes by 15 %.
+            var (harrowgate, realm) = (c.State.Settlements.Require("town.harrowgate"), c.State.Politics.KingdomPolicies.Single());
+            double levied = c.SettlementDailyTax(harrowgate);
+            realm.Policy = RealmPolicy.Balanced; Assert.Equal(levied, 1.15 * c.SettlementDailyTax(harrowgate), 6); realm.Policy = RealmPolicy.WarLevy;
             Assert.Equal(2, c.ClanRelation("clan.player", "clan.grey"));
             Settlement greyhold = c.State.Settlements.Require("castle.greyhold"), solmara = c.State.Settlements.Require("town.solmara");
             double loyalty = greyhold.Loyalty + 2 * c.SettlementLoyaltyChange(greyhold), theirs = solmara.Loyalty + 2 * c.SettlementLoyaltyChange(solmara);
