@@ -373,7 +373,7 @@ namespace TabsBannerlord.Plugin
             ConversationPanel.DisposeTalkPreview();
         }
 
-        internal void DrawConversation(float w, float h, bool inPerson)
+        internal void DrawConversation(float w, float h, bool inPerson = false)
         {
             ConversationPanel.DrawConversation(w, h, inPerson);
         }

@@ -20,7 +20,6 @@ using CharacterInheritance = TabsBannerlord.Core.State.CharacterInheritance;
 using FieldCertificate = TabsBannerlord.Core.State.FieldCertificate;
 using Hero = TabsBannerlord.Core.State.Hero;
 using PartyState = TabsBannerlord.Core.State.PartyState;
-using UiIcon = TabsBannerlord.Core.Presentation.UiIcon;
 using UnitSeed = TabsBannerlord.Core.Content.UnitSeed;
 #if BANNERLORD_FIELD_TEST
 using TabsBannerlord.Plugin.FieldTest;
@@ -29,10 +28,10 @@ namespace TabsBannerlord.Plugin
 {
     internal sealed partial class CampaignUi
     {
-            internal void Board(Rect r, bool brackets = true) => ThemePanel.Board(r, brackets);
+            internal void Board(Rect r, bool brackets = true, bool wash = true) => ThemePanel.Board(r, brackets, wash);
             internal void Surface(Rect r, bool elevated = false) => ThemePanel.Surface(r, elevated);
             internal void Divider(float x, float y, float width) => ThemePanel.Divider(x, y, width);
-            internal void Outline(Rect r, Color color, float weight) => ThemePanel.Outline(r, color, weight);
+            internal void Outline(Rect r, Color color, float weight = 1f) => ThemePanel.Outline(r, color, weight);
             internal void SectionLabel(Rect r, string text) => ThemePanel.SectionLabel(r, text);
             internal void DocTitle(Rect r, string title, UiIcon? icon = null, string tooltip = null, float lead = 48f)
                 => ThemePanel.DocTitle(r, title, icon, tooltip, lead);
@@ -163,7 +162,7 @@ namespace TabsBannerlord.Plugin
         internal void OpenDeveloperTools() => DeveloperPanel.OpenDeveloperTools();
         internal void HandleDeveloperShortcut() => DeveloperPanel.HandleDeveloperShortcut();
         internal void DrawDeveloperTools(float w, float h) => DeveloperPanel.DrawDeveloperTools(w, h);
-        internal static bool IsTestTab(DeveloperTab tab) => tab is DeveloperTab.Test or DeveloperTab.Field;
+        internal static bool IsTestTab(DeveloperTab tab) => tab is DeveloperTab.Siege or DeveloperTab.Field;
         internal DeveloperFieldPanel DeveloperFieldPanel => _developerFieldPanel ??= new DeveloperFieldPanel(this);
 
         internal bool DrawDeveloperFieldTab(Rect r) => DeveloperFieldPanel.DrawDeveloperFieldTab(r);
@@ -213,11 +212,11 @@ namespace TabsBannerlord.Plugin
             => CharacterCreationPanel.CreationUnitIcon(unit);
         internal void EnsureIconStyles() => IconsPanel.EnsureIconStyles();
         internal void Hint(Rect r, string tooltip) => IconsPanel.Hint(r, tooltip);
-        internal void Icon(Rect r, UiIcon icon, Color? tint = null, string tooltip = null) => IconsPanel.Icon(r, icon, tint, tooltip);
-        internal bool IconButton(Rect r, UiIcon icon, string text, string tooltip, bool enabled = true, bool accent = false) => IconsPanel.IconButton(r, icon, text, tooltip, enabled, accent);
+        internal void Icon(Rect r, UiIcon icon, Color? tint = null, string tooltip = null, Color? color = null) => IconsPanel.Icon(r, icon, tint ?? color, tooltip);
+        internal bool IconButton(Rect r, UiIcon icon, string text, string tooltip, bool enabled = true, bool accent = false, bool active = false, bool primary = false, bool danger = false) => IconsPanel.IconButton(r, icon, text, tooltip, enabled, accent || active || primary, danger);
         internal bool BlueButton(Rect r, UiIcon icon, string text, string tooltip) => IconsPanel.BlueButton(r, icon, text, tooltip);
-        internal bool TabButton(Rect r, UiIcon icon, string text, string tooltip, bool enabled = true, bool selected = false) => IconsPanel.TabButton(r, icon, text, tooltip, enabled, selected);
-        internal void IconValue(Rect r, UiIcon icon, string value, string tooltip = null, Color? tint = null) => IconsPanel.IconValue(r, icon, value, tooltip, tint);
+        internal bool TabButton(Rect r, UiIcon icon, string text, string tooltip, bool enabled = true, bool selected = false, bool active = false) => IconsPanel.TabButton(r, icon, text, tooltip, enabled, selected || active);
+        internal void IconValue(Rect r, UiIcon icon, string value, string tooltip = null, Color? tint = null, Color? color = null, Color? detailColor = null) => IconsPanel.IconValue(r, icon, value, tooltip, tint ?? color ?? detailColor);
         internal void IconStatCard(Rect r, UiIcon icon, string value, string label, string tooltip = null) => IconsPanel.IconStatCard(r, icon, value, label, tooltip);
         internal void ProgressBar(Rect r, float fraction, Color? tint = null) => IconsPanel.ProgressBar(r, fraction, tint);
         internal UiIcon UnitIcon(string unitId) => IconsPanel.UnitIcon(unitId);

@@ -18,19 +18,12 @@ using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Commerce;
 using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Plugin.Battle;
-using TabsBannerlord.Plugin.Encyclopedia;
 using TabsBannerlord.Terrain;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using EngProgram = global::Program;
 
-using static UI.UiKit;
-using static UI.UiSkin;
-using static Core.Units.PartyRules;
-using static UI.UiWidgets;
 namespace TabsBannerlord.Plugin
 {
     /// <summary>
@@ -304,12 +297,12 @@ namespace TabsBannerlord.Plugin
             // Done may be null, and the == true comparison treats that as not done.
             bool was = inCampaign && C.State.Tutorial != null && C.State.Tutorial.Done?.Contains(chapter.Id) == true;
             Surface(box, picked);
-            if (picked) Fill(new Rect(box.x + 2, box.y + 6, 4, box.height - 12), UI.UiSkin.Vermilion);
+            if (picked) Fill(new Rect(box.x + 2, box.y + 6, 4, box.height - 12), UiSkin.Vermilion);
             bool over = GUI.enabled && box.Contains(Event.current.mousePosition);
             // An invisible button covers the whole box, so a click anywhere toggles the chapter,
             // and its tooltip carries the summary.
             if (GUI.Button(box, new GUIContent("", chapter.Summary + (was ? "\nYou have done this part." : "") + (picked ? "\nClick to leave it out." : "\nClick to choose it.")), GUIStyle.none)) { PlayUi(UiSound.Click); if (picked) _tutorialPicks.Remove(chapter.Id); else _tutorialPicks.Add(chapter.Id); }
-            Icon(new Rect(box.x + 16, box.y + 19, 24, 24), picked ? UiIcon.Check : ChapterIcon(chapter), picked || over ? UI.UiSkin.Vermilion : Muted);
+            Icon(new Rect(box.x + 16, box.y + 19, 24, 24), picked ? UiIcon.Check : ChapterIcon(chapter), picked || over ? UiSkin.Vermilion : Muted);
             float tx = box.x + 54f, tw = box.width - 66f;
             // The numbering follows list order, which is the order the chapters run in. The
             // no-wrap styles are made once and kept.

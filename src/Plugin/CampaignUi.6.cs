@@ -23,7 +23,7 @@ namespace TabsBannerlord.Plugin
         /// to 9, or the lookup throws IndexOutOfRangeException. Every glyph named here has a stroke
         /// entry in IconArt below.
         /// </summary>
-        private static readonly UiIcon[] SlotIcons = {
+        internal static readonly UiIcon[] SlotIcons = {
             UiIcon.Crown, UiIcon.Hero, UiIcon.Shield, UiIcon.Outfit, UiIcon.Sword,
             UiIcon.Clock, UiIcon.Recruit, UiIcon.Gold, UiIcon.Speed, UiIcon.Speed };
 
@@ -32,7 +32,7 @@ namespace TabsBannerlord.Plugin
         /// art. Position is the only link between an entry and what it stands for, so inserting one
         /// shifts every later entry by one. An index of 7 or more throws IndexOutOfRangeException.
         /// </summary>
-        private static readonly UiIcon[] ResourceIcons = {
+        internal static readonly UiIcon[] ResourceIcons = {
             UiIcon.Gold, UiIcon.Food, UiIcon.Party, UiIcon.Prisoners, UiIcon.Morale,
             UiIcon.Speed, UiIcon.Crown };
 
@@ -43,7 +43,7 @@ namespace TabsBannerlord.Plugin
         /// "Tight-packed ranks.". A new formation has to go in at the same place in all four, or
         /// its icon, name or hint will belong to a neighbour.
         /// </summary>
-        private static readonly DeploymentFormation[] DeploymentFormations = {
+        internal static readonly DeploymentFormation[] DeploymentFormations = {
             DeploymentFormation.Line, DeploymentFormation.ShieldWall, DeploymentFormation.Loose,
             DeploymentFormation.Circle, DeploymentFormation.Square, DeploymentFormation.Wedge,
             DeploymentFormation.Column, DeploymentFormation.Scatter };
@@ -54,7 +54,7 @@ namespace TabsBannerlord.Plugin
         /// read top down by their y values 3, 9, 15 and 21, hold 1, 2, 3 and 4 marks. FormationWall
         /// is the only formation entry that mixes outlines with the small marks.
         /// </summary>
-        private static readonly UiIcon[] DeploymentFormationIcons = {
+        internal static readonly UiIcon[] DeploymentFormationIcons = {
             UiIcon.FormationLine, UiIcon.FormationWall, UiIcon.FormationLoose,
             UiIcon.FormationCircle, UiIcon.FormationSquare, UiIcon.FormationWedge,
             UiIcon.FormationColumn, UiIcon.FormationScatter };
@@ -64,7 +64,7 @@ namespace TabsBannerlord.Plugin
         /// the glyph FormationWall and the label "Shield wall" all sit at index 1, so the three
         /// spellings differ but still refer to one formation.
         /// </summary>
-        private static readonly string[] DeploymentFormationNames = {
+        internal static readonly string[] DeploymentFormationNames = {
             "Line", "Shield wall", "Loose", "Circle", "Square", "Wedge", "Column", "Scatter" };
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace TabsBannerlord.Plugin
         /// and Scatter mention neither. The Scatter hint tells the player that the spread repeats
         /// on every apply, so changing how Scatter is laid out can make this text untrue.
         /// </summary>
-        private static readonly string[] DeploymentFormationHints = {
+        internal static readonly string[] DeploymentFormationHints = {
             "Ranks facing the enemy. Frontage sets how many to a rank.",
             "Tight-packed ranks.",
             "Ranks with wider gaps.",
@@ -88,36 +88,36 @@ namespace TabsBannerlord.Plugin
         /// ones below are fully opaque. Each channel is a fraction from 0 to 1, not a byte from 0
         /// to 255. Here red at 0.9 dominates.
         /// </summary>
-        private static readonly Color WarRed = new Color(0.9f, 0.26f, 0.2f);
+        internal static readonly Color WarRed = new Color(0.9f, 0.26f, 0.2f);
         /// <summary>
         /// A cool tint: blue at 0.64 sits well above red at 0.36 and green at 0.42.
         /// </summary>
-        private static readonly Color NightLight = new Color(0.36f, 0.42f, 0.64f);
+        internal static readonly Color NightLight = new Color(0.36f, 0.42f, 0.64f);
         /// <summary>
         /// DuskGlow and DawnGlow below share full red and differ only in green and blue, 0.84 and
         /// 0.7 here against 0.9 and 0.8 there. That makes this one the more orange of the pair.
         /// </summary>
-        private static readonly Color DuskGlow = new Color(1f, 0.84f, 0.7f);
+        internal static readonly Color DuskGlow = new Color(1f, 0.84f, 0.7f);
         /// <summary>
         /// The paler, less saturated partner of DuskGlow: its green and blue are each raised by
         /// 0.06 to 0.1.
         /// </summary>
-        private static readonly Color DawnGlow = new Color(1f, 0.9f, 0.8f);
+        internal static readonly Color DawnGlow = new Color(1f, 0.9f, 0.8f);
         /// <summary>
         /// Nearly black, with blue the strongest of its very small channels (0.06), so it leans
         /// cool.
         /// </summary>
-        private static readonly Color NightShade = new Color(0.01f, 0.02f, 0.06f);
+        internal static readonly Color NightShade = new Color(0.01f, 0.02f, 0.06f);
         /// <summary>
         /// Its channels fall from red at 0.075 to blue at 0.03, which makes it a very dark warm
         /// brown, the opposite lean to the cool NightShade above.
         /// </summary>
-        private static readonly Color Night = new Color(0.075f, 0.05f, 0.03f);
+        internal static readonly Color Night = new Color(0.075f, 0.05f, 0.03f);
         /// <summary>
         /// A warm off-white and the lightest colour of this group, with every channel at 0.79 or
         /// above.
         /// </summary>
-        private static readonly Color Daylight = new Color(0.93f, 0.89f, 0.79f);
+        internal static readonly Color Daylight = new Color(0.93f, 0.89f, 0.79f);
 
         /// <summary>
         /// Rect takes x, y, width and height, so this bar sits 80 units down, is 460 wide and 48
@@ -126,14 +126,14 @@ namespace TabsBannerlord.Plugin
         /// this bar and rewrites that text together. For example, a step of 12 puts the bar at x =
         /// 12, and the hints read "step 12 m".
         /// </summary>
-        private static readonly Rect SiegeBarRect = new Rect(ApproachStep, 80f, 460f, 48f);
+        internal static readonly Rect SiegeBarRect = new Rect(ApproachStep, 80f, 460f, 48f);
 
         // Group-command glyphs.
-        private static readonly UiIcon[] BattleGroupIcons = {
+        internal static readonly UiIcon[] BattleGroupIcons = {
             UiIcon.Sword, UiIcon.Bow, UiIcon.Horse, UiIcon.Surgeon, UiIcon.Monster, UiIcon.Siege };
 
         // Every soldier-order button: its key, width and hover text.
-        private static readonly (GroupOrder order, UiIcon icon, string key, float width, string hint)[]
+        internal static readonly (GroupOrder order, UiIcon icon, string key, float width, string hint)[]
             BattleMovementOrders = {
                 (GroupOrder.Hold, UiIcon.Shield, "F1", 114f,
                     "Hold: stand where they are, in formation, and fight whoever reaches them."),
@@ -168,7 +168,7 @@ namespace TabsBannerlord.Plugin
         /// to fit each label. Both towers share the SiegeTower glyph, so only the label and the
         /// hint tell them apart, and the hint fixes left and right as seen from the player's camp.
         /// </summary>
-        private static readonly (SiegeRoutes route, UiIcon icon, string label, float width, string hint)[]
+        internal static readonly (SiegeRoutes route, UiIcon icon, string label, float width, string hint)[]
             BattleSiegeRoutes = {
                 (SiegeRoutes.Ram, UiIcon.BatteringRam, "Ram", 84f,
                     "Ram: crew the ram (or, without one, batter the gate by hand)."),
@@ -187,7 +187,7 @@ namespace TabsBannerlord.Plugin
             };
 
         // The same glyphs by slot index.
-        private static readonly UiIcon[] DeploymentGroupIcons = {
+        internal static readonly UiIcon[] DeploymentGroupIcons = {
             UiIcon.Sword, UiIcon.Bow, UiIcon.Horse, UiIcon.Surgeon, UiIcon.Monster, UiIcon.Siege };
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace TabsBannerlord.Plugin
         /// 0 to 3, and adding a role here shifts nothing before it, because new entries go at the
         /// end.
         /// </summary>
-        private static readonly PartyRole[] CharacterRoles =
+        internal static readonly PartyRole[] CharacterRoles =
         {
             PartyRole.Scout, PartyRole.Surgeon, PartyRole.Quartermaster, PartyRole.Engineer
         };
@@ -204,14 +204,14 @@ namespace TabsBannerlord.Plugin
         /// A warm gold, with full red, green at 0.8 and blue down at 0.32. It pairs with HereLight
         /// below as a deeper and a paler tone of the same hue.
         /// </summary>
-        private static readonly Color HereGold = new Color(1f, 0.8f, 0.32f);
+        internal static readonly Color HereGold = new Color(1f, 0.8f, 0.32f);
         /// <summary>
         /// Pale cream: the same full red as HereGold, with green and blue raised to 0.95 and 0.78.
         /// </summary>
-        private static readonly Color HereLight = new Color(1f, 0.95f, 0.78f);
+        internal static readonly Color HereLight = new Color(1f, 0.95f, 0.78f);
 
         // Character-creation wizard pages and their icons.
-        private static readonly string[] CreationPages =
+        internal static readonly string[] CreationPages =
             { "Realms", "Identity", "Life story", "Looks", "Banner", "Start" };
 
         /// <summary>
@@ -219,11 +219,11 @@ namespace TabsBannerlord.Plugin
         /// entries, so index 4 ("Banner") takes Flag and index 5 ("Start") takes Map. A new page
         /// needs an icon at the same index here, or every later page shows its neighbour's glyph.
         /// </summary>
-        private static readonly UiIcon[] CreationPageIcons =
+        internal static readonly UiIcon[] CreationPageIcons =
             { UiIcon.Crown, UiIcon.Hero, UiIcon.Chronicle, UiIcon.Outfit, UiIcon.Flag, UiIcon.Map };
 
         // Icon glyphs as strokes over a 24x24 view.
-        private static readonly Dictionary<UiIcon, string> IconArt = new Dictionary<UiIcon, string>
+        internal static readonly Dictionary<UiIcon, string> IconArt = new Dictionary<UiIcon, string>
         {
             { UiIcon.Gold, "@12,12,8;8,9 16,9;8,15 16,15;12,7 12,17" },
             { UiIcon.Family, "@8,6,2.6;3,21 3,15 5,11 11,11 13,15 13,21;@17,11,2;14,21 14,17 15,15 19,15 20,17 20,21" },
@@ -331,7 +331,7 @@ namespace TabsBannerlord.Plugin
         };
 
         // Each skirmish map kind's glyph and hover text.
-        private static readonly (SandboxMapKind kind, UiIcon icon, string hint)[]
+        internal static readonly (SandboxMapKind kind, UiIcon icon, string hint)[]
             SandboxKinds = {
                 (SandboxMapKind.Siege, UiIcon.Siege,
                     "A walled castle with its gatehouse, keep and town behind, siege towers, ram "
@@ -352,7 +352,7 @@ namespace TabsBannerlord.Plugin
         /// from 126 to 98, so the whole queue row is narrower. The hints describe what happens once
         /// the battle begins rather than at once.
         /// </summary>
-        private static readonly (GroupOrder order, UiIcon icon, string key, float width, string hint)[]
+        internal static readonly (GroupOrder order, UiIcon icon, string key, float width, string hint)[]
             DeploymentQueueOrders = {
                 (GroupOrder.Hold, UiIcon.Shield, "F1", 86f,
                     "Queue Hold at the selected troops' final starting positions."),
@@ -376,19 +376,19 @@ namespace TabsBannerlord.Plugin
         /// A muted green whose strongest channel is green at 0.69. It is the sound end of the two
         /// siege health colours.
         /// </summary>
-        private static readonly Color SiegeSoundHealth = new Color(0.48f, 0.69f, 0.56f);
+        internal static readonly Color SiegeSoundHealth = new Color(0.48f, 0.69f, 0.56f);
         /// <summary>
         /// A brick red with red at 0.78 in the lead, so the two siege health colours differ mainly
         /// in whether red or green dominates.
         /// </summary>
-        private static readonly Color SiegeDamagedHealth = new Color(0.78f, 0.38f, 0.29f);
+        internal static readonly Color SiegeDamagedHealth = new Color(0.78f, 0.38f, 0.29f);
 
         /// <summary>
         /// Three artillery kinds offered in this order. Each has a same-named glyph in IconArt
         /// (Ballista, Catapult, Trebuchet), so the choices all have art, and any index used here
         /// has to stay within 0 to 2.
         /// </summary>
-        private static readonly SiegeEngineKind[] SiegeArtilleryChoices =
+        internal static readonly SiegeEngineKind[] SiegeArtilleryChoices =
         {
             SiegeEngineKind.Ballista, SiegeEngineKind.Catapult, SiegeEngineKind.Trebuchet
         };
@@ -396,19 +396,19 @@ namespace TabsBannerlord.Plugin
         /// <summary>
         /// A deep brown, close to black, and the darkest colour of the anvil set.
         /// </summary>
-        private static readonly Color AnvilDark = new Color(0.12f, 0.09f, 0.07f);
+        internal static readonly Color AnvilDark = new Color(0.12f, 0.09f, 0.07f);
         /// <summary>
         /// A near white with a slight warm cast, at the light end opposite AnvilDark.
         /// </summary>
-        private static readonly Color AnvilLight = new Color(1f, 0.97f, 0.9f);
+        internal static readonly Color AnvilLight = new Color(1f, 0.97f, 0.9f);
         /// <summary>
         /// A dark red, with red at 0.7 well above green at 0.2 and blue at 0.15.
         /// </summary>
-        private static readonly Color AnvilMiss = new Color(0.7f, 0.2f, 0.15f);
+        internal static readonly Color AnvilMiss = new Color(0.7f, 0.2f, 0.15f);
         /// <summary>
         /// A bright gold close to HereGold (1, 0.8, 0.32), slightly lower in green and blue, so it
         /// reads a touch deeper.
         /// </summary>
-        private static readonly Color AnvilGold = new Color(1f, 0.78f, 0.25f);
+        internal static readonly Color AnvilGold = new Color(1f, 0.78f, 0.25f);
     }
 }

@@ -12,7 +12,6 @@ using System;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
-using TabsBannerlord.Content;
 using TabsBannerlord.Core.Audio;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
@@ -21,7 +20,6 @@ using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Rulesets;
 using TabsBannerlord.Core.Validation;
 using TabsBannerlord.MapView;
-using TabsBannerlord.Plugin.Interface;
 using TabsBannerlord.Core.Characters;
 using TabsBannerlord.Core.Quests;
 

@@ -9,7 +9,6 @@
  * clan matches the settlement's current owner.
  */
 using TabsBannerlord.Core.Content;
-using UiIcon = TabsBannerlord.Plugin.UI.Icon;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.State;
 using System;
