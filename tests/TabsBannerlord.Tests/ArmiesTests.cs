@@ -75,11 +75,13 @@ namespace TabsBannerlord.Tests
             Assert.Equal("It's already doing that.", c.MilitaryPartyActionReason(rec.Id, "patrol"));
             Assert.True(c.SetMilitaryPartyDirective(rec.Id, MilitaryPartyDirective.Follow).Ok);
             party.State = PartyState.Active; party.Position = new Vec2(30, 60);
+            c.LeaveSettlementInternal(c.State.PlayerParty);
             Hours(c, 1);
             Assert.Equal((OrderKind.Follow, "party.player"), (party.Order.Kind, party.Order.TargetId));
             Assert.True(c.SetMilitaryPartyDirective(rec.Id, MilitaryPartyDirective.Recall).Ok);
             Hours(c, 1);
             Assert.Equal((OrderKind.GoToSettlement, "town.harrowgate"), (party.Order.Kind, party.Order.TargetId));
+            c.TryEnterSettlement(c.State.PlayerParty, c.State.Settlements.Require("town.harrowgate"));
             party.State = PartyState.InSettlement; party.Position = c.State.PlayerParty.Position;
             Assert.True(c.DisbandMilitaryParty(rec.Id).Ok);
             Assert.Equal(18, c.State.PlayerParty.Troops.TotalTroops);
@@ -153,7 +155,7 @@ namespace TabsBannerlord.Tests
             Hours(c, 16);
             Assert.Equal(65, c.State.ClanArmy.Cohesion);
             var p = c.State.Parties.Get(a.PartyId);
-            p.State = PartyState.Active; p.CurrentSettlementId = ""; p.Position = new Vec2(60, 60);
+            p.State = PartyState.Active; p.CurrentSettlementId = ""; p.Position = new Vec2(60, 60); p.WaitUntilMinute = c.State.Clock.Minute + 60 * 48;
             Hours(c, 24);
             Assert.Equal(50, c.State.ClanArmy.Cohesion);
             c.State.ClanArmy.Cohesion = 10;

@@ -244,16 +244,21 @@ namespace TabsBannerlord.Core.Campaign
         void MilitaryPartyOptions(Party p, MilitaryPartyState record, List<AiOption> options)
         {
             Party player = State.PlayerParty;
-            if (record.Directive == MilitaryPartyDirective.Follow && player != null)
+            Action<Settlement> goOrWait = town =>
+            {
+                if (town == null || p.State == PartyState.InSettlement && p.CurrentSettlementId == town.Id) ClearOrder(p);
+                else if (p.Order.Kind != OrderKind.GoToSettlement || p.Order.TargetId != town.Id) SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, record.Directive == MilitaryPartyDirective.Follow ? "warband" : "recall");
+            };
+            // With the player inside a place the warband may enter, it joins him there to rest, as a called warband does.
+            Settlement stay = player?.State == PartyState.InSettlement ? State.Settlements.Get(player.CurrentSettlementId) : null;
+            if (record.Directive == MilitaryPartyDirective.Follow && stay != null && CanEnter(p, stay))
+                options.Add(new AiOption { Task = "Join your warband at " + stay.Name, Score = 1, Detail = player.Name, Apply = () => goOrWait(stay) });
+            else if (record.Directive == MilitaryPartyDirective.Follow && player != null)
                 options.Add(new AiOption { Task = "Follow your warband", Score = 1, Detail = player.Name, Apply = () => { if (p.Order.Kind != OrderKind.Follow || p.Order.TargetId != player.Id) SetMoveOrder(p, OrderKind.Follow, player.Position, player.Id, "warband"); } });
             else if (record.Directive == MilitaryPartyDirective.Recall)
             {
                 Settlement town = MilitaryRecallSettlement(p, record);
-                options.Add(new AiOption { Task = "Wait to be met", Score = 1, Detail = town?.Name ?? "No friendly town", Apply = () =>
-                {
-                    if (town == null || p.State == PartyState.InSettlement && p.CurrentSettlementId == town.Id) ClearOrder(p);
-                    else if (p.Order.Kind != OrderKind.GoToSettlement || p.Order.TargetId != town.Id) SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, "recall");
-                } });
+                options.Add(new AiOption { Task = "Wait to be met", Score = 1, Detail = town?.Name ?? "No friendly town", Apply = () => goOrWait(town) });
             }
             else
             {
