@@ -60,8 +60,11 @@ namespace TabsBannerlord.Core.Campaign
 
         bool LiveArmyThinker(Party p)
         {
-            return p.IsAlive && p.Id != State.PlayerPartyId && !p.AiFrozen && string.IsNullOrEmpty(p.EncounterId) && p.NextThinkMinute <= State.Clock.Minute && ArmyDriven(p);
+            return p.IsAlive && p.Id != State.PlayerPartyId && !p.AiFrozen && string.IsNullOrEmpty(p.EncounterId) && p.NextThinkMinute <= State.Clock.Minute && !ShutIn(p) && ArmyDriven(p);
         }
+
+        /// <summary>Inside a place its enemies besiege: it holds there until a sally or break-out.</summary>
+        internal bool ShutIn(Party p) { return p.State == PartyState.InSettlement && SiegeSortiesSystem.ShutOut(p, State.Settlements.Get(p.CurrentSettlementId)); }
 
         /// <summary>Parties whose course the armies plan: realm armies, kingdom calls and warbands.</summary>
         internal bool ArmyDriven(Party p)

@@ -464,9 +464,10 @@ namespace TabsBannerlord.Core.Campaign
                 if (!player)
                 {
                     if (p.AiFrozen || p.WaitUntilMinute > now) continue;
-                    // A party besieging or raiding keeps the course its siege or raid set, and the
-                    // armies plan for their own parties.
-                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended) || ArmyDriven(p);
+                    // A party besieging or raiding keeps the course its siege or raid set, one shut in
+                    // by its enemies' siege leaves only by a sally or break-out, and the armies plan
+                    // for their own parties.
+                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended) || ShutIn(p) || ArmyDriven(p);
                     if (!besieging && (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None)) { p.NextThinkMinute = now + 60; Think(p); }
                 }
                 else if (State.Player.WaitUntilMinute > now) continue;
