@@ -85,18 +85,6 @@ namespace TabsBannerlord.Core.State
     }
 }
 
-// Borrowed from other areas, in their plainest form: governors and clan relations.
-namespace TabsBannerlord.Core.State
-{
-    public sealed partial class Settlement { public string GovernorHeroId = ""; }
-
-    public sealed partial class CampaignState
-    {
-        /// <summary>Relations between clans, keyed by the ordered pair "a|b".</summary>
-        public SortedDictionary<string, int> ClanRelations = new SortedDictionary<string, int>(StringComparer.Ordinal);
-    }
-}
-
 namespace TabsBannerlord.Core.Battle
 {
     public sealed partial class Combatant

@@ -60,9 +60,6 @@ namespace TabsBannerlord.Core.Campaign
             }
         }
 
-        /// <summary>No governors are appointed in this layer, so there is none to release or clean up.</summary>
-        public void CleanupGovernors() { }
-
         /// <summary>Calls the encounter off: its parties are freed, the player's choice with it.</summary>
         public void CancelEncounter(Encounter e, string reason, string partyId = null)
         {
@@ -86,13 +83,6 @@ namespace TabsBannerlord.Core.Campaign
         {
             string reason = DeveloperCampaignReason();
             return reason.Length > 0 ? reason : CargoCommandReason();
-        }
-
-        /// <summary>A lord's party of the realm free to march: alive, not fighting, with at least so many fit troops.</summary>
-        bool FreeForArmy(Party p, string kingdomId, int troops)
-        {
-            return p.Kind == PartyKind.Lord && p.IsAlive && string.IsNullOrEmpty(p.EncounterId) && State.FactionOfParty(p) == kingdomId
-                && p.Troops.TotalHealthy >= troops && !State.KingdomArmies.Armies.Any(a => a.LeaderPartyId == p.Id || a.MemberPartyIds.Contains(p.Id));
         }
 
     }

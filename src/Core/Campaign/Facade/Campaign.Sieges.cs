@@ -391,6 +391,11 @@ namespace TabsBannerlord.Core.Campaign
         public long ImportedFoodPrice() { return SettlementsSystem.ImportedFoodPrice(); }
         /// <summary>A governor who leaves their post (taken, dead, gone) leaves the settlement without one.</summary>
         public void ClearHeroGovernorAssignments(string heroId) { Settlement s = GovernorAssignedSettlement(heroId); if (s != null) SettlementsSystem.Release(s); }
+        /// <summary>Governors whose post no longer stands (the place changed hands, the governor is gone) leave it.</summary>
+        public void CleanupGovernors()
+        {
+            foreach (Settlement s in State.Settlements.Where(s => !string.IsNullOrEmpty(s.Management?.GovernorHeroId) && SettlementGovernor(s) == null).ToList()) SettlementsSystem.Release(s);
+        }
         public void ReleaseSettlementGovernor(Settlement s, string reason)
         {
             Hero h = SettlementGovernor(s);
