@@ -102,5 +102,4 @@ namespace TabsBannerlord.Core.Battle
         /// <summary>A crime mission: what its outcome settles, as "prison:hero", "alley:id", "execution:..." or "ceremony:...".</summary>
         public string Mission = "";
     }
-
 }
