@@ -5,7 +5,7 @@
  * deaths, family surnames), Armies (strength, lord parties, raids, military parties, realm
  * armies), Travel (leaving settlements, encounters called off, time states), Sieges (sieges,
  * governors, management, settlement loyalty and security), Prisoners (custody, prisoner
- * transfers), Crafting (horses), Stories (ceremonies).
+ * transfers), Crafting (horses).
  */
 using System;
 using System.Collections.Generic;
@@ -22,33 +22,8 @@ namespace TabsBannerlord.Core.Content
 
 namespace TabsBannerlord.Core.Campaign
 {
-    /// <summary>Ceremonies waiting for the player: a kingdom founded, an oath sworn.</summary>
-    internal sealed class CeremonyQueue
-    {
-        readonly Campaign C;
-        internal CeremonyQueue(Campaign host) { C = host; }
-        internal readonly List<(string Kind, string SettlementId, string Title, long Minute)> Queued = new List<(string, string, string, long)>();
-
-        Settlement Seat(Clan clan)
-        {
-            return C.State.Settlements.Where(s => clan != null && s.OwnerClanId == clan.Id && RebellionsSystem.Fortified(s) && !C.IsSettlementBesieged(s))
-                .OrderBy(s => s.Type == SettlementType.Town ? 0 : 1).ThenByDescending(s => s.Prosperity).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault() ?? C.CurrentSettlement();
-        }
-
-        void Queue(string kind, Settlement place, string title)
-        {
-            if (!C.Settings.CutScenes || place == null || Queued.Any(q => q.Kind == kind && q.SettlementId == place.Id)) return;
-            Queued.Add((kind, place.Id, title, C.State.Clock.Minute));
-        }
-
-        internal void OnKingdomFounded(Kingdom k) { if (k != null) Queue("founding", Seat(C.State.PlayerClan), "The founding of " + k.Name); }
-        internal void OnOath(Kingdom k) { if (k != null) Queue("oath", Seat(C.ServiceRuler(k.Id)), "An oath to " + k.Name); }
-    }
-
     public sealed partial class Campaign
     {
-        CeremonyQueue _ceremonies; internal CeremonyQueue CutScenesSystem => _ceremonies ??= new CeremonyQueue(this);
-
         /// <summary>Sieges of settlements the besieger is no longer hostile to end.</summary>
         public void UpdateSieges(bool daily)
         {

@@ -1,0 +1,24 @@
+/*
+ * The stories area's facade: ceremonies (cut scenes), story events, quests, the tutorial and the
+ * developer tools' campaign side, forwarded under the names their callers use.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+
+namespace TabsBannerlord.Core.Campaign
+{
+    public sealed partial class Campaign
+    {
+        CutScenesSystem _cutScenes; internal CutScenesSystem CutScenesSystem => _cutScenes ??= new CutScenesSystem(this);
+
+        public CutSceneRequest PendingCutScene => CutScenesSystem.Pending;
+        public void DismissCutScene(CutSceneRequest request) => CutScenesSystem.Dismiss(request);
+        public string CeremonyReason(CutSceneRequest request) => CutScenesSystem.CeremonyReason(request);
+        public BattlePlan PrepareCeremonyScene(CutSceneRequest request) => CutScenesSystem.PrepareCeremonyScene(request);
+    }
+}
