@@ -20,5 +20,21 @@ namespace TabsBannerlord.Core.Campaign
         public void DismissCutScene(CutSceneRequest request) => CutScenesSystem.Dismiss(request);
         public string CeremonyReason(CutSceneRequest request) => CutScenesSystem.CeremonyReason(request);
         public BattlePlan PrepareCeremonyScene(CutSceneRequest request) => CutScenesSystem.PrepareCeremonyScene(request);
+
+        TutorialSystem _tutorial; internal TutorialSystem TutorialSystem => _tutorial ??= new TutorialSystem(this);
+        public static IReadOnlyList<TutorialChapterDef> TutorialChapters => TutorialSystem.Chapters;
+        public bool TutorialActive => State.Tutorial?.Active == true;
+        public CommandResult StartTutorial(IEnumerable<string> chapters) => TutorialSystem.StartTutorial(chapters);
+        public void StopTutorial() => TutorialSystem.StopTutorial();
+        public void TutorialNext() => TutorialSystem.TutorialNext();
+        public void TutorialBack() => TutorialSystem.TutorialBack();
+        public void SetTutorialMinimised(bool minimised) => TutorialSystem.SetTutorialMinimised(minimised);
+        public void TutorialSignal(string name) => TutorialSystem.TutorialSignal(name);
+        public bool UpdateTutorial() => TutorialSystem.UpdateTutorial();
+        public TutorialView TutorialView() => TutorialSystem.View();
+
+        public IEnumerable<QuestState> ActiveQuests => State.Quests.Quests.Where(q => q.Status == QuestStatus.Active);
+
+        partial void StartedStories() { TutorialSystem.EnsureTutorialFields(); }
     }
 }
