@@ -18,7 +18,7 @@ namespace TabsBannerlord.Tests
             var content = Pack.Load();
             var scenario = content.Scenarios.Get("scenario.vale");
             var world = content.World(scenario.World);
-            var s = new CampaignState { CampaignId = "cmp-test", ScenarioId = scenario.Id, WorldId = world.Id, Random = new RandomStreams(seed) };
+            var s = new CampaignState { CampaignId = "cmp-test", ScenarioId = scenario.Id, WorldId = world.Id, Random = new RandomStreams(seed), DeveloperToolsDecided = true };
             s.Clock.Minute = 480; s.Clock.NextHourMinute = 540; s.Clock.NextDayMinute = 1440;
             foreach (var k in scenario.Kingdoms) s.Kingdoms.Add(new Kingdom { Id = k.Id, Name = k.Name, CultureId = k.Culture, RulerClanId = k.RulerClan });
             foreach (var l in world.Locations)

@@ -300,7 +300,7 @@ namespace TabsBannerlord.Tests
         public void DeveloperDiplomacyNeedsTheToolsAndSettlesWarsOnTheSpot()
         {
             var c = Fixture.Campaign();
-            Assert.Equal("Developer tools are off.", c.DeveloperAlliance(North, true).Message);
+            Assert.StartsWith("Developer tools were not enabled", c.DeveloperAlliance(North, true).Message);
             c.State.DeveloperTools = true;
             Assert.True(c.DeveloperTributePeace(South, true).Ok);
             Assert.Equal(South, c.AgreementsOf("clan.player").Single().PayerFactionId);

@@ -43,5 +43,26 @@ namespace TabsBannerlord.Tests
             while (c.TutorialActive) c.TutorialNext();
             Assert.True(c.TutorialView().Finished);
         }
+    
+        [Fact]
+        public void DeveloperSkipOfTimeAdvancesTheClock()
+        {
+            var c = Fixture.Campaign();
+            Assert.False(c.DeveloperSkipTime(60, 10).Stopped.Length == 0); // tools off as chosen
+            c.State.DeveloperTools = true;
+            long start = c.State.Clock.Minute;
+            var r = c.DeveloperSkipTime(1440, 10000);
+            Assert.Equal("", r.Stopped);
+            Assert.Equal(start + r.Minutes, c.State.Clock.Minute);
+            Assert.True(r.Minutes >= 1440);
+            c.DeveloperSkipFinished(r.Minutes, r.Stopped);
+            Assert.Contains("skipped 1 day", c.State.Log.Last().Text);
+            c.State.Player.PendingEncounterId = "enc.x";
+            Assert.Equal("Resolve the current encounter first.", c.DeveloperSkipTime(60, 10).Stopped);
+            c.State.Player.PendingEncounterId = "";
+            Assert.True(c.DeveloperAddGold(-1_000_000_000_000).Ok);
+            Assert.Equal(0, c.State.PlayerClan.Gold);
+            Assert.Equal("Your treasury is already empty.", c.DeveloperAddGold(-1).Message);
+        }
     }
 }

@@ -65,3 +65,6 @@ namespace TabsBannerlord.Core.State
         public QuestsState Quests = new QuestsState();
     }
 }
+
+/// <summary>Named by the developer tools' usings; it holds no type of its own yet.</summary>
+namespace TabsBannerlord.Core.State.Collections { }

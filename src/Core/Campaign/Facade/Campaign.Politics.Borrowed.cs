@@ -49,20 +49,6 @@ namespace TabsBannerlord.Core.Campaign
             State.Touch();
         }
 
-        /// <summary>"" while developer tools are on and the player's party, clan and hero exist out of battle.</summary>
-        public string DeveloperCampaignReason()
-        {
-            if (!State.DeveloperTools) return "Developer tools are off.";
-            if (State.PlayerParty == null || State.PlayerClan == null || State.PlayerHero == null) return "There is no player party.";
-            return State.Player.Activity == PlayerActivity.InBattle ? "Not during a battle." : "";
-        }
-
-        public string DeveloperFreeReason()
-        {
-            string reason = DeveloperCampaignReason();
-            return reason.Length > 0 ? reason : CargoCommandReason();
-        }
-
         /// <summary>A lord's party of the realm free to march: alive, not fighting, with at least so many fit troops.</summary>
         bool FreeForArmy(Party p, string kingdomId, int troops)
         {

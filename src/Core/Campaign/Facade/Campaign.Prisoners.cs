@@ -231,7 +231,7 @@ namespace TabsBannerlord.Core.Campaign
         public long CrimeFine(string faction, bool disguised) { return (long)Math.Round(CrimeRating(faction) * 20 * (disguised ? 1.5 : 1)); }
 
         /// <summary>Raises the player's crime with a faction, at most to 100. Crimes against your own realm count too.</summary>
-        public void AddCrime(string faction, int amount, string reason, params string[] ids)
+        public void AddCrime(string faction, double amount, string reason, params string[] ids)
         {
             if (string.IsNullOrEmpty(faction) || amount <= 0) return;
             var before = CrimeTierOf(CrimeRating(faction));
