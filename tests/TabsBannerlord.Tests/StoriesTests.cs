@@ -64,5 +64,43 @@ namespace TabsBannerlord.Tests
             Assert.Equal(0, c.State.PlayerClan.Gold);
             Assert.Equal("Your treasury is already empty.", c.DeveloperAddGold(-1).Message);
         }
+    
+        [Fact]
+        public void AStoryEventFiresAndItsAnswerTakesEffect()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Nothing's waiting on you.", c.ChooseEventOption("give").Message);
+            c.State.StoryEvents.NextDay = c.State.Clock.Day;
+            for (int i = 0; i < 200 && !c.EventPending; i++) c.Step();
+            var p = c.State.StoryEvents.Pending;
+            Assert.Contains(p.EventId, new[] { "event.alms", "event.brawl" }); // in Harrowgate: a town's events
+            Assert.Equal(c.State.Clock.Day + 120, c.State.StoryEvents.CooldownUntilDay[p.EventId]);
+            var prompt = c.PendingEventPrompt();
+            Assert.Equal("Harrowgate", prompt.SpeakerRole);
+            Assert.Equal("That choice is not open.", c.ChooseEventOption("nope").Message);
+            long gold = c.State.PlayerClan.Gold;
+            c.State.PlayerClan.Gold = 0; // the paying answer is refused with its reason, and stays open
+            Assert.StartsWith("You cannot spare", c.ChooseEventOption(prompt.Options[0].Id).Message);
+            c.State.PlayerClan.Gold = gold;
+            Assert.True(c.ChooseEventOption(prompt.Options[0].Id).Ok);
+            Assert.Equal(gold - p.Amount, c.State.PlayerClan.Gold);
+            Assert.False(c.EventPending);
+            Assert.Equal(prompt.Options[0].Text, c.State.StoryEvents.History.Single().Choice);
+        }
+
+        [Fact]
+        public void DeveloperEventsNeedTheToolsAndAKnownId()
+        {
+            var c = Fixture.Campaign();
+            Assert.False(c.DeveloperStartEvent().Ok);
+            c.State.DeveloperTools = true;
+            Assert.Equal("Unknown event.", c.DeveloperStartEvent("event.none").Message);
+            Assert.True(c.DeveloperStartEvent("event.spoils").Ok); // a named event comes whatever the context
+            Assert.Equal("Battle", c.State.StoryEvents.Pending.Context);
+            Assert.Equal("Something's already waiting for your answer.", c.DeveloperStartEvent().Message);
+            int morale = c.State.PlayerParty.Morale;
+            c.ChooseEventOption("bury");
+            Assert.Equal(morale + 3, c.State.PlayerParty.Morale);
+        }
     }
 }

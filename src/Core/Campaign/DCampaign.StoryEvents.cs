@@ -250,7 +250,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             var player = State.PlayerParty;
             // Clamps morale to 0–100: 95 plus 10 becomes 100.
-            if (player != null) player.Morale = Math.Max(0, Math.Min(100, player.Morale + delta));
+            if (player != null) player.Morale = (int)Math.Round(Math.Max(0, Math.Min(100, player.Morale + delta)));
         }
 
         internal string WoundOne(RandomStream rng)
