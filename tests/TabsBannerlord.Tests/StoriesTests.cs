@@ -1,6 +1,7 @@
 using System.Linq;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 using Xunit;
 
@@ -101,6 +102,51 @@ namespace TabsBannerlord.Tests
             int morale = c.State.PlayerParty.Morale;
             c.ChooseEventOption("bury");
             Assert.Equal(morale + 3, c.State.PlayerParty.Morale);
+        }
+    
+        [Fact]
+        public void AQuestIsTakenProgressedAndCompleted()
+        {
+            var c = Fixture.Campaign();
+            var giver = c.SettlementNotable("town.harrowgate");
+            Assert.True(c.AskForWork(giver.Id, out string id).Ok);
+            var q = c.Quest(id);
+            Assert.Equal("quest.grain", q.TemplateId);
+            Assert.Equal("You already have their task in hand.", c.QuestWorkReason(giver.Id));
+            Assert.Null(c.QuestPrompt(id, "")); // no grain in the bags: nothing to decide
+            var cargo = c.State.PlayerParty.Cargo;
+            cargo["good.grain"] = q.Goal - 1;
+            Assert.Single(c.QuestsWithDecisionHere());
+            Assert.Null(c.QuestPrompt(id, "deliver")); // all the grain carried is handed over
+            Assert.Equal((q.Goal - 1, QuestStatus.Active), (q.Progress, q.Status));
+            Assert.False(cargo.ContainsKey("good.grain"));
+            cargo["good.grain"] = 5;
+            long gold = c.State.PlayerClan.Gold; int relation = giver.PlayerRelation;
+            Assert.Null(c.QuestPrompt(id, "deliver"));
+            Assert.Equal((QuestStatus.Succeeded, 4), (q.Status, cargo["good.grain"]));
+            Assert.Equal(gold + q.Reward, c.State.PlayerClan.Gold);
+            Assert.True(giver.PlayerRelation > relation);
+            Assert.Single(c.JournalEntries(false));
+            Assert.Equal("", c.QuestWorkReason(giver.Id)); // done: they may ask again
+        }
+
+        [Fact]
+        public void QuestsRefuseStrangersAndFailWhenTimeRunsOut()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Nobody here has work for you.", c.QuestWorkReason("hero.player"));
+            Assert.Equal("You must be there to ask.", c.QuestWorkReason("tavern:" + c.State.Settlements.First(s => s.Type == SettlementType.Town && s.Id != "town.harrowgate").Id));
+            Assert.True(c.AskForWork("tavern:town.harrowgate", out string id).Ok);
+            Assert.True(c.TrackQuest(id).Ok);
+            Assert.Equal(id, c.TrackedQuest.Id);
+            Assert.NotEqual("town.harrowgate", c.QuestPlacesFor(id).Single());
+            c.State.Clock.Minute = c.Quest(id).DeadlineMinute + 1;
+            c.State.Clock.NextDayMinute = c.State.Clock.Minute; c.State.Clock.NextHourMinute = c.State.Clock.Minute;
+            c.Step();
+            Assert.Equal(QuestStatus.Failed, c.Quest(id).Status);
+            Assert.Null(c.TrackedQuest);
+            Assert.Equal("That story has been told.", c.QuestWorkReason("tavern:town.harrowgate"));
+            Assert.False(c.AbandonQuest(id).Ok);
         }
     }
 }

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using TabsBannerlord.Core.Quests;
 
 namespace TabsBannerlord.Core.State
 {
@@ -38,8 +39,6 @@ namespace TabsBannerlord.Core.State
     public sealed class EventRecord { public string InstanceId = "", EventId = "", Title = "", Context = "", Choice = "", Result = ""; public long Minute; }
 
     public enum QuestStatus { Active, Succeeded, Failed, Abandoned }
-
-    public sealed class QuestLogLine { public long Minute; public string Text = ""; }
 
     /// <summary>A quest taken from a giver (a notable, "tavern:" + settlement id, or a lord).</summary>
     public sealed class QuestState

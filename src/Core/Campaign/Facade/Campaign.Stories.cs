@@ -38,6 +38,187 @@ namespace TabsBannerlord.Core.Campaign
 
         public IEnumerable<QuestState> ActiveQuests => State.Quests.Quests.Where(q => q.Status == QuestStatus.Active);
 
+        // ---- Quests: a notable's grain, a lord's debt, a tavern stranger's lost keepsake ----
+        public static IEnumerable<string> QuestTemplateIds => new[] { "quest.grain", "quest.debt", "quest.tale" };
+        const string QuestGrain = "good.grain";
+
+        public QuestState Quest(string id) => State.Quests.Quests.FirstOrDefault(q => q.Id == id);
+        public QuestState TrackedQuest => ActiveQuests.FirstOrDefault(q => q.Id == State.Quests.TrackedId);
+        public List<QuestState> QuestsWithDecisionHere() => ActiveQuests.Where(q => QuestPrompt(q.Id, "") != null).ToList();
+        internal void QuestLog(QuestState q, string text) { q.Log.Add(new Quests.QuestLogLine { Minute = State.Clock.Minute, Text = text }); State.Touch(); }
+        string PlaceName(string id) => State.Settlements.Get(id)?.Name ?? "";
+
+        /// <summary>"" for a giver who can't give: a notable, a tavern's stranger, or a lord of another clan.</summary>
+        string GiverName(string giverId)
+        {
+            if ((giverId ?? "").StartsWith("tavern:", StringComparison.Ordinal)) return "A stranger";
+            var hero = State.Heroes.Get(giverId);
+            return State.Notables.FirstOrDefault(n => n.Id == giverId && n.IsAlive)?.Name ?? (hero != null && hero.ClanId != State.PlayerClanId ? hero.Name : "");
+        }
+
+        /// <summary>Where the giver is met: a notable's settlement, the tavern's, a lord's where he stays.</summary>
+        string GiverPlace(string giverId)
+        {
+            if (GiverName(giverId).Length == 0) return "";
+            if (giverId.StartsWith("tavern:", StringComparison.Ordinal)) return State.Settlements.Get(giverId.Substring(7))?.Id ?? "";
+            var n = State.Notables.FirstOrDefault(x => x.Id == giverId);
+            if (n != null) return n.SettlementId;
+            var hero = State.Heroes.Get(giverId);
+            var party = hero.State == HeroState.Active ? State.Parties.Get(hero.PartyId) : null;
+            return party?.State == PartyState.InSettlement ? party.CurrentSettlementId : "";
+        }
+
+        public string QuestWorkReason(string giverId)
+        {
+            string place = GiverPlace(giverId), blocked = QuestActionReason();
+            if (place.Length == 0) return "Nobody here has work for you.";
+            if (CurrentSettlement()?.Id != place) return "You must be there to ask.";
+            if (blocked.Length > 0) return blocked;
+            if (giverId.StartsWith("tavern:", StringComparison.Ordinal) && State.Quests.Quests.Any(q => q.GiverId == giverId)) return "That story has been told.";
+            return ActiveQuests.Any(q => q.GiverId == giverId) ? "You already have their task in hand." : "";
+        }
+
+        public CommandResult AskForWork(string giverId, out string questId)
+        {
+            questId = "";
+            string reason = QuestWorkReason(giverId);
+            if (reason.Length > 0) return CommandResult.Fail(reason);
+            return OfferQuest(giverId.StartsWith("tavern:", StringComparison.Ordinal) ? "quest.tale" : State.Heroes.Get(giverId) != null ? "quest.debt" : "quest.grain", giverId, out questId);
+        }
+
+        public CommandResult DeveloperOfferQuest(string templateId, string giverId, out string questId)
+        {
+            questId = "";
+            string reason = DeveloperCampaignReason();
+            if (reason.Length > 0) return CommandResult.Fail(reason);
+            if (!QuestTemplateIds.Contains(templateId)) return CommandResult.Fail("Unknown quest.");
+            return GiverPlace(giverId).Length == 0 ? CommandResult.Fail("Choose someone here to give it.") : OfferQuest(templateId, giverId, out questId);
+        }
+
+        CommandResult OfferQuest(string tpl, string giverId, out string questId)
+        {
+            questId = "";
+            var home = State.Settlements.Get(GiverPlace(giverId));
+            var rng = State.Random.Get("quests");
+            var q = new QuestState { Id = "quest." + State.Quests.NextNumber, TemplateId = tpl, GiverId = giverId, SettlementId = home.Id, StartMinute = State.Clock.Minute, DeadlineMinute = State.Clock.Minute + 20 * 1440L, Goal = 1 };
+            var target = State.Settlements.Where(s => s.Id != home.Id && (tpl == "quest.debt" ? s.Type == SettlementType.Town : s.Type == SettlementType.Village && s.BoundTo != home.Id))
+                .OrderBy(s => Vec2.Distance(s.Position, home.Position)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
+            if (tpl == "quest.grain") { q.Goal = rng.Range(5, 11); q.Title = "Grain for " + home.Name; q.Reward = QuestsNotableSystem.Round10(q.Goal * 45.0); }
+            else if (target == null) return CommandResult.Fail("There is no work here now.");
+            else if (tpl == "quest.debt") { q.TargetId = target.Id; q.Goal = 2; q.Title = "A debt in " + target.Name; q.Reward = QuestsNotableSystem.Round10(rng.Range(300, 601)); }
+            else { q.TargetId = target.Id; q.Title = "The stranger's keepsake"; q.Reward = QuestsNotableSystem.Round10(rng.Range(150, 351)); }
+            State.Quests.NextNumber++;
+            State.Quests.Quests.Add(q);
+            QuestLog(q, GiverName(giverId) + " asks for your help. " + QuestSummary(q));
+            questId = q.Id;
+            return CommandResult.Success("Quest taken: " + q.Title + ".");
+        }
+
+        string QuestSummary(QuestState q) => q.TemplateId == "quest.grain" ? "Bring " + q.Goal + " sacks of grain to " + PlaceName(q.SettlementId) + "."
+            : q.TemplateId == "quest.debt" ? "Collect a debt owed in " + PlaceName(q.TargetId) + " and bring it to " + PlaceName(q.SettlementId) + "."
+            : "Search " + PlaceName(q.TargetId) + " for the keepsake the stranger lost there.";
+
+        public IEnumerable<string> QuestPlacesFor(string questId)
+        {
+            var q = Quest(questId);
+            if (q == null || q.Status != QuestStatus.Active) return Enumerable.Empty<string>();
+            return new[] { q.TemplateId == "quest.grain" || q.Progress > 0 ? q.SettlementId : q.TargetId };
+        }
+
+        /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
+        public StoryPrompt QuestPrompt(string questId, string choice)
+        {
+            var q = Quest(questId);
+            string here = CurrentSettlement()?.Id ?? "";
+            if (q == null || q.Status != QuestStatus.Active || here.Length == 0 || here != QuestPlacesFor(q.Id).First()) return null;
+            var prompt = new StoryPrompt { Kind = "quest", SubjectId = q.Id, Title = q.Title, Speaker = GiverName(q.GiverId), SpeakerRole = PlaceName(here) };
+            var cargo = State.PlayerParty.Cargo;
+            int grain = Math.Min(cargo.TryGetValue(QuestGrain, out int g) ? g : 0, q.Goal - q.Progress);
+            double talk = Math.Min(0.9, 0.4 + Skill("charm") / 300.0);
+            if (q.TemplateId == "quest.grain")
+            {
+                if (grain <= 0) return null;
+                prompt.Lines.Add(q.Goal - q.Progress + " sacks of grain are still wanted here.");
+                prompt.Options.Add(new StoryOption { Id = "deliver", Text = "Hand over " + grain + " sacks" });
+            }
+            else if (q.TemplateId == "quest.debt" && q.Progress == 0)
+            {
+                prompt.Lines.Add("The debtor pleads hard times.");
+                prompt.Options.Add(new StoryOption { Id = "collect", Text = "Talk him round (" + (int)Math.Round(talk * 100) + "%; else he pays half)" });
+                prompt.Options.Add(new StoryOption { Id = "threaten", Text = "Threaten him", Hint = "The town's guards will hear of it." });
+            }
+            else if (q.TemplateId == "quest.debt") { prompt.Lines.Add("You have the money owed."); prompt.Options.Add(new StoryOption { Id = "hand", Text = "Hand it over" }); }
+            else { prompt.Lines.Add("The stranger said the keepsake was lost somewhere in " + PlaceName(here) + "."); prompt.Options.Add(new StoryOption { Id = "search", Text = "Search the place" }); }
+            prompt.Options.Add(new StoryOption { Id = "later", Text = "Not now" });
+            if (string.IsNullOrEmpty(choice) || !prompt.Options.Any(o => o.Id == choice)) return prompt;
+            if (choice == "later") return null;
+            if (choice == "deliver") { cargo[QuestGrain] -= grain; if (cargo[QuestGrain] == 0) cargo.Remove(QuestGrain); q.Progress += grain; QuestLog(q, "You hand over " + grain + " sacks of grain (" + q.Progress + "/" + q.Goal + ")."); }
+            else if (choice == "collect" && !State.Random.Get("quests").Chance(talk)) { q.Progress = 1; q.Reward = QuestsNotableSystem.Round10(q.Reward / 2.0); QuestLog(q, "The debtor pays only half."); }
+            else if (choice == "collect" || choice == "threaten")
+            {
+                q.Progress = 1;
+                if (choice == "threaten") AddCrime(CrimeFactionOf(State.Settlements.Get(here)), 10, "threatening a debtor in " + PlaceName(here), here);
+                QuestLog(q, "The debtor pays in full.");
+            }
+            else { q.Progress = q.Goal; QuestLog(q, choice == "search" ? "You find the keepsake." : "You hand over the money."); }
+            if (q.Progress >= q.Goal) EndQuest(q, QuestStatus.Succeeded, "Done: " + q.Title + ". You earn " + q.Reward + " denars.");
+            State.Touch();
+            return QuestPrompt(q.Id, "");
+        }
+
+        /// <summary>Closes a quest: a success pays and pleases the giver; a failure or giving up costs their goodwill.</summary>
+        void EndQuest(QuestState q, QuestStatus status, string text)
+        {
+            q.Status = status;
+            q.EndedMinute = State.Clock.Minute;
+            if (State.Quests.TrackedId == q.Id) State.Quests.TrackedId = "";
+            int delta = status == QuestStatus.Succeeded ? 5 : status == QuestStatus.Failed ? -5 : -2;
+            if (status == QuestStatus.Succeeded) State.Transact(State.PlayerClan, q.Reward, LedgerAccount.Quest, q.Title);
+            var lord = State.Heroes.Get(q.GiverId);
+            if (lord != null) AdjustClanRelation(State.PlayerClanId, lord.ClanId, delta);
+            else AdjustNotableRelation(q.GiverId, delta, "quest " + status.ToString().ToLowerInvariant());
+            QuestLog(q, text);
+            State.AddLog(LogCategory.Info, text);
+        }
+
+        public CommandResult AbandonQuest(string questId)
+        {
+            var q = Quest(questId);
+            if (q == null || q.Status != QuestStatus.Active) return CommandResult.Fail("That quest is not under way.");
+            EndQuest(q, QuestStatus.Abandoned, "You gave up: " + q.Title + ".");
+            return CommandResult.Success("You gave up " + q.Title + ".");
+        }
+
+        public CommandResult TrackQuest(string questId)
+        {
+            if (string.IsNullOrEmpty(questId)) { State.Quests.TrackedId = ""; return CommandResult.Success("No quest is tracked."); }
+            var q = Quest(questId);
+            if (q == null || q.Status != QuestStatus.Active) return CommandResult.Fail("That quest is not under way.");
+            State.Quests.TrackedId = q.Id;
+            State.Touch();
+            return CommandResult.Success("Tracking " + q.Title + ".");
+        }
+
+        public List<Quests.JournalEntry> JournalEntries(bool open)
+        {
+            return State.Quests.Quests.Where(q => (q.Status == QuestStatus.Active) == open).OrderByDescending(q => q.StartMinute).Select(q => new Quests.JournalEntry
+            {
+                Id = q.Id, Open = open, Succeeded = q.Status == QuestStatus.Succeeded, Tracked = q.Id == State.Quests.TrackedId, CanAbandon = open, Title = q.Title,
+                SourceLabel = q.GiverId.StartsWith("tavern:", StringComparison.Ordinal) ? "Tavern" : State.Heroes.Get(q.GiverId) != null ? "Lord" : "Notable",
+                GiverName = GiverName(q.GiverId), GiverLink = State.Heroes.Get(q.GiverId) != null ? "hero:" + q.GiverId : "", DeadlineMinute = q.DeadlineMinute, EndedMinute = q.EndedMinute,
+                StatusText = q.Status == QuestStatus.Active ? "Under way" : q.Status.ToString(), HasDecisionHere = open && QuestPrompt(q.Id, "") != null, Reward = q.Reward, Summary = QuestSummary(q),
+                Objectives = q.TemplateId == "quest.debt"
+                    ? new List<Quests.QuestObjective> { new Quests.QuestObjective { Done = q.Progress >= 1, Text = "Collect the debt in " + PlaceName(q.TargetId) }, new Quests.QuestObjective { Done = q.Progress >= 2, Text = "Bring it to " + PlaceName(q.SettlementId) } }
+                    : new List<Quests.QuestObjective> { new Quests.QuestObjective { Done = q.Progress >= q.Goal, Text = q.TemplateId == "quest.grain" ? "Grain delivered: " + q.Progress + "/" + q.Goal : "Search " + PlaceName(q.TargetId) } },
+                Log = q.Log.ToList(), Places = QuestPlacesFor(q.Id).ToList()
+            }).ToList();
+        }
+
+        partial void DailyStories()
+        {
+            foreach (var q in ActiveQuests.Where(q => q.DeadlineMinute < State.Clock.Minute).ToList()) EndQuest(q, QuestStatus.Failed, "Time ran out: " + q.Title + ".");
+        }
+
         DeveloperSystem _developer; internal DeveloperSystem DeveloperSystem => _developer ??= new DeveloperSystem(this);
         public string DeveloperCampaignReason() => DeveloperSystem.DeveloperCampaignReason();
         public string DeveloperFreeReason() => DeveloperSystem.DeveloperFreeReason();
