@@ -96,12 +96,15 @@ namespace TabsBannerlord.Tests
             Assert.False(c.DeveloperStartEvent().Ok);
             c.State.DeveloperTools = true;
             Assert.Equal("Unknown event.", c.DeveloperStartEvent("event.none").Message);
-            Assert.True(c.DeveloperStartEvent("event.spoils").Ok); // a named event comes whatever the context
-            Assert.Equal("Battle", c.State.StoryEvents.Pending.Context);
+            c.RememberBattle(null, null, true, true);
+            Assert.True(c.DeveloperStartEvent().Ok); // just after a victory: the battlefield's event
+            Assert.Equal("event.spoils", c.State.StoryEvents.Pending.EventId);
             Assert.Equal("Something's already waiting for your answer.", c.DeveloperStartEvent().Message);
             int morale = c.State.PlayerParty.Morale;
             c.ChooseEventOption("bury");
             Assert.Equal(morale + 3, c.State.PlayerParty.Morale);
+            Assert.True(c.DeveloperStartEvent("event.campfire").Ok); // a named event comes whatever the context
+            Assert.Equal("Camp", c.State.StoryEvents.Pending.Context);
         }
     
         [Fact]

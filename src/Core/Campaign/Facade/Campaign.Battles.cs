@@ -212,9 +212,7 @@ namespace TabsBannerlord.Core.Campaign
             return to != null ? to.Name + " seized " + n + " goods from " + from.Name + "." : n + " goods of " + from.Name + " were lost.";
         }
 
-        // Hooks the commit calls into other areas' systems whose state (quests, memories of battles)
-        // is not in this build yet, so each has nothing to act on.
+        // The commit's hook into quests: no quest in this build is won by battle, so it has nothing to act on.
         internal void RecordQuestBattle(Encounter enc, BattleResult result, BattleReport report) { }
-        internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost) { }
     }
 }

@@ -350,6 +350,12 @@ namespace TabsBannerlord.Core.Campaign
                 } },
         };
 
+        /// <summary>A victory is remembered for the story events that follow a battle.</summary>
+        internal void RememberBattle(Encounter enc, List<(string, BattleSide, string)> parties, bool playerWon, bool loserLost)
+        {
+            if (playerWon) State.StoryEvents.LastVictoryMinute = State.Clock.Minute;
+        }
+
         partial void StartedStories() { TutorialSystem.EnsureTutorialFields(); DeveloperSystem.EnsureDeveloperChoice(); StoryEventsSystem.EnsureStoryEventFields(); }
         partial void HourlyStories() { StoryEventsSystem.HourlyStoryEvents(); }
     }
