@@ -439,8 +439,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- borrowed: members of other areas, in their plainest form ----------------
 
-        /// <summary>No quest is in this build to hold the player back.</summary>
-        public string QuestActionReason() { return ""; }
 
 
         /// <summary>The best scouting skill among the heroes with the player's party.</summary>

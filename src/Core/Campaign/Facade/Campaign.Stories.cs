@@ -42,6 +42,8 @@ namespace TabsBannerlord.Core.Campaign
         public static IEnumerable<string> QuestTemplateIds => new[] { "quest.grain", "quest.debt", "quest.tale" };
         const string QuestGrain = "good.grain";
 
+        /// <summary>"" always: no quest of this build holds the player back from other business.</summary>
+        public string QuestActionReason() { return ""; }
         public QuestState Quest(string id) => State.Quests.Quests.FirstOrDefault(q => q.Id == id);
         public QuestState TrackedQuest => ActiveQuests.FirstOrDefault(q => q.Id == State.Quests.TrackedId);
         public List<QuestState> QuestsWithDecisionHere() => ActiveQuests.Where(q => QuestPrompt(q.Id, "") != null).ToList();
