@@ -50,12 +50,12 @@ namespace TabsBannerlord.Core.Campaign
         internal void QuestLog(QuestState q, string text) { q.Log.Add(new Quests.QuestLogLine { Minute = State.Clock.Minute, Text = text }); State.Touch(); }
         string PlaceName(string id) => State.Settlements.Get(id)?.Name ?? "";
 
-        /// <summary>"" for a giver who can't give: a notable, a tavern's stranger, or a lord of another clan.</summary>
+        /// <summary>The giver's name: a notable, a tavern's stranger, or a lord of another clan; "" for anyone else.</summary>
         string GiverName(string giverId)
         {
             if ((giverId ?? "").StartsWith("tavern:", StringComparison.Ordinal)) return "A stranger";
             var hero = State.Heroes.Get(giverId);
-            return State.Notables.FirstOrDefault(n => n.Id == giverId && n.IsAlive)?.Name ?? (hero != null && hero.ClanId != State.PlayerClanId ? hero.Name : "");
+            return State.Notables.FirstOrDefault(n => n.Id == giverId && n.IsAlive)?.Name ?? (hero != null && hero.Occupation == HeroOccupation.Lord && hero.ClanId != State.PlayerClanId ? hero.Name : "");
         }
 
         /// <summary>Where the giver is met: a notable's settlement, the tavern's, a lord's where he stays.</summary>
@@ -66,8 +66,8 @@ namespace TabsBannerlord.Core.Campaign
             var n = State.Notables.FirstOrDefault(x => x.Id == giverId);
             if (n != null) return n.SettlementId;
             var hero = State.Heroes.Get(giverId);
-            var party = hero.State == HeroState.Active ? State.Parties.Get(hero.PartyId) : null;
-            return party?.State == PartyState.InSettlement ? party.CurrentSettlementId : "";
+            var party = State.Parties.Get(hero.PartyId);
+            return hero.State != HeroState.Active ? "" : party == null ? hero.SettlementId ?? "" : party.State == PartyState.InSettlement ? party.CurrentSettlementId : "";
         }
 
         public string QuestWorkReason(string giverId)
