@@ -231,7 +231,7 @@ namespace TabsBannerlord.Core.Campaign
         public long CrimeFine(string faction, bool disguised) { return (long)Math.Round(CrimeRating(faction) * 20 * (disguised ? 1.5 : 1)); }
 
         /// <summary>Raises the player's crime with a faction, at most to 100. Crimes against your own realm count too.</summary>
-        public void AddCrime(string faction, int amount, string reason, params string[] ids)
+        public void AddCrime(string faction, double amount, string reason, params string[] ids)
         {
             if (string.IsNullOrEmpty(faction) || amount <= 0) return;
             var before = CrimeTierOf(CrimeRating(faction));
@@ -439,8 +439,6 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- borrowed: members of other areas, in their plainest form ----------------
 
-        /// <summary>No quest is in this build to hold the player back.</summary>
-        public string QuestActionReason() { return ""; }
 
 
         /// <summary>The best scouting skill among the heroes with the player's party.</summary>
