@@ -3,7 +3,7 @@ using Pathfinding;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.SiegePresentation;
-using TabsBannerlord.SiegePresentation.SiegeEngines;
+using static TabsBannerlord.SiegePresentation.SiegeEngines;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin

@@ -95,7 +95,6 @@ namespace TabsBannerlord.SiegePresentation
                 if (!RamDocked && p.z >= RamEnd) { RamDocked = true; RamArrived?.Invoke(); }
                 // The log swings while it is battering the gate.
                 var log = ram.Find("ram log");
-                if (log != null) p.y = 0f;
                 if (log != null) log.localPosition = new Vector3(0f, 1.4f, 0.5f + (ramWorking && !gateOpen ? Mathf.Sin(Time.time * 4f) * 0.6f : 0f));
                 ram.localPosition = p;
             }

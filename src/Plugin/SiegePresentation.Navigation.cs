@@ -186,11 +186,10 @@ namespace TabsBannerlord.SiegePresentation
         bool _fog;
         Color _fogColour;
         float _fogStart, _fogEnd;
-        FogMode _mode;
 
         public static SiegeSceneSettings Create(Vector3 origin, Transform root, bool scaled)
         {
-            var s = new SiegeSceneSettings { _fog = RenderSettings.fog, _fogColour = RenderSettings.fogColor, _fogStart = RenderSettings.fogStartDistance, _fogEnd = RenderSettings.fogEndDistance, _mode = RenderSettings.fogMode };
+            var s = new SiegeSceneSettings { _fog = RenderSettings.fog, _fogColour = RenderSettings.fogColor, _fogStart = RenderSettings.fogStartDistance, _fogEnd = RenderSettings.fogEndDistance };
             var ours = root != null ? root.root : null;
             // Scenery is whatever draws and runs nothing: roots with renderers and no behaviours.
             foreach (var top in UnityEngine.Object.FindObjectsOfType<Renderer>().Select(r => r.transform.root).Distinct().ToList())
@@ -201,7 +200,6 @@ namespace TabsBannerlord.SiegePresentation
                 s.HiddenElsewhere.Add(top.name);
             }
             RenderSettings.fog = true;
-            RenderSettings.fogMode = FogMode.Linear;
             RenderSettings.fogColor = new Color(0.7f, 0.75f, 0.8f);
             RenderSettings.fogStartDistance = scaled ? 80f : 120f;
             RenderSettings.fogEndDistance = scaled ? 220f : 320f;
@@ -212,7 +210,7 @@ namespace TabsBannerlord.SiegePresentation
         {
             foreach (var g in _hidden) if (g != null) g.SetActive(true);
             _hidden.Clear();
-            RenderSettings.fog = _fog; RenderSettings.fogColor = _fogColour; RenderSettings.fogMode = _mode;
+            RenderSettings.fog = _fog; RenderSettings.fogColor = _fogColour;
             RenderSettings.fogStartDistance = _fogStart; RenderSettings.fogEndDistance = _fogEnd;
         }
     }
