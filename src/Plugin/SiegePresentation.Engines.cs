@@ -91,7 +91,7 @@ namespace TabsBannerlord.SiegePresentation
                 RamSpeed = RamDocked || gateOpen ? 0f : Mathf.Min(1.1f, RamCrew * 0.25f);
                 var p = ram.localPosition;
                 p.z = Mathf.Min(RamEnd, p.z + RamSpeed * dt);
-                RamProgress = Mathf.InverseLerp(RamStart, RamEnd, p.z);
+                RamProgress = Mathf.Clamp01((p.z - RamStart) / (RamEnd - RamStart));
                 if (!RamDocked && p.z >= RamEnd) { RamDocked = true; RamArrived?.Invoke(); }
                 // The log swings while it is battering the gate.
                 var log = ram.Find("ram log");
@@ -109,7 +109,7 @@ namespace TabsBannerlord.SiegePresentation
                     var p = root.localPosition;
                     p.z = Mathf.Min(L.TowerDockCenter, p.z + t.Speed * dt);
                     root.localPosition = p;
-                    t.Progress = Mathf.InverseLerp(L.TowerStartCenter, L.TowerDockCenter, p.z);
+                    t.Progress = Mathf.Clamp01((p.z - L.TowerStartCenter) / (L.TowerDockCenter - L.TowerStartCenter));
                     if (p.z >= L.TowerDockCenter) { t.Docked = true; t.Speed = 0f; }
                 }
                 else if (!t.BridgeDown)
