@@ -100,7 +100,7 @@ namespace TabsBannerlord.SiegePresentation
             if (Root != null) UnityEngine.Object.Destroy(Root);
             Root = null;
             GroundColliders.Clear(); ArrowSills.Clear(); TriangleCount = 0;
-            _towers[0] = _towers[1] = null; _ram = null; _gate = null; _ladders = null;
+            _towers[0] = _towers[1] = null; _ram = null; _gate = null; _ladders = null; _drums = null; Array.Clear(_artillery);
             _keepDoor = null; _cellDoor = null; _scaffold = null;
             _keepLights.Clear(); _streetLamps.Clear(); _alleyLamps.Clear();
             TownPosts.Clear(); TownSpots.Clear(); TownAlleys.Clear(); TownWalk = null; HasKeepHall = HasGaol = false;
