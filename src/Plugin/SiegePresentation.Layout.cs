@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace TabsBannerlord.MapPresentation
 {
-    internal static partial class CampaignMapGeometry
+    internal partial class CampaignMapGeometry
     {
         /// <summary>A named model from a loaded mod, used instead of the built-in shape.</summary>
         internal static Func<string, GameObject> ModelOverride;
