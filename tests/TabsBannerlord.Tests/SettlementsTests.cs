@@ -17,10 +17,11 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
-        /// <summary>What a clan's holdings brought in taxes less garrison wages, as the ledger has it.</summary>
+        /// <summary>What a clan's holdings brought in taxes less garrison wages and promotions, as the ledger has it.</summary>
         internal static long Upkeep(Campaign c, string clanId)
         {
-            return c.State.Ledger.Where(l => l.ClanId == clanId && (l.Account == LedgerAccount.Tax || l.Account == LedgerAccount.Wages && l.Reason.StartsWith("Garrison of"))).Sum(l => l.Amount);
+            return c.State.Ledger.Where(l => l.ClanId == clanId && (l.Account == LedgerAccount.Tax || l.Account == LedgerAccount.Wages && l.Reason.StartsWith("Garrison of")
+                || l.Account == LedgerAccount.Recruitment && l.Reason.Contains("promotions in the garrison"))).Sum(l => l.Amount);
         }
 
         static void Days(Campaign c, int days) { for (int i = 0; i < days * 144; i++) c.Step(); }
@@ -139,6 +140,54 @@ namespace TabsBannerlord.Tests
             Assert.Equal(25, town.Garrison.TotalTroops);
             Assert.Equal(before + 5, castle.Garrison.TotalTroops);
             Assert.Empty(c.GarrisonPartiesOf("clan.player"));
+        }
+
+        [Fact]
+        public void ThePlayerUpgradesAndReleasesTroopsFromTheStacksExperience()
+        {
+            var c = Fixture.Campaign();
+            var troops = c.State.PlayerParty.Troops;
+            troops.Stacks.Clear();
+            troops.Add("unit.north.recruit", 3, 1, 250);
+            long gold = c.State.PlayerClan.Gold, price = c.UpgradePrice(c.State.PlayerParty, 40);
+            Assert.True(c.UpgradeTroops("unit.north.recruit", "unit.north.footman", 2).Ok);
+            Assert.Equal(2, troops.Healthy("unit.north.footman"));
+            Assert.Equal(50, troops.Find("unit.north.recruit").Xp);
+            Assert.Equal(gold - 2 * price, c.State.PlayerClan.Gold);
+            Assert.True(c.ReleaseTroops("unit.north.recruit", 1).Ok);
+            Assert.Equal((1, 0), (troops.Healthy("unit.north.recruit"), troops.Find("unit.north.recruit").Wounded));
+        }
+
+        [Fact]
+        public void AGarrisonPromotesByItsChosenPathWithinItsTierCap()
+        {
+            var c = Holder(out var town);
+            c.State.Settings.AiGarrisonsImprove = false;
+            town.Garrison.Stacks.Clear();
+            town.Garrison.Add("unit.north.recruit", 5, 0, 400);
+            town.Garrison.Add("unit.north.footman", 2, 0, 1200);
+            Assert.True(c.SetGarrisonAutoUpgrade(true).Ok);
+            Assert.True(c.SetGarrisonTierCap(3).Ok);
+            Assert.Equal("unit.north.archer", c.GarrisonPromotion(town, "unit.north.recruit").To);
+            Assert.True(c.SetGarrisonUpgradePath("unit.north.recruit", "unit.north.footman").Ok);
+            Assert.Null(c.GarrisonPromotion(town, "unit.north.footman"));
+            Days(c, 1);
+            Assert.Equal((1, 6, 0), (town.Garrison.Healthy("unit.north.recruit"), town.Garrison.Healthy("unit.north.footman"), town.Garrison.Healthy("unit.north.knight")));
+            Assert.Equal(0, town.Garrison.Find("unit.north.recruit").Xp);
+        }
+
+        [Fact]
+        public void UpgradesAndPromotionOrdersAreRefusedPastTheirLimits()
+        {
+            var c = Holder(out var town);
+            c.State.PlayerParty.Troops.Add("unit.north.recruit", 2, 0, 150);
+            Assert.False(c.UpgradeTroops("unit.north.recruit", "unit.north.knight", 1).Ok);
+            Assert.Equal("Needs 50 more XP.", c.UpgradeTroops("unit.north.recruit", "unit.north.archer", 2).Message);
+            Assert.False(c.ReleaseTroops("unit.north.recruit", c.State.PlayerParty.Troops.Find("unit.north.recruit").Total + 1).Ok);
+            Assert.False(c.SetGarrisonTierCap(7).Ok);
+            Assert.False(c.SetGarrisonUpgradePath("unit.north.recruit", "unit.north.knight").Ok);
+            c.State.Player.Activity = PlayerActivity.Captive;
+            Assert.Equal("You are a prisoner.", c.UpgradeTroops("unit.north.recruit", "unit.north.archer", 1).Message);
         }
     }
 }

@@ -595,6 +595,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (tax > 0) State.Transact(owner, tax, LedgerAccount.Tax, "Taxes of " + s.Name);
                 if (s.Type == SettlementType.Village) continue;
                 DailyGarrisonOrders(s);
+                C.DailyGarrisonPromotions(s, owner);
                 DailyGarrison(s, owner);
                 DailyConstruction(s, owner);
                 DailyGovernor(s, owner);

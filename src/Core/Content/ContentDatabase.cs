@@ -124,7 +124,7 @@ namespace TabsBannerlord.Core.Content
             foreach (var u in Units)
             {
                 if (string.IsNullOrEmpty(u.Id)) return "A unit has no id.";
-                foreach (string up in u.Upgrades) if (!Units.Contains(up)) return "Unit " + u.Id + " upgrades to unknown unit " + up + ".";
+                foreach (var up in u.Upgrades) if (!Units.Contains(up.To)) return "Unit " + u.Id + " upgrades to unknown unit " + up.To + ".";
             }
             foreach (var c in Cultures)
                 foreach (string unit in new[] { c.BasicTroop, c.HeroUnit }.Concat(c.TownRecruits.Concat(c.VillageRecruits).Select(w => w.Unit)))

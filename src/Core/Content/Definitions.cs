@@ -30,8 +30,11 @@ namespace TabsBannerlord.Core.Content
         public int Tier = 1, TabsCost, Slots = 1, RecruitCost, DailyWage;
         public double Workload = 1;
         public bool Mounted;
-        public List<string> Upgrades = new List<string>();
+        public List<UpgradeDef> Upgrades = new List<UpgradeDef>();
     }
+
+    /// <summary>An upgrade path: the unit it leads to, its experience and denar cost per troop, and the settlement type it needs, if any.</summary>
+    public sealed class UpgradeDef { public string To = "", RequiresSettlement = ""; public int Xp, Gold; }
 
     public sealed class TroopCount { public string Unit = ""; public int Count; }
 

@@ -30,7 +30,7 @@ namespace TabsBannerlord.Core.Content
         public static void Fill(IEnumerable<UnitDef> units, IEnumerable<CultureDef> cultures, IEnumerable<string> banditUnits)
         {
             var recruited = new HashSet<string>(cultures.SelectMany(c => c.TownRecruits.Concat(c.VillageRecruits).Select(w => w.Unit).Append(c.BasicTroop)), StringComparer.Ordinal);
-            var upgraded = new HashSet<string>(units.SelectMany(u => u.Upgrades ?? new List<string>()), StringComparer.Ordinal);
+            var upgraded = new HashSet<string>(units.SelectMany(u => (u.Upgrades ?? new List<UpgradeDef>()).Select(x => x.To)), StringComparer.Ordinal);
             var bandit = new HashSet<string>(banditUnits, StringComparer.Ordinal);
             foreach (var u in units.Where(x => x.Access == null))
             {

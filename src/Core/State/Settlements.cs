@@ -30,8 +30,12 @@ namespace TabsBannerlord.Core.State
         public SortedDictionary<string, int> ProjectLevels = new SortedDictionary<string, int>(StringComparer.Ordinal);
     }
 
-    /// <summary>The garrison's standing orders. Target 0 is no target; tier cap 0 is any tier.</summary>
-    public sealed class GarrisonOrderState { public bool Training, AutoUpgrade, RecruitPrisoners; public int TierCap, Target; }
+    /// <summary>The garrison's standing orders. Target 0 is no target; tier cap 0 is any tier; a unit with no chosen path takes the one the garrison has fewer of.</summary>
+    public sealed class GarrisonOrderState
+    {
+        public bool Training, AutoUpgrade, RecruitPrisoners; public int TierCap, Target;
+        public SortedDictionary<string, string> UpgradePaths = new SortedDictionary<string, string>(StringComparer.Ordinal);
+    }
 
     public sealed partial class Settlement
     {

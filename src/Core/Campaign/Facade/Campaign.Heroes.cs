@@ -1436,8 +1436,8 @@ namespace TabsBannerlord.Core.Campaign
                     Row(about, "Recruit cost", u.RecruitCost.ToString());
                     Row(about, "Daily wage", u.DailyWage.ToString());
                     var tree = Section("Troop tree");
-                    foreach (var from in Content.Units.Where(x => x.Upgrades.Contains(u.Id))) Row(tree, "Upgraded from", from.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, from.Id));
-                    foreach (var to in u.Upgrades.Select(UnitDef).Where(x => x != null)) Row(tree, "Upgrades to", to.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, to.Id));
+                    foreach (var from in Content.Units.Where(x => x.Upgrades.Any(up => up.To == u.Id))) Row(tree, "Upgraded from", from.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, from.Id));
+                    foreach (var to in u.Upgrades.Select(up => UnitDef(up.To)).Where(x => x != null)) Row(tree, "Upgrades to", to.Name, EncyclopediaLinks.For(EncyclopediaCategory.Units, to.Id));
                     if (tree.Rows.Count == 0) tree.Text = "No upgrades.";
                     return page;
                 }
