@@ -424,5 +424,56 @@ namespace TabsBannerlord.Tests
             c.AssignPartyRole(PartyRole.Scout, mate.Id);
             Assert.Equal(90, c.Skill("scouting"));
         }
+
+        [Fact]
+        public void ChangingCultureIsPaidInTownAndSpreadsToHeldTowns()
+        {
+            var c = Fixture.Campaign();
+            Assert.Equal("Your clan is already Northmarch.", c.CultureChangeReason("culture.north"));
+            Assert.Equal("That culture is not in this campaign.", c.CultureChangeReason("culture.raiders"));
+            Assert.Equal("You need 5,000 denars.", c.CultureChangeReason("culture.south"));
+            c.State.PlayerClan.Gold = 6000;
+            Assert.True(c.ChangePlayerCulture("culture.south").Ok);
+            Assert.Equal(("culture.south", "culture.south", 1000L), (c.State.PlayerClan.CultureId, c.State.PlayerHero.CultureId, c.State.PlayerClan.Gold));
+            Assert.All(c.HeroArchetypes(Me), u => Assert.Equal("culture.south", u.Culture));
+            var town = c.State.Settlements.Get("town.harrowgate");
+            town.OwnerClanId = "clan.player";
+            Days(c, 70);
+            Assert.Equal("Northmarch, 25% " + c.CultureName("culture.south"), c.SettlementCultureText(town));
+            town.OwnerClanId = c.State.Clans.First(x => !x.IsBandit && !x.IsPlayerClan).Id;
+            Days(c, 61);
+            Assert.Equal(("", 0.0), (town.TakenCultureId, town.TakenCultureShare));
+        }
+
+        [Fact]
+        public void CustomFactionComesInAsACultureOnce()
+        {
+            var c = Fixture.Campaign();
+            var f = new TabsBannerlord.Core.Content.CustomFactionDef { Name = "Sea Wolves", Color = "#224466" };
+            Assert.Equal("Sea Wolves needs at least two units.", c.AddCustomCultureReason(f));
+            f.Units.Add(new TabsBannerlord.Core.Content.CustomFactionUnitDef { Name = "Oar", TabsUnitId = "tabs.a", Tier = 1 });
+            f.Units.Add(new TabsBannerlord.Core.Content.CustomFactionUnitDef { Name = "Jarl", TabsUnitId = "tabs.b", Tier = 4 });
+            Assert.True(c.AddCustomCulture(f).Ok);
+            Assert.Contains("culture.custom.seawolves", c.CampaignCultureIds());
+            Assert.Equal("unit.custom.seawolves.1", c.Content.Cultures.Get("culture.custom.seawolves").HeroUnit);
+            Assert.Single(c.State.CustomContent.Cultures);
+            Assert.Equal("Sea Wolves is already in this campaign.", c.AddCustomCulture(f).Message);
+        }
+
+        [Fact]
+        public void HeroFightsAsAnotherTroopAndTakesANewName()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.ChangeHeroArchetype(Me, "unit.north.knight").Ok);
+            Assert.Equal("unit.north.knight", c.State.PlayerHero.UnitId);
+            Assert.Equal("Player already fights as " + c.UnitDef("unit.north.knight").Name + ".", c.ArchetypeChangeReason(Me, "unit.north.knight"));
+            Assert.Equal("Player can't fight as that.", c.ArchetypeChangeReason(Me, "unit.south.lord"));
+            var lord = c.State.Heroes.First(h => h.Occupation == HeroOccupation.Lord);
+            Assert.Equal("Pick yourself or a companion.", c.ArchetypeChangeReason(lord.Id, lord.UnitId));
+            Assert.Equal("You can only rename your own clan.", c.RenameHero(lord.Id, "Bob").Message);
+            Assert.Equal("The new name cannot hold control characters or < >.", c.RenameHero(Me, "<b>").Message);
+            Assert.True(c.RenameHero(Me, "  Aldric  ").Ok);
+            Assert.Equal("Aldric", c.State.PlayerHero.Name);
+        }
     }
 }

@@ -45,7 +45,7 @@ public static partial class CampaignFactory
     /// once trimmed, or holding control characters or the angle brackets the interface reads as
     /// markup.
     /// </summary>
-    static void ValidateName(string name, string what, bool optional, List<string> errors)
+    internal static void ValidateName(string name, string what, bool optional, List<string> errors)
     {
         string n = (name ?? "").Trim();
         if (n.Length == 0) { if (!optional) errors.Add("Enter a " + what + " name."); return; }

@@ -75,5 +75,14 @@ namespace TabsBannerlord.Core.State
         public List<NotableState> Notables = new List<NotableState>();
         /// <summary>Encyclopedia pages the player pinned, by link.</summary>
         public List<string> EncyclopediaBookmarks = new List<string>();
+        /// <summary>Cultures brought into the campaign after it began, built-in or custom.</summary>
+        public List<string> AddedCultureIds = new List<string>();
+    }
+
+    public sealed partial class Settlement
+    {
+        /// <summary>The holder's culture a town or castle has taken on, and its share (up to a quarter).</summary>
+        public string TakenCultureId = "";
+        public double TakenCultureShare;
     }
 }

@@ -192,6 +192,7 @@ namespace TabsBannerlord.Core.Campaign
             CompanionsDaily();
             RoleTrainingDaily();
             ApprovalDaily();
+            CultureSpreadDaily();
         }
 
         // ---------------- development and progression ----------------
@@ -1241,7 +1242,6 @@ namespace TabsBannerlord.Core.Campaign
             var list = new List<EncyclopediaEntry>();
             EncyclopediaEntry E(string id, string title, string subtitle) { var e = new EncyclopediaEntry { Category = category, Link = EncyclopediaLinks.For(category, id), Title = title ?? "", Subtitle = subtitle ?? "" }; list.Add(e); return e; }
             string ClanName(string id) => State.Clans.Get(id)?.Name ?? "None";
-            string CultureName(string id) => Content.Cultures.Get(id)?.Name ?? "None";
             switch (category)
             {
                 case EncyclopediaCategory.Heroes:
@@ -1621,6 +1621,190 @@ namespace TabsBannerlord.Core.Campaign
             if (TalkReason(hero.Id).Length > 0) { talk.Ended = true; talk.Options.Clear(); }
             else FillOptions(talk, hero);
             return result;
+        }
+
+        // ---------------- cultures ----------------
+
+        public const long CultureChangePrice = 5000;
+        /// <summary>A town or castle takes on its holder's culture up to this share, over about 60 days; it fades as fast once lost.</summary>
+        public const double TakenCultureLimit = 0.25, TakenCulturePerDay = TakenCultureLimit / 60;
+
+        public string CultureName(string id) => Content.Cultures.Get(id ?? "")?.Name ?? "None";
+        public long CultureChangeCost() => CultureChangePrice;
+
+        /// <summary>The settlement's culture, and the share of its holder's it has taken on.</summary>
+        public string SettlementCultureText(Settlement s)
+        {
+            if (s == null) return "None";
+            string own = CultureName(s.CultureId);
+            return s.TakenCultureShare >= 0.005 && !string.IsNullOrEmpty(s.TakenCultureId)
+                ? own + ", " + (s.TakenCultureShare * 100).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "% " + CultureName(s.TakenCultureId) : own;
+        }
+
+        /// <summary>The realms' cultures (their kingdoms, lords' clans and settlements), those brought in, and the player's, in content order.</summary>
+        public List<string> CampaignCultureIds()
+        {
+            var ids = new HashSet<string>(State.Kingdoms.Select(k => k.CultureId).Concat(State.Clans.Where(c => !c.IsBandit).Select(c => c.CultureId))
+                .Concat(State.Settlements.Where(s => s.Type != SettlementType.Hideout).Select(s => s.CultureId)).Concat(State.AddedCultureIds)
+                .Append(State.PlayerClan?.CultureId).Where(id => !string.IsNullOrEmpty(id)), StringComparer.Ordinal);
+            return Content.Cultures.Where(c => ids.Contains(c.Id)).Select(c => c.Id).ToList();
+        }
+
+        /// <summary>Realm cultures of the pack that this campaign began without.</summary>
+        public List<string> AddableBuiltInCultures()
+        {
+            var have = new HashSet<string>(CampaignCultureIds(), StringComparer.Ordinal);
+            return Content.Cultures.Where(c => !have.Contains(c.Id) && Core.World.ProceduralWorld.DefaultRealm(c.Id) != null).Select(c => c.Id).ToList();
+        }
+
+        public CommandResult AddBuiltInCulture(string id)
+        {
+            if (!AddableBuiltInCultures().Contains(id ?? "")) return CommandResult.Fail("That culture can't be brought in.");
+            return BringInCulture(id);
+        }
+
+        public string AddCustomCultureReason(CustomFactionDef f)
+        {
+            string why = CustomFactions.Reason(f);
+            if (why.Length > 0) return why;
+            return CampaignCultureIds().Contains(CustomFactions.CultureId(f)) ? f.Name.Trim() + " is already in this campaign." : "";
+        }
+
+        /// <summary>The faction becomes a culture with its units, kept in the save's custom content.</summary>
+        public CommandResult AddCustomCulture(CustomFactionDef f)
+        {
+            string why = AddCustomCultureReason(f);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            CustomFactions.Build(f, out CultureDef culture, out List<UnitDef> units);
+            var custom = State.CustomContent ??= new CustomContent();
+            custom.Cultures.RemoveAll(c => c.Id == culture.Id);
+            custom.Units.RemoveAll(u => u.Culture == culture.Id);
+            custom.Cultures.Add(culture); custom.Units.AddRange(units);
+            CustomFactions.Register(Content, new CustomContent { Cultures = { culture }, Units = units }, false);
+            return BringInCulture(culture.Id);
+        }
+
+        CommandResult BringInCulture(string id)
+        {
+            State.AddedCultureIds.Add(id);
+            string text = "The " + CultureName(id) + " culture has come into this campaign.";
+            State.AddLog(LogCategory.Info, text);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>Taking up a culture: free, in a town, one of the campaign's cultures not yet yours, and paid for.</summary>
+        public string CultureChangeReason(string id)
+        {
+            var clan = State.PlayerClan;
+            if (State.PlayerParty == null || !State.PlayerParty.IsAlive || State.Player.Activity == PlayerActivity.Captive) return "You are not free to do that now.";
+            if (!string.IsNullOrEmpty(State.Player.PendingEncounterId)) return "Deal with the encounter first.";
+            if (!CampaignCultureIds().Contains(id ?? "")) return "That culture is not in this campaign.";
+            if (clan.CultureId == id) return "Your clan is already " + CultureName(id) + ".";
+            if (State.Settlements.Get(State.PlayerParty.CurrentSettlementId ?? "")?.Type != SettlementType.Town) return "Take up a culture in a town.";
+            return clan.Gold < CultureChangeCost() ? "You need " + CultureChangeCost().ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + " denars." : "";
+        }
+
+        public CommandResult ChangePlayerCulture(string id)
+        {
+            string why = CultureChangeReason(id);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            State.Transact(State.PlayerClan, -CultureChangeCost(), LedgerAccount.Other, "Taking up the " + CultureName(id) + " culture");
+            State.PlayerClan.CultureId = id;
+            if (State.PlayerHero != null) State.PlayerHero.CultureId = id;
+            string text = "Your clan is now " + CultureName(id) + ".";
+            State.AddLog(LogCategory.Info, text, State.PlayerClanId);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>Towns and castles the player holds take on the clan's culture; the rest let what they took fade, and a new culture waits until the old has faded.</summary>
+        void CultureSpreadDaily()
+        {
+            var clan = State.PlayerClan;
+            foreach (var s in State.Settlements.Where(s => s.Type == SettlementType.Town || s.Type == SettlementType.Castle))
+            {
+                bool spreads = clan != null && s.OwnerClanId == clan.Id && !string.IsNullOrEmpty(clan.CultureId) && clan.CultureId != s.CultureId;
+                if (spreads && (s.TakenCultureId == clan.CultureId || s.TakenCultureShare <= 0))
+                {
+                    s.TakenCultureId = clan.CultureId;
+                    s.TakenCultureShare = Math.Min(TakenCultureLimit, s.TakenCultureShare + TakenCulturePerDay);
+                }
+                else if (s.TakenCultureShare > 0 && (s.TakenCultureShare = Math.Max(0, s.TakenCultureShare - TakenCulturePerDay)) == 0) s.TakenCultureId = "";
+            }
+        }
+
+        // ---------------- archetypes and names ----------------
+
+        /// <summary>The troops of the hero's culture they may fight as (the player's start troop too).</summary>
+        public List<UnitDef> HeroArchetypes(string heroId)
+        {
+            var hero = State.Heroes.Get(heroId ?? "");
+            if (hero == null) return new List<UnitDef>();
+            var start = hero.IsPlayer ? Content.Scenarios.Get(State.ScenarioId ?? "")?.PlayerStarts.FirstOrDefault(p => p.Id == State.PlayerStartId) : null;
+            return CharacterCreation.Archetypes(Content, hero.CultureId, start);
+        }
+
+        /// <summary>Filled slots whose item the new troop can't use: all of them for a troop that takes no gear, else an outfit it can't wear.</summary>
+        public IEnumerable<EquipmentSlot> ArchetypeReturns(string heroId, string unitId)
+        {
+            var gear = State.Heroes.Get(heroId ?? "")?.Loadout;
+            var unit = UnitDef(unitId);
+            if (gear == null || unit == null) return new List<EquipmentSlot>();
+            bool takesGear = EquipmentCatalog.SupportsArchetype(unit);
+            return new[] { EquipmentSlot.Weapon, EquipmentSlot.Shield, EquipmentSlot.Outfit, EquipmentSlot.Ammo }
+                .Where(slot => gear.ItemId(slot).Length > 0 && (!takesGear || slot == EquipmentSlot.Outfit && !SupportsWardrobe(unit))).ToList();
+        }
+
+        public string ArchetypeChangeReason(string heroId, string unitId)
+        {
+            string gate = EquipmentCommandReason();
+            if (gate.Length > 0) return gate;
+            var hero = State.Heroes.Get(heroId ?? "");
+            if (hero == null || hero.ClanId != State.PlayerClanId || hero.Id != State.PlayerHeroId && !IsOwnedCompanion(hero)) return "Pick yourself or a companion.";
+            if (hero.State != HeroState.Active || !IsPresentPartyHero(State.PlayerParty, hero)) return "They have to be in your party to change how they fight.";
+            var unit = UnitDef(unitId);
+            if (unit == null || !HeroArchetypes(hero.Id).Any(u => u.Id == unit.Id)) return hero.Name + " can't fight as that.";
+            if (hero.UnitId == unit.Id) return hero.Name + " already fights as " + unit.Name + ".";
+            foreach (var slot in ArchetypeReturns(hero.Id, unit.Id))
+                if (EquipmentCount(State.PlayerParty, hero.Loadout.ItemId(slot)) >= EquipmentSystem.BagCap) return "Your bag cannot hold another " + (ItemInfo(hero.Loadout.ItemId(slot))?.Name ?? "item") + ".";
+            return "";
+        }
+
+        /// <summary>The hero fights as another troop; what it can't use goes back to the bag.</summary>
+        public CommandResult ChangeHeroArchetype(string heroId, string unitId)
+        {
+            string why = ArchetypeChangeReason(heroId, unitId);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var hero = State.Heroes.Require(heroId);
+            var unit = UnitDef(unitId);
+            foreach (var slot in ArchetypeReturns(hero.Id, unit.Id).ToList())
+            {
+                string id = hero.Loadout.ItemId(slot);
+                SetEquipmentCount(State.PlayerParty.Equipment, id, EquipmentCount(State.PlayerParty, id) + 1);
+                hero.Loadout.SetItem(slot, "");
+            }
+            hero.UnitId = unit.Id;
+            string text = hero.Name + " now fights as " + unit.Name + ".";
+            State.AddLog(LogCategory.Info, text, hero.Id);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
+        /// <summary>A member of the player's clan takes a new name, checked as the names typed at the start are.</summary>
+        public CommandResult RenameHero(string heroId, string name)
+        {
+            var hero = State.Heroes.Get(heroId ?? "");
+            if (hero == null || hero.ClanId != State.PlayerClanId) return CommandResult.Fail("You can only rename your own clan.");
+            var errors = new List<string>();
+            CampaignFactory.ValidateName(name, "new", false, errors);
+            if (errors.Count > 0) return CommandResult.Fail(errors[0]);
+            string old = hero.Name;
+            hero.Name = name.Trim();
+            string text = old + " is now known as " + hero.Name + ".";
+            State.AddLog(LogCategory.Family, text, hero.Id);
+            State.Touch();
+            return CommandResult.Success(text);
         }
     }
 
