@@ -90,11 +90,11 @@ namespace TabsBannerlord.Tests
             Assert.True(c.EngageParty(band.Id).Ok);
             c.Step();
             var plan = c.PrepareBattle(20);
-            // Nine of the player's (the hero and eight troops) leave eleven places of twenty to the band.
+            // Nine of the player's (the hero and eight troops) fill ten slots and leave ten of twenty to the band.
             Assert.Equal(9 + band.Troops.TotalHealthy, plan.Manifest.Combatants.Count);
-            Assert.Equal((9, 11), (plan.PlayerSideAllowance, plan.EnemySideAllowance));
+            Assert.Equal((10, 10), (plan.PlayerSideAllowance, plan.EnemySideAllowance));
             Assert.Equal(9, plan.SuggestedInitial.Count);
-            Assert.Equal(11, plan.EnemyInitial.Count);
+            Assert.Equal(10, plan.EnemyInitial.Count);
             Assert.Contains(plan.Manifest.Combatants, x => x.HeroId == "hero.player" && plan.SuggestedInitial.Contains(x.Id));
             Assert.Equal(3, plan.Reserves(BattleSide.Attacker, plan.SuggestedInitial.Take(6)));
             Assert.Equal(EncounterPhase.Preparing, plan.Encounter.Phase);
@@ -258,6 +258,68 @@ namespace TabsBannerlord.Tests
             Assert.True(ProceduralWorld.IsDefaultSet(realms));
             Assert.Equal("Each realm needs its own culture.", ProceduralWorld.RealmsError(new List<RealmSpec> { realms[0], realms[0] }));
             Assert.Equal("Choose between 2 and 6 realms.", ProceduralWorld.RealmsError(realms.Take(1).ToList()));
+        }
+
+        [Fact]
+        public void SurrenderingPlayerIsTakenByTheEnemyButAnAttackerMayNotSurrender()
+        {
+            var c = Fixture.Campaign();
+            var p = c.State.PlayerParty;
+            c.LeaveSettlement();
+            var band = Bandits(c, p.Position + new Vec2(1, 0), 10);
+            c.StartEncounter(p, band);
+            Assert.Equal("Surrender is unavailable for this encounter.", c.ChooseSurrender().Error);
+            Assert.True(c.ChooseLeave().Ok);
+            var e = c.StartEncounter(band, p);
+            var r = c.ChooseSurrender();
+            Assert.True(r.Success, r.Error);
+            Assert.Equal(EncounterPhase.Committed, e.Phase);
+            Assert.Null(c.PendingPlayerEncounter);
+            Assert.Equal(PlayerActivity.Captive, c.State.Player.Activity);
+            Assert.Equal(band.Id, c.State.Player.CaptorPartyId);
+            Assert.Equal(PartyState.Disbanded, p.State);
+            Assert.True(r.Report.PlayerCaptured);
+        }
+
+        [Fact]
+        public void TalkAtAnEncounterOffersABribeToTheAttackedAndRefusesWhereNoBargainStands()
+        {
+            var c = Fixture.Campaign();
+            var p = c.State.PlayerParty;
+            c.LeaveSettlement();
+            var band = Bandits(c, p.Position + new Vec2(1, 0), 10);
+            var e = c.StartEncounter(band, p);
+            Assert.Equal("", c.EncounterTalkReason());
+            var talk = c.StartEncounterTalk();
+            Assert.Equal((BarterKind.Bribe, e.Id), (talk.Barter.Kind, talk.EncounterId));
+            e.MustFight = true;
+            Assert.StartsWith("Ironman", c.EncounterTalkReason());
+            Assert.Null(c.StartEncounterTalk());
+            // The attacker may only demand tribute, which a band sure of winning won't pay.
+            var c2 = Fixture.Campaign();
+            c2.LeaveSettlement();
+            c2.StartEncounter(c2.State.PlayerParty, Bandits(c2, c2.State.PlayerParty.Position + new Vec2(1, 0), 600));
+            Assert.Equal("They think they can beat you. They won't pay.", c2.EncounterTalkReason());
+        }
+
+        [Fact]
+        public void OpeningPickMustBeOwnSideWithinTheAllowanceAndCancellingDropsThePlan()
+        {
+            var c = Fixture.Campaign();
+            var p = c.State.PlayerParty;
+            c.LeaveSettlement();
+            var band = Bandits(c, p.Position + new Vec2(1, 0), 40);
+            c.StartEncounter(p, band);
+            var plan = c.PrepareBattle(4);
+            Assert.Equal("", c.ValidateInitialSelection(plan, plan.SuggestedInitial));
+            var own = plan.Manifest.OnSide(plan.PlayerSide).Select(x => x.Id).ToList();
+            Assert.Equal("Your opening fills 4 slots; your side has 2.", c.ValidateInitialSelection(plan, own.Take(3).ToList()));
+            Assert.Equal("A fighter is chosen twice.", c.ValidateInitialSelection(plan, new List<int> { own[0], own[0] }));
+            Assert.Equal("Only fighters of your side can start the battle.", c.ValidateInitialSelection(plan, plan.EnemyInitial.Take(1).ToList()));
+            c.CancelPreparation();
+            Assert.Equal(EncounterPhase.Pending, c.PendingPlayerEncounter.Phase);
+            Assert.Equal("This battle plan is out of date.", c.ValidateInitialSelection(plan, plan.SuggestedInitial));
+            Assert.True(c.ChooseAutoResolve().Success);
         }
     }
 }

@@ -618,7 +618,7 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// The battle for the pending encounter: every fit hero and healthy troop of both sides,
-        /// room for budget of them at once split between the sides, each party's share of its
+        /// room for budget slots of them at once split between the sides, each party's share of its
         /// side's room, and who starts: heroes first, then the best troops.
         /// </summary>
         public BattlePlan PrepareBattle(int? budget)
@@ -645,7 +645,7 @@ namespace TabsBannerlord.Core.Campaign
                 }
             var mine = e.PlayerSide == BattleSide.None ? BattleSide.Attacker : e.PlayerSide;
             var theirs = mine == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
-            int myAll = m.OnSide(mine).Count(), theirAll = m.OnSide(theirs).Count();
+            int myAll = m.OnSide(mine).Sum(c => c.Slots), theirAll = m.OnSide(theirs).Sum(c => c.Slots);
             int myRoom = Math.Min(myAll, Math.Max(total / 2, total - theirAll)), theirRoom = Math.Min(theirAll, total - myRoom);
             if (mine == BattleSide.Attacker) { m.AttackerAllowance = myRoom; m.DefenderAllowance = theirRoom; } else { m.AttackerAllowance = theirRoom; m.DefenderAllowance = myRoom; }
             e.Manifest = m;
@@ -658,10 +658,10 @@ namespace TabsBannerlord.Core.Campaign
             return plan;
         }
 
-        /// <summary>A side's room split between its parties by their numbers, the remainders to the largest parts.</summary>
+        /// <summary>A side's room in slots split between its parties by the slots they fill, the remainders to the largest parts.</summary>
         static Dictionary<string, int> Shares(BattleManifest m, BattleSide side, int room)
         {
-            var counts = m.OnSide(side).GroupBy(c => c.PartyId).ToDictionary(g => g.Key, g => g.Count());
+            var counts = m.OnSide(side).GroupBy(c => c.PartyId).ToDictionary(g => g.Key, g => g.Sum(c => c.Slots));
             int all = counts.Values.Sum();
             var shares = counts.ToDictionary(kv => kv.Key, kv => all == 0 ? 0 : kv.Value * room / all);
             foreach (var kv in counts.OrderByDescending(kv => kv.Value * room % Math.Max(1, all)).ThenBy(kv => kv.Key, StringComparer.Ordinal).ToList())
@@ -671,8 +671,15 @@ namespace TabsBannerlord.Core.Campaign
 
         static List<int> Starters(BattleManifest m, BattleSide side, Dictionary<string, int> shares)
         {
-            return m.OnSide(side).GroupBy(c => c.PartyId).SelectMany(g => g.OrderByDescending(c => c.IsHero).ThenByDescending(c => c.Tier).ThenBy(c => c.Id).Take(shares.TryGetValue(g.Key, out int n) ? n : 0))
-                .Select(c => c.Id).OrderBy(id => id).ToList();
+            var ids = new List<int>();
+            foreach (var g in m.OnSide(side).GroupBy(c => c.PartyId))
+            {
+                int room = shares.TryGetValue(g.Key, out int n) ? n : 0;
+                foreach (var c in g.OrderByDescending(c => c.IsHero).ThenByDescending(c => c.Tier).ThenBy(c => c.Id))
+                    if (c.Slots <= room) { ids.Add(c.Id); room -= c.Slots; }
+            }
+            ids.Sort();
+            return ids;
         }
 
         /// <summary>Why the player cannot yet meet the party being followed ("" once beside it).</summary>
