@@ -450,5 +450,5 @@ namespace TabsBannerlord.Plugin
         }
     }
 
-    internal enum BattlePhase { Starting, Placing, Deploying, Fighting, Victory, Defeat }
+    internal enum BattlePhase { Starting, Placing, Deploying, Fighting, Results, Failed, Closed, Loading = Starting, Preparing = Starting, BattleMap = Starting }
 }
