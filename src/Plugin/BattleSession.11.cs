@@ -751,6 +751,7 @@ namespace TabsBannerlord.Plugin
             UpdateSiege(dt);
             UpdateKeepBattle();
             MaintainHeroPossession();
+            ShowPendingPossessionMessage();
 
             // Blocking is checked once a second of real time, not every frame.
             if (Time.unscaledTime - _lastZoneCheck > 1f)

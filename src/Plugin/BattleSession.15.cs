@@ -494,12 +494,12 @@ namespace TabsBannerlord.Plugin
 
         private sealed class QueuedDeploymentOrder
         {
-            public GroupOrder Order = null!;
+            public GroupOrder Order;
             public Vector3? Point;
             public int Revision;
         }
 
-        private sealed class SiegeUnitInfo
+        internal sealed class SiegeUnitInfo
         {
             public Combatant C = null!;
             public Landfall.TABS.Unit U = null!;
@@ -512,6 +512,8 @@ namespace TabsBannerlord.Plugin
             public bool Ranged;
             public bool Flies;
             public bool Ai;
+            /// <summary>A walker that may run to an access point: no crew, not large.</summary>
+            public bool Runner => !Large && !Flies && !Cavalry;
         }
 
         private sealed class SiegeSteer

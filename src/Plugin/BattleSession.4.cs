@@ -137,7 +137,7 @@ namespace TabsBannerlord.Plugin
             var present = new HashSet<string>((selected.Count > 0 ? selected : deployable).Select(t => t.Group));
             return OrderSystem.Groups.Where(present.Contains).ToList();
         }
-        public bool QueueDeploymentOrder(GroupOrder order, Vector3? point)
+        public bool QueueDeploymentOrder(GroupOrder order, Vector3? point = null)
         {
             if (Phase != BattlePhase.Deploying) return false;
             // Rejects integers cast to the enum that match no declared order.

@@ -106,7 +106,7 @@ internal sealed partial class BattleSession
 
     static float MobileOpeningX(int opening) => opening == 3 ? 42f : opening == 2 ? -42f : 0f;
 
-    List<Vector3> Grid(float x0, float x1, float dx, float z0, float z1, float dz, float y)
+    List<Vector3> Grid(float x0, float x1, float dx, float z0, float z1, float dz, float y = 0f)
     {
         var r = new List<Vector3>();
         // The 0.01 slack keeps float accumulation from dropping the last row or column.

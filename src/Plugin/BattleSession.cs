@@ -72,7 +72,6 @@ sealed partial class BattleSession
     int _enemyCount;
     Vector3 _enemyCentre;
     const float HoldFireDefence = 3.5f;
-    List<Vector3> _heavySpots;
     System.Nullable<GroupOrder> _cursorOrder;
     int _cursorOrderFrame;
     const float SightRange = 7.5f;
@@ -107,7 +106,6 @@ sealed partial class BattleSession
     const float TalkCone = 0.45f;
 
     bool _talking;
-    float _nextTalkScan;
 
     const float CeremonyOpening = 4.5f;
     const float CeremonyClose = 4f;
@@ -125,7 +123,6 @@ sealed partial class BattleSession
     TabsBannerlord.Core.Battle.WinnerSide _finishCandidateWinner;
     int _projectileCaptures;
 
-    BattleSession.TownPerson _talkTarget;
     float _nextCorpseRest;
     GameObject _siegeRoot;
     SiegeBattleGeometry _siegeGeometry;
@@ -263,7 +260,7 @@ sealed partial class BattleSession
             // Possessed units and units under a player order are not AI; JobCounts reports them as
             // "ordered".
             info.Ai = unit.api != null && !unit.api.IsPossessed && !Orders.HasOverride(unit.api);
-            (c.Side == TabsBannerlord.Core.Battle.Side.Attacker ? _siegeAttackers : _siegeDefenders).Add(info);
+            (c.Side == BattleSide.Attacker ? _siegeAttackers : _siegeDefenders).Add(info);
             _siegeInfoByCombatant[c.Id] = info;
         }
     }
