@@ -8,6 +8,6 @@ namespace TabsBannerlord.Core.State
         public double PlayerDamageTaken = 1, TroopDamageTaken = 1, PersuasionEase = 1, PlayerMapSpeedBonus, DisguiseDetection = 1, AiLordStrength = 1;
         public bool FullInformation, HeroesCanDie = true, Ironman;
         public int AutosaveSlots = 3, AutosaveIntervalDays = 1;
-        public bool PeopleAge = true, OldAgeDeaths = true, Births = true, LordsMarry = true, Rebellions = true, RandomEvents = true, AiGarrisonsImprove = true, CutScenes = true;
+        public bool PeopleAge = true, OldAgeDeaths = true, Births = true, LordsMarry = true, Rebellions = true, RandomEvents = true, AiGarrisonsImprove = true, CutScenes = true, FireArrows = true;
     }
 }
