@@ -5,7 +5,6 @@ using System.Reflection;
 using HarmonyLib;
 using Landfall.TABS;
 using TabsBannerlord.Core.Battle;
-using TabsBannerlord.Core.Json;
 using UnityEngine;
 namespace TabsBannerlord.Plugin
 {
