@@ -15,6 +15,7 @@ namespace TabsBannerlord.Core.Battle
         public string Ground = "grass", Flavor = "", Name = "Open field";
         public double Relief, Trees, Rocks;
         public bool River, Bridge, Ford, Road, Coast, Village, Camp, Ruins, Hill, StoneBuildings;
+        public FieldSite Copy() => (FieldSite)MemberwiseClone();
     }
 
     public static class FieldBattlefield

@@ -70,16 +70,6 @@ namespace TabsBannerlord.Core.State.Collections { }
 
 namespace TabsBannerlord.Core.Battle
 {
-    /// <summary>The open field a battle is fought on: its seed, ground and look, relief, cover and features.</summary>
-    public sealed class FieldSite
-    {
-        public int Seed, HillSide, CoastSide;
-        public string Name = "", Ground = "grass", Flavor = "";
-        public double Relief, Trees, Rocks;
-        public bool River, Bridge, Ford, Road, Coast, Village, Camp, Ruins, Hill, StoneBuildings;
-        public FieldSite Copy() => (FieldSite)MemberwiseClone();
-    }
-
     /// <summary>One side of a developer test battle: its clan and troops by unit id.</summary>
     public sealed class DeveloperSiegeSide
     {
