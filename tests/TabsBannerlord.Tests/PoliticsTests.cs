@@ -394,10 +394,10 @@ namespace TabsBannerlord.Tests
             Assert.Equal(PlayerActivity.Captive, c.State.Player.Activity);
             var talk = c.StartRansomTalk();
             Assert.Equal(captor.LeaderHeroId, talk.Barter.HeroId);
-            Assert.StartsWith("Even all your gold isn't enough", c.BarterSystem.Balance(talk.Barter).Message);
+            Assert.StartsWith("Even all your gold isn't enough", c.BalanceBarter(talk.Barter).Message);
             c.State.PlayerClan.Gold = 5000;
-            Assert.True(c.BarterSystem.Balance(talk.Barter).Ok);
-            Assert.True(c.BarterSystem.Offer(talk.Barter).Ok);
+            Assert.True(c.BalanceBarter(talk.Barter).Ok);
+            Assert.True(c.OfferBarter(talk.Barter).Ok);
             c.CloseBarter(talk);
             Assert.Null(talk.Barter);
             Assert.StartsWith("You paid ", talk.Lines.Last());

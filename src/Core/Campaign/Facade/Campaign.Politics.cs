@@ -146,6 +146,11 @@ namespace TabsBannerlord.Core.Campaign
 
         public string BarterReason(BarterKind kind, string heroId, string partyId) { return BarterSystem.Reason(kind, heroId, partyId); }
         public Conversation StartRansomTalk() { return BarterSystem.StartRansomTalk(); }
+        public List<BarterItem> BarterStock(BarterSession s, bool playerSide) { return BarterSystem.Stock(s, playerSide); }
+        public CommandResult SetBarterCount(BarterSession s, BarterItemKind kind, string id, bool fromPlayer, int count) { return BarterSystem.SetCount(s, kind, id, fromPlayer, count); }
+        public BarterEvaluation EvaluateBarter(BarterSession s) { return BarterSystem.Evaluate(s); }
+        public CommandResult BalanceBarter(BarterSession s) { return BarterSystem.Balance(s); }
+        public CommandResult OfferBarter(BarterSession s) { return BarterSystem.Offer(s); }
 
         /// <summary>Leaves the barter table: the bargain ends and the talk goes on with its outcome said.</summary>
         public void CloseBarter(Conversation talk)
