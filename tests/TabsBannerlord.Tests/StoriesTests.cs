@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using TabsBannerlord.Core.Diagnostics;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
@@ -150,6 +152,54 @@ namespace TabsBannerlord.Tests
             Assert.Null(c.TrackedQuest);
             Assert.Equal("That story has been told.", c.QuestWorkReason("tavern:town.harrowgate"));
             Assert.False(c.AbandonQuest(id).Ok);
+        }
+
+        [Fact]
+        public void SiegeTestCampaignIsBuiltFromASetup()
+        {
+            var content = Pack.Load();
+            var setup = DeveloperSiegeScenario.DefaultSetup(content, false, 24, 913, true);
+            Assert.Equal("", DeveloperSiegeScenario.SetupReason(content, setup));
+            var c = DeveloperSiegeScenario.Create(content, setup);
+            var fort = DeveloperSiegeScenario.FortressOf(content, setup.Enemy.ClanId);
+            Assert.Equal(fort, c.PlayerSiege.SettlementId); // the camp stands before the enemy clan's fortress
+            Assert.Equal(SiegeStage.Preparing, c.PlayerSiege.Stage);
+            Assert.Equal(setup.Player.Troops, c.State.PlayerParty.Troops.Stacks.ToDictionary(t => t.UnitId, t => t.Total));
+            Assert.Equal(setup.Enemy.Total, c.State.Settlements.Require(fort).Garrison.TotalTroops);
+            Assert.Equal(c.State.Clans.Require(setup.Player.ClanId).KingdomId, c.State.PlayerClan.KingdomId);
+
+            setup.Defend = true; setup.CampOnly = false; // defending: the player's clan holds its fortress, the enemy lord camps before it
+            var d = DeveloperSiegeScenario.Create(content, setup);
+            var held = d.State.Settlements.Require(DeveloperSiegeScenario.FortressOf(content, setup.Player.ClanId));
+            Assert.Equal(d.State.PlayerClanId, held.OwnerClanId);
+            Assert.NotNull(d.SiegeForSettlement(held.Id));
+            Assert.Equal(setup.Player.Total, held.Garrison.TotalTroops + d.State.PlayerParty.Troops.TotalTroops);
+        }
+
+        [Fact]
+        public void BadSiegeSetupIsRefusedWithItsReason()
+        {
+            var content = Pack.Load();
+            var setup = DeveloperSiegeScenario.DefaultSetup(content);
+            setup.Enemy.ClanId = setup.Player.ClanId;
+            string why = DeveloperSiegeScenario.SetupReason(content, setup);
+            Assert.EndsWith("are not at war.", why);
+            Assert.Equal(why, Assert.Throws<InvalidOperationException>(() => DeveloperSiegeScenario.Create(content, setup)).Message);
+            setup = DeveloperSiegeScenario.DefaultSetup(content);
+            setup.Player.Troops.Clear();
+            Assert.Equal("Your side needs troops.", DeveloperSiegeScenario.SetupReason(content, setup));
+        }
+
+        [Fact]
+        public void FieldTestCampaignMeetsTheEnemyOnTheSetupsGround()
+        {
+            var content = Pack.Load();
+            var setup = DeveloperFieldScenario.DefaultSetup(content, 20);
+            setup.Site.Seed = 7;
+            var c = DeveloperFieldScenario.Create(content, setup);
+            Assert.Equal(7, c.FieldSiteOverride.Seed);
+            Assert.NotNull(c.PendingPlayerEncounter);
+            Assert.Equal(20, c.State.PlayerParty.Troops.TotalTroops);
         }
     }
 }
