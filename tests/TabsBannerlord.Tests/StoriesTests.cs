@@ -168,7 +168,12 @@ namespace TabsBannerlord.Tests
             Assert.Equal(setup.Enemy.Total, c.State.Settlements.Require(fort).Garrison.TotalTroops);
             Assert.Equal(c.State.Clans.Require(setup.Player.ClanId).KingdomId, c.State.PlayerClan.KingdomId);
 
-            setup.Defend = true; setup.CampOnly = false; // defending: the player's clan holds its fortress, the enemy lord camps before it
+            setup.CampOnly = false; // attacking: the camp is ready and the assault begins, a battle to fight
+            var a = DeveloperSiegeScenario.Create(content, setup);
+            Assert.Equal(SiegeStage.Assault, a.PlayerSiege.Stage);
+            Assert.Contains(a.PrepareBattle(null).Manifest.Combatants, x => setup.Enemy.Troops.ContainsKey(x.UnitId));
+
+            setup.Defend = true; // defending: the player's clan holds its fortress, the enemy lord camps before it
             var d = DeveloperSiegeScenario.Create(content, setup);
             var held = d.State.Settlements.Require(DeveloperSiegeScenario.FortressOf(content, setup.Player.ClanId));
             Assert.Equal(d.State.PlayerClanId, held.OwnerClanId);
