@@ -18,8 +18,6 @@ namespace TabsBannerlord.Core.Campaign
     public sealed partial class Campaign
     {
         CutScenesSystem _cutScenes; internal CutScenesSystem CutScenesSystem => _cutScenes ??= new CutScenesSystem(this);
-        /// <summary>The ground a developer field test is fought on, set by the test campaign that holds it.</summary>
-        public FieldSite FieldSiteOverride { get; set; }
 
         public CutSceneRequest PendingCutScene => CutScenesSystem.Pending;
         public void DismissCutScene(CutSceneRequest request) => CutScenesSystem.Dismiss(request);
