@@ -61,12 +61,12 @@ namespace TabsBannerlord.Core.Content
         public List<LocationDef> Locations = new List<LocationDef>();
     }
 
-    public sealed class KingdomDef { public string Id = "", Name = "", Culture = "", RulerClan = "", Color = "", Symbol = ""; }
+    public sealed class KingdomStartDef { public string Id = "", Name = "", Culture = "", RulerClan = "", Color = "", Symbol = ""; }
     public sealed class LordDef { public string Name = "", Unit = ""; public int PartyTroops = 12; public List<TroopCount> Troops = new List<TroopCount>(); }
     public sealed class GarrisonDef { public string Settlement = ""; public List<TroopCount> Troops = new List<TroopCount>(); }
     public sealed class StanceDef { public string A = "", B = ""; public bool War; }
 
-    public sealed class ClanDef
+    public sealed class ClanStartDef
     {
         public string Id = "", Name = "", Kingdom = "", Culture = "", Color = "", Symbol = "";
         public long Gold;
@@ -93,8 +93,8 @@ namespace TabsBannerlord.Core.Content
         public string Id = "", Name = "", Description = "", World = "";
         public int VillagerPartiesPerVillage = 1;
         public List<PlayerStartDef> PlayerStarts = new List<PlayerStartDef>();
-        public List<KingdomDef> Kingdoms = new List<KingdomDef>();
-        public List<ClanDef> Clans = new List<ClanDef>();
+        public List<KingdomStartDef> Kingdoms = new List<KingdomStartDef>();
+        public List<ClanStartDef> Clans = new List<ClanStartDef>();
         public List<GarrisonDef> Garrisons = new List<GarrisonDef>();
         public List<StanceDef> Stances = new List<StanceDef>();
     }

@@ -10,12 +10,6 @@ using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 
-namespace TabsBannerlord.Core.Content
-{
-    /// <summary>A clan a test side can be played as: its id, name, banner colour, culture and realm.</summary>
-    public sealed class ClanStartDef { public string Id = "", Name = "", Color = "", Culture = "", Kingdom = ""; }
-}
-
 namespace TabsBannerlord.Core.Diagnostics
 {
     /// <summary>A developer siege test: the player's side, the enemy's, and whether the player holds the fortress or only makes camp.</summary>
@@ -35,8 +29,7 @@ namespace TabsBannerlord.Core.Diagnostics
         public static List<ClanStartDef> Clans(ContentDatabase content)
         {
             var scenario = Scenario(content);
-            return scenario == null ? new List<ClanStartDef>() : scenario.Clans.Where(c => !c.IsBandit)
-                .Select(c => new ClanStartDef { Id = c.Id, Name = c.Name, Color = c.Color, Culture = c.Culture, Kingdom = c.Kingdom }).ToList();
+            return scenario == null ? new List<ClanStartDef>() : scenario.Clans.Where(c => !c.IsBandit).ToList();
         }
 
         /// <summary>The clan's castle, else its town; empty when it holds neither.</summary>

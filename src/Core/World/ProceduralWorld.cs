@@ -143,18 +143,18 @@ namespace TabsBannerlord.Core.World
                 var r = realms[i];
                 var culture = content.Culture(r.Culture);
                 string kid = "kingdom.r" + i, ruler = "clan.r" + i + ".ruler", vassal = "clan.r" + i + ".vassal";
-                sc.Kingdoms.Add(new KingdomDef { Id = kid, Name = r.Name, Culture = r.Culture, RulerClan = ruler, Color = culture.Color, Symbol = "♜" });
+                sc.Kingdoms.Add(new KingdomStartDef { Id = kid, Name = r.Name, Culture = r.Culture, RulerClan = ruler, Color = culture.Color, Symbol = "♜" });
                 var places = RealmPlaces(i).ToList();
-                sc.Clans.Add(new ClanDef { Id = ruler, Name = "House of " + r.Capital, Kingdom = kid, Culture = r.Culture, Gold = 20000, Renown = 600, Color = culture.Color, Symbol = "♜",
+                sc.Clans.Add(new ClanStartDef { Id = ruler, Name = "House of " + r.Capital, Kingdom = kid, Culture = r.Culture, Gold = 20000, Renown = 600, Color = culture.Color, Symbol = "♜",
                     Settlements = places.Where((p, k) => k == 0 || k == 1 || k == 4 || k == 5 || k == 2).Select(p => p.Id).ToList(), Lords = { new LordDef { PartyTroops = 20 }, new LordDef { PartyTroops = 14 } } });
-                sc.Clans.Add(new ClanDef { Id = vassal, Name = "House of " + r.MarketTown, Kingdom = kid, Culture = r.Culture, Gold = 8000, Renown = 300, Color = culture.Color, Symbol = "♞",
+                sc.Clans.Add(new ClanStartDef { Id = vassal, Name = "House of " + r.MarketTown, Kingdom = kid, Culture = r.Culture, Gold = 8000, Renown = 300, Color = culture.Color, Symbol = "♞",
                     Settlements = places.Where((p, k) => k == 3 || k >= 6).Select(p => p.Id).ToList(), Lords = { new LordDef { PartyTroops = 16 } } });
                 foreach (var p in places.Where(p => p.Type != SettlementType.Village))
                     sc.Garrisons.Add(new GarrisonDef { Settlement = p.Id, Troops = { new TroopCount { Unit = culture.BasicTroop, Count = p.Type == SettlementType.Town ? 20 : 12 } } });
                 sc.Stances.Add(new StanceDef { A = kid, B = "kingdom.r" + (i + 1) % realms.Count, War = i % 2 == 0 });
             }
             var bandits = content.Cultures.FirstOrDefault(c => c.TownRecruits.Count == 0) ?? content.Culture(realms[0].Culture);
-            sc.Clans.Add(new ClanDef { Id = BanditClanId, Name = bandits.Name + " Bandits", Culture = bandits.Id, IsBandit = true, Color = bandits.Color,
+            sc.Clans.Add(new ClanStartDef { Id = BanditClanId, Name = bandits.Name + " Bandits", Culture = bandits.Id, IsBandit = true, Color = bandits.Color,
                 BanditTroops = { new UnitWeight { Unit = bandits.BasicTroop, Weight = 4 }, new UnitWeight { Unit = bandits.HeroUnit, Weight = 1 } } });
             var home = content.Culture(realms[0].Culture);
             sc.PlayerStarts.Add(new PlayerStartDef { Id = "start.wanderer", Name = "Wanderer", Description = "A sellsword with a few followers and no lord.", Kind = StartKind.Independent,
