@@ -636,6 +636,23 @@ namespace TabsBannerlord.Plugin
                 if (Sandbox.Finished) { Sandbox = null; }
             }
             if (ModeEntered) KeepInputForCampaign();
+            if (ModeEntered && ActiveBattle != null)
+            {
+                // As in FixedUpdate, a failure in the battle's frame goes to the session.
+                try { ActiveBattle.Update(); }
+                catch (Exception e) { ActiveBattle.Crash(e); }
+                UpdateBattleInput();
+            }
+            if (ModeEntered && Campaign != null)
+            {
+                // The clock runs only on the campaign map with no battle, and in a test only for a camp test.
+                if (ActiveBattle == null && Ui.Screen == UiScreen.Map && (!IsDeveloperSiege || _developerSiegeCampaignTime))
+                    Campaign.Advance(Time.unscaledDeltaTime, CfgCampaignPace.Value);
+                HandleCampaignEvents();
+                MaybeAutosave();
+            }
+            if (ModeEntered) { RecoverStrandedEncounter(); PlayPendingCutScene(); }
+            UpdateMusic();
             try
             {
                 // Created lazily. Sound and music failures share one flag, so only the first
@@ -746,7 +763,7 @@ namespace TabsBannerlord.Plugin
         internal CampaignUi Ui => _ui ?? (_ui = new CampaignUi(this));
         CampaignUi _ui;
 
-        /// <summary>Adds the BANNERLORD MAPS button to the TABS main menu.</summary>
+        /// <summary>Adds the BANNERLORD and BANNERLORD MAPS buttons to the TABS main menu.</summary>
         void ScanMainMenu()
         {
             // Scans at most once a second of real time, so it keeps running while the game is
@@ -764,6 +781,12 @@ namespace TabsBannerlord.Plugin
                     .Select(x => x.gameObject).FirstOrDefault();
             if (button == null) return;
             Transform parent = button.transform.parent;
+            if (_menuButton == null)
+            {
+                Transform existing = parent.Find("TabsBannerlordButton");
+                _menuButton = existing != null ? existing.gameObject
+                    : MenuButton(button, "TabsBannerlordButton", "BANNERLORD", button.transform.GetSiblingIndex() + 1, EnterMode);
+            }
             if (_mapsButton == null)
             {
                 // A button of this name already under the parent is reused instead of being cloned
