@@ -17,19 +17,12 @@ namespace TabsBannerlord.Core.Battle
     {
         const double Low = 0.75, High = 1.25;
 
-        static double Weight(Campaign.Campaign c, string unitId, Hero hero)
-        {
-            int tier = c.UnitDef(unitId)?.Tier ?? 1;
-            return hero == null ? 1 + tier : (3 + tier + hero.Level / 5.0) * Math.Max(0, Math.Min(1, hero.Health));
-        }
-
         /// <summary>A side's fighting strength from its parties' healthy troops and fit heroes.</summary>
         public static double Strength(Campaign.Campaign c, Encounter e, BattleSide side)
         {
             var state = c.State;
             var parties = e.PartiesOn(side).Select(state.Parties.Get).Where(p => p != null).ToList();
-            double raw = parties.Sum(p => p.Troops.Stacks.Sum(st => st.Healthy * Weight(c, st.UnitId, null))
-                + p.Troops.Heroes.Select(state.Heroes.Get).Where(h => h != null && h.CanFight).Sum(h => Weight(c, h.UnitId, h)));
+            double raw = parties.Sum(c.PartyStrength);
             Party lead = parties.FirstOrDefault();
             Hero leader = state.Heroes.Get(lead?.LeaderHeroId);
             double tactics = leader != null && leader.CanFight ? leader.Skill("tactics") / 1000.0 : 0;
