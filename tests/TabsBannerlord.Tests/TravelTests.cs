@@ -22,6 +22,25 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ASiteIsFoundWhenThePlayerComesNearAndExploredWhenHeStandsAtIt()
+        {
+            var c = Fixture.Campaign();
+            Assert.Empty(c.KnownSites());
+            var barrow = c.Site("site.barrow");
+            c.LeaveSettlement();
+            Assert.True(c.MoveTo(barrow.Position).Ok);
+            for (int i = 0; i < 500 && !barrow.Found; i++) c.Step();
+            Assert.Equal(new[] { "site.barrow" }, c.KnownSites().Select(s => s.Id));
+            Assert.False(barrow.Explored);
+            Assert.Equal("", c.SiteHereId);
+            for (int i = 0; i < 500 && !barrow.Explored; i++) c.Step();
+            Assert.True(barrow.Explored);
+            Assert.Equal("site.barrow", c.SiteHereId);
+            Assert.StartsWith("Broken stones", barrow.Outcome);
+            Assert.False(c.Site("site.oldcamp").Found);
+        }
+
+        [Fact]
         public void PlayerOrderedToATownTravelsThereOverStepsAndEntersIt()
         {
             var c = Fixture.Campaign();

@@ -1,0 +1,100 @@
+/*
+ * The sites' part of the facade: the world's ruins, shrines and camps, laid from its content the
+ * first time they are asked for, found once the player's party comes within sight, explored when
+ * it stands at one, and the legend who lives at one.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabsBannerlord.Core.Common;
+using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.State;
+
+namespace TabsBannerlord.Core.Campaign
+{
+    public sealed partial class Campaign
+    {
+        /// <summary>Every site of the world, laid from its definitions on first use.</summary>
+        List<DiscoverySite> DiscoverySites
+        {
+            get
+            {
+                State.Sites ??= new List<DiscoverySite>();
+                if (State.SitesLaid) return State.Sites;
+                State.SitesLaid = true;
+                foreach (var d in World.Sites)
+                {
+                    var at = new Vec2(d.X, d.Y);
+                    var legend = Legends.For(d.Legend ?? "");
+                    State.Sites.Add(new DiscoverySite
+                    {
+                        Id = d.Id, Name = d.Name, Kind = d.Kind, Position = at,
+                        LegendPlace = legend != null && legend.Route == LegendRoute.Site ? legend.Unit : "",
+                        RegionSettlementId = State.Settlements.OrderBy(s => Vec2.Distance(s.Position, at)).FirstOrDefault()?.Id ?? "",
+                    });
+                }
+                return State.Sites;
+            }
+        }
+
+        public static string SiteKindName(SiteKind kind) => kind switch { SiteKind.Shrine => "Shrine", SiteKind.Camp => "Abandoned camp", _ => "Ruins" };
+
+        /// <summary>The sites the player has found, in the world's order.</summary>
+        public List<DiscoverySite> KnownSites() => DiscoverySites.Where(s => s.Found).ToList();
+
+        public DiscoverySite Site(string id) => DiscoverySites.FirstOrDefault(s => s.Id == id);
+
+        /// <summary>The found site the player's party stands at, or "".</summary>
+        public string SiteHereId
+        {
+            get
+            {
+                var p = State.PlayerParty;
+                if (p == null || p.State != PartyState.Active) return "";
+                return DiscoverySites.FirstOrDefault(s => s.Found && Vec2.Distance(s.Position, p.Position) <= Rules.SettlementEnterRadius)?.Id ?? "";
+            }
+        }
+
+        /// <summary>Who lives at the site, while that legend has not yet joined the player; else "".</summary>
+        public string LegendSiteSummary(string id)
+        {
+            var s = Site(id);
+            var legend = s == null ? null : Legends.For(s.LegendPlace);
+            if (legend == null || State.Legends.Joined.Contains(legend.Unit)) return "";
+            return (UnitDef(legend.Unit)?.Name ?? "Someone") + ", " + legend.Story;
+        }
+
+        public CommandResult DeveloperRevealSites()
+        {
+            if (!State.DeveloperTools) return CommandResult.Fail("Developer tools were not enabled when this campaign was created.");
+            var n = 0;
+            foreach (var s in DiscoverySites.Where(x => !x.Found)) { s.Found = true; s.FoundMinute = State.Clock.Minute; n++; }
+            State.Touch();
+            return DeveloperDone("Developer: " + n + " place" + (n == 1 ? "" : "s") + " revealed.");
+        }
+
+        /// <summary>
+        /// Each hour, while the player's party is on the map: sites within its sight are found,
+        /// and the site it stands at is explored, which tells what it held.
+        /// </summary>
+        partial void HourlyTravel()
+        {
+            var p = State.PlayerParty;
+            if (p == null || p.State != PartyState.Active || State.Player.Activity == PlayerActivity.Captive) return;
+            foreach (var s in DiscoverySites.Where(x => !x.Found && Vec2.Distance(x.Position, p.Position) <= PlayerSightRadius))
+            {
+                s.Found = true; s.FoundMinute = State.Clock.Minute;
+                var text = "You spotted " + s.Name + ", " + SiteKindName(s.Kind).ToLowerInvariant() + ". It is marked in your journal.";
+                State.AddLog(LogCategory.Travel, text, "site:" + s.Id);
+                Raise(CampaignEventKind.Info, text, false, "site:" + s.Id);
+            }
+            var here = Site(SiteHereId);
+            if (here == null || here.Explored) return;
+            here.Explored = true;
+            var def = World.Sites.FirstOrDefault(d => d.Id == here.Id);
+            here.Outcome = def != null && def.Outcome.Length > 0 ? def.Outcome : "You searched " + here.Name + " and found nothing of note.";
+            State.AddLog(LogCategory.Travel, "You explored " + here.Name + ". " + here.Outcome, "site:" + here.Id);
+            State.Touch();
+        }
+    }
+}
