@@ -475,5 +475,32 @@ namespace TabsBannerlord.Tests
             Assert.True(c.RenameHero(Me, "  Aldric  ").Ok);
             Assert.Equal("Aldric", c.State.PlayerHero.Name);
         }
-    }
+    
+        [Fact]
+        public void PersuadeAClanHeadToSwear()
+        {
+            var c = Fixture.Campaign();
+            var head = Noble(c, "Osric Grey"); var here = c.CurrentSettlement();
+            if (c.State.Parties.Get(head.PartyId) is { } p) { p.State = PartyState.InSettlement; p.CurrentSettlementId = here.Id; } else head.SettlementId = here.Id;
+            c.ChangeSettlementOwner(here, "clan.player");
+            var talk = c.StartConversation(head.Id);
+            Assert.Equal("Only a ruler can offer vassalage.", talk.Options.Single(o => o.Id == "persuade").Reason);
+            c.State.PlayerClan.Renown = 250; c.State.PlayerClan.Gold = 5000;
+            Assert.True(c.FoundKingdom("Greymark").Ok, c.FoundKingdomReason("Greymark"));
+            c.State.PlayerClan.Influence = 50;
+            c.Settings.PersuasionEase = 0;
+            talk = c.StartConversation(head.Id);
+            Assert.True(c.ChooseConversationOption(talk, "persuade").Ok, c.PersuadeReason(head));
+            while (!talk.Persuasion.Finished) c.ChooseConversationOption(talk, "argue");
+            Assert.False(talk.Persuasion.Won);
+            Assert.StartsWith("This clan requires", c.QuoteClanRecruitment(head.ClanId).Reason);
+            c.Settings.PersuasionEase = 10;
+            Assert.True(c.ChooseConversationOption(talk, "persuade").Ok);
+            while (!talk.Persuasion.Finished) c.ChooseConversationOption(talk, "argue");
+            Assert.True(talk.Persuasion.Won);
+            Assert.Equal(2, talk.Persuasion.RoundsLeft);
+            Assert.True(c.RecruitClan(head.ClanId).Ok);
+            Assert.Equal(c.State.PlayerClan.KingdomId, c.State.Clans.Get(head.ClanId).KingdomId);
+        }
+}
 }

@@ -13,7 +13,7 @@ using TabsBannerlord.Core.State;
 namespace TabsBannerlord.Core.Conversation
 {
     /// <summary>Topics a hero talk can turn to; the ids of the options that open them.</summary>
-    public static class Topics
+    public static partial class Topics
     {
         public const string News = "news", Hear = "hear", Need = "need", Coin = "coin";
         public const string Leave = "bye", Court = "court", Propose = "propose", Hire = "hire", Rejoin = "rejoin", AboutYou = "about", Back = "back";
@@ -1556,6 +1556,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (cs != null && cs.Won) Add(Topics.Propose, "Will you marry me?", ProposeReason(hero.Id));
                 else Add(Topics.Court, "May I have a word with you, alone?", CourtReason(hero.Id));
             }
+            AddPersuasionOptions(talk, hero, Add);
             Add(Topics.AboutYou, "Tell me about yourself.", "");
             Add(Topics.Leave, "Farewell.", "");
         }
@@ -1608,6 +1609,7 @@ namespace TabsBannerlord.Core.Campaign
                     AdjustApproval(hero, asked ? 10 : 3, "a gift of coin");
                     talk.Lines.Add("That's generous of you.");
                     break;
+                case Topics.Persuade: case Topics.Argue: case Topics.GiveUp: result = Persuade(talk, hero, optionId); break;
                 case Topics.Propose: result = Propose(hero.Id); talk.Lines.Add(result.Ok ? "Yes. With all my heart." : "Not yet."); break;
                 case Topics.AboutYou:
                     var clan = State.Clans.Get(hero.ClanId);

@@ -629,7 +629,7 @@ namespace TabsBannerlord.Core.Campaign
         public string AnswerCallToWarReason(string callId, bool join) { return PactsSystem.AnswerCallToWarReason(callId, join); }
         public CommandResult AnswerCallToWar(string callId, bool join) { return PactsSystem.AnswerCallToWar(callId, join); }
 
-        /// <summary>Nothing persuades a clan to an oath yet but its relation.</summary>
-        internal bool RecruitPersuaded(string clanId) { return false; }
+        /// <summary>Whether the clan's head was talked round to an oath (Campaign.Persuasion).</summary>
+        internal bool RecruitPersuaded(string clanId) { return State.PersuadedClanIds?.Contains(clanId) == true; }
     }
 }
