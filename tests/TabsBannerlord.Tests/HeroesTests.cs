@@ -475,7 +475,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.RenameHero(Me, "  Aldric  ").Ok);
             Assert.Equal("Aldric", c.State.PlayerHero.Name);
         }
-    
+
         [Fact]
         public void PersuadeAClanHeadToSwear()
         {
@@ -502,5 +502,5 @@ namespace TabsBannerlord.Tests
             Assert.True(c.RecruitClan(head.ClanId).Ok);
             Assert.Equal(c.State.PlayerClan.KingdomId, c.State.Clans.Get(head.ClanId).KingdomId);
         }
-}
+    }
 }
