@@ -7,20 +7,13 @@ using HarmonyLib;
 using Pathfinding;
 using TabsBannerlord.Core;
 using TabsBannerlord.Core.Battle;
-using TabsBannerlord.Core.Camera;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Scenario;
 using TabsBannerlord.SiegePresentation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static TabsBannerlord.Core.Campaign.CampaignCommands;
-using CampaignUnitState = TabsBannerlord.Core.State.CampaignUnitState;
-using CharacterInheritance = TabsBannerlord.Core.State.CharacterInheritance;
-using FieldCertificate = TabsBannerlord.Core.State.FieldCertificate;
 using Hero = TabsBannerlord.Core.State.Hero;
 using PartyState = TabsBannerlord.Core.State.PartyState;
-using UnitSeed = TabsBannerlord.Core.Content.UnitSeed;
 #if BANNERLORD_FIELD_TEST
 using TabsBannerlord.Plugin.FieldTest;
 #endif

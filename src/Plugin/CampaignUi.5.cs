@@ -15,7 +15,6 @@ using TabsBannerlord.Core;
 using TabsBannerlord.Core.Audio;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
-using TabsBannerlord.Core.Commerce;
 using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Terrain;

@@ -17,10 +17,7 @@ using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 using TabsBannerlord.Core.Campaign;
-using TabsBannerlord.Core.Rulesets;
-using TabsBannerlord.Core.Validation;
 using TabsBannerlord.MapView;
-using TabsBannerlord.Core.Characters;
 using TabsBannerlord.Core.Quests;
 
 namespace TabsBannerlord.Plugin

@@ -5,7 +5,6 @@ using TabsBannerlord.Core;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
-using TabsBannerlord.Core.Units;
 using UnityEngine;
 using Random = System.Random;
 

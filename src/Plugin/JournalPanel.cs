@@ -17,6 +17,7 @@ using System.Linq;
 using TabsBannerlord.Core.Audio;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
+using TabsBannerlord.Core.Quests;
 using TabsBannerlord.Core.State;
 using UnityEngine;
 using Vec2 = TabsBannerlord.Core.Common.Vec2;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using TabsBannerlord.Core.Clock;
 using TabsBannerlord.Core.State;
 using UnityEngine;
 

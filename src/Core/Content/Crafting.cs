@@ -125,26 +125,6 @@ namespace TabsBannerlord.Core.Content
             && def.Class is WeaponClass c && Smithing.ClassDef(c)?.OffHand == true;
     }
 
-    /// <summary>What an owned item id is: one of these is set by its Kind.</summary>
-    public sealed class OwnedItemInfo
-    {
-        public string Id = "", Name = "";
-        public OwnedItemKind Kind;
-        public EquipmentDef Kit;
-        public CraftedWeaponState Crafted;
-        public ClothingPieceDef Piece;
-        public SmithingMaterial Material;
-        /// <summary>Full value in denars, and weight in kg.</summary>
-        public long Price;
-        public double Weight;
-        /// <summary>The equipment slot it goes in, null for what is not equipped (clothing, stock).</summary>
-        public EquipmentSlot? Slot;
-        public bool IsWeapon => Slot == EquipmentSlot.Weapon;
-        /// <summary>Catalogue kits are what outfitters stock, up to Limit of each.</summary>
-        public bool Shoppable => Kit != null;
-        public int Limit => 100;
-    }
-
     public static class OwnedItems
     {
         /// <summary>Null for a null, empty or unknown id.</summary>
@@ -181,5 +161,30 @@ namespace TabsBannerlord.Core.Content
     {
         /// <summary>An archetype that grows up: its children stand smaller (the wardrobe's growth).</summary>
         public bool Grows;
+    }
+}
+
+namespace TabsBannerlord.Core.State
+{
+    using TabsBannerlord.Core.Content;
+
+    /// <summary>What an owned item id is: one of these is set by its Kind.</summary>
+    public sealed class OwnedItemInfo
+    {
+        public string Id = "", Name = "";
+        public OwnedItemKind Kind;
+        public EquipmentDef Kit;
+        public CraftedWeaponState Crafted;
+        public ClothingPieceDef Piece;
+        public SmithingMaterial Material;
+        /// <summary>Full value in denars, and weight in kg.</summary>
+        public long Price;
+        public double Weight;
+        /// <summary>The equipment slot it goes in, null for what is not equipped (clothing, stock).</summary>
+        public EquipmentSlot? Slot;
+        public bool IsWeapon => Slot == EquipmentSlot.Weapon;
+        /// <summary>Catalogue kits are what outfitters stock, up to Limit of each.</summary>
+        public bool Shoppable => Kit != null;
+        public int Limit => 100;
     }
 }

@@ -68,7 +68,7 @@ namespace TabsBannerlord.Core.State
 /// <summary>Named by the developer tools' usings; it holds no type of its own yet.</summary>
 namespace TabsBannerlord.Core.State.Collections { }
 
-namespace TabsBannerlord.Core.Battle
+namespace TabsBannerlord.Core.Diagnostics
 {
     /// <summary>One side of a developer test battle: its clan and troops by unit id.</summary>
     public sealed class DeveloperSiegeSide
