@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
+using TabsBannerlord.Core;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Common;
 using TabsBannerlord.Core.Content;

@@ -36,7 +36,7 @@ namespace TabsBannerlord.Core.Content
     /// <summary>An upgrade path: the unit it leads to, its experience and denar cost per troop, and the settlement type it needs, if any.</summary>
     public sealed class UpgradeDef { public string To = "", RequiresSettlement = ""; public int Xp, Gold; }
 
-    public sealed class TroopCount { public string Unit = ""; public int Count; }
+    public sealed class RosterEntryDef { public string Unit = ""; public int Count; }
 
     public sealed partial class CultureDef
     {
@@ -62,8 +62,8 @@ namespace TabsBannerlord.Core.Content
     }
 
     public sealed class KingdomStartDef { public string Id = "", Name = "", Culture = "", RulerClan = "", Color = "", Symbol = ""; }
-    public sealed class LordDef { public string Name = "", Unit = ""; public int PartyTroops = 12; public List<TroopCount> Troops = new List<TroopCount>(); }
-    public sealed class GarrisonDef { public string Settlement = ""; public List<TroopCount> Troops = new List<TroopCount>(); }
+    public sealed class LordDef { public string Name = "", Unit = ""; public int PartyTroops = 12; public List<RosterEntryDef> Troops = new List<RosterEntryDef>(); }
+    public sealed class GarrisonDef { public string Settlement = ""; public List<RosterEntryDef> Troops = new List<RosterEntryDef>(); }
     public sealed class StanceDef { public string A = "", B = ""; public bool War; }
 
     public sealed class ClanStartDef
@@ -83,7 +83,7 @@ namespace TabsBannerlord.Core.Content
         public StartKind Kind;
         public long Gold;
         public double Renown, Food;
-        public List<TroopCount> Troops = new List<TroopCount>();
+        public List<RosterEntryDef> Troops = new List<RosterEntryDef>();
         public List<string> OwnedSettlements = new List<string>();
         public List<GarrisonDef> Garrisons = new List<GarrisonDef>();
     }

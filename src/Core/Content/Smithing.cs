@@ -243,7 +243,7 @@ namespace TabsBannerlord.Core.Content
 
         // ---------------- materials and refining ----------------
 
-        public static readonly IReadOnlyList<SmithingMaterial> AllMaterials = (SmithingMaterial[])Enum.GetValues(typeof(SmithingMaterial));
+        public static readonly SmithingMaterial[] AllMaterials = (SmithingMaterial[])Enum.GetValues(typeof(SmithingMaterial));
         public static bool IsCargoMaterial(SmithingMaterial m) => m == SmithingMaterial.Hardwood || m == SmithingMaterial.IronOre;
         /// <summary>Cargo materials are the trade goods timber and ore; the rest are bag items "material.*".</summary>
         public static string MaterialItemId(SmithingMaterial m) =>

@@ -150,7 +150,7 @@ namespace TabsBannerlord.Core.World
                 sc.Clans.Add(new ClanStartDef { Id = vassal, Name = "House of " + r.MarketTown, Kingdom = kid, Culture = r.Culture, Gold = 8000, Renown = 300, Color = culture.Color, Symbol = "♞",
                     Settlements = places.Where((p, k) => k == 3 || k >= 6).Select(p => p.Id).ToList(), Lords = { new LordDef { PartyTroops = 16 } } });
                 foreach (var p in places.Where(p => p.Type != SettlementType.Village))
-                    sc.Garrisons.Add(new GarrisonDef { Settlement = p.Id, Troops = { new TroopCount { Unit = culture.BasicTroop, Count = p.Type == SettlementType.Town ? 20 : 12 } } });
+                    sc.Garrisons.Add(new GarrisonDef { Settlement = p.Id, Troops = { new RosterEntryDef { Unit = culture.BasicTroop, Count = p.Type == SettlementType.Town ? 20 : 12 } } });
                 sc.Stances.Add(new StanceDef { A = kid, B = "kingdom.r" + (i + 1) % realms.Count, War = i % 2 == 0 });
             }
             var bandits = content.Cultures.FirstOrDefault(c => c.TownRecruits.Count == 0) ?? content.Culture(realms[0].Culture);
@@ -158,7 +158,7 @@ namespace TabsBannerlord.Core.World
                 BanditTroops = { new UnitWeight { Unit = bandits.BasicTroop, Weight = 4 }, new UnitWeight { Unit = bandits.HeroUnit, Weight = 1 } } });
             var home = content.Culture(realms[0].Culture);
             sc.PlayerStarts.Add(new PlayerStartDef { Id = "start.wanderer", Name = "Wanderer", Description = "A sellsword with a few followers and no lord.", Kind = StartKind.Independent,
-                Culture = home.Id, StartLocation = "town.r0.capital", Gold = 1000, Food = 20, Troops = { new TroopCount { Unit = home.BasicTroop, Count = 8 } } });
+                Culture = home.Id, StartLocation = "town.r0.capital", Gold = 1000, Food = 20, Troops = { new RosterEntryDef { Unit = home.BasicTroop, Count = 8 } } });
             return sc;
         }
     }

@@ -334,7 +334,7 @@ namespace TabsBannerlord.Core.Campaign
         public string SettlementPolicyReason(TaxPolicy p) { return SettlementsSystem.PolicyReason(p); }
         public CommandResult SetSettlementPolicy(TaxPolicy p) { return SettlementsSystem.SetPolicy(p); }
 
-        public static string ProjectName(string id) { return SettlementsSystem.ProjectName(id); }
+        public string ProjectName(string id) { return SettlementsSystem.ProjectName(id); }
         public static int ProjectDays(string id) { return SettlementsSystem.ProjectDays(id); }
         public static int ProjectMaxLevel(string id) { return SettlementsSystem.ProjectMaxLevel(id); }
         public long ProjectCost(string id) { return SettlementsSystem.ProjectCost(id); }
