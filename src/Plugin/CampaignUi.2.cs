@@ -254,7 +254,8 @@ namespace TabsBannerlord.Plugin
                     continue;
                 }
                 // A party shown as a figure has its marker above the figure's head.
-                bool figured = !own && PartyFigureHead(p, out Vector2 head);
+                Vector2 head = default;
+                bool figured = !own && PartyFigureHead(p, out head);
                 if (figured)
                     screen = head - new Vector2(0, 12);
                 // Sizes are 26 px for the player, 18 px above a figure and 22 px otherwise.

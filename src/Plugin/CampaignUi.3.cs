@@ -334,7 +334,7 @@ namespace TabsBannerlord.Plugin
         /// distance gives the same order as true distance without a square root. When none
         /// qualifies, FirstOrDefault returns a tuple of two nulls.
         /// </summary>
-        internal (GarrisonPartyState Record, Party Body) NearestGuards(Vec2 at, GarrisonPartyOrder order, string targetId)
+        internal (GarrisonPartyState Garrison, Party Party) NearestGuards(Vec2 at, GarrisonPartyOrder order, string targetId)
         {
             return C.GarrisonPartiesOf(C.State.PlayerClanId)
                 .Where(x => x.Item1.Role == GarrisonPartyRole.Guard

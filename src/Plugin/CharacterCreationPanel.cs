@@ -197,7 +197,7 @@ namespace TabsBannerlord.Plugin
             options.Seed = ulong.TryParse(Ui._newSeed, NumberStyles.Integer, CultureInfo.InvariantCulture, out ulong seed) ? seed
                 : (ulong)(Ui._newSeed.Length > 0 ? Ui._newSeed.GetHashCode() & 0x7FFFFFFF : Environment.TickCount & 0x7FFFFFFF);
             CampaignSettings s = options.Settings;
-            if (Ui._newDifficulty.Length > 0) Difficulty.Apply(s, Ui._newDifficulty);
+            if (Ui._newDifficulty.Length > 0) Difficulty.Apply(Ui._newDifficulty, s);
             s.ActiveUnitBudget = Ui._newBudget; s.Ironman = Ui._newIronman;
             s.PeopleAge = Ui._newPeopleAge; s.OldAgeDeaths = Ui._newOldAgeDeaths; s.Births = Ui._newBirths; s.LordsMarry = Ui._newLordsMarry;
             s.Rebellions = Ui._newRebellions; s.RandomEvents = Ui._newRandomEvents; s.AiGarrisonsImprove = Ui._newAiGarrisons; s.FireArrows = Ui._newFireArrows;

@@ -167,7 +167,7 @@ namespace TabsBannerlord.Plugin
             Ui.DevList(new Rect(list.x + 8f, list.y + 34f, list.width - 16f, list.height - 42f), ref _scroll, kingdoms.Count, 40f, (row, i) =>
             {
                 Kingdom k = kingdoms[i];
-                if (Ui.DevRow(row, k.Id == _kingdomId, k.Name, C.AtWar(mine, k.Id) ? "at war" : "", "Pick " + k.Name + ".")) _kingdomId = k.Id;
+                if (Ui.DevRow(row, k.Id == _kingdomId, k.Name, C.State.AtWar(mine, k.Id) ? "at war" : "", "Pick " + k.Name + ".")) _kingdomId = k.Id;
             }, "No other realms.");
             Kingdom pick = kingdoms.FirstOrDefault(k => k.Id == _kingdomId);
             var side = new Rect(list.xMax + 24f, body.y, body.xMax - list.xMax - 24f, body.height);

@@ -217,7 +217,7 @@ namespace TabsBannerlord.Plugin
             }
             else
             {
-                string lockReason = recruitment ? "Recruit this companion before changing their equipment." : C.EquipmentHeroReason(hero.Id);
+                lockReason = recruitment ? "Recruit this companion before changing their equipment." : C.EquipmentHeroReason(hero.Id);
                 Ui.IconValue(new Rect(x, r.y + 247f, width, 24f), string.IsNullOrEmpty(lockReason) ? UiIcon.Check : UiIcon.Warning,
                     string.IsNullOrEmpty(lockReason) ? "Shared party equipment" : recruitment ? "Recruit to equip" : "Read only",
                     string.IsNullOrEmpty(lockReason) ? "Any hero in your party who can use it can equip it, or sell it in a friendly town." : lockReason,

@@ -33,7 +33,7 @@ namespace TabsBannerlord.Plugin
         {
             "event" => C.PendingEventPrompt(),
             "hideout" => C.HideoutPrompt(Ui._storyId),
-            "quest" => C.QuestPrompt(Ui._storyId),
+            "quest" => C.QuestPrompt(Ui._storyId, ""),
             _ => null,
         };
 

@@ -390,7 +390,7 @@ internal sealed class RaidsPanel
     internal void DrawVillageRecovery(Rect r, Core.State.Settlement settlement)
     {
         // Non-villages draw nothing.
-        if (settlement.Type != Core.Common.SettlementType.Village) return;
+        if (settlement.Type != Core.Content.SettlementType.Village) return;
         bool raided = C.IsVillageBeingRaided(settlement);
         int damage = settlement.VillageRecovery?.Damage ?? 0;
         Ui.Surface(r);

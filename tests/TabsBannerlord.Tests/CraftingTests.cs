@@ -110,7 +110,7 @@ namespace TabsBannerlord.Tests
             var bag = c.State.PlayerParty.Equipment;
             bag["clothing.tunic"] = 1; bag["clothing.cloak"] = 1;
             Assert.True(c.EquipClothing(Me, "clothing.tunic").Ok);
-            Assert.True(c.EquipClothing(Me, "clothing.cloak", onTop: true).Ok);
+            Assert.True(c.EquipClothing(Me, "clothing.cloak", extraLayer: true).Ok);
             Assert.Equal("clothing.cloak", c.WornClothing(c.State.PlayerHero, ClothingSlot.Torso, 2).PieceId);
             Assert.Equal(0, c.EquipmentCount(c.State.PlayerParty, "clothing.tunic"));
             Assert.Contains("only 2 colours", c.ClothingColorReason(Me, ClothingSlot.Torso, new[] { 1, 2, 3 }));

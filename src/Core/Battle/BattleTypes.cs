@@ -46,7 +46,27 @@ namespace TabsBannerlord.Core.Battle
         public int Tier, Slots = 1;
         public string Group = "";
         public double Workload = 1;
+        /// <summary>Reserve order: lower comes in first; equal keeps the manifest's order.</summary>
+        public int Priority;
         public bool IsHero { get { return !string.IsNullOrEmpty(HeroId); } }
+    }
+
+    /// <summary>The order a side's reserves come in.</summary>
+    public enum ReservePriority { RosterOrder, TrainingFirst, StrongestFirst, Balanced }
+
+    public static class ManifestBuilder
+    {
+        /// <summary>Numbers the side's combatants in the chosen order: as listed, lowest tier first, highest first, or the roles taken in turn.</summary>
+        public static void ApplyPriority(BattleManifest manifest, BattleSide side, ReservePriority priority)
+        {
+            var own = manifest?.OnSide(side).ToList() ?? new List<Combatant>();
+            IEnumerable<Combatant> order = priority == ReservePriority.TrainingFirst ? own.OrderBy(c => c.Tier)
+                : priority == ReservePriority.StrongestFirst ? own.OrderByDescending(c => c.Tier)
+                : priority == ReservePriority.Balanced ? own.GroupBy(c => c.Role).SelectMany(g => g.Select((c, i) => (c, i))).OrderBy(t => t.i).Select(t => t.c)
+                : own;
+            int n = 0;
+            foreach (var c in order.ToList()) c.Priority = n++;
+        }
     }
 
     public sealed partial class BattleManifest

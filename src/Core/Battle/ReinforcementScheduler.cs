@@ -32,7 +32,15 @@ namespace TabsBannerlord.Core.Battle
     }
 
     /// <summary>A side's counts for the battle bar; Temporary is what summoned copies hold.</summary>
-    public struct SideStatus { public int Active, Incoming, Reserve, Resolved, Temporary; }
+    public struct SideStatus
+    {
+        public int Active, Incoming, Reserve, Resolved, Temporary;
+        /// <summary>Seconds to the next wave when it will bring someone; null when none is due.</summary>
+        public double? NextArrivalIn;
+        /// <summary>Who the next wave would bring, by unit, and why it waits.</summary>
+        public List<KeyValuePair<string, int>> NextCandidate;
+        public string Delay;
+    }
 
     public sealed class ReinforcementScheduler
     {
@@ -251,12 +259,18 @@ namespace TabsBannerlord.Core.Battle
                     default: if (e.Withdrawn) s.Resolved++; else s.Reserve++; break;
                 }
             s.Temporary = _temporary.Values.Where(t => t.Side == side).Sum(t => t.Slots);
+            var next = Reserves(side).Take(Math.Max(0, _config.WaveSize)).ToList();
+            int room = Allowance(side) - s.Active - s.Incoming - s.Temporary;
+            s.NextCandidate = next.GroupBy(e => e.C.UnitId).Select(g => new KeyValuePair<string, int>(g.Key, g.Count())).ToList();
+            s.Delay = next.Count == 0 ? "no reserves" : !_combat ? "the fight has not begun" : _retreating.Contains(side) ? "retreating"
+                : ZoneFor(side, false) == null ? "no open entry" : Slots(next[0]) > room ? "no room on the field" : "";
+            if (next.Count > 0 && s.Delay.Length == 0) s.NextArrivalIn = Math.Max(0, _waveTimer);
             return s;
         }
 
         static int Slots(Entry e) => Math.Max(1, e.C.Slots);
         int Allowance(BattleSide side) => _allowance.TryGetValue(side, out int a) ? a : Math.Max(1, _config.ActiveBudget / 2);
-        IEnumerable<Entry> Reserves(BattleSide side) => _entries.Values.Where(e => e.C.Side == side && (e.Stage == Stage.Reserve || e.Stage == Stage.Initial) && !e.Withdrawn).OrderBy(e => e.C.Id);
+        IEnumerable<Entry> Reserves(BattleSide side) => _entries.Values.Where(e => e.C.Side == side && (e.Stage == Stage.Reserve || e.Stage == Stage.Initial) && !e.Withdrawn).OrderBy(e => e.C.Priority).ThenBy(e => e.C.Id);
         bool Standing(BattleSide side) => _entries.Values.Any(e => e.C.Side == side && e.Stage != Stage.Resolved && !(e.Withdrawn && e.Stage != Stage.Active && e.Stage != Stage.Incoming));
         EntryZoneState ZoneFor(BattleSide side, bool evenBlocked) => _zones.FirstOrDefault(z => z.Side == side && !z.Blocked) ?? (evenBlocked ? _zones.FirstOrDefault(z => z.Side == side) : null);
     }

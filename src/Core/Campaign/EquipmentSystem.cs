@@ -340,12 +340,17 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>Leaves up to count of an item behind; a forged weapon left behind is gone for good.</summary>
-        public CommandResult DropEquipment(string itemId, int count)
+        public string EquipmentDropReason(string itemId, int count)
         {
             string why = EquipmentCommandReason();
+            return why.Length == 0 && (EquipmentCount(State.PlayerParty, itemId) < 1 || count < 1) ? "You have none to leave behind." : why;
+        }
+
+        public CommandResult DropEquipment(string itemId, int count)
+        {
+            string why = EquipmentDropReason(itemId, count);
             var party = State.PlayerParty;
             int have = EquipmentCount(party, itemId);
-            if (why.Length == 0 && (have < 1 || count < 1)) why = "You have none to leave behind.";
             if (why.Length > 0) return CommandResult.Fail(why);
             int n = Math.Min(count, have);
             string name = ItemInfo(itemId)?.Name ?? itemId;

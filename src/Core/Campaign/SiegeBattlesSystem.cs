@@ -294,7 +294,7 @@ internal void RestoreSiegeDefenders(SiegeState siege, bool captured, BattleRepor
         C.AddSettlementFood(settlement, "good.grain", party.Food);
         // Fallen warbands' gear lands in the market; items beyond the cap are abandoned.
         if (party.Equipment != null && party.Equipment.Count > 0) {
-            if (settlement.Market.EquipmentStock == null) settlement.Market.EquipmentStock = new Dictionary<string, int>(StringComparer.Ordinal);
+            if (settlement.Market.EquipmentStock == null) settlement.Market.EquipmentStock = new SortedDictionary<string, int>(StringComparer.Ordinal);
             settlement.Market.EquipmentInitialized = true;
             int overflow = 0;
             foreach (var kv in party.Equipment) {

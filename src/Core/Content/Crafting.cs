@@ -29,7 +29,7 @@ namespace TabsBannerlord.Core.Content
     public sealed class WardrobeCatalogue
     {
         public sealed class Piece { public string Id = "", Name = ""; public ClothingSlot Slot; public int WearerCost, ColorChannels; }
-        public Piece[] Pieces = new Piece[0];
+        public IReadOnlyList<Piece> Pieces = new Piece[0];
         public SortedDictionary<string, List<string>> UnitPieces = new SortedDictionary<string, List<string>>(StringComparer.Ordinal);
     }
 
@@ -88,6 +88,8 @@ namespace TabsBannerlord.Core.Content
         public int Tier = 1;
         public long Price;
         public double Weight;
+        /// <summary>A shield's defence share: the 8 a tier that the equipment sheet adds, per hundred.</summary>
+        public double ShieldDefense => Slot == EquipmentSlot.Shield ? 0.08 * Tier : 0;
     }
 
     public static class EquipmentCatalog

@@ -31,6 +31,12 @@ namespace TabsBannerlord.Core.Content
         public double Workload = 1;
         public bool Mounted;
         public List<UpgradeDef> Upgrades = new List<UpgradeDef>();
+        /// <summary>A line about the unit for the creator's and the outfitter's cards.</summary>
+        public string Notes = "";
+        /// <summary>The ratings by tier that the hero's equipment sheet and the auto-resolve's weight start from.</summary>
+        public double Attack => 10 + 6 * Tier;
+        public double Defense => 5 + 3 * Tier;
+        public double Health => 1 + Tier;
     }
 
     /// <summary>An upgrade path: the unit it leads to, its experience and denar cost per troop, and the settlement type it needs, if any.</summary>
@@ -40,14 +46,14 @@ namespace TabsBannerlord.Core.Content
 
     public sealed partial class CultureDef
     {
-        public string Id = "", Name = "", Color = "", BasicTroop = "", HeroUnit = "";
+        public string Id = "", Name = "", Color = "", BasicTroop = "", HeroUnit = "", TabsFaction = "";
         public List<string> HeroNames = new List<string>();
         public List<UnitWeight> TownRecruits = new List<UnitWeight>(), VillageRecruits = new List<UnitWeight>();
     }
 
     public sealed class LocationDef
     {
-        public string Id = "", Name = "", Culture = "", BoundTo = "", BanditClan = "", Product = "";
+        public string Id = "", Name = "", Culture = "", BoundTo = "", BanditClan = "", Product = "", Description = "";
         public SettlementType Type;
         public double X, Y, Prosperity;
         public int WallLevel, RecruitSlots;

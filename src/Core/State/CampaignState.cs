@@ -80,7 +80,7 @@ namespace TabsBannerlord.Core.State
     {
         public PlayerActivity Activity;
         public string PendingEncounterId = "", MenuSettlementId = "", CaptorPartyId = "", CaptorSettlementId = "", KeepAccessSettlementId = "";
-        public long CaptiveSinceMinute, WaitUntilMinute;
+        public long CaptiveSinceMinute, WaitUntilMinute, LastAutosaveDay;
         public int CaptivityMaxDays;
         public SortedDictionary<string, long> TributeUntilMinute = new SortedDictionary<string, long>(StringComparer.Ordinal);
         public BattleReport LastReport;

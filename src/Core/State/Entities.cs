@@ -115,7 +115,7 @@ namespace TabsBannerlord.Core.State
     public sealed partial class MarketState
     {
         public Dictionary<string, int> Stock = new Dictionary<string, int>(StringComparer.Ordinal);
-        public Dictionary<string, int> EquipmentStock = new Dictionary<string, int>(StringComparer.Ordinal);
+        public SortedDictionary<string, int> EquipmentStock = new SortedDictionary<string, int>(StringComparer.Ordinal);
         public bool EquipmentInitialized, ClothingInitialized;
     }
 

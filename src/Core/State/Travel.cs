@@ -15,7 +15,21 @@ namespace TabsBannerlord.Core.State
         public int PathIndex;
         public Vec2 PathGoal;
         /// <summary>The party fled from or the reason the order was given.</summary>
-        public string ThreatId = "", OrderReason = "";
+        public string ThreatId = "", Reason = "";
         public bool HasPath { get { return Path != null && PathIndex < Path.Count; } }
+    }
+
+    /// <summary>A computer-run party's last decision, for the AI inspector: not saved.</summary>
+    public sealed class PartyAiRecord
+    {
+        public string Task = "", Reason = "", PreviousTask = "";
+        /// <summary>How often the party went back to the task it had just left.</summary>
+        public int OscillationCount;
+        public List<(string Task, double Score)> Alternatives = new List<(string Task, double Score)>();
+    }
+
+    public sealed partial class Party
+    {
+        [NonSerialized] public PartyAiRecord Ai = new PartyAiRecord();
     }
 }

@@ -78,6 +78,13 @@ namespace TabsBannerlord.Core.Campaign
         internal void Raise(CampaignEventKind kind, string text, string[] refs) { Raise(kind, text, false, refs); }
 
         public static int ClanTier(Clan clan) { return PartySizesSystem.ClanTier(clan); }
+        /// <summary>The clan's renown and tier, and what the next tier needs.</summary>
+        public static string RenownStanding(Clan clan)
+        {
+            if (clan == null) return "none";
+            int tier = ClanTier(clan);
+            return clan.Renown.ToString("0") + " (tier " + tier + (tier + 1 < ClanTierRenown.Length ? "; tier " + (tier + 1) + " at " + ClanTierRenown[tier + 1] : "") + ")";
+        }
 
         internal static bool MilitaryFinite(double value) { return MilitaryPartiesSystem.MilitaryFinite(value); }
         public MilitaryPartyState MilitaryPartyFor(Party party) { return MilitaryPartiesSystem.MilitaryPartyFor(party); }
@@ -117,6 +124,8 @@ namespace TabsBannerlord.Core.Campaign
         // ---------------- strength, range and limits ----------------
 
         /// <summary>A trooper's weight in a fight: one more than its tier.</summary>
+        /// <summary>A troop role as the cards name it.</summary>
+        public static string RoleName(TroopRole role) { return role.ToString().ToLowerInvariant(); }
         public double UnitPower(string unitId) { return 1 + (UnitDef(unitId)?.Tier ?? 1); }
 
         /// <summary>A fit hero's weight: three more than the unit's tier, a fifth of the level, by health; an unfit one counts nothing.</summary>

@@ -9,6 +9,9 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>A fixed battlefield for the developer's test fights; null in a real campaign.</summary>
         public FieldSite FieldSiteOverride;
         public bool FireArrows => Settings.FireArrows;
+        public bool CutScenes => Settings.CutScenes;
+        public void SetFireArrows(bool on) { Settings.FireArrows = on; State.Touch(); }
+        public void SetCutScenes(bool on) { Settings.CutScenes = on; State.Touch(); }
 
         /// <summary>Damage a combatant deals: a hero's own perks for their weapon, a troop's party perks for its role.</summary>
         public double CombatantDamageMultiplier(Combatant c)

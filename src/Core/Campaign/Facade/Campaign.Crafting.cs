@@ -129,7 +129,7 @@ namespace TabsBannerlord.Core.Campaign
         public static bool HasHorseMarket(Settlement place) => HorseLifeSystem.HasHorseMarket(place);
         public static bool IsHorseRanch(Settlement place) => HorseLifeSystem.IsHorseRanch(place);
         public string HorseMarketReason() => HorseLifeSystem.HorseMarketReason();
-        public IEnumerable<HorseState> MarketHorses(string settlementId) => HorseLifeSystem.MarketHorses(settlementId);
+        public List<HorseState> MarketHorses(string settlementId) => HorseLifeSystem.MarketHorses(settlementId).ToList();
         public long HorseBuyPrice(HorseState horse) => HorseLifeSystem.HorseBuyPrice(horse);
         public EquipmentTradeQuote QuoteHorsePurchase(string horseId) => HorseLifeSystem.QuoteHorsePurchase(horseId);
         public CommandResult BuyHorse(string horseId) => HorseLifeSystem.BuyHorse(horseId);
@@ -166,8 +166,8 @@ namespace TabsBannerlord.Core.Campaign
         public List<int> ExtraLayers(Hero hero, ClothingSlot slot) => WardrobeSystem.ExtraLayers(hero, slot);
         public List<int> ExtraClothingLayers(Hero hero, ClothingSlot slot) => WardrobeSystem.ExtraLayers(hero, slot);
         public string WardrobeHeroReason(string heroId) => WardrobeSystem.WardrobeHeroReason(heroId);
-        public string ClothingEquipReason(string heroId, string pieceId, bool onTop = false) => WardrobeSystem.ClothingEquipReason(heroId, pieceId, onTop);
-        public CommandResult EquipClothing(string heroId, string pieceId, bool onTop = false) => WardrobeSystem.EquipClothing(heroId, pieceId, onTop);
+        public string ClothingEquipReason(string heroId, string pieceId, bool extraLayer = false) => WardrobeSystem.ClothingEquipReason(heroId, pieceId, extraLayer);
+        public CommandResult EquipClothing(string heroId, string pieceId, bool extraLayer = false) => WardrobeSystem.EquipClothing(heroId, pieceId, extraLayer);
         public string ClothingResetReason(string heroId, ClothingSlot slot) => WardrobeSystem.ClothingResetReason(heroId, slot);
         public CommandResult ResetClothing(string heroId, ClothingSlot slot) => WardrobeSystem.ResetClothing(heroId, slot);
         public string ClothingLayerRemoveReason(string heroId, ClothingSlot slot, int layer) => WardrobeSystem.ClothingLayerRemoveReason(heroId, slot, layer);
@@ -202,6 +202,23 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult UnequipHeroItem(string heroId, EquipmentSlot slot) => EquipmentSystem.UnequipHeroItem(heroId, slot);
         public EquipmentTradeQuote QuoteEquipmentTrade(string itemId, bool buying) => EquipmentSystem.QuoteEquipmentTrade(itemId, buying);
         public CommandResult TradeEquipment(string itemId, bool buying) => EquipmentSystem.TradeEquipment(itemId, buying);
+        /// <summary>Dresses the new player hero in the creator's looks: the clothing the wardrobe knows, and the size; unknown pieces are left off.</summary>
+        public CommandResult ApplyCreationLooks(HeroEquipmentState looks)
+        {
+            var hero = State.PlayerHero;
+            if (looks == null) return CommandResult.Success("");
+            if (hero == null) return CommandResult.Fail("There is no player hero.");
+            var wear = WardrobeSystem.Wear(hero);
+            var skipped = new List<string>();
+            foreach (var kv in looks.Clothing.Where(kv => kv.Value != null))
+                if (kv.Value.Bare || State.Wardrobe?.Pieces?.ContainsKey(kv.Value.PieceId) == true)
+                    wear[kv.Key] = new WornClothingState { PieceId = kv.Value.PieceId ?? "", Bare = kv.Value.Bare, Colors = new List<int>(kv.Value.Colors ?? new List<int>()) };
+                else skipped.Add(kv.Value.PieceId);
+            if (looks.SizeChosen) { hero.Loadout.Size = looks.Size; hero.Loadout.SizeChosen = true; }
+            State.Touch();
+            return CommandResult.Success(skipped.Count == 0 ? "" : "Left off pieces the game does not have: " + string.Join(", ", skipped) + ".");
+        }
+        public string EquipmentDropReason(string itemId, int count) => EquipmentSystem.EquipmentDropReason(itemId, count);
         public CommandResult DropEquipment(string itemId, int count) => EquipmentSystem.DropEquipment(itemId, count);
         public string EquipmentReunionReason(Party from, Party to) => EquipmentSystem.EquipmentReunionReason(from, to);
         public void ReuniteEquipment(Party from, Party to) => EquipmentSystem.ReuniteEquipment(from, to);

@@ -47,6 +47,8 @@ namespace TabsBannerlord.Core.Campaign
     public sealed class FoodForecast
     {
         public double Stock, Capacity, Change, DaysLeft = double.PositiveInfinity;
+        /// <summary>Besieged: the fields give nothing. Starving: the stores are empty and still falling.</summary>
+        public bool Besieged, Starving;
         public List<StatLine> Lines = new List<StatLine>();
     }
 
@@ -464,6 +466,7 @@ namespace TabsBannerlord.Core.Campaign
             Line("Militia", -Math.Max(0, s.Militia) / 20.0 * use);
             f.Change = f.Lines.Sum(l => l.Value);
             if (f.Change < 0) f.DaysLeft = f.Stock / -f.Change;
+            f.Besieged = IsSettlementBesieged(s); f.Starving = f.Stock <= 0 && f.Change < 0;
             return f;
         }
 
@@ -539,6 +542,8 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- merchant caravans ----------------
 
+        /// <summary>A caravan the player's clan sent out: always shown where it is.</summary>
+        public bool IsPlayerCaravan(Party p) { return p != null && p.Kind == PartyKind.Caravan && !IsMerchantCaravan(p) && p.ClanId == State.PlayerClanId; }
         public bool IsMerchantCaravan(Party p) { return p != null && p.Kind == PartyKind.Caravan && !string.IsNullOrEmpty(p.MerchantTownId); }
 
         /// <summary>

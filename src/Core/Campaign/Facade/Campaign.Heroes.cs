@@ -305,6 +305,18 @@ namespace TabsBannerlord.Core.Campaign
         public bool TryBeginRecruitPoolRecovery(Settlement settlement) => NotablesSystem.TryBeginRecruitPoolRecovery(settlement);
         public string RecruitSlotRelationReason(Settlement settlement, RecruitSlot slot, string clanId) => NotablesSystem.RecruitSlotRelationReason(settlement, slot, clanId);
         public string RecruitmentReason(int slotIndex) => NotablesSystem.RecruitmentReason(slotIndex);
+        /// <summary>Hires the volunteer in that slot of the settlement the player is in; the slot stands empty until it refills.</summary>
+        public CommandResult Recruit(int slotIndex)
+        {
+            string why = RecruitmentReason(slotIndex);
+            if (why.Length > 0) return CommandResult.Fail(why);
+            var s = CurrentSettlement(); var slot = s.Recruits[slotIndex]; var unit = UnitDef(slot.UnitId); var party = State.PlayerParty;
+            State.Transact(State.PlayerClan, -RecruitPrice(party, unit), LedgerAccount.Recruitment, "Recruited a " + unit.Name + " at " + s.Name);
+            party.Troops.Add(unit.Id, 1);
+            slot.Available = false;
+            State.Touch();
+            return CommandResult.Success(unit.Name + " joins your party.");
+        }
 
         /// <summary>
         /// A new notable is of the settlement's culture; one in three successors keeps the

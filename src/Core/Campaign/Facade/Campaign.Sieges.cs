@@ -410,6 +410,9 @@ namespace TabsBannerlord.Core.Campaign
         public void EnsureTournaments() { TournamentsSystem.Ensure(); }
         public TournamentState TournamentAt(string townId) { return TournamentsSystem.At(townId); }
         public TournamentState PlayerTournament => TournamentsSystem.PlayerTournament;
+        public IEnumerable<TournamentState> ActiveTournaments => State.Tournaments.Active;
+        /// <summary>The player has read the last tournament's result.</summary>
+        public void MarkTournamentResultSeen() { if (State.Tournaments.LastResult is { Seen: false } r) { r.Seen = true; State.Touch(); } }
         public IEnumerable<TournamentState> HeardTournaments => State.Tournaments.Active.OrderBy(t => t.EndMinute).ThenBy(t => t.Id, StringComparer.Ordinal);
         public TournamentFighterState TournamentFighter(TournamentRunState run, int id) { return TournamentsSystem.Fighter(run, id); }
         public TournamentMatchState PlayerMatch(TournamentRunState run) { return TournamentsSystem.PlayerMatch(run); }

@@ -128,6 +128,12 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
+        public CommandResult ChooseQuestOption(string questId, string choice)
+        {
+            if (QuestPrompt(questId, "")?.Options.Any(o => o.Id == choice) != true) return CommandResult.Fail("Nothing to decide here.");
+            QuestPrompt(questId, choice);
+            return CommandResult.Success("");
+        }
         public StoryPrompt QuestPrompt(string questId, string choice)
         {
             var q = Quest(questId);

@@ -75,6 +75,9 @@ namespace TabsBannerlord.Core.Campaign
         /// Gives a party an order and a route to its goal; a party in a settlement leaves it. A goal
         /// it cannot reach leaves it without an order.
         /// </summary>
+        /// <summary>Whether a battle scene a map names can be had; the plug-in points it at the mods' scenes. None without it.</summary>
+        public static Func<string, bool> BattleSceneAvailable = _ => false;
+
         public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
         {
             if (p == null) return;
@@ -82,7 +85,7 @@ namespace TabsBannerlord.Core.Campaign
             if (!path.Success) { ClearOrder(p); return; }
             if (p.State == PartyState.InSettlement) LeaveSettlementInternal(p);
             p.Order.Kind = kind; p.Order.TargetId = targetId ?? "";
-            p.Order.Path = path.Points; p.Order.PathIndex = 0; p.Order.PathGoal = target; p.Order.OrderReason = reason ?? "";
+            p.Order.Path = path.Points; p.Order.PathIndex = 0; p.Order.PathGoal = target; p.Order.Reason = reason ?? "";
             p.Order.ThreatId = kind == OrderKind.Flee ? targetId ?? "" : "";
             if (p.Id == State.PlayerPartyId) { State.Player.WaitUntilMinute = 0; UpdatePlayerTimeStates(); }
         }
@@ -91,7 +94,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (p == null) return;
             p.Order.Kind = OrderKind.None; p.Order.TargetId = "";
-            p.Order.Path = new List<Vec2>(); p.Order.PathIndex = 0; p.Order.ThreatId = ""; p.Order.OrderReason = "";
+            p.Order.Path = new List<Vec2>(); p.Order.PathIndex = 0; p.Order.ThreatId = ""; p.Order.Reason = "";
         }
 
         /// <summary>
@@ -216,12 +219,12 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>Waits where the party is for some hours, and lets time run.</summary>
-        public CommandResult Wait(int hours)
+        public CommandResult Wait(double hours)
         {
             var free = RequireFree(); if (!free.Ok) return free;
-            if (hours <= 0) return CommandResult.Fail("Wait at least an hour.");
+            if (hours < 1) return CommandResult.Fail("Wait at least an hour.");
             ClearOrder(State.PlayerParty);
-            State.Player.WaitUntilMinute = State.Clock.Minute + hours * 60L;
+            State.Player.WaitUntilMinute = State.Clock.Minute + (long)Math.Round(hours * 60);
             UpdatePlayerTimeStates();
             if (State.Clock.Speed == TimeSpeed.Paused) SetSpeed(State.Clock.LastRunningSpeed);
             return CommandResult.Success("You wait " + hours + (hours == 1 ? " hour." : " hours."));
@@ -375,7 +378,7 @@ namespace TabsBannerlord.Core.Campaign
             AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id == State.PlayerPartyId).ToList(), options, p.Kind != PartyKind.Villager);
             // A journey under way goes on unless something more pressing comes up.
             if (p.Order.HasPath && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Flee)
-                options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.Order.OrderReason });
+                options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.Order.Reason });
             var home = State.Settlements.Get(p.HomeSettlementId);
             if (p.Kind == PartyKind.Bandit && home != null)
             {
@@ -412,6 +415,10 @@ namespace TabsBannerlord.Core.Campaign
                 }
             }
             var best = options.OrderByDescending(o => o.Score).FirstOrDefault();
+            var ai = p.Ai ??= new PartyAiRecord();
+            if (best != null && best.Task != ai.Task) { if (best.Task == ai.PreviousTask) ai.OscillationCount++; ai.PreviousTask = ai.Task; }
+            ai.Task = best?.Task ?? ""; ai.Reason = best?.Detail ?? "";
+            ai.Alternatives = options.Where(o => o != best).Select(o => (o.Task, o.Score)).ToList();
             best?.Apply?.Invoke();
         }
 
@@ -440,7 +447,7 @@ namespace TabsBannerlord.Core.Campaign
             if (p.Order.Kind == OrderKind.Engage && p.Id != State.PlayerPartyId && Vec2.Distance(p.Position, t.Position) > 2 * AiSightRadius) { ClearOrder(p); return; }
             if (Vec2.Distance(t.Position, p.Order.PathGoal) > 0.5 || !p.Order.HasPath)
             {
-                var kind = p.Order.Kind; string reason = p.Order.OrderReason;
+                var kind = p.Order.Kind; string reason = p.Order.Reason;
                 SetMoveOrder(p, kind, t.Position, t.Id, reason);
             }
         }
@@ -449,7 +456,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             // A loaded campaign of custom realms brings its cultures and units back into the content.
             if (State.CustomContent != null) CustomFactions.Register(Content, State.CustomContent, false);
-            foreach (var p in State.Parties) { p.Order ??= new MovementOrder(); p.Order.Path ??= new List<Vec2>(); p.Order.ThreatId ??= ""; p.Order.OrderReason ??= ""; }
+            foreach (var p in State.Parties) { p.Order ??= new MovementOrder(); p.Order.Path ??= new List<Vec2>(); p.Order.ThreatId ??= ""; p.Order.Reason ??= ""; }
             State.PlayerSightings ??= new SortedDictionary<string, Sighting>(StringComparer.Ordinal);
         }
 
@@ -649,7 +656,8 @@ namespace TabsBannerlord.Core.Campaign
             int myRoom = Math.Min(myAll, Math.Max(total / 2, total - theirAll)), theirRoom = Math.Min(theirAll, total - myRoom);
             if (mine == BattleSide.Attacker) { m.AttackerAllowance = myRoom; m.DefenderAllowance = theirRoom; } else { m.AttackerAllowance = theirRoom; m.DefenderAllowance = myRoom; }
             e.Manifest = m;
-            var map = Content.BattleMaps.FirstOrDefault(b => !b.GenericStandIn && b.Id.Contains(e.Biome)) ?? Content.BattleMaps.FirstOrDefault(b => b.GenericStandIn) ?? Content.BattleMaps.FirstOrDefault();
+            var maps = Content.BattleMaps.Where(b => string.IsNullOrEmpty(b.Prefab) || BattleSceneAvailable(b.Prefab)).ToList();
+            var map = maps.FirstOrDefault(b => !b.GenericStandIn && b.Id.Contains(e.Biome)) ?? maps.FirstOrDefault(b => b.GenericStandIn) ?? maps.FirstOrDefault();
             e.BattleMapId = map?.Id ?? "";
             var plan = new BattlePlan { Encounter = e, Manifest = m, Budget = total, PlayerSide = mine, PlayerSideAllowance = myRoom, EnemySideAllowance = theirRoom,
                 Map = map, MapIsStandIn = map == null || map.GenericStandIn, Config = ReinforcementConfig.FromRules(Rules, total) };
