@@ -456,13 +456,13 @@ namespace TabsBannerlord.Plugin
         /// Melee classes use their stronger attack, and thrown classes their missile damage.
         /// </summary>
         private static double MainDamage(WeaponStats s) =>
-            s.MissileKind == MissileKind.None ? Math.Max(s.SwingDamage, s.ThrustDamage) : s.MissileDamage;
+            s.MissileKind == DamageKind.None ? Math.Max(s.SwingDamage, s.ThrustDamage) : s.MissileDamage;
 
         /// <summary>
         /// Swing speed is used when present, thrust speed otherwise.
         /// </summary>
         private static double MainSpeed(WeaponStats s) =>
-            s.MissileKind == MissileKind.None ? (s.SwingSpeed > 0 ? s.SwingSpeed : s.ThrustSpeed) : s.MissileSpeed;
+            s.MissileKind == DamageKind.None ? (s.SwingSpeed > 0 ? s.SwingSpeed : s.ThrustSpeed) : s.MissileSpeed;
 
         /// <summary>
         /// Scales the donor's values by the forged stats relative to the
