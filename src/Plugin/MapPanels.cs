@@ -34,6 +34,7 @@ namespace TabsBannerlord.Plugin
             "event" => C.PendingEventPrompt(),
             "hideout" => C.HideoutPrompt(Ui._storyId),
             "quest" => C.QuestPrompt(Ui._storyId, ""),
+            "site" => C.SitePrompt(Ui._storyId),
             _ => null,
         };
 
@@ -41,6 +42,7 @@ namespace TabsBannerlord.Plugin
         {
             "event" => C.ChooseEventOption(option),
             "hideout" => C.ChooseHideoutOption(Ui._storyId, option),
+            "site" => C.ChooseSiteOption(Ui._storyId, option),
             _ => C.ChooseQuestOption(Ui._storyId, option),
         };
 

@@ -41,6 +41,21 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void TheLegendAtASiteJoinsWhenAskedAndIsNotOfferedAgain()
+        {
+            var c = Fixture.Campaign();
+            var camp = c.Site("site.oldcamp");
+            c.LeaveSettlement();
+            c.State.PlayerParty.Position = camp.Position;
+            camp.Found = true;
+            Assert.Contains(c.SitePrompt(camp.Id).Options, o => o.Id == "invite");
+            Assert.True(camp.Explored);
+            Assert.True(c.ChooseSiteOption(camp.Id, "invite").Ok);
+            Assert.Equal(1, c.State.PlayerParty.Troops.Healthy("unit.legend.hermit"));
+            Assert.DoesNotContain(c.SitePrompt(camp.Id).Options, o => o.Id == "invite");
+        }
+
+        [Fact]
         public void PlayerOrderedToATownTravelsThereOverStepsAndEntersIt()
         {
             var c = Fixture.Campaign();

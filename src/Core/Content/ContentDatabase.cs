@@ -111,6 +111,7 @@ namespace TabsBannerlord.Core.Content
                     case "Scenarios": foreach (var x in s.FromJson<List<ScenarioDef>>(n)) Scenarios.Add(x); break;
                     case "BattleMaps": foreach (var m in s.FromJson<List<BattleMapDef>>(n)) BattleMaps.Add(m); break;
                     case "Worlds": foreach (var w in s.FromJson<List<WorldDef>>(n)) Worlds[w.Id] = w; break;
+                    case "Legends": foreach (var l in s.FromJson<List<LegendDef>>(n)) if (Legends.For(l.Unit) == null) Legends.All.Add(l); break;
                     default: throw new JsonException("unknown section '" + key + "'");
                 }
             }

@@ -64,6 +64,40 @@ namespace TabsBannerlord.Core.Campaign
             return (UnitDef(legend.Unit)?.Name ?? "Someone") + ", " + legend.Story;
         }
 
+        /// <summary>The site the party stands at, for the story panel: what it held and who lives there; null elsewhere.</summary>
+        public StoryPrompt SitePrompt(string id)
+        {
+            var s = Site(id);
+            if (s == null || SiteHereId != s.Id) return null;
+            ExploreSite(s);
+            var prompt = new StoryPrompt { Kind = "site", SubjectId = s.Id, Title = s.Name, Speaker = SiteKindName(s.Kind), SpeakerRole = PlaceName(s.RegionSettlementId) };
+            prompt.Lines.Add(s.Outcome);
+            string legend = LegendSiteSummary(s.Id);
+            if (legend.Length > 0)
+            {
+                prompt.Lines.Add(legend);
+                prompt.Options.Add(new StoryOption { Id = "invite", Text = "Ask " + (UnitDef(s.LegendPlace)?.Name ?? "them") + " to ride with you", Reason = PartyCombatants(State.PlayerParty) >= PartySizeLimit(State.PlayerParty) ? "Your party is full." : "" });
+            }
+            prompt.Options.Add(new StoryOption { Id = "leave", Text = "Move on" });
+            return prompt;
+        }
+
+        /// <summary>The legend of the site joins the player's party, as a beaten legend chief does.</summary>
+        public CommandResult ChooseSiteOption(string id, string option)
+        {
+            var s = Site(id);
+            var choice = SitePrompt(id)?.Options.FirstOrDefault(o => o.Id == option);
+            if (choice == null || !choice.Enabled) return CommandResult.Fail(choice?.Reason ?? "Nothing to do here.");
+            if (option != "invite") return CommandResult.Success("");
+            State.PlayerParty.Troops.Add(s.LegendPlace, 1);
+            State.Legends.Joined.Add(s.LegendPlace);
+            State.PlayerClan.Renown += 5;
+            string text = (UnitDef(s.LegendPlace)?.Name ?? "The legend") + " joins your party.";
+            State.AddLog(LogCategory.Recruitment, text, "site:" + s.Id);
+            State.Touch();
+            return CommandResult.Success(text);
+        }
+
         public CommandResult DeveloperRevealSites()
         {
             if (!State.DeveloperTools) return CommandResult.Fail("Developer tools were not enabled when this campaign was created.");
@@ -88,7 +122,12 @@ namespace TabsBannerlord.Core.Campaign
                 State.AddLog(LogCategory.Travel, text, "site:" + s.Id);
                 Raise(CampaignEventKind.Info, text, false, "site:" + s.Id);
             }
-            var here = Site(SiteHereId);
+            ExploreSite(Site(SiteHereId));
+        }
+
+        /// <summary>Searching the site the party stands at tells what it held, once.</summary>
+        void ExploreSite(DiscoverySite here)
+        {
             if (here == null || here.Explored) return;
             here.Explored = true;
             var def = World.Sites.FirstOrDefault(d => d.Id == here.Id);
