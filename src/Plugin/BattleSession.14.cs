@@ -5,6 +5,7 @@ using HarmonyLib;
 using Landfall.TABS;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Content;
+using TabsBannerlord.SiegePresentation;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin

@@ -6,8 +6,10 @@ using Landfall.TABS.AI;
 using HarmonyLib;
 using UnityEngine;
 using TabsBannerlord.Core.Battle;
+using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
+using TabsBannerlord.SiegePresentation;
 
 namespace TabsBannerlord.Plugin
 {

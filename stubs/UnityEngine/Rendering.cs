@@ -50,6 +50,7 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Pixels.Length && i < colors.Length; i++) Pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { Allocate(w, h); return true; }
         /// <summary>Copies a block of RenderTexture.active (bottom-left origin) into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)

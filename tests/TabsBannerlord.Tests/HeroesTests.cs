@@ -43,6 +43,19 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void TheKeepIsOpenToTheRealmOrForABribe()
+        {
+            var c = Fixture.Campaign();
+            var town = c.State.Settlements.Get("town.harrowgate");
+            Assert.True(Campaign.HasKeep(town));
+            Assert.Equal("", c.KeepFreeAccessReason(town));
+            Assert.False(c.HasKeepAccess(town));
+            c.State.PlayerClan.KingdomId = "kingdom.north";
+            Assert.Equal("House Harrow hold it for your realm.", c.KeepFreeAccessReason(town));
+            Assert.True(c.HasKeepAccess(town));
+        }
+
+        [Fact]
         public void InvestAttributeAndFocusThenRetrain()
         {
             var c = Fixture.Campaign();

@@ -175,6 +175,25 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ATownVisitBringsTheCompanionsAndTheTownsPeople()
+        {
+            var c = Fixture.Campaign();
+            var town = c.State.Settlements.Get(Home);
+            var comp = Companion(c); comp.UnitId = Levy;
+            var plan = c.PrepareTownVisit();
+            var groups = plan.Manifest.Combatants.Select(x => x.Group).ToList();
+            Assert.Equal(EncounterKind.TownVisit, plan.Encounter.Kind);
+            Assert.Equal("", plan.Encounter.Mission);
+            Assert.Contains("visit.follower:" + comp.Id, groups);
+            Assert.Contains("visit.lord:" + Lord(c, "clan.harrow").Id, groups);
+            Assert.Contains("visit.noble:" + c.State.Heroes.First(h => h.Name == "Rowena Harrow").Id, groups);
+            Assert.Equal(4, groups.Count(g => g == "visit.guard"));
+            Assert.All(plan.Manifest.Combatants.Where(x => x.Group.StartsWith("visit.noble") || x.Group == "visit.folk"), x => Assert.Equal(BattleSide.Defender, x.Side));
+            Assert.Equal("Guard", Campaign.TownRoleName("visit.guard", town));
+            Assert.Equal("Lord of Harrowgate", Campaign.TownRoleName("visit.lord", town));
+        }
+
+        [Fact]
         public void AFineClearsTheRecord()
         {
             var c = Fixture.Campaign();

@@ -61,13 +61,13 @@ namespace TabsBannerlord.Core.Battle
     /// <summary>How a fight's troops arrive: how many may stand at once and how fast reserves come.</summary>
     public sealed partial class ReinforcementConfig
     {
-        public int ActiveBudget = 60;
+        public int Budget = 60;
         public double WaveIntervalSeconds = 8;
         public int WaveSize = 6;
         /// <summary>The rules' reinforcement pace with room for budget units on the field at once.</summary>
         public static ReinforcementConfig FromRules(CampaignRules rules, int budget)
         {
-            return new ReinforcementConfig { ActiveBudget = System.Math.Max(2, budget), WaveIntervalSeconds = rules?.ReinforcementIntervalSeconds ?? 8, WaveSize = rules?.ReinforcementWaveSize ?? 6 };
+            return new ReinforcementConfig { Budget = System.Math.Max(2, budget), WaveIntervalSeconds = rules?.ReinforcementIntervalSeconds ?? 8, WaveSize = rules?.ReinforcementWaveSize ?? 6 };
         }
     }
 

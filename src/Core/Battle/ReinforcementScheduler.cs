@@ -67,7 +67,7 @@ namespace TabsBannerlord.Core.Battle
         /// <summary>Marks the chosen combatants of a side for the opening placement, up to allowance slots.</summary>
         public void SelectInitial(BattleSide side, IEnumerable<int> ids, int allowance)
         {
-            _allowance[side] = allowance > 0 ? allowance : Math.Max(1, _config.ActiveBudget / 2);
+            _allowance[side] = allowance > 0 ? allowance : Math.Max(1, _config.Budget / 2);
             int used = 0;
             foreach (int id in ids ?? Enumerable.Empty<int>())
                 if (_entries.TryGetValue(id, out var e) && e.C.Side == side && e.Stage == Stage.Reserve && used + Slots(e) <= _allowance[side])
@@ -255,7 +255,7 @@ namespace TabsBannerlord.Core.Battle
         }
 
         static int Slots(Entry e) => Math.Max(1, e.C.Slots);
-        int Allowance(BattleSide side) => _allowance.TryGetValue(side, out int a) ? a : Math.Max(1, _config.ActiveBudget / 2);
+        int Allowance(BattleSide side) => _allowance.TryGetValue(side, out int a) ? a : Math.Max(1, _config.Budget / 2);
         IEnumerable<Entry> Reserves(BattleSide side) => _entries.Values.Where(e => e.C.Side == side && (e.Stage == Stage.Reserve || e.Stage == Stage.Initial) && !e.Withdrawn).OrderBy(e => e.C.Id);
         bool Standing(BattleSide side) => _entries.Values.Any(e => e.C.Side == side && e.Stage != Stage.Resolved && !(e.Withdrawn && e.Stage != Stage.Active && e.Stage != Stage.Incoming));
         EntryZoneState ZoneFor(BattleSide side, bool evenBlocked) => _zones.FirstOrDefault(z => z.Side == side && !z.Blocked) ?? (evenBlocked ? _zones.FirstOrDefault(z => z.Side == side) : null);

@@ -350,6 +350,46 @@ namespace TabsBannerlord.Core.Campaign
             return CrimePlan(s, "alley:" + a.Id, mine, theirs);
         }
 
+        /// <summary>
+        /// A walk through the town or castle the player is in, with no mission: the present companions
+        /// follow, and the place's people hold their posts, with the lord when at home, the nobles and
+        /// wanderers there and the dungeon's prisoners, and folk in the streets.
+        /// </summary>
+        public BattlePlan PrepareTownVisit()
+        {
+            var why = C.TownVisitReason();
+            if (why.Length > 0) throw new InvalidOperationException(why);
+            var s = C.CurrentSettlement(); var party = State.PlayerParty;
+            bool town = s.Type == SettlementType.Town;
+            var pull = C.TownVisitLocal(s, C.UnitDef(State.PlayerHero.UnitId)); var guard = CrimeGuardUnit(s);
+            UnitDef Own(Hero h) => Campaign.WalksTheStreets(C.UnitDef(h.UnitId)) ? C.UnitDef(h.UnitId) : pull;
+            var mine = party.Troops.Heroes.Select(id => State.Heroes.Get(id))
+                .Where(h => h != null && !h.IsPlayer && Campaign.IsPresentPartyHero(party, h) && Campaign.WalksTheStreets(C.UnitDef(h.UnitId)))
+                .Select(h => (TownVisitRoles.Named("visit.follower", h.Id), C.UnitDef(h.UnitId), h)).ToList();
+            // Seeded by the place, so the same folk walk its streets on every visit.
+            var ground = new Random(Campaign.StableSeed("townfolk:" + s.Id));
+            var folk = TownCivilians.Select(c => C.UnitDef(c.UnitId)).Where(Campaign.WalksTheStreets).ToList();
+            if (folk.Count == 0) folk.Add(pull);
+            var theirs = new List<(string Group, UnitDef Unit)>();
+            void Add(string role, int n, bool civilian, UnitDef unit) { for (int i = 0; i < n; i++) theirs.Add(("visit." + role, civilian ? folk[ground.Next(folk.Count)] : unit)); }
+            Add("guard", 4, false, guard); Add("keepguard", 4, false, guard); Add("gaolguard", 2, false, guard); Add("drill", 4, false, pull);
+            Add("merchant", town ? 4 : 1, true, null); Add("worker", 3, true, null); Add("priest", 1, true, null); Add("bard", 1, true, null);
+            Add("steward", 1, true, null); Add("folk", town ? 12 : 6, true, null);
+            var nobles = C.NoblesHere(); var lord = nobles.FirstOrDefault(h => h.Id == State.Clans.Get(s.OwnerClanId)?.LeaderHeroId);
+            if (lord != null) theirs.Add((TownVisitRoles.Named("visit.lord", lord.Id), Own(lord)));
+            foreach (var h in nobles.Where(h => h != lord)) theirs.Add((TownVisitRoles.Named("visit.noble", h.Id), Own(h)));
+            foreach (var h in C.AvailableCompanions()) theirs.Add((TownVisitRoles.Named("visit.companion", h.Id), Own(h)));
+            foreach (var h in DungeonPrisonersHere()) theirs.Add((TownVisitRoles.Named("visit.prisoner", h.Id), Own(h)));
+            var plan = CrimePlan(s, "", mine, theirs);
+            // The place's named people wear their own gear when their own unit is used.
+            foreach (var c in plan.Manifest.Combatants.Where(c => c.Side == BattleSide.Defender))
+            {
+                TownVisitRoles.Split(c.Group, out var id); var h = State.Heroes.Get(id);
+                if (h != null && c.UnitId == h.UnitId) c.Loadout = Campaign.CopyHeroLoadout(h.Loadout);
+            }
+            return plan;
+        }
+
         // The settlement's guard: an infantry unit of its culture that walks the streets and is not one of the
         // odd guard models, preferably of tier 2 to 4.
         internal UnitDef CrimeGuardUnit(Settlement s)

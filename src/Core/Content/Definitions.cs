@@ -99,11 +99,12 @@ namespace TabsBannerlord.Core.Content
         public List<StanceDef> Stances = new List<StanceDef>();
     }
 
-    public sealed class EntryZoneDef { public string Id = ""; public BattleSide Side; public double X, Z, FacingDegrees; }
+    public sealed class EntryZoneDef { public string Id = "", Side = ""; public double X, Z, FacingDegrees; }
 
     public sealed class BattleMapDef
     {
-        public string Id = "", Name = "", ContentVersion = "", Prefab = "", TabsMapMatch = "";
+        public string Id = "", Name = "", Prefab = "", TabsMapMatch = "";
+        public int ContentVersion;
         public bool GenericStandIn;
         public List<EntryZoneDef> EntryZones = new List<EntryZoneDef>();
     }

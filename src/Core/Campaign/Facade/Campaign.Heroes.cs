@@ -554,8 +554,17 @@ namespace TabsBannerlord.Core.Campaign
         {
             if (s == null) return false;
             if (s.Type == SettlementType.Village) return true;
-            var owner = State.Clans.Get(s.OwnerClanId);
-            return owner != null && (owner.Id == State.PlayerClanId || State.AreAllied(owner, State.PlayerClan)) || State.Player.KeepAccessSettlementId == s.Id;
+            return KeepFreeAccessReason(s).Length > 0 || State.Player.KeepAccessSettlementId == s.Id;
+        }
+        /// <summary>Towns and castles have a keep.</summary>
+        public static bool HasKeep(Settlement s) => s != null && (s.Type == SettlementType.Town || s.Type == SettlementType.Castle);
+        /// <summary>Why the keep's guards let the player in unpaid: the place is their clan's or their realm's; "" when neither.</summary>
+        public string KeepFreeAccessReason(Settlement s)
+        {
+            var owner = State.Clans.Get(s?.OwnerClanId);
+            if (owner == null) return "";
+            if (owner.Id == State.PlayerClanId) return "The keep is your clan's.";
+            return State.AreAllied(owner, State.PlayerClan) ? owner.Name + " hold it for your realm." : "";
         }
         /// <summary>What the keep's guards ask: 100 denars and 100 more per tier of the owner's clan.</summary>
         public long KeepBribeCost(Settlement s) => 100 + 100L * ClanTier(State.Clans.Get(s?.OwnerClanId));

@@ -50,6 +50,30 @@ namespace TabsBannerlord.Core.Campaign
 
     public sealed partial class Campaign
     {
+        /// <summary>What a town person is called for their role ("visit.guard" is "Guard"); the lord goes by the place.</summary>
+        public static string TownRoleName(string role, Settlement here)
+        {
+            var kind = TownVisitRoles.Split(role, out _);
+            kind = kind.StartsWith("visit.", StringComparison.Ordinal) ? kind.Substring(6) : kind;
+            bool castle = here?.Type == SettlementType.Castle;
+            switch (kind)
+            {
+                case "lord": return here == null ? "Lord" : "Lord of " + here.Name;
+                case "steward": return castle ? "Castellan" : "Steward";
+                case "drill": return "Drill sergeant";
+                case "gaolguard": return "Gaoler";
+                case "keepguard": return "Keep guard";
+                case "watch": return "Watchman";
+                case "companion": return "Wanderer";
+                case "follower": return "Companion";
+                case "gang": return "Thug";
+                case "gangleader": return "Gang leader";
+                case "crowd": return "Onlooker";
+                case "": case "folk": case "hidden": return castle ? "Castle servant" : "Townsperson";
+                default: return char.ToUpperInvariant(kind[0]) + kind.Substring(1);
+            }
+        }
+
         PrisonersSystem _prisoners; internal PrisonersSystem PrisonersSystem => _prisoners ??= new PrisonersSystem(this);
         PrisonerRansomsSystem _ransoms; internal PrisonerRansomsSystem PrisonerRansomsSystem => _ransoms ??= new PrisonerRansomsSystem(this);
         NamedCustodySystem _custody; internal NamedCustodySystem NamedCustodySystem => _custody ??= new NamedCustodySystem(this);
@@ -385,6 +409,7 @@ namespace TabsBannerlord.Core.Campaign
         public string AlleyFightReason(string alleyId) { return UnderworldSystem.AlleyFightReason(alleyId); }
         public BattlePlan PreparePrisonBreak(string heroId) { return UnderworldSystem.PreparePrisonBreak(heroId); }
         public BattlePlan PrepareAlleyFight(string alleyId) { return UnderworldSystem.PrepareAlleyFight(alleyId); }
+        public BattlePlan PrepareTownVisit() { return UnderworldSystem.PrepareTownVisit(); }
         public BattlePlan PrepareExecutionScene(string heroId, bool inDungeon) { return UnderworldSystem.PrepareExecutionScene(heroId, inDungeon); }
         public CommandResult CompleteCrimeMission(string mission, CrimeMissionResult result) { return UnderworldSystem.CompleteCrimeMission(mission, result); }
         internal void CapturePlayerInDungeon(Settlement s) { UnderworldSystem.CapturePlayerInDungeon(s); }

@@ -286,6 +286,8 @@ namespace TabsBannerlord.Core.Campaign
         internal void CompleteSiegeSortie(Encounter enc, BattleResult result, BattleReport report) { SiegeSortiesSystem.Complete(enc, result, report); }
         internal void StartPendingKeepBattles() { SiegeSortiesSystem.StartPendingKeepBattles(); }
 
+        /// <summary>The sortie an encounter is ("sally", "breakout", "breakin"), or "" when it is none of a siege still on record.</summary>
+        public string SortieOf(Encounter enc) { return SiegeSortiesSystem.SiegeOf(enc) != null ? enc.Sortie ?? "" : ""; }
         public string SallyReason() { return SiegeSortiesSystem.SallyReason(); }
         public CommandResult SallyOut() { return SiegeSortiesSystem.SallyOut(); }
         public string BreakOutReason() { return SiegeSortiesSystem.BreakOutReason(); }
