@@ -116,6 +116,7 @@ namespace Landfall.TABS
             });
             AddButton(parent, "QuitButton", "QUIT", Application.Quit);
             parent.parent.gameObject.AddComponent<MainMenuButtons>();
+            SettingsMenu.Build(canvas.transform);
         }
 
         static void AddButton(Transform parent, string name, string caption, UnityEngine.Events.UnityAction click)
