@@ -298,7 +298,8 @@ namespace TabsBannerlord.Plugin
 
             // World size in world units is tiles times CellSize. With 200 columns of cell size 2
             // the world is 400 wide, and a place at X = 100 sits a quarter of the way across.
-            float worldWidth = (float)(world.Rows[0].Length * world.CellSize), worldHeight = (float)(world.Rows.Count * world.CellSize);
+            bool rows = world.Rows != null && world.Rows.Count > 0;
+            float worldWidth = rows ? (float)(world.Rows[0].Length * world.CellSize) : (float)world.Width, worldHeight = rows ? (float)(world.Rows.Count * world.CellSize) : (float)world.Height;
             Func<LocationDef, Vector2> spot = l => new Vector2(map.x + (float)(l.X / worldWidth) * map.width, map.y + (float)(l.Y / worldHeight) * map.height);
             Color wash = GUI.color;
             // Region labels are drawn at 70% of the current alpha, which is restored afterwards.

@@ -88,7 +88,9 @@ namespace TabsBannerlord.Host
             string source = Path.GetDirectoryName(pluginPath);
             string folder = Path.Combine(Paths.PluginPath, Path.GetFileNameWithoutExtension(pluginPath));
             Directory.CreateDirectory(folder);
-            File.Copy(pluginPath, Path.Combine(folder, Path.GetFileName(pluginPath)), true);
+            // The plug-in and the libraries it ships; the engine, loader and game are the host's own.
+            foreach (string dll in Directory.GetFiles(source, "*.dll").Where(f => !File.Exists(Path.Combine(AppContext.BaseDirectory, Path.GetFileName(f)))))
+                File.Copy(dll, Path.Combine(folder, Path.GetFileName(dll)), true);
             foreach (string dir in Directory.GetDirectories(source))
             {
                 string name = Path.GetFileName(dir);
@@ -156,7 +158,12 @@ namespace TabsBannerlord.Host
         /// <summary>Clicks the drawn control whose text is the given text (else one that contains it), or a menu button.</summary>
         void Click(string text)
         {
-            var hit = GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase))
+            // "TextField N" is the Nth text field drawn (from 1); a caption drawn over a button (a label on an
+            // empty button) is clicked where it stands, as a person would.
+            var field = System.Text.RegularExpressions.Regex.Match(text, @"^TextField\s*(\d*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var hit = field.Success ? GUI.Drawn.Where(d => d.Kind == "TextField").ElementAtOrDefault((field.Groups[1].Length > 0 ? int.Parse(field.Groups[1].Value) : 1) - 1) : null;
+            hit ??= GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase))
+                ?? GUI.Drawn.LastOrDefault(d => d.Kind == "Label" && string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase))
                 ?? GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && d.Text != null && d.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
             if (hit != null)
             {

@@ -382,6 +382,8 @@ public static partial class CampaignFactory
         campaign.EnsureNotableFields();
         campaign.HeroDevelopmentSystem.EnsureHeroAttributes();
         campaign.StartFamilies();
+        // The creator asked who the character is, so the families prompt does not ask again.
+        g.Families.PlayerSexChosen = o.PlayerSex != HeroSex.None;
         campaign.EnsureLordHorses();
         campaign.StartMerchantCaravans();
         campaign.RefreshContractOffers();
