@@ -468,7 +468,7 @@ namespace TabsBannerlord.Plugin
             return string.IsNullOrEmpty(id) ? null : TabsAdapter.Blueprint(id);
         }
 
-        private static PropItemData Copy(PropItemData source)
+        internal static PropItemData Copy(PropItemData source)
         {
             // Arrays are copied, so edits to the result never reach the source. A zero scale
             // becomes one, so data with no scale set still shows; a null source gives unit scale

@@ -76,7 +76,7 @@ namespace TabsBannerlord.Plugin
                 if (slot >= 0 && namedSlots != null && namedSlots.Contains(slot))
                 {
                     outProps.Add(props[i]);
-                    outData.Add(data != null && i < data.Length ? data[i] : Copy(null));
+                    outData.Add(data != null && i < data.Length ? data[i] : FemaleLooks.Copy(null));
                 }
             }
             PropItemData[] source = look.Unit.m_propData ?? new PropItemData[0];
@@ -87,7 +87,7 @@ namespace TabsBannerlord.Plugin
                 if (prop != null && (slot < 0 || namedSlots == null || !namedSlots.Contains(slot)))
                 {
                     outProps.Add(prop);
-                    outData.Add(Copy(i < source.Length ? source[i] : null));
+                    outData.Add(FemaleLooks.Copy(i < source.Length ? source[i] : null));
                 }
             }
             props = outProps.ToArray();
@@ -142,19 +142,6 @@ namespace TabsBannerlord.Plugin
             string id = Wardrobe.PiecePrefix + TabsAdapter.Id(item.Entity);
             WardrobeCatalogue.Piece piece = WardrobeCatalogueReader.Read(null).Pieces.FirstOrDefault(p => p.Id == id);
             return piece == null ? -1 : (int)piece.Slot;
-        }
-
-        // A copy the hero's unit may change without reaching the look unit's data; zero scale becomes one.
-        private static PropItemData Copy(PropItemData source)
-        {
-            return source == null ? new PropItemData { m_scale = Vector3.one, m_colors = new int[0], m_isTeamColor = new bool[0] } : new PropItemData
-            {
-                m_positionOffset = source.m_positionOffset,
-                m_scale = source.m_scale == Vector3.zero ? Vector3.one : source.m_scale,
-                m_equip = source.m_equip,
-                m_colors = (source.m_colors ?? new int[0]).ToArray(),
-                m_isTeamColor = (source.m_isTeamColor ?? new bool[0]).ToArray(),
-            };
         }
     }
 }
