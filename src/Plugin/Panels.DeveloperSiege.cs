@@ -155,7 +155,7 @@ namespace TabsBannerlord.Plugin
 			var holderId = setup.Defend ? setup.Player.ClanId : setup.Enemy.ClanId;
 			var holder = clans.FirstOrDefault(c => c.Id == holderId);
 			var fortId = DeveloperSiegeScenario.FortressOf(_p.Content, holderId);
-			var fortress = _p.Content.World("world.continent").Locations.FirstOrDefault(l => l.Id == fortId);
+			var fortress = _p.Content.Worlds.Values.SelectMany(w => w.Locations).FirstOrDefault(l => l.Id == fortId);
 			// An unknown holder clan or fortress id draws nothing at all.
 			if (holder == null || fortress == null)
 				return;

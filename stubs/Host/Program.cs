@@ -150,6 +150,7 @@ namespace TabsBannerlord.Host
         /// <summary>Prints what the last Repaint drew, then the game's own menu buttons.</summary>
         void Screen()
         {
+            _out.WriteLine("  Scene \"" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "\"");
             foreach (var d in GUI.Drawn) _out.WriteLine("  " + d);
             foreach (var b in MenuButtons()) _out.WriteLine("  MenuButton \"" + Label(b) + "\"");
             if (Application.QuitRequested) _out.WriteLine("  (the game was asked to quit)");

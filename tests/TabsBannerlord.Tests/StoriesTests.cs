@@ -171,7 +171,13 @@ namespace TabsBannerlord.Tests
             setup.CampOnly = false; // attacking: the camp is ready and the assault begins, a battle to fight
             var a = DeveloperSiegeScenario.Create(content, setup);
             Assert.Equal(SiegeStage.Assault, a.PlayerSiege.Stage);
-            Assert.Contains(a.PrepareBattle(null).Manifest.Combatants, x => setup.Enemy.Troops.ContainsKey(x.UnitId));
+            var plan = a.PrepareBattle(null);
+            Assert.Contains(plan.Manifest.Combatants, x => setup.Enemy.Troops.ContainsKey(x.UnitId));
+            Assert.Equal("map.bannerlord_siege_v1", plan.Map.Id); // fought on the fortified battlefield
+            var works = a.PlayerSiege.Works; // as the panel promises: one breach, a tower and a ram
+            Assert.True(works.LeftWallHealth <= 0 && works.RightWallHealth > 0);
+            Assert.Contains(works.Attackers, e => e.Slot == 4 && e.Kind == SiegeEngineKind.SiegeTower && e.IsOperational);
+            Assert.Contains(works.Attackers, e => e.Slot == 6 && e.Kind == SiegeEngineKind.BatteringRam && e.IsOperational);
 
             setup.Defend = true; // defending: the player's clan holds its fortress, the enemy lord camps before it
             var d = DeveloperSiegeScenario.Create(content, setup);

@@ -657,7 +657,9 @@ namespace TabsBannerlord.Core.Campaign
             if (mine == BattleSide.Attacker) { m.AttackerAllowance = myRoom; m.DefenderAllowance = theirRoom; } else { m.AttackerAllowance = theirRoom; m.DefenderAllowance = myRoom; }
             e.Manifest = m;
             var maps = Content.BattleMaps.Where(b => string.IsNullOrEmpty(b.Prefab) || BattleSceneAvailable(b.Prefab)).ToList();
-            var map = maps.FirstOrDefault(b => !b.GenericStandIn && b.Id.Contains(e.Biome)) ?? maps.FirstOrDefault(b => b.GenericStandIn) ?? maps.FirstOrDefault();
+            // A siege is fought on the fortified battlefield the session builds its walls on.
+            var map = (e.Kind == EncounterKind.Siege ? Content.BattleMaps.Get("map.bannerlord_siege_v1") : null)
+                ?? maps.FirstOrDefault(b => !b.GenericStandIn && b.Id.Contains(e.Biome)) ?? maps.FirstOrDefault(b => b.GenericStandIn) ?? maps.FirstOrDefault();
             e.BattleMapId = map?.Id ?? "";
             var plan = new BattlePlan { Encounter = e, Manifest = m, Budget = total, PlayerSide = mine, PlayerSideAllowance = myRoom, EnemySideAllowance = theirRoom,
                 Map = map, MapIsStandIn = map == null || map.GenericStandIn, Config = ReinforcementConfig.FromRules(Rules, total) };
