@@ -176,7 +176,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal("map.bannerlord_siege_v1", plan.Map.Id); // fought on the fortified battlefield
             var works = a.PlayerSiege.Works; // as the panel promises: one breach, a tower and a ram
             Assert.True(works.LeftWallHealth <= 0 && works.RightWallHealth > 0);
-            Assert.Contains(works.Attackers, e => e.Slot == 4 && e.Kind == SiegeEngineKind.SiegeTower && e.IsOperational);
+            Assert.Contains(works.Attackers, e => e.Slot == 5 && e.Kind == SiegeEngineKind.SiegeTower && e.IsOperational);
             Assert.Contains(works.Attackers, e => e.Slot == 6 && e.Kind == SiegeEngineKind.BatteringRam && e.IsOperational);
 
             setup.Defend = true; // defending: the player's clan holds its fortress, the enemy lord camps before it

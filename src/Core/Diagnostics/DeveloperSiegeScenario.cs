@@ -139,11 +139,11 @@ namespace TabsBannerlord.Core.Diagnostics
             {
                 var siege = c.PlayerSiege;
                 siege.PreparationMinutes = SiegeWorksRules.PreparationMinutes; siege.Stage = SiegeStage.Ready;
-                // A prepared assault: the left wall breached, a tower at the right wall (slot 4) and a ram at the gate (slot 6).
+                // A prepared assault: the left wall breached, a tower at the right wall (slot 5) and a ram at the gate (slot 6).
                 var works = siege.Works ??= new SiegeWorksState();
                 works.LeftWallHealth = 0;
-                works.Attackers.RemoveAll(e => e.Slot == 4 || e.Slot == 6);
-                foreach (var (slot, kind) in new[] { (4, SiegeEngineKind.SiegeTower), (6, SiegeEngineKind.BatteringRam) })
+                works.Attackers.RemoveAll(e => e.Slot == 5 || e.Slot == 6);
+                foreach (var (slot, kind) in new[] { (5, SiegeEngineKind.SiegeTower), (6, SiegeEngineKind.BatteringRam) })
                     works.Attackers.Add(new SiegeEngineState { Slot = slot, Kind = kind, BuildProgress = SiegeWorksRules.BuildMinutes(kind), Health = SiegeWorksRules.MaxHealth(kind), MaxHealth = SiegeWorksRules.MaxHealth(kind) });
                 var assault = c.AssaultSettlement(SiegeCapturePolicy.Occupy);
                 if (!assault.Ok) throw new InvalidOperationException(assault.Message);
