@@ -497,6 +497,7 @@ namespace TabsBannerlord.Plugin
         void Start()
         {
             // BepInEx finishes loading every plugin before any Start runs, so the main mod is known here.
+            WriteRuntimeAudit();
             if (!FullModPresent()) return;
             Logger.LogInfo("TABS Bannerlord Maps switches off: the full TABS Bannerlord mod is installed.");
             Enabled = false;
@@ -642,7 +643,9 @@ namespace TabsBannerlord.Plugin
                 try { ActiveBattle.Update(); }
                 catch (Exception e) { ActiveBattle.Crash(e); }
                 UpdateBattleInput();
+                if (Input.GetKeyDown(CfgPerfOverlay.Value)) ShowPerfOverlay = !ShowPerfOverlay;
             }
+            FastPhysics.Update(ModeEntered && ActiveBattle != null && CfgFastPhysics.Value);
             if (ModeEntered && Campaign != null)
             {
                 // The clock runs only on the campaign map with no battle, and in a test only for a camp test.
