@@ -305,7 +305,8 @@ namespace TabsBannerlord.Plugin {
                 Ui._deleteSlot = "";
                 // Back leads to the save dialog while a campaign is loaded, and to the start page
                 // otherwise.
-                Ui.Screen = C != null ? UiScreen.Save : UiScreen.Start;
+                Ui.Screen = C != null ? UiScreen.Map : UiScreen.Start;
+                Ui._saveOpen = C != null;
             }
             GUI.Label(new Rect(r.x + 230, r.yMax - 64, 800, 54), _p.Notice ?? "", _small);
         }

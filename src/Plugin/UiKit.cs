@@ -24,7 +24,7 @@ namespace TabsBannerlord.Plugin
     }
 
     /// <summary>The screen CampaignUi.Draw switches on. The value feeds PanelMask.</summary>
-    public enum UiScreen { Start, NewGame, Load, Map, Deployment, BattleHud, Developer, GameSettings, Mods, SandboxMaps, Save }
+    public enum UiScreen { Start, NewGame, Load, Map, Deployment, BattleHud, Developer, GameSettings, Mods, SandboxMaps }
 
     /// <summary>The kinds of paper a document is drawn on.</summary>
     public enum PaperKind { Note, Codex, Charter, Missive, Muster, Proclamation, Ledger }
