@@ -205,7 +205,18 @@ namespace TabsBannerlord.Host
             Frames(1);
         }
 
-        static IEnumerable<UnityEngine.UI.Button> MenuButtons() { return UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.isActiveAndEnabled); }
+        /// <summary>The game's buttons a person can see and press, in their menu order: a canvas group that hides its children hides them.</summary>
+        static IEnumerable<UnityEngine.UI.Button> MenuButtons()
+        {
+            return UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.isActiveAndEnabled && Shown(b.transform)).OrderBy(b => b.transform.GetSiblingIndex());
+        }
+
+        static bool Shown(Transform t)
+        {
+            for (; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup g && (g.alpha <= 0 || !g.interactable)) return false;
+            return true;
+        }
 
         static string Label(UnityEngine.UI.Button b) { return b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text ?? b.name; }
     }
