@@ -136,6 +136,23 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void TheStrangersTaleLeadsToASiteWhereSearchingFindsTheKeepsake()
+        {
+            var c = Fixture.Campaign();
+            Assert.True(c.AskForWork("tavern:town.harrowgate", out string id).Ok);
+            var site = c.Site(c.QuestPlacesFor(id).Single().Substring(5));
+            Assert.True(site.Found); // the stranger says where it is
+            Assert.Equal(id, site.QuestId);
+            c.LeaveSettlement();
+            c.State.PlayerParty.Position = site.Position;
+            long gold = c.State.PlayerClan.Gold;
+            Assert.True(c.ChooseSiteOption(site.Id, "search").Ok);
+            Assert.Equal(QuestStatus.Succeeded, c.Quest(id).Status);
+            Assert.Equal(gold + c.Quest(id).Reward, c.State.PlayerClan.Gold);
+            Assert.Equal("", site.QuestId);
+        }
+
+        [Fact]
         public void QuestsRefuseStrangersAndFailWhenTimeRunsOut()
         {
             var c = Fixture.Campaign();
@@ -149,6 +166,7 @@ namespace TabsBannerlord.Tests
             c.State.Clock.NextDayMinute = c.State.Clock.Minute; c.State.Clock.NextHourMinute = c.State.Clock.Minute;
             c.Step();
             Assert.Equal(QuestStatus.Failed, c.Quest(id).Status);
+            Assert.DoesNotContain(c.KnownSites(), x => x.QuestId == id); // its place no longer waits for it
             Assert.Null(c.TrackedQuest);
             Assert.Equal("That story has been told.", c.QuestWorkReason("tavern:town.harrowgate"));
             Assert.False(c.AbandonQuest(id).Ok);

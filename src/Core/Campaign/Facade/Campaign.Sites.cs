@@ -78,6 +78,8 @@ namespace TabsBannerlord.Core.Campaign
                 prompt.Lines.Add(legend);
                 prompt.Options.Add(new StoryOption { Id = "invite", Text = "Ask " + (UnitDef(s.LegendPlace)?.Name ?? "them") + " to ride with you", Reason = PartyCombatants(State.PlayerParty) >= PartySizeLimit(State.PlayerParty) ? "Your party is full." : "" });
             }
+            var quest = s.QuestId.Length > 0 ? QuestPrompt(s.QuestId, "") : null;
+            if (quest != null) { prompt.Lines.AddRange(quest.Lines); prompt.Options.AddRange(quest.Options.Where(o => o.Id != "later")); }
             prompt.Options.Add(new StoryOption { Id = "leave", Text = "Move on" });
             return prompt;
         }
@@ -88,6 +90,7 @@ namespace TabsBannerlord.Core.Campaign
             var s = Site(id);
             var choice = SitePrompt(id)?.Options.FirstOrDefault(o => o.Id == option);
             if (choice == null || !choice.Enabled) return CommandResult.Fail(choice?.Reason ?? "Nothing to do here.");
+            if (option != "invite" && option != "leave") { QuestPrompt(s.QuestId, option); return CommandResult.Success(""); }
             if (option != "invite") return CommandResult.Success("");
             State.PlayerParty.Troops.Add(s.LegendPlace, 1);
             State.Legends.Joined.Add(s.LegendPlace);

@@ -48,7 +48,7 @@ namespace TabsBannerlord.Core.Campaign
         public QuestState TrackedQuest => ActiveQuests.FirstOrDefault(q => q.Id == State.Quests.TrackedId);
         public List<QuestState> QuestsWithDecisionHere() => ActiveQuests.Where(q => QuestPrompt(q.Id, "") != null).ToList();
         internal void QuestLog(QuestState q, string text) { q.Log.Add(new Quests.QuestLogLine { Minute = State.Clock.Minute, Text = text }); State.Touch(); }
-        string PlaceName(string id) => State.Settlements.Get(id)?.Name ?? "";
+        string PlaceName(string id) => (id ?? "").StartsWith("site:", StringComparison.Ordinal) ? Site(id.Substring(5))?.Name ?? "" : State.Settlements.Get(id)?.Name ?? "";
 
         /// <summary>The giver's name: a notable, a tavern's stranger, or a lord of another clan; "" for anyone else.</summary>
         string GiverName(string giverId)
@@ -108,7 +108,15 @@ namespace TabsBannerlord.Core.Campaign
             if (tpl == "quest.grain") { q.Goal = rng.Range(5, 11); q.Title = "Grain for " + home.Name; q.Reward = QuestsNotableSystem.Round10(q.Goal * 45.0); }
             else if (target == null) return CommandResult.Fail("There is no work here now.");
             else if (tpl == "quest.debt") { q.TargetId = target.Id; q.Goal = 2; q.Title = "A debt in " + target.Name; q.Reward = QuestsNotableSystem.Round10(rng.Range(300, 601)); }
-            else { q.TargetId = target.Id; q.Title = "The stranger's keepsake"; q.Reward = QuestsNotableSystem.Round10(rng.Range(150, 351)); }
+            else
+            {
+                // The stranger's tale leads to the nearest place of the world with no quest at it; the stranger says where it is.
+                var site = DiscoverySites.Where(x => x.QuestId.Length == 0).OrderBy(x => Vec2.Distance(x.Position, home.Position)).ThenBy(x => x.Id, StringComparer.Ordinal).FirstOrDefault();
+                if (site == null) return CommandResult.Fail("There is no work here now.");
+                q.TargetId = "site:" + site.Id; site.QuestId = q.Id;
+                if (!site.Found) { site.Found = true; site.FoundMinute = State.Clock.Minute; }
+                q.Title = "The stranger's keepsake"; q.Reward = QuestsNotableSystem.Round10(rng.Range(150, 351));
+            }
             State.Quests.NextNumber++;
             State.Quests.Quests.Add(q);
             QuestLog(q, GiverName(giverId) + " asks for your help. " + QuestSummary(q));
@@ -127,17 +135,17 @@ namespace TabsBannerlord.Core.Campaign
             return new[] { q.TemplateId == "quest.grain" || q.Progress > 0 ? q.SettlementId : q.TargetId };
         }
 
-        /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
         public CommandResult ChooseQuestOption(string questId, string choice)
         {
             if (QuestPrompt(questId, "")?.Options.Any(o => o.Id == choice) != true) return CommandResult.Fail("Nothing to decide here.");
             QuestPrompt(questId, choice);
             return CommandResult.Success("");
         }
+        /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
         public StoryPrompt QuestPrompt(string questId, string choice)
         {
             var q = Quest(questId);
-            string here = CurrentSettlement()?.Id ?? "";
+            string here = CurrentSettlement()?.Id ?? (SiteHereId.Length > 0 ? "site:" + SiteHereId : "");
             if (q == null || q.Status != QuestStatus.Active || here.Length == 0 || here != QuestPlacesFor(q.Id).First()) return null;
             var prompt = new StoryPrompt { Kind = "quest", SubjectId = q.Id, Title = q.Title, Speaker = GiverName(q.GiverId), SpeakerRole = PlaceName(here) };
             var cargo = State.PlayerParty.Cargo;
@@ -179,6 +187,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             q.Status = status;
             q.EndedMinute = State.Clock.Minute;
+            foreach (var site in DiscoverySites.Where(x => x.QuestId == q.Id)) site.QuestId = "";
             if (State.Quests.TrackedId == q.Id) State.Quests.TrackedId = "";
             int delta = status == QuestStatus.Succeeded ? 5 : status == QuestStatus.Failed ? -5 : -2;
             if (status == QuestStatus.Succeeded) State.Transact(State.PlayerClan, q.Reward, LedgerAccount.Quest, q.Title);
