@@ -123,9 +123,9 @@ namespace TabsBannerlord.Core.Campaign
 
         // ---------------- strength, range and limits ----------------
 
-        /// <summary>A trooper's weight in a fight: one more than its tier.</summary>
         /// <summary>A troop role as the cards name it.</summary>
         public static string RoleName(TroopRole role) { return role.ToString().ToLowerInvariant(); }
+        /// <summary>A trooper's weight in a fight: one more than its tier.</summary>
         public double UnitPower(string unitId) { return 1 + (UnitDef(unitId)?.Tier ?? 1); }
 
         /// <summary>A fit hero's weight: three more than the unit's tier, a fifth of the level, by health; an unfit one counts nothing.</summary>

@@ -141,6 +141,7 @@ namespace TabsBannerlord.Core.Campaign
             QuestPrompt(questId, choice);
             return CommandResult.Success("");
         }
+
         /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
         public StoryPrompt QuestPrompt(string questId, string choice)
         {

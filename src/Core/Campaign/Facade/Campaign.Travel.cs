@@ -75,9 +75,6 @@ namespace TabsBannerlord.Core.Campaign
         /// Gives a party an order and a route to its goal; a party in a settlement leaves it. A goal
         /// it cannot reach leaves it without an order.
         /// </summary>
-        /// <summary>Whether a battle scene a map names can be had; the plug-in points it at the mods' scenes. None without it.</summary>
-        public static Func<string, bool> BattleSceneAvailable = _ => false;
-
         public void SetMoveOrder(Party p, OrderKind kind, Vec2 target, string targetId, string reason)
         {
             if (p == null) return;
@@ -89,6 +86,9 @@ namespace TabsBannerlord.Core.Campaign
             p.Order.ThreatId = kind == OrderKind.Flee ? targetId ?? "" : "";
             if (p.Id == State.PlayerPartyId) { State.Player.WaitUntilMinute = 0; UpdatePlayerTimeStates(); }
         }
+
+        /// <summary>Whether a battle scene a map names can be had; the plug-in points it at the mods' scenes. None without it.</summary>
+        public static Func<string, bool> BattleSceneAvailable = _ => false;
 
         public void ClearOrder(Party p)
         {
