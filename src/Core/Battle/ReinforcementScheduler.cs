@@ -110,10 +110,11 @@ namespace TabsBannerlord.Core.Battle
             _waveTimer = Math.Max(1, _config.WaveIntervalSeconds);
             foreach (BattleSide side in new[] { BattleSide.Attacker, BattleSide.Defender })
             {
-                if (_retreating.Contains(side)) continue;
+                // The status says why a side's next wave waits: retreating, no open entry, no room, no reserves.
+                var status = Status(side);
+                if (status.Delay.Length > 0) continue;
                 var zone = ZoneFor(side, false);
-                if (zone == null) continue;
-                int room = Allowance(side) - Status(side).Active - Status(side).Incoming - Status(side).Temporary;
+                int room = Allowance(side) - status.Active - status.Incoming - status.Temporary;
                 var sent = new List<string>();
                 foreach (var e in Reserves(side).Take(Math.Max(0, _config.WaveSize)))
                 {
