@@ -126,7 +126,7 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>A troop role as the cards name it.</summary>
         public static string RoleName(TroopRole role) { return role.ToString().ToLowerInvariant(); }
         /// <summary>A trooper's weight in a fight: one more than its tier.</summary>
-        public double UnitPower(string unitId) { return 1 + (UnitDef(unitId)?.Tier ?? 1); }
+        public double UnitPower(string unitId) { return UnitDef(unitId)?.Health ?? 2; }
 
         /// <summary>A fit hero's weight: three more than the unit's tier, a fifth of the level, by health; an unfit one counts nothing.</summary>
         public double HeroPower(Hero h)
