@@ -90,8 +90,8 @@ namespace TabsBannerlord.Core.Campaign
             var s = Site(id);
             var choice = SitePrompt(id)?.Options.FirstOrDefault(o => o.Id == option);
             if (choice == null || !choice.Enabled) return CommandResult.Fail(choice?.Reason ?? "Nothing to do here.");
-            if (option != "invite" && option != "leave") { QuestPrompt(s.QuestId, option); return CommandResult.Success(""); }
-            if (option != "invite") return CommandResult.Success("");
+            if (option == "leave") return CommandResult.Success("");
+            if (option != "invite") { QuestPrompt(s.QuestId, option); return CommandResult.Success(""); }
             State.PlayerParty.Troops.Add(s.LegendPlace, 1);
             State.Legends.Joined.Add(s.LegendPlace);
             State.PlayerClan.Renown += 5;
