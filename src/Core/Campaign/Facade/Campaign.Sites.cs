@@ -76,7 +76,7 @@ namespace TabsBannerlord.Core.Campaign
             if (legend.Length > 0)
             {
                 prompt.Lines.Add(legend);
-                prompt.Options.Add(new StoryOption { Id = "invite", Text = "Ask " + (UnitDef(s.LegendPlace)?.Name ?? "them") + " to ride with you", Reason = PartyCombatants(State.PlayerParty) >= PartySizeLimit(State.PlayerParty) ? "Your party is full." : "" });
+                prompt.Options.Add(new StoryOption { Id = "invite", Text = "Ask " + (UnitDef(s.LegendPlace)?.Name ?? "them") + " to ride with you", Reason = State.PlayerParty.Troops.TotalTroops >= PartySizeLimit(State.PlayerParty) ? "Your party is full." : "" });
             }
             var quest = s.QuestId.Length > 0 ? QuestPrompt(s.QuestId, "") : null;
             if (quest != null) { prompt.Lines.AddRange(quest.Lines); prompt.Options.AddRange(quest.Options.Where(o => o.Id != "later")); }
