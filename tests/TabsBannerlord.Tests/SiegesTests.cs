@@ -67,6 +67,18 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void PeaceLiftsTheCampAtOnce()
+        {
+            var c = North(200, "castle.caldera");
+            Assert.True(c.BesiegeSettlement("castle.caldera").Ok);
+            c.State.SetStance("kingdom.north", "kingdom.south", Stance.Peace);
+            c.UpdateSieges(false); // as a change of war and peace does
+            Assert.Null(c.PlayerSiege);
+            Assert.False(c.IsSettlementBesieged(c.State.Settlements.Require("castle.caldera")));
+            Assert.NotEqual(PlayerActivity.Besieging, c.State.Player.Activity);
+        }
+
+        [Fact]
         public void SallyOutBreaksTheSiegeAndBreakingInReachesTheWalls()
         {
             var c = North(150);

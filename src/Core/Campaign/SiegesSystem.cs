@@ -122,14 +122,11 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>Camps that lost their besieger, their war or their place are struck; the rest make camp, build and bombard.</summary>
         internal void Hourly()
         {
-            foreach (var siege in State.Sieges.Where(x => x.Stage == SiegeStage.Preparing || x.Stage == SiegeStage.Ready).ToList())
+            foreach (var siege in Camps())
             {
                 var p = Besieger(siege);
                 var s = State.Settlements.Get(siege.SettlementId);
-                if (p != null && !string.IsNullOrEmpty(p.EncounterId)) continue;
-                if (p == null || p.State != PartyState.Active || s == null || s.OwnerClanId != siege.OwnerClanId
-                    || Vec2.Distance(p.Position, s.Position) > Rules.ContactRadius || !State.AreHostile(State.Clans.Get(p.ClanId), State.Clans.Get(s.OwnerClanId)))
-                { EndSiege(siege, "The siege of " + s?.Name + " was lifted."); continue; }
+                if (LiftIfBroken(siege)) continue;
                 if (siege.Stage == SiegeStage.Preparing)
                 {
                     siege.PreparationMinutes += 60;
@@ -244,6 +241,20 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         // ----- the end of a siege --------------------------------------------------------
+
+        /// <summary>The camps still preparing or ready to storm whose besieger is not in a fight.</summary>
+        internal List<SiegeState> Camps() => State.Sieges.Where(x => (x.Stage == SiegeStage.Preparing || x.Stage == SiegeStage.Ready) && string.IsNullOrEmpty(Besieger(x)?.EncounterId)).ToList();
+
+        /// <summary>Lifts a camp whose besieger is gone, has moved off, or no longer fights the holders; true when it did.</summary>
+        internal bool LiftIfBroken(SiegeState siege)
+        {
+            var p = Besieger(siege);
+            var s = State.Settlements.Get(siege.SettlementId);
+            if (p != null && p.State == PartyState.Active && s != null && s.OwnerClanId == siege.OwnerClanId
+                && Vec2.Distance(p.Position, s.Position) <= Rules.ContactRadius && State.AreHostile(State.Clans.Get(p.ClanId), State.Clans.Get(s.OwnerClanId))) return false;
+            EndSiege(siege, "The siege of " + s?.Name + " was lifted.");
+            return true;
+        }
 
         internal void EndSiege(SiegeState siege, string reason)
         {

@@ -3,9 +3,9 @@
  * politics area was brought in, each in its plainest real form. At merge, where the owning area
  * has its own, that one wins and the twin here goes: Heroes (skill training, personality, kin,
  * deaths, family surnames), Armies (strength, lord parties, raids, military parties, realm
- * armies), Travel (leaving settlements, encounters called off, time states), Sieges (sieges,
- * governors, management, settlement loyalty and security), Prisoners (custody, prisoner
- * transfers), Crafting (horses).
+ * armies), Travel (leaving settlements, encounters called off, time states), Sieges (governors,
+ * management, settlement loyalty and security), Prisoners (custody, prisoner transfers), Crafting
+ * (horses).
  */
 using System;
 using System.Collections.Generic;
@@ -24,17 +24,6 @@ namespace TabsBannerlord.Core.Campaign
 {
     public sealed partial class Campaign
     {
-        /// <summary>Sieges of settlements the besieger is no longer hostile to end.</summary>
-        public void UpdateSieges(bool daily)
-        {
-            foreach (SiegeState s in State.Sieges.Where(s => s.Stage != SiegeStage.Ended))
-            {
-                Party besieger = State.Parties.Get(s.BesiegerPartyId);
-                Settlement town = State.Settlements.Get(s.SettlementId);
-                if (besieger == null || !besieger.IsAlive || town == null || !State.AreHostile(State.Clans.Get(besieger.ClanId), State.Clans.Get(town.OwnerClanId))) s.Stage = SiegeStage.Ended;
-            }
-        }
-
         /// <summary>Calls the encounter off: its parties are freed, the player's choice with it.</summary>
         public void CancelEncounter(Encounter e, string reason, string partyId = null)
         {

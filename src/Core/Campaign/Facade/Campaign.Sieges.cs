@@ -44,6 +44,8 @@ namespace TabsBannerlord.Core.Campaign
             if (State.Abilities?.Known == null) State.Abilities = new AbilitiesState();
         }
         partial void StepSieges() { SiegesSystem.Step(); }
+        /// <summary>Camps that no longer hold (a peace, a besieger gone) are lifted now rather than at the next hour.</summary>
+        public void UpdateSieges(bool daily) { foreach (var siege in SiegesSystem.Camps()) SiegesSystem.LiftIfBroken(siege); }
         partial void HourlySieges() { SiegesSystem.Hourly(); GarrisonsSystem.Hourly(); }
         partial void DailySieges() { SiegeSortiesSystem.DailyAiSallies(); SiegesSystem.DailyVillageRecovery(); SettlementsSystem.Daily(); GarrisonsSystem.DailyWages(); EnsureTournaments(); }
 
