@@ -579,19 +579,20 @@ namespace TabsBannerlord.Core.Campaign
             if (e == null) return CommandResult.Fail("There is no encounter.");
             var o = GetEncounterOptions();
             if (!o.CanLeave) return CommandResult.Fail(o.LeaveReason);
+            Disengage(e);
+            State.AddLog(LogCategory.Battle, "You withdraw without a fight.");
+            return CommandResult.Success("You withdraw.");
+        }
+
+        /// <summary>Calls the player's encounter off; its parties keep apart for the rules' disengage hours.</summary>
+        void Disengage(Encounter e)
+        {
             long until = State.Clock.Minute + (long)(Rules.DisengageHours * 60);
-            foreach (var id in e.AllParties)
-            {
-                var p = State.Parties.Get(id);
-                if (p == null || !p.IsAlive) continue;
-                p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0;
-            }
+            foreach (var id in e.AllParties) { var p = State.Parties.Get(id); if (p != null && p.IsAlive) { p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0; } }
             e.Phase = EncounterPhase.Cancelled;
             State.Encounters.Remove(e);
             State.Player.PendingEncounterId = "";
             UpdatePlayerTimeStates();
-            State.AddLog(LogCategory.Battle, "You withdraw without a fight.");
-            return CommandResult.Success("You withdraw.");
         }
 
         /// <summary>Gives up troops, a third of the healthy ones, to the first enemy party as prisoners, and gets away.</summary>
@@ -614,12 +615,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             e.MustFight = false;
             State.AddLog(LogCategory.Battle, o.SacrificeCount + " of your troops stay behind so the rest can escape.");
-            long until = State.Clock.Minute + (long)(Rules.DisengageHours * 60);
-            foreach (var id in e.AllParties) { var p = State.Parties.Get(id); if (p != null && p.IsAlive) { p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0; } }
-            e.Phase = EncounterPhase.Cancelled;
-            State.Encounters.Remove(e);
-            State.Player.PendingEncounterId = "";
-            UpdatePlayerTimeStates();
+            Disengage(e);
             return CommandResult.Success("You escape, leaving " + o.SacrificeCount + " troops behind.");
         }
 
