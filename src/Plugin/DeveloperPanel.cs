@@ -200,7 +200,7 @@ namespace TabsBannerlord.Plugin
         Campaign C => Ui.C;
         string _heroId = "", _unitId = "", _settlementId = "", _clanId = "";
         int _skipLeft, _skipDone;
-        Vector2 _heroScroll, _unitScroll, _placeScroll, _clanScroll;
+        Vector2 _heroScroll, _unitScroll, _placeScroll, _clanScroll, _eventScroll;
 
         internal void DevAction(Rect r, string label, string tip, Func<CommandResult> run, bool enabled)
         {
@@ -298,6 +298,9 @@ namespace TabsBannerlord.Plugin
             DevAction(Grid(side, 6), "Jail a lord there", "A lord is held in the picked settlement.", () => C.DeveloperJailLord(place), place.Length > 0);
             DevAction(Grid(side, 7), "+20 relation", "Relation with the picked clan.", () => C.DeveloperAdjustRelation(clan, 20), clan.Length > 0);
             DevAction(Grid(side, 8), "−20 relation", "Relation with the picked clan.", () => C.DeveloperAdjustRelation(clan, -20), clan.Length > 0);
+            List<KeyValuePair<string, string>> events = Campaign.DeveloperEventList();
+            DevList(new Rect(side.x + 12f, side.y + 316f, side.width - 24f, side.height - 356f), ref _eventScroll, events.Count, 40f,
+                (row, i) => { if (DevRow(row, false, events[i].Value, "", "Start this event now, if it fits here.")) Ui.CommandFeedback(C.DeveloperStartEvent(events[i].Key)); }, "No events.");
             if (why.Length > 0) GUI.Label(new Rect(side.x + 12f, side.yMax - 36f, side.width - 24f, 30f), why, Ui._muted);
         }
 

@@ -97,14 +97,13 @@ namespace TabsBannerlord.Tests
             c.State.Clans.Get("clan.harrow").Influence = 30;
             Hours(c, 24 * 3 - 7);
             var army = Assert.Single(c.AiArmies);
-            Party marshal = Lord(c, "Aldric Harrow"), rowena = Lord(c, "Rowena Harrow");
+            Party marshal = Lord(c, "Aldric Harrow"), member = c.State.Parties.Get(Assert.Single(army.MemberPartyIds));
             Assert.Equal(marshal.Id, army.LeaderPartyId);
-            Assert.Equal(new[] { rowena.Id }, army.MemberPartyIds);
             Assert.Equal(10, c.State.Clans.Get("clan.harrow").Influence);
             marshal.State = PartyState.Active; marshal.CurrentSettlementId = ""; marshal.Position = new Vec2(30, 60);
             Hours(c, 2);
-            Assert.Equal(OrderKind.Follow, rowena.Order.Kind);
-            Assert.Equal(marshal.Id, rowena.Order.TargetId);
+            Assert.Equal(OrderKind.Follow, member.Order.Kind);
+            Assert.Equal(marshal.Id, member.Order.TargetId);
         }
 
         [Fact]

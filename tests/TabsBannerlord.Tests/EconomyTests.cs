@@ -302,7 +302,7 @@ namespace TabsBannerlord.Tests
             town.OwnerClanId = "clan.grey";
             Day(c);
             Assert.Equal("clan.grey", own.ClanId);
-            own.Troops.Stacks.Clear();
+            own.Troops.Stacks.Clear(); own.AiFrozen = true;
             long marketGold = town.Market.Gold;
             Day(c);
             var replaced = c.State.Caravans.Single(x => x.Merchant && x.HomeSettlementId == Home);

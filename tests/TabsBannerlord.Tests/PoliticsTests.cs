@@ -204,7 +204,7 @@ namespace TabsBannerlord.Tests
         {
             var c = Fixture.Campaign();
             foreach (var id in new[] { "town.solmara", "castle.caldera" }) c.State.Settlements.Require(id).Garrison.Stacks.Clear();
-            foreach (var p in c.State.Parties.Where(p => p.ClanId == "clan.solari" || p.ClanId == "clan.calder")) p.Troops.Stacks.Clear();
+            foreach (var p in c.State.Parties.Where(p => p.ClanId == "clan.solari" || p.ClanId == "clan.calder")) { p.Troops.Stacks.Clear(); p.AiFrozen = true; }
             c.State.FindStance(North, South).SinceMinute = -40000;
             Days(c, 7);
             Assert.False(c.State.AtWar(North, South));

@@ -17,11 +17,11 @@ namespace TabsBannerlord.Tests
             return c;
         }
 
-        /// <summary>What a clan's holdings brought in taxes less garrison wages and promotions, as the ledger has it.</summary>
+        /// <summary>What a clan's holdings brought in taxes less garrison wages and promotions and its lords' recruits, as the ledger has it.</summary>
         internal static long Upkeep(Campaign c, string clanId)
         {
             return c.State.Ledger.Where(l => l.ClanId == clanId && (l.Account == LedgerAccount.Tax || l.Account == LedgerAccount.Wages && l.Reason.StartsWith("Garrison of")
-                || l.Account == LedgerAccount.Recruitment && l.Reason.Contains("promotions in the garrison"))).Sum(l => l.Amount);
+                || l.Account == LedgerAccount.Recruitment && (l.Reason.Contains("promotions in the garrison") || l.Reason.StartsWith("Recruited ")))).Sum(l => l.Amount);
         }
 
         static void Days(Campaign c, int days) { for (int i = 0; i < days * 144; i++) c.Step(); }

@@ -17,7 +17,7 @@ namespace TabsBannerlord.Core.Campaign
     {
         public static readonly string[] Projects = { "project.granary", "project.watchtower", "project.walls" };
         /// <summary>A garrison recruits at most this many volunteers a day; the queue holds this many projects.</summary>
-        public const int DailyVolunteers = 4, QueueLimit = 5;
+        public const int DailyVolunteers = 4, QueueLimit = 3;
 
         private Campaign C { get; }
         private CampaignState State => C.State;
@@ -93,14 +93,14 @@ namespace TabsBannerlord.Core.Campaign
 
         static double Clamp(double v) { return Math.Max(0, Math.Min(100, v)); }
 
-        /// <summary>Towns pay a twentieth of their prosperity a day, castles and villages a fortieth (villages by their output); relief halves it, a levy adds half; the realm's war levy adds 15 %, its local charters take 10 %.</summary>
+        /// <summary>Towns pay a twentieth of their prosperity a day, castles and villages a fortieth (villages by their output); relief takes a quarter, a levy adds a quarter; the realm's war levy adds 15 %, its local charters take 10 %.</summary>
         internal double DailyTax(Settlement s)
         {
             if (s == null || s.Type == SettlementType.Hideout || string.IsNullOrEmpty(s.OwnerClanId)) return 0;
             double tax = Math.Max(0, s.Prosperity) / (s.Type == SettlementType.Town ? 20 : 40);
             if (s.Type == SettlementType.Village) tax *= C.VillageOutputFactor(s);
             RealmPolicy realm = C.RealmPolicyFor(State.Clans.Get(s.OwnerClanId)?.KingdomId ?? "");
-            double policy = (s.Management.Policy == TaxPolicy.Relief ? 0.5 : s.Management.Policy == TaxPolicy.Levy ? 1.5 : 1) * (realm == RealmPolicy.WarLevy ? 1.15 : realm == RealmPolicy.LocalCharters ? 0.9 : 1);
+            double policy = (s.Management.Policy == TaxPolicy.Relief ? 0.75 : s.Management.Policy == TaxPolicy.Levy ? 1.25 : 1) * (realm == RealmPolicy.WarLevy ? 1.15 : realm == RealmPolicy.LocalCharters ? 0.9 : 1);
             return tax * policy * (0.5 + Math.Max(0, s.Loyalty) / 200) * HardshipTaxFactor(s) * (GovernorActive(s) ? 1 + GovernorTaxBonus : 1);
         }
 

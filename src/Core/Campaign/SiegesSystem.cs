@@ -304,6 +304,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var h in s.Prisoners.Heroes.Select(State.Heroes.Get).Where(h => h != null && State.FactionOf(State.Clans.Get(h.ClanId)) == State.FactionOf(clan)).ToList())
                 OutcomeCommitter.ReleaseHero(C, h, s.Name + " fell to their realm");
             report?.Lines.Add(clan.Name + " took " + s.Name + ".");
+            C.CutScenesSystem.OnCapture(s, besieger);
             EndSiege(siege, clan.Name + " took " + s.Name + (old != null ? " from " + old.Name : "") + ".");
         }
 

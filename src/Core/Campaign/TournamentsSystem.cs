@@ -249,6 +249,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (run.BetPayout > 0) State.Transact(State.PlayerClan, run.BetPayout, LedgerAccount.Events, "Tournament bets at " + town?.Name);
                 GivePrize(State.PlayerHero, t.Prize, result);
                 result.Lines.Add("You won the " + result.TownName + " tournament and " + result.PrizeName + ".");
+                C.CutScenesSystem.OnTournamentWon(town, result.PrizeName);
                 C.Raise(CampaignEventKind.Info, "You won the " + result.TownName + " tournament!", false, t.TownId);
             }
             else
@@ -267,8 +268,7 @@ namespace TabsBannerlord.Core.Campaign
         void GivePrize(Hero hero, TournamentPrizeState prize, TournamentResultState result)
         {
             if (hero == null || prize == null) return;
-            if (prize.Kind == TournamentPrizeKind.Ability && State.Abilities.Known.ContainsKey(prize.AbilityId) && !hero.Abilities.Contains(prize.AbilityId))
-                hero.Abilities.Add(prize.AbilityId);
+            if (prize.Kind == TournamentPrizeKind.Ability) C.LearnAbility(hero, prize.AbilityId);
             else if (prize.Kind == TournamentPrizeKind.Horse && prize.Horse != null) hero.MountId = prize.Horse.Id;
             result.Lines.Add(hero.Name + " takes " + prize.Name + ".");
         }

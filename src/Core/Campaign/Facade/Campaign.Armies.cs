@@ -178,6 +178,24 @@ namespace TabsBannerlord.Core.Campaign
         /// <summary>How many ordinary prisoners a party can hold: 10, one per four troops, and its perks.</summary>
         public int PrisonerLimit(Party p) { return p == null ? 0 : 10 + p.Troops.TotalTroops / 4 + (int)Math.Max(0, PartyPerk(p, PerkEffect.PrisonerLimit)); }
 
+        /// <summary>
+        /// An AI lord in a settlement of its realm hires the place's basic troop up to its recruit
+        /// target, at the recruiting price, while its clan can pay for them and bear their wages.
+        /// </summary>
+        void RecruitLordTroops(Party p, Settlement s)
+        {
+            UnitDef unit = UnitDef(Content.Cultures.Get(s.CultureId)?.BasicTroop ?? "");
+            Clan clan = State.Clans.Get(p.ClanId);
+            if (unit == null || !PartySizesSystem.IsAiLordParty(p)) return;
+            long price = RecruitPrice(p, unit);
+            int n = 0, room = PartySizesSystem.AiLordRecruitTarget(p) - p.Troops.TotalTroops;
+            while (n < room && clan.Gold >= price * (n + 1) && PartySizesSystem.LordCanGrowParty(p, (unit.DailyWage + Rules.FoodPrice / 10) * (n + 1))) n++;
+            if (n == 0) return;
+            p.Troops.Add(unit.Id, n);
+            State.Transact(clan, -price * n, LedgerAccount.Recruitment, "Recruited " + n + " " + unit.Name + " for " + p.Name + " at " + s.Name);
+            State.AddLog(LogCategory.Recruitment, p.Name + " recruited " + n + " troops at " + s.Name + ".", p.Id, s.Id);
+        }
+
         // ---------------- AI options ----------------
 
         /// <summary>

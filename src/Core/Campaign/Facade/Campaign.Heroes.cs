@@ -17,6 +17,7 @@ namespace TabsBannerlord.Core.Conversation
     {
         public const string News = "news", Hear = "hear", Need = "need", Coin = "coin";
         public const string Leave = "bye", Court = "court", Propose = "propose", Hire = "hire", Rejoin = "rejoin", AboutYou = "about", Back = "back";
+        public const string Work = "work", Peace = "peace", Oath = "oath";
     }
 }
 
@@ -561,10 +562,10 @@ namespace TabsBannerlord.Core.Campaign
         public string HeirReason(string heroId) => SuccessionSystem.HeirReason(heroId);
         public CommandResult ChooseHeir(string heroId) => SuccessionSystem.ChooseHeir(heroId);
 
-        /// <summary>The player may meet nobles in the keep when the place is theirs or their realm's, or the guards were paid on this visit.</summary>
+        /// <summary>The player, out of disguise, may meet nobles in the keep when the place is theirs or their realm's, or the guards were paid on this visit.</summary>
         public bool HasKeepAccess(Settlement s)
         {
-            if (s == null) return false;
+            if (s == null || DisguiseBlockReason().Length > 0) return false;
             if (s.Type == SettlementType.Village) return true;
             return KeepFreeAccessReason(s).Length > 0 || State.Player.KeepAccessSettlementId == s.Id;
         }
@@ -582,6 +583,8 @@ namespace TabsBannerlord.Core.Campaign
         public long KeepBribeCost(Settlement s) => 100 + 100L * ClanTier(State.Clans.Get(s?.OwnerClanId));
         public string KeepBribeReason()
         {
+            string disguise = DisguiseBlockReason();
+            if (disguise.Length > 0) return disguise;
             var s = MeetingPlace();
             if (s == null) return "You are not in a town or castle.";
             if (HasKeepAccess(s)) return "You can already enter the keep.";
@@ -1577,6 +1580,8 @@ namespace TabsBannerlord.Core.Campaign
                 if (cs != null && cs.Won) Add(Topics.Propose, "Will you marry me?", ProposeReason(hero.Id));
                 else Add(Topics.Court, "May I have a word with you, alone?", CourtReason(hero.Id));
             }
+            if (GiverName(hero.Id).Length > 0) Add(Topics.Work, "Have you any work for me?", QuestWorkReason(hero.Id));
+            if (HeroIsEnemy(hero)) Add(Topics.Peace, "Let us talk of peace.", BarterReason(BarterKind.Peace, hero.Id, ""));
             AddPersuasionOptions(talk, hero, Add);
             Add(Topics.AboutYou, "Tell me about yourself.", "");
             Add(Topics.Leave, "Farewell.", "");
@@ -1631,6 +1636,11 @@ namespace TabsBannerlord.Core.Campaign
                     talk.Lines.Add("That's generous of you.");
                     break;
                 case Topics.Persuade: case Topics.Argue: case Topics.GiveUp: result = Persuade(talk, hero, optionId); break;
+                case Topics.Work: result = AskForWork(hero.Id, out string questId); talk.Lines.Add(result.Ok ? QuestSummary(Quest(questId)) : "I have nothing for you."); break;
+                case Topics.Peace: case Topics.Oath:
+                    talk.Barter = BarterSystem.Start(optionId == Topics.Peace ? BarterKind.Peace : BarterKind.Recruit, hero.Id, "");
+                    talk.Lines.Add(optionId == Topics.Peace ? "Name your terms." : "Make your offer, and my house will hear it.");
+                    break;
                 case Topics.Propose: result = Propose(hero.Id); talk.Lines.Add(result.Ok ? "Yes. With all my heart." : "Not yet."); break;
                 case Topics.AboutYou:
                     var clan = State.Clans.Get(hero.ClanId);

@@ -58,7 +58,10 @@ namespace TabsBannerlord.Core.Campaign
                 add(Topics.GiveUp, "Let us leave it there.", "");
             }
             else if (hero.ClanId != State.PlayerClanId && State.Clans.Get(hero.ClanId)?.LeaderHeroId == hero.Id)
+            {
                 add(Topics.Persuade, "Would your house swear to my realm?", PersuadeReason(hero));
+                add(Topics.Oath, "Hear my offer for your oath.", BarterReason(BarterKind.Recruit, hero.Id, ""));
+            }
         }
 
         /// <summary>Starts, argues or gives up a persuasion in the talk.</summary>

@@ -302,7 +302,7 @@ namespace TabsBannerlord.Core.Campaign
             string message = clan.Name + (vassal ? " swore vassalage to " : " signed on as mercenaries of ") + k.Name + ".";
             State.AddLog(LogCategory.Politics, message, k.Id, clan.Id);
             if (vassal) CutScenesSystem.OnOath(k);
-            OnDiplomacyChanged();
+            AllegianceSystem.OnPlayerAllegianceChanged();
             TrainDiplomacy(vassal ? 100 : 40);
             State.Touch();
             return CommandResult.Success(message + (vassal ? " Their wars are yours, and you sit on the council." : " " + MercenaryDays + " days at " + MercenaryPay + " denars a day."));
@@ -335,7 +335,7 @@ namespace TabsBannerlord.Core.Campaign
             BecomeIndependent();
             string message = State.PlayerClan.Name + " left the service of " + DiplomacyFactionName(kingdomId) + (returned > 0 ? ", handing back " + returned + " holdings." : ".");
             State.AddLog(LogCategory.Politics, message, kingdomId, State.PlayerClanId);
-            OnDiplomacyChanged();
+            AllegianceSystem.OnPlayerAllegianceChanged();
             State.Touch();
             return CommandResult.Success(message + " You are a free clan again; your influence is gone.");
         }

@@ -280,6 +280,8 @@ namespace TabsBannerlord.Core.Campaign
         public StoryPrompt PendingEventPrompt() => StoryEventsSystem.PendingEventPrompt();
         public CommandResult ChooseEventOption(string optionId) => StoryEventsSystem.ChooseEventOption(optionId);
         public CommandResult DeveloperStartEvent(string eventId = "") => StoryEventsSystem.DeveloperStartEvent(eventId);
+        /// <summary>Every story event as (id, "Title (context)"), for the developer screen's list.</summary>
+        public static List<KeyValuePair<string, string>> DeveloperEventList() => StoryEventsSystem.DeveloperEventList();
 
         /// <summary>A story event: where it can happen (Battle, Settlement, Camp or Road), what Prepare picks for it
         /// (false when it does not fit here), its lines and options, and what an answer does (the summary logged).</summary>

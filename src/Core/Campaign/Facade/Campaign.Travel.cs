@@ -361,7 +361,7 @@ namespace TabsBannerlord.Core.Campaign
 
         List<(Party Party, double Strength, double Distance)> HostilesNear(Party p)
         {
-            return State.ActiveParties.Where(o => o != p && o.State == PartyState.Active && State.AreHostile(p, o) && Vec2.Distance(p.Position, o.Position) <= AiSightRadius)
+            return State.ActiveParties.Where(o => o != p && o.State == PartyState.Active && o.DisengagedUntilMinute <= State.Clock.Minute && State.AreHostile(p, o) && Vec2.Distance(p.Position, o.Position) <= AiSightRadius)
                 .Select(o => (o, PartyStrength(o), Vec2.Distance(p.Position, o.Position))).OrderBy(t => t.Item3).ThenBy(t => t.o.Id, StringComparer.Ordinal).ToList();
         }
 
@@ -371,11 +371,9 @@ namespace TabsBannerlord.Core.Campaign
             var rng = State.Random.Get("ai");
             var options = new List<AiOption>();
             var hostiles = HostilesNear(p);
-            // AI parties attack only the player: a fight between two AI parties needs the battle
-            // resolution the campaign does not have yet, so between them the weaker only flees.
             double strength = PartyStrength(p);
-            AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id != State.PlayerPartyId).ToList(), options, false);
-            AddFleeOrFight(p, strength, hostiles.Where(h => h.Party.Id == State.PlayerPartyId).ToList(), options, p.Kind != PartyKind.Villager);
+            if (p.Kind == PartyKind.Caravan) CaravanOptions(p, strength, hostiles, options);
+            else AddFleeOrFight(p, strength, hostiles, options, p.Kind != PartyKind.Villager);
             // A journey under way goes on unless something more pressing comes up.
             if (p.Order.HasPath && p.Order.Kind != OrderKind.None && p.Order.Kind != OrderKind.Flee)
                 options.Add(new AiOption { Task = "Carry on", Score = 2, Detail = p.Order.Reason });
@@ -401,6 +399,8 @@ namespace TabsBannerlord.Core.Campaign
             {
                 var clan = State.Clans.Get(p.ClanId);
                 string faction = State.FactionOf(clan);
+                var here = State.Settlements.Get(p.CurrentSettlementId);
+                if (here != null && State.FactionOf(State.Clans.Get(here.OwnerClanId)) == faction) RecruitLordTroops(p, here);
                 var places = State.Settlements.Where(s => s.Type != SettlementType.Hideout && s.Id != p.CurrentSettlementId && State.FactionOf(State.Clans.Get(s.OwnerClanId)) == faction
                     && CanEnter(p, s) && Nav.SameComponent(p.Position, s.Position)).OrderBy(s => s.Id, StringComparer.Ordinal).ToList();
                 if (p.Food < 5)
@@ -495,7 +495,7 @@ namespace TabsBannerlord.Core.Campaign
                 else if (p.Order.Kind == OrderKind.Engage)
                 {
                     var quarry = State.Parties.Get(p.Order.TargetId);
-                    if (quarry != null && Vec2.Distance(p.Position, quarry.Position) <= Rules.ContactRadius && (player || quarry.Id == State.PlayerPartyId)) StartEncounter(p, quarry);
+                    if (quarry != null && Vec2.Distance(p.Position, quarry.Position) <= Rules.ContactRadius) StartEncounter(p, quarry);
                 }
                 // A raider stays on its village: the raid's own hourly work ends the order.
                 else if (arrived && p.Order.Kind != OrderKind.Follow && p.Order.Kind != OrderKind.Raid)
@@ -505,7 +505,11 @@ namespace TabsBannerlord.Core.Campaign
                 }
             }
             UpdateVisibility();
+            bool resting = State.Player.Activity == PlayerActivity.Waiting && State.PlayerParty?.State == PartyState.InSettlement;
             UpdatePlayerTimeStates();
+            // A rest that runs out brings the player back to the settlement's menu, paused.
+            if (resting && State.Player.Activity == PlayerActivity.InSettlement)
+                Raise(CampaignEventKind.ArrivedAtSettlement, "You have rested at " + CurrentSettlement()?.Name + ".", true, State.PlayerParty.CurrentSettlementId);
         }
 
         // ---------------- encounters ----------------
@@ -589,6 +593,7 @@ namespace TabsBannerlord.Core.Campaign
         {
             long until = State.Clock.Minute + (long)(Rules.DisengageHours * 60);
             foreach (var id in e.AllParties) { var p = State.Parties.Get(id); if (p != null && p.IsAlive) { p.State = PartyState.Active; p.EncounterId = ""; p.DisengagedUntilMinute = until; p.NextThinkMinute = 0; } }
+            CancelHideoutEncounter(e);
             e.Phase = EncounterPhase.Cancelled;
             State.Encounters.Remove(e);
             State.Player.PendingEncounterId = "";
