@@ -91,6 +91,22 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ALordRefillsHisPartyAtHomeAtTheRecruitingPriceWhileHisClanCanPay()
+        {
+            var c = Fixture.Campaign();
+            Party aldric = Lord(c, "Aldric Harrow"), osric = Lord(c, "Osric Grey");
+            aldric.Troops.Stacks.Clear(); osric.Troops.Stacks.Clear();
+            c.State.Clans.Get(osric.ClanId).Gold = 0;
+            c.Step();
+            int hired = aldric.Troops.TotalTroops;
+            Assert.InRange(hired, c.Rules.LordRecruitThreshold, c.PartySizeLimit(aldric));
+            Assert.Equal(-hired * c.RecruitPrice(aldric, c.UnitDef("unit.north.recruit")),
+                c.State.Ledger.Where(l => l.ClanId == aldric.ClanId && l.Account == LedgerAccount.Recruitment && l.Reason.Contains(aldric.Name)).Sum(l => l.Amount));
+            Assert.Contains(c.State.Log, l => l.Category == LogCategory.Recruitment && l.Links.Contains(aldric.Id));
+            Assert.Equal(0, osric.Troops.TotalTroops);
+        }
+
+        [Fact]
         public void RealmGathersAnArmyWhoseLordsMarchWithTheMarshal()
         {
             var c = Fixture.Campaign();

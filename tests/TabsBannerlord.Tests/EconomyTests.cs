@@ -135,6 +135,25 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ADispatchedCaravanSetsOutTradesAndComesHomeWhenRecalled()
+        {
+            var c = Fixture.Campaign();
+            WithProducts(c);
+            c.State.PlayerClan.Gold = 2000;
+            Assert.True(c.LaunchCaravan(Companion(c).Id, "unit.north.recruit").Ok);
+            var rec = c.State.Caravans.Single(x => !x.Merchant);
+            var p = c.State.Parties.Get(rec.PartyId);
+            for (int i = 0; i < 36 && p.State == PartyState.InSettlement; i++) c.Step();
+            Assert.Equal(("Trading", PartyState.Active), (rec.Status, p.State));
+            Assert.NotEmpty(p.Cargo);
+            for (int d = 0; d < 10 && rec.LastArrivalSettlementId == ""; d++) Day(c);
+            Assert.NotEqual(0, rec.TotalTradeProfit);
+            Assert.True(c.RecallCaravan(rec.Id).Ok);
+            for (int d = 0; d < 10 && rec.Status != "Recalled"; d++) Day(c);
+            Assert.Equal(("Recalled", Home), (rec.Status, p.CurrentSettlementId));
+        }
+
+        [Fact]
         public void CaravanCommandsAreRefusedWhenTheyCannotHold()
         {
             var c = Fixture.Campaign();

@@ -53,6 +53,10 @@ namespace TabsBannerlord.Tests
             c.State.PlayerClan.KingdomId = "kingdom.north";
             Assert.Equal("House Harrow hold it for your realm.", c.KeepFreeAccessReason(town));
             Assert.True(c.HasKeepAccess(town));
+            // Slipped in disguise, the player is kept out of the keep, paid or not.
+            c.State.Crime.DisguisedSettlementId = town.Id;
+            Assert.False(c.HasKeepAccess(town));
+            Assert.Equal("Not while you're in disguise.", c.KeepBribeReason());
         }
 
         [Fact]
@@ -498,6 +502,10 @@ namespace TabsBannerlord.Tests
             c.ChangeSettlementOwner(here, "clan.player");
             var talk = c.StartConversation(head.Id);
             Assert.Equal("Only a ruler can offer vassalage.", talk.Options.Single(o => o.Id == "persuade").Reason);
+            // A lord asked for work gives a quest, and has nothing more while it is in hand.
+            Assert.True(c.ChooseConversationOption(talk, "work").Ok);
+            Assert.Equal(head.Id, Assert.Single(c.ActiveQuests).GiverId);
+            Assert.Equal("You already have their task in hand.", talk.Options.Single(o => o.Id == "work").Reason);
             c.State.PlayerClan.Renown = 250; c.State.PlayerClan.Gold = 5000;
             Assert.True(c.FoundKingdom("Greymark").Ok, c.FoundKingdomReason("Greymark"));
             c.State.PlayerClan.Influence = 50;
@@ -508,11 +516,16 @@ namespace TabsBannerlord.Tests
             Assert.False(talk.Persuasion.Won);
             Assert.StartsWith("This clan requires", c.QuoteClanRecruitment(head.ClanId).Reason);
             c.Settings.PersuasionEase = 10;
+            Assert.StartsWith("Persuade Osric first", talk.Options.Single(o => o.Id == "oath").Reason);
             Assert.True(c.ChooseConversationOption(talk, "persuade").Ok);
             while (!talk.Persuasion.Finished) c.ChooseConversationOption(talk, "argue");
             Assert.True(talk.Persuasion.Won);
             Assert.Equal(2, talk.Persuasion.RoundsLeft);
-            Assert.True(c.RecruitClan(head.ClanId).Ok);
+            // Talked round, the clan head hears an offer for the oath at the barter table.
+            Assert.True(c.ChooseConversationOption(talk, "oath").Ok);
+            Assert.Equal(BarterKind.Recruit, talk.Barter.Kind);
+            Assert.True(c.BalanceBarter(talk.Barter).Ok);
+            Assert.True(c.OfferBarter(talk.Barter).Ok, c.EvaluateBarter(talk.Barter).Why);
             Assert.Equal(c.State.PlayerClan.KingdomId, c.State.Clans.Get(head.ClanId).KingdomId);
         }
     }

@@ -93,6 +93,19 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void TheQueueHoldsThreeProjectsAndTheTaxPoliciesMoveTaxesByAQuarter()
+        {
+            var c = Holder(out var town);
+            foreach (string id in new[] { "project.granary", "project.watchtower", "project.walls" }) Assert.True(c.QueueSettlementProject(id).Ok);
+            Assert.Equal("The queue is full.", c.QueueProjectReason("project.granary"));
+            double tax = c.SettlementDailyTax(town);
+            Assert.True(c.SetSettlementPolicy(TaxPolicy.Levy).Ok);
+            Assert.Equal(tax * 1.25, c.SettlementDailyTax(town), 6);
+            Assert.True(c.SetSettlementPolicy(TaxPolicy.Relief).Ok);
+            Assert.Equal(tax * 0.75, c.SettlementDailyTax(town), 6);
+        }
+
+        [Fact]
         public void ALevyBuildsHardshipAndAPaidGovernorSpendsTheReliefBudget()
         {
             var c = Holder(out var town);

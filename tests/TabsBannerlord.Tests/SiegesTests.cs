@@ -62,6 +62,10 @@ namespace TabsBannerlord.Tests
             Assert.True(taken.Success, taken.Error);
             var castle = c.State.Settlements.Require("castle.caldera");
             Assert.Equal("clan.player", castle.OwnerClanId);
+            // The capture's ceremony waits to be played, and a hero on foot can walk it.
+            Assert.Equal((CutSceneKind.Capture, castle.Id), (c.PendingCutScene.Kind, c.PendingCutScene.SettlementId));
+            c.State.PlayerHero.UnitId = "unit.north.footman";
+            Assert.Equal("", c.CeremonyReason(c.PendingCutScene));
             Assert.Null(c.PlayerSiege);
             Assert.DoesNotContain(c.State.Parties, p => p.Kind == PartyKind.SiegeDefender);
         }

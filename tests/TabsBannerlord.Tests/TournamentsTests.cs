@@ -50,6 +50,7 @@ namespace TabsBannerlord.Tests
             Assert.True(c.State.Tournaments.LastResult.PlayerWon);
             Assert.Equal(gold - 100 + payout, c.State.PlayerClan.Gold);
             Assert.Equal(t.Prize.Horse.Id, c.State.PlayerHero.MountId);
+            Assert.Equal((CutSceneKind.Tournament, t.TownId), (c.PendingCutScene.Kind, c.PendingCutScene.SettlementId));
             Assert.Equal(1, c.TournamentLeaderboard().Single().Value);
         }
 

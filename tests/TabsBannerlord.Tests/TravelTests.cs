@@ -188,6 +188,9 @@ namespace TabsBannerlord.Tests
             Assert.Equal(PlayerActivity.Waiting, c.State.Player.Activity);
             for (int i = 0; i < 6; i++) c.Step();
             Assert.Equal(PlayerActivity.InSettlement, c.State.Player.Activity);
+            // The rest over, the player is back at the settlement's menu with time stopped.
+            Assert.False(c.IsTimeFlowing);
+            Assert.Contains(c.DrainEvents(), e => e.Kind == CampaignEventKind.ArrivedAtSettlement);
             Assert.True(c.WaitInSettlement().Ok);
             Assert.True(c.MoveTo(c.State.PlayerParty.Position + new Vec2(4, 4)).Ok);
             Assert.False(c.WaitingInSettlement);
@@ -236,6 +239,24 @@ namespace TabsBannerlord.Tests
             c.State.Clock.Minute += 25 * 60;
             c.UpdateVisibility();
             Assert.False(c.IsKnownToPlayer(band));
+        }
+
+        [Fact]
+        public void LordsAtWarFightWhenTheyMeetAndTheBeatenAreLeftAlone()
+        {
+            var c = Fixture.Campaign();
+            Party north = c.State.Parties.First(p => p.ClanId == "clan.harrow"), south = c.State.Parties.First(p => p.ClanId == "clan.solari");
+            c.LeaveSettlementInternal(north); c.LeaveSettlementInternal(south);
+            south.Position = north.Position + new Vec2(1, 0);
+            int before = north.Troops.TotalTroops + south.Troops.TotalTroops;
+            for (int i = 0; i < 3; i++) c.Step();
+            var battle = Assert.Single(c.State.Log, l => l.Category == LogCategory.Battle);
+            Assert.Contains(north.Id, battle.Links);
+            Assert.Contains(south.Id, battle.Links);
+            Assert.True(north.Troops.TotalTroops + south.Troops.TotalTroops < before);
+            // For the rules' disengage hours nobody falls on the beaten party again.
+            for (int i = 0; i < 12; i++) c.Step();
+            Assert.Single(c.State.Log, l => l.Category == LogCategory.Battle);
         }
 
         [Fact]
