@@ -20,7 +20,7 @@ namespace TabsBannerlord.Tests
             var s = c.State;
             Assert.Equal("town.harrowgate", c.CurrentSettlement()?.Id);
             Assert.Equal("Ada's Warband", s.PlayerParty.Name);
-            Assert.All(s.Clans.Where(k => !k.IsBandit && !k.IsPlayerClan), k => Assert.Contains(s.Parties, p => p.Kind == PartyKind.Lord && p.ClanId == k.Id));
+            Assert.All(s.Clans.Where(k => !k.IsBandit && !k.IsPlayerClan && s.Settlements.Any(x => x.OwnerClanId == k.Id)), k => Assert.Contains(s.Parties, p => p.Kind == PartyKind.Lord && p.ClanId == k.Id));
             Assert.Equal(s.Settlements.Count(x => x.Type == SettlementType.Village), s.Parties.Count(p => p.Kind == PartyKind.Villager));
             Assert.Equal(2, s.Parties.Count(p => p.Kind == PartyKind.Bandit && p.Troops.TotalTroops > 0 && p.HideoutGuardOf == ""));
             Assert.Equal(1, s.Revision);
@@ -59,6 +59,34 @@ namespace TabsBannerlord.Tests
             var again = new Campaign(content, c.State);
             Assert.Equal(c.World.Rows, again.World.Rows);
             Assert.True(c.GoToSettlement("town.r1.capital").Ok);
+        }
+
+        [Fact]
+        public void ThePackHoldsACommanderStartAndTheContinentOfTheBuiltInRealms()
+        {
+            var content = Pack.Load();
+            var o = Options(); o.StartId = "start.castellan";
+            var castle = CampaignFactory.Create(content, o).CurrentSettlement();
+            Assert.Equal(("castle.greyhold", "clan.player", 16), (castle.Id, castle.OwnerClanId, castle.Garrison.TotalTroops));
+            o = Options(); o.ScenarioId = "scenario.continent"; o.Realms = new List<string> { "culture.south", "culture.north" };
+            var c = CampaignFactory.Create(content, o);
+            Assert.Equal(("world.continent", "Harrowgate"), (c.World.Id, c.CurrentSettlement().Name));
+            Assert.Contains(c.State.Parties, p => p.Kind == PartyKind.Lord && p.ClanId == "clan.calder");
+        }
+
+        [Fact]
+        public void ThePacksHeroWalksRidesAndSwearsAndItsRanchAndLordAtHomeServeTheTools()
+        {
+            var o = Options(); o.DeveloperTools = true;
+            var c = CampaignFactory.Create(Pack.Load(), o);
+            Assert.True(Campaign.SupportsWardrobe(c.UnitDef(c.State.PlayerHero.UnitId)) && c.RidingArchetype(c.State.PlayerHero));
+            c.State.PlayerClan.Renown = 100;
+            Assert.True(c.JoinKingdomService("kingdom.north", true).Ok);
+            Assert.Equal("", c.CeremonyReason(c.PendingCutScene));
+            Assert.StartsWith("Developer: Edwin Ashby", c.DeveloperCaptureLord().Message);
+            Assert.True(c.DeveloperTeleport("village.ashford").Ok);
+            c.State.PlayerClan.Gold = 5000;
+            Assert.True(c.BuyStudFarm().Ok);
         }
     }
 }

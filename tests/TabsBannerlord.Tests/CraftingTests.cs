@@ -183,7 +183,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal(1, c.EquipmentCount(c.State.PlayerParty, "kit.footman_shield"));
             Assert.Contains("needs both hands", c.EquipmentEquipReason(Me, "kit.footman_shield"));
             // A mounted archetype cannot change clothes or ride.
-            c.State.PlayerHero.UnitId = "unit.north.lord";
+            c.State.PlayerHero.UnitId = "unit.north.knight";
             Assert.Equal("This archetype can't change clothes.", c.WardrobeHeroReason(Me));
             var horse = c.MarketHorses(Town).First(h => Campaign.BreedOf(h).Kind != HorseKind.Pack);
             Assert.True(c.BuyHorse(horse.Id).Ok);

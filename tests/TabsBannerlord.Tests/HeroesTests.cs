@@ -322,7 +322,7 @@ namespace TabsBannerlord.Tests
             var clans = c.EncyclopediaEntries(EncyclopediaCategory.Clans);
             var query = new EncyclopediaQuery { Sort = "Renown", Descending = true };
             query.Toggle("Realm", c.State.Kingdoms.Get("kingdom.north").Name);
-            Assert.Equal(new[] { "clan.harrow", "clan.grey" }, Campaign.EncyclopediaFilter(clans, query).Select(e => e.Link.Substring("Clans:".Length)));
+            Assert.Equal(new[] { "clan.harrow", "clan.grey", "clan.ashby" }, Campaign.EncyclopediaFilter(clans, query).Select(e => e.Link.Substring("Clans:".Length)));
             Assert.Contains("Independent", Campaign.EncyclopediaFacets(clans)["Realm"]);
             var rowena = Noble(c, "Rowena Harrow");
             var page = c.EncyclopediaPage(EncyclopediaLinks.For(EncyclopediaCategory.Clans, "clan.harrow"));
@@ -390,7 +390,8 @@ namespace TabsBannerlord.Tests
             Assert.StartsWith("A hero can use at most 5", c.AbilityToggleReason(mate.Id, "ability.a6", true));
             Assert.True(c.SetAbilityActive(mate.Id, "ability.a1", false).Ok);
             Assert.True(c.SetAbilityActive(mate.Id, "ability.a6", true).Ok);
-            // The player's mounted lord archetype takes no abilities.
+            // A mounted archetype takes no abilities.
+            c.State.PlayerHero.UnitId = "unit.north.knight";
             Assert.Equal("This archetype can't use special abilities.", c.AbilityHeroReason(Me));
         }
     

@@ -101,7 +101,7 @@ namespace TabsBannerlord.Tests
             Assert.Equal("Your clan has already voted.", c.CouncilVoteReason(d.Id, false, 0));
             Days(c, 3);
             Assert.Equal(KingdomDecisionStatus.Resolved, d.Status);
-            Assert.StartsWith("Passed (4–0)", d.Result);
+            Assert.StartsWith("Passed (5–0)", d.Result);
             Assert.Equal(RealmPolicy.WarLevy, c.RealmPolicyFor(North));
             // The levy raises the realm's taxes by 15 %.
             var (harrowgate, realm) = (c.State.Settlements.Require("town.harrowgate"), c.State.Politics.KingdomPolicies.Single());
@@ -121,16 +121,16 @@ namespace TabsBannerlord.Tests
             var c = Vassal();
             Content(c);
             var greyhold = c.State.Settlements.Require("castle.greyhold");
-            foreach (var id in new[] { "clan.harrow", "clan.grey" }) c.State.Clans.Require(id).Influence = 20;
+            c.State.Clans.Require("clan.harrow").Influence = 20;
             c.State.PlayerClan.Influence = 200;
             Assert.True(c.ProposeLaw(KingdomLaw.Bailiffs, false).Ok);
             Assert.True(c.VoteCouncil(c.State.Politics.Decisions.Last().Id, true, 30).Ok);
             Days(c, 3);
             Assert.StartsWith("Tied; rejected (4–4)", c.State.Politics.Decisions.Last().Result);
             Assert.Equal(1.0, c.UnrestRate(greyhold));
-            greyhold.Loyalty = 30;
+            greyhold.Loyalty = 30; c.State.Clans.Require("clan.grey").Influence = 10;
             Assert.True(c.ProposeLaw(KingdomLaw.Bailiffs, false).Ok);
-            Assert.True(c.VoteCouncil(c.State.Politics.Decisions.Last().Id, true, 0).Ok);
+            Assert.True(c.VoteCouncil(c.State.Politics.Decisions.Last().Id, true, 10).Ok);
             Days(c, 3);
             Assert.True(c.State.Politics.Decisions.Last().Passed);
             Assert.Equal(0.5, c.UnrestRate(greyhold));

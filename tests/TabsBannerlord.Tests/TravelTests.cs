@@ -124,11 +124,11 @@ namespace TabsBannerlord.Tests
             Assert.True(c.EngageParty(band.Id).Ok);
             c.Step();
             var plan = c.PrepareBattle(20);
-            // Nine of the player's (the hero and eight troops) fill ten slots and leave ten of twenty to the band.
+            // Nine of the player's (the hero and eight troops) fill nine slots and leave eleven of twenty to the band.
             Assert.Equal(9 + band.Troops.TotalHealthy, plan.Manifest.Combatants.Count);
-            Assert.Equal((10, 10), (plan.PlayerSideAllowance, plan.EnemySideAllowance));
+            Assert.Equal((9, 11), (plan.PlayerSideAllowance, plan.EnemySideAllowance));
             Assert.Equal(9, plan.SuggestedInitial.Count);
-            Assert.Equal(10, plan.EnemyInitial.Count);
+            Assert.Equal(11, plan.EnemyInitial.Count);
             Assert.Contains(plan.Manifest.Combatants, x => x.HeroId == "hero.player" && plan.SuggestedInitial.Contains(x.Id));
             Assert.Equal(3, plan.Reserves(BattleSide.Attacker, plan.SuggestedInitial.Take(6)));
             Assert.Equal(EncounterPhase.Preparing, plan.Encounter.Phase);
@@ -347,7 +347,7 @@ namespace TabsBannerlord.Tests
             var plan = c.PrepareBattle(4);
             Assert.Equal("", c.ValidateInitialSelection(plan, plan.SuggestedInitial));
             var own = plan.Manifest.OnSide(plan.PlayerSide).Select(x => x.Id).ToList();
-            Assert.Equal("Your opening fills 4 slots; your side has 2.", c.ValidateInitialSelection(plan, own.Take(3).ToList()));
+            Assert.Equal("Your opening fills 3 slots; your side has 2.", c.ValidateInitialSelection(plan, own.Take(3).ToList()));
             Assert.Equal("A fighter is chosen twice.", c.ValidateInitialSelection(plan, new List<int> { own[0], own[0] }));
             Assert.Equal("Only fighters of your side can start the battle.", c.ValidateInitialSelection(plan, plan.EnemyInitial.Take(1).ToList()));
             c.CancelPreparation();
