@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Linq;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
-using TabsBannerlord.Core.Persistence;
 using TabsBannerlord.Core.State;
+using TabsBannerlord.Core.World;
 using UnityEngine;
 
 namespace TabsBannerlord.Plugin
@@ -21,14 +21,25 @@ namespace TabsBannerlord.Plugin
         internal CharacterCreationPanel(CampaignUi host) { Ui = host; }
         BannerlordPlugin _p => Ui._p;
         int _page;
-        string _name = "", _clanName = "";
+        string _name = "", _clanName = "", _start = "";
         internal string BannerColor = "#7A1F1F", BannerSymbol = "", EmblemColor = "";
         HeroSex _sex = HeroSex.Male;
 
-        internal List<ScenarioDef> CreationScenarios() => _p.Content == null ? new List<ScenarioDef>() : _p.Content.Scenarios.ToList();
+        /// <summary>Every scenario; with realms picked, only the continent's, which they apply to.</summary>
+        internal List<ScenarioDef> CreationScenarios() => _p.Content == null ? new List<ScenarioDef>()
+            : _p.Content.Scenarios.Where(s => Ui.CreationRealmIds().Count == 0 || s.World == ProceduralWorld.WorldId).ToList();
 
         internal PlayerStartDef CreationStart(ScenarioDef scenario)
-            => scenario?.PlayerStarts.FirstOrDefault(s => s.Id == Ui._creationArchetype) ?? scenario?.PlayerStarts.FirstOrDefault();
+            => scenario?.PlayerStarts.FirstOrDefault(s => s.Id == _start) ?? scenario?.PlayerStarts.FirstOrDefault();
+
+        /// <summary>The culture falls back to the start's where the realms leave it out, and the archetype to the culture's default.</summary>
+        void KeepCreationChoices(PlayerStartDef start)
+        {
+            if (start == null) return;
+            if (!_p.Content.Cultures.Contains(Ui._creationCulture) || !Ui.CreationCultureAllowed(Ui._creationCulture)) Ui._creationCulture = start.Culture;
+            if (CharacterCreation.Archetypes(_p.Content, Ui._creationCulture, start).All(u => u.Id != Ui._creationArchetype))
+                Ui._creationArchetype = CharacterCreation.DefaultArchetype(_p.Content, Ui._creationCulture, start);
+        }
 
         internal static UiIcon CreationUnitIcon(UnitDef unit)
         {
@@ -39,7 +50,7 @@ namespace TabsBannerlord.Plugin
 
         internal void OpenNewCharacterCreator()
         {
-            _page = 0; _name = _clanName = ""; _sex = HeroSex.Male;
+            _page = 0; _name = _clanName = _start = ""; _sex = HeroSex.Male;
             BannerColor = "#7A1F1F"; BannerSymbol = CharacterCreation.BannerSymbols[0]; EmblemColor = "";
             Ui._creationScenario = 0; Ui._creationArchetype = Ui._creationCulture = Ui._creationPlace = "";
             Ui._creationAge = 20; Ui._newSeed = ""; Ui._newBudget = 120; Ui._newDifficulty = "";
@@ -75,10 +86,11 @@ namespace TabsBannerlord.Plugin
             List<ScenarioDef> scenarios = CreationScenarios();
             ScenarioDef scenario = scenarios.ElementAtOrDefault(Ui._creationScenario);
             PlayerStartDef start = CreationStart(scenario);
+            KeepCreationChoices(start);
             switch (_page)
             {
                 case 0: Ui.DrawCreationRealms(left, side); break;
-                case 1: DrawIdentity(left, side, start); break;
+                case 1: DrawIdentity(left, side, scenario, start); break;
                 case 2: Ui.DrawCreationLife(new Rect(left.x, left.y, r.width - 48f, left.height)); break;
                 case 3: Ui.DrawCreationLooks(new Rect(left.x, left.y, r.width - 48f, left.height)); break;
                 case 4: DrawBannerPage(left, side); break;
@@ -126,7 +138,7 @@ namespace TabsBannerlord.Plugin
             return "";
         }
 
-        void DrawIdentity(Rect left, Rect side, PlayerStartDef start)
+        void DrawIdentity(Rect left, Rect side, ScenarioDef scenario, PlayerStartDef start)
         {
             Ui.SectionLabel(new Rect(left.x, left.y, 420f, 22f), "NAME");
             _name = GUI.TextField(new Rect(left.x, left.y + 30f, 420f, 40f), _name, CampaignFactory.MaxNameLength, Ui._field);
@@ -136,7 +148,30 @@ namespace TabsBannerlord.Plugin
             Ui.SectionLabel(new Rect(left.x, left.y + 210f, 420f, 22f), "YOU ARE");
             if (Ui.TabButton(new Rect(left.x, left.y + 240f, 200f, 40f), UiIcon.Person, "A man", "", true, _sex == HeroSex.Male)) _sex = HeroSex.Male;
             if (Ui.TabButton(new Rect(left.x + 220f, left.y + 240f, 200f, 40f), UiIcon.Person, "A woman", "", true, _sex == HeroSex.Female)) _sex = HeroSex.Female;
+            DrawStartChoices(new Rect(left.x + 480f, left.y, 420f, left.height), scenario, start);
             DrawCreationFigure(side, true);
+        }
+
+        /// <summary>The scenario's start, the culture (of the realms picked) and the archetype the character fights as.</summary>
+        void DrawStartChoices(Rect r, ScenarioDef scenario, PlayerStartDef start)
+        {
+            Ui.SectionLabel(new Rect(r.x, r.y, r.width, 22f), "START");
+            List<PlayerStartDef> starts = scenario?.PlayerStarts ?? new List<PlayerStartDef>();
+            for (int i = 0; i < starts.Count; i++)
+                if (Ui.TabButton(new Rect(r.x + i % 3 * 142f, r.y + 30f + i / 3 * 48f, 136f, 40f), UiIcon.Flag, starts[i].Name, starts[i].Description, true, starts[i] == start))
+                { _start = starts[i].Id; Ui._creationCulture = starts[i].Culture; Ui._creationPlace = ""; }
+            float y = r.y + 90f + (starts.Count - 1) / 3 * 48f;
+            Ui.SectionLabel(new Rect(r.x, y, r.width, 22f), "CULTURE");
+            List<CultureDef> cultures = _p.Content.Cultures.Where(c => Ui.CreationCultureAllowed(c.Id)).ToList();
+            for (int i = 0; i < cultures.Count; i++)
+                if (Ui.TabButton(new Rect(r.x + i % 3 * 142f, y + 30f + i / 3 * 48f, 136f, 40f), UiIcon.Kingdom, cultures[i].Name, "Be born of " + cultures[i].Name + ".", true, cultures[i].Id == Ui._creationCulture))
+                    Ui._creationCulture = cultures[i].Id;
+            y += 90f + (cultures.Count - 1) / 3 * 48f;
+            Ui.SectionLabel(new Rect(r.x, y, r.width, 22f), "ARCHETYPE");
+            List<UnitDef> archetypes = CharacterCreation.Archetypes(_p.Content, Ui._creationCulture, start);
+            for (int i = 0; i < archetypes.Count; i++)
+                if (Ui.TabButton(new Rect(r.x + i % 2 * 213f, y + 30f + i / 2 * 48f, 207f, 40f), CreationUnitIcon(archetypes[i]), archetypes[i].Name, "Fight as " + archetypes[i].Name + ".", true, archetypes[i].Id == Ui._creationArchetype))
+                    Ui._creationArchetype = archetypes[i].Id;
         }
 
         void DrawBannerPage(Rect left, Rect side)
@@ -160,8 +195,7 @@ namespace TabsBannerlord.Plugin
         internal void DrawCreationFigure(Rect view, bool buttons)
         {
             Ui.ViewBackdrop(view);
-            PlayerStartDef start = CreationStart(CreationScenarios().ElementAtOrDefault(Ui._creationScenario));
-            UnitDef unit = start == null ? null : _p.Content?.Units.Get(start.HeroUnit);
+            UnitDef unit = _p.Content?.Units.Get(Ui._creationArchetype);
             float size = Mathf.Min(view.width, view.height) * 0.4f;
             Ui.Icon(new Rect(view.center.x - size / 2, view.center.y - size / 2, size, size), CreationUnitIcon(unit), Ui.Brass,
                 unit?.Name ?? "Your character");
@@ -188,7 +222,7 @@ namespace TabsBannerlord.Plugin
             var options = new NewCampaignOptions
             {
                 ScenarioId = scenario.Id, StartId = start.Id, PlayerName = _name.Trim(), ClanName = _clanName.Trim(), PlayerSex = _sex,
-                PlayerCulture = Ui._creationCulture.Length > 0 ? Ui._creationCulture : start.Culture, PlayerHeroUnit = start.HeroUnit,
+                PlayerCulture = Ui._creationCulture.Length > 0 ? Ui._creationCulture : start.Culture, PlayerHeroUnit = Ui._creationArchetype,
                 BannerColor = BannerColor, BannerSymbol = BannerSymbol, BannerEmblemColor = EmblemColor,
                 LifeStages = new SortedDictionary<string, string>(Ui.CreationLifePanel.Picks, StringComparer.Ordinal),
                 StartingAge = Ui._creationAge, CreationFocus = Ui.CreationPlacedFocus(), StartSettlementId = Ui._creationPlace,
@@ -202,7 +236,7 @@ namespace TabsBannerlord.Plugin
             s.PeopleAge = Ui._newPeopleAge; s.OldAgeDeaths = Ui._newOldAgeDeaths; s.Births = Ui._newBirths; s.LordsMarry = Ui._newLordsMarry;
             s.Rebellions = Ui._newRebellions; s.RandomEvents = Ui._newRandomEvents; s.AiGarrisonsImprove = Ui._newAiGarrisons; s.FireArrows = Ui._newFireArrows;
             Ui.AddCreationRealms(options);
-            string slot = SaveSystem.SanitizeSlot(options.PlayerName + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture));
+            string slot = _p.NewCampaignSlot(options.PlayerName + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture));
             _p.StartNewCampaign(options, slot);
             if (_p.Campaign != null && Ui.Screen == UiScreen.Map) DisposeCreationPreview();
         }
@@ -304,7 +338,7 @@ namespace TabsBannerlord.Plugin
         {
             string key = string.Join(",", _realms) + "|" + Ui._newSeed;
             if (_plan != null && key == _planKey) return _plan;
-            var options = new NewCampaignOptions();
+            var options = new NewCampaignOptions { ScenarioId = ProceduralWorld.ScenarioId };
             AddToOptions(options);
             _plan = CampaignFactory.PlanRealms(Ui._p.Content, options, new List<string>());
             _planKey = key;
@@ -330,7 +364,8 @@ namespace TabsBannerlord.Plugin
                     on ? "Leave this realm out." : "Put this realm on the continent.", true, on))
                 {
                     if (on) _realms.Remove(id); else _realms.Add(id);
-                    _plan = null;
+                    // Realms or none change the scenarios offered, so the choice starts over.
+                    _plan = null; Ui._creationScenario = 0; Ui._creationPlace = "";
                 }
             }
             if (_problem.Length > 0) GUI.Label(new Rect(left.x, left.yMax - 30f, left.width, 26f), "TABS factions: " + _problem, Ui._muted);
