@@ -51,8 +51,15 @@ namespace DM
         {
             _holder = holder;
             var humanoid = Body("Humanoid", RigType.Humanoid, 1.8f);
-            var helmet = Prop("Helmet", UnitRig.GearType.Head);
-            var tunic = Prop("Tunic", UnitRig.GearType.Torso);
+            // The clothing the units wear: a few props for each slot.
+            var clothes = new (string name, UnitRig.GearType gear)[]
+            {
+                ("Helmet", UnitRig.GearType.Head), ("Hood", UnitRig.GearType.Head), ("Crown", UnitRig.GearType.Head),
+                ("Tunic", UnitRig.GearType.Torso), ("Chainmail", UnitRig.GearType.Torso), ("Robe", UnitRig.GearType.Torso),
+                ("Trousers", UnitRig.GearType.Legs), ("Greaves", UnitRig.GearType.Legs), ("Boots", UnitRig.GearType.Feet),
+                ("Sandals", UnitRig.GearType.Feet), ("Gloves", UnitRig.GearType.Hands), ("Pauldrons", UnitRig.GearType.Shoulders),
+                ("Belt", UnitRig.GearType.Belt), ("Cape", UnitRig.GearType.Back), ("Warpaint", UnitRig.GearType.Face),
+            }.ToDictionary(c => c.name, c => Prop(c.name, c.gear));
             var weapons = new Dictionary<string, GameObject>
             {
                 ["sword"] = Melee("Sword", 60f, 1.8f), ["spear"] = Melee("Spear", 50f, 3f), ["club"] = Melee("Club", 40f, 1.5f), ["bow"] = Bow(),
@@ -62,22 +69,27 @@ namespace DM
             weapons["shield"] = shield;
             var horse = Blueprint("UNIT_HORSE", "Horse", Body("Horse", RigType.Horse, 1.6f), 100, 150f, null, null);
             horse.RigType = RigType.Horse;
-            var roster = new (string faction, string unit, int cost, float health, string right, string left, bool mounted)[]
+            var roster = new (string faction, string unit, int cost, float health, string right, string left, bool mounted, string wears)[]
             {
-                ("Medieval", "Peasant", 80, 80f, "club", null, false), ("Medieval", "Squire", 200, 100f, "sword", "shield", false),
-                ("Medieval", "Archer", 220, 80f, "bow", null, false), ("Medieval", "Knight", 900, 200f, "sword", "shield", true),
-                ("Medieval", "King", 1500, 300f, "sword", null, true),
-                ("Ancient", "Shield Bearer", 90, 100f, "sword", "shield", false), ("Ancient", "Hoplite", 250, 120f, "spear", "shield", false),
-                ("Ancient", "Archer", 180, 80f, "bow", null, false), ("Ancient", "Sarissa", 500, 120f, "spear", null, false),
-                ("Ancient", "Cavalry", 1200, 200f, "spear", "shield", true),
-                ("Tribal", "Clubber", 70, 80f, "club", null, false), ("Tribal", "Spearthrower", 130, 80f, "bow", null, false),
-                ("Tribal", "Chieftain", 600, 250f, "club", null, false),
+                ("Medieval", "Peasant", 80, 80f, "club", null, false, "Hood Tunic Trousers Sandals"),
+                ("Medieval", "Squire", 200, 100f, "sword", "shield", false, "Helmet Chainmail Trousers Boots Belt"),
+                ("Medieval", "Archer", 220, 80f, "bow", null, false, "Hood Tunic Trousers Boots Gloves"),
+                ("Medieval", "Knight", 900, 200f, "sword", "shield", true, "Helmet Chainmail Greaves Boots Gloves Pauldrons Cape"),
+                ("Medieval", "King", 1500, 300f, "sword", null, true, "Crown Robe Greaves Boots Gloves Cape"),
+                ("Ancient", "Shield Bearer", 90, 100f, "sword", "shield", false, "Helmet Tunic Sandals"),
+                ("Ancient", "Hoplite", 250, 120f, "spear", "shield", false, "Helmet Chainmail Greaves Sandals"),
+                ("Ancient", "Archer", 180, 80f, "bow", null, false, "Tunic Sandals Belt"),
+                ("Ancient", "Sarissa", 500, 120f, "spear", null, false, "Helmet Chainmail Greaves Sandals Belt"),
+                ("Ancient", "Cavalry", 1200, 200f, "spear", "shield", true, "Helmet Chainmail Boots Cape"),
+                ("Tribal", "Clubber", 70, 80f, "club", null, false, "Trousers Warpaint"),
+                ("Tribal", "Spearthrower", 130, 80f, "bow", null, false, "Tunic Trousers Warpaint"),
+                ("Tribal", "Chieftain", 600, 250f, "club", null, false, "Hood Robe Trousers Boots Belt Pauldrons Warpaint"),
             };
             foreach (var faction in roster.GroupBy(r => r.faction))
                 Faction(faction.Key, faction.Select(r =>
                 {
                     var unit = Blueprint("UNIT_" + Key(r.faction) + "_" + Key(r.unit), r.unit, humanoid, r.cost, r.health,
-                        weapons[r.right], r.left == null ? null : weapons[r.left], helmet, tunic);
+                        weapons[r.right], r.left == null ? null : weapons[r.left], r.wears.Split(' ').Select(w => clothes[w]).ToArray());
                     if (r.mounted) { unit.Mount = horse; unit.cost -= horse.cost; }
                     return unit;
                 }).ToArray());

@@ -119,7 +119,7 @@ namespace Landfall.TABS
             SettingsMenu.Build(canvas.transform);
         }
 
-        static void AddButton(Transform parent, string name, string caption, UnityEngine.Events.UnityAction click)
+        internal static void AddButton(Transform parent, string name, string caption, UnityEngine.Events.UnityAction click)
         {
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
@@ -344,13 +344,24 @@ namespace Landfall.TABS.GameMode.Systems
 
 namespace Landfall.TABS.UnitPlacement
 {
-    /// <summary>The placement screen: its StartBattle button starts the battle.</summary>
+    /// <summary>The placement screen: the unit picker (a button a unit, faction by faction), the team the brush
+    /// places for, and its StartBattle button, which starts the battle.</summary>
     public class PlacementUI : MonoBehaviour
     {
         internal BaseGameMode Mode;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartBattle() { if (Mode != null) Mode.StartGame(); }
+
+        internal void Build(UnitPlacementBrush brush)
+        {
+            foreach (var faction in DM.ContentDatabase.Instance().LandfallContentDatabase.GetFactions())
+                foreach (var unit in faction.Units)
+                    MainMenuButtons.AddButton(transform, "Unit", faction.name + " " + unit.name, () => brush.SelectedBlueprint = unit);
+            foreach (var team in new[] { Team.Red, Team.Blue })
+                MainMenuButtons.AddButton(transform, "Team", team.ToString().ToUpperInvariant(), () => brush.Team = team);
+            MainMenuButtons.AddButton(transform, "StartButton", "START", StartBattle);
+        }
     }
 
     /// <summary>Places the selected blueprint for its team where the pointer hits the ground (left click), and
@@ -449,6 +460,9 @@ namespace Landfall.TABS.GameMode
             var mode = (BaseGameMode)modeObject.AddComponent(ServiceLocator.GetService<GameModeService>().NextMode);
             mode.PlacementCamera = camera; mode.Brush = brush; mode.PlacementUI = ui;
             brush.Mode = ui.Mode = mode;
+            ui.Build(brush);
+            // The game's menu, with its way back to the main menu.
+            MainMenuButtons.AddButton(new GameObject("EscapeMenu", typeof(RectTransform)).transform, "MainMenuButton", "MAIN MENU", TABSSceneManager.LoadMainMenu);
             mode.m_enterPlacementStateSequencer.IsRunning = true;
             Time.timeScale = 1f;
         }

@@ -139,11 +139,19 @@ namespace TabsBannerlord.Host
                 case "frames": Frames(int.Parse(arg, CultureInfo.InvariantCulture)); return true;
                 case "screen": Screen(); return true;
                 case "click": Click(arg); return true;
+                case "clickn": { string[] p = arg.Split(' ', 2); Click(p[1], int.Parse(p[0], CultureInfo.InvariantCulture)); return true; }
+                case "tip": Press(GUI.Drawn.LastOrDefault(d => d.Enabled && Same(d.Tooltip, arg)) ?? GUI.Drawn.LastOrDefault(d => d.Enabled && Has(d.Tooltip, arg)), arg); return true;
+                case "clickat": { string[] p = Words(arg); Press(Point(p, 0), p.Length > 2 ? Button(p[2]) : 0); return true; }
+                case "drag": { string[] p = Words(arg); Drag(Point(p, 0), Point(p, 2), p.Length > 4 ? Button(p[4]) : 0); return true; }
+                case "wheel": { string[] p = Words(arg); Input.FeedMouseMove(Point(p, 0)); Input.FeedScroll(new Vector2(0, Num(p[2]))); Frames(1); return true; }
                 case "key": Key((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); return true;
+                case "hold": Input.FeedKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true), true); Frames(1); return true;
+                case "release": Input.FeedKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true), false); Frames(1); return true;
                 case "type": Input.FeedText(arg); Frames(1); return true;
+                case "replace": Replace(arg); return true;
                 case "damage": Damage(arg); return true;
                 case "quit": return false;
-                default: _out.WriteLine("Unknown command: " + verb + " (click TEXT, key KEYCODE, type TEXT, frames N, screen, damage TEAM AMOUNT, quit)"); return true;
+                default: _out.WriteLine("Unknown command: " + verb + " (click TEXT, clickn N TEXT, tip TOOLTIP, clickat X Y [left|right|middle], drag X1 Y1 X2 Y2 [BUTTON], wheel X Y NOTCHES, key KEYCODE, hold KEYCODE, release KEYCODE, type TEXT, replace N TEXT, frames N, screen, damage TEAM AMOUNT, quit)"); return true;
             }
         }
 
@@ -153,33 +161,82 @@ namespace TabsBannerlord.Host
             _out.WriteLine("  Scene \"" + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + "\"");
             foreach (var d in GUI.Drawn) _out.WriteLine("  " + d);
             foreach (var b in MenuButtons()) _out.WriteLine("  MenuButton \"" + Label(b) + "\"");
+            foreach (var g in UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => !u.IsRider && u.unitBlueprint != null).GroupBy(u => u.Team + " " + u.unitBlueprint.name))
+                _out.WriteLine("  Unit " + g.Key + " x" + g.Count() + ", " + g.Count(u => u.data != null && !u.data.Dead) + " standing");
+            if (UnityEngine.Object.FindObjectOfType<Landfall.TABS.GameMode.BaseGameMode>() is { } mode && mode.Winner.HasValue) _out.WriteLine("  " + mode.Winner + " won");
             if (Application.QuitRequested) _out.WriteLine("  (the game was asked to quit)");
         }
 
-        /// <summary>Clicks the drawn control whose text is the given text (else one that contains it), or a menu button.</summary>
-        void Click(string text)
+        /// <summary>Clicks the drawn control whose text is the given text (else one that contains it), or a menu button;
+        /// with nth, the nth (from 1, in drawing order) control whose caption is the text.</summary>
+        void Click(string text, int nth = 0)
         {
             // "TextField N" is the Nth text field drawn (from 1); a caption drawn over a button (a label on an
             // empty button) is clicked where it stands, as a person would.
             var field = System.Text.RegularExpressions.Regex.Match(text, @"^TextField\s*(\d*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            var hit = field.Success ? GUI.Drawn.Where(d => d.Kind == "TextField").ElementAtOrDefault((field.Groups[1].Length > 0 ? int.Parse(field.Groups[1].Value) : 1) - 1) : null;
-            hit ??= GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase))
-                ?? GUI.Drawn.LastOrDefault(d => d.Kind == "Label" && string.Equals(d.Text, text, StringComparison.OrdinalIgnoreCase))
-                ?? GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && d.Text != null && d.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-            if (hit != null)
+            var hit = field.Success ? TextField(field.Groups[1].Length > 0 ? int.Parse(field.Groups[1].Value) : 1) : null;
+            if (nth > 0)
             {
-                Input.FeedMouseMove(hit.Rect.center);
-                Input.FeedMouseButton(0, true);
-                Frames(1);
-                Input.FeedMouseButton(0, false);
-                Frames(1);
-                return;
+                var controls = GUI.Drawn.Where(d => d.Kind != "Label" && Same(d.Text, text)).ToList();
+                hit ??= (controls.Count > 0 ? controls : GUI.Drawn.Where(d => d.Kind == "Label" && Same(d.Text, text)).ToList()).ElementAtOrDefault(nth - 1);
             }
-            var button = MenuButtons().FirstOrDefault(b => string.Equals(Label(b), text, StringComparison.OrdinalIgnoreCase));
+            hit ??= nth > 0 ? null : GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && Same(d.Text, text))
+                ?? GUI.Drawn.LastOrDefault(d => d.Kind == "Label" && Same(d.Text, text))
+                ?? GUI.Drawn.LastOrDefault(d => d.Enabled && d.Kind != "Label" && Has(d.Text, text));
+            if (hit != null) { Press(hit.Rect.center, 0); return; }
+            var button = MenuButtons().FirstOrDefault(b => Same(Label(b), text));
             if (button == null) { _out.WriteLine("Nothing to click called \"" + text + "\"."); return; }
             button.Press();
             Frames(1);
         }
+
+        static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        static bool Has(string a, string b) => a != null && a.IndexOf(b, StringComparison.OrdinalIgnoreCase) >= 0;
+        static GUIDrawn TextField(int n) => GUI.Drawn.Where(d => d.Kind == "TextField").ElementAtOrDefault(n - 1);
+
+        void Press(GUIDrawn hit, string what)
+        {
+            if (hit == null) _out.WriteLine("Nothing to click called \"" + what + "\".");
+            else Press(hit.Rect.center, 0);
+        }
+
+        /// <summary>Presses and releases a mouse button (0 left, 1 right, 2 middle) at a screen point (origin top left), a frame each.</summary>
+        void Press(Vector2 point, int button)
+        {
+            Input.FeedMouseMove(point);
+            Input.FeedMouseButton(button, true);
+            Frames(1);
+            Input.FeedMouseButton(button, false);
+            Frames(1);
+        }
+
+        /// <summary>Presses a button at one point, moves to the other over five frames and lets go there.</summary>
+        void Drag(Vector2 from, Vector2 to, int button)
+        {
+            Input.FeedMouseMove(from);
+            Input.FeedMouseButton(button, true);
+            Frames(1);
+            for (int i = 1; i <= 5; i++) { Input.FeedMouseMove(Vector2.Lerp(from, to, i / 5f)); Frames(1); }
+            Input.FeedMouseButton(button, false);
+            Frames(1);
+        }
+
+        /// <summary>"replace N TEXT": selects the Nth text field's text and types TEXT over it.</summary>
+        void Replace(string arg)
+        {
+            string[] p = arg.Split(' ', 2);
+            var field = TextField(int.Parse(p[0], CultureInfo.InvariantCulture));
+            if (field == null) { _out.WriteLine("No text field " + p[0] + "."); return; }
+            Press(field.Rect.center, 0);
+            for (int i = 0; i < field.Text.Length; i++) { Input.FeedKey(KeyCode.Backspace, true); Input.FeedKey(KeyCode.Backspace, false); }
+            Input.FeedText(p.Length > 1 ? p[1] : "");
+            Frames(1);
+        }
+
+        static string[] Words(string arg) => arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static Vector2 Point(string[] p, int i) => new Vector2(Num(p[i]), Num(p[i + 1]));
+        static int Button(string name) => name.ToLowerInvariant() switch { "right" => 1, "middle" => 2, _ => 0 };
 
         void Key(KeyCode key)
         {
@@ -208,8 +265,11 @@ namespace TabsBannerlord.Host
         /// <summary>The game's buttons a person can see and press, in their menu order: a canvas group that hides its children hides them.</summary>
         static IEnumerable<UnityEngine.UI.Button> MenuButtons()
         {
-            return UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.isActiveAndEnabled && Shown(b.transform)).OrderBy(b => b.transform.GetSiblingIndex());
+            return UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.isActiveAndEnabled && Shown(b.transform)).OrderBy(b => Place(b.transform), StringComparer.Ordinal);
         }
+
+        /// <summary>Where a control stands among its parents' children, from the top: its order on screen.</summary>
+        static string Place(Transform t) => t == null ? "" : Place(t.parent) + t.GetSiblingIndex().ToString("D4");
 
         static bool Shown(Transform t)
         {

@@ -76,13 +76,13 @@ namespace UnityEngine
         {
             foreach (var ch in text) Enqueue(new Event { type = EventType.KeyDown, keyCode = KeyCode.None, character = ch });
         }
-        /// <summary>Moves the mouse to a point in IMGUI screen space (origin top left); queues MouseDrag while a button is held, else MouseMove.</summary>
+        /// <summary>Moves the mouse to a point in IMGUI screen space (origin top left); queues MouseDrag (with the held button) while a button is held, else MouseMove.</summary>
         public static void FeedMouseMove(Vector2 guiPoint)
         {
             var old = GuiMouse;
             _mouse = new Vector3(guiPoint.x, Screen.height - guiPoint.y, 0);
-            var drag = Held.Contains(KeyCode.Mouse0) || Held.Contains(KeyCode.Mouse1) || Held.Contains(KeyCode.Mouse2);
-            Enqueue(new Event { type = drag ? EventType.MouseDrag : EventType.MouseMove, delta = guiPoint - old });
+            int held = Held.Contains(KeyCode.Mouse0) ? 0 : Held.Contains(KeyCode.Mouse1) ? 1 : Held.Contains(KeyCode.Mouse2) ? 2 : -1;
+            Enqueue(new Event { type = held >= 0 ? EventType.MouseDrag : EventType.MouseMove, button = Math.Max(held, 0), delta = guiPoint - old });
         }
         /// <summary>Presses or releases a mouse button where the mouse is; queues MouseDown/MouseUp.</summary>
         public static void FeedMouseButton(int button, bool down)
