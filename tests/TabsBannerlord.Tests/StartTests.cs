@@ -7,7 +7,6 @@ namespace TabsBannerlord.Tests
 {
     public class StartTests
     {
-        /// <summary>The README's example: the start program loads the plug-in, and a new campaign made through character creation reaches the map.</summary>
         static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
 
         /// <summary>What the start program printed for the script: a run of its own (the game's state is the process's), with a fresh plug-in folder and saves.</summary>
@@ -25,6 +24,7 @@ namespace TabsBannerlord.Tests
             return text;
         }
 
+        /// <summary>The README's example: the start program loads the plug-in, and a new campaign made through character creation reaches the map.</summary>
         [Fact]
         public void TheStartProgramLoadsThePlugInAndANewCampaignReachesTheMap()
         {
