@@ -56,7 +56,12 @@ namespace TabsBannerlord.Plugin
                     else piece.WearerCost = Math.Min(piece.WearerCost, cost);
                     worn.Add(id);
                 }
-                if (worn.Count > 0) catalogue.UnitPieces[TabsAdapter.Id(bp.Entity)] = worn.Distinct().ToList();
+                if (worn.Count == 0) continue;
+                // Listed under the game's unit id and under each campaign unit it stands for, as heroes, creation and loot look it up.
+                string gameId = TabsAdapter.Id(bp.Entity);
+                catalogue.UnitPieces[gameId] = worn.Distinct().ToList();
+                foreach (UnitDef unit in (content ?? BannerlordPlugin.Instance?.Content)?.Units.Where(u => u.TabsUnitId == gameId) ?? Enumerable.Empty<UnitDef>())
+                    catalogue.UnitPieces[unit.Id] = catalogue.UnitPieces[gameId];
             }
             catalogue.Pieces = pieces.Values.OrderBy(p => p.Id, StringComparer.Ordinal).ToArray();
             return _catalogue = catalogue;
