@@ -261,7 +261,7 @@ namespace TabsBannerlord.Plugin
             float size = markerSize * 0.6f;
             var r = new Rect(pos.x + markerSize / 2f - 2f, pos.y - markerSize / 2f - size / 2f, size, size);
             Ui._skin.Token(new Rect(r.x - 2f, r.y - 2f, size + 4f, size + 4f), new Color(0.2f, 0.14f, 0.08f, 0.85f));
-            Ui.Icon(r, CampaignUi.EconomyGoodIcon(good), UiSkin.GoldLeaf, Ui._mapPointerOverUi ? null : village.Name + " produces " + good + ".");
+            Ui.Icon(r, CampaignUi.EconomyGoodIcon(good), UiSkin.GoldLeaf, Ui._mapPointerOverUi ? null : village.Name + " produces " + (TradeGoods.Get(good)?.Name ?? good) + ".");
         }
     }
 
