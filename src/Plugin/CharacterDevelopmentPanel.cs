@@ -39,6 +39,9 @@ namespace TabsBannerlord.Plugin
             {
                 int points = hero.Attributes.TryGetValue(attribute.Id, out int a) ? a : 0;
                 Ui.SectionLabel(new Rect(0f, y + 6f, contentWidth, 24f), attribute.Name.ToUpperInvariant() + " · " + points);
+                string raise = recruitment ? "Recruit this companion first." : C.HeroAttributeChoiceReason(hero.Id, attribute.Id);
+                if (Ui.IconButton(new Rect(contentWidth - 100f, y + 2f, 96f, Row - 4f), UiIcon.Plus, "Raise", raise.Length > 0 ? raise : "Spend an attribute point: " + attribute.Name + " rises by one.", raise.Length == 0))
+                    Ui.CommandFeedback(C.InvestHeroAttribute(hero.Id, attribute.Id));
                 y += Heading;
                 foreach (SkillDef skill in Skills.Of(attribute.Id))
                 {
@@ -85,7 +88,7 @@ namespace TabsBannerlord.Plugin
 
     /// <summary>
     /// A barter inside a conversation: what each side can put in, what is on the table, and the
-    /// other side's verdict; offering sends the deal, and closing ends the barter.
+    /// other side's verdict; a deal made, or leaving it, ends the barter.
     /// </summary>
     internal sealed class BarterPanel
     {
@@ -111,7 +114,11 @@ namespace TabsBannerlord.Plugin
             if (Ui.IconButton(new Rect(r.center.x - 90f, r.yMax - 56f, 180f, 44f), UiIcon.Trade, "Balance", "Add what it takes to make the deal fair."))
                 Ui.CommandFeedback(C.BalanceBarter(s));
             if (Ui.IconButton(new Rect(r.xMax - 204f, r.yMax - 56f, 180f, 44f), UiIcon.Check, "Offer", verdict.Acceptable ? "Make the deal." : verdict.Why, verdict.Acceptable, true))
-                Ui.CommandFeedback(C.OfferBarter(s));
+            {
+                CommandResult result = C.OfferBarter(s);
+                Ui.CommandFeedback(result);
+                if (result.Ok) C.CloseBarter(talk);
+            }
         }
 
         void DrawSide(Rect r, BarterSession s, bool player, ref Vector2 scroll)
