@@ -68,7 +68,8 @@ namespace TabsBannerlord.Plugin
                 if (Ui.IconButton(new Rect(r.x + 32f, y, r.width - 64f, 44f), UiIcon.Chat, o.Text, tip, o.Enabled))
                 {
                     CommandResult result = Choose(o.Id);
-                    Ui.CommandFeedback(result);
+                    // A choice with nothing to say (Not now, Move on, a hideout fight that is told as it starts) adds no toast.
+                    Ui.NotifyCommand(result);
                     if (result.Ok) CloseStory();
                     return;
                 }
@@ -87,7 +88,7 @@ namespace TabsBannerlord.Plugin
 
     /// <summary>
     /// Names that open their encyclopedia page when clicked, and the prompt that renames one of
-    /// your own clan's people. Links are "kind:id".
+    /// your own clan's people. Links are the campaign's "Category:id".
     /// </summary>
     internal sealed class NameLinksPanel
     {
@@ -308,33 +309,6 @@ namespace TabsBannerlord.Plugin
             float r = size * 0.75f;
             Ui._skin.Ring(new Rect(pos.x - r, pos.y - r, r * 2f, r * 2f), CampaignUi.HereGold);
             Ui.Icon(new Rect(pos.x - 10f, pos.y - r - 22f, 20f, 20f), UiIcon.ArrowDown, CampaignUi.HereLight);
-        }
-    }
-}
-
-namespace TabsBannerlord.Plugin
-{
-    /// <summary>Encyclopedia links: "hero:id", "clan:id", "kingdom:id", "settlement:id", "unit:id", "concept:id".</summary>
-    internal static class EncyclopediaLinks
-    {
-        static readonly (EncyclopediaCategory Category, string Prefix)[] Prefixes =
-        {
-            (EncyclopediaCategory.Heroes, "hero"), (EncyclopediaCategory.Clans, "clan"), (EncyclopediaCategory.Kingdoms, "kingdom"),
-            (EncyclopediaCategory.Settlements, "settlement"), (EncyclopediaCategory.Units, "unit"), (EncyclopediaCategory.Concepts, "concept"),
-        };
-
-        internal static string For(EncyclopediaCategory category, string id)
-            => string.IsNullOrEmpty(id) ? "" : Prefixes.First(p => p.Category == category).Prefix + ":" + id;
-
-        internal static bool TryParse(string link, out EncyclopediaCategory category, out string id)
-        {
-            category = default; id = "";
-            int colon = link?.IndexOf(':') ?? -1;
-            if (colon <= 0 || colon == link.Length - 1) return false;
-            string prefix = link.Substring(0, colon);
-            foreach (var p in Prefixes)
-                if (p.Prefix == prefix) { category = p.Category; id = link.Substring(colon + 1); return true; }
-            return false;
         }
     }
 }

@@ -91,7 +91,7 @@ namespace TabsBannerlord.Core.Campaign
             var choice = SitePrompt(id)?.Options.FirstOrDefault(o => o.Id == option);
             if (choice == null || !choice.Enabled) return CommandResult.Fail(choice?.Reason ?? "Nothing to do here.");
             if (option == "leave") return CommandResult.Success("");
-            if (option != "invite") { QuestPrompt(s.QuestId, option); return CommandResult.Success(""); }
+            if (option != "invite") return ChooseQuestOption(s.QuestId, option);
             State.PlayerParty.Troops.Add(s.LegendPlace, 1);
             State.Legends.Joined.Add(s.LegendPlace);
             State.PlayerClan.Renown += 5;

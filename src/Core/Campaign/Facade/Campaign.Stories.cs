@@ -138,8 +138,11 @@ namespace TabsBannerlord.Core.Campaign
         public CommandResult ChooseQuestOption(string questId, string choice)
         {
             if (QuestPrompt(questId, "")?.Options.Any(o => o.Id == choice) != true) return CommandResult.Fail("Nothing to decide here.");
+            var log = Quest(questId).Log;
+            int before = log.Count;
             QuestPrompt(questId, choice);
-            return CommandResult.Success("");
+            // What the choice did, as the journal tells it; "Not now" does nothing and says nothing.
+            return CommandResult.Success(string.Join(" ", log.Skip(before).Select(l => l.Text)));
         }
 
         /// <summary>What there is to decide about the quest here, null when nothing; a choice is made first when given ("later" closes it).</summary>
