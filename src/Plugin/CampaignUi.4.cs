@@ -323,7 +323,7 @@ namespace TabsBannerlord.Plugin
                 Choice(UiIcon.Village, "Log fort", "Timber palisades and log houses, as in the northern realms.", true,
                     ref options.Timber, ref optionsY, ref col, ref n);
                 options.Snow = Toggle(UiIcon.Moon, "Winter", "Snow on the ground and roofs.", options.Snow, ref optionsY, ref col, ref n);
-                if (options.Kind == SandboxMapKind.Town)
+                if (options.Kind == SandboxMapKind.Siege)
                 {
                     Choice(UiIcon.Siege, "Working siege", "Troops climb the ladders and towers, and the ram batters the gate down. Blue attacks.", true,
                         ref options.WorkingSiege, ref optionsY, ref col, ref n);
@@ -335,7 +335,7 @@ namespace TabsBannerlord.Plugin
                     options.Seed = options.Seed * 7919 + 13 & 0x7FFF;
                 }
             }
-            if (options.Kind == SandboxMapKind.Town)
+            if (options.Kind == SandboxMapKind.Siege)
             {
                 RowBreak(ref optionsY);
                 options.LeftBreach = Toggle(UiIcon.Warning, "West breach", "The western wall is broken through.", options.LeftBreach,
@@ -370,7 +370,7 @@ namespace TabsBannerlord.Plugin
                     options.Seed = options.Seed * 7919 + 13 & 0x7FFF;
                 }
             }
-            if (options.Kind == SandboxMapKind.Town || options.Kind == SandboxMapKind.Field)
+            if (options.Kind == SandboxMapKind.Siege || options.Kind == SandboxMapKind.Field)
             {
                 RowBreak(ref optionsY);
                 Choice(UiIcon.Sun, "Day", "Noon light.", DeveloperSkipStepsPerFrame, ref options.Hour, ref optionsY, ref col, ref n);
@@ -378,7 +378,7 @@ namespace TabsBannerlord.Plugin
                 Choice(UiIcon.Moon, "Night", "Night, torches lit.", 23, ref options.Hour, ref optionsY, ref col, ref n);
             }
             string note = "Blue places at the south, red at the north. Troops find their way round walls and houses";
-            note += options.Kind == SandboxMapKind.Town
+            note += options.Kind == SandboxMapKind.Siege
                 ? options.WorkingSiege ? "; blue climbs the ladders and towers and the ram breaks the gate." : ", through breaches only."
                 : ".";
             GUI.Label(new Rect(sandboxPreviewX, r.yMax - 128f, sandboxPreviewWidth, 26), note, _small);

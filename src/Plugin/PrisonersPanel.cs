@@ -154,7 +154,7 @@ namespace TabsBannerlord.Plugin
             // command uses.
             var quote = C.HeroRansomQuote(heroId, false, inDungeon);
             var ransomWhy = quote.Ok ? $"Release them for {quote.Total:N0} denars from their clan, through a friendly town." : quote.Reason;
-            if (Ui.IconButton(new Rect(r.x + 188, y, 220, 38), UiIcon.Gold, $"Ransom {300L:N0}", ransomWhy, quote.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
+            if (Ui.IconButton(new Rect(r.x + 188, y, 220, 38), UiIcon.Gold, $"Ransom {quote.Total:N0}", ransomWhy, quote.Ok)) Ui.CommandFeedback(C.RansomPrisonerHero(heroId, inDungeon));
             if (dungeon != null)
             {
                 // !inDungeon gives the destination: a captive in the warband goes to the dungeon,
