@@ -160,7 +160,7 @@ namespace TabsBannerlord.Plugin
 
         internal void DrawDeveloperDiplomacyTab(Rect body)
         {
-            string mine = C.State.PlayerClan?.KingdomId ?? "";
+            string mine = C.State.FactionOf(C.State.PlayerClan);
             List<Kingdom> kingdoms = C.State.Kingdoms.Where(k => k.Id != mine).OrderBy(k => k.Name, StringComparer.Ordinal).ToList();
             var list = new Rect(body.x, body.y, 420f, body.height);
             Ui.DevBox(list, "REALMS");
@@ -189,6 +189,7 @@ namespace TabsBannerlord.Plugin
             Ui.DevAction(Cell(10), "Close council votes", "Every open vote ends now.", () => C.DeveloperCloseCouncilVotes());
             Ui.DevAction(Cell(11), "Run AI diplomacy", "The realms decide on war and peace now.", () => C.DeveloperRunAiDiplomacy());
             Ui.DevAction(Cell(12), "Gather armies", "AI realms gather their armies now.", () => C.DeveloperGatherArmies());
+            Ui.DevAction(Cell(13), "Go to an army", "Your party stands beside a gathered army, to march with it.", () => C.DeveloperGoToArmy());
         }
     }
 
@@ -298,6 +299,7 @@ namespace TabsBannerlord.Plugin
             DevAction(Grid(side, 6), "Jail a lord there", "A lord is held in the picked settlement.", () => C.DeveloperJailLord(place), place.Length > 0);
             DevAction(Grid(side, 7), "+20 relation", "Relation with the picked clan.", () => C.DeveloperAdjustRelation(clan, 20), clan.Length > 0);
             DevAction(Grid(side, 8), "−20 relation", "Relation with the picked clan.", () => C.DeveloperAdjustRelation(clan, -20), clan.Length > 0);
+            DevAction(Grid(side, 9), "Rebellion there", "The picked town or castle rises against its lord.", () => C.DeveloperStartRebellion(place), place.Length > 0);
             if (why.Length > 0) GUI.Label(new Rect(side.x + 12f, side.yMax - 36f, side.width - 24f, 30f), why, Ui._muted);
         }
 
