@@ -98,7 +98,7 @@ namespace TabsBannerlord.Plugin
             _saveName = "", _selected = "", _selectedCharacterId = "", _selectedRecruitId = "",
             _settlementDetailsId = "", _shoppingSettlementId = "", _siegeBrowserCulture = "", _siegeReviewId = "",
             _siegeReviewOwner = "", _siegeReviewSettlement = "", _siegeWorksId = "", _smithHeroId = "",
-            _smithName = "", _smithOrderId = "", _smithSmeltId = "", _stableHeroId = "", _stableHorseId = "",
+            _smithName = "", _smithOrderId = "", _smithRename = "", _smithRenameFor = "", _smithSmeltId = "", _stableHeroId = "", _stableHorseId = "",
             _stableRename = "", _stableRenameFor = "", _statsSettlementId = "", _storyId = "", _storyKind = "",
             _talkPreviewHeroId = "", _wardrobeHeroId = "", _weaponSheetHeroId = "", _weaponSheetId = "";
         internal AnvilPanel _anvilPanel;

@@ -741,6 +741,13 @@ namespace TabsBannerlord.Plugin
             GUI.Label(new Rect(sx, sy, sw - 40, 44), selected.Name, _heading);
             Ui.WeaponSheetButton(new Rect(sx + sw - 32, sy + 6, 32, 32), selected.Id, smith?.Id ?? "");
             sy += 58;
+            // A forged weapon takes a new name, as a horse does in the stable; the field reloads when another item is picked.
+            if (Ui._smithRenameFor != selected.Id) { Ui._smithRenameFor = selected.Id; Ui._smithRename = selected.Crafted?.Name ?? selected.Name; }
+            Ui._smithRename = GUI.TextField(new Rect(sx, sy + 4, sw - 116, 30), Ui._smithRename ?? "", 40, _field);
+            string renameWhy = C.RenameReason(selected.Id, Ui._smithRename);
+            if (Ui.IconButton(new Rect(sx + sw - 106, sy, 106, 38), UiIcon.Chronicle, "Rename", renameWhy.Length > 0 ? renameWhy : "Rename " + selected.Name + ".", renameWhy.Length == 0))
+                Ui.CommandFeedback(C.RenameCraftedWeapon(selected.Id, Ui._smithRename));
+            sy += 48;
             Ui.SectionLabel(new Rect(sx, sy, sw, 18), "Recover"); sy += 30;
             foreach (var e in C.SmeltingPreview(selected.Id)) { GUI.Label(new Rect(sx, sy, sw, 24), "+" + e.Value + " " + Smithing.MaterialName(e.Key), _label); sy += 27; }
             sy += 8;
