@@ -630,6 +630,8 @@ namespace TabsBannerlord.Plugin
         {
             if (!Enabled) return;
             ScanMainMenu();
+            // Once the unit database has loaded, the catalogue is surveyed against the content, once a run.
+            if (!_inventoryDone && TabsAdapter.DatabaseReady) { _inventoryDone = true; ContentInventory.Export(this); }
             if (Sandbox != null)
             {
                 try { Sandbox.Update(); }

@@ -145,8 +145,11 @@ namespace TabsBannerlord.Plugin
 
         internal void Show(Campaign c, Hero hero, double size)
         {
-            Ready = hero != null;
             Error = hero == null ? "Nobody to show." : "";
+            // The person as they look now (body, outfit, clothing); what stops that is said in its place.
+            try { if (hero != null) HeroEquipmentBlueprints.PreviewAppearance(c, hero, out _, out _); }
+            catch (InvalidOperationException e) { Error = e.Message; }
+            Ready = Error.Length == 0;
         }
 
         internal void Render(int w, int h)

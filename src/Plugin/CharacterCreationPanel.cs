@@ -358,6 +358,8 @@ namespace TabsBannerlord.Plugin
         internal void DrawCreationEmblem(Rect r, string symbol, Color color)
         {
             if (string.IsNullOrEmpty(symbol)) return;
+            // The lettering face draws the mark fitted to the box when it has it; otherwise the heading font does.
+            if (symbol.Length == 1 && Ui._skin.Gothic?.Has(symbol[0]) == true) { Ui._skin.Gothic.DrawFitted(r, symbol[0], color); return; }
             GUIStyle style = new GUIStyle(Ui._heading) { alignment = TextAnchor.MiddleCenter, fontSize = Mathf.RoundToInt(r.height * 0.8f) };
             style.normal.textColor = color;
             GUI.Label(r, symbol, style);

@@ -289,6 +289,7 @@ namespace TabsBannerlord.Plugin
                 try { d?.Dispose(); } catch (Exception) { }
             Ui._sandboxPreview = null; Ui._creationPreview = Ui._heroPreview = Ui._encPreview = Ui._talkPreview = null;
             Ui._weaponPreview = null; Ui._menuBackdrop = null; Ui._mapView = null;
+            Ui.DisposePartyFigures();
             foreach (Texture2D t in Ui._uiTextures) if (t != null) UnityEngine.Object.Destroy(t);
             Ui._uiTextures.Clear();
             Ui._box = null;
