@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -6,21 +7,79 @@ namespace TabsBannerlord.Tests
 {
     public class StartTests
     {
+        static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
+
+        /// <summary>What the start program printed for the script: a run of its own (the game's state is the process's), with a fresh plug-in folder and saves.</summary>
+        static string Start(TextReader script, bool developer = false)
+        {
+            string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+            var run = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(Repo, "stubs", "Host", "bin", config, "net10.0", "Host.dll"), "--plugin", Path.Combine(Repo, "src", "Plugin", "bin", config, "net10.0", "TabsBannerlord.Maps.dll"),
+                "--root", Path.Combine(Path.GetTempPath(), "tabs-start-" + Guid.NewGuid().ToString("N")), developer ? "--developer" : "", "-" })
+                if (arg.Length > 0) run.ArgumentList.Add(arg);
+            using var host = Process.Start(run);
+            host.StandardInput.Write(script.ReadToEnd());
+            host.StandardInput.Close();
+            string text = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            return text;
+        }
+
         /// <summary>The README's example: the start program loads the plug-in, and a new campaign made through character creation reaches the map.</summary>
         [Fact]
         public void TheStartProgramLoadsThePlugInAndANewCampaignReachesTheMap()
         {
-            string repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
-            string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-            var output = new StringWriter();
-            using (var script = new StreamReader(Path.Combine(repo, "stubs", "Host", "campaign.script")))
-                TabsBannerlord.Host.Program.Run(Path.Combine(repo, "src", "Plugin", "bin", config, "net10.0", "TabsBannerlord.Maps.dll"),
-                    Path.Combine(Path.GetTempPath(), "tabs-start-" + Guid.NewGuid().ToString("N")), false, script, output);
-            string text = output.ToString();
+            string text;
+            using (var script = new StreamReader(Path.Combine(Repo, "stubs", "Host", "campaign.script"))) text = Start(script);
             Assert.Contains("Loaded plug-in TABS Bannerlord Maps", text);
             Assert.DoesNotContain("Nothing to click", text);
             Assert.Contains("Label \"You · 9\"", text);
             Assert.Contains("Label \"Day 1, 08:00\"", text);
+        }
+
+        /// <summary>Character creation: two characters of one name, each with the start, culture and archetype picked on the Identity page.</summary>
+        [Fact]
+        public void TwoCharactersOfOneNameBeginAsCreated()
+        {
+            static string Create(string start, string culture, string archetype) => "click New campaign\nclick Next\nclick TextField 1\ntype Aldo\nclick " + start + "\nclick " + culture + "\nclick " + archetype
+                + "\nclick Next\nclick Landholders\nclick In the stables\nclick Drilled with the militia\nclick Fought for pay\nclick Next\nclick Next\nclick Next\nclick Begin the campaign\nframes 60\nscreen"
+                + "\nclick Click to begin\nclick No\nclick Leave\nframes 2\nkey H\nframes 3\nscreen\n";
+            string text = Start(new StringReader("frames 70\nclick BANNERLORD\n" + Create("Merchant", "Northmarch", "Northern Archer")
+                + "key Escape\nframes 2\nkey Escape\nframes 2\nclick Save and return to menu\nframes 5\nclick BANNERLORD\n" + Create("Castellan", "Sunreach", "Southern Spearman")));
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Contains("You set out from Solmara.", text);
+            Assert.Contains("Label \"Northmarch · Northern Archer · man, 20\"", text);
+            Assert.Contains("You set out from Greyhold.", text);
+            Assert.Contains("Label \"Sunreach · Southern Spearman · man, 20\"", text);
+        }
+
+        /// <summary>The README's example up to the map (its last line, screen, left off), then the given lines; with the developer tools, the campaign allows them.</summary>
+        static string FromTheMap(string lines, bool developer = false)
+        {
+            string example = File.ReadAllText(Path.Combine(Repo, "stubs", "Host", "campaign.script")).TrimEnd();
+            example = example.Substring(0, example.LastIndexOf('\n') + 1);
+            if (developer) example = example.Replace("click Begin the campaign", "click Developer tools\nclick Begin the campaign");
+            return Start(new StringReader(example + lines), developer);
+        }
+
+        /// <summary>A hero levelled with the developer tools spends an attribute point on the characters window's skills tab.</summary>
+        [Fact]
+        public void ALevelledHeroRaisesAnAttributeFromTheSkillsTab()
+        {
+            string text = FromTheMap("key F8\nframes 3\nclick Clan\nclick Aldo\nclick Level 10\nkey Escape\nframes 3\nkey H\nframes 3\nclick Raise\nframes 3\nscreen\n", true);
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Matches("Label \"Aldo's [A-Za-z]+ rose to [0-9]+\\.\"", text);
+        }
+
+        /// <summary>Links made outside a page (the front page's "Your pages", a name on the characters window) open that page, its category in the heading.</summary>
+        [Fact]
+        public void EncyclopediaLinksFromOutsideAPageOpenIt()
+        {
+            string text = FromTheMap("key N\nframes 3\nclick Aldo's Clan\nframes 3\nscreen\nkey N\nframes 3\nkey H\nframes 3\ntip Open Aldo in the encyclopedia.\nframes 3\nscreen\n");
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.DoesNotContain("Page not found", text);
+            Assert.Contains("Label \"Encyclopedia · Clans\"", text);
+            Assert.Contains("Label \"Encyclopedia · Heroes\"", text);
         }
     }
 }
