@@ -38,6 +38,7 @@ namespace TabsBannerlord.Tests
             player.Troops.Add("unit.north.footman", 30);
             var enc = Meet(c, player.Id, Bandits(c, 12).Id);
             int before = player.Troops.TotalTroops;
+            long gold = c.State.PlayerClan.Gold;
             string attempt = c.BeginBattle();
             Assert.Equal(EncounterPhase.InBattle, enc.Phase);
             var result = AutoResolver.Simulate(c, enc, c.State.Random.Get("test"));
@@ -51,7 +52,8 @@ namespace TabsBannerlord.Tests
             Assert.Equal(before - mine.Killed, player.Troops.TotalTroops);
             Assert.Equal(mine.Wounded, player.Troops.TotalWounded);
             Assert.Equal(mine.PrisonersTaken, player.Prisoners.TotalTroops);
-            Assert.True(mine.Loot > 60 && player.Gold == mine.Loot);
+            Assert.True(mine.Loot > 60 && player.Gold == 0);
+            Assert.Equal(gold + mine.Loot, c.State.PlayerClan.Gold);
             Assert.True(mine.Xp > 0);
             Assert.Same(commit.Report, c.State.Player.LastReport);
             Assert.Equal(EncounterPhase.Committed, enc.Phase);

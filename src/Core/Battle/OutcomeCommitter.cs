@@ -423,11 +423,11 @@ namespace TabsBannerlord.Core.Battle
                     Clan clan = state.Clans.Get(wp.ClanId);
                     if (share > 0)
                     {
-                        // Lord, vassal and siege-defender parties of non-bandit clans are paid
-                        // through the clan ledger. Every other winner keeps its share as party
-                        // gold.
+                        // The player's, lord, vassal and siege-defender parties of non-bandit clans
+                        // are paid through the clan ledger. Every other winner keeps its share as
+                        // party gold.
                         if (clan != null && !clan.IsBandit &&
-                            (wp.Kind == PartyKind.Lord || wp.Kind == PartyKind.Vassal ||
+                            (wp.Kind == PartyKind.Player || wp.Kind == PartyKind.Lord || wp.Kind == PartyKind.Vassal ||
                              wp.Kind == PartyKind.SiegeDefender))
                             state.Transact(clan, share, LedgerAccount.Loot, "Battle loot " + enc.Id);
                         else wp.Gold += share;
