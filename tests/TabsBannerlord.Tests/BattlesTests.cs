@@ -66,6 +66,23 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void APreparedBattleFallsInByFormation()
+        {
+            var c = Fixture.Campaign();
+            var player = c.State.PlayerParty;
+            player.Troops.Add("unit.north.archer", 3);
+            player.Troops.Add("unit.north.knight", 2);
+            var bandits = Bandits(c, 4);
+            bandits.Troops.Add("unit.raider.thrower", 2);
+            Meet(c, player.Id, bandits.Id);
+            var groups = c.PrepareBattle(null).Manifest.Combatants.GroupBy(x => x.UnitId).ToDictionary(g => g.Key, g => g.Select(x => x.Group).Distinct().Single());
+            Assert.Equal("Ranged", groups["unit.north.archer"]);
+            Assert.Equal("Cavalry", groups["unit.north.knight"]);
+            Assert.Equal("Infantry", groups["unit.raider.clubber"]);
+            Assert.Equal("Ranged", groups["unit.raider.thrower"]);
+        }
+
+        [Fact]
         public void AiEncountersAreFoughtOnTheStepAndPayTheWinnersClan()
         {
             var c = Fixture.Campaign();

@@ -306,6 +306,23 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AHideoutRaidFieldsTheSquadAndTheDuelThePlayerAlone()
+        {
+            var c = Fixture.Campaign();
+            c.State.Hideouts.Records[0].Found = true;
+            var camp = c.State.Settlements.Get("hideout.blackfen");
+            OnMapAt(c, camp.Position);
+            c.State.PlayerParty.Troops.Add("unit.north.footman", 10);
+            Assert.True(c.StartHideoutAssault(camp.Id, new Dictionary<string, int> { ["unit.north.footman"] = 2 }, new List<string> { "hero.player" }).Ok);
+            var raid = c.PrepareBattle(null);
+            Assert.Equal(3, raid.Manifest.OnSide(BattleSide.Attacker).Count());
+            c.CompleteHideoutRaid(raid.Encounter, null, new BattleReport { EncounterId = raid.Encounter.Id, PlayerWon = true });
+            c.State.Player.Activity = PlayerActivity.Idle; c.State.Player.PendingEncounterId = "";
+            Assert.True(c.ChooseHideoutOption(camp.Id, "duel").Ok);
+            Assert.Equal("hero.player", c.PrepareBattle(null).Manifest.OnSide(BattleSide.Attacker).Single().HeroId);
+        }
+
+        [Fact]
         public void AHideoutSquadIsHeldToItsLimitAndThePartyFit()
         {
             var c = Fixture.Campaign();

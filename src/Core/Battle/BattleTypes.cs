@@ -56,6 +56,13 @@ namespace TabsBannerlord.Core.Battle
 
     public static class ManifestBuilder
     {
+        /// <summary>The formation a field combatant falls in by its unit, named as the battle's order groups are.</summary>
+        public static string Group(UnitDef u)
+        {
+            return u?.Role == TroopRole.Monster ? "Monsters" : u?.Role == TroopRole.Cavalry || u?.Mounted == true ? "Cavalry"
+                : u?.Role == TroopRole.Ranged ? "Ranged" : u?.Role == TroopRole.Support ? "Support" : "Infantry";
+        }
+
         /// <summary>Numbers the side's combatants in the chosen order: as listed, lowest tier first, highest first, or the roles taken in turn.</summary>
         public static void ApplyPriority(BattleManifest manifest, BattleSide side, ReservePriority priority)
         {

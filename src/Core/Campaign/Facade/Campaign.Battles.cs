@@ -45,7 +45,7 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// Opens a new attempt at the encounter's fight: a prepared manifest is kept, otherwise one is
-        /// built from every fit troop and hero. Results carry the attempt id and the revision stamped
+        /// built from every fit troop and hero (a hideout raid's squad on the player's part). Results carry the attempt id and the revision stamped
         /// here; a budget of 0 or less takes the campaign's unit budget.
         /// </summary>
         internal BattleManifest BeginAttempt(Encounter e, int budget)
@@ -72,18 +72,21 @@ namespace TabsBannerlord.Core.Campaign
                 {
                     Party p = State.Parties.Get(pid);
                     if (p == null) continue;
+                    // A hideout raid fields the squad the player sent in (for the chief's duel, the player alone).
+                    bool squad = e.Kind == EncounterKind.HideoutRaid && pid == State.PlayerPartyId;
                     foreach (string hid in p.Troops.Heroes)
                     {
                         Hero h = State.Heroes.Get(hid);
-                        if (h == null || !h.CanFight) continue;
+                        if (h == null || !h.CanFight || squad && !e.SquadHeroes.Contains(hid)) continue;
                         UnitDef u = UnitDef(h.UnitId);
-                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = (u?.Tier ?? 1) + h.Level / 10, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
+                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = (u?.Tier ?? 1) + h.Level / 10, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1, Group = ManifestBuilder.Group(u) });
                     }
                     foreach (TroopStack st in p.Troops.Stacks)
                     {
                         UnitDef u = UnitDef(st.UnitId);
-                        for (int i = 0; i < st.Healthy; i++)
-                            m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = st.UnitId, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
+                        int fielded = squad ? Math.Min(st.Healthy, e.SquadTroops.TryGetValue(st.UnitId, out int sent) ? sent : 0) : st.Healthy;
+                        for (int i = 0; i < fielded; i++)
+                            m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = st.UnitId, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1, Group = ManifestBuilder.Group(u) });
                     }
                 }
             return m;

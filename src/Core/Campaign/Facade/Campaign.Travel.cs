@@ -620,7 +620,8 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>
-        /// The battle for the pending encounter: every fit hero and healthy troop of both sides,
+        /// The battle for the pending encounter: every fit hero and healthy troop of both sides (of
+        /// the player's party in a hideout raid, the squad sent in), in the manifest BuildManifest lays out,
         /// room for budget slots of them at once split between the sides, each party's share of its
         /// side's room, and who starts: heroes first, then the best troops.
         /// </summary>
@@ -630,22 +631,8 @@ namespace TabsBannerlord.Core.Campaign
             if (e == null) return null;
             int total = Math.Max(2, budget ?? Settings.ActiveUnitBudget);
             e.AttemptCounter++; e.CurrentAttemptId = e.Id + "#" + e.AttemptCounter; e.ExpectedRevision = State.Revision; e.Phase = EncounterPhase.Preparing;
-            var m = new BattleManifest { EncounterId = e.Id, AttemptId = e.CurrentAttemptId, Budget = total };
-            foreach (var side in new[] { BattleSide.Attacker, BattleSide.Defender })
-                foreach (var p in e.PartiesOn(side).Select(State.Parties.Get).Where(p => p != null))
-                {
-                    foreach (var h in p.Troops.Heroes.Select(State.Heroes.Get).Where(h => h?.CanFight == true))
-                    {
-                        var u = Content.Units.Get(h.UnitId);
-                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = p.Id, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
-                    }
-                    foreach (var st in p.Troops.Stacks)
-                    {
-                        var u = Content.Units.Get(st.UnitId);
-                        for (int i = 0; i < st.Healthy; i++)
-                            m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = p.Id, UnitId = st.UnitId, Role = u?.Role ?? TroopRole.Warrior, Tier = u?.Tier ?? 1, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1 });
-                    }
-                }
+            var m = BuildManifest(e, total);
+            m.AttemptId = e.CurrentAttemptId;
             var mine = e.PlayerSide == BattleSide.None ? BattleSide.Attacker : e.PlayerSide;
             var theirs = mine == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker;
             int myAll = m.OnSide(mine).Sum(c => c.Slots), theirAll = m.OnSide(theirs).Sum(c => c.Slots);
