@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
@@ -172,10 +173,13 @@ namespace TabsBannerlord.Tests
             c.State.PlayerParty.Troops.Add("unit.north.footman", 400);
             Assert.Equal("", c.SiegeSurrenderReason());
             long gold = c.State.PlayerClan.Gold;
-            Assert.True(c.DemandSiegeSurrender(SiegeCapturePolicy.Pillage).Ok);
             var castle = c.State.Settlements.Require("castle.caldera");
+            long market = castle.Market.Gold;
+            Assert.True(c.DemandSiegeSurrender(SiegeCapturePolicy.Pillage).Ok);
             Assert.Equal("clan.player", castle.OwnerClanId);
             Assert.True(c.State.PlayerClan.Gold > gold);
+            // The capture dialog's promise: up to 300, no more than a quarter of the market's money.
+            Assert.Equal(Math.Min(300, market / 4), c.State.Ledger.Single(l => l.Reason == "Pillage of " + castle.Name).Amount);
             Assert.Null(c.PendingPlayerEncounter);
         }
 

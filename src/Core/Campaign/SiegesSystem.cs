@@ -271,7 +271,7 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// The besieger's clan takes the place and the villages bound to it. Pillaging fills its
-        /// treasury from the town's prosperity and costs the town a quarter of it; hostile parties
+        /// treasury from the market's money and costs the town a quarter of its prosperity; hostile parties
         /// left inside are turned out and captives of the new holders' realm go free.
         /// </summary>
         internal void CaptureSiegeSettlement(SiegeState siege, BattleReport report)
@@ -294,7 +294,9 @@ namespace TabsBannerlord.Core.Campaign
             s.Militia = s.WoundedMilitia = 0;
             if (siege.CapturePolicy == SiegeCapturePolicy.Pillage)
             {
-                long loot = (long)Math.Max(0, Math.Round(s.Prosperity * 2));
+                // What the capture dialog promises: up to 300, no more than a quarter of the market's money or what the treasury can hold.
+                long loot = Math.Max(0, Math.Min(300, Math.Min(s.Market.Gold / 4, long.MaxValue - Math.Max(0, clan.Gold))));
+                s.Market.Gold -= loot;
                 State.Transact(clan, loot, LedgerAccount.Loot, "Pillage of " + s.Name);
                 s.Prosperity *= 0.75;
                 report?.Lines.Add(s.Name + " was pillaged for " + loot + " denars.");
