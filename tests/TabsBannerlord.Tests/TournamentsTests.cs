@@ -26,6 +26,15 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AMatchIsPlannedOnTheArenasMap()
+        {
+            var c = Entered(out _);
+            var plan = c.PrepareTournamentMatch();
+            Assert.Equal("map.bannerlord_siege_v1", plan.Map?.Id);
+            Assert.Equal(plan.Map.Id, plan.Encounter.BattleMapId);
+        }
+
+        [Fact]
         public void EnterBetAndWinEveryRoundForThePrize()
         {
             var c = Entered(out var t);

@@ -330,8 +330,10 @@ namespace TabsBannerlord.Core.Campaign
             bool playerA = !run.Spectating && m.TeamA.Contains(1);
             var mine = run.Spectating || playerA ? m.TeamA : m.TeamB;
             var theirs = mine == m.TeamA ? m.TeamB : m.TeamA;
+            // The arena is built on the battle map the street encounters use.
+            var map = C.Content.BattleMaps.Get("map.bannerlord_siege_v1");
             var enc = new Encounter { Id = State.Ids.Allocate("tournament-match"), Kind = EncounterKind.Tournament, CreatedAtMinute = State.Clock.Minute,
-                Position = State.Settlements.Get(t.TownId)?.Position ?? Vec2.Zero, PlayerInvolved = !run.Spectating, PlayerSide = BattleSide.Attacker };
+                Position = State.Settlements.Get(t.TownId)?.Position ?? Vec2.Zero, PlayerInvolved = !run.Spectating, PlayerSide = BattleSide.Attacker, BattleMapId = map.Id };
             var manifest = new BattleManifest { EncounterId = enc.Id };
             foreach (var (side, team) in new[] { (BattleSide.Attacker, mine), (BattleSide.Defender, theirs) })
                 foreach (int id in team)
@@ -343,7 +345,7 @@ namespace TabsBannerlord.Core.Campaign
                 }
             manifest.AttackerAllowance = mine.Count; manifest.DefenderAllowance = theirs.Count; manifest.Budget = mine.Count + theirs.Count;
             enc.Manifest = manifest;
-            return new BattlePlan { Encounter = enc, Manifest = manifest, Budget = manifest.Budget, PlayerSide = BattleSide.Attacker,
+            return new BattlePlan { Encounter = enc, Manifest = manifest, Budget = manifest.Budget, PlayerSide = BattleSide.Attacker, Map = map, MapIsStandIn = false,
                 PlayerSideAllowance = mine.Count, EnemySideAllowance = theirs.Count, Config = ReinforcementConfig.FromRules(C.Rules, manifest.Budget),
                 SuggestedInitial = manifest.OnSide(BattleSide.Attacker).Select(c => c.Id).ToList(), EnemyInitial = manifest.OnSide(BattleSide.Defender).Select(c => c.Id).ToList() };
         }
