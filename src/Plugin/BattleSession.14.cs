@@ -269,13 +269,13 @@ namespace TabsBannerlord.Plugin
             // the hero, then the zone.
             if (TownSpawn(c, out var fixedSlot, out _)) return fixedSlot;
 
-            if (c.IsHero && zone.Side == BattleSide.Defender && MissionHeroStart(out var heroLocal))
+            if (c.IsHero && zone.Side == BattleSide.Attacker && MissionHeroStart(out var heroLocal))
             {
                 var place = TownOrigin + heroLocal;
                 return TabsAdapter.GroundBelow(place, LockpickSeconds, out var ground) ? ground : place;
             }
 
-            if (c.IsHero && zone.Side == BattleSide.Defender && TownStartAt != TownStart.Court
+            if (c.IsHero && zone.Side == BattleSide.Attacker && TownStartAt != TownStart.Court
                 && _townGeometry != null && _townGeometry.HasKeepHall)
             {
                 var place = TownOrigin + (TownStartAt == TownStart.Keep && KeepOpenToYou()

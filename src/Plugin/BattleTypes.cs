@@ -11,8 +11,8 @@ namespace TabsBannerlord.Plugin
     internal enum FireOrder { AtWill, HoldFire, Focus }
     [System.Flags] internal enum SiegeRoutes { None = 0, Ram = 1, LeftTower = 2, RightTower = 4, Ladders = 8, Breaches = 16, Gate = 32, All = 63 }
     internal enum DeploymentFormation { Line, ShieldWall, Loose, Circle, Square, Wedge, Column, Scatter }
-    /// <summary>Where a town visit begins; the hall is the keep.</summary>
-    internal enum TownStart { Gate, KeepDoor, Keep, Court, Hall = Keep }
+    /// <summary>Where a town visit begins; the gate opens on the court, and the hall is the keep.</summary>
+    internal enum TownStart { Gate, KeepDoor, Keep, Court = Gate, Hall = Keep }
 
     /// <summary>A point a group was sent to; Revision tells a new order from an old one.</summary>
     internal readonly struct MoveOrderTarget
