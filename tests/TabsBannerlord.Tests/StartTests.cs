@@ -54,10 +54,13 @@ namespace TabsBannerlord.Tests
         }
 
         /// <summary>The README's example up to the map (its last line, screen, left off), then the given lines; with the developer tools, the campaign allows them.</summary>
-        static string FromTheMap(string lines, bool developer = false)
+        static string FromTheMap(string lines, bool developer = false) => FromTheExample("screen", lines, developer);
+
+        /// <summary>The README's example up to its last line that begins so (that line and the rest left off), then the given lines.</summary>
+        static string FromTheExample(string upTo, string lines, bool developer)
         {
             string example = File.ReadAllText(Path.Combine(Repo, "stubs", "Host", "campaign.script")).TrimEnd();
-            example = example.Substring(0, example.LastIndexOf('\n') + 1);
+            example = example.Substring(0, example.LastIndexOf("\n" + upTo) + 1);
             if (developer) example = example.Replace("click Begin the campaign", "click Developer tools\nclick Begin the campaign");
             return Start(new StringReader(example + lines), developer);
         }
@@ -80,6 +83,16 @@ namespace TabsBannerlord.Tests
             Assert.DoesNotContain("Page not found", text);
             Assert.Contains("Label \"Encyclopedia · Clans\"", text);
             Assert.Contains("Label \"Encyclopedia · Heroes\"", text);
+        }
+
+        /// <summary>Walking into the keep of a town of the player's realm (ruled through the developer tools) starts the hero in its hall, not at the town's gate.</summary>
+        [Fact]
+        public void WalkingIntoTheKeepStartsInItsHall()
+        {
+            string text = FromTheExample("click Leave", "key F8\nframes 3\nclick Diplomacy\nclick Kingdom of Northmarch\nclick Rule this realm\nkey Escape\nframes 3\n"
+                + "click No tutorial. You can start it any time from the Escape menu.\nclick Developer: you rule Kingdom of Northmarch.\nclick Walk into keep\nframes 200\nscreen\n", true);
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Contains("Label \"The hall of Harrowgate\"", text);
         }
     }
 }
