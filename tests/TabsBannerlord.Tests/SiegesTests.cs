@@ -175,7 +175,10 @@ namespace TabsBannerlord.Tests
             long gold = c.State.PlayerClan.Gold;
             var castle = c.State.Settlements.Require("castle.caldera");
             long market = castle.Market.Gold;
+            double prosperity = castle.Prosperity, loyalty = castle.Loyalty;
             Assert.True(c.DemandSiegeSurrender(SiegeCapturePolicy.Pillage).Ok);
+            Assert.Equal(prosperity * 0.85, castle.Prosperity, 6);
+            Assert.Equal(Math.Max(0, loyalty - 30), castle.Loyalty);
             Assert.Equal("clan.player", castle.OwnerClanId);
             Assert.True(c.State.PlayerClan.Gold > gold);
             // The capture dialog's promise: up to 300, no more than a quarter of the market's money.

@@ -271,7 +271,7 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// The besieger's clan takes the place and the villages bound to it. Pillaging fills its
-        /// treasury from the market's money and costs the town a quarter of its prosperity; hostile parties
+        /// treasury from the market's money; either way the place pays what the capture dialog says; hostile parties
         /// left inside are turned out and captives of the new holders' realm go free.
         /// </summary>
         internal void CaptureSiegeSettlement(SiegeState siege, BattleReport report)
@@ -292,13 +292,17 @@ namespace TabsBannerlord.Core.Campaign
             if (s.Garrison.TotalTroops > 0) report?.Lines.Add(s.Garrison.TotalTroops + " of the old garrison scattered.");
             s.Garrison.Stacks.Clear();
             s.Militia = s.WoundedMilitia = 0;
-            if (siege.CapturePolicy == SiegeCapturePolicy.Pillage)
+            // What the capture dialog promises: pillage takes up to 300, no more than a quarter of the market's money,
+            // for prosperity −15%, loyalty −30 and security −20; occupation costs loyalty −10 and security −5 (not below zero).
+            bool pillage = siege.CapturePolicy == SiegeCapturePolicy.Pillage;
+            s.Loyalty = Math.Max(0, s.Loyalty - (pillage ? 30 : 10));
+            s.Security = Math.Max(0, s.Security - (pillage ? 20 : 5));
+            if (pillage)
             {
-                // What the capture dialog promises: up to 300, no more than a quarter of the market's money or what the treasury can hold.
-                long loot = Math.Max(0, Math.Min(300, Math.Min(s.Market.Gold / 4, long.MaxValue - Math.Max(0, clan.Gold))));
+                long loot = Math.Max(0, Math.Min(300, s.Market.Gold / 4));
                 s.Market.Gold -= loot;
                 State.Transact(clan, loot, LedgerAccount.Loot, "Pillage of " + s.Name);
-                s.Prosperity *= 0.75;
+                s.Prosperity *= 0.85;
                 report?.Lines.Add(s.Name + " was pillaged for " + loot + " denars.");
             }
             foreach (var p in State.Parties.Where(p => p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id && State.AreHostile(State.Clans.Get(p.ClanId), clan)).ToList())
