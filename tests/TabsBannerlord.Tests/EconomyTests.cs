@@ -329,5 +329,19 @@ namespace TabsBannerlord.Tests
             Assert.Null(c.State.Parties.Get(own.Id));
             Assert.True(town.Market.Gold < marketGold);
         }
+
+        [Fact]
+        public void AClanCaravanEmptiedAtACastleGoesBackToATownToBuy()
+        {
+            var c = Fixture.Campaign();
+            c.State.ClanCaravanDue["clan.grey"] = c.State.Clock.Minute;
+            Day(c);
+            var rec = c.State.Caravans.Single(x => x.ClanCaravan);
+            var p = c.State.Parties.Get(rec.PartyId);
+            // Nothing a castle sells pays elsewhere, so the caravan does not wait there for ever.
+            MoveTo(p, c.State.Settlements.Get("castle.greyhold")); p.Cargo.Clear(); c.ClearOrder(p);
+            Option(c, p).Apply();
+            Assert.Equal(("Trading", "town.harrowgate"), (rec.Status, p.Order.TargetId));
+        }
     }
 }

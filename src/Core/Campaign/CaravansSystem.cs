@@ -674,7 +674,7 @@ namespace TabsBannerlord.Core.Campaign
                 }
             }
             if (destination == null && routeOverride != null) destination = routeOverride;
-            if (destination == null && merchant && current != null && C.CanEnter(p, current)
+            if (destination == null && (merchant || c.ClanCaravan) && current != null && C.CanEnter(p, current)
                 && !TradeGoods.All.Any(good => C.CargoCount(p, good.Id) > 0))
                 destination = C.MerchantSourceTown(p, current, others);  // Returning home with cash can still replace the cargo it sold.
             // A caravan already inside an enterable settlement gets no fallback and waits there;
