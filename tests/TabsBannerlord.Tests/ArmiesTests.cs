@@ -302,5 +302,21 @@ namespace TabsBannerlord.Tests
             Assert.True(c.LeaveAiArmy().Ok);
             Assert.False(army.PlayerJoined);
         }
+
+        [Fact]
+        public void ThePlayerMarchingWithARealmArmyIsCalledIntoTheBattlesOfItsLords()
+        {
+            var c = Vassal();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            c.FormAiArmies(false);
+            var army = c.AiArmies.Single();
+            Party marshal = c.State.Parties.Get(army.LeaderPartyId), member = c.State.Parties.Get(army.MemberPartyIds[0]), south = Lord(c, "Marcellus Solari");
+            c.State.PlayerParty.Position = marshal.Position;
+            Assert.True(c.JoinAiArmy(army.Id).Ok);
+            foreach (var q in new[] { member, south, c.State.PlayerParty }) c.LeaveSettlementInternal(q);
+            // A lord of the army is set upon beyond the join radius: the player marching with it fights at its side.
+            south.Position = member.Position = marshal.Position + new Vec2(6, 0);
+            Assert.Contains(c.State.PlayerPartyId, c.StartEncounter(south, member).DefenderParties);
+        }
     }
 }

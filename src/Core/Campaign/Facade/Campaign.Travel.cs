@@ -516,7 +516,8 @@ namespace TabsBannerlord.Core.Campaign
 
         /// <summary>
         /// Two parties meet: the attacker's and the defender's allies within the join radius come
-        /// in, every party in it stops, and the player is asked what to do.
+        /// in (the player, wherever he is, when he marches with either's realm army), every party
+        /// in it stops, and the player is asked what to do.
         /// </summary>
         public Encounter StartEncounter(Party attacker, Party defender)
         {
@@ -525,7 +526,8 @@ namespace TabsBannerlord.Core.Campaign
                 Position = defender.Position, Biome = Nav.TerrainAt(defender.Position).Biome, CreatedAtMinute = State.Clock.Minute };
             e.AttackerParties.Add(attacker.Id); e.DefenderParties.Add(defender.Id);
             foreach (var o in State.ActiveParties.Where(o => o.State == PartyState.Active && o != attacker && o != defender && string.IsNullOrEmpty(o.EncounterId)
-                && Vec2.Distance(o.Position, e.Position) <= Rules.JoinBattleRadius).OrderBy(o => o.Id, StringComparer.Ordinal).ToList())
+                && (Vec2.Distance(o.Position, e.Position) <= Rules.JoinBattleRadius || o.Id == State.PlayerPartyId && (AiArmiesSystem.PlayerMarchesWith(attacker) || AiArmiesSystem.PlayerMarchesWith(defender))))
+                .OrderBy(o => o.Id, StringComparer.Ordinal).ToList())
             {
                 bool withA = State.AreAllied(o, attacker) && State.AreHostile(o, defender), withD = State.AreAllied(o, defender) && State.AreHostile(o, attacker);
                 if (withA) e.AttackerParties.Add(o.Id); else if (withD) e.DefenderParties.Add(o.Id);
