@@ -320,7 +320,12 @@ namespace TabsBannerlord.Plugin
             // The tooltip reads picks[0] only when any is true, so it never indexes an empty list.
             if (IconButton(new Rect(r.xMax - 420, by, 200, 44), UiIcon.Play, "Begin", any ? "Start with " + Campaign.TutorialChapters.First(c => c.Id == picks[0]).Name.ToLowerInvariant() + "." : "Choose at least one part.", any, true))
             {
-                CommandResult r2 = C.StartTutorial(picks);
+                // Leaving out only the part under way skips it, as the card's Parts button offers;
+                // any other choice starts the chosen parts afresh.
+                var running = C.State.Tutorial;
+                CommandResult r2 = CommandResult.Success("");
+                if (C.TutorialActive && picks.SequenceEqual(running.Chapters.Where(id => id != running.Chapter))) C.SkipTutorialChapter();
+                else r2 = C.StartTutorial(picks);
                 // Clearing the stamp keeps a pause left over from an earlier tutorial from moving
                 // the new one on.
                 _tutorialChooserOpen = false; _tutorialDoneSeen = -1f;

@@ -94,5 +94,15 @@ namespace TabsBannerlord.Tests
             Assert.DoesNotContain("Nothing to click", text);
             Assert.Contains("Label \"The hall of Harrowgate\"", text);
         }
+
+        /// <summary>Left out of the parts while it runs, the tutorial's part under way is skipped: the card goes on to the next part, the others kept.</summary>
+        [Fact]
+        public void LeavingOutThePartUnderWaySkipsIt()
+        {
+            string text = FromTheExample("click No", "click Yes\nframes 3\nclick All\nclick Begin\nframes 5\nclick Map\nframes 3\nclick Parts\nframes 3\n"
+                + "tip Travelling, time, towns\nclick Begin\nframes 3\nscreen\n", false);
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Contains("Label \"Battles · step 1 of 5 · part 2 of 11\"", text);
+        }
     }
 }

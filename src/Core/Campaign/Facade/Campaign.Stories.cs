@@ -31,6 +31,7 @@ namespace TabsBannerlord.Core.Campaign
         public void StopTutorial() => TutorialSystem.StopTutorial();
         public void TutorialNext() => TutorialSystem.TutorialNext();
         public void TutorialBack() => TutorialSystem.TutorialBack();
+        public void SkipTutorialChapter() => TutorialSystem.SkipTutorialChapter();
         public void SetTutorialMinimised(bool minimised) => TutorialSystem.SetTutorialMinimised(minimised);
         public void TutorialSignal(string name) => TutorialSystem.TutorialSignal(name);
         public bool UpdateTutorial() => TutorialSystem.UpdateTutorial();
