@@ -162,7 +162,8 @@ namespace TabsBannerlord.Host
             foreach (var d in GUI.Drawn) _out.WriteLine("  " + d);
             foreach (var b in MenuButtons()) _out.WriteLine("  MenuButton \"" + Label(b) + "\"");
             foreach (var g in UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => !u.IsRider && u.unitBlueprint != null).GroupBy(u => u.Team + " " + u.unitBlueprint.name))
-                _out.WriteLine("  Unit " + g.Key + " x" + g.Count() + ", " + g.Count(u => u.data != null && !u.data.Dead) + " standing");
+                _out.WriteLine("  Unit " + g.Key + " x" + g.Count() + ", " + g.Count(u => u.data != null && !u.data.Dead) + " standing, looking "
+                    + g.Where(u => u.api != null).Aggregate(Vector3.zero, (a, u) => a + u.api.LookDirection).normalized);
             if (UnityEngine.Object.FindObjectOfType<Landfall.TABS.GameMode.BaseGameMode>() is { } mode && mode.Winner.HasValue) _out.WriteLine("  " + mode.Winner + " won");
             if (Application.QuitRequested) _out.WriteLine("  (the game was asked to quit)");
         }
