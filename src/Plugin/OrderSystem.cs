@@ -73,7 +73,7 @@ namespace TabsBannerlord.Plugin
         /// <summary>The chosen groups on the field, or every own group there when none is chosen.</summary>
         public IEnumerable<string> TargetGroups()
         {
-            var present = new HashSet<string>(_tracked.Values.Where(t => _s.IsCommandable(t.C)).Select(t => t.C.Group));
+            var present = new HashSet<string>(Commanded.Select(t => t.C.Group));
             var chosen = Groups.Where(g => present.Contains(g) && _selected.Contains(g)).ToList();
             return chosen.Count > 0 ? chosen : Groups.Where(present.Contains).ToList();
         }
@@ -98,7 +98,7 @@ namespace TabsBannerlord.Plugin
                 if (order == GroupOrder.Advance || order == GroupOrder.FallBack)
                     state.Point = Centre(g) + state.Facing * (order == GroupOrder.Advance ? Step : -Step);
                 if (order == GroupOrder.Retreat) _s.OnGroupRetreat(g);
-                foreach (var t in _tracked.Values.Where(t => t.C.Group == g)) _combatantOrders.Remove(t.C.Id);
+                foreach (var t in Commanded.Where(t => t.C.Group == g)) _combatantOrders.Remove(t.C.Id);
             }
             return true;
         }
@@ -109,7 +109,7 @@ namespace TabsBannerlord.Plugin
             _revision++;
             foreach (int id in ids)
             {
-                var at = _tracked.Values.Where(t => t.C.Id == id).Select(t => t.Unit.Position()).FirstOrDefault();
+                var at = Commanded.Where(t => t.C.Id == id).Select(t => t.Unit.Position()).FirstOrDefault();
                 _combatantOrders[id] = new Orders { Order = order, Point = point ?? at, Revision = _revision, Facing = _s.EnemyDirectionFrom(point ?? at) };
             }
         }
@@ -142,7 +142,7 @@ namespace TabsBannerlord.Plugin
         public bool FireFor(UnitAPI api, out FireOrder order, out string group, out Unit self)
         {
             order = FireOrder.AtWill; group = null; self = null;
-            if (api == null || api.unit == null || !_tracked.TryGetValue(api.unit.GetInstanceID(), out var t)) return false;
+            if (api == null || api.unit == null || !_tracked.TryGetValue(api.unit.GetInstanceID(), out var t) || !_s.IsCommandable(t.C)) return false;
             var state = Group(t.C.Group);
             order = state.Fire; group = state.Focus; self = t.Unit;
             return true;
@@ -170,7 +170,7 @@ namespace TabsBannerlord.Plugin
         /// <summary>Whether an order steers the unit instead of its own AI (Default AI and Charge leave it be).</summary>
         public bool HasOverride(UnitAPI api)
         {
-            if (api == null || api.unit == null || !_tracked.TryGetValue(api.unit.GetInstanceID(), out var t)) return false;
+            if (api == null || api.unit == null || !_tracked.TryGetValue(api.unit.GetInstanceID(), out var t) || !_s.IsCommandable(t.C)) return false;
             var order = OrdersOf(t.C).Order;
             return order != GroupOrder.Native && order != GroupOrder.Charge;
         }
@@ -179,14 +179,14 @@ namespace TabsBannerlord.Plugin
         {
             _retreatAll = true;
             _revision++;
-            foreach (var g in _tracked.Values.Select(t => t.C.Group).Distinct().ToList()) { Group(g).Move.Order = GroupOrder.Retreat; Group(g).Move.Revision = _revision; }
+            foreach (var g in Commanded.Select(t => t.C.Group).Distinct().ToList()) { Group(g).Move.Order = GroupOrder.Retreat; Group(g).Move.Revision = _revision; }
             _combatantOrders.Clear();
         }
 
         /// <summary>The combatants whose men have reached the retreat point, each once.</summary>
         public IEnumerable<int> RetreatedOut()
         {
-            var done = _tracked.Values.Where(t => OrdersOf(t.C).Order == GroupOrder.Retreat && !t.Unit.IsDown()
+            var done = Commanded.Where(t => OrdersOf(t.C).Order == GroupOrder.Retreat && !t.Unit.IsDown()
                 && Flat(t.Unit.Position() - RetreatPoint).magnitude < RetreatReach && _retreatedOut.Add(t.C.Id)).Select(t => t.C.Id).ToList();
             return done;
         }
@@ -206,7 +206,7 @@ namespace TabsBannerlord.Plugin
         {
             foreach (var key in _tracked.Where(p => p.Value.Unit == null).Select(p => p.Key).ToList()) _tracked.Remove(key);
             var leader = _s.FollowLeader();
-            foreach (var byGroup in _tracked.Values.Where(t => !t.Unit.IsDown() && t.Unit.api != null && !t.Unit.api.IsPossessed).GroupBy(t => OrdersOf(t.C)))
+            foreach (var byGroup in Commanded.Where(t => !t.Unit.IsDown() && t.Unit.api != null && !t.Unit.api.IsPossessed).GroupBy(t => OrdersOf(t.C)))
             {
                 var orders = byGroup.Key;
                 if (orders.Order == GroupOrder.Native || orders.Order == GroupOrder.Charge) continue;
@@ -229,11 +229,14 @@ namespace TabsBannerlord.Plugin
             }
         }
 
+        /// <summary>The tracked units the player commands; the enemy's keep the game's own behaviour.</summary>
+        IEnumerable<Tracked> Commanded => _tracked.Values.Where(t => _s.IsCommandable(t.C));
+
         Orders OrdersOf(Combatant c) => _combatantOrders.TryGetValue(c.Id, out var o) ? o : Group(c.Group).Move;
 
         Vector3 Centre(string group)
         {
-            var men = _tracked.Values.Where(t => t.C.Group == group && !t.Unit.IsDown()).Select(t => t.Unit.Position()).ToList();
+            var men = Commanded.Where(t => t.C.Group == group && !t.Unit.IsDown()).Select(t => t.Unit.Position()).ToList();
             return men.Count == 0 ? RetreatPoint : men.Aggregate(Vector3.zero, (a, b) => a + b) / men.Count;
         }
 

@@ -104,5 +104,18 @@ namespace TabsBannerlord.Tests
             Assert.DoesNotContain("Nothing to click", text);
             Assert.Contains("Label \"Battles · step 1 of 5 · part 2 of 11\"", text);
         }
+
+        /// <summary>The developer tools' Field test fought from the map, infantry (1) picked on the order bar, then the given lines.</summary>
+        static string InTheFieldTest(string lines) => FromTheMap("key F8\nframes 3\nclick Field\nframes 3\nclick Start the battle\nframes 120\nclick Begin battle\nframes 30\nkey Alpha1\nframes 2\n" + lines, true);
+
+        /// <summary>Fall back for the infantry walks the player's infantry back from their own centre; the enemy's infantry are not steered.</summary>
+        [Fact]
+        public void AnOrderSteersThePlayersGroupAlone()
+        {
+            string text = InTheFieldTest("key F7\nframes 5\nscreen\n");
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Matches("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\([-.0-9]+, 0.00, -", text);
+            Assert.Matches("Unit Blue Shield Bearer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
+        }
     }
 }
