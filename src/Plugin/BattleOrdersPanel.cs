@@ -7,7 +7,7 @@ using UnityEngine;
 namespace TabsBannerlord.Plugin
 {
     /// <summary>
-    /// The battle HUD's order bar (group toggles, movement orders, fire orders and, in a siege,
+    /// The battle HUD's order bar (group toggles, movement orders, formations, fire orders and, in a siege,
     /// the siege routes), the order feedback line, the feed's frame and the performance overlay.
     /// </summary>
     internal sealed class BattleOrdersPanel
@@ -27,7 +27,7 @@ namespace TabsBannerlord.Plugin
 
         internal static Rect BattleOrdersRect(BattleSession b, float h)
         {
-            int rows = b != null && b.IsSiegeBattle ? 4 : 3;
+            int rows = b != null && b.IsSiegeBattle ? 5 : 4;
             float height = rows * (RowH + 4f) + 2 * Pad;
             return new Rect(12f, h - height - 12f, Width, height);
         }
@@ -76,6 +76,13 @@ namespace TabsBannerlord.Plugin
                     else b.CommandOrder(o.order);
                 }
                 x += o.width + 4f;
+            }
+            x = r.x + Pad; y += RowH + 4f;
+            for (int i = 0; i < CampaignUi.DeploymentFormations.Length; i++)
+            {
+                if (Ui.IconButton(new Rect(x, y, 140f, RowH), CampaignUi.DeploymentFormationIcons[i], CampaignUi.DeploymentFormationNames[i],
+                    CampaignUi.DeploymentFormationHints[i])) b.CommandFormation(CampaignUi.DeploymentFormations[i]);
+                x += 144f;
             }
             x = r.x + Pad; y += RowH + 4f;
             foreach (var f in Fire)

@@ -117,5 +117,15 @@ namespace TabsBannerlord.Tests
             Assert.Matches("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\([-.0-9]+, 0.00, -", text);
             Assert.Matches("Unit Blue Shield Bearer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
         }
+
+        /// <summary>A formation picked on the battle's order bar forms the selected infantry up, with its feedback; the archers are left be.</summary>
+        [Fact]
+        public void AFormationFromTheOrderBarFormsTheSelectedTroopsUp()
+        {
+            string text = InTheFieldTest("click Shield wall\nframes 5\nscreen\n");
+            Assert.Contains("Label \"Shield wall · the troops form up\"", text);
+            Assert.DoesNotMatch("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
+            Assert.Matches("Unit Red Archer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
+        }
     }
 }
