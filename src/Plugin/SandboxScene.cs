@@ -130,7 +130,8 @@ namespace TabsBannerlord.Plugin
                     if (o.WorkingSiege) { _engines = new SiegeEngines(_geometry); _assault = new SiegeAssault(o.Ram ? 1 : 0); }
                     break;
             }
-            _ground.UnionWith(_geometry.GroundColliders.Where(c => c != null));
+            // The town's hidden holding pen is no part of the map: its bounds and placing leave it out.
+            _ground.UnionWith(_geometry.GroundColliders.Where(c => c != null && c.name != "pen"));
             // As in the mod's battles: where the Map layer meets the units' layers, the ground goes on it.
             int map = LayerMask.NameToLayer("Map");
             if (map >= 0 && !Physics.GetIgnoreLayerCollision(0, map) && !Physics.GetIgnoreLayerCollision(14, map))

@@ -127,5 +127,16 @@ namespace TabsBannerlord.Tests
             Assert.DoesNotMatch("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
             Assert.Matches("Unit Red Archer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
         }
+
+        /// <summary>In the sandbox's Town and Castle, a click at the first view's centre places blue there (the south half), and red not.</summary>
+        [Fact]
+        public void TheTownSandboxesPlaceBlueOnTheirSouthHalf()
+        {
+            static string Place(string map) => "click BANNERLORD MAPS\nframes 3\nclick " + map + "\nclick Play in sandbox\nframes 30\nclick BLUE\nclick Medieval Peasant\nclickat 960 540\nclick RED\nclickat 960 540\nframes 2\nscreen\nclick MAIN MENU\nframes 30\n";
+            string text = Start(new StringReader("frames 70\n" + Place("Town") + Place("Castle")));
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(text, "Unit Blue Peasant x1, ").Count);
+            Assert.DoesNotContain("Unit Red", text);
+        }
     }
 }
