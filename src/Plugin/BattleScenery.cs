@@ -81,7 +81,7 @@ namespace TabsBannerlord.Plugin
             }
             RenderSettings.ambientMode = AmbientMode.Flat;
             RenderSettings.ambientLight = lighting._ambient * strength;
-            if (daylight < 0.5f || lampFloor > 0f)
+            if (daylight <= 0.5f || lampFloor > 0f)
                 foreach (var spot in lamps ?? new List<Vector3>())
                 {
                     var lamp = new GameObject("Battle lamp");

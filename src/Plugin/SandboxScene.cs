@@ -147,7 +147,7 @@ namespace TabsBannerlord.Plugin
                     : o.Snow ? BattleHorizon.Land.ViklandSnowy : BattleHorizon.Land.CalradiaGreenStone, o.Seed);
             float daylight = (float)DayNight.Daylight(o.Hour * 60L);
             _lighting = BattleLighting.Apply(o.Hour, daylight, lamps.Select(p => Origin + p).ToList(), _root.transform, o.Hour + ":00", 0f);
-            _geometry.SetNightLights(daylight < 0.5f, -1);
+            _geometry.SetNightLights(daylight <= 0.5f, -1);
             // TABS's placement camera starts behind blue's ground in the south, looking north.
             var camera = TabsAdapter.Mode.PlacementCamera;
             if (camera != null)
