@@ -370,7 +370,7 @@ namespace TabsBannerlord.Plugin
                     options.Seed = options.Seed * 7919 + 13 & 0x7FFF;
                 }
             }
-            if (options.Kind == SandboxMapKind.Siege || options.Kind == SandboxMapKind.Field)
+            if (options.Kind == SandboxMapKind.Siege || options.Kind == SandboxMapKind.Town || options.Kind == SandboxMapKind.Field)
             {
                 RowBreak(ref optionsY);
                 Choice(UiIcon.Sun, "Day", "Noon light.", DeveloperSkipStepsPerFrame, ref options.Hour, ref optionsY, ref col, ref n);
