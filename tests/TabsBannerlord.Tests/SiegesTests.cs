@@ -210,6 +210,22 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void PullingOutOfARaidLeavesTheVillageAsItWas()
+        {
+            var c = North(40, "village.orvieto");
+            var v = c.State.Settlements.Require("village.orvieto");
+            c.State.PlayerParty.Position = v.Position;
+            Assert.True(c.RaidVillage(v.Id).Ok);
+            Hours(c, 2);
+            Assert.True(c.IsVillageBeingRaided(v));
+            Assert.True(c.Stop().Ok);
+            Hours(c, 12);
+            Assert.False(c.IsVillageBeingRaided(v));
+            Assert.Equal(0, v.VillageRecovery?.Damage ?? 0);
+            Assert.Equal("", c.RaidReason(v.Id));
+        }
+
+        [Fact]
         public void AThirdPartyTakesTheBesiegersSideAndStormsWithTheirCamp()
         {
             var c = North(100, "castle.caldera");

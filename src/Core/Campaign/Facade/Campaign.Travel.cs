@@ -208,10 +208,11 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success((kind == OrderKind.Engage ? "Moving to attack " : "Following ") + t.Name + ".");
         }
 
-        /// <summary>Cancels travel and waiting.</summary>
+        /// <summary>Cancels travel, waiting and raiding.</summary>
         public CommandResult Stop()
         {
             var free = RequireFree(); if (!free.Ok) return free;
+            CancelRaid(State.PlayerParty, "you pulled out", true);
             ClearOrder(State.PlayerParty);
             State.Player.WaitUntilMinute = 0;
             UpdatePlayerTimeStates();
