@@ -221,6 +221,22 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AHeroRidingHisOwnHorseSpeedsTheParty()
+        {
+            var c = Fixture.Campaign();
+            var p = c.State.PlayerParty;
+            double onFoot = c.ComputeSpeed(p).Speed;
+            c.State.PlayerHero.Skills["riding"] = 300;
+            c.State.PlayerClan.Gold = 100000;
+            var horse = c.MarketHorses("town.harrowgate").First(h => Campaign.BreedOf(h).Kind != HorseKind.Pack);
+            Assert.True(c.BuyHorse(horse.Id).Ok);
+            Assert.True(c.AssignMount("hero.player", horse.Id).Ok);
+            var riding = c.ComputeSpeed(p);
+            Assert.Equal(onFoot * c.Herd(p).SpeedFactor, riding.Speed, 6);
+            Assert.Contains(riding.Factors, f => f.Label == "Riders and remounts" && f.Multiplier > 1);
+        }
+
+        [Fact]
         public void ThePlayerKnowsPartiesInSightAndForgetsOldSightings()
         {
             var c = Fixture.Campaign();

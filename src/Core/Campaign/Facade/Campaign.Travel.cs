@@ -64,6 +64,7 @@ namespace TabsBannerlord.Core.Campaign
             if (prisoners > 0) Factor("Prisoners", 1 - Math.Min(0.3, 0.3 * prisoners / Math.Max(1, troops)));
             if ((p.Kind == PartyKind.Player || p.Kind == PartyKind.Lord) && p.Food <= 0) Factor("Starving", 0.8);
             if (p.Kind == PartyKind.Villager) Factor("Villagers' carts", 0.8);
+            if (p.Kind == PartyKind.Player) { var herd = Herd(p); Factor("Riders and remounts", herd.SpeedFactor); Factor("Herding loose horses", herd.HerdingFactor); }
             if (p.Kind == PartyKind.Player) Factor("Map speed setting", 1 + Settings.PlayerMapSpeedBonus);
             b.Speed = Math.Max(0.5, b.Speed);
             return b;
