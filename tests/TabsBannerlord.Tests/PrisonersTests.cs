@@ -152,6 +152,19 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AnExecutedRulerLeavesHisClanANewLeaderAndHisRealmAnElection()
+        {
+            var c = Fixture.Campaign();
+            var clan = c.State.Clans.Require("clan.solari");
+            var ruler = c.State.Heroes.Require(clan.LeaderHeroId);
+            OutcomeCommitter.CaptureHero(c, ruler, c.State.PlayerParty);
+            Assert.True(c.ExecutePrisoner(ruler.Id, false).Ok);
+            Assert.Equal(HeroState.Dead, ruler.State);
+            Assert.Contains(clan.LeaderHeroId, c.State.Heroes.Where(h => h.ClanId == clan.Id && h.State != HeroState.Dead).Select(h => h.Id));
+            Assert.Contains("kingdom.south", c.State.Diplomacy.PendingElections);
+        }
+
+        [Fact]
         public void AnOverseerRunsAWonAlleyAndCollectsItsTakings()
         {
             var c = Fixture.Campaign();

@@ -175,8 +175,8 @@ namespace TabsBannerlord.Core.Campaign
             var h = State.Heroes.Get(heroId);
             foreach (var p in State.Parties) p.Prisoners.Heroes.Remove(h.Id);
             foreach (var s in State.Settlements) s.Prisoners.Heroes.Remove(h.Id);
-            ClearHeroRoleAssignments(h.Id); ClearHeroGovernorAssignments(h.Id);
-            h.State = HeroState.Dead; h.CaptorPartyId = ""; h.CaptorSettlementId = ""; h.PartyId = ""; h.SettlementId = "";
+            h.CaptorPartyId = ""; h.CaptorSettlementId = "";
+            HeroDies(h, "by execution");
             foreach (var clan in State.Clans.Where(c => !c.IsBandit && !c.IsEliminated && c.Id != State.PlayerClanId))
                 AdjustClanRelation(State.PlayerClanId, clan.Id, clan.Id == h.ClanId ? -40 : -5);
             var line = "You had " + h.Name + " put to death.";
