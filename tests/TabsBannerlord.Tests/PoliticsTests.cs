@@ -281,6 +281,20 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ACallToAWarThatHasEndedIsDropped()
+        {
+            var c = Fixture.Campaign();
+            c.State.DeveloperTools = true;
+            Assert.True(c.DeveloperAllyCallsYou(North).Ok);
+            var call = c.PendingCallsTo("clan.player").Single();
+            c.MakeNegotiatedPeace(North, South, "", 0);
+            Assert.Empty(c.PendingCallsTo("clan.player"));
+            Assert.Equal("That call is no longer waiting on you.", c.AnswerCallToWarReason(call.Id, true));
+            Days(c, 1);
+            Assert.DoesNotContain(call, c.State.Diplomacy.Calls);
+        }
+
+        [Fact]
         public void AVassalSecedesWithItsCastleAndARulerRecruitsALandlessClan()
         {
             var c = Vassal();

@@ -224,7 +224,7 @@ namespace TabsBannerlord.Core.Campaign
             State.Touch();
         }
 
-        public List<CallToWarRequest> PendingCallsTo(string faction) { return D?.Calls?.Where(c => c.Status == CallStatus.Pending && c.AllyFactionId == faction && c.ExpiresDay > Today).ToList() ?? new List<CallToWarRequest>(); }
+        public List<CallToWarRequest> PendingCallsTo(string faction) { return D?.Calls?.Where(c => c.Status == CallStatus.Pending && c.AllyFactionId == faction && c.ExpiresDay > Today && State.AtWar(c.CallerFactionId, c.EnemyFactionId)).ToList() ?? new List<CallToWarRequest>(); }
 
         public string AnswerCallToWarReason(string callId, bool join)
         {
@@ -264,8 +264,9 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         /// <summary>
-        /// Pacts run out, tribute is paid, trade raises the towns of both realms, unanswered calls
-        /// lapse (one to the player cools the caller's friendship), and once a week the AI realms meet.
+        /// Pacts run out, tribute is paid, trade raises the towns of both realms, calls to a war that
+        /// has ended are dropped, unanswered calls lapse (one to the player cools the caller's
+        /// friendship), and once a week the AI realms meet.
         /// </summary>
         public void DailyPacts()
         {
@@ -279,6 +280,7 @@ namespace TabsBannerlord.Core.Campaign
                 State.Touch();
             }
             string own = State.FactionOf(State.PlayerClan);
+            D.Calls.RemoveAll(c => c.Status == CallStatus.Pending && !State.AtWar(c.CallerFactionId, c.EnemyFactionId));
             foreach (CallToWarRequest call in D.Calls.Where(c => c.Status == CallStatus.Pending && c.ExpiresDay <= Today).ToList())
             {
                 call.Status = CallStatus.Expired;
