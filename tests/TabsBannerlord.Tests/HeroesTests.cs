@@ -60,6 +60,18 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AKeepBribeLastsOnlyTheVisit()
+        {
+            var c = Fixture.Campaign();
+            var town = c.State.Settlements.Get("town.harrowgate");
+            Assert.True(c.BribeKeepGuards().Ok);
+            Assert.True(c.HasKeepAccess(town));
+            c.LeaveSettlement();
+            c.TryEnterSettlement(c.State.PlayerParty, town);
+            Assert.False(c.HasKeepAccess(town));
+        }
+
+        [Fact]
         public void InvestAttributeAndFocusThenRetrain()
         {
             var c = Fixture.Campaign();

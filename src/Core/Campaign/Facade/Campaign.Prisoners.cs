@@ -482,7 +482,7 @@ namespace TabsBannerlord.Core.Campaign
             if (p == null || s == null) return;
             ClearOrder(p);
             p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
-            if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = s.Id; UpdatePlayerTimeStates(); }
+            if (p.Id == State.PlayerPartyId) { State.Player.MenuSettlementId = s.Id; State.Player.KeepAccessSettlementId = ""; UpdatePlayerTimeStates(); }
         }
 
         static string RelationKey(string a, string b) { return string.CompareOrdinal(a, b) <= 0 ? a + "|" + b : b + "|" + a; }

@@ -118,7 +118,7 @@ namespace TabsBannerlord.Core.Campaign
             ClearOrder(p);
             p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
             if (p.Id != State.PlayerPartyId) return;
-            State.Player.MenuSettlementId = s.Id;
+            State.Player.MenuSettlementId = s.Id; State.Player.KeepAccessSettlementId = "";
             UpdatePlayerTimeStates();
             State.AddLog(LogCategory.Travel, "Arrived at " + s.Name + ".", s.Id);
             Raise(CampaignEventKind.ArrivedAtSettlement, "You arrive at " + s.Name + ".", true, s.Id);
@@ -132,7 +132,7 @@ namespace TabsBannerlord.Core.Campaign
             p.State = PartyState.Active; p.CurrentSettlementId = "";
             if (s != null) p.Position = s.Position;
             if (p.Id != State.PlayerPartyId) return;
-            State.Player.MenuSettlementId = "";
+            State.Player.MenuSettlementId = ""; State.Player.KeepAccessSettlementId = "";
             UpdatePlayerTimeStates();
         }
 
