@@ -135,8 +135,8 @@ namespace TabsBannerlord.Plugin
                 float y = i * 36f;
                 GUI.Label(new Rect(0f, y, view.width - 200f, 32f), item.Name + (item.Max > 1 ? " (" + item.Max.ToString("N0") + ")" : ""), Ui._label);
                 GUI.Label(new Rect(view.width - 196f, y, 70f, 32f), count.ToString("N0"), Ui._value);
-                if (Ui.Button(new Rect(view.width - 120f, y, 48f, 32f), "−", count > 0)) Ui.CommandFeedback(C.SetBarterCount(s, item.Kind, item.Id, player, Math.Max(0, count - step)));
-                if (Ui.Button(new Rect(view.width - 68f, y, 48f, 32f), "+", count < item.Max)) Ui.CommandFeedback(C.SetBarterCount(s, item.Kind, item.Id, player, Math.Min(item.Max, count + step)));
+                if (Ui.Button(new Rect(view.width - 120f, y, 48f, 32f), "−", count > 0)) Ui.NotifyCommand(C.SetBarterCount(s, item.Kind, item.Id, player, Math.Max(0, count - step)));
+                if (Ui.Button(new Rect(view.width - 68f, y, 48f, 32f), "+", count < item.Max)) Ui.NotifyCommand(C.SetBarterCount(s, item.Kind, item.Id, player, Math.Min(item.Max, count + step)));
             }
             GUI.EndScrollView();
         }
