@@ -46,7 +46,7 @@ namespace TabsBannerlord.Core.Campaign
             {
                 var options = new List<AiOption>();
                 if (!ArmyOptions(p, options) || options.Count == 0) continue;
-                options.OrderByDescending(o => o.Score).First().Apply?.Invoke();
+                Decide(p, options);
                 p.NextThinkMinute = State.Clock.Minute + 60;
             }
         }

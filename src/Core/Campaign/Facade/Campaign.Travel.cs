@@ -416,6 +416,12 @@ namespace TabsBannerlord.Core.Campaign
                     options.Add(new AiOption { Task = "Patrol to " + visit.Name, Score = 1, Detail = "guarding the realm", Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, visit.Position, visit.Id, "patrol") });
                 }
             }
+            Decide(p, options);
+        }
+
+        /// <summary>The best-scored option is carried out, recorded on the party's Ai with its reason and the others.</summary>
+        void Decide(Party p, List<AiOption> options)
+        {
             var best = options.OrderByDescending(o => o.Score).FirstOrDefault();
             var ai = p.Ai ??= new PartyAiRecord();
             if (best != null && best.Task != ai.Task) { if (best.Task == ai.PreviousTask) ai.OscillationCount++; ai.PreviousTask = ai.Task; }
