@@ -64,6 +64,7 @@ namespace TabsBannerlord.Core.Campaign
             if (prisoners > 0) Factor("Prisoners", 1 - Math.Min(0.3, 0.3 * prisoners / Math.Max(1, troops)));
             if ((p.Kind == PartyKind.Player || p.Kind == PartyKind.Lord) && p.Food <= 0) Factor("Starving", 0.8);
             if (p.Kind == PartyKind.Villager) Factor("Villagers' carts", 0.8);
+            if (p.Kind == PartyKind.Player) { var herd = Herd(p); Factor("Riders and remounts", herd.SpeedFactor); Factor("Herding loose horses", herd.HerdingFactor); }
             if (p.Kind == PartyKind.Player) Factor("Map speed setting", 1 + Settings.PlayerMapSpeedBonus);
             b.Speed = Math.Max(0.5, b.Speed);
             return b;
@@ -117,7 +118,7 @@ namespace TabsBannerlord.Core.Campaign
             ClearOrder(p);
             p.State = PartyState.InSettlement; p.CurrentSettlementId = s.Id; p.Position = s.Position;
             if (p.Id != State.PlayerPartyId) return;
-            State.Player.MenuSettlementId = s.Id;
+            State.Player.MenuSettlementId = s.Id; State.Player.KeepAccessSettlementId = "";
             UpdatePlayerTimeStates();
             State.AddLog(LogCategory.Travel, "Arrived at " + s.Name + ".", s.Id);
             Raise(CampaignEventKind.ArrivedAtSettlement, "You arrive at " + s.Name + ".", true, s.Id);
@@ -131,7 +132,7 @@ namespace TabsBannerlord.Core.Campaign
             p.State = PartyState.Active; p.CurrentSettlementId = "";
             if (s != null) p.Position = s.Position;
             if (p.Id != State.PlayerPartyId) return;
-            State.Player.MenuSettlementId = "";
+            State.Player.MenuSettlementId = ""; State.Player.KeepAccessSettlementId = "";
             UpdatePlayerTimeStates();
         }
 
@@ -208,10 +209,11 @@ namespace TabsBannerlord.Core.Campaign
             return CommandResult.Success((kind == OrderKind.Engage ? "Moving to attack " : "Following ") + t.Name + ".");
         }
 
-        /// <summary>Cancels travel and waiting.</summary>
+        /// <summary>Cancels travel, waiting and raiding.</summary>
         public CommandResult Stop()
         {
             var free = RequireFree(); if (!free.Ok) return free;
+            CancelRaid(State.PlayerParty, "you pulled out", true);
             ClearOrder(State.PlayerParty);
             State.Player.WaitUntilMinute = 0;
             UpdatePlayerTimeStates();
@@ -414,6 +416,12 @@ namespace TabsBannerlord.Core.Campaign
                     options.Add(new AiOption { Task = "Patrol to " + visit.Name, Score = 1, Detail = "guarding the realm", Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, visit.Position, visit.Id, "patrol") });
                 }
             }
+            Decide(p, options);
+        }
+
+        /// <summary>The best-scored option is carried out, recorded on the party's Ai with its reason and the others.</summary>
+        void Decide(Party p, List<AiOption> options)
+        {
             var best = options.OrderByDescending(o => o.Score).FirstOrDefault();
             var ai = p.Ai ??= new PartyAiRecord();
             if (best != null && best.Task != ai.Task) { if (best.Task == ai.PreviousTask) ai.OscillationCount++; ai.PreviousTask = ai.Task; }
