@@ -103,7 +103,7 @@ namespace TabsBannerlord.Host
                 }
             }
             if (developer)
-                File.WriteAllText(Path.Combine(Paths.CachePath, "TabsBannerlordMaps-unused.cfg"), "[Developer]\nEnableTools = true\n");
+                File.WriteAllText(Path.Combine(Paths.CachePath, "TabsBannerlordMaps-unused.cfg"), "[Developer]\nEnableTools = true\nShowInspector = true\n");
             _pluginFile = Path.Combine(folder, Path.GetFileName(pluginPath));
         }
 
