@@ -72,7 +72,7 @@ namespace TabsBannerlord.Plugin
             {
                 if (Ui.TabButton(new Rect(x, y, o.width, RowH), o.icon, o.key, o.hint + " [" + o.key + "]", true, armed == o.order))
                 {
-                    if (o.order == GroupOrder.Move || o.order == GroupOrder.Face) b.CommandAtCursor(o.order);
+                    if (o.order == GroupOrder.Move || o.order == GroupOrder.Face) b.ArmCursorOrder(o.order);
                     else b.CommandOrder(o.order);
                 }
                 x += o.width + 4f;

@@ -118,6 +118,19 @@ namespace TabsBannerlord.Tests
             Assert.Matches("Unit Blue Shield Bearer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text);
         }
 
+        /// <summary>The order bar's Move waits for a ground click, turning no one; the click then marches the player's infantry alone towards it.</summary>
+        [Fact]
+        public void TheOrderBarsMoveWaitsForAGroundClick()
+        {
+            string[] text = InTheFieldTest("click F3\nframes 3\nscreen\nclickat 600 500\nframes 5\nscreen\n").Split("> clickat");
+            Assert.Contains("Label \"Click the ground to march to\"", text[0]);
+            Assert.Matches("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text[0]);
+            Assert.Contains("Label \"Move ordered · destination marked on the ground\"", text[1]);
+            Assert.Matches("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\(-0.[1-9]", text[1]);
+            Assert.Matches("Unit Red Archer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text[1]);
+            Assert.Matches("Unit Blue Shield Bearer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text[1]);
+        }
+
         /// <summary>A formation picked on the battle's order bar forms the selected infantry up, with its feedback; the archers are left be.</summary>
         [Fact]
         public void AFormationFromTheOrderBarFormsTheSelectedTroopsUp()
