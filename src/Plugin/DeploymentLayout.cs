@@ -144,10 +144,14 @@ namespace TabsBannerlord.Plugin
             for (int i = 0; i < n; i++)
             {
                 int row = i / columns, col = i % columns, inRow = Math.Min(columns, n - row * columns);
-                double jitter = formation == DeploymentFormation.Scatter ? ((i * 7919) % 5 - 2) * gap * 0.1 : 0;
+                double jitter = Jitter(formation, i, gap);
                 slots.Add(new Vec2((col - (inRow - 1) / 2d) * gap + jitter, -row * gap - jitter));
             }
             return slots;
         }
+
+        /// <summary>Scatter's fixed unevenness of the i-th place, gap apart (none for the other formations); the battle's orders use it too.</summary>
+        internal static double Jitter(DeploymentFormation formation, int i, double gap)
+            => formation == DeploymentFormation.Scatter ? ((i * 7919) % 5 - 2) * gap * 0.1 : 0;
     }
 }

@@ -262,7 +262,8 @@ namespace TabsBannerlord.Plugin
             }
             int r = i / columns, c = i % columns;
             int inRow = Mathf.Min(columns, n - r * columns);
-            return right * ((c - (inRow - 1) / 2f) * spacing) - forward * (r * spacing);
+            float jitter = (float)DeploymentLayout.Jitter(formation, i, spacing);
+            return right * ((c - (inRow - 1) / 2f) * spacing + jitter) - forward * (r * spacing + jitter);
         }
 
         static Vector3 Flat(Vector3 v) { v.y = 0f; return v; }
