@@ -123,6 +123,25 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ARealmArmysMarshalWeighsHisLordTasksBesideTheArmysWhileMembersKeepOnlyTheirs()
+        {
+            var c = Fixture.Campaign();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Assert.Equal(1, c.FormAiArmies(false));
+            var army = c.AiArmies.Single();
+            Party marshal = c.State.Parties.Get(army.LeaderPartyId), member = c.State.Parties.Get(army.MemberPartyIds.Single());
+            member.Position = new Vec2(60, 60);
+            var options = new List<Campaign.AiOption>();
+            Assert.False(c.ArmyOptions(marshal, options));
+            Assert.Equal("Gather the army", Assert.Single(options).Task);
+            Assert.True(c.ArmyOptions(member, options));
+            member.Position = marshal.Position;
+            c.Step();
+            Assert.StartsWith("Patrol to", marshal.Ai?.Task);
+            Assert.Equal(OrderKind.GoToSettlement, marshal.Order.Kind);
+        }
+
+        [Fact]
         public void KingdomWarbandIsQuotedCalledAndReleased()
         {
             var c = Vassal();

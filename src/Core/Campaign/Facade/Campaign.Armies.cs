@@ -263,8 +263,7 @@ namespace TabsBannerlord.Core.Campaign
             }
             if (AiArmyOf(p) == null) return false;
             AddFleeOrFight(p, strength, Hostiles(p), options);
-            AiArmiesSystem.AiArmyOptions(p, strength, options);
-            return options.Count > 0;
+            return AiArmiesSystem.AiArmyOptions(p, strength, options);
         }
 
         /// <summary>

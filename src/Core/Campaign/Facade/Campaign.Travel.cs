@@ -399,6 +399,8 @@ namespace TabsBannerlord.Core.Campaign
             }
             else if (p.Kind == PartyKind.Lord)
             {
+                // A realm army's marshal weighs his army's tasks beside his own.
+                AiArmiesSystem.AiArmyOptions(p, strength, options);
                 var clan = State.Clans.Get(p.ClanId);
                 string faction = State.FactionOf(clan);
                 var here = State.Settlements.Get(p.CurrentSettlementId);
@@ -481,8 +483,8 @@ namespace TabsBannerlord.Core.Campaign
                     if (p.AiFrozen || p.WaitUntilMinute > now) continue;
                     // A party besieging or raiding keeps the course its siege or raid set, one shut in
                     // by its enemies' siege leaves only by a sally or break-out, and the armies plan
-                    // for their own parties.
-                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended) || ShutIn(p) || ArmyDriven(p);
+                    // for their own parties, save a realm army's marshal, who thinks as a lord.
+                    bool besieging = p.ActiveRaid != null || State.Sieges.Any(x => x.BesiegerPartyId == p.Id && x.Stage != SiegeStage.Ended) || ShutIn(p) || ArmyDriven(p) && AiArmyOf(p)?.LeaderPartyId != p.Id;
                     if (!besieging && (p.NextThinkMinute <= now || p.Order.Kind == OrderKind.None)) { p.NextThinkMinute = now + 60; Think(p); }
                 }
                 else if (State.Player.WaitUntilMinute > now) continue;
