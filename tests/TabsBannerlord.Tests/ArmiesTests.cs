@@ -123,6 +123,27 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void ARealmArmysMarshalBuysFoodAtTheMarketOnHisClansPurse()
+        {
+            var c = Fixture.Campaign();
+            c.State.Clans.Get("clan.harrow").Influence = 30;
+            Assert.Equal(1, c.FormAiArmies(false));
+            Party marshal = Lord(c, "Aldric Harrow");
+            marshal.Troops.Add(Recruit, 45);
+            Clan clan = c.State.Clans.Get(marshal.ClanId);
+            var town = c.State.Settlements.Get("town.harrowgate");
+            long gold = clan.Gold; double stock = c.SettlementFood(town);
+            c.Step();
+            Assert.Equal("Supply the army at Harrowgate", marshal.Ai.Task);
+            Assert.True(marshal.Food > 5 * c.DailyFoodNeed(marshal));
+            Assert.Equal(System.Math.Ceiling(marshal.Food - 20), stock - c.SettlementFood(town));
+            Assert.Equal(gold + Assert.Single(c.State.Ledger, l => l.ClanId == clan.Id && l.Account == LedgerAccount.Food).Amount, clan.Gold);
+            Assert.True(clan.Gold < gold);
+            Hours(c, 2);
+            Assert.Equal((PartyState.Active, OrderKind.GoToSettlement), (marshal.State, marshal.Order.Kind));
+        }
+
+        [Fact]
         public void ARealmArmysMarshalWeighsHisLordTasksBesideTheArmysWhileMembersKeepOnlyTheirs()
         {
             var c = Fixture.Campaign();

@@ -102,15 +102,15 @@ internal sealed class KingdomArmyAiSystem
     /// </summary>
     internal long KingdomArmyFoodBudget(Clan? clan, Settlement? settlement) => clan is { Gold: > 50 } && settlement?.Market is { Initialized: true, Gold: >= 0 } market ? Math.Min(clan.Gold - 50, long.MaxValue - market.Gold) : 0;
 
-    internal void KingdomArmySettlementArrival(Party party, Settlement settlement)
+    internal void KingdomArmySettlementArrival(Party party, Settlement settlement, double days = 4)
     {
         // Parties the clan army has reserved skip buying but also skip the wait below.
         if (C.IsKingdomArmyParty(party) && C.ClanArmyPartyReserved(party.Id)) return;
-        if (!C.IsKingdomArmyParty(party) || party.State != PartyState.InSettlement || party.CurrentSettlementId != settlement?.Id || Vec2.Distance(party.Position, settlement.Position) > .01 || !C.CanEnter(party, settlement)) return;
+        if (!C.IsKingdomArmyParty(party) && C.AiArmyOf(party) == null || party.State != PartyState.InSettlement || party.CurrentSettlementId != settlement?.Id || Vec2.Distance(party.Position, settlement.Position) > .01 || !C.CanEnter(party, settlement)) return;
         Clan? clan = State.Clans.Get(party.ClanId); long budget = KingdomArmyFoodBudget(clan, settlement);
-        // The party aims to hold four days of food. The price is floored at 1 so the division
-        // below cannot be by zero.
-        double want = C.DailyFoodNeed(party) * 4 - party.Food; double price = Math.Max(1, C.FoodPrice(settlement)); double stock = C.SettlementFood(settlement);
+        // The party aims to hold four days of food, a realm army's marshal the days he asks. The
+        // price is floored at 1 so the division below cannot be by zero.
+        double want = C.DailyFoodNeed(party) * days - party.Food; double price = Math.Max(1, C.FoodPrice(settlement)); double stock = C.SettlementFood(settlement);
         // The price limit is decimal.MaxValue, so converting the price to decimal cannot throw.
         if (budget > 0 && MilitaryFinite(party.Food) && party.Food >= 0 && stock > 0 && MilitaryFinite(want) && want > 0 && MilitaryFinite(price) && price <= 7.9228162514264337593543950335e28)
         {

@@ -666,9 +666,11 @@ namespace TabsBannerlord.Core.Campaign
         {
             readonly Campaign C;
             internal AiPlanner(Campaign host) { C = host; }
+            /// <summary>A realm army's marshal goes to the market; once inside he buys four days' food beyond the five he resupplies below.</summary>
             internal void GoToSettlementAi(Party p, Settlement s)
             {
-                if (p.Order.Kind != OrderKind.GoToSettlement || p.Order.TargetId != s.Id) C.SetMoveOrder(p, OrderKind.GoToSettlement, s.Position, s.Id, "ai");
+                if (p.State == PartyState.InSettlement && p.CurrentSettlementId == s.Id) C.KingdomArmyAiSystem.KingdomArmySettlementArrival(p, s, 5 + 4);
+                else if (p.Order.Kind != OrderKind.GoToSettlement || p.Order.TargetId != s.Id) C.SetMoveOrder(p, OrderKind.GoToSettlement, s.Position, s.Id, "ai");
             }
         }
     }
