@@ -382,11 +382,11 @@ namespace TabsBannerlord.Core.Campaign
             var home = State.Settlements.Get(p.HomeSettlementId);
             if (p.Kind == PartyKind.Bandit && home != null)
             {
-                if (Vec2.Distance(p.Position, home.Position) > 20) options.Add(new AiOption { Task = "Return to " + home.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.Patrol, home.Position, home.Id, "return") });
+                if (Vec2.Distance(p.Position, home.Position) > 20) options.Add(new AiOption { Task = "Return to " + home.Name, Score = 1, Detail = "strayed from the hideout", Apply = () => SetMoveOrder(p, OrderKind.Patrol, home.Position, home.Id, "return") });
                 else
                 {
                     Vec2 spot = home.Position + new Vec2(rng.Range(-12.0, 12.0), rng.Range(-12.0, 12.0));
-                    if (Nav.SameComponent(p.Position, spot)) options.Add(new AiOption { Task = "Roam near " + home.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.Patrol, spot, home.Id, "roam") });
+                    if (Nav.SameComponent(p.Position, spot)) options.Add(new AiOption { Task = "Roam near " + home.Name, Score = 1, Detail = "looking for prey", Apply = () => SetMoveOrder(p, OrderKind.Patrol, spot, home.Id, "roam") });
                 }
             }
             else if (p.Kind == PartyKind.Villager && home != null)
@@ -395,7 +395,7 @@ namespace TabsBannerlord.Core.Campaign
                 // From the village to its market, and from anywhere else home.
                 var target = p.CurrentSettlementId == home.Id ? market : home;
                 if (target != null && target.Id != p.CurrentSettlementId && CanEnter(p, target) && Nav.SameComponent(p.Position, target.Position))
-                    options.Add(new AiOption { Task = target == home ? "Return home" : "Take goods to " + target.Name, Score = 1, Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, target.Position, target.Id, "villagers") });
+                    options.Add(new AiOption { Task = target == home ? "Return home" : "Take goods to " + target.Name, Score = 1, Detail = target == home ? "back to " + home.Name : "selling " + home.Name + "'s goods", Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, target.Position, target.Id, "villagers") });
             }
             else if (p.Kind == PartyKind.Lord)
             {
@@ -410,7 +410,7 @@ namespace TabsBannerlord.Core.Campaign
                 if (p.Food < 5)
                 {
                     var town = places.Where(s => s.Type == SettlementType.Town).OrderBy(s => Vec2.Distance(p.Position, s.Position)).FirstOrDefault();
-                    if (town != null) options.Add(new AiOption { Task = "Buy food at " + town.Name, Score = 3, Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, "food") });
+                    if (town != null) options.Add(new AiOption { Task = "Buy food at " + town.Name, Score = 3, Detail = "food " + p.Food.ToString("0.0"), Apply = () => SetMoveOrder(p, OrderKind.GoToSettlement, town.Position, town.Id, "food") });
                 }
                 if (places.Count > 0)
                 {
