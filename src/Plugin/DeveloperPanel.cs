@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TabsBannerlord.Core;
 using TabsBannerlord.Core.Campaign;
 using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.Diagnostics;
@@ -161,7 +162,7 @@ namespace TabsBannerlord.Plugin
         internal void DrawDeveloperDiplomacyTab(Rect body)
         {
             string mine = C.State.FactionOf(C.State.PlayerClan);
-            List<Kingdom> kingdoms = C.State.Kingdoms.Where(k => k.Id != mine).OrderBy(k => k.Name, StringComparer.Ordinal).ToList();
+            List<Kingdom> kingdoms = C.DeveloperKingdoms();
             var list = new Rect(body.x, body.y, 420f, body.height);
             Ui.DevBox(list, "REALMS");
             Ui.DevList(new Rect(list.x + 8f, list.y + 34f, list.width - 16f, list.height - 42f), ref _scroll, kingdoms.Count, 40f, (row, i) =>
@@ -199,9 +200,9 @@ namespace TabsBannerlord.Plugin
         readonly CampaignUi Ui;
         internal DeveloperCampaignPanel(CampaignUi host) { Ui = host; }
         Campaign C => Ui.C;
-        string _heroId = "", _unitId = "", _settlementId = "", _clanId = "";
+        string _heroId = "", _unitId = "", _settlementId = "", _clanId = "", _skill = "", _skillLevel = "", _breedId = "", _horseId = "";
         int _skipLeft, _skipDone;
-        Vector2 _heroScroll, _unitScroll, _placeScroll, _clanScroll, _eventScroll;
+        Vector2 _heroScroll, _unitScroll, _placeScroll, _clanScroll, _eventScroll, _breedScroll, _horseScroll;
 
         internal void DevAction(Rect r, string label, string tip, Func<CommandResult> run, bool enabled)
         {
@@ -236,7 +237,7 @@ namespace TabsBannerlord.Plugin
 
         internal void DrawDeveloperClanTab(Rect body)
         {
-            List<Hero> heroes = C.State.Heroes.Where(h => h.ClanId == C.State.PlayerClan?.Id && h.State != HeroState.Dead).ToList();
+            List<Hero> heroes = C.DeveloperHeroes();
             var list = new Rect(body.x, body.y, 420f, body.height);
             DevBox(list, "HEROES");
             DevList(new Rect(list.x + 8f, list.y + 34f, list.width - 16f, list.height - 42f), ref _heroScroll, heroes.Count, 40f,
@@ -254,23 +255,42 @@ namespace TabsBannerlord.Plugin
             DevAction(Grid(side, 6), "Clear focus", "Take the picked hero's focus back.", () => C.DeveloperClearFocus(id), hero);
             DevAction(Grid(side, 7), "Clear perks", "Take the picked hero's perks back.", () => C.DeveloperClearPerks(id), hero);
             DevAction(Grid(side, 8), "+10 years", "The picked hero ages ten years.", () => C.DeveloperAddYears(id, 10), hero);
+            int at = Array.IndexOf(SkillIds.All, _skill);
+            if (Ui.IconButton(Grid(side, 9), UiIcon.Upgrade, at < 0 ? "Pick a skill" : Skills.Name(_skill), "Next skill", true)) _skill = SkillIds.All[(at + 1) % SkillIds.All.Length];
+            _skillLevel = GUI.TextField(Grid(side, 10), _skillLevel, 3, Ui._field);
+            Ui.Hint(Grid(side, 10), "The level to set, 0 to 300.");
+            string skill = _skill;
+            bool typed = int.TryParse(_skillLevel, out int level);
+            DevAction(Grid(side, 11), "Set the skill", "The picked hero's picked skill at the typed level.", () => C.DeveloperSetSkill(id, skill, level), hero && at >= 0 && typed);
         }
 
         internal void DrawDeveloperPartyTab(Rect body)
         {
-            List<UnitDef> units = Ui._p.Content.Units.OrderBy(u => u.Culture, StringComparer.Ordinal).ThenBy(u => u.Tier).ToList();
+            List<UnitDef> units = C.DeveloperUnits();
             var list = new Rect(body.x, body.y, 420f, body.height);
             DevBox(list, "TROOPS");
             DevList(new Rect(list.x + 8f, list.y + 34f, list.width - 16f, list.height - 42f), ref _unitScroll, units.Count, 40f,
                 (row, i) => { if (DevRow(row, units[i].Id == _unitId, units[i].Name, units[i].Culture + " · tier " + units[i].Tier, "Pick " + units[i].Name + ".")) _unitId = units[i].Id; }, "No troops.");
-            var side = new Rect(list.xMax + 24f, body.y, body.xMax - list.xMax - 24f, body.height);
+            IReadOnlyList<HorseBreedDef> breeds = Horses.Breeds;
+            var mid = new Rect(list.xMax + 24f, body.y, 360f, body.height);
+            DevBox(mid, "BREEDS");
+            DevList(new Rect(mid.x + 8f, mid.y + 34f, mid.width - 16f, mid.height - 42f), ref _breedScroll, breeds.Count, 40f,
+                (row, i) => { if (DevRow(row, breeds[i].Id == _breedId, breeds[i].Name, breeds[i].Kind.ToString(), "Pick " + breeds[i].Name + ".")) _breedId = breeds[i].Id; }, "No breeds.");
+            var side = new Rect(mid.xMax + 24f, body.y, body.xMax - mid.xMax - 24f, body.height);
             DevBox(side, "YOUR PARTY");
-            string id = _unitId;
+            string id = _unitId, breed = _breedId, horse = _horseId;
             DevAction(Grid(side, 0), "+10 of the picked troop", "Add ten to your party.", () => C.DeveloperAddTroops(id, 10), id.Length > 0);
             DevAction(Grid(side, 1), "Clear troops", "Dismiss every troop.", () => C.DeveloperClearTroops(), true);
             DevAction(Grid(side, 2), "Heal the party", "Everyone wounded is healed.", () => C.DeveloperHealParty(), true);
             DevAction(Grid(side, 3), "+50 food", "Add grain to your cargo.", () => C.DeveloperAddFood(50), true);
             DevAction(Grid(side, 4), "Capture a lord", "A hostile lord joins your prisoners.", () => C.DeveloperCaptureLord(), true);
+            DevAction(Grid(side, 5), "Add a horse", "A horse of the picked breed joins your herd.", () => C.DeveloperAddHorse(breed), breed.Length > 0);
+            DevAction(Grid(side, 6), "Restore the horse", "The picked horse is sound, fed and rested.", () => C.DeveloperRestoreHorse(horse), horse.Length > 0);
+            DevAction(Grid(side, 7), "Train the horse", "The picked horse at the top training.", () => C.DeveloperTrainHorse(horse), horse.Length > 0);
+            List<HorseState> herd = C.PartyHorses(C.State.PlayerParty).OrderBy(x => x.Name, StringComparer.Ordinal).ThenBy(x => x.Id, StringComparer.Ordinal).ToList();
+            Ui.SectionLabel(new Rect(side.x + 12f, side.y + 232f, side.width - 24f, 22f), "YOUR HORSES");
+            DevList(new Rect(side.x + 12f, side.y + 262f, side.width - 24f, side.height - 270f), ref _horseScroll, herd.Count, 40f,
+                (row, i) => { if (DevRow(row, herd[i].Id == _horseId, herd[i].Name, C.BreedName(herd[i]), "Pick " + herd[i].Name + ".")) _horseId = herd[i].Id; }, "No horses in your herd.");
         }
 
         internal void DrawDeveloperWorldTab(Rect body)
@@ -280,7 +300,7 @@ namespace TabsBannerlord.Plugin
             DevBox(list, "SETTLEMENTS");
             DevList(new Rect(list.x + 8f, list.y + 34f, list.width - 16f, list.height - 42f), ref _placeScroll, places.Count, 40f,
                 (row, i) => { if (DevRow(row, places[i].Id == _settlementId, places[i].Name, places[i].Type.ToString(), "Pick " + places[i].Name + ".")) _settlementId = places[i].Id; }, "No settlements.");
-            List<Clan> clans = C.State.Clans.Where(c => c.Id != C.State.PlayerClan?.Id).OrderBy(c => c.Name, StringComparer.Ordinal).ToList();
+            List<Clan> clans = C.DeveloperClans();
             var mid = new Rect(list.xMax + 24f, body.y, 360f, body.height);
             DevBox(mid, "CLANS");
             DevList(new Rect(mid.x + 8f, mid.y + 34f, mid.width - 16f, mid.height - 42f), ref _clanScroll, clans.Count, 40f,

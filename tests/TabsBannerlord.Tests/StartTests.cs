@@ -74,6 +74,17 @@ namespace TabsBannerlord.Tests
             Assert.Matches("Label \"Aldo's [A-Za-z]+ rose to [0-9]+\\.\"", text);
         }
 
+        /// <summary>The developer screen's Party tab: a horse of the picked breed joins the herd, and the picked horse is trained to the top once, a second time refused.</summary>
+        [Fact]
+        public void ThePartyTabAddsAHorseOfThePickedBreedAndTrainsIt()
+        {
+            string text = FromTheMap("key F8\nframes 3\nclick Party\nclick Destrier\nclick Add a horse\nframes 2\nscreen\ntip Pick\nclick Train the horse\nframes 2\nscreen\nclick Train the horse\nframes 2\nscreen\n", true);
+            Assert.DoesNotContain("Nothing to click", text);
+            Assert.Matches("Label \"Developer: [A-Za-z]+, a destrier (mare|stallion), joined your herd.\"", text);
+            Assert.Matches("Label \"Developer: [A-Za-z]+ is now Veteran.\"", text);
+            Assert.Matches("Label \"[A-Za-z]+ is already Veteran.\"", text);
+        }
+
         /// <summary>Links made outside a page (the front page's "Your pages", a name on the characters window) open that page, its category in the heading.</summary>
         [Fact]
         public void EncyclopediaLinksFromOutsideAPageOpenIt()
