@@ -150,7 +150,11 @@ namespace TabsBannerlord.Plugin
             {
                 bool queued = Enumerable.Range(0, battle.QueuedDeploymentOrderCount).Any(i => battle.GetDeploymentQueuedOrder(i) == o.order);
                 if (Ui.TabButton(new Rect(x, y, o.width, 30f), o.icon, o.key, selectedCount > 0 ? o.hint : "Select troops first.", selectedCount > 0, queued))
-                    battle.QueueDeploymentOrder(o.order, null);
+                {
+                    // Move waits for a ground click; the others are queued at once.
+                    if (o.order == GroupOrder.Move) battle.ArmDeploymentMove();
+                    else battle.QueueDeploymentOrder(o.order, null);
+                }
                 x += o.width + 4f;
             }
             return x;

@@ -111,7 +111,8 @@ namespace DM
         static string Key(string name) => name.ToUpperInvariant().Replace(' ', '_');
 
         public Faction[] GetFactions() => _factions.ToArray();
-        public UnitBlueprint[] GetUnitBlueprints() => _factions.SelectMany(f => f.Units).Distinct().ToArray();
+        /// <summary>Every unit blueprint: the factions' units and the mounts they ride.</summary>
+        public UnitBlueprint[] GetUnitBlueprints() => _factions.SelectMany(f => f.Units).SelectMany(u => new[] { u, u.Mount }).Where(u => u != null).Distinct().ToArray();
         public MapAsset[] GetMapAssets() => _maps.ToArray();
 
         DatabaseEntity Entity(string name) => new DatabaseEntity(name, new DatabaseID(_nextId++));

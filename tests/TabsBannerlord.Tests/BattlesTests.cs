@@ -1,6 +1,7 @@
 using System.Linq;
 using TabsBannerlord.Core.Battle;
 using TabsBannerlord.Core.Campaign;
+using TabsBannerlord.Core.Content;
 using TabsBannerlord.Core.State;
 using Xunit;
 
@@ -206,6 +207,28 @@ namespace TabsBannerlord.Tests
             Assert.Equal(PartyState.Active, c.State.PlayerParty.State);
             Assert.Equal(PlayerActivity.Idle, c.State.Player.Activity);
             Assert.Equal(me.Id, c.State.PlayerParty.Troops.Heroes.Single());
+        }
+
+        /// <summary>Heroes go into the player's battle in their gear and on their horses: the player with the sword he bought and equipped, on the horse he rides, the enemy lord on his own; afterwards the player's horse counts the battle.</summary>
+        [Fact]
+        public void HeroesTakeTheirGearAndHorsesIntoBattle()
+        {
+            var c = Fixture.Campaign();
+            Hero me = c.State.PlayerHero;
+            me.UnitId = "unit.north.footman"; me.Skills["riding"] = 120; c.State.PlayerClan.Gold = 100000;
+            var horse = c.MarketHorses("town.harrowgate").First(h => Campaign.BreedOf(h).Kind != HorseKind.Pack && c.HorseRideReason(h, null) == "");
+            Assert.True(c.BuyHorse(horse.Id).Ok && c.AssignMount(me.Id, horse.Id).Ok);
+            Assert.True(c.TradeEquipment("kit.footman_sword", true).Ok && c.EquipHeroItem(me.Id, "kit.footman_sword").Ok);
+            Party lord = Lord(c, "clan.solari");
+            c.EnsureLordHorses();
+            var enc = Meet(c, c.State.PlayerPartyId, lord.Id);
+            c.BeginBattle();
+            Combatant mine = enc.Manifest.Combatants.Single(x => x.HeroId == me.Id), his = enc.Manifest.Combatants.Single(x => x.HeroId == lord.LeaderHeroId);
+            Assert.Equal("kit.footman_sword", mine.Loadout.WeaponId);
+            Assert.Equal(horse.Id, mine.Mount.HorseId);
+            Assert.Equal(c.LordHorse(c.State.Heroes.Get(lord.LeaderHeroId)).Id, his.Mount.HorseId);
+            Assert.True(c.SubmitBattleResult(AutoResolver.Simulate(c, enc, c.State.Random.Get("test"))).Success);
+            Assert.Equal(1, horse.Battles);
         }
     }
 }

@@ -106,7 +106,10 @@ namespace TabsBannerlord.Tests
         }
 
         /// <summary>The developer tools' Field test fought from the map, infantry (1) picked on the order bar, then the given lines.</summary>
-        static string InTheFieldTest(string lines) => FromTheMap("key F8\nframes 3\nclick Field\nframes 3\nclick Start the battle\nframes 120\nclick Begin battle\nframes 30\nkey Alpha1\nframes 2\n" + lines, true);
+        static string InTheFieldTest(string lines) => InTheFieldDeployment("click Begin battle\nframes 30\nkey Alpha1\nframes 2\n" + lines);
+
+        /// <summary>The developer tools' Field test started from the map, in its deployment, then the given lines.</summary>
+        static string InTheFieldDeployment(string lines) => FromTheMap("key F8\nframes 3\nclick Field\nframes 3\nclick Start the battle\nframes 120\n" + lines, true);
 
         /// <summary>Fall back for the infantry walks the player's infantry back from their own centre; the enemy's infantry are not steered.</summary>
         [Fact]
@@ -129,6 +132,18 @@ namespace TabsBannerlord.Tests
             Assert.Matches("Unit Red Peasant x[0-9]+, [0-9]+ standing, looking \\(-0.[1-9]", text[1]);
             Assert.Matches("Unit Red Archer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text[1]);
             Assert.Matches("Unit Blue Shield Bearer x[0-9]+, [0-9]+ standing, looking \\(0.00, 0.00, 1.00\\)", text[1]);
+        }
+
+        /// <summary>In deployment, the bar's Move (F3) waits for a ground click, which queues Move for the selected infantry; Escape and a right click call it off.</summary>
+        [Fact]
+        public void TheDeploymentBarsMoveWaitsForAGroundClick()
+        {
+            string[] text = InTheFieldDeployment("key Alpha1\nframes 2\nclick F3\nframes 3\nkey Escape\nframes 3\nscreen\nclick F3\nframes 3\nclickat 960 600 right\nframes 3\nscreen\n"
+                + "click F3\nframes 3\nscreen\nclickat 960 600\nframes 3\nscreen\n").Split("> screen");
+            Assert.All(text[1..3], t => Assert.DoesNotContain("Choose move destination", t));
+            Assert.All(text[1..3], t => Assert.DoesNotContain("waiting for Begin battle. Move", t));
+            Assert.Contains("Label \"Choose move destination: click the ground. Right-click or Escape cancels.\"", text[3]);
+            Assert.Contains("[Troops with an order waiting for Begin battle. Move]", text[4]);
         }
 
         /// <summary>A formation picked on the battle's order bar forms the selected infantry up, with its feedback; the archers are left be.</summary>

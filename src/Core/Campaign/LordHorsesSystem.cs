@@ -162,6 +162,12 @@ namespace TabsBannerlord.Core.Campaign
             // Null when the hero has no horse, its breed is unknown, its injury forbids riding, or
             // it is younger than the breed's working age.
             if (m is null || breed is null || !Horses.Rideable(m.Injury) || C.HorseAge(m) < Horses.WorkingAge(breed.Kind)) return null;
+            return MountForBattle(m, hero);
+        }
+        /// <summary>A horse's battle stats under its rider.</summary>
+        internal MountSpec MountForBattle(HorseState m, Hero hero)
+        {
+            var breed = Campaign.BreedOf(m);
             var stats = C.HorseCurrentStats(m);
             double skill = Math.Max(0, Math.Min(300, hero.Skill("riding")));
             // Riding skill is clamped to 0..300, and it scales speed and manoeuvre together with

@@ -79,7 +79,10 @@ namespace TabsBannerlord.Core.Campaign
                         Hero h = State.Heroes.Get(hid);
                         if (h == null || !h.CanFight || squad && !e.SquadHeroes.Contains(hid)) continue;
                         UnitDef u = UnitDef(h.UnitId);
-                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = (u?.Tier ?? 1) + h.Level / 10, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1, Group = ManifestBuilder.Group(u) });
+                        m.Combatants.Add(new Combatant { Id = m.Combatants.Count + 1, Side = side, PartyId = pid, UnitId = h.UnitId, HeroId = h.Id, Role = u?.Role ?? TroopRole.Warrior, Tier = (u?.Tier ?? 1) + h.Level / 10, Slots = u?.Slots ?? 1, Workload = u?.Workload ?? 1, Group = ManifestBuilder.Group(u),
+                            Loadout = CopyHeroLoadout(h.Loadout), EquipmentStats = h.Loadout != null ? HeroEquipmentStats(h, null) : null,
+                            // A lord of an AI clan rides his own horse; a riding hero of the player's clan, his horse from the herd.
+                            Mount = LordMountForBattle(h) ?? (HeroRides(h) ? LordHorsesSystem.MountForBattle(HeroMount(h), h) : null) });
                     }
                     foreach (TroopStack st in p.Troops.Stacks)
                     {
