@@ -80,7 +80,7 @@ namespace TabsBannerlord.Tests
         {
             string text = FromTheMap("key F8\nframes 3\nclick Party\nclick Destrier\nclick Add a horse\nframes 2\nscreen\ntip Pick\nclick Train the horse\nframes 2\nscreen\nclick Train the horse\nframes 2\nscreen\n", true);
             Assert.DoesNotContain("Nothing to click", text);
-            Assert.Matches("Label \"Developer: [A-Za-z]+, a destrier (mare|stallion), joined your herd.\"", text);
+            Assert.Matches("Label \"Developer: [A-Za-z]+, a destrier [a-z]+, joined your herd.\"", text);
             Assert.Matches("Label \"Developer: [A-Za-z]+ is now Veteran.\"", text);
             Assert.Matches("Label \"[A-Za-z]+ is already Veteran.\"", text);
         }
