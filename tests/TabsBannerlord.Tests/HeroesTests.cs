@@ -305,6 +305,21 @@ namespace TabsBannerlord.Tests
         }
     
         [Fact]
+        public void HiredVolunteersComeBackOfTheCulturesTroops()
+        {
+            var c = CampaignFactory.Create(Pack.Load(), new NewCampaignOptions { Seed = 11, ScenarioId = "scenario.vale", StartId = "start.wanderer", PlayerName = "Ada" });
+            var town = c.CurrentSettlement();
+            c.State.PlayerClan.Gold = 20000;
+            c.AdjustNotableRelation(c.SettlementNotable(town.Id).Id, 100, "test");
+            for (int i = 0; i < town.Recruits.Count; i++) if (town.Recruits[i].Available) Assert.True(c.Recruit(i).Ok);
+            Assert.DoesNotContain(town.Recruits, slot => slot.Available);
+            Days(c, 3);
+            var table = c.Content.Culture(town.CultureId).TownRecruits.Select(w => w.Unit).ToList();
+            Assert.Contains(town.Recruits, slot => slot.Available);
+            Assert.All(town.Recruits.Where(slot => slot.Available), slot => Assert.Contains(slot.UnitId, table));
+        }
+
+        [Fact]
         public void ChildrenAreRaisedStageByStage()
         {
             var c = Fixture.Campaign();

@@ -11,10 +11,11 @@ namespace TabsBannerlord.Tests
     public class SiegesTests
     {
         /// <summary>The player's clan serves the north (at war with the south) and leads a strong warband out on the map.</summary>
-        static Campaign North(int footmen, string near = null)
+        static Campaign North(int footmen, string near = null, bool vassal = false)
         {
             var c = Fixture.Campaign();
-            c.State.PlayerClan.KingdomId = "kingdom.north";
+            if (vassal) { c.State.PlayerClan.Renown = 150; Assert.True(c.JoinKingdomService("kingdom.north", true).Ok); }
+            else c.State.PlayerClan.KingdomId = "kingdom.north";
             var p = c.State.PlayerParty;
             p.Troops.Add("unit.north.footman", footmen);
             p.Food = 500;
@@ -69,6 +70,26 @@ namespace TabsBannerlord.Tests
             Assert.Equal("", c.CeremonyReason(c.PendingCutScene));
             Assert.Null(c.PlayerSiege);
             Assert.DoesNotContain(c.State.Parties, p => p.Kind == PartyKind.SiegeDefender);
+        }
+
+        [Fact]
+        public void ACastleStormedByAVassalGoesToTheCouncilsFiefAward()
+        {
+            var c = North(200, "castle.caldera", true);
+            Assert.True(c.BesiegeSettlement("castle.caldera").Ok);
+            Hours(c, 6);
+            Assert.True(c.AssaultSettlement(SiegeCapturePolicy.Occupy).Ok);
+            Assert.True(c.ChooseAutoResolve().Success);
+            Assert.True(c.ChooseAutoResolve().Success);
+            var castle = c.State.Settlements.Require("castle.caldera");
+            Assert.Contains(c.State.Log, l => l.Text == castle.Name + " remains under " + c.State.PlayerClan.Name + " pending the kingdom council's fief award.");
+            var grant = c.State.Politics.Decisions.Single(d => d.Kind == KingdomDecisionKind.FiefGrant);
+            Assert.Equal((KingdomDecisionStatus.Queued, "clan.ashby"), (grant.Status, grant.RecipientClanId));
+            Hours(c, 24);
+            Assert.Equal(KingdomDecisionStatus.Voting, grant.Status);
+            Hours(c, 72);
+            Assert.True(grant.Passed);
+            Assert.Equal("clan.ashby", castle.OwnerClanId);
         }
 
         [Fact]

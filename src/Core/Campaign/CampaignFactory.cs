@@ -365,18 +365,7 @@ public static partial class CampaignFactory
 
         // Recruit availability.
         var rrng = g.Random.Get("recruitment");
-        foreach (var s in g.Settlements.Where(x => x.Type != SettlementType.Hideout))
-        {
-            var cul = content.Culture(s.CultureId);
-            var table = s.Type == SettlementType.Village ? cul.VillageRecruits : cul.TownRecruits;
-            foreach (var slot in s.Recruits)
-                if (table.Count > 0 && rrng.Chance(0.75))
-                {
-                    int idx = rrng.PickWeighted(new System.Collections.Generic.List<double>(table.Select(w => w.Weight)));
-                    // A negative index from PickWeighted leaves the slot unavailable.
-                    if (idx >= 0) { slot.UnitId = table[idx].Unit; slot.Available = true; }
-                }
-        }
+        foreach (var s in g.Settlements.Where(x => x.Type != SettlementType.Hideout)) FillRecruits(content, s, rrng);
 
         // These run only after every hero, party and settlement exists.
         campaign.EnsureNotableFields();
@@ -391,6 +380,20 @@ public static partial class CampaignFactory
         // Revision starts at 1 once setup is complete.
         g.Revision = 1;
         return campaign;
+    }
+
+    /// <summary>Fills each empty volunteer slot, three in four, from the culture's village or town recruits.</summary>
+    internal static void FillRecruits(ContentDatabase content, Settlement s, RandomStream rrng)
+    {
+        var cul = content.Culture(s.CultureId);
+        var table = s.Type == SettlementType.Village ? cul.VillageRecruits : cul.TownRecruits;
+        foreach (var slot in s.Recruits.Where(x => !x.Available))
+            if (table.Count > 0 && rrng.Chance(0.75))
+            {
+                int idx = rrng.PickWeighted(new System.Collections.Generic.List<double>(table.Select(w => w.Weight)));
+                // A negative index from PickWeighted leaves the slot unavailable.
+                if (idx >= 0) { slot.UnitId = table[idx].Unit; slot.Available = true; }
+            }
     }
 
     static string PickName(CultureDef c, RandomStream rng, System.Collections.Generic.HashSet<string> used)

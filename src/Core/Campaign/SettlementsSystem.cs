@@ -584,6 +584,7 @@ namespace TabsBannerlord.Core.Campaign
             foreach (var s in State.Settlements.Where(x => x.Type != SettlementType.Hideout))
             {
                 SyncOwner(s);
+                if (C.TryBeginRecruitPoolRecovery(s)) CampaignFactory.FillRecruits(C.Content, s, State.Random.Get("recruitment"));
                 double prosperity = ProsperityForecast(s).Change, security = SecurityChange(s), loyalty = LoyaltyChange(s);
                 s.Militia = Math.Max(0, s.Militia + (int)MilitiaForecast(s).Change);
                 s.Prosperity = Math.Max(0, s.Prosperity + prosperity);

@@ -311,6 +311,7 @@ namespace TabsBannerlord.Core.Campaign
                 OutcomeCommitter.ReleaseHero(C, h, s.Name + " fell to their realm");
             report?.Lines.Add(clan.Name + " took " + s.Name + ".");
             C.CutScenesSystem.OnCapture(s, besieger);
+            C.QueueCapturedFiefCouncil(siege, clan, s);
             EndSiege(siege, clan.Name + " took " + s.Name + (old != null ? " from " + old.Name : "") + ".");
         }
 
