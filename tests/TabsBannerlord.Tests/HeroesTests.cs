@@ -42,6 +42,16 @@ namespace TabsBannerlord.Tests
             return rowena;
         }
 
+        // Married to Rowena, the player has a child born the next day.
+        static Hero NewbornChild(Campaign c)
+        {
+            var rowena = WinRowena(c);
+            c.Propose(rowena.Id);
+            rowena.ChildDueDay = c.State.Clock.Day;
+            Days(c, 1);
+            return c.ChildrenOf(c.State.PlayerHero).Single();
+        }
+
         [Fact]
         public void TheKeepIsOpenToTheRealmOrForABribe()
         {
@@ -308,11 +318,7 @@ namespace TabsBannerlord.Tests
         public void ChildrenAreRaisedStageByStage()
         {
             var c = Fixture.Campaign();
-            var rowena = WinRowena(c);
-            c.Propose(rowena.Id);
-            rowena.ChildDueDay = c.State.Clock.Day;
-            Days(c, 1);
-            var child = c.ChildrenOf(c.State.PlayerHero).Single();
+            var child = NewbornChild(c);
             Assert.Empty(c.EducationDue());
             child.BornDay -= 2 * 84;
             var (due, step) = c.EducationDue().Single();
@@ -329,6 +335,22 @@ namespace TabsBannerlord.Tests
             Days(c, 1);
             Assert.Equal("adolescence", c.EducationDue().Single().Item2.StageId);
             Assert.True(child.Education.ContainsKey("childhood"));
+        }
+
+        [Fact]
+        public void TheLastStageLeftOpenIsDecidedAsTheChildComesOfAge()
+        {
+            var c = Fixture.Campaign();
+            var child = NewbornChild(c);
+            child.BornDay -= 16 * 84;
+            Days(c, 3);
+            Assert.Equal("adulthood", c.EducationDue().Single().Item2.StageId);
+            int skills = child.Skills.Values.Sum();
+            child.BornDay = c.State.Clock.Day + 2 - 18 * 84;
+            Days(c, 2);
+            Assert.True(c.IsGrown(child));
+            var choice = Core.Content.CharacterCreation.LifeStageChoice("adulthood", child.Education["adulthood"]);
+            Assert.Equal(skills + choice.SkillBonuses.Values.Sum(), child.Skills.Values.Sum());
         }
 
         [Fact]

@@ -833,7 +833,7 @@ namespace TabsBannerlord.Core.Campaign
             return choice;
         }
 
-        // A stage left open is decided when the next falls due (or at once for other clans' children).
+        // A stage left open is decided when the next falls due, the last on the day before the child comes of age (or at once for other clans' children).
         void EducationDaily()
         {
             var rng = State.Random.Get("families.education");
@@ -842,7 +842,7 @@ namespace TabsBannerlord.Core.Campaign
                 var next = NextEducation(child);
                 if (next == null) continue;
                 int i = Families.EducationAges.ToList().FindIndex(x => x.StageId == next.StageId);
-                bool overdue = child.ClanId != State.PlayerClanId || i + 1 < Families.EducationAges.Count && HeroAge(child) >= Families.EducationAges[i + 1].Age;
+                bool overdue = child.ClanId != State.PlayerClanId || HeroAge(child) >= (i + 1 < Families.EducationAges.Count ? Families.EducationAges[i + 1].Age : Families.GrownAge - 1.0 / Families.DaysPerYear);
                 if (!overdue) continue;
                 var stage = Families.EducationStage(next.StageId);
                 Educate(child, stage.Id, stage.Choices[rng.Range(0, stage.Choices.Count)].Id);
