@@ -330,6 +330,20 @@ namespace TabsBannerlord.Tests
         }
 
         [Fact]
+        public void AVillageWithFiftyDamageOrMoreRecruitsNobodyUntilItIsRepaired()
+        {
+            var c = CampaignFactory.Create(Pack.Load(), new NewCampaignOptions { Seed = 7, ScenarioId = "scenario.vale", StartId = "start.wanderer", PlayerName = "Ada" });
+            var village = c.State.Settlements.First(s => s.Type == Core.Content.SettlementType.Village);
+            foreach (var slot in village.Recruits) slot.Available = false;
+            village.VillageRecovery = new VillageRecoveryState { Damage = 70 };
+            Days(c, 1);
+            Assert.Equal(village.Name + " is too damaged to recruit (50/100).", c.RecruitSlotRelationReason(village, village.Recruits[0], c.State.PlayerClanId));
+            Assert.DoesNotContain(village.Recruits, slot => slot.Available);
+            Days(c, 1);
+            Assert.Contains(village.Recruits, slot => slot.Available);
+        }
+
+        [Fact]
         public void ChildrenAreRaisedStageByStage()
         {
             var c = Fixture.Campaign();

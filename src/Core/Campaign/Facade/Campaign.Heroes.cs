@@ -1864,9 +1864,10 @@ namespace TabsBannerlord.Core.Campaign
         }
 
         public long RecruitPrice(Party party, UnitDef unit) => (long)Math.Round(Math.Max(0, unit?.RecruitCost ?? 0) * (1 - Math.Min(0.5, Math.Max(0, PartyPerk(party, PerkEffect.RecruitCost)))));
-        /// <summary>Villages recruit unless they are being raided or their town is under siege.</summary>
+        /// <summary>Villages recruit unless they are being raided, their town is under siege or they have 50 damage or more.</summary>
         public string VillageRecruitmentReason(Settlement s) => IsVillageBeingRaided(s) ? s.Name + " is being raided." :
-            s != null && s.Type == SettlementType.Village && IsSettlementBesieged(State.Settlements.Get(s.BoundTo)) ? "The villagers have fled the siege of " + State.Settlements.Get(s.BoundTo).Name + "." : "";
+            s != null && s.Type == SettlementType.Village && IsSettlementBesieged(State.Settlements.Get(s.BoundTo)) ? "The villagers have fled the siege of " + State.Settlements.Get(s.BoundTo).Name + "." :
+            (s?.VillageRecovery?.Damage ?? 0) >= 50 ? s.Name + " is too damaged to recruit (" + s.VillageRecovery.Damage + "/100)." : "";
 
         public bool IsStationedGovernor(Settlement s, Hero hero) => hero != null && SettlementGovernor(s) == hero && hero.SettlementId == s.Id && string.IsNullOrEmpty(hero.PartyId);
 
