@@ -747,7 +747,7 @@ namespace TabsBannerlord.Core.Campaign
                     // Peace is checked again against the current first offer's reason, as in
                     // Reason.
                     return C.PeaceOffers(State.FactionOf(State.Clans.Get(s.ClanId)))
-                            .FirstOrDefault()?.Reason ?? "";
+                            .FirstOrDefault()?.Reason ?? "You can't make peace with them.";
                 default:
                     return "";
             }
