@@ -58,6 +58,8 @@ namespace TabsBannerlord.Tests
             Assert.Single(c.State.CustomContent.Cultures);
             var again = new Campaign(content, c.State);
             Assert.Equal(c.World.Rows, again.World.Rows);
+            o = Options(); o.ScenarioId = "scenario.continent"; o.StartSettlementId = "castle.r1.1";
+            Assert.Equal("castle.r1.1", CampaignFactory.Create(content, o).CurrentSettlement().Id);
             Assert.True(c.GoToSettlement("town.r1.capital").Ok);
         }
 

@@ -89,8 +89,8 @@ public static partial class CampaignFactory
                 errors.Add("Only an independent start can choose where to begin.");
             bool known = p != null
                 ? ProceduralWorld.SettlementIds(p.Realms).Contains(o.StartSettlementId)
-                : content.Worlds.ContainsKey(scenario.World) && content.World(scenario.World).Locations.Any(
-                    l => l.Id == o.StartSettlementId && l.Type != SettlementType.Hideout);
+                : (scenario.World == "world.continent" ? ProceduralWorld.Generate(o.Seed) : content.Worlds.ContainsKey(scenario.World) ? content.World(scenario.World) : null)?.Locations.Any(
+                    l => l.Id == o.StartSettlementId && l.Type != SettlementType.Hideout) == true;
             if (!known) errors.Add("Pick a town, castle or village to start in.");
         }
         if (HasCreationChoices(o) && !HasLifeStages(o))
