@@ -28,9 +28,9 @@ namespace TabsBannerlord.Core.Campaign {
             var changed = false;
             if (State.ClanArmy == null) { State.ClanArmy = new ClanArmyState(); changed = true; }
             var army = State.ClanArmy;
-            // The member list is only created for an inactive army, so an active army with a null
-            // list keeps it null; later checks guard against that.
-            if (!army.Active && army.Members == null) { army.Members = new System.Collections.Generic.List<ClanArmyMember>(); changed = true; }
+            // The member list is created whenever it is missing, whether or not the army is
+            // active, so later code can read it.
+            if (army.Members == null) { army.Members = new System.Collections.Generic.List<ClanArmyMember>(); changed = true; }
             // A LastDailyDay of -1 means unset and is replaced with the current day.
             if (army.LastDailyDay == -1) { army.LastDailyDay = State.Clock.Day; changed = true; }
             if (changed) State.Touch();
