@@ -333,7 +333,9 @@ namespace TabsBannerlord.Tests
             Assert.True(c.AnswerCallToWar(c.PendingCallsTo("clan.player")[0].Id, true).Ok);
             Assert.True(c.State.AtWar("clan.player", South));
             Assert.True(c.DeveloperRulerDies(South).Ok);
-            Assert.Contains(c.State.Politics.Decisions, d => d.KingdomId == South && d.Kind == KingdomDecisionKind.RulerElection);
+            var election = c.State.Politics.Decisions.Single(d => d.KingdomId == South && d.Kind == KingdomDecisionKind.RulerElection);
+            Assert.Equal("Developer: 1 council vote decided.", c.DeveloperCloseCouncilVotes().Message);
+            Assert.Equal(KingdomDecisionStatus.Resolved, election.Status);
         }
 
         [Fact]

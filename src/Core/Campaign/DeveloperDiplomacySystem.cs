@@ -227,12 +227,12 @@ namespace TabsBannerlord.Core.Campaign
             // Only decisions whose status is Voting are touched; other live states are left alone.
             foreach (KingdomDecision d in State.Politics.Decisions.Where(d => d.Status == KingdomDecisionStatus.Voting))
             {
-                // The voting window is backdated so it ends at the current minute and spans 2880
-                // minutes. At minute 10000 it opens at 7120 and closes at 10000; at minute 1000
-                // the open time clamps to 0 and the close becomes 2880.
+                // The voting window is backdated so it ends at the current minute and spans up to
+                // 2880 minutes. At minute 10000 it opens at 7120 and closes at 10000; at minute
+                // 1000 the open time clamps to 0 and the close stays at 1000.
                 d.ClosesMinute = State.Clock.Minute;
                 d.OpenedMinute = Math.Max(0L, d.ClosesMinute - 2880L);
-                d.ClosesMinute = d.OpenedMinute + 2880L;
+                d.ClosesMinute = Math.Min(State.Clock.Minute, d.OpenedMinute + 2880L);
                 // Keeps the creation time no later than the new opening time.
                 d.CreatedMinute = Math.Min(d.CreatedMinute, d.OpenedMinute);
                 closed++;
