@@ -75,7 +75,7 @@ namespace TabsBannerlord.Core.Campaign
             var clan = State.Clans.Get(h.ClanId);
             // Clan leaders start at 0.06 and others at 0.02, and clan gold adds up to 0.04. For
             // example, 100000 gold adds 0.02, and 200000 or more adds the full 0.04.
-            double quality = (clan != null && clan.LeaderHeroId == h.Id ? 0.06 : 0.02) + Math.Min(0.04, (clan != null ? clan.Gold : 0L) / 500000.0);
+            double quality = (clan != null && clan.LeaderHeroId == h.Id ? 0.06 : 0.02) + Math.Min(0.04, (clan != null ? clan.Gold : 0L) / 5000000.0);
             var horse = C.CreateHorse(breed, rng, 5 + rng.Range(0, 6), quality, "Bred for " + h.Name);
             horse.Id = "lordhorse." + h.Id + "." + State.Clock.Day;
             horse.Place = HorsePlace.Party;
