@@ -30,8 +30,10 @@ namespace TabsBannerlord.Core.Diagnostics
                     if (definition.Value == null || definition.Value.Id != definition.Key || !Tournaments.IsAbilityId(definition.Key))
                         errors.Add($"ability {definition.Key} is malformed");
 
+            if (state.Heroes != null)
             foreach (var hero in state.Heroes)
             {
+                if (hero == null) continue;
                 var known = hero.Abilities ?? new List<string>();
                 // With ordinal comparison, a distinct count below the list count means a repeat,
                 // e.g. ["a","b","a"] gives 2 against 3.
@@ -66,7 +68,7 @@ namespace TabsBannerlord.Core.Diagnostics
                 if (string.IsNullOrEmpty(tournament.Id) || !ids.Add(tournament.Id)) errors.Add($"{label} has a missing or repeated id");
 
                 // A null TownId is looked up as the empty string.
-                var town = state.Settlements.Get(tournament.TownId ?? "");
+                var town = state.Settlements?.Get(tournament.TownId ?? "");
                 // The one-tournament-per-town check runs only for records held at an actual town.
                 if (town == null || town.Type != SettlementType.Town) errors.Add($"{label} is not held at a town");
                 else if (!towns.Add(town.Id)) errors.Add($"{label} is the second tournament at {town.Id}");
