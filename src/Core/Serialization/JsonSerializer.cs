@@ -225,7 +225,7 @@ namespace TabsBannerlord.Core.Serialization
                 // texts that convert to the same key, such as "1" and "01" for int, leave the
                 // later value.
                 var dict = (IDictionary)Activator.CreateInstance(t);
-                Type keyType = t.IsGenericType ? t.GetGenericArguments()[0] : typeof(string);
+                Type keyType = DictionaryKeyType(t);
                 Type valueType = DictionaryValueType(t);
                 JsonObject o = node.AsObject;
                 foreach (string key in o.Keys)
@@ -237,7 +237,7 @@ namespace TabsBannerlord.Core.Serialization
                 }
                 return dict;
             }
-            if (t.IsGenericType && IsCollection(t))
+            if (IsCollection(t))
             {
                 Type element = EnumerableElementType(t);
                 object coll = Activator.CreateInstance(t);
@@ -301,7 +301,7 @@ namespace TabsBannerlord.Core.Serialization
             var dict = existing as IDictionary;
             if (dict != null)
             {
-                Type keyType = existing.GetType().IsGenericType ? existing.GetType().GetGenericArguments()[0] : typeof(string);
+                Type keyType = DictionaryKeyType(existing.GetType());
                 // Non-string keys would need conversion, so such a dictionary is replaced with a
                 // fresh one instead.
                 if (keyType != typeof(string)) return false;
@@ -343,6 +343,13 @@ namespace TabsBannerlord.Core.Serialization
             for (Type cur = t; cur != null; cur = cur.BaseType)
                 if (cur.IsGenericType && cur.GetGenericArguments().Length == 2) return cur.GetGenericArguments()[1];
             return typeof(object);
+        }
+
+        private static Type DictionaryKeyType(Type t)
+        {
+            foreach (Type i in t.GetInterfaces())
+                if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IDictionary<,>)) return i.GetGenericArguments()[0];
+            return typeof(string);
         }
 
         private static Type EnumerableElementType(Type t)
