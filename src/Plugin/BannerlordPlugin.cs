@@ -750,7 +750,7 @@ namespace TabsBannerlord.Plugin
                 if (!IsDeveloperSiege && Campaign != null && ActiveBattle == null)
                     SaveCampaign(ActiveSlot, SaveKind.Autosave, "game closed");
             }
-            catch (Exception) { }
+            catch (Exception e) { Logger.LogError("[save] autosave on close failed: " + e); }
             try { ActiveBattle?.ReleaseEquipment(); }
             catch (Exception e) { Logger.LogWarning("[battle] equipment cleanup: " + e.Message); }
             try { Intro?.Dispose(); } catch (Exception) { }
