@@ -424,7 +424,7 @@ namespace TabsBannerlord.Plugin
                 // Entering: inside the door lane and within 3 of the front wall, aim 1.2 into the
                 // hall. In front but off the lane, line up on the door 1.6 out. Beside or behind
                 // the keep, go to the near front corner first.
-                if(atDoor && start.z>outer.MinZ-3f) return World(doorX, hall.MinZ+1.2f);
+                if(atDoor && start.z>outer.MinZ-3f && start.z<hall.MinZ) return World(doorX, hall.MinZ+1.2f);
                 if(start.z<outer.MinZ-0.5f) return World(doorX, outer.MinZ-1.6f);
                 return World(start.x<doorX?outer.MinX-1.8f:outer.MaxX+1.8f, outer.MinZ-2.2f);
             }
