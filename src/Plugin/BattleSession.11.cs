@@ -689,7 +689,7 @@ namespace TabsBannerlord.Plugin
                 return;
             }
             Bind(c, unit);
-            RememberOpeningPlacement(c, point, Quaternion.LookRotation(zone.Forward));
+            RememberOpeningPlacement(c, point, rot);
         }
 
         private void Bind(Combatant c, Unit unit)
