@@ -57,14 +57,14 @@ namespace TabsBannerlord.Plugin
                 access.Add((SiegeJob.Ladder, i, Math.Max(1f, 1.6f), SiegeWorld(SiegeLayout.LadderXs[i], 0f, -5.7f)));
 
             List<SiegeUnitInfo> assault = walkers.Where(u => !u.Ranged).OrderBy(u => u.P.x).ToList();
-            int archers = infantryWalkers.Count(u => u.Ranged);
+            int archers = walkers.Count(u => u.Ranged);
             // Archers join the assault when no defender is on the wall or they are few: with 40 in
             // the assault the limit is max(2, 5) = 5.
             bool archersAssault = assault.Count > 0 && (defendersOnWall == 0 || archers <= Math.Max(2, assault.Count / 8));
-            List<SiegeUnitInfo> bought = infantryWalkers.Where(u => u.Ranged).Concat(archersAssault ? assault : assault.Where(SiegeCharging)).ToList();
-            bool[] usable = access.Select(a => a.Target == 0 || a.Target == -1 ? _siegeLayout.LeftBreach :
-                                            a.Target == 1 ? _siegeLayout.RightBreach :
+            List<SiegeUnitInfo> bought = walkers.Where(u => archersAssault && u.Ranged).Concat(archersAssault ? assault : assault.Where(SiegeCharging)).ToList();
+            bool[] usable = access.Select(a => a.Job == SiegeJob.Breach ? (a.Target == -1 ? _siegeLayout.LeftBreach : _siegeLayout.RightBreach) :
                                             a.Job == SiegeJob.Gate ? gateOpen :
+                                            a.Job == SiegeJob.Ladder ||
                                             engines.Towers.Any(t => t.Side == a.Target && t.Present)).ToArray();
             float total = 0f; for (int i = 0; i < access.Count; i++) if (usable[i]) total += access[i].Size;
             // Each usable point gets a share of bought proportional to its size, rounded to
@@ -106,7 +106,7 @@ namespace TabsBannerlord.Plugin
                 SetJob(u, access[best].Job, access[best].Target, 0);
             }
 
-            List<SiegeUnitInfo> archerWaiters = archersAssault ? new List<SiegeUnitInfo>() : assault.Where(u => u.Ranged && u.Cavalry).ToList();
+            List<SiegeUnitInfo> archerWaiters = archersAssault ? new List<SiegeUnitInfo>() : walkers.Where(u => u.Ranged).ToList();
             List<Vector3> line = FiringLine(archerWaiters.Count);
             // When the line is shorter than the waiters, the extras share the last spot.
             for (int i = 0; i < archerWaiters.Count; i++) SetJob(archerWaiters[i], SiegeJob.FiringLine, 0, i < line.Count ? i : line.Count - 1);
@@ -115,7 +115,7 @@ namespace TabsBannerlord.Plugin
 
             bool pieces = _siegeLayout.LeftBreach || _siegeLayout.RightBreach;
             // This pass runs last, so its job replaces any set above for these walkers.
-            foreach (SiegeUnitInfo u in walkers.Where(u => !u.Ranged && !u.Large))
+            foreach (SiegeUnitInfo u in walkers.Where(u => !u.Ranged && u.Large))
             {
                 bool breach = pieces && SiegeRouteAllowed(u, SiegeJob.Breach, 0);
                 if (gateOpen && SiegeRouteAllowed(u, SiegeJob.Gate, 0)) SetJob(u, SiegeJob.Gate, 0, 0);
@@ -164,7 +164,7 @@ namespace TabsBannerlord.Plugin
             var taken = new HashSet<int>(crew.Select(u => TaskOf(u.C).Slot));
             // When no infantry walker exists, any walker that is neither cavalry nor ranged may
             // crew. Large units never crew.
-            foreach (SiegeUnitInfo u in (infantry.Count > 0 ? infantry : free.Where(u => !u.Cavalry && !u.Ranged).ToList()).Where(u => !u.Large).OrderBy(u => (u.P - at).sqrMagnitude))
+            foreach (SiegeUnitInfo u in (infantry.Count > 0 ? infantry : free.Where(u => !u.Cavalry && !u.Ranged).ToList()).Where(u => !u.Large && !crew.Contains(u)).OrderBy(u => (u.P - at).sqrMagnitude))
             {
                 // Counts the crew already held, so a full crew takes no one.
                 if (crew.Count >= size) return;
