@@ -36,7 +36,7 @@ namespace TabsBannerlord.Plugin
                 return;
             }
             // The group lives on: its leading unit becomes one still standing.
-            if (group > 0 && ActorDown(UnitOf(group)))
+            if (group >= 0 && ActorDown(UnitOf(group)))
                 _units[group] = _actorRegistry.GetActors(group).Select(id => _actors[id]).FirstOrDefault(u => !ActorDown(u));
         }
 
