@@ -135,7 +135,7 @@ internal sealed partial class BattleSession
         position = person.Spawn;
         // Set down only when ground lies within 2 m of the spawn height; hidden people stay in the
         // pen as placed.
-        if (!person.Hidden && TabsAdapter.GroundBelow(position, LockpickSeconds, out var footing) &&
+        if (!person.Hidden && TabsAdapter.GroundBelow(position, 2f, out var footing) &&
             Math.Abs(footing.y - position.y) < 2f) position = footing;
         rotation = Quaternion.LookRotation(person.SpawnFacing);
         return true;
