@@ -373,7 +373,7 @@ namespace TabsBannerlord.Plugin
             if (options.Kind == SandboxMapKind.Siege || options.Kind == SandboxMapKind.Town || options.Kind == SandboxMapKind.Field)
             {
                 RowBreak(ref optionsY);
-                Choice(UiIcon.Sun, "Day", "Noon light.", DeveloperSkipStepsPerFrame, ref options.Hour, ref optionsY, ref col, ref n);
+                Choice(UiIcon.Sun, "Day", "Noon light.", 12, ref options.Hour, ref optionsY, ref col, ref n);
                 Choice(UiIcon.Clock, "Dusk", "Evening light, torches lit.", 19, ref options.Hour, ref optionsY, ref col, ref n);
                 Choice(UiIcon.Moon, "Night", "Night, torches lit.", 23, ref options.Hour, ref optionsY, ref col, ref n);
             }
