@@ -225,9 +225,9 @@ namespace TabsBannerlord.Plugin
         private void PlayPanelSounds()
         {
             int mask = PanelMask();
-            // The comparison runs only when the previous mask is non-negative; the new mask is
+            // The comparison runs only when a previous mask has been stored; the new mask is
             // stored either way.
-            if (_lastPanelMask >= 0) {
+            if (_lastPanelMask != -1) {
                 var sound = UiSounds.ForPanelChange(_lastPanelMask, mask);
                 if (sound is not null) PlayUi(sound.Value);
             }
