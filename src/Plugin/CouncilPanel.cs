@@ -902,6 +902,15 @@ internal sealed class CouncilPanel {
                     (decision.Repeal ? "A passed vote repeals this policy: "
                         : "A passed vote puts this policy in force: ")
                     + CouncilLawEffects(decision.Law));
+            else if (decision != null && decision.Kind
+                    == KingdomDecisionKind.RulerElection)
+                Ui.RealmConfirmationFact(r, 184, UiIcon.Crown,
+                    "Backs " + CampaignUi.Trim((C.State.Clans.Get(
+                        _councilReviewSupport ? decision.CandidateClanId
+                            : decision.RivalClanId)?.Name ?? "?"), 40)
+                        + " for the crown",
+                    "Support backs the candidate clan and opposition backs the "
+                        + "rival. The clan the council chooses takes the crown.");
             else if (decision != null) Ui.RealmConfirmationFact(r, 184, UiIcon.Flag,
                     CouncilPolicyEffects(decision.Policy),
                     "If it passes, it replaces the current policy across the "
