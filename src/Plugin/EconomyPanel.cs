@@ -429,7 +429,7 @@ namespace TabsBannerlord.Plugin
             // count is 0 or less and no trade was tried.
             if (done == 0) return last ?? CommandResult.Fail("Nothing to trade.");
             // A single unit keeps the engine's own message.
-            if (done == 1) return last;
+            if (done == 1 && done == count) return last;
             // A partial batch reports what was done and adds the reason it stopped. For example,
             // asking for 5 and getting 3 gives "Bought 3 … for N denars." followed by the refusal.
             return CommandResult.Success((buying ? "Bought " : "Sold ") + done + " " + row.Name + " for " + paid.ToString("N0") + " denars." + (done < count ? " " + last.Message : ""));
