@@ -512,6 +512,8 @@ namespace TabsBannerlord.Plugin
             target.LeftWeaponData = CopyData(source.LeftWeaponData);
             // The left hand here never fires a projectile.
             target.leftProjectile = null;
+            // A shield in the left hand means the main weapon is held in one hand.
+            target.holdinigWithTwoHands = false;
         }
 
         private static void CopyProps(UnitBlueprint target, UnitBlueprint source)
