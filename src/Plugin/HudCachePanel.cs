@@ -68,7 +68,7 @@ internal sealed class HudCachePanel
         if (!panel.Valid || now >= panel.NextRefresh || !Equals(panel.Version, version)
             || _hudInputFrame >= Time.frameCount - 1)
         {
-            RenderIntoHud(draw);
+            RenderIntoHud(() => { ClearHudArea(rect); draw(); });
             panel.Valid = true;
             panel.Version = version;
             // Staggered, so panels with the same interval don't all redraw on one frame.
@@ -266,6 +266,18 @@ internal sealed class HudCachePanel
             UiSkin.SuppressShadows = false;
             GUI.color = colour;
         }
+    }
+
+    // Clears the cached pixels for `rect`, one pixel wider on every side, so a
+    // redraw starts from transparent. Must run while the HUD texture is active.
+    private void ClearHudArea(Rect rect)
+    {
+        var uv = HudUv(new Rect(rect.x - 1, rect.y - 1, rect.width + 2, rect.height + 2), _hudFlip);
+        float texWidth = _hudTexture.width, texHeight = _hudTexture.height;
+        GL.Viewport(new Rect(uv.x * texWidth, Mathf.Min(uv.y, uv.y + uv.height) * texHeight,
+            uv.width * texWidth, Mathf.Abs(uv.height) * texHeight));
+        GL.Clear(false, true, new Color(0, 0, 0, 0));
+        GL.Viewport(new Rect(0, 0, texWidth, texHeight));
     }
 
     // Draws the cached pixels for `rect`, one pixel wider on every side, in

@@ -146,6 +146,12 @@ namespace UnityEngine
         public bool Create() { if (!_created) { Allocate(width, height); _created = true; } return true; }
         public void Release() { _created = false; Pixels = new Color32[0]; }
         internal void Clear(Color c) { Create(); Fill(c); }
+        internal void Clear(Color c, Rect area)
+        {
+            Create(); Color32 k = c;
+            for (int y = Math.Max(0, (int)area.y); y < Math.Min(height, (int)area.yMax); y++)
+                for (int x = Math.Max(0, (int)area.x); x < Math.Min(width, (int)area.xMax); x++) Pixels[y * width + x] = k;
+        }
     }
 
     public class Sprite : Object
@@ -366,7 +372,10 @@ namespace UnityEngine
 
     public static class GL
     {
-        /// <summary>Clears RenderTexture.active to the colour (depth has no storage here).</summary>
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { if (clearColor) RenderTexture.active?.Clear(backgroundColor); }
+        static Rect _viewport = new Rect(0, 0, int.MaxValue, int.MaxValue);
+        /// <summary>Sets the pixel rect that GL.Clear is limited to.</summary>
+        public static void Viewport(Rect pixelRect) { _viewport = pixelRect; }
+        /// <summary>Clears the viewport of RenderTexture.active to the colour (depth has no storage here).</summary>
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { if (clearColor) RenderTexture.active?.Clear(backgroundColor, _viewport); }
     }
 }
