@@ -471,12 +471,12 @@ namespace TabsBannerlord.Plugin
                 return;
             }
             List<string> ids = Campaign.QuestTemplateIds.ToList();
-            // Wraps the stored template index into range, including negatives from "<": with 5
+            // Wraps the stored template index into range, including negatives: with 5
             // templates, -1 becomes ((-1 % 5) + 5) % 5 = 4 and 5 becomes 0.
             Ui._journalDevTemplate = ((_journalDevTemplate % ids.Count) + ids.Count) % ids.Count;
-            if (Ui.Button(new Rect(x, r.y + 4f, 36f, 36f), "<", true)) Ui._journalDevTemplate--;
+            if (Ui.Button(new Rect(x, r.y + 4f, 36f, 36f), "<", true)) Ui._journalDevTemplate = (_journalDevTemplate + ids.Count - 1) % ids.Count;
             GUI.Label(new Rect(x + 42, r.y + 10f, 170f, 24f), ids[_journalDevTemplate], _small);
-            if (Ui.Button(new Rect(x + 212, r.y + 4f, 36f, 36f), ">", true)) Ui._journalDevTemplate++;
+            if (Ui.Button(new Rect(x + 212, r.y + 4f, 36f, 36f), ">", true)) Ui._journalDevTemplate = (_journalDevTemplate + 1) % ids.Count;
             if (Ui.Button(new Rect(x + 256, r.y + 4f, 200f, 36f), "Offer it here", true))
                 DeveloperOfferHere(ids[_journalDevTemplate]);
         }
