@@ -251,7 +251,7 @@ internal sealed class MilitaryPartiesPanel
             disbandReason.Length == 0))
             Ui.CommandFeedback(C.DisbandMilitaryParty(record.Id));
         // Draw the expansion only when the card was given the taller height.
-        if (record.IsActive && record.Id == _militaryTransferPartyId && r.height > 156f)
+        if (active && record.Id == _militaryTransferPartyId && r.height > 156f)
             DrawMilitaryTransfers(new Rect(r.x + 14f, r.y + 160f, r.width - 28f, 84f), record, party);
         else if (record.IsActive && record.Id == _militaryBudgetPartyId && r.height > 156f)
             Ui.DrawMilitaryBudget(new Rect(r.x + 14f, r.y + 160f, r.width - 28f, 84f), record);
