@@ -413,6 +413,7 @@ namespace TabsBannerlord.Plugin
                     return;
                 }
                 _camera.targetTexture = _texture;
+                Error = "";
                 _dirty = true;
             }
             // When nothing changed, the texture keeps its last image.
