@@ -403,7 +403,7 @@ namespace TabsBannerlord.Plugin
             long days = minutes / MinutesPerDay, hours = minutes % MinutesPerDay / MinutesPerHour;
             // Under a day only hours are shown, with at least 1. For example, 150 minutes gives
             // days 0 and hours 2, which reads "2 hours left".
-            if (days == 0) return Math.Max(1, hours) + (hours == 1 ? " hour" : " hours") + " left";
+            if (days == 0) return Math.Max(1, hours) + (hours <= 1 ? " hour" : " hours") + " left";
             // From three days on, or when the hours come out even, only days are shown. For
             // example, 3000 minutes is 2 days and 2 hours, and 5000 minutes reads "3 days left".
             return (days >= 3 || hours == 0 ? days + (days == 1 ? " day" : " days") : days + (days == 1 ? " day " : " days ") + hours + (hours == 1 ? " hour" : " hours")) + " left";
