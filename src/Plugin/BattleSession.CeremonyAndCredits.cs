@@ -334,7 +334,7 @@ internal sealed partial class BattleSession
     {
         if (!IsCeremony || Phase != BattlePhase.Fighting) return;
         // Unscaled time keeps the letterbox closing at the same rate when the game is slowed.
-        LetterboxAmount = Mathf.MoveTowards(LetterboxAmount, 1f, Time.unscaledDeltaTime * WedgedSeconds);
+        LetterboxAmount = Mathf.MoveTowards(LetterboxAmount, 1f, Time.unscaledDeltaTime * 1.5f);
         float elapsed = BattleSeconds;
         // The closing words come a little after six seconds in.
         if (!_ceremonyClosed && elapsed >= 6.1f)
@@ -387,7 +387,7 @@ internal sealed partial class BattleSession
             // Shot three starts at 8.5 s and pulls back and up over 4 s. After that, w stays at 1
             // and the shot holds.
             float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
-            position = dais + forward * (SightRange + w * LockpickSeconds) + right * 1.8f + Vector3.up * (WedgedSeconds + w * ReachHeight);
+            position = dais + forward * (SightRange + w * LockpickSeconds) + right * 1.8f + Vector3.up * (1.5f + w * ReachHeight);
             target = dais + Vector3.up * TalkReach;
         }
         _cutCamera.transform.position = position;

@@ -625,9 +625,9 @@ namespace TabsBannerlord.Plugin
                     for (var tries = 0; tries < 80; tries++)
                     {
                         // Side runs from -1 to 1. Depth runs from 6.6 m to 12.1 m, plus |side|
-                        // times WedgedSeconds, so the flanks sit deeper.
+                        // times 1.5, so the flanks sit deeper.
                         var side = ((float)_townRandom.NextDouble() - 0.5f) * 2f;
-                        var depth = radius + (float)_townRandom.NextDouble() * 5.5f + Mathf.Abs(side) * WedgedSeconds;
+                        var depth = radius + (float)_townRandom.NextDouble() * 5.5f + Mathf.Abs(side) * 1.5f;
                         // The sideways spread grows with depth, widening the rear ranks into a
                         // semicircle.
                         var at = g.ScaffoldPoint(side * (4.5f + depth * TalkCone), 0f, depth);

@@ -288,7 +288,7 @@ internal sealed partial class BattleSession
             if (actor == null || TabsAdapter.IsDown(actor)) continue;
             var apart = TabsAdapter.Position(actor) - at;
             // The blast is a cylinder: height is checked apart from the flat distance.
-            if (Mathf.Abs(apart.y) > radius + WedgedSeconds) continue;
+            if (Mathf.Abs(apart.y) > radius + 1.5f) continue;
             float level = new Vector2(apart.x, apart.z).magnitude;
             if (level > radius) continue;
             // The upward part is at least 1 and grows toward the centre. With the trebuchet's 4.5

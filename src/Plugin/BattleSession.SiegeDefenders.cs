@@ -107,8 +107,8 @@ namespace TabsBannerlord.Plugin
                     e.State == LadderState.Raised ? 3f : (engaged ? 2f : LiftThreshold),
                     new List<UnityEngine.Vector3>
                     {
-                        SiegeWorld(ladderX, 8f, 0.2f), SiegeWorld(ladderX - WedgedSeconds, 8f, 0.7f),
-                        SiegeWorld(ladderX + WedgedSeconds, 8f, 0.7f), SiegeWorld(ladderX, 8f, 1.4f),
+                        SiegeWorld(ladderX, 8f, 0.2f), SiegeWorld(ladderX - 1.5f, 8f, 0.7f),
+                        SiegeWorld(ladderX + 1.5f, 8f, 0.7f), SiegeWorld(ladderX, 8f, 1.4f),
                     }));
             }
             var medium = Grid(-10f, 10f, LockpickSeconds, 21f, 31f, LockpickSeconds);
@@ -170,7 +170,7 @@ namespace TabsBannerlord.Plugin
                 heavy = heavy.Except(marchers).ToList();
             }
 
-            float totalWeight = defenceNeeds.Sum(s => s.weight) + WedgedSeconds;
+            float totalWeight = defenceNeeds.Sum(s => s.weight) + 1.5f;
             var solid = new List<Defender>(v);
             // Threats with the highest weight pick the nearest infantry first. Each take is capped
             // at the threat's spot count. For example, 10 infantry at weight 6 of 20 gives 3.

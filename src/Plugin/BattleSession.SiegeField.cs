@@ -120,8 +120,8 @@ public void TownConversationEnded()
 
     if (_talkPartner != null)
     {
-        // The partner stays idle for WedgedSeconds afterwards instead of walking off at once.
-        _talkPartner.IdleUntil = BattleSeconds + WedgedSeconds;
+        // The partner stays idle for 1.5 s afterwards instead of walking off at once.
+        _talkPartner.IdleUntil = BattleSeconds + 1.5f;
     }
 
     _talkPartner = null;

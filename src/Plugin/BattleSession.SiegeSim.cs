@@ -260,7 +260,7 @@ internal sealed partial class BattleSession
                 // Id modulo 12 gives 4 columns by 3 rows behind the tower, rows 1.7 m apart from z
                 // -6.7.
                 int i = c.Id % 12;
-                var spot = new Vector3((i % 4 - WedgedSeconds) * 1.6f, 0f, -6.7f - (i / 4) * 1.7f);
+                var spot = new Vector3((i % 4 - 1.5f) * 1.6f, 0f, -6.7f - (i / 4) * 1.7f);
                 return MoveTo(st, p, _siegeEngines.TowerWorld(t.Target, spot), 1.4f, heavy, true);
             }
             case SiegeJob.Ladder:
@@ -278,13 +278,13 @@ internal sealed partial class BattleSession
                 // Id modulo 15 gives 5 columns, 2.6 m apart and centred on the breach at Target ×
                 // 42.
                 int i = c.Id % 15;
-                return MoveTo(st, p, SiegeWorld(t.Target * 42f + ((i % 5) - 2) * 2.6f, 0f, 7f + (i / 5) * LockpickReach), WedgedSeconds, heavy, false);
+                return MoveTo(st, p, SiegeWorld(t.Target * 42f + ((i % 5) - 2) * 2.6f, 0f, 7f + (i / 5) * LockpickReach), 1.5f, heavy, false);
             }
             case SiegeJob.Gate:
             {
                 if (EngageNearby(t, info, c.Side, 7f)) return Engage(st, unit, p, heavy);
                 int i = c.Id % 12;
-                return MoveTo(st, p, SiegeWorld(((i % 4) - WedgedSeconds) * LockpickReach, 0f, 8f + (i / 4) * LockpickReach), WedgedSeconds, heavy, false);
+                return MoveTo(st, p, SiegeWorld(((i % 4) - 1.5f) * LockpickReach, 0f, 8f + (i / 4) * LockpickReach), 1.5f, heavy, false);
             }
             case SiegeJob.FiringLine:
                 if (EngageNearby(t, info, c.Side, 6f)) return Engage(st, unit, p, heavy);
@@ -293,7 +293,7 @@ internal sealed partial class BattleSession
                 if (EngageNearby(t, info, c.Side, 9f)) return Engage(st, unit, p, heavy);
                 // Even slots gather at x -22, odd at +22; every 10 slots move 4 m further back.
                 // Slot 13: x 17.5, z -52.
-                return MoveTo(st, p, SiegeWorld((t.Slot % 10 - 4.5f) * 3f + (t.Slot % 2 == 0 ? -22 : 22), 0f, -48f - (t.Slot / 10) * 4f), WedgedSeconds, heavy, true);
+                return MoveTo(st, p, SiegeWorld((t.Slot % 10 - 4.5f) * 3f + (t.Slot % 2 == 0 ? -22 : 22), 0f, -48f - (t.Slot / 10) * 4f), 1.5f, heavy, true);
             case SiegeJob.Sally:
             case SiegeJob.Hunt:
             {
@@ -327,7 +327,7 @@ internal sealed partial class BattleSession
                 t.Engaging = false;
                 // A close native target with an enemy at hand also leaves the fight to the game.
                 if (close && EngageNearby(t, info, c.Side, HoldFireDefence)) return st;
-                return MoveTo(st, p, target.P, WedgedSeconds, heavy, false);
+                return MoveTo(st, p, target.P, 1.5f, heavy, false);
             }
             default:
                 return Defend(st, t, info, p, heavy);

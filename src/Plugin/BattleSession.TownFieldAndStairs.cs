@@ -35,7 +35,7 @@ namespace TabsBannerlord.Plugin
 
             // This uses unscaled time, so the letterbox bars close even if the game is slowed or
             // paused.
-            LetterboxAmount = Mathf.MoveTowards(LetterboxAmount, 1f, Time.unscaledDeltaTime * WedgedSeconds);
+            LetterboxAmount = Mathf.MoveTowards(LetterboxAmount, 1f, Time.unscaledDeltaTime * 1.5f);
 
             var condemned = Condemned;
             var down = condemned?.Unit != null && ActorDown(condemned.Unit);
@@ -132,7 +132,7 @@ namespace TabsBannerlord.Plugin
                 position = middle
                     + side * (4.4f - push * 0.8f)
                     + face * LockpickReach
-                    + Vector3.up * WedgedSeconds;
+                    + Vector3.up * 1.5f;
                 target = middle + Vector3.up * HipHeight;
             }
             else
@@ -142,7 +142,7 @@ namespace TabsBannerlord.Plugin
                 var rise = Mathf.Clamp01((elapsed - _deadAt - 1.4f) / 4.5f);
 
                 position = scaffold + face * (8.8f - rise * 1.6f) - side * 2.6f + Vector3.up * 1.7f;
-                target = scaffold + Vector3.up * WedgedSeconds;
+                target = scaffold + Vector3.up * 1.5f;
             }
 
             _cutCamera.transform.position = position;
@@ -530,7 +530,7 @@ namespace TabsBannerlord.Plugin
                         // others go to the ground outside at z -7.3.
                         var atk = owner.Side == BattleSide.Defender;
                         var spot = atk ? SiegeWorld(local.x, 8.5f, TalkCone)
-                                       : SiegeWorld(local.x, WedgedSeconds, -7.2999997f);
+                                       : SiegeWorld(local.x, 1.5f, -7.2999997f);
                         Unstick(entry.Key, unit, w, spot, atk
                             ? "off the wall's face onto the wall-walk"
                             : "off the wall's face to the ground outside");
@@ -609,7 +609,7 @@ namespace TabsBannerlord.Plugin
                       : local.z < 11.5f;
             return top
                 ? SiegeWorld(stairX, 8.5f, ReachHeight)
-                : SiegeWorld(stairX, WedgedSeconds, 22.3f);
+                : SiegeWorld(stairX, 1.5f, 22.3f);
         }
 
         private void Unstick(int actor, Unit unit, StuckWatch w, Vector3 spot, string why,
