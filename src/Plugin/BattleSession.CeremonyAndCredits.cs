@@ -387,7 +387,7 @@ internal sealed partial class BattleSession
             // Shot three starts at 8.5 s and pulls back and up over 4 s. After that, w stays at 1
             // and the shot holds.
             float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
-            position = dais + forward * (SightRange + w * LockpickSeconds) + right * 1.8f + Vector3.up * (1.5f + w * ReachHeight);
+            position = dais + forward * (SightRange + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * ReachHeight);
             target = dais + Vector3.up * TalkReach;
         }
         _cutCamera.transform.position = position;

@@ -689,9 +689,9 @@ namespace TabsBannerlord.Plugin
                     person.Speed = 0f;
                     if (BattleSeconds >= person.NextGlance)
                     {
-                        // Crowd glances come every LockpickSeconds to LockpickSeconds plus 4
+                        // Crowd glances come every 2.5 to 2.5 plus 4
                         // seconds. Each sways ±0.35 rad, about 20 degrees, around the block.
-                        person.NextGlance = BattleSeconds + LockpickSeconds + (float)_townRandom.NextDouble() * 4f;
+                        person.NextGlance = BattleSeconds + 2.5f + (float)_townRandom.NextDouble() * 4f;
                         var off = ((float)_townRandom.NextDouble() - 0.5f) * 0.7f;
                         person.Look = Quaternion.Euler(0f, off * Mathf.Rad2Deg, 0f) * Flat(block - position, person.PostFacing);
                     }

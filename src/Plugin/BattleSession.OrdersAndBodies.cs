@@ -94,7 +94,7 @@ namespace TabsBannerlord.Plugin
                     {
                         int lane = task.Target >= 1 ? task.Slot - 15 : task.Slot;
                         // Lanes wrap after 45 (9 columns by 5 rows), so positions repeat.
-                        return SiegeWorld(-10f + (lane % 9) * LockpickSeconds, 0f, 21f + (lane / 9 % 5) * LockpickSeconds);
+                        return SiegeWorld(-10f + (lane % 9) * 2.5f, 0f, 21f + (lane / 9 % 5) * 2.5f);
                     }
             }
         }

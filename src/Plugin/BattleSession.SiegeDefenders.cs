@@ -111,7 +111,7 @@ namespace TabsBannerlord.Plugin
                         SiegeWorld(ladderX + 1.5f, 8f, 0.7f), SiegeWorld(ladderX, 8f, 1.4f),
                     }));
             }
-            var medium = Grid(-10f, 10f, LockpickSeconds, 21f, 31f, LockpickSeconds);
+            var medium = Grid(-10f, 10f, 2.5f, 21f, 31f, 2.5f);
 
             // Melee, large and mounted defenders: the heavy ones are placed apart from the infantry.
             var fighters = aiDef.Where(u => !u.Ranged || u.Large || u.Cavalry).ToList();

@@ -362,8 +362,8 @@ internal sealed partial class BattleSession
         st.Handled = true;
         var remaining = goal - p; remaining.y = 0f;
         // A unit already holding gets an extra 0.9 m before it leaves, so small shoves do not
-        // restart walking. The height gap must also stay under LockpickSeconds.
-        if (remaining.magnitude < (holdOnArrival && st.Holding ? arrive + .9f : arrive) && Math.Abs(goal.y - p.y) < LockpickSeconds)
+        // restart walking. The height gap must also stay under 2.5 m.
+        if (remaining.magnitude < (holdOnArrival && st.Holding ? arrive + .9f : arrive) && Math.Abs(goal.y - p.y) < 2.5f)
         {
             st.Holding = holdOnArrival;
             st.Steer = true;
@@ -418,15 +418,15 @@ internal sealed partial class BattleSession
         var next = SiegeLocal(waypoint);
         var aim = SiegeLocal(goal);
         float height = here.y - HipHeight;
-        bool up = aim.y > here.y + LockpickSeconds;
-        bool down = aim.y < here.y - LockpickSeconds;
+        bool up = aim.y > here.y + 2.5f;
+        bool down = aim.y < here.y - 2.5f;
         // Only a change of floor needs the stairs.
         if (!up && !down) return waypoint;
         float halfWidth = 1.9f;
         foreach (float sx in SiegePresentation.SiegeLayout.StairXs)
         {
             float off = here.x - sx;
-            bool routed = Math.Abs(next.x - sx) < halfWidth + LockpickSeconds && next.z > 0f && next.z < 23.5f;
+            bool routed = Math.Abs(next.x - sx) < halfWidth + 2.5f && next.z > 0f && next.z < 23.5f;
             var top = SiegeWorld(sx, 8f, ReachHeight);
             var bottom = SiegeWorld(sx, 0f, 22.1f);
             bool centred = Math.Abs(off) < halfWidth - .7f;
@@ -438,7 +438,7 @@ internal sealed partial class BattleSession
             {
                 // Beside the flight, the unit first goes round to a point past the stair foot at z
                 // 22.4.
-                if (Math.Abs(off) >= halfWidth - .1f && Math.Abs(off) < halfWidth + 7f && here.z > LockpickSeconds && here.z < 21.7f)
+                if (Math.Abs(off) >= halfWidth - .1f && Math.Abs(off) < halfWidth + 7f && here.z > 2.5f && here.z < 21.7f)
                     return SiegeWorld(sx + Math.Sign(off) * (halfWidth + HipHeight), 0f, 22.4f);
                 if (Math.Abs(off) < 8f && here.z >= 20f && here.z < 29.5f)
                     return centred && here.z < 22.9f ? top : bottom;
@@ -454,7 +454,7 @@ internal sealed partial class BattleSession
         var t = unit != null && unit.data != null ? unit.data.targetMainRig : null;
         if (t == null) return false;
         var d = (Vector3)t.position - TabsAdapter.Position(unit!);
-        return Math.Abs(d.y) < LockpickSeconds && d.x * d.x + d.z * d.z < 10f * 10f;
+        return Math.Abs(d.y) < 2.5f && d.x * d.x + d.z * d.z < 10f * 10f;
     }
 
     bool EngageNearby(SiegeTask task, SiegeUnitInfo? info, BattleSide side, float radius)
@@ -585,7 +585,7 @@ internal sealed partial class BattleSession
                 return x.y > 4.5f && x.z > -4f;
             case SiegeJob.GateGuard:
                 // With the gate open, gate guards reach out to 13 m beyond the wall.
-                return SiegeGateOpen ? x.z > -13f : x.z > LockpickSeconds;
+                return SiegeGateOpen ? x.z > -13f : x.z > 2.5f;
             case SiegeJob.BreachGuard:
                 return x.z > -12.5f && x.y < 3f;
             default:

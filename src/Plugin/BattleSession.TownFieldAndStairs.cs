@@ -272,7 +272,7 @@ namespace TabsBannerlord.Plugin
             if (c.IsHero && zone.Side == BattleSide.Attacker && MissionHeroStart(out var heroLocal))
             {
                 var place = TownOrigin + heroLocal;
-                return TabsAdapter.GroundBelow(place, LockpickSeconds, out var ground) ? ground : place;
+                return TabsAdapter.GroundBelow(place, 2.5f, out var ground) ? ground : place;
             }
 
             if (c.IsHero && zone.Side == BattleSide.Attacker && TownStartAt != TownStart.Court
@@ -281,7 +281,7 @@ namespace TabsBannerlord.Plugin
                 var place = TownOrigin + (TownStartAt == TownStart.Keep && KeepOpenToYou()
                         ? _townGeometry.KeepEntrance
                         : _townGeometry.KeepDoorFront);
-                return TabsAdapter.GroundBelow(place, LockpickSeconds, out var ground) ? ground : place;
+                return TabsAdapter.GroundBelow(place, 2.5f, out var ground) ? ground : place;
             }
 
             if (zone.Side == BattleSide.Defender) return zone.Center;
@@ -454,7 +454,7 @@ namespace TabsBannerlord.Plugin
             // Stairs, ladders, open breaches at x = ±42 and the outer face near ±42 are legitimate
             // places to be, so soldiers there are never counted as wedged.
             foreach (var sx in SiegePresentation.SiegeLayout.StairXs)
-                if (Math.Abs(local.x - sx) < LockpickSeconds && local.z > 1.9f) return false;
+                if (Math.Abs(local.x - sx) < 2.5f && local.z > 1.9f) return false;
             foreach (var ladX in SiegePresentation.SiegeLayout.LadderXs)
                 if (Math.Abs(local.x - ladX) < 1.6f && local.z < -2f) return false;
             if (_siegeLayout != null)
@@ -617,7 +617,7 @@ namespace TabsBannerlord.Plugin
         {
             // When nearSurface is set, the ground search uses the shorter ReachHeight. A nudge on
             // an upper level then lands on that level and does not drop to one below.
-            var resting = TabsAdapter.GroundBelow(spot, nearSurface ? ReachHeight : LockpickSeconds, out var ground)
+            var resting = TabsAdapter.GroundBelow(spot, nearSurface ? ReachHeight : 2.5f, out var ground)
                 ? ground
                 : spot;
             var destination = resting + Vector3.up * HipHeight;
