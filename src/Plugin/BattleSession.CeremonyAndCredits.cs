@@ -380,14 +380,14 @@ internal sealed partial class BattleSession
             // camera is 3.35 in front and Touching - 0.8 to the right.
             float d = Mathf.Clamp01((t - 4.5f) / 4f);
             position = (hero + other) * 0.5f + forward * (3.6f - d * 0.5f) + right * (Touching - d * 1.6f) + Vector3.up * 1.4f;
-            target = hero + Vector3.up * ReachHeight;
+            target = hero + Vector3.up * 1.2f;
         }
         else
         {
             // Shot three starts at 8.5 s and pulls back and up over 4 s. After that, w stays at 1
             // and the shot holds.
             float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
-            position = dais + forward * (SightRange + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * ReachHeight);
+            position = dais + forward * (SightRange + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * 1.2f);
             target = dais + Vector3.up * TalkReach;
         }
         _cutCamera.transform.position = position;

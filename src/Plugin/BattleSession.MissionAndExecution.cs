@@ -200,7 +200,7 @@ namespace TabsBannerlord.Plugin
             // normalizes to zero and sees nothing beyond touching range.
             if (Vector3.Dot(person.Look.normalized, flat / distance) < 0.55f) return false;
             var eye = from + Vector3.up * 1.6f;
-            var delta = target + Vector3.up * ReachHeight - eye;
+            var delta = target + Vector3.up * 1.2f - eye;
             // Every layer is cast against and triggers are skipped. Any non-unit collider on the
             // line hides the target.
             var blocked = Physics.RaycastAll(eye, delta.normalized, delta.magnitude, ~0, QueryTriggerInteraction.Ignore);
@@ -357,7 +357,7 @@ namespace TabsBannerlord.Plugin
                 }
                 // Once the prisoner is free the cell door swings open.
                 if (PrisonerFreed && g.GaolCellOpen < 1f)
-                    g.SetGaolCellDoor(Mathf.MoveTowards(g.GaolCellOpen, 1f, Time.deltaTime * ReachHeight));
+                    g.SetGaolCellDoor(Mathf.MoveTowards(g.GaolCellOpen, 1f, Time.deltaTime * 1.2f));
             }
 
             if (IsAlleyFight && !GangBeaten)

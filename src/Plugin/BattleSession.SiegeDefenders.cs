@@ -75,7 +75,7 @@ namespace TabsBannerlord.Plugin
             // 2. Everything else covers threats: the gate, every breach, every present tower and
             //    every ladder — each with its own spots and a weight for its share of the infantry.
             var defenceNeeds = new List<(SiegeJob job, int target, float weight, List<UnityEngine.Vector3> spots)>();
-            var gateWeight = SiegeGateOpen ? 8f : ReachHeight + 4f * (float)(1d - SiegeGateIntegrity)
+            var gateWeight = SiegeGateOpen ? 8f : 1.2f + 4f * (float)(1d - SiegeGateIntegrity)
                 + (engines.RamDocked ? 2f : 0f);
             
             defenceNeeds.Add((SiegeJob.GateGuard, 0, gateWeight, Grid(-3.2f, TalkReach, 1.6f, 5f, 9f, 1.8f)));

@@ -288,7 +288,7 @@ internal sealed partial class BattleSession
             }
             case SiegeJob.FiringLine:
                 if (EngageNearby(t, info, c.Side, 6f)) return Engage(st, unit, p, heavy);
-                return MoveTo(st, p, _attackerFiringLine.Count == 0 ? p : _attackerFiringLine[Math.Min(t.Slot, _attackerFiringLine.Count - 1)], ReachHeight, heavy, true);
+                return MoveTo(st, p, _attackerFiringLine.Count == 0 ? p : _attackerFiringLine[Math.Min(t.Slot, _attackerFiringLine.Count - 1)], 1.2f, heavy, true);
             case SiegeJob.Reserve:
                 if (EngageNearby(t, info, c.Side, 9f)) return Engage(st, unit, p, heavy);
                 // Even slots gather at x -22, odd at +22; every 10 slots move 4 m further back.
@@ -306,7 +306,7 @@ internal sealed partial class BattleSession
                 {
                     var mine = SiegeLocal(p);
                     foreach (var x in SiegePresentation.SiegeLayout.LadderXs)
-                        if (Math.Abs(mine.x - x) < Touching && mine.z < ReachHeight)
+                        if (Math.Abs(mine.x - x) < Touching && mine.z < 1.2f)
                         {
                             // Ladders beyond |60| always step inward; others step toward the
                             // target's side.
@@ -380,7 +380,7 @@ internal sealed partial class BattleSession
         // The goal counts as moved once it shifts by more than 20% of the remaining distance, and
         // never by less than 1 m. At 20 m out that is 4 m (16 vs 0.04 × 400).
         if ((moveGoal > Math.Max(1f, toGoal * 0.04f) || BattleSeconds >= st.NextPath
-             || (st.Waypoint - p).sqrMagnitude < ReachHeight)
+             || (st.Waypoint - p).sqrMagnitude < 1.2f)
             && _pathBudgetFrame != Time.frameCount)
         {
             _pathBudgetFrame = Time.frameCount;
@@ -389,7 +389,7 @@ internal sealed partial class BattleSession
         // At most four A* queries run per frame across all units. A unit refused here keeps its
         // old waypoint and asks again next frame, because its trigger still holds.
         if (_pathBudget > 0 && (moveGoal > Math.Max(1f, toGoal * 0.04f) || BattleSeconds >= st.NextPath
-             || (st.Waypoint - p).sqrMagnitude < ReachHeight))
+             || (st.Waypoint - p).sqrMagnitude < 1.2f))
         {
             _pathBudget--;
             st.Goal = goal;
@@ -427,7 +427,7 @@ internal sealed partial class BattleSession
         {
             float off = here.x - sx;
             bool routed = Math.Abs(next.x - sx) < halfWidth + 2.5f && next.z > 0f && next.z < 23.5f;
-            var top = SiegeWorld(sx, 8f, ReachHeight);
+            var top = SiegeWorld(sx, 8f, 1.2f);
             var bottom = SiegeWorld(sx, 0f, 22.1f);
             bool centred = Math.Abs(off) < halfWidth - .7f;
             bool onFlight = Math.Abs(off) < halfWidth + .15f && here.z > 2.3f && here.z < 20.8f;

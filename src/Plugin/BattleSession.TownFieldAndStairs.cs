@@ -103,7 +103,7 @@ namespace TabsBannerlord.Plugin
                 : scaffold + Vector3.up * 0.8f;
             var bench = ExecutionerUnit != null
                 ? TabsAdapter.Position(ExecutionerUnit)
-                : kneeling - side * ReachHeight;
+                : kneeling - side * 1.2f;
 
             Vector3 position;
             Vector3 target;
@@ -590,9 +590,9 @@ namespace TabsBannerlord.Plugin
                     w.ProgressTime = BattleSeconds;
                     continue;
                 }
-                // The nudge goes forward along the heading by at most ReachHeight and is lifted
+                // The nudge goes forward along the heading by at most 1.2 and is lifted
                 // 0.3 units. It never passes the waypoint itself.
-                var ahead = position + heading.normalized * Math.Min(ReachHeight, heading.magnitude)
+                var ahead = position + heading.normalized * Math.Min(1.2f, heading.magnitude)
                             + Vector3.up * 0.3f;
                 Unstick(entry.Key, unit, w, ahead, "stuck on the spot", nearSurface: true);
             }
@@ -602,13 +602,13 @@ namespace TabsBannerlord.Plugin
         {
             // When the soldier is steering toward a real goal, one not at the siege origin, the
             // end is chosen by whether the goal is higher. Otherwise a z below 11.5 picks the top
-            // end, which sits at z ReachHeight.
+            // end, which sits at z 1.2.
             var top = _siegeSteer.TryGetValue(actor, out var s) && s.Steer
                       && (s.Goal - SiegeOrigin).sqrMagnitude > 0.01f
                       ? SiegeLocal(s.Goal).y > local.y
                       : local.z < 11.5f;
             return top
-                ? SiegeWorld(stairX, 8.5f, ReachHeight)
+                ? SiegeWorld(stairX, 8.5f, 1.2f)
                 : SiegeWorld(stairX, 1.5f, 22.3f);
         }
 
