@@ -216,7 +216,7 @@ internal sealed partial class BattleSession
     /// <summary>Where the player stands on the scaffold, by the kind of ceremony.</summary>
     private Vector3 HeroMark() => _ceremonyKind switch
     {
-        CutSceneKind.Tournament => _townGeometry.ScaffoldPoint(LiftThreshold, 0.8f, 0.25f),
+        CutSceneKind.Tournament => _townGeometry.ScaffoldPoint(0.6f, 0.8f, 0.25f),
         CutSceneKind.Oath       => _townGeometry.ScaffoldPoint(0f, 0.8f, 0.55f),
         _                       => _townGeometry.ScaffoldPoint(0f, 0.8f, 0.3f),
     };
@@ -302,11 +302,11 @@ internal sealed partial class BattleSession
                 return true;
         }
         // A crowd member glances anew every 2 to 2 + HoldFireDefence seconds. Each glance swings
-        // up to half of LiftThreshold radians either side of the line to the hero's mark.
+        // up to half of 0.6 radians either side of the line to the hero's mark.
         if (BattleSeconds >= person.NextGlance)
         {
             person.NextGlance = BattleSeconds + 2f + (float)_townRandom.NextDouble() * HoldFireDefence;
-            float swing = ((float)_townRandom.NextDouble() - 0.5f) * LiftThreshold;
+            float swing = ((float)_townRandom.NextDouble() - 0.5f) * 0.6f;
             person.Look = Quaternion.Euler(0f, swing * Mathf.Rad2Deg, 0f)
                 * Flat(TownOrigin + _missionStart - position, person.PostFacing);
         }

@@ -509,8 +509,8 @@ namespace TabsBannerlord.Plugin
                     // colliders reaching more than 0.7 above the ground count as obstacles, while
                     // units may overlap.
                     Collider[] overlaps = Physics.OverlapBox(
-                        ground + Vector3.up * (LiftThreshold + 0.35f),
-                        new Vector3(footprint * 0.9f, LiftThreshold, footprint * 0.9f),
+                        ground + Vector3.up * (0.6f + 0.35f),
+                        new Vector3(footprint * 0.9f, 0.6f, footprint * 0.9f),
                         Quaternion.identity, ~0, QueryTriggerInteraction.Ignore);
                     sound = !overlaps.Any(c =>
                         c != null && c.GetComponentInParent<Unit>() == null &&

@@ -199,7 +199,7 @@ namespace TabsBannerlord.Plugin
                     Settings = settings,
                     Heading = preferredHeading
                 };
-                _nextDeploymentPreview = UnityEngine.Time.unscaledTime + LiftThreshold;
+                _nextDeploymentPreview = UnityEngine.Time.unscaledTime + 0.6f;
                 DeploymentFeedback = error + " Right-click clear ground to form up there.";
                 return false;
             }
@@ -638,7 +638,7 @@ namespace TabsBannerlord.Plugin
                     RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Trilight;
                     RenderSettings.ambientSkyColor = night * 1.3f;
                     RenderSettings.ambientEquatorColor = night;
-                    RenderSettings.ambientGroundColor = night * LiftThreshold;
+                    RenderSettings.ambientGroundColor = night * 0.6f;
                     RenderSettings.ambientLight = night;
                     RenderSettings.ambientIntensity = 0.7f;
                     RenderSettings.reflectionIntensity = 0.3f;

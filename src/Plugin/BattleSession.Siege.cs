@@ -294,8 +294,8 @@ internal sealed partial class BattleSession
             // The upward part is at least 1 and grows toward the centre. With the trebuchet's 4.5
             // m, a man 1 m out is thrown 3.5 up to 1 sideways, and one 4 m out 1 up to 4 sideways.
             var direction = new Vector3(apart.x, Mathf.Max(1f, radius - level), apart.z).normalized;
-            // Full damage at the centre, falling linearly to (1 - LiftThreshold) of it at the rim.
-            Hurt(actor, damage * (1f - LiftThreshold * level / radius), direction, shot.Gun.Side,
+            // Full damage at the centre, falling linearly to (1 - 0.6) of it at the rim.
+            Hurt(actor, damage * (1f - 0.6f * level / radius), direction, shot.Gun.Side,
                 kind == SiegeEngineKind.Trebuchet ? 14f : 10f);
         }
         // Debris follows the damage: 8 stones for a trebuchet, 5 otherwise.

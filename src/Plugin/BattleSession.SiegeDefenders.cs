@@ -104,7 +104,7 @@ namespace TabsBannerlord.Plugin
                 var engaged = _siegeAttackers.Any(a => (a.P - foot).sqrMagnitude < 14f * 14f);
                 float ladderX = SiegeLayout.LadderXs[l];
                 defenceNeeds.Add((SiegeJob.LadderGuard, l,
-                    e.State == LadderState.Raised ? 3f : (engaged ? 2f : LiftThreshold),
+                    e.State == LadderState.Raised ? 3f : (engaged ? 2f : 0.6f),
                     new List<UnityEngine.Vector3>
                     {
                         SiegeWorld(ladderX, 8f, 0.2f), SiegeWorld(ladderX - 1.5f, 8f, 0.7f),

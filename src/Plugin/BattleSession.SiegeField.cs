@@ -128,9 +128,9 @@ public void TownConversationEnded()
     _talkTarget = null;
     TownTalkTargetName = "";
     // Zero forces the possession check on the next update. The next search for someone to talk to
-    // waits LiftThreshold seconds.
+    // waits 0.6 seconds.
     _nextPossessionCheck = 0;
-    _nextTalkScan = BattleSeconds + LiftThreshold;
+    _nextTalkScan = BattleSeconds + 0.6f;
 }
 
 private void FaceTalker(TownPerson person, Vector3 position)

@@ -238,7 +238,7 @@ internal sealed partial class BattleSession
                 // Alongside the tower, it first steps out sideways and 1 m back before heading
                 // round.
                 if (Math.Abs(local.x) < clear + 1f && local.z > -standoff) detour = new Vector3(side * (clear + 1.4f), 0f, local.z - 1f);
-                return MoveTo(st, p, _siegeEngines.TowerWorld(t.Target, detour), LiftThreshold, heavy, false);
+                return MoveTo(st, p, _siegeEngines.TowerWorld(t.Target, detour), 0.6f, heavy, false);
             }
             case SiegeJob.GateCrew:
                 // Pushing the ram is a team effort, and the numbers are what decide it.
@@ -393,7 +393,7 @@ internal sealed partial class BattleSession
         {
             _pathBudget--;
             st.Goal = goal;
-            st.NextPath = BattleSeconds + 1.3f + UnityEngine.Random.value * LiftThreshold;
+            st.NextPath = BattleSeconds + 1.3f + UnityEngine.Random.value * 0.6f;
             long tp = BattlePerf.Start();
             st.PathValid = _siegeNavigation!.TryWaypoint(p, goal, large, out st.Waypoint);
             BattlePerf.Stop(BattlePerf.Part.Paths, tp);
@@ -408,7 +408,7 @@ internal sealed partial class BattleSession
             return st;
         }
         st.Direction = d.normalized;
-        st.Speed = remaining.magnitude < 3f ? LiftThreshold : 1f;
+        st.Speed = remaining.magnitude < 3f ? 0.6f : 1f;
         return st;
     }
 

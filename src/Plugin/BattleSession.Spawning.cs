@@ -505,7 +505,7 @@ namespace TabsBannerlord.Plugin
                 : 0f;
             List<Vector3> candidates = ZoneFinder.Slots(zone, 1, pitch, cursor, perRow, standOff);
             _zoneSlotCursor[key] = slot + 1;
-            float clearance = big ? 2.5f : LiftThreshold;
+            float clearance = big ? 2.5f : 0.6f;
             Vector3 checkedSlot;
             // The grid slot itself is not tested against earlier claims; only the fallback search
             // below checks them.

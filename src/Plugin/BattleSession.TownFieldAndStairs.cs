@@ -409,7 +409,7 @@ namespace TabsBannerlord.Plugin
 
             var target = _keepOpen ? 1f : 0f;
             if (!Mathf.Approximately(geometry.KeepDoorOpen, target))
-                geometry.SetKeepDoor(Mathf.MoveTowards(geometry.KeepDoorOpen, target, Time.deltaTime * LiftThreshold));
+                geometry.SetKeepDoor(Mathf.MoveTowards(geometry.KeepDoorOpen, target, Time.deltaTime * 0.6f));
             geometry.AnimateKeepLights(Time.time);
         }
 
