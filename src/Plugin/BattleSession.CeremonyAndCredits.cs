@@ -372,14 +372,14 @@ internal sealed partial class BattleSession
                 forward * 18f - right * 5f + Vector3.up * SightRange,
                 forward * 10f - right * LockpickReach + Vector3.up * 3.8f,
                 r);
-            target = dais + Vector3.up * Touching;
+            target = dais + Vector3.up * 2.2f;
         }
         else if (t < 8.5f)
         {
             // Shot two (4.5 to 8.5 s) sits between both protagonists. At t = 6.5, d = 0.5, so the
-            // camera is 3.35 in front and Touching - 0.8 to the right.
+            // camera is 3.35 in front and 2.2 - 0.8 to the right.
             float d = Mathf.Clamp01((t - 4.5f) / 4f);
-            position = (hero + other) * 0.5f + forward * (3.6f - d * 0.5f) + right * (Touching - d * 1.6f) + Vector3.up * 1.4f;
+            position = (hero + other) * 0.5f + forward * (3.6f - d * 0.5f) + right * (2.2f - d * 1.6f) + Vector3.up * 1.4f;
             target = hero + Vector3.up * 1.2f;
         }
         else

@@ -50,13 +50,13 @@ namespace TabsBannerlord.Plugin
                     var gangAt = alley.Position;
                     if (person.Role == "visit.gang")
                     {
-                        // Up to 40 tries on a ring 1.4 m to 1.4 m plus Touching from the gathering
+                        // Up to 40 tries on a ring 1.4 m to 1.4 m plus 2.2 m from the gathering
                         // point, each spot kept 1.2 m from the others. If all fail, he stands at
                         // the alley with the leader.
                         for (var tries = 0; tries < 40; tries++)
                         {
                             var angleAt = (float)_townRandom.NextDouble() * Mathf.PI * 2f;
-                            var ring = 1.4f + (float)_townRandom.NextDouble() * Touching;
+                            var ring = 1.4f + (float)_townRandom.NextDouble() * 2.2f;
                             var at = bandFacing + new Vector3(Mathf.Sin(angleAt) * ring, 0f, Mathf.Cos(angleAt) * ring);
                             if (!walk.Clear(at) || taken.Any(t => (t - at).sqrMagnitude < 1.2f * 1.2f)) continue;
                             gangAt = at;

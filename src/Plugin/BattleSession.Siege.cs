@@ -39,7 +39,7 @@ internal sealed partial class BattleSession
     // Laying error on a shot, in metres; it grows with the length of the throw.
     private static float ShotSpread(SiegeEngineKind kind) => kind switch
     {
-        SiegeEngineKind.Catapult => Touching,
+        SiegeEngineKind.Catapult => 2.2f,
         SiegeEngineKind.Ballista => 0.5f,
         _ => 3f,
     };
@@ -224,7 +224,7 @@ internal sealed partial class BattleSession
                    : gun.Kind == SiegeEngineKind.Catapult ? LockpickReach + planar / 120f
                    : TalkReach + planar / 110f;
         if (gun.Kind == SiegeEngineKind.Ballista && gun.Side == BattleSide.Defender && gun.Muzzle.y - SiegeOrigin.y < 5f)
-            time = Mathf.Max(time, Touching); // a low-mounted ballista takes a longer flight
+            time = Mathf.Max(time, 2.2f); // a low-mounted ballista takes a longer flight
         // Solves offset = v·t + ½·g·t² for v, the parabola through the aim point at the chosen
         // time.
         var velocity = (offset - 0.5f * ShotGravity * time * time) / time;

@@ -145,7 +145,7 @@ internal sealed partial class BattleSession
     /// <summary>
     /// Horizontal circle plus a vertical limit, so units one floor apart never count as near.
     /// </summary>
-    static bool Near(Vector3 a, Vector3 b, float radius) => (a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z) < radius * radius && Math.Abs(a.y - b.y) < Touching;
+    static bool Near(Vector3 a, Vector3 b, float radius) => (a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z) < radius * radius && Math.Abs(a.y - b.y) < 2.2f;
 
     int GateCrewAtGate()
     {
@@ -243,7 +243,7 @@ internal sealed partial class BattleSession
             case SiegeJob.GateCrew:
                 // Pushing the ram is a team effort, and the numbers are what decide it.
                 // Spread sideways so the game does not pile everyone onto one point.
-                return MoveTo(st, p, SiegeWorld((t.Slot - 1) * Touching, 0f, -4.4f), 1f, heavy, true);
+                return MoveTo(st, p, SiegeWorld((t.Slot - 1) * 2.2f, 0f, -4.4f), 1f, heavy, true);
             case SiegeJob.TowerEscort:
             {
                 var tw = _siegeEngines.TowerOn(t.Target);

@@ -118,7 +118,7 @@ namespace TabsBannerlord.Plugin
 
                 position = scaffold + Vector3.Lerp(
                     face * ShoutRange + side * 4f + Vector3.up * 6.5f,
-                    face * 9.5f + side * Touching + Vector3.up * 3.6f,
+                    face * 9.5f + side * 2.2f + Vector3.up * 3.6f,
                     pull);
                 target = scaffold + Vector3.up * 2.1f;
             }
