@@ -301,11 +301,11 @@ internal sealed partial class BattleSession
                 person.Look = person.PostFacing;
                 return true;
         }
-        // A crowd member glances anew every 2 to 2 + HoldFireDefence seconds. Each glance swings
+        // A crowd member glances anew every 2 to 2 + 3.5 seconds. Each glance swings
         // up to half of 0.6 radians either side of the line to the hero's mark.
         if (BattleSeconds >= person.NextGlance)
         {
-            person.NextGlance = BattleSeconds + 2f + (float)_townRandom.NextDouble() * HoldFireDefence;
+            person.NextGlance = BattleSeconds + 2f + (float)_townRandom.NextDouble() * 3.5f;
             float swing = ((float)_townRandom.NextDouble() - 0.5f) * 0.6f;
             person.Look = Quaternion.Euler(0f, swing * Mathf.Rad2Deg, 0f)
                 * Flat(TownOrigin + _missionStart - position, person.PostFacing);

@@ -88,8 +88,8 @@ namespace TabsBannerlord.Plugin
             {
                 if (!tower.Present || tower.Rig == null || tower.Rig.Root == null) continue;
                 var rigTransform = tower.Rig.Root.transform;
-                float lateral = HoldFireDefence;
-                float wallZ = HoldFireDefence;
+                float lateral = 3.5f;
+                float wallZ = 3.5f;
                 Vector3 wallWorld = rigTransform.TransformPoint(new Vector3(0f, 0f, wallZ));
                 // Towers whose wall point is more than 4 units short of the siege's wall line are
                 // skipped.
@@ -508,7 +508,7 @@ namespace TabsBannerlord.Plugin
         private void SetOrderFeedback(string message)
         {
             _orderFeedback = message;
-            _orderFeedbackUntil = Time.unscaledTime + HoldFireDefence;
+            _orderFeedbackUntil = Time.unscaledTime + 3.5f;
         }
 
         // Markers at the move targets: queued ones while deploying, active orders

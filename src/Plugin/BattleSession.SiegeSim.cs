@@ -223,8 +223,8 @@ internal sealed partial class BattleSession
                 // the tower's own outer wall, hug that (a mob can always walk around a wall)
                 // and rejoin the tower once we are in clear ground.
                 var local = tw.Rig.Root.InverseTransformPoint(p);
-                float clear = HoldFireDefence;
-                float standoff = HoldFireDefence;
+                float clear = 3.5f;
+                float standoff = 3.5f;
                 // Positions are in the tower's own frame. A unit inside the footprint or behind
                 // the tower goes to its slot directly.
                 bool rejoined = Math.Abs(local.x) < clear - .25f && local.z < standoff - .3f && local.z > -standoff - .2f;
@@ -326,7 +326,7 @@ internal sealed partial class BattleSession
                 }
                 t.Engaging = false;
                 // A close native target with an enemy at hand also leaves the fight to the game.
-                if (close && EngageNearby(t, info, c.Side, HoldFireDefence)) return st;
+                if (close && EngageNearby(t, info, c.Side, 3.5f)) return st;
                 return MoveTo(st, p, target.P, 1.5f, heavy, false);
             }
             default:
@@ -496,7 +496,7 @@ internal sealed partial class BattleSession
             {
                 var spots = task.Target == 1 ? _wallRear : _wallFront;
                 spot = spots.Count == 0 ? p : spots[Math.Min(task.Slot, spots.Count - 1)];
-                engage = HoldFireDefence; leash = 6f;
+                engage = 3.5f; leash = 6f;
                 break;
             }
             case SiegeJob.LadderGuard:
