@@ -370,7 +370,7 @@ internal sealed partial class BattleSession
             float r = Mathf.SmoothStep(0f, 1f, t / 4.5f);
             position = dais + Vector3.Lerp(
                 forward * 18f - right * 5f + Vector3.up * SightRange,
-                forward * 10f - right * LockpickReach + Vector3.up * 3.8f,
+                forward * 10f - right * 2.4f + Vector3.up * 3.8f,
                 r);
             target = dais + Vector3.up * 2.2f;
         }

@@ -122,9 +122,9 @@ namespace TabsBannerlord.Plugin
                 {
                     // The next glance comes 4 to 9 seconds later and lasts 2 to 4 seconds.
                     person.NextGlance = BattleSeconds + 4f + (float)_townRandom.NextDouble() * 5f;
-                    // The sway spans LockpickReach radians centred on the post facing, so half of
+                    // The sway spans 2.4 radians centred on the post facing, so half of
                     // it either side.
-                    var off = ((float)_townRandom.NextDouble() - 0.5f) * LockpickReach;
+                    var off = ((float)_townRandom.NextDouble() - 0.5f) * 2.4f;
                     person.Look = Quaternion.Euler(0f, off * Mathf.Rad2Deg, 0f) * person.PostFacing;
                     person.LookUntil = BattleSeconds + 2f + (float)_townRandom.NextDouble() * 2f;
                 }

@@ -221,7 +221,7 @@ internal sealed partial class BattleSession
         // Bolts cover about 70 m of ground per second and never fly less than half a second: 140 m
         // takes 2 s.
         float time = gun.Kind == SiegeEngineKind.Ballista ? Mathf.Max(0.5f, planar / 70f)
-                   : gun.Kind == SiegeEngineKind.Catapult ? LockpickReach + planar / 120f
+                   : gun.Kind == SiegeEngineKind.Catapult ? 2.4f + planar / 120f
                    : TalkReach + planar / 110f;
         if (gun.Kind == SiegeEngineKind.Ballista && gun.Side == BattleSide.Defender && gun.Muzzle.y - SiegeOrigin.y < 5f)
             time = Mathf.Max(time, 2.2f); // a low-mounted ballista takes a longer flight

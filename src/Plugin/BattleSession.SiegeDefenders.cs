@@ -90,8 +90,8 @@ namespace TabsBannerlord.Plugin
                     defenceNeeds.Add((SiegeJob.TowerGuard, t.Side, t.BridgeDown ? 6f : 1f + 4f * t.Progress,
                         new List<UnityEngine.Vector3>
                         {
-                            SiegeWorld(wx - LockpickReach, 8f, 0.9f), SiegeWorld(wx - 0.8f, 8f, 0.9f),
-                            SiegeWorld(wx + 0.8f, 8f, 0.9f), SiegeWorld(wx + LockpickReach, 8f, 0.9f),
+                            SiegeWorld(wx - 2.4f, 8f, 0.9f), SiegeWorld(wx - 0.8f, 8f, 0.9f),
+                            SiegeWorld(wx + 0.8f, 8f, 0.9f), SiegeWorld(wx + 2.4f, 8f, 0.9f),
                             SiegeWorld(wx - 1.6f, 8f, 1.6f), SiegeWorld(wx + 1.6f, 8f, 1.6f),
                         }));
                 }

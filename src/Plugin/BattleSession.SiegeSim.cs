@@ -278,13 +278,13 @@ internal sealed partial class BattleSession
                 // Id modulo 15 gives 5 columns, 2.6 m apart and centred on the breach at Target ×
                 // 42.
                 int i = c.Id % 15;
-                return MoveTo(st, p, SiegeWorld(t.Target * 42f + ((i % 5) - 2) * 2.6f, 0f, 7f + (i / 5) * LockpickReach), 1.5f, heavy, false);
+                return MoveTo(st, p, SiegeWorld(t.Target * 42f + ((i % 5) - 2) * 2.6f, 0f, 7f + (i / 5) * 2.4f), 1.5f, heavy, false);
             }
             case SiegeJob.Gate:
             {
                 if (EngageNearby(t, info, c.Side, 7f)) return Engage(st, unit, p, heavy);
                 int i = c.Id % 12;
-                return MoveTo(st, p, SiegeWorld(((i % 4) - 1.5f) * LockpickReach, 0f, 8f + (i / 4) * LockpickReach), 1.5f, heavy, false);
+                return MoveTo(st, p, SiegeWorld(((i % 4) - 1.5f) * 2.4f, 0f, 8f + (i / 4) * 2.4f), 1.5f, heavy, false);
             }
             case SiegeJob.FiringLine:
                 if (EngageNearby(t, info, c.Side, 6f)) return Engage(st, unit, p, heavy);

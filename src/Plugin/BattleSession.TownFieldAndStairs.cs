@@ -131,7 +131,7 @@ namespace TabsBannerlord.Plugin
 
                 position = middle
                     + side * (4.4f - push * 0.8f)
-                    + face * LockpickReach
+                    + face * 2.4f
                     + Vector3.up * 1.5f;
                 target = middle + Vector3.up * HipHeight;
             }
