@@ -369,7 +369,7 @@ internal sealed partial class BattleSession
         {
             float r = Mathf.SmoothStep(0f, 1f, t / 4.5f);
             position = dais + Vector3.Lerp(
-                forward * 18f - right * 5f + Vector3.up * SightRange,
+                forward * 18f - right * 5f + Vector3.up * 7.5f,
                 forward * 10f - right * 2.4f + Vector3.up * 3.8f,
                 r);
             target = dais + Vector3.up * 2.2f;
@@ -387,7 +387,7 @@ internal sealed partial class BattleSession
             // Shot three starts at 8.5 s and pulls back and up over 4 s. After that, w stays at 1
             // and the shot holds.
             float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
-            position = dais + forward * (SightRange + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * 1.2f);
+            position = dais + forward * (7.5f + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * 1.2f);
             target = dais + Vector3.up * TalkReach;
         }
         _cutCamera.transform.position = position;

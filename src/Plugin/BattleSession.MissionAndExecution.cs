@@ -565,7 +565,7 @@ namespace TabsBannerlord.Plugin
         internal static IEnumerable<Vector3> SiegeLampSpots()
         {
             foreach (var side in new[] { -1f, 1f })
-                yield return new Vector3(side * 6.2f, SightRange, -4.6f);
+                yield return new Vector3(side * 6.2f, 7.5f, -4.6f);
             foreach (var p in TabsBannerlord.SiegePresentation.SiegeLayout.FlankTowers())
                 yield return new Vector3(p.x, 11.5f, p.z - p.y - 0.9f);
             foreach (var x in TabsBannerlord.SiegePresentation.SiegeLayout.StairXs)
