@@ -388,7 +388,7 @@ internal sealed partial class BattleSession
             // and the shot holds.
             float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
             position = dais + forward * (7.5f + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * 1.2f);
-            target = dais + Vector3.up * TalkReach;
+            target = dais + Vector3.up * 3.2f;
         }
         _cutCamera.transform.position = position;
         _cutCamera.transform.rotation = Quaternion.LookRotation(target - position);

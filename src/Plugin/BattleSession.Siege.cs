@@ -47,7 +47,7 @@ internal sealed partial class BattleSession
     // Where each machine points its gun from, above its platform's slab.
     private static float MuzzleHeight(SiegeEngineKind kind) => kind switch
     {
-        SiegeEngineKind.Catapult => TalkReach,
+        SiegeEngineKind.Catapult => 3.2f,
         SiegeEngineKind.Ballista => 1.9f,
         _ => MinimumSiegeShotRange,
     };
@@ -222,7 +222,7 @@ internal sealed partial class BattleSession
         // takes 2 s.
         float time = gun.Kind == SiegeEngineKind.Ballista ? Mathf.Max(0.5f, planar / 70f)
                    : gun.Kind == SiegeEngineKind.Catapult ? 2.4f + planar / 120f
-                   : TalkReach + planar / 110f;
+                   : 3.2f + planar / 110f;
         if (gun.Kind == SiegeEngineKind.Ballista && gun.Side == BattleSide.Defender && gun.Muzzle.y - SiegeOrigin.y < 5f)
             time = Mathf.Max(time, 2.2f); // a low-mounted ballista takes a longer flight
         // Solves offset = v·t + ½·g·t² for v, the parabola through the aim point at the chosen

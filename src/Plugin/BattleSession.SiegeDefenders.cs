@@ -78,7 +78,7 @@ namespace TabsBannerlord.Plugin
             var gateWeight = SiegeGateOpen ? 8f : 1.2f + 4f * (float)(1d - SiegeGateIntegrity)
                 + (engines.RamDocked ? 2f : 0f);
             
-            defenceNeeds.Add((SiegeJob.GateGuard, 0, gateWeight, Grid(-3.2f, TalkReach, 1.6f, 5f, 9f, 1.8f)));
+            defenceNeeds.Add((SiegeJob.GateGuard, 0, gateWeight, Grid(-3.2f, 3.2f, 1.6f, 5f, 9f, 1.8f)));
             foreach (var side in new[] { -1, 1 })
                 if (_siegeLayout.HasBreach(side))
                     defenceNeeds.Add((SiegeJob.BreachGuard, side, 6f, Grid(side * 42f - 6f, side * 42f + 6f, 2f, 4.5f, 8.5f, 2f)));

@@ -152,7 +152,7 @@ internal sealed partial class BattleSession
         var gate = SiegeWorld(0f, 0f, -4.4f);
         int n = 0;
         foreach (var a in _siegeAttackers)
-            if (TaskOf(a.C).Job == SiegeJob.GateCrew || !a.Ai) { if (Near(a.P, gate, TalkReach)) n++; }
+            if (TaskOf(a.C).Job == SiegeJob.GateCrew || !a.Ai) { if (Near(a.P, gate, 3.2f)) n++; }
         return n;
     }
 
