@@ -257,7 +257,7 @@ internal sealed partial class BattleSession
         // Default primitives are 1 m across and the cylinder 2 m tall. A bolt is therefore 1.8 m
         // long and 0.12 m thick, and a catapult stone 0.75 m.
         body.transform.localScale = kind == SiegeEngineKind.Ballista ? new Vector3(0.12f, 0.9f, 0.12f)
-                                  : Vector3.one * (kind == SiegeEngineKind.Trebuchet ? HipHeight : 0.75f);
+                                  : Vector3.one * (kind == SiegeEngineKind.Trebuchet ? 1.1f : 0.75f);
         // the shot takes its material from the siege set
         var wood = _siegeGeometry?.MaterialFor(kind == SiegeEngineKind.Ballista ? SiegeMat.Timber : SiegeMat.Counterweight);
         var renderer = body.GetComponent<Renderer>();

@@ -439,7 +439,7 @@ internal sealed partial class BattleSession
                 // Beside the flight, the unit first goes round to a point past the stair foot at z
                 // 22.4.
                 if (Math.Abs(off) >= halfWidth - .1f && Math.Abs(off) < halfWidth + 7f && here.z > 2.5f && here.z < 21.7f)
-                    return SiegeWorld(sx + Math.Sign(off) * (halfWidth + HipHeight), 0f, 22.4f);
+                    return SiegeWorld(sx + Math.Sign(off) * (halfWidth + 1.1f), 0f, 22.4f);
                 if (Math.Abs(off) < 8f && here.z >= 20f && here.z < 29.5f)
                     return centred && here.z < 22.9f ? top : bottom;
             }
@@ -554,8 +554,8 @@ internal sealed partial class BattleSession
             if (restD < 4f)
             {
                 st.Handled = st.Steer = true;
-                // Stops inside 0.35 m and moves again only past HipHeight.
-                if (restD < (st.Holding ? HipHeight : .35f))
+                // Stops inside 0.35 m and moves again only past 1.1 m.
+                if (restD < (st.Holding ? 1.1f : .35f))
                 {
                     st.Holding = true;
                     st.Speed = 0f;
@@ -570,7 +570,7 @@ internal sealed partial class BattleSession
                 return st;
             }
         }
-        return MoveTo(st, p, spot, task.Job == SiegeJob.WallPost ? .7f : HipHeight, large, true);
+        return MoveTo(st, p, spot, task.Job == SiegeJob.WallPost ? .7f : 1.1f, large, true);
     }
 
     bool Reachable(SiegeJob job, SiegeUnitInfo attacker)

@@ -133,7 +133,7 @@ namespace TabsBannerlord.Plugin
                     + side * (4.4f - push * 0.8f)
                     + face * 2.4f
                     + Vector3.up * 1.5f;
-                target = middle + Vector3.up * HipHeight;
+                target = middle + Vector3.up * 1.1f;
             }
             else
             {
