@@ -49,7 +49,7 @@ internal sealed partial class BattleSession
     {
         SiegeEngineKind.Catapult => 3.2f,
         SiegeEngineKind.Ballista => 1.9f,
-        _ => MinimumSiegeShotRange,
+        _ => 15f,
     };
 
     /// <summary>

@@ -703,7 +703,7 @@ private bool TalkingHeroLook(Landfall.TABS.AI.UnitAPI api, ref Vector3 direction
             }
             if (BattleSeconds >= _nextArrowSillCheck)
             {
-                _nextArrowSillCheck = BattleSeconds + (BattleSeconds < MinimumSiegeShotRange ? 5f : 30f);
+                _nextArrowSillCheck = BattleSeconds + (BattleSeconds < 15f ? 5f : 30f);
                 UpdateArrowSillLayer();
             }
             UpdateSiegeArtillery(dt);

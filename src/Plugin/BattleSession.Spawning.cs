@@ -333,7 +333,7 @@ namespace TabsBannerlord.Plugin
             // Start the battle and wait until the scene is actually fighting.
             yield return null;
             yield return new WaitForSecondsRealtime(0.3f);
-            deadline = Time.unscaledTime + MinimumSiegeShotRange;
+            deadline = Time.unscaledTime + 15f;
             float nextTry = 0f;
             int tries = 0;
             while (TabsAdapter.Mode != null

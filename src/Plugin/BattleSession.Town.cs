@@ -113,7 +113,7 @@ internal sealed partial class BattleSession
         for (int attempt = 0; attempt < 60 && walk != null && walk.Nodes.Count > 0; attempt++)
         {
             var node = walk.Nodes[_townRandom.Next(walk.Nodes.Count)];
-            if (child && new Vector2(node.x, node.z).magnitude > MinimumSiegeShotRange) continue; // children stay near the middle
+            if (child && new Vector2(node.x, node.z).magnitude > 15f) continue; // children stay near the middle
             if (_townGeometry.InsideKeep(node)) continue;
             // 100 is 10 m squared: no one starts within 10 m of the arrival point.
             if ((node - arrival).sqrMagnitude < 100f) continue;
