@@ -52,7 +52,7 @@ namespace TabsBannerlord.Plugin
         {
             if (local.z < -12.5f || local.z > 6.5f) return false;
             foreach (int side in new[] { -1, 1 })
-                if (_siegeLayout.HasBreach(side) && Math.Abs(local.x - side * 42f) < ForceEntrySeconds) return true;
+                if (_siegeLayout.HasBreach(side) && Math.Abs(local.x - side * 42f) < 12f) return true;
             return SiegeGateOpen && Math.Abs(local.x) < 9f;
         }
         Vector3 DefenceSpot(SiegeTask task)

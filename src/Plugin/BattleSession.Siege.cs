@@ -128,7 +128,7 @@ internal sealed partial class BattleSession
             shot.P += shot.V * dt;
             // Debris never tests for hits and only flies out its 1.4 s; a round whose time runs
             // out in the air vanishes without an impact.
-            bool spent = shot.Age > (shot.Debris ? 1.4f : ForceEntrySeconds);
+            bool spent = shot.Age > (shot.Debris ? 1.4f : 12f);
             // a hit within six metres of the muzzle is the machine itself and does not count
             if (!spent && !shot.Debris && Physics.Linecast(from, shot.P, out var hit, ~0, QueryTriggerInteraction.Ignore) &&
                 (hit.point - shot.Gun.Muzzle).sqrMagnitude > 36f)

@@ -54,7 +54,7 @@ internal sealed partial class BattleSession
         var spots = new List<Vector3>();
         for (float z = 14f; z <= 47f; z += 11f)
         {
-            for (float x = -60f; x <= 60f; x += ForceEntrySeconds)
+            for (float x = -60f; x <= 60f; x += 12f)
             {
                 if (Math.Abs(x) <= 15f && z >= ShoutRange && z <= 36f) continue;
                 // Only the front row (z = 14) is affected: it keeps an 11 m lane clear in front of

@@ -300,7 +300,7 @@ namespace TabsBannerlord.Plugin
 
             var hero = TownOrigin + SiegePresentation.TownLayout.Arrival(_townCastle);
             var position = hero + new Vector3(0f, 6f, -9f);
-            var target = hero + new Vector3(0f, 2f, ForceEntrySeconds);
+            var target = hero + new Vector3(0f, 2f, 12f);
 
             if (IsStaged && _townGeometry != null && _townGeometry.HasScaffold)
             {
