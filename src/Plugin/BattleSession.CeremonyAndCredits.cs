@@ -17,7 +17,7 @@ internal sealed partial class BattleSession
 {
     /// <summary>
     /// Picks a wander goal in town-local coordinates (the same frame as local). A child must stay
-    /// within ShoutRange of the town origin and go at least 3 away; an adult goes 10 to 70 away.
+    /// within 16 of the town origin and go at least 3 away; an adult goes 10 to 70 away.
     /// Neither may end inside the keep. walk.Nodes must not be empty.
     /// </summary>
     private Vector3 WanderTarget(TownPerson person, Vector3 local, TownWalkGrid walk)
@@ -28,7 +28,7 @@ internal sealed partial class BattleSession
             float along = (candidate - local).magnitude;
             // For a child the range test is on the candidate's own horizontal distance from the
             // town origin, not from where the child stands.
-            if ((person.Child ? new Vector2(candidate.x, candidate.z).magnitude <= ShoutRange && along >= 3f : along >= 10f && along <= 70f) &&
+            if ((person.Child ? new Vector2(candidate.x, candidate.z).magnitude <= 16f && along >= 3f : along >= 10f && along <= 70f) &&
                 !_townGeometry.InsideKeep(candidate))
             {
                 return candidate;

@@ -348,9 +348,9 @@ namespace TabsBannerlord.Plugin
             return new List<FieldZone>
             {
                 new FieldZone { Id = "arena-you", Side = Plan.PlayerSide,
-                    Center = ArenaOrigin + new Vector3(0f, 0.05f, lane * ShoutRange), Forward = lane < 0 ? Vector3.forward : Vector3.back, Direction = "your gate", Searched = false },
+                    Center = ArenaOrigin + new Vector3(0f, 0.05f, lane * 16f), Forward = lane < 0 ? Vector3.forward : Vector3.back, Direction = "your gate", Searched = false },
                 new FieldZone { Id = "arena-them", Side = Plan.PlayerSide == BattleSide.Attacker ? BattleSide.Defender : BattleSide.Attacker,
-                    Center = ArenaOrigin + new Vector3(0f, 0.05f, -lane * ShoutRange), Forward = lane < 0 ? Vector3.back : Vector3.forward, Direction = "their gate", Searched = false }
+                    Center = ArenaOrigin + new Vector3(0f, 0.05f, -lane * 16f), Forward = lane < 0 ? Vector3.back : Vector3.forward, Direction = "their gate", Searched = false }
             };
         }
 

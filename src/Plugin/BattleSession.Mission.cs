@@ -83,12 +83,12 @@ namespace TabsBannerlord.Plugin
                 {
                     Vector3 market = map.TownAlleys[_alleyIndex].Position;
                     float best2 = float.MaxValue;
-                    // The same search around the alley, from ShoutRange to 30 m out, preferring
+                    // The same search around the alley, from 16 m to 30 m out, preferring
                     // nodes nearest 22 m.
                     foreach (var node in map.TownWalk.Nodes)
                     {
                         float ring = (node - market).magnitude;
-                        if (ring < ShoutRange || ring > 30f || map.InsideKeep(node) || map.InsideGaol(node)) continue;
+                        if (ring < 16f || ring > 30f || map.InsideKeep(node) || map.InsideGaol(node)) continue;
                         float score = Mathf.Abs(ring - 22f);
                         if (score < best2 && map.TownWalk.Route(node, market).Count > 0)
                         { best2 = score; _missionStart = node; _missionStartSet = true; }

@@ -497,7 +497,7 @@ private bool TalkingHeroLook(Landfall.TABS.AI.UnitAPI api, ref Vector3 direction
                     float lane = sampleIndex == 0 ? 0 : (sampleIndex + 1) / 2 * 2 * (sampleIndex % 2 == 1 ? -1 : 1);
                     if (reinforcement)
                     {
-                        if (System.Math.Abs(lane) > ShoutRange) // Only close the squad up: never lengthen its frontage, or walls stop being clear.
+                        if (System.Math.Abs(lane) > 16f) // Only close the squad up: never lengthen its frontage, or walls stop being clear.
                         {
                             continue;
                         }

@@ -56,7 +56,7 @@ internal sealed partial class BattleSession
         {
             for (float x = -60f; x <= 60f; x += 12f)
             {
-                if (Math.Abs(x) <= 15f && z >= ShoutRange && z <= 36f) continue;
+                if (Math.Abs(x) <= 15f && z >= 16f && z <= 36f) continue;
                 // Only the front row (z = 14) is affected: it keeps an 11 m lane clear in front of
                 // the gate and each breach.
                 if (z <= 22f && (Math.Abs(x) <= 11f || openings.Any(o => Math.Abs(x - o) <= 11f))) continue;

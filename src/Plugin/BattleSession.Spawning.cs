@@ -592,7 +592,7 @@ namespace TabsBannerlord.Plugin
             foreach (float along in new[] { across, across * 0.4f })
             for (int step = 0; step <= 16; step++)
             {
-                Vector3 candidate = zone.Center - forward * (depth * (1f - step / ShoutRange)) + right * along;
+                Vector3 candidate = zone.Center - forward * (depth * (1f - step / 16f)) + right * along;
                 Vector3 ground;
                 if (SolidSpawnGround(candidate, radius, height, out ground) && Unclaimed(ground, radius, reinforcement))
                 {

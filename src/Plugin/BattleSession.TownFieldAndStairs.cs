@@ -117,7 +117,7 @@ namespace TabsBannerlord.Plugin
                 var pull = Mathf.SmoothStep(0f, 1f, elapsed / 4.5f);
 
                 position = scaffold + Vector3.Lerp(
-                    face * ShoutRange + side * 4f + Vector3.up * 6.5f,
+                    face * 16f + side * 4f + Vector3.up * 6.5f,
                     face * 9.5f + side * 2.2f + Vector3.up * 3.6f,
                     pull);
                 target = scaffold + Vector3.up * 2.1f;
@@ -305,7 +305,7 @@ namespace TabsBannerlord.Plugin
             if (IsStaged && _townGeometry != null && _townGeometry.HasScaffold)
             {
                 var scaffold = TownOrigin + _townGeometry.ScaffoldPoint(0f, 0f, 0f);
-                position = scaffold + _townGeometry.ScaffoldFacing * ShoutRange + Vector3.up * 6.5f;
+                position = scaffold + _townGeometry.ScaffoldFacing * 16f + Vector3.up * 6.5f;
                 target = scaffold + Vector3.up * 1.8f;
             }
             else

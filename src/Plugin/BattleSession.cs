@@ -367,10 +367,10 @@ sealed partial class BattleSession
     // not ground. Within the threshold, or with no floor at all, the lift is 0.
     static float MeasureLift(Vector3 body) {
         float floor = float.NegativeInfinity;
-        // Casts straight down up to ShoutRange (16 m) on every layer, ignoring triggers, into the
+        // Casts straight down up to 16 m on every layer, ignoring triggers, into the
         // shared LiftHits buffer; hits beyond the buffer's length are dropped, so a crowded column
         // may miss its floor.
-        int hits = Physics.RaycastNonAlloc(body, Vector3.down, LiftHits, ShoutRange, -1, QueryTriggerInteraction.Ignore);
+        int hits = Physics.RaycastNonAlloc(body, Vector3.down, LiftHits, 16f, -1, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < hits; i++) {
             RaycastHit hit = LiftHits[i];
             // Only surfaces facing up at 60° or less count as floor, and the highest one wins;
