@@ -106,10 +106,10 @@ namespace TabsBannerlord.Plugin
                     if (localWorld.y > 6.5f || localWorld.z > -1.9f) continue;
                     Vector3 local = rigTransform.InverseTransformPoint(pos);
                     // The trap box is measured in the tower's own frame: within 0.25 of the
-                    // tower's half-width, and from TalkCone in front of the wall plane to
+                    // tower's half-width, and from 0.45 in front of the wall plane to
                     // 1.2 past it.
                     if (Math.Abs(local.x) > lateral + 0.25f ||
-                        local.z < wallZ - TalkCone || local.z > wallZ + 1.2f) continue;
+                        local.z < wallZ - 0.45f || local.z > wallZ + 1.2f) continue;
                     // A soldier exactly on the centre line goes to the +x side.
                     float side = local.x < 0f ? -1 : 1;
                     // The target lies 1.3 units beyond the tower's flank at the same local height.

@@ -630,7 +630,7 @@ namespace TabsBannerlord.Plugin
                         var depth = radius + (float)_townRandom.NextDouble() * 5.5f + Mathf.Abs(side) * 1.5f;
                         // The sideways spread grows with depth, widening the rear ranks into a
                         // semicircle.
-                        var at = g.ScaffoldPoint(side * (4.5f + depth * TalkCone), 0f, depth);
+                        var at = g.ScaffoldPoint(side * (4.5f + depth * 0.45f), 0f, depth);
                         if (walk != null && !walk.Clear(at)) continue;
                         // Crowd spots are kept 1.15 m apart.
                         if (taken.Any(t => (t - at).sqrMagnitude < 1.15f * 1.15f)) continue;

@@ -206,7 +206,7 @@ namespace TabsBannerlord.Plugin
             // In sieges the ground must lie within 0.3 of the navigation surface and be walkable
             // at radius 0.7.
             if (IsSiegeBattle) return _siegeNavigation != null && Math.Abs(ground.y - _siegeNavigation.SurfaceHeight(ground)) <= 0.3f && _siegeNavigation.IsWalkable(ground, 0.7f);
-            var blockers = Physics.OverlapBox(ground + Vector3.up * 0.95f, new Vector3(TalkCone, 0.6f, TalkCone),
+            var blockers = Physics.OverlapBox(ground + Vector3.up * 0.95f, new Vector3(0.45f, 0.6f, 0.45f),
                 Quaternion.identity, -1, QueryTriggerInteraction.Ignore);
             float groundHeight = ground.y;
             // Colliders belonging to units are ignored. Only scenery rising more than 0.7 above

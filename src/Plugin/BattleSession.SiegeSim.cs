@@ -342,7 +342,7 @@ internal sealed partial class BattleSession
         if (dist > 6f) return MoveTo(st, p, slot, .5f, large, false);
         st.Handled = st.Steer = true;
         var facing = _siegeRoot != null ? _siegeRoot.transform.forward : Vector3.forward;
-        if (dist < TalkCone)
+        if (dist < 0.45f)
         {
             st.Direction = facing;
             // While the engine moves, the crew creeps at 0.25 to keep pace.

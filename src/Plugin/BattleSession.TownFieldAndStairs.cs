@@ -529,7 +529,7 @@ namespace TabsBannerlord.Plugin
                         // Defender-side soldiers are put on the wall-walk at height 8.5. All
                         // others go to the ground outside at z -7.3.
                         var atk = owner.Side == BattleSide.Defender;
-                        var spot = atk ? SiegeWorld(local.x, 8.5f, TalkCone)
+                        var spot = atk ? SiegeWorld(local.x, 8.5f, 0.45f)
                                        : SiegeWorld(local.x, 1.5f, -7.2999997f);
                         Unstick(entry.Key, unit, w, spot, atk
                             ? "off the wall's face onto the wall-walk"
