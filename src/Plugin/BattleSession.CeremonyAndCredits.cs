@@ -365,20 +365,20 @@ internal sealed partial class BattleSession
         Vector3 position;
         Vector3 target;
         // Shot one (0 to 4.5 s) eases in from far and high to near the dais.
-        if (t < 4.5f)
+        if (t < CeremonyOpening)
         {
-            float r = Mathf.SmoothStep(0f, 1f, t / 4.5f);
+            float r = Mathf.SmoothStep(0f, 1f, t / CeremonyOpening);
             position = dais + Vector3.Lerp(
                 forward * 18f - right * 5f + Vector3.up * 7.5f,
                 forward * 10f - right * 2.4f + Vector3.up * 3.8f,
                 r);
             target = dais + Vector3.up * 2.2f;
         }
-        else if (t < 8.5f)
+        else if (t < CeremonyOpening + CeremonyClose)
         {
             // Shot two (4.5 to 8.5 s) sits between both protagonists. At t = 6.5, d = 0.5, so the
             // camera is 3.35 in front and 2.2 - 0.8 to the right.
-            float d = Mathf.Clamp01((t - 4.5f) / 4f);
+            float d = Mathf.Clamp01((t - CeremonyOpening) / CeremonyClose);
             position = (hero + other) * 0.5f + forward * (3.6f - d * 0.5f) + right * (2.2f - d * 1.6f) + Vector3.up * 1.4f;
             target = hero + Vector3.up * 1.2f;
         }
@@ -386,7 +386,7 @@ internal sealed partial class BattleSession
         {
             // Shot three starts at 8.5 s and pulls back and up over 4 s. After that, w stays at 1
             // and the shot holds.
-            float w = Mathf.Clamp01((t - 4.5f - 4f) / 4f);
+            float w = Mathf.Clamp01((t - CeremonyOpening - CeremonyClose) / CeremonyAfter);
             position = dais + forward * (7.5f + w * 2.5f) + right * 1.8f + Vector3.up * (1.5f + w * 1.2f);
             target = dais + Vector3.up * 3.2f;
         }

@@ -195,10 +195,10 @@ namespace TabsBannerlord.Plugin
             // In the gaol the light is bad: a guard there sees no further
             // than six metres.
             var sheltered = _townGeometry.InsideGaol(from - TownOrigin);
-            if (distance > (sheltered ? 6f : SightRange)) return false;
+            if (distance > (sheltered ? SightRangeIndoors : SightRange)) return false;
             // A dot of 0.55 is about 57 degrees either side of where he looks. A zero Look
             // normalizes to zero and sees nothing beyond touching range.
-            if (Vector3.Dot(person.Look.normalized, flat / distance) < 0.55f) return false;
+            if (Vector3.Dot(person.Look.normalized, flat / distance) < SightCone) return false;
             var eye = from + Vector3.up * 1.6f;
             var delta = target + Vector3.up * 1.2f - eye;
             // Every layer is cast against and triggers are skipped. Any non-unit collider on the

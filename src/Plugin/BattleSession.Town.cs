@@ -184,7 +184,7 @@ internal sealed partial class BattleSession
             else { _routesThisFrame++; SetRoute(person, position, person.Post, walk); }
         if (person.Walking)
         {
-            if (FollowRoute(person, position, 0.7f)) return;
+            if (FollowRoute(person, position, ReturnPace)) return;
             person.Walking = false; // at the post
         }
         person.Speed = 0f;
@@ -197,7 +197,7 @@ internal sealed partial class BattleSession
     {
         if (person.Walking)
         {
-            if (FollowRoute(person, position, person.Child ? ChildPace : 0.55f)) return;
+            if (FollowRoute(person, position, person.Child ? ChildPace : StrollPace)) return;
             Arrive(person);
             return;
         }

@@ -42,7 +42,7 @@ namespace TabsBannerlord.Plugin
 
             // Timeline: the blow is allowed at 4.5 seconds and forced at 9.5. The scene leaves 4.5
             // seconds after the death, and at 18 seconds in any case.
-            if (!_blowAllowed && BattleSeconds >= 4.5f)
+            if (!_blowAllowed && BattleSeconds >= ReadingSeconds)
             {
                 _blowAllowed = true;
                 ExecutionCaption = "";
@@ -50,7 +50,7 @@ namespace TabsBannerlord.Plugin
             }
 
             // if the blow has not landed by now, it is forced.
-            if (_blowAllowed && !down && !_forced && BattleSeconds >= 9.5f)
+            if (_blowAllowed && !down && !_forced && BattleSeconds >= ReadingSeconds + BlowGrace)
             {
                 if (condemned?.Unit != null)
                 {
@@ -68,7 +68,7 @@ namespace TabsBannerlord.Plugin
             }
 
             // away from the block, and back to the game.
-            if (_deadAt >= 0f && BattleSeconds - _deadAt > 4.5f && !LeaveTownRequested) LeaveTownRequested = true;
+            if (_deadAt >= 0f && BattleSeconds - _deadAt > AfterSeconds && !LeaveTownRequested) LeaveTownRequested = true;
             if (BattleSeconds > 18f && !LeaveTownRequested) LeaveTownRequested = true;
 
             UpdateCutCamera(condemned);
@@ -114,7 +114,7 @@ namespace TabsBannerlord.Plugin
             // Third, a slow rise toward the block.
             if (!_blowAllowed)
             {
-                var pull = Mathf.SmoothStep(0f, 1f, elapsed / 4.5f);
+                var pull = Mathf.SmoothStep(0f, 1f, elapsed / ReadingSeconds);
 
                 position = scaffold + Vector3.Lerp(
                     face * 16f + side * 4f + Vector3.up * 6.5f,
@@ -126,7 +126,7 @@ namespace TabsBannerlord.Plugin
             {
                 // The side offset shrinks from 4.4 to 3.6 over 5 seconds. For example, at 7
                 // seconds push is 0.5 and the offset is 4.0.
-                var push = Mathf.Clamp01((elapsed - 4.5f) / 5f);
+                var push = Mathf.Clamp01((elapsed - ReadingSeconds) / BlowGrace);
                 var middle = (kneeling + bench) * 0.5f;
 
                 position = middle
@@ -513,7 +513,7 @@ namespace TabsBannerlord.Plugin
                 // For 5 seconds after a rescue, and while the body is flying, all timers and the
                 // progress mark are reset. This stops a soldier who is still settling from being
                 // moved again straight away.
-                if (BattleSeconds - w.LastFreed < 5f || flies)
+                if (BattleSeconds - w.LastFreed < FreeCooldown || flies)
                 {
                     w.WedgedSince = w.SunkSince = -1f;
                     w.ProgressAt = position;
@@ -561,7 +561,7 @@ namespace TabsBannerlord.Plugin
                     w.ProgressTime = BattleSeconds;
                     continue;
                 }
-                if (BattleSeconds - w.ProgressTime < 4f) continue;
+                if (BattleSeconds - w.ProgressTime < NoProgressSeconds) continue;
 
                 // Someone within 1.3 units means the soldier is pressed in a crowd rather than
                 // snagged, so the clock restarts instead of teleporting them.
