@@ -206,7 +206,7 @@ namespace TabsBannerlord.Plugin
 
                 // Labels only show when zoomed in; towns, enemy castles, the
                 // selected place and the one the player is in keep theirs.
-                bool namedAtZoom = _zoom >= PartyFigureForget || s.Type == SettlementType.Town
+                bool namedAtZoom = _zoom >= 10f || s.Type == SettlementType.Town
                     || enemy && s.Type == SettlementType.Castle || _selected == s.Id;
                 if (namedAtZoom || here)
                 {

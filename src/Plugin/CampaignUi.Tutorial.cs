@@ -72,14 +72,14 @@ namespace TabsBannerlord.Plugin
         // The list height first, so the card is sized to what it actually says rather than to a guess.
         const float textW = 636f; float listH = 0f;
         // This loop must add exactly what the drawing loop below adds: 36 per version heading, 24
-        // plus the body height plus PartyFigureForget per item, and 8 per version. For one version
-        // with bodies of 20 and 40 that gives 36 + 64 + 104 + 8 = 152, plus two PartyFigureForget.
+        // plus the body height plus 10 per item, and 8 per version. For one version
+        // with bodies of 20 and 40 that gives 36 + 64 + 104 + 8 = 152, plus two 10s.
         foreach (var rel in _whatsNew)
         {
             listH += 36f; // the version heading
             // Measured at textW - 20, the same width the body label is drawn at, so the measured
             // and drawn heights agree.
-            foreach (var item in rel.Items) listH += 24f + _small.CalcHeight(new GUIContent(item.Item2), textW - 20f) + PartyFigureForget;
+            foreach (var item in rel.Items) listH += 24f + _small.CalcHeight(new GUIContent(item.Item2), textW - 20f) + 10f;
             listH += 8f;
         }
         // The visible list is capped at h - 300, and anything taller scrolls inside the card.
@@ -109,7 +109,7 @@ namespace TabsBannerlord.Plugin
                 GUI.Label(new Rect(18, ly + 24, textW - 20f, bodyH), item.Item2, _small);
                 // Moves down by the same amount the measuring loop used for this item, which keeps
                 // the content rect and the drawn rows matched.
-                ly += 24f + bodyH + PartyFigureForget;
+                ly += 24f + bodyH + 10f;
             }
             ly += 8f;
         }

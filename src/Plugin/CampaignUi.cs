@@ -507,10 +507,10 @@ namespace TabsBannerlord.Plugin
                 else if (e.button == 0) _selected = hit ?? "";
                 else {
                     // Two right clicks count as a double click when they fall within
-                    // DoubleClickSeconds and PartyFigureForget units of each other. The time is
+                    // DoubleClickSeconds and 10 units of each other. The time is
                     // then set to −1 so a third click cannot pair with the second.
                     bool doubleClick = Time.unscaledTime - _lastRightClickTime < DoubleClickSeconds
-                        && Vector2.Distance(local, _lastRightClickAt) < PartyFigureForget;
+                        && Vector2.Distance(local, _lastRightClickAt) < 10f;
                     _lastRightClickTime = doubleClick ? -1f : Time.unscaledTime; _lastRightClickAt = local;
                     bool issued = false;
                     // The ground point under the cursor is the target when picking succeeds.

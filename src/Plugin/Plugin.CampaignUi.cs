@@ -467,7 +467,7 @@ internal sealed partial class CampaignUi
 	{
 		Surface(r);
 		string own = C.CultureName(C.State.PlayerClan?.CultureId);
-		Icon(new Rect(r.x + VillageMarkerZoom, r.y + PartyFigureForget, 26f, 26f), UiIcon.Flag, Brass);
+		Icon(new Rect(r.x + VillageMarkerZoom, r.y + 10f, 26f, 26f), UiIcon.Flag, Brass);
 		// The longer explanation goes into the label's tooltip, so the strip stays one line.
 		string says = $"Its people: {C.SettlementCultureText(s)}.   Your clan: {own}.";
 		string tell = "A town or castle you hold slowly takes on your clan's culture, up to 25% over about 60 days, and that share of its new recruits are your culture's troops. Lose it and what it took on fades away.";
@@ -587,7 +587,7 @@ internal sealed partial class CampaignUi
 	private void CultureRow(Rect r, CultureDef def, string note)
 	{
 		Surface(r);
-		Rect swatch = new(r.x + 12f, r.y + PartyFigureForget, 8f, r.height - 20f);
+		Rect swatch = new(r.x + 12f, r.y + 10f, 8f, r.height - 20f);
 		Fill(swatch, CachedHex(def?.Color ?? "#888888"));
 		GUI.Label(new Rect(r.x + 34f, r.y + 2f, r.width - 280f, 26f), def?.Name ?? "?", _label);
 		GUI.Label(new Rect(r.x + 34f, r.y + 24f, r.width - 280f, 22f), note, _small);
