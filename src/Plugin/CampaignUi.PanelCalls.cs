@@ -312,7 +312,7 @@ namespace TabsBannerlord.Plugin
                 GUI.Label(new Rect(sandboxPreview.x + 12f, sandboxPreview.yMax - 30, sandboxPreview.width - 24, 24), "Drawing the map…", _small);
             }
 
-            float optionsY = sandboxPreview.yMax + VillageMarkerZoom;
+            float optionsY = sandboxPreview.yMax + 14f;
             SectionLabel(new Rect(sandboxPreviewX, optionsY, sandboxPreviewWidth, 22), "HOW IT LOOKS");
             col = (sandboxPreviewWidth - 32) / 5f;
             n = 0;

@@ -412,7 +412,7 @@ namespace TabsBannerlord.Plugin
         if (view.Minimised || pushMenuOver)
         {
             // A single line: at the bottom when a menu covers the map, otherwise where the card sits.
-            var r = pushMenuOver ? new Rect(VillageMarkerZoom, h - 58f, 440f, 44f) : new Rect(_mapRect.x + VillageMarkerZoom, clanTop, 380f, 44f);
+            var r = pushMenuOver ? new Rect(14f, h - 58f, 440f, 44f) : new Rect(_mapRect.x + 14f, clanTop, 380f, 44f);
             Document(r, PaperKind.Note);
             Icon(new Rect(r.x + 12, r.y + 11, 22, 22), view.Done ? UiIcon.Check : ChapterIcon(chapter), view.Done ? Brass : Muted);
             string line = (view.Done ? "Done: " : "") + view.Title + (view.Hint.Length > 0 && !view.Done ? " · " + view.Hint : "");
@@ -434,12 +434,12 @@ namespace TabsBannerlord.Plugin
         // area takes no space.
         float hintH = hint.Length > 0 ? Mathf.Max(24f, _italic.CalcHeight(new GUIContent(hint), 362f)) + 6f : 0f;
         // It sits on the left of the map, below the quest notice.
-        var box = new Rect(_mapRect.x + VillageMarkerZoom, clanTop, 420f, 116f + bodyH + hintH + 44f);
+        var box = new Rect(_mapRect.x + 14f, clanTop, 420f, 116f + bodyH + hintH + 44f);
         // Kept clear of the bottom of the map.
         if (box.yMax > _mapRect.yMax - 120f) box.y = Mathf.Max(_mapRect.y + 60f, _mapRect.yMax - 120f - box.height);
         _tutorialCardRect = box;
         Document(box, PaperKind.Note);
-        Icon(new Rect(box.x + VillageMarkerZoom, box.y + VillageMarkerZoom, 22, 22), ChapterIcon(chapter), Brass);
+        Icon(new Rect(box.x + 14f, box.y + 14f, 22, 22), ChapterIcon(chapter), Brass);
         GUIStyle smallLine = _tutorialSmallLine ?? (_tutorialSmallLine = NoWrap(_small));
         GUI.Label(new Rect(box.x + 42, box.y + 12, box.width - 130, 24), FitLine(view.ChapterName + " · step " + view.StepNumber + " of " + view.StepCount + (view.ChapterCount > 1 ? " · part " + view.ChapterNumber + " of " + view.ChapterCount : ""), smallLine, box.width - 130), smallLine);
         // Minimise and close return at once, so the rest of the card is not drawn from a view that
@@ -458,7 +458,7 @@ namespace TabsBannerlord.Plugin
         }
         // Moving on: Back steps back, Skip or Next moves on, and a practice step has its own button.
         ty = box.yMax - 52;
-        float bx = box.x + VillageMarkerZoom;
+        float bx = box.x + 14f;
         // Back is disabled only at the first step of the first chapter.
         bool atFirst = view.ChapterNumber <= 1 && view.StepNumber <= 1;
         if (IconButton(new Rect(bx, ty, 40, 36), UiIcon.Back, "", "The step before.", !atFirst, false)) { C.TutorialBack(); _tutorialDoneSeen = -1f; }
@@ -506,7 +506,7 @@ namespace TabsBannerlord.Plugin
         // Turning the GUI matrix 90 degrees around the tip makes the Forward icon point down at
         // the settlement.
         GUIUtility.RotateAroundPivot(90f, tip);
-        Icon(new Rect(tip.x - VillageMarkerZoom, tip.y - VillageMarkerZoom, 28, 28), UiIcon.Forward, Brass);
+        Icon(new Rect(tip.x - 14f, tip.y - 14f, 28, 28), UiIcon.Forward, Brass);
         // The saved matrix is put back so that everything drawn afterwards is not rotated.
         GUI.matrix = restore;
     }

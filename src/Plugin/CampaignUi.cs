@@ -581,7 +581,7 @@ namespace TabsBannerlord.Plugin
         private string Pick(Vector2 local)
         {
             // Looks in tiers: visible parties within 12 units, then shown settlements within
-            // VillageMarkerZoom, then known sites within 12 units, with ids prefixed "site:". The
+            // 14, then known sites within 12 units, with ids prefixed "site:". The
             // nearest wins inside a tier, and any hit in an earlier tier beats a nearer one in a
             // later tier.
             string best = null; float d = 12f;
@@ -596,7 +596,7 @@ namespace TabsBannerlord.Plugin
                         dist = Math.Min(dist, Vector2.Distance(head - new Vector2(0f, 12f), local));
                     if (dist < d) { d = dist; best = p.Id; } }
             if (best is not null) return best;
-            d = VillageMarkerZoom;
+            d = 14f;
             foreach (var s in C.State.Settlements)
                 if (SettlementMarkerShown(s)) { float dist = Vector2.Distance(WorldToScreen(s.Position), local); if (dist < d) { d = dist; best = s.Id; } }
             if (best is not null) return best;

@@ -467,7 +467,7 @@ internal sealed partial class CampaignUi
 	{
 		Surface(r);
 		string own = C.CultureName(C.State.PlayerClan?.CultureId);
-		Icon(new Rect(r.x + VillageMarkerZoom, r.y + 10f, 26f, 26f), UiIcon.Flag, Brass);
+		Icon(new Rect(r.x + 14f, r.y + 10f, 26f, 26f), UiIcon.Flag, Brass);
 		// The longer explanation goes into the label's tooltip, so the strip stays one line.
 		string says = $"Its people: {C.SettlementCultureText(s)}.   Your clan: {own}.";
 		string tell = "A town or castle you hold slowly takes on your clan's culture, up to 25% over about 60 days, and that share of its new recruits are your culture's troops. Lose it and what it took on fades away.";
@@ -535,7 +535,7 @@ internal sealed partial class CampaignUi
 			y += rowH;
 		}
 
-		y += VillageMarkerZoom;
+		y += 14f;
 		SectionLabel(new Rect(0f, y, innerW, 22f), "BRING A CULTURE INTO THIS CAMPAIGN");
 		y += 24f;
 		GUI.Label(new Rect(0f, y, innerW, 22f), "Free, and it stays for the rest of the campaign. It gets no towns or lords, but your clan can take it up and spread it to your fiefs.", _small);
