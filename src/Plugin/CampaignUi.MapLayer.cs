@@ -172,9 +172,9 @@ namespace TabsBannerlord.Plugin
                 Vector2 center = WorldToScreen(s.Position);
                 if (!MapPointVisible(center)) continue;
                 Clan owner = C.State.Clans.Get(s.OwnerClanId);
-                // A settlement with no owner clan gets a fixed color whose red channel reuses
-                // BeyondSightShade.
-                Color color = owner != null ? CachedHex(owner.Color) : new Color(BeyondSightShade, 0.3f, 0.15f);
+                // A settlement with no owner clan gets a fixed color whose red channel is
+                // 0.45.
+                Color color = owner != null ? CachedHex(owner.Color) : new Color(0.45f, 0.3f, 0.15f);
                 // Towns and castles are 28 px and the other types 24 px; the token behind the
                 // glyph is 8 px larger, leaving a 4 px border on each side.
                 float size = s.Type == SettlementType.Town || s.Type == SettlementType.Castle ? 28 : 24;
@@ -195,7 +195,7 @@ namespace TabsBannerlord.Plugin
                 // The tooltip text is built only while the glyph is hovered and the pointer is not
                 // over other UI; otherwise null is passed.
                 bool glyphHovered = !_mapPointerOverUi && glyphSlot.Contains(Event.current.mousePosition);
-                Icon(glyphSlot, glyph, here ? HereLight : Color.Lerp(color, Paper, BeyondSightShade),
+                Icon(glyphSlot, glyph, here ? HereLight : Color.Lerp(color, Paper, 0.45f),
                     glyphHovered ? s.Name + " · " + kind + "\n" + (owner?.Name ?? "Independent") + tags : null);
                 if (enemy) DrawEnemySettlementBadge(center, size);
                 if (here) DrawHereMarks(center, size);
