@@ -132,7 +132,7 @@ namespace TabsBannerlord.Plugin
             GUI.Label(new Rect(x0 + col * 2, 76, col * 2 - 10, 52), figures, _small);
 
             // Everyone garrisoned, with where they stand and what can be done with them.
-            float y = SmithModelHeight;
+            float y = 150f;
             List<Settlement> destinations = C.GarrisonTransferDestinations(s).ToList();
             SectionLabel(new Rect(0, y, 300, 24), "SOLDIERS");
             if (destinations.Count > 0)

@@ -253,9 +253,9 @@ namespace TabsBannerlord.Plugin
         // The same text and the same 600 width are measured here and drawn below, so the label
         // fits exactly.
         float extra = _label.CalcHeight(new GUIContent("The tutorial runs alongside your campaign. A card on the map says what to try next and moves on when you have done it; skip anything you already know. Its parts: the basics, battles, sieges, joining a kingdom, the arena, horses, smithing, trade, your clan, quests and family. You can start it later from the Escape menu or the start screen."), line);
-        // The card height is 132 for the heading, plus the text, plus SmithModelHeight for the
+        // The card height is 132 for the heading, plus the text, plus 150 for the
         // button row.
-        var r = Center(w, h, 680f, 132f + extra + SmithModelHeight);
+        var r = Center(w, h, 680f, 132f + extra + 150f);
         Document(r, PaperKind.Missive);
         PanelHeading(r, "Optional", "Would you like a tutorial?", "Short guided parts: choose only the ones you want.");
         GUI.Label(new Rect(r.x + 40, r.y + 132, line, extra), "The tutorial runs alongside your campaign. A card on the map says what to try next and moves on when you have done it; skip anything you already know. Its parts: the basics, battles, sieges, joining a kingdom, the arena, horses, smithing, trade, your clan, quests and family. You can start it later from the Escape menu or the start screen.", _label);
