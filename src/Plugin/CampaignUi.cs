@@ -190,10 +190,10 @@ namespace TabsBannerlord.Plugin
         }
         private int PanelMask()
         {
-            // The current screen takes bit MaxPartyFigures + its index, so a screen change also
+            // The current screen takes bit 16 + its index, so a screen change also
             // changes the mask. Panels take fixed low and high bits, one each or shared by a
             // group.
-            int mask = 1 << (MaxPartyFigures + (int)Screen);
+            int mask = 1 << (16 + (int)Screen);
             if (_partyOpen) mask |= 1 << 0; if (_charactersOpen) mask |= 1 << 1;
             if (_saveOpen) mask |= 1 << 2; if (_inspectorOpen) mask |= 1 << 3;
             if (_helpOpen) mask |= 1 << 4; if (_historyOpen) mask |= 1 << 5;
