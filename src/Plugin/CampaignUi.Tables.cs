@@ -121,12 +121,11 @@ namespace TabsBannerlord.Plugin
 
         /// <summary>
         /// Rect takes x, y, width and height, so this bar sits 80 units down, is 460 wide and 48
-        /// tall, and its left edge is ApproachStep. The Advance and Fall back hints below print the
-        /// same ApproachStep, rounded to whole metres by ToString("0"). Changing it therefore moves
-        /// this bar and rewrites that text together. For example, a step of 12 puts the bar at x =
-        /// 12, and the hints read "step 12 m".
+        /// tall, and its left edge is 12. The Advance and Fall back hints below print
+        /// ApproachStep, rounded to whole metres by ToString("0"). For example, a step of 12
+        /// makes the hints read "step 12 m".
         /// </summary>
-        internal static readonly Rect SiegeBarRect = new Rect(ApproachStep, 80f, 460f, 48f);
+        internal static readonly Rect SiegeBarRect = new Rect(12f, 80f, 460f, 48f);
 
         // Group-command glyphs.
         internal static readonly UiIcon[] BattleGroupIcons = {
