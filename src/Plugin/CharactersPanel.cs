@@ -139,7 +139,7 @@ internal sealed class CharactersPanel
         Vector2 scroll = recruitment ? Ui._companionRecruitScroll : Ui._characterListScroll;
         // The content is at least as tall as the view and grows 106 per hero (a 96 row plus a 10
         // gap). Example: 5 heroes need 530 against a 464 view, so the list scrolls.
-        scroll = GUI.BeginScrollView(new Rect(r.x + 10, r.y + 10, r.width - 20, r.height - 20), scroll, new Rect(0, 0, r.width - PerkSkillButton, Math.Max(r.height - 20, heroes.Count * 106)));
+        scroll = GUI.BeginScrollView(new Rect(r.x + 10, r.y + 10, r.width - 20, r.height - 20), scroll, new Rect(0, 0, r.width - 44f, Math.Max(r.height - 20, heroes.Count * 106)));
         if (heroes.Count == 0)
         {
             Ui.Icon(new Rect(78, 32, 52, 52), recruitment ? UiIcon.Recruit : UiIcon.Companion, Ui.Muted);
@@ -149,7 +149,7 @@ internal sealed class CharactersPanel
         for (var i = 0; i < heroes.Count; i++)
         {
             var hero = heroes[i];
-            var row = new Rect(0, i * 106, r.width - PerkSkillButton, 96f);
+            var row = new Rect(0, i * 106, r.width - 44f, 96f);
             var needsChoice = !recruitment && C.HasPerkToChoose(hero.Id);
             // The title is 30 narrower when the perk mark needs the row's right edge.
             var titleRect = new Rect(50, row.y + 8, row.width - (needsChoice ? 90 : 60), 42);
@@ -679,7 +679,7 @@ internal sealed class CharactersPanel
             // clearing is allowed.
             var clearReason = C.PartyRoleAssignmentReason(role, "");
             // This capitalises the first letter of the fallback phrase so it can start a sentence.
-            if (Ui.IconButton(new Rect(row.xMax - 56, buttonY, PerkSkillButton, 32), UiIcon.Close, "", string.IsNullOrEmpty(clearReason) ? "Unassign. " + char.ToUpperInvariant(leaderFallback[0]) + leaderFallback.Substring(1) + " if they can." : clearReason, !string.IsNullOrEmpty(assignedId) && string.IsNullOrEmpty(clearReason), false))
+            if (Ui.IconButton(new Rect(row.xMax - 56, buttonY, 44f, 32), UiIcon.Close, "", string.IsNullOrEmpty(clearReason) ? "Unassign. " + char.ToUpperInvariant(leaderFallback[0]) + leaderFallback.Substring(1) + " if they can." : clearReason, !string.IsNullOrEmpty(assignedId) && string.IsNullOrEmpty(clearReason), false))
                 Ui.CommandFeedback(C.AssignPartyRole(role, ""));
         }
     }
