@@ -526,7 +526,7 @@ namespace TabsBannerlord.Plugin
             // The last argument tells the campaign whether the preview is for an order delivery.
             WeaponDesignPreview preview = C.PreviewWeapon(smith.Id, _smithClass, _smithParts, order != null);
             Ui.SectionLabel(new Rect(x, y, cw, 18), order == null ? "Weapon design" : "Delivery preview");
-            y += 24; DrawSmithWeaponModel(new Rect(x, y, cw, 150)); y += 160;
+            y += 24; DrawSmithWeaponModel(new Rect(x, y, cw, CampaignUi.SmithModelHeight)); y += 160;
             // The name field is limited to 40 characters; an empty field is left for the game to
             // make up a name.
             Ui._smithName = GUI.TextField(new Rect(x, y, cw, 36), _smithName, 40, _field);
