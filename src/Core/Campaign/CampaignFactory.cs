@@ -87,10 +87,10 @@ public static partial class CampaignFactory
             // a fixed world, a hideout never counts as a place to begin.
             if (!string.IsNullOrEmpty(start.Kingdom) || start.Kind != StartKind.Independent)
                 errors.Add("Only an independent start can choose where to begin.");
-            bool known = p != null
-                ? ProceduralWorld.SettlementIds(p.Realms).Contains(o.StartSettlementId)
-                : (scenario.World == "world.continent" ? ProceduralWorld.Generate(o.Seed) : content.Worlds.ContainsKey(scenario.World) ? content.World(scenario.World) : null)?.Locations.Any(
-                    l => l.Id == o.StartSettlementId && l.Type != SettlementType.Hideout) == true;
+            bool known = p != null || scenario.World == ProceduralWorld.WorldId
+                ? ProceduralWorld.SettlementIds(p?.Realms ?? ProceduralWorld.DefaultSet()).Contains(o.StartSettlementId)
+                : content.Worlds.ContainsKey(scenario.World) && content.World(scenario.World).Locations.Any(
+                    l => l.Id == o.StartSettlementId && l.Type != SettlementType.Hideout);
             if (!known) errors.Add("Pick a town, castle or village to start in.");
         }
         if (HasCreationChoices(o) && !HasLifeStages(o))

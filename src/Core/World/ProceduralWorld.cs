@@ -45,7 +45,7 @@ namespace TabsBannerlord.Core.World
             return realms != null && realms.Count == Defaults.Length && Defaults.All(d => realms.Any(r => r.Culture == d.Culture && r.Name == d.Name && r.Capital == d.Capital && r.MarketTown == d.MarketTown && r.Biome == d.Biome));
         }
 
-        static List<RealmSpec> DefaultSet() { return Defaults.Select(d => DefaultRealm(d.Culture)).ToList(); }
+        internal static List<RealmSpec> DefaultSet() { return Defaults.Select(d => DefaultRealm(d.Culture)).ToList(); }
 
         /// <summary>Each realm's capital, market town, two castles and four villages.</summary>
         static IEnumerable<(string Id, SettlementType Type)> RealmPlaces(int i)
