@@ -232,7 +232,6 @@ namespace TabsBannerlord.Core.Campaign
                 // 1000 the open time clamps to 0 and the close stays at 1000.
                 d.ClosesMinute = State.Clock.Minute;
                 d.OpenedMinute = Math.Max(0L, d.ClosesMinute - 2880L);
-                d.ClosesMinute = Math.Min(State.Clock.Minute, d.OpenedMinute + 2880L);
                 // Keeps the creation time no later than the new opening time.
                 d.CreatedMinute = Math.Min(d.CreatedMinute, d.OpenedMinute);
                 closed++;
