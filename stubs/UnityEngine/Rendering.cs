@@ -149,8 +149,8 @@ namespace UnityEngine
         internal void Clear(Color c, Rect area)
         {
             Create(); Color32 k = c;
-            for (int y = Math.Max(0, (int)area.y); y < Math.Min(height, (int)area.yMax); y++)
-                for (int x = Math.Max(0, (int)area.x); x < Math.Min(width, (int)area.xMax); x++) Pixels[y * width + x] = k;
+            for (int y = Math.Max(0, (int)area.y); y < (int)Math.Min(height, area.yMax); y++)
+                for (int x = Math.Max(0, (int)area.x); x < (int)Math.Min(width, area.xMax); x++) Pixels[y * width + x] = k;
         }
     }
 
