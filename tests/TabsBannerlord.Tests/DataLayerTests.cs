@@ -64,6 +64,14 @@ namespace TabsBannerlord.Tests
             Assert.Equal(400, back.Clans.Get("clan.a").Gold);
             Assert.True(back.AtWar("clan.c", "clan.a"));
             Assert.Equal(s.Random.Get("names").NextDouble(), back.Random.Get("names").NextDouble());
+
+            // Decimal, char, Guid and DateTime values come back as written, not as their defaults.
+            var when = new DateTime(2026, 12, 19, 5, 45, 13, 250, DateTimeKind.Utc);
+            Guid id = Guid.NewGuid();
+            Assert.Equal(12.75m, JsonSerializer.Deserialize<decimal>(JsonSerializer.Serialize(12.75m)));
+            Assert.Equal('x', JsonSerializer.Deserialize<char>(JsonSerializer.Serialize('x')));
+            Assert.Equal(id, JsonSerializer.Deserialize<Guid>(JsonSerializer.Serialize(id)));
+            Assert.Equal(when, JsonSerializer.Deserialize<DateTime>(JsonSerializer.Serialize(when)));
         }
 
         [Fact]

@@ -113,6 +113,10 @@ namespace TabsBannerlord.Core.Serialization
             if (t == typeof(ulong)) return new JsonString(((ulong)value).ToString(CultureInfo.InvariantCulture));
             if (t == typeof(double)) return new JsonNumber((double)value);
             if (t == typeof(float)) return new JsonNumber((float)value);
+            // Written as invariant text, as ulong is, so no digit, character or time kind is lost.
+            if (t == typeof(decimal)) return new JsonString(((decimal)value).ToString(CultureInfo.InvariantCulture));
+            if (t == typeof(char) || t == typeof(Guid)) return new JsonString(value.ToString());
+            if (t == typeof(DateTime)) return new JsonString(((DateTime)value).ToString("o", CultureInfo.InvariantCulture));
             // Written by name, so renaming an enum member makes older saves fail to load.
             if (t.IsEnum) return new JsonString(value.ToString());
 
@@ -200,6 +204,10 @@ namespace TabsBannerlord.Core.Serialization
             if (t == typeof(ulong)) return ulong.Parse(node.AsString, CultureInfo.InvariantCulture);
             if (t == typeof(double)) return node.AsDouble;
             if (t == typeof(float)) return (float)node.AsDouble;
+            if (t == typeof(decimal)) return decimal.Parse(node.AsString, CultureInfo.InvariantCulture);
+            if (t == typeof(char)) return char.Parse(node.AsString);
+            if (t == typeof(Guid)) return Guid.Parse(node.AsString);
+            if (t == typeof(DateTime)) return DateTime.Parse(node.AsString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             if (t.IsEnum)
             {
                 string name = node.AsString;
