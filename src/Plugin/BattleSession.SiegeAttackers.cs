@@ -71,7 +71,8 @@ namespace TabsBannerlord.Plugin
             // nearest: 20 bought, size 5, total 10 gives 10. Unusable points get 0 without
             // dividing, so a total of 0 is never divided by.
             int[] wanted = access.Select((a, i) => usable[i] ? (int)(bought.Count * a.Size / total + 0.5f) : 0).ToArray();
-            List<SiegeUnitInfo>[] members = access.Select(_ => new List<SiegeUnitInfo>()).ToArray();
+            // Runners who already hold a point from earlier frames count as its members.
+            List<SiegeUnitInfo>[] members = access.Select(a => bought.Where(u => u.Runner && TaskOf(u.C).Job == a.Job && TaskOf(u.C).Target == a.Target).ToList()).ToArray();
 
             for (int i = 0; i < access.Count; i++)
             {
@@ -87,7 +88,8 @@ namespace TabsBannerlord.Plugin
             }
 
             int parked = 0;
-            foreach (SiegeUnitInfo u in bought.Where(u => u.Runner).OrderBy(u => u.P.x))
+            // Members keep their point and crews their engine; the rest are placed.
+            foreach (SiegeUnitInfo u in bought.Where(u => u.Runner && !members.Any(m => m.Contains(u)) && TaskOf(u.C).Job is not (SiegeJob.RamCrew or SiegeJob.GateCrew or SiegeJob.TowerCrew)).OrderBy(u => u.P.x))
             {
                 int best = -1;
                 float bestCost = float.MaxValue;
